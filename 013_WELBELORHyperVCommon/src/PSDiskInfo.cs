@@ -1,0 +1,19 @@
+namespace WELBELOR.HyperV.Common
+{
+    /// <summary>
+    /// A disk number and bus type, as reported by PowerShell.
+    /// </summary>
+    public class PSDiskInfo
+    {
+
+        public int Number { get; set; }
+
+        public int DiskNumber { get; set; }
+        /// <summary>
+        /// SCSI,IDE,ISCSI
+        /// </summary>
+        public string BusType { get; set; }
+
+        public string Location { get; set; }
+    }
+}

@@ -1,0 +1,64 @@
+using System;
+using System.Reflection;
+using System.ComponentModel;
+
+namespace WELBELOR.HyperV.Common
+{
+    /// <summary>
+    /// Turns ErrCodes values into their Description text, or into a code and text pair.
+    /// </summary>
+    public class WelbelorEnum
+    {
+        /// <summary>
+        /// Falls back to the enum member name when the field has no DescriptionAttribute.
+        /// </summary>
+        public static string GetError(ErrCodes enumValue)
+        {
+            var strValue = enumValue.ToString();
+            // For a value with no named member, ToString gives digits, GetField returns null, and
+            // the next line throws.
+            var fieldinfo = enumValue.GetType().GetField(strValue);
+            var objs = fieldinfo.GetCustomAttributes(typeof(DescriptionAttribute), false);
+            if (objs == null || objs.Length == 0) return strValue;
+            var da = (DescriptionAttribute)objs[0];
+            return da.Description;
+        }
+
+        /// <summary>
+        /// A non-empty desc overrides the attribute text; the numeric code is always the enum's
+        /// integer value.
+        /// </summary>
+        public static Tuple<int, string> GetErrorCode(ErrCodes enumValue,string desc="")
+        {
+            if (!string.IsNullOrEmpty(desc)) {
+                return new Tuple<int, string>((int)enumValue, desc);
+            }
+            var strValue = enumValue.ToString();
+            var fieldinfo = enumValue.GetType().GetField(strValue);
+            var objs = fieldinfo.GetCustomAttributes(typeof(DescriptionAttribute), false);
+            if (objs == null || objs.Length == 0) return new Tuple<int, string>((int)enumValue, "未知错误");
+            var da = (DescriptionAttribute)objs[0];
+            return new Tuple<int, string>((int)enumValue, da.Description);
+        }
+        /// <summary>
+        /// Here enumValue is a plain int, so GetType() is Int32, not ErrCodes, and the lookup is on
+        /// the Int32 type.
+        /// </summary>
+        public static Tuple<int, string> GetErrorCode( int enumValue, string desc = "")
+        {
+            if (!string.IsNullOrEmpty(desc))
+            {
+                return new Tuple<int, string>(enumValue, desc);
+            }
+            var strValue = enumValue.ToString();
+            var fieldinfo = enumValue.GetType().GetField(strValue);
+            // Guards the case where the digit string names no public field, so the default text
+            // comes back.
+            if (fieldinfo == null) return new Tuple<int, string>(enumValue, "未知错误");
+            var objs = fieldinfo.GetCustomAttributes(typeof(DescriptionAttribute), false);
+            if (objs == null || objs.Length == 0) return new Tuple<int, string>(enumValue, "未知错误");
+            var da = (DescriptionAttribute)objs[0];
+            return new Tuple<int, string>(enumValue, da.Description);
+        }
+    }
+}
