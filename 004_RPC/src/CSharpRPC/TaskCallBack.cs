@@ -497,6 +497,14 @@ namespace CSharpRPC
         }
 
         /// <summary>
+        /// 结果以整数传入
+        /// </summary>
+        public void SetTaskItemResult(int iTaskID, string strUuid, int iResult, int iError, string stringErrorMsg)
+        {
+            SetTaskItemResult(iTaskID, strUuid, (RPC.CMN.emTaskResult)iResult, iError, stringErrorMsg);
+        }
+
+        /// <summary>
         /// 设置总结果
         /// </summary>
         public void SetTaskItemResult(int iTaskID, string strUuid, RPC.CMN.emTaskResult iResult, int iError, string stringErrorMsg)
@@ -786,6 +794,14 @@ namespace CSharpRPC
         public virtual void SetTaskActionProgress(RPC.CMN.emVMTaskAction emActionID, int iProgress)
         {
             
+        }
+
+        /// <summary>
+        /// 步骤以整数传入
+        /// </summary>
+        public void SetTaskActionProgress(int iActionID, int iProgress)
+        {
+            SetTaskActionProgress((RPC.CMN.emVMTaskAction)iActionID, iProgress);
         }
 
         /// <summary>

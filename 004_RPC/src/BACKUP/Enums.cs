@@ -1,0 +1,14 @@
+namespace RPC.BACKUP
+{
+
+/// <summary>
+/// The callers spell one meaning several ways; every spelling of one meaning carries one value.
+/// </summary>
+public enum emBackupMode
+{
+  Backup_Full = 1,
+  Backup_Incr = 2,
+  Backup_Diff = 3,
+}
+
+}
