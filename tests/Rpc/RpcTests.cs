@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using CSharpRPC;
+using Newtonsoft.Json;
+using RPC.CMN;
+using RPC.MSG;
+using RPC.VM;
+using Thrift;
+using Thrift.Server;
+using Thrift.Transport;
+using Xunit;
+
+namespace Tests.Rpc
+{
+    public class RpcTests
+    {
+        [Fact]
+        public void TaskCallBackReportsStatesProgressAndResultToTheAgent()
+        {
+            var lines = new ConcurrentQueue<string>();
+            // TaskCallBack takes the port as a short, so the agent listens below 32768.
+            TServer agent = null;
+            TServerSocket socket = null;
+            for (int port = 29078; agent == null; port++)
+                try { agent = Agent.Program.StartCallbackServer(port, lines.Enqueue, out socket); } catch (TTransportException) { }
+            try
+            {
+                var cb = new TaskActionCallBack("127.0.0.1", (short)socket.Port, 7, emVMTaskAction.CreateVm);
+                cb.SetTaskStat(7, emTaskStat.emTaskStatRunning);
+                cb.SetTaskItemTotalSize(7, "vm-1", 1000);
+                cb.SetTaskActionProgress(40);
+                cb.SetTaskItemCompletedSize(7, "vm-1", 400);
+                cb.SetTaskItemBackupDetail(7, new VMBackupMachineDetail { StrUuid = "vm-1", StrName = "web", IDataFormat = 2,
+                    ListDisks = new List<VMDisk> { new VMDisk { StrUuid = "d-1", LlSizeReal = 400 } } });
+                cb.SetTaskItemResult(7, "vm-1", (int)emTaskResult.emTaskResultFail, 4017, "disk read failed");
+                cb.SetTaskActionFinished(4017);
+                cb.SetTaskStat(7, emTaskStat.TS_Canceled);
+                cb.End();
+            }
+            finally
+            {
+                agent.Stop();
+            }
+            Assert.Equal(new[] {
+                "SetTaskStat task=7 stat=3",
+                "SetTaskItemTotalSize task=7 item=vm-1 size=1000",
+                "SetTaskItemAction task=7 dev=0 action=22 status=3 progress=40 error=0",
+                "SetTaskItemCompletedSize task=7 item=vm-1 size=400",
+                "SetTaskItemBackupDetail task=7 detail=VMBackupMachineDetail(StrUuid: vm-1, StrName: web, IDataFormat: 2, ListDisks: {VMDisk(StrUuid: d-1, LlSizeReal: 400)})",
+                "SetTaskItemResult task=7 item=vm-1 result=1 error=4017 msg=disk read failed",
+                "SetTaskItemAction task=7 dev=0 action=22 status=4 progress=100 error=4017",
+                "SetTaskStat task=7 stat=5",
+            }, lines);
+        }
+
+        class IscsiHandler : RpcIscsiService.Iface
+        {
+            public string CreateTarget(string strJson)
+            {
+                var req = JsonConvert.DeserializeObject<AddTargetRequest>(strJson);
+                return JsonConvert.SerializeObject(new { IError = 0, TargetIQN = "iqn.test:" + req.ITaskID + ":" + req.Path });
+            }
+
+            public string RemoveTarget(string strJson) { throw new IOException("target busy"); }
+        }
+
+        [Fact]
+        public void IscsiCallRoundTripsThroughClientAndProcessorAndReportsHandlerFailure()
+        {
+            var processor = new TMultiplexedProcessor();
+            processor.RegisterProcessor("RpcIscsiService", new RpcIscsiService.Processor(new IscsiHandler()));
+            var socket = new TServerSocket(new TcpListener(IPAddress.Loopback, 0));
+            socket.Listen();
+            var server = new TThreadedServer(processor, socket, new TFramedTransport.Factory());
+            new System.Threading.Thread(server.Serve) { IsBackground = true }.Start();
+            try
+            {
+                string reply = Agent.Program.Call("RpcIscsiService", "127.0.0.1", socket.Port, "CreateTarget",
+                    JsonConvert.SerializeObject(new AddTargetRequest { Path = "CR:/bak/vm1 FULL", ITaskID = 9 }));
+                Assert.Equal("{\"IError\":0,\"TargetIQN\":\"iqn.test:9:CR:/bak/vm1 FULL\"}", reply);
+
+                var x = Assert.Throws<TargetInvocationException>(() => Agent.Program.Call("RpcIscsiService", "127.0.0.1", socket.Port, "RemoveTarget", "{}"));
+                Assert.Equal(TApplicationException.ExceptionType.InternalError, Assert.IsType<TApplicationException>(x.InnerException).Type);
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+    }
+}
