@@ -81,6 +81,11 @@ namespace Thrift.Protocol
         public int getType() { return type_; }
     }
 
+    public interface TProtocolFactory
+    {
+        TProtocol GetProtocol(TTransport trans);
+    }
+
     public abstract class TProtocol : IDisposable
     {
         private const int DEFAULT_RECURSION_DEPTH = 64;
@@ -174,7 +179,7 @@ namespace Thrift.Protocol
             strictWrite_ = strictWrite;
         }
 
-        public class Factory
+        public class Factory : TProtocolFactory
         {
             public TProtocol GetProtocol(TTransport trans) { return new TBinaryProtocol(trans); }
         }

@@ -15,15 +15,15 @@ namespace Thrift.Server
         protected TServerTransport serverTransport;
         protected TTransportFactory inputTransportFactory;
         protected TTransportFactory outputTransportFactory;
-        protected TBinaryProtocol.Factory inputProtocolFactory;
-        protected TBinaryProtocol.Factory outputProtocolFactory;
+        protected TProtocolFactory inputProtocolFactory;
+        protected TProtocolFactory outputProtocolFactory;
         protected LogDelegate logDelegate;
         protected volatile bool stop;
 
         protected static void DefaultLogDelegate(string s) { Console.Error.WriteLine(s); }
 
         protected TServer(TProcessor processor, TServerTransport serverTransport, TTransportFactory transportFactory,
-            TBinaryProtocol.Factory protocolFactory, LogDelegate logDelegate)
+            TProtocolFactory protocolFactory, LogDelegate logDelegate)
         {
             this.processor = processor;
             this.serverTransport = serverTransport;
@@ -81,7 +81,7 @@ namespace Thrift.Server
     public class TSimpleServer : TServer
     {
         public TSimpleServer(TProcessor processor, TServerTransport serverTransport, TTransportFactory transportFactory = null,
-            TBinaryProtocol.Factory protocolFactory = null, LogDelegate logDel = null)
+            TProtocolFactory protocolFactory = null, LogDelegate logDel = null)
             : base(processor, serverTransport, transportFactory, protocolFactory, logDel) { }
 
         public override void Serve()
@@ -99,7 +99,7 @@ namespace Thrift.Server
     public class TThreadPoolServer : TServer
     {
         public TThreadPoolServer(TProcessor processor, TServerTransport serverTransport, TTransportFactory transportFactory = null,
-            TBinaryProtocol.Factory protocolFactory = null, LogDelegate logDel = null)
+            TProtocolFactory protocolFactory = null, LogDelegate logDel = null)
             : base(processor, serverTransport, transportFactory, protocolFactory, logDel) { }
 
         public override void Serve()
@@ -117,7 +117,7 @@ namespace Thrift.Server
     public class TThreadedServer : TServer
     {
         public TThreadedServer(TProcessor processor, TServerTransport serverTransport, TTransportFactory transportFactory = null,
-            TBinaryProtocol.Factory protocolFactory = null, LogDelegate logDel = null)
+            TProtocolFactory protocolFactory = null, LogDelegate logDel = null)
             : base(processor, serverTransport, transportFactory, protocolFactory, logDel) { }
 
         public override void Serve()

@@ -288,7 +288,7 @@ namespace Thrift.Transport
                 client.ReceiveTimeout = client.SendTimeout = clientTimeout;
                 return new TSocket(client);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is System.Threading.ThreadAbortException))
             {
                 throw new TTransportException(ex.ToString());
             }

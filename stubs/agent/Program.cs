@@ -22,11 +22,15 @@ namespace Agent
     public static class Program
     {
         const string Usage =
-            "usage: Agent.exe serve [port]                 serve RpcTaskCallBackVM on 127.0.0.1:port (9078) and print each call\n" +
+            "usage: Agent.exe serve [port...]              serve RpcTaskCallBackVM on 127.0.0.1:port (9077 and 9078) and print\n" +
+            "                                              each call\n" +
             "       Agent.exe call <service> <host> <port> <operation> <input.json>\n" +
             "             service: RpcVMWareOperator | RpcIscsiService. The JSON file is an object whose properties are the\n" +
             "             operation's parameters by name (a single string parameter takes the whole file as it is).\n" +
-            "       Agent.exe hyexec ...                  start HYExec with a task in shared memory (not built yet)";
+            "       Agent.exe hyexec <HYExec.exe> <taskId> <command> <params.json>\n" +
+            "             serve the callbacks (9077, 9078), write the task into /dev/shm/HYExec_<taskId>, run HYExec on it\n" +
+            "             and print its exit code and result area\n" +
+            "       Agent.exe cancel <taskId>                  set the task's status to 5 (cancel) in its shared memory";
 
         public static int Main(string[] args)
         {
@@ -34,9 +38,13 @@ namespace Agent
             switch (args[0])
             {
                 case "serve":
-                    int port = args.Length > 1 ? int.Parse(args[1]) : 9078;
-                    TServer server = StartCallbackServer(port, line => Console.WriteLine(line));
-                    Console.WriteLine("agent: serving RpcTaskCallBackVM on 127.0.0.1:" + port);
+                    // HYExec reports to ServerRpcPort (9077), the ESXi operations to the process callback port (9078).
+                    int[] ports = args.Length > 1 ? args.Skip(1).Select(int.Parse).ToArray() : new[] { 9077, 9078 };
+                    foreach (int port in ports)
+                    {
+                        StartCallbackServer(port, line => Console.WriteLine(line));
+                        Console.WriteLine("agent: serving RpcTaskCallBackVM on 127.0.0.1:" + port);
+                    }
                     Thread.Sleep(Timeout.Infinite);
                     return 0;
                 case "call":
@@ -53,13 +61,69 @@ namespace Agent
                         return 1;
                     }
                 case "hyexec":
-                    // Issue 7: write the task block under /dev/shm (as 001_HYExec's Program reads it), start HYExec
-                    // with it, and set the block's status to 5 to cancel. Not built yet.
-                    Console.Error.WriteLine("agent: the HYExec start is not built yet (issue 7)");
-                    return 2;
+                    if (args.Length < 5) { Console.Error.WriteLine(Usage); return 2; }
+                    foreach (int p in new[] { 9077, 9078 })
+                        StartCallbackServer(p, line => Console.WriteLine(line));
+                    return RunHYExec(args[1], int.Parse(args[2]), args[3], File.ReadAllText(args[4]));
+                case "cancel":
+                    if (args.Length < 2) { Console.Error.WriteLine(Usage); return 2; }
+                    using (FileStream block = new FileStream(SharedMemoryPath(int.Parse(args[1])), FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
+                    {
+                        block.Position = 4;
+                        block.Write(BitConverter.GetBytes(5), 0, 4);
+                    }
+                    return 0;
                 default:
                     Console.Error.WriteLine(Usage);
                     return 2;
+            }
+        }
+
+        /// <summary>
+        /// A named shared memory is private to one process under Mono, so the task block is a file under /dev/shm.
+        /// </summary>
+        public static string SharedMemoryPath(int taskId)
+        {
+            return "/dev/shm/HYExec_" + taskId;
+        }
+
+        /// <summary>
+        /// Writes the task block as HYExec reads it (int size, int status, int task id, int length + UTF-8 command,
+        /// int length + UTF-8 JSON, a 4 KB result area, and as the last int the result area's offset), runs
+        /// HYExec with the block's name as its third argument, then prints the exit code and the result area.
+        /// </summary>
+        public static int RunHYExec(string hyexec, int taskId, string command, string json)
+        {
+            const int resultSize = 4096;
+            byte[] cmd = System.Text.Encoding.UTF8.GetBytes(command), param = System.Text.Encoding.UTF8.GetBytes(json);
+            int resultOffset = 12 + 4 + cmd.Length + 4 + param.Length;
+            int size = resultOffset + resultSize + 4;
+            string path = SharedMemoryPath(taskId);
+            using (BinaryWriter w = new BinaryWriter(File.Create(path)))
+            {
+                w.Write(size); w.Write(0); w.Write(taskId);
+                w.Write(cmd.Length); w.Write(cmd);
+                w.Write(param.Length); w.Write(param);
+                w.Write(new byte[resultSize]);
+                w.Write(resultOffset);
+            }
+            try
+            {
+                var start = new System.Diagnostics.ProcessStartInfo("mono",
+                    "\"" + hyexec + "\" task " + taskId + " " + Path.GetFileName(path) + " - agent-" + taskId) { UseShellExecute = false };
+                using (var process = System.Diagnostics.Process.Start(start))
+                {
+                    process.WaitForExit();
+                    byte[] block = File.ReadAllBytes(path);
+                    int end = Array.IndexOf(block, (byte)0, resultOffset);
+                    string result = System.Text.Encoding.UTF8.GetString(block, resultOffset, (end < 0 ? resultOffset + resultSize : end) - resultOffset);
+                    Console.WriteLine("agent: HYExec exit code " + process.ExitCode + (result.Length > 0 ? ", result: " + result : ""));
+                    return process.ExitCode;
+                }
+            }
+            finally
+            {
+                File.Delete(path);
             }
         }
 
