@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -56,6 +57,42 @@ namespace Tests.Rpc
                 "SetTaskItemAction task=7 dev=0 action=22 status=4 progress=100 error=4017",
                 "SetTaskStat task=7 stat=5",
             }, lines);
+        }
+
+        [Fact]
+        public void VMDiskCoreBlockIsSharedThroughDevShm()
+        {
+            var before = Directory.GetFiles("/dev/shm", "Global\\Share_*");
+            var program = new CVMDiskCoreProgram("vm 1", "{\"disks\":2}");
+            string path = Assert.Single(Directory.GetFiles("/dev/shm", "Global\\Share_*").Except(before));
+            try
+            {
+                using (var tool = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+                {
+                    var block = new byte[tool.Length];
+                    tool.Read(block, 0, block.Length);
+                    Assert.Equal(4096 + 11, BitConverter.ToInt32(block, 0));
+                    Assert.Equal(3, BitConverter.ToInt32(block, 8));
+                    Assert.Equal("{\"disks\":2}", System.Text.Encoding.UTF8.GetString(block, 4096, 11));
+                    // The tool reports progress 60, then success (4) with a total size.
+                    tool.Position = 4; tool.Write(BitConverter.GetBytes(60), 0, 4);
+                    tool.Position = 8; tool.Write(BitConverter.GetBytes(4), 0, 4);
+                    tool.Position = 12; tool.Write(BitConverter.GetBytes(5000000000L), 0, 8);
+                    tool.Flush();
+                    Assert.Equal(60, program.GetProgress());
+                    Assert.False(program.IsFail());
+                    Assert.Equal(5000000000UL, program.GetTotalSize());
+                    program.Stopped();
+                    tool.Position = 8;
+                    var status = new byte[4];
+                    tool.Read(status, 0, 4);
+                    Assert.Equal(5, BitConverter.ToInt32(status, 0));
+                }
+            }
+            finally
+            {
+                File.Delete(path);
+            }
         }
 
         class IscsiHandler : RpcIscsiService.Iface

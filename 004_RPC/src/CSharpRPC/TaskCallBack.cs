@@ -1026,8 +1026,8 @@ namespace CSharpRPC
 
         public CVMDiskShareMemroy(string strGuid)
         {
-            // The "Global\\" prefix puts the mapping in the machine-wide kernel namespace, so a
-            // process in another session can open it by the same name.
+            // The "Global\\" prefix stays part of the name; the mapping is the file /dev/shm/<name>,
+            // which the external tool opens by the same name.
             _shareName = "Global\\Share_" + strGuid;
             _size = 0;
         }
@@ -1072,9 +1072,10 @@ namespace CSharpRPC
         public void Allocate(int size)
         {
             _size = size;
-            // CreateOrOpen attaches to an existing mapping with the same name instead of failing.
-            // The random guid in the name keeps each instance separate.
-            _mmf = MemoryMappedFile.CreateOrOpen(_shareName, _size);
+            // OpenOrCreate attaches to an existing mapping with the same name instead of failing.
+            // The random guid in the name keeps each instance separate. A named mapping is private to
+            // one process under Mono, so the mapping is a file of that name under /dev/shm.
+            _mmf = MemoryMappedFile.CreateFromFile("/dev/shm/" + _shareName, System.IO.FileMode.OpenOrCreate, null, _size);
         }
     }
 
