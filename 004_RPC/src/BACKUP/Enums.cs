@@ -6,7 +6,6 @@ namespace RPC.BACKUP
 /// </summary>
 public enum emBackupMode
 {
-  Backup_Full = 1,
   Backup_Incr = 2,
   Backup_Diff = 3,
 }

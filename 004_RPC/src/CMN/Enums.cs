@@ -3,6 +3,7 @@ namespace RPC.CMN
 
 /// <summary>
 /// The callers spell one meaning several ways; every spelling of one meaning carries one value.
+/// Running, finished and cancelled follow WELBELOR.HyperV.Common.TaskStatus (3, 4, 5); a cancelled task is 5.
 /// </summary>
 public enum emTaskStat
 {
@@ -44,7 +45,6 @@ public enum emTaskStat
   emTaskCancel = 5,
   ABORTED = 5,
   Stopping = 5,
-  emTaskStatFailed = 6,
   TS_FAILED = 6,
   ETS_EXCEPTION = 6,
   TASK_STAT_FAILED = 6,
@@ -52,6 +52,7 @@ public enum emTaskStat
 
 /// <summary>
 /// The callers spell one meaning several ways; every spelling of one meaning carries one value.
+/// A cancelled task is 5, as for the task states.
 /// </summary>
 public enum emTaskResult
 {
@@ -95,7 +96,6 @@ public enum emTaskResult
   ER_PARTFAILED = 2,
   emTRes_Mixed = 2,
   emTaskResult_PartSuccess = 2,
-  emTaskResultUnknown = 3,
   TR_Unknown = 3,
   ER_UNKNOWN = 3,
   emTaskResultCancelled = 5,
@@ -109,6 +109,7 @@ public enum emTaskResult
 
 /// <summary>
 /// The callers spell one meaning several ways; every spelling of one meaning carries one value.
+/// Running, finished and cancelled follow WELBELOR.HyperV.Common.TaskStatus (3, 4, 5).
 /// </summary>
 public enum emStatus
 {
@@ -120,6 +121,9 @@ public enum emStatus
 
 /// <summary>
 /// The callers spell one meaning several ways; every spelling of one meaning carries one value.
+/// 20-33 migration steps (the first and second copy passes are 25 and 26: 003 counts them from 25),
+/// 40-46 instant restore, 50-52 instant VM delete, 60-63 restore, 70-71 backup. 005 sends the names as
+/// its Step strings, which 011 parses back.
 /// </summary>
 public enum emVMTaskAction
 {
@@ -227,7 +231,6 @@ public enum emBackupMode
 /// </summary>
 public enum e_DEVICE_TYPE
 {
-  e_DEVICE_TYPE_VMWARE = 65537,
   e_DEVICE_TYPE_HYPER_V = 65538,
 }
 
