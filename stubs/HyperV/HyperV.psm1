@@ -343,7 +343,7 @@ function Mount-VHD {
                         $letter = $null
                         if (-not $NoDriveLetter) { $letter = [string]([char[]](68..90) | Where-Object { $used -notcontains [string]$_ } | Select-Object -First 1); $used += $letter }
                         $d.Partitions += , [ordered]@{ PartitionNumber = $pt.PartitionNumber; DriveLetter = $letter; Root = $root; Size = $pt.Size; Type = 'Basic'
-                            AccessPaths = @($(if ($letter) { $letter + ':\' })) | Where-Object { $_ }
+                            AccessPaths = @(@($letter) | Where-Object { $_ } | ForEach-Object { $_ + ':\' })
                         }
                     }
                     $s.Disks += , $d
@@ -391,7 +391,7 @@ function Remove-StandInDisk([int]$Number) {
         param($s)
         $d = $s.Disks | Where-Object { $_.Number -eq $Number }
         foreach ($pt in $d.Partitions) {
-            foreach ($ap in $pt.AccessPaths) { $dir = $ap.TrimEnd('\', '/'); if ((Get-Item -LiteralPath $dir -Force -ErrorAction SilentlyContinue).LinkType) { Remove-Item -LiteralPath $dir -Force; New-Item -ItemType Directory -Path $dir | Out-Null } }
+            foreach ($ap in @($pt.AccessPaths | Where-Object { $_ })) { $dir = $ap.TrimEnd('\', '/'); if ((Get-Item -LiteralPath $dir -Force -ErrorAction SilentlyContinue).LinkType) { Remove-Item -LiteralPath $dir -Force; New-Item -ItemType Directory -Path $dir | Out-Null } }
             if ($pt.Root -and (Test-Path -LiteralPath $pt.Root)) { Remove-Item -LiteralPath $pt.Root -Recurse -Force }
         }
         $s.Disks = @($s.Disks | Where-Object { $_.Number -ne $Number })
@@ -1063,7 +1063,7 @@ function ConvertTo-StandInPartition($D, $P) {
     [pscustomobject]@{
         PSTypeName = 'Microsoft.Management.Infrastructure.CimInstance#ROOT/Microsoft/Windows/Storage/MSFT_Partition'
         DiskNumber = [int]$D.Number; PartitionNumber = [int]$P.PartitionNumber; DriveLetter = $(if ($P.DriveLetter) { [char]$P.DriveLetter } else { [char]0 })
-        AccessPaths = @($P.AccessPaths); Size = (Get-StandInPartitionSize $P); Type = $P.Type; IsOffline = [bool]$D.IsOffline; IsReadOnly = [bool]$D.IsReadOnly
+        AccessPaths = @($P.AccessPaths | Where-Object { $_ }); Size = (Get-StandInPartitionSize $P); Type = $P.Type; IsOffline = [bool]$D.IsOffline; IsReadOnly = [bool]$D.IsReadOnly
         DiskPath = '\\?\disk' + $D.Guid; Guid = '{' + [guid]::new(([Security.Cryptography.MD5]::HashData([Text.Encoding]::UTF8.GetBytes($D.Guid + $P.PartitionNumber)))) + '}'
     }
 }
@@ -1112,7 +1112,7 @@ function Set-StandInAccessPath([uint32]$DiskNumber, [uint32]$PartitionNumber, [s
             }
         }
         if ($Remove) { $p.AccessPaths = @($p.AccessPaths | Where-Object { $_ -ne $entry }) }
-        elseif ($p.AccessPaths -notcontains $entry) { $p.AccessPaths = @($entry) + @($p.AccessPaths) }
+        elseif ($p.AccessPaths -notcontains $entry) { $p.AccessPaths = @($entry) + @($p.AccessPaths | Where-Object { $_ }) }
     } | Out-Null
 }
 
