@@ -671,7 +671,7 @@ function Set-VMHost {
 
 function ConvertTo-StandInSwitch($Sw) {
     [pscustomobject]@{ PSTypeName = 'Microsoft.HyperV.PowerShell.VMSwitch'; Id = [guid]$Sw.Id; Name = $Sw.Name; SwitchName = $Sw.Name; SwitchType = $Sw.SwitchType
-        IsManagementOs = [bool]$Sw.AllowManagementOS; AllowManagementOS = [bool]$Sw.AllowManagementOS; NetAdapterInterfaceDescription = $Sw.NetAdapterName; Notes = ''
+        AllowManagementOS = [bool]$Sw.AllowManagementOS; NetAdapterInterfaceDescription = $Sw.NetAdapterName; Notes = ''
     }
 }
 
@@ -1426,7 +1426,7 @@ function Get-StandInWmiModel([string]$Namespace) {
                     $port = & $row 'Msvm_SyntheticEthernetPortSettingData' @('InstanceID') ([ordered]@{ InstanceID = "Microsoft:$id\$($n.Id)"; ElementName = $n.Name; Address = $n.MacAddress; StaticMacAddress = $false; ResourceType = [uint16]10 })
                     & $link 'Msvm_VirtualSystemSettingDataComponent' $vssd 'GroupComponent' $port 'PartComponent'
                     $gnc = & $row 'Msvm_GuestNetworkAdapterConfiguration' @('InstanceID') ([ordered]@{ InstanceID = "Microsoft:GuestNetwork\$id\$($n.Id)"
-                            IPAddresses = [string[]]@($(if ($v.State -eq 'Running') { $n.IPAddresses })); DHCPEnabled = $true; ProtocolIFType = [uint16]4096
+                            IPAddresses = $(if ($v.State -eq 'Running' -and @($n.IPAddresses).Count) { [string[]]@($n.IPAddresses) } else { $null }); DHCPEnabled = $true; ProtocolIFType = [uint16]4096
                         })
                     & $link 'Msvm_SettingDataComponent' $port 'GroupComponent' $gnc 'PartComponent'
                 }
