@@ -916,7 +916,7 @@ function Checkpoint-VM {
                 $r.ParentSnapshotId = $sid
                 $dir = Join-Path $r.SnapshotFileLocation 'Snapshots'
                 New-Item -ItemType Directory -Path $dir -Force | Out-Null
-                $sn | ConvertTo-Json -Depth 10 | Set-Content -LiteralPath (Join-Path $dir ($sid.ToUpper() + '.vmcx')) -Encoding utf8
+                $sn | ConvertTo-Json -Depth 10 | Set-Content -LiteralPath (Join-Path $dir ($sid + '.vmcx')) -Encoding utf8
                 Save-StandInVmConfig $r
                 $res += $sid
             }
@@ -964,7 +964,7 @@ function Remove-VMSnapshot {
                     if (-not $sn) { return }
                     Remove-StandInSnapshotRecord $r $sn
                     Save-StandInVmConfig $r
-                    $f = Join-Path (Join-Path $r.SnapshotFileLocation 'Snapshots') ($sn.Id.ToUpper() + '.vmcx')
+                    $f = Join-Path (Join-Path $r.SnapshotFileLocation 'Snapshots') ($sn.Id + '.vmcx')
                     if (Test-Path -LiteralPath $f) { Remove-Item -LiteralPath $f -Force }
                 } | Out-Null
             }
@@ -1098,7 +1098,7 @@ function Set-StandInAccessPath([uint32]$DiskNumber, [uint32]$PartitionNumber, [s
             $entry = $ap.ToUpper() + '\'
         }
         else {
-            $entry = $ap + $(if ($ap.Contains('\')) { '\' } else { '/' })
+            $entry = $ap + '\'
             if ($Remove) {
                 if ((Get-Item -LiteralPath $ap -Force -ErrorAction SilentlyContinue).LinkType) { Remove-Item -LiteralPath $ap -Force; New-Item -ItemType Directory -Path $ap | Out-Null }
             }
