@@ -638,13 +638,13 @@ namespace VMHelper
             }
         }
         /// <summary>
-        /// The exit result is passed back unchecked, and the code is always 0.
+        /// The code is 0, or 1 when the command failed (its output starts with "Error:").
         /// </summary>
         public Tuple<string, int> RemoveSnapshot(string vmid, int snapshotId)
         {
             string commandRemove = $"vim-cmd vmsvc/snapshot.remove {QuoteShellArgument(vmid)} {snapshotId}";
             var vmList = ExecuteSSH(commandRemove);
-            return new Tuple<string, int>(vmList, 0);
+            return new Tuple<string, int>(vmList, vmList.StartsWith("Error:") ? 1 : 0);
         }
         internal bool DestroyVM(int id)
         {

@@ -127,7 +127,7 @@ namespace VMHelper.Backup
         /// A null input, an empty input or an all-blank input all collapse to the sentinel
         /// AllDisks. This means "no selection" hashes the same as an explicit empty list.
         /// </summary>
-        private static IList<string> NormalizeDiskSet(IEnumerable<string> values)
+        internal static IList<string> NormalizeDiskSet(IEnumerable<string> values)
         {
             if (values == null)
             {
@@ -158,7 +158,7 @@ namespace VMHelper.Backup
         /// Throws on blank input. Used for UUIDs and disk ids, which are compared without regard to
         /// case.
         /// </summary>
-        private static string NormalizeInsensitive(string value)
+        internal static string NormalizeInsensitive(string value)
         {
             return Required(value, "identityValue").Trim().Normalize(NormalizationForm.FormC).ToLowerInvariant();
         }
@@ -180,7 +180,7 @@ namespace VMHelper.Backup
         /// Each key and value is written as length:text, for example "ab" becomes "2:ab". This
         /// stops field boundaries from blurring, so ("a","bc") and ("ab","c") hash differently.
         /// </summary>
-        private static string ComputeCanonicalHash(IEnumerable<KeyValuePair<string, string>> fields)
+        internal static string ComputeCanonicalHash(IEnumerable<KeyValuePair<string, string>> fields)
         {
             var builder = new StringBuilder();
             foreach (var field in fields)
@@ -212,7 +212,7 @@ namespace VMHelper.Backup
             return value;
         }
 
-        private static KeyValuePair<string, string> Pair(string name, string value)
+        internal static KeyValuePair<string, string> Pair(string name, string value)
         {
             return new KeyValuePair<string, string>(name, value);
         }

@@ -50,7 +50,7 @@ namespace VMHelper.Identity
             return new ClientMachineIdentitySnapshot
             {
                 Version = CurrentVersion,
-                Status = missing.Count == 0 ? MachineIdentityStatus.Available :
+                Status = missing.Count == 0 ? MachineIdentityStatus.Complete :
                     missing.Count == 2 ? MachineIdentityStatus.Unavailable : MachineIdentityStatus.Incomplete,
                 ClientMachineId = clientMachineId,
                 OsInstallationId = osInstallationId,
@@ -186,7 +186,7 @@ namespace VMHelper.Identity
 
         private static string DiagnosticFor(bool machineGuidFailed, bool smbiosUuidFailed, MachineIdentityStatus status)
         {
-            if (status == MachineIdentityStatus.Available) return "none";
+            if (status == MachineIdentityStatus.Complete) return "none";
             if (machineGuidFailed && smbiosUuidFailed) return "both-sources-unavailable";
             if (machineGuidFailed) return "machine-guid-unavailable";
             if (smbiosUuidFailed) return "smbios-uuid-unavailable";

@@ -666,7 +666,7 @@ namespace VMHelper.Logging
             private void MergeIdentity(BackupLogRecord record, string field, string target, Action<string> assign,
                 IList<string> diagnostics)
             {
-                if (Merge(target, Field(record, field), assign)) return;
+                if (BackupRunReader.Merge(target, Field(record, field), assign)) return;
                 Invalid = true;
                 diagnostics.Add(Location(record) + " conflicting " + field);
             }

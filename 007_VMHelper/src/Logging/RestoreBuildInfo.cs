@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using VMHelper.VM.Verify;
 
 namespace VMHelper.Logging
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using VMHelper.VM.Verify;
 
 namespace VMHelper.Logging
 {

@@ -32,7 +32,7 @@ namespace VMHelper.Logging
                     errors.Add(result.Error);
                     continue;
                 }
-                if (result.Status != RestoreLogParseStatus.Success || result.Record == null) continue;
+                if (result.Status != RestoreLogParseStatus.Parsed || result.Record == null) continue;
 
                 var record = result.Record;
                 string schema = Field(record, "schemaVersion");

@@ -1,7 +1,5 @@
 using System;
 using System.Threading;
-using SThirdPartyCallTool.Desktop;
-using SThirdPartyCallTool.LogHelper;
 
 namespace VMHelper.Restore
 {

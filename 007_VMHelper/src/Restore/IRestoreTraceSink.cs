@@ -1,5 +1,3 @@
-using SThirdPartyCallTool.Desktop;
-using SThirdPartyCallTool.LogHelper;
 
 namespace VMHelper.Restore
 {

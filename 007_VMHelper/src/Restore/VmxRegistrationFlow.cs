@@ -167,10 +167,10 @@ namespace VMHelper.Restore
             }
             catch (Exception ex)
             {
-                // Exceptions are mapped to Upload once the directory exists and to CreateDirectory
+                // Exceptions are mapped to UploadConfig once the directory exists and to CreateDirectory
                 // before that, even when they come from other steps.
                 var stage = directoryCreated
-                    ? RestoreSshStage.Upload
+                    ? RestoreSshStage.UploadConfig
                     : RestoreSshStage.CreateDirectory;
                 return Fail(
                     RestoreSshResult.Failed(stage, Sanitize(ex.Message)),
