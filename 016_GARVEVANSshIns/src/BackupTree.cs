@@ -38,7 +38,7 @@ namespace GARVEVAN.SshIns
             var historys = new List<BackupTree>();
             var bakFile = fullPath;
             if (!File.Exists(bakFile))
-                bakFile = fullPath + "\\history.bak";
+                bakFile = fullPath + (fullPath.StartsWith("\\") ? "\\history.bak" : "/history.bak");
             if (!File.Exists(bakFile))
                 return historys;
             var text = File.ReadAllText(bakFile);

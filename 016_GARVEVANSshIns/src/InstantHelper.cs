@@ -789,7 +789,7 @@ namespace GARVEVAN.SshIns
                     {
                         d.WriteLine("encoding=\"GBK\"");
                     }
-                    else if (encoding.IndexOf("iso") >= 0 || encoding.IndexOf("\u200Cwindows-") >= 0)
+                    else if (encoding.IndexOf("iso") >= 0 || encoding.IndexOf("windows-") >= 0)
                     {
                         d.WriteLine("encoding=\"UTF-8\"");
                     }
@@ -847,7 +847,7 @@ namespace GARVEVAN.SshIns
                     {
                         d.WriteLine("encoding=\"GBK\"");
                     }
-                    else if (encoding.IndexOf("iso") >= 0 || encoding.IndexOf("\u200Cwindows-") >= 0)
+                    else if (encoding.IndexOf("iso") >= 0 || encoding.IndexOf("windows-") >= 0)
                     {
                         d.WriteLine("encoding=\"UTF-8\"");
                     }
@@ -889,7 +889,7 @@ namespace GARVEVAN.SshIns
         /// <summary>
         /// Replaces the directory of parentFileNameHint with p and keeps the parent's file name:
         /// "a/b/p.vmdk" with p "/x" becomes "/x/p.vmdk". With convert2GBK the line goes through
-        /// ASCII unless the encoding is named "gbk", and the encoding line is set to "GBK".
+        /// ASCII unless the encoding is GBK (code page 936), and the encoding line is set to "GBK".
         /// </summary>
         public static void ChangePath(string diskName, string p, bool convert2GBK = false)
         {
@@ -907,7 +907,7 @@ namespace GARVEVAN.SshIns
                     string split = ln.IndexOf("\\") > 0 ? "\\" : "/";
                     srcPath = srcPath.Substring(srcPath.LastIndexOf(split) + 1).Replace("\"", "");
                     string dLine = encoding.GetString(Encoding.Default.GetBytes(findChar + "\"" + p + "/" + srcPath + "\""));
-                    if (encoding.EncodingName.ToLower() != "gbk" & convert2GBK)
+                    if (encoding.CodePage != 936 & convert2GBK)
                         dLine = Encoding.ASCII.GetString(Encoding.Default.GetBytes(findChar + "\"" + p + "/" + srcPath + "\""));
                     d.WriteLine(dLine);
                 }

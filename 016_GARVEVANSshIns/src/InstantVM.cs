@@ -40,9 +40,8 @@ namespace GARVEVAN.SshIns
 
         public static List<InstantVM> GetInstantRecoveryHistory()
         {
-            // The first three characters of the system directory give the drive root, so the data
-            // sits under ProgramData on the system drive.
-            var profilePathIns = System.Environment.SystemDirectory.Substring(0, 3) + "ProgramData";
+            // The data sits under the common application data folder (ProgramData on Windows).
+            var profilePathIns = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
             var backupPath = profilePathIns + "\\DORTAVIK Cyber Backup\\Instant";
             var historys = new List<InstantVM>();
             var text = "";
@@ -72,7 +71,7 @@ namespace GARVEVAN.SshIns
             , bool append = true
             )
         {
-            var profilePathIns = System.Environment.SystemDirectory.Substring(0, 3) + "ProgramData";
+            var profilePathIns = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
             var backupPath = profilePathIns + "\\DORTAVIK Cyber Backup\\Instant";
             var historys = new List<InstantVM>();
             var bakFile = backupPath + "\\ins.bak";
@@ -102,7 +101,7 @@ namespace GARVEVAN.SshIns
         public static void UpdateInstantRecoveryHistory(List<InstantVM> instantVMs
             )
         {
-            var profilePathIns = System.Environment.SystemDirectory.Substring(0, 3) + "ProgramData";
+            var profilePathIns = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
             var backupPath = profilePathIns + "\\DORTAVIK Cyber Backup\\Instant";
             var historys = new List<InstantVM>();
             var bakFile = backupPath + "\\ins.bak";
