@@ -1246,11 +1246,11 @@ namespace AM.TransferCore
                 if (threadIndex == request.ThreadCount - 1)
                     threadEnd += remainder;
 
-                // Unlike the direct path, this early return leaves Status unchanged, so a finished
-                // part still counts as not done until something else sets Status to 2.
+                // A part that is already complete is done, as on the direct path.
                 if (startPosition >= threadEnd)
                 {
                     progressDict[threadIndex].Progress = threadEnd - threadStart;
+                    progressDict[threadIndex].Status = 2;
                     return;
                 }
 

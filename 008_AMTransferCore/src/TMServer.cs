@@ -208,7 +208,12 @@ namespace AM.TransferCore
                         }
                         // Start receiving files
                         await ReceiveFileAsync(transferId, fileName, fileSize, startPosition, reader, destPath);
-                        _transferProgress.TryRemove(transferId, out _);
+                        // A dropped connection returns with the progress saved for the resume
+                        // query; only a complete file clears it.
+                        if (_transferProgress.TryGetValue(transferId, out long received) && received >= fileSize)
+                        {
+                            _transferProgress.TryRemove(transferId, out _);
+                        }
                     }
                 }
             }
@@ -304,6 +309,8 @@ namespace AM.TransferCore
             }
             using (var fileStream = new FileStream(savePath, FileMode.OpenOrCreate, FileAccess.Write))
             {
+                // Drops the tail of an older, longer file of the same name.
+                fileStream.SetLength(Math.Min(fileStream.Length, fileSize));
                 fileStream.Seek(startPosition, SeekOrigin.Begin);
                 byte[] buffer = new byte[bufferSize];
                 long totalReceived = startPosition;
@@ -555,8 +562,9 @@ namespace AM.TransferCore
         private long CalculateChunkSize(long fileSize, int threadCount)
         {
             long baseChunkSize = fileSize / threadCount;
-            long remainder = fileSize % threadCount;
-            return baseChunkSize + (remainder > 0 ? 1 : 0);
+            // Parts start at i * floor(size / n), the last one taking the remainder, as on the
+            // client (TMClient.SendThreadSimpleAsync); a rounded-up size left holes in the file.
+            return baseChunkSize;
         }
 
 
@@ -617,7 +625,19 @@ namespace AM.TransferCore
         RegisgerVM = 7,
         PowerOnVM = 8,
         RemoveFiles = 9,
-        RemoveDirectory = 10
+        RemoveDirectory = 10,
+
+        // The names the sending (005) and receiving (014) sides use for the same values.
+        Create_ConfigPath = CreateDirectory,
+        Share_NeteWork = StatDiskSpace,
+        Init_MigrateStatus = InitMigrateDirectory, InitDirectory = InitMigrateDirectory, MigInitFolderCmd = InitMigrateDirectory, InitNewVmPath = InitMigrateDirectory,
+        ChangeVHDParentPath = SetVHD, SetVhdParentCmd = SetVHD, MergeSSFile = SetVHD, MigrateMerge = SetVHD,
+        ChangeVHDParentPath_MergeFile = MergeVHD, MergeDiskFile = MergeVHD,
+        CreateReceiveVM_With_Child_Files = ImportVM,
+        Import_VM_WithPlans = RegisgerVM, RegVm = RegisgerVM, RegVmCmd = RegisgerVM, RegVmFile = RegisgerVM,
+        PowerOn_VM = PowerOnVM, StartVm = PowerOnVM, SetPowerOnCmd = PowerOnVM, PowerOn = PowerOnVM,
+        Remove_Files = RemoveFiles, ClearTempFiles = RemoveFiles, MigClearDataCmd = RemoveFiles, ClearUp = RemoveFiles,
+        Remove_Directory = RemoveDirectory
     }
 
     public static class TransferConstants

@@ -9,6 +9,12 @@ namespace AM.TransferCore
     // 添加事件参数类
     public class SendFileProgrssEventArgs : EventArgs
     {
+        public SendFileProgrssEventArgs(string transferId, double progress)
+        {
+            TransferID = transferId;
+            Progress = progress;
+        }
+
         /// <summary>
         /// 传输ID
         /// </summary>

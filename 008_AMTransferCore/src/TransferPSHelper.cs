@@ -66,7 +66,7 @@ namespace AM.TransferCore
                     throw ex;
                 }
                 powershell.Runspace = runspace;
-                IAsyncResult ar1 = powershell.BeginInvoke(null, outputCollection);
+                IAsyncResult ar1 = powershell.BeginInvoke<PSObject, PSObject>(null, outputCollection);
                
                 // Blocks until the script finishes, so this call is synchronous despite
                 // BeginInvoke.
