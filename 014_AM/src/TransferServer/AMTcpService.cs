@@ -47,12 +47,12 @@ namespace AM.TransferServer
             {
                 StringBuilder builder = new StringBuilder(32);
                 GetPrivateProfileString("Agent", "TransferPort", port.ToString(), builder, 32, config_path);
-                port = Int16.Parse(builder.ToString());
+                port = int.Parse(builder.ToString());
                 GetPrivateProfileString("Agent", "ServerIP", "127.0.0.1", builder, 32, config_path);
                 IscsiIP = builder.ToString();
                 builder.Clear();
                 GetPrivateProfileString("Agent", "ISCSIRpcPort", "9085", builder, 32, config_path);
-                IscsiPort = Int16.Parse(builder.ToString());
+                IscsiPort = int.Parse(builder.ToString());
             }
             TestIscsiClient();
             Logger.Instance.WriteInfo("start", "service startup by " + this.port);

@@ -50,17 +50,6 @@ namespace AM.TransferServer
             {
                 Logger.Instance.WriteInfo("startService", "start service ex:" + ex.Message);
             }
-            finally
-            {
-                try
-                {
-                    monitorTimer.Stop();
-                    monitorTimer.Close();
-                }
-                catch
-                {
-                }
-            }
         }
 
         private static void MonitorTimer_Elapsed(object sender, ElapsedEventArgs e)
