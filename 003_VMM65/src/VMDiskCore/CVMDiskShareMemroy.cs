@@ -1,3 +1,4 @@
+using System.IO;
 using System.IO.MemoryMappedFiles;
 
 namespace VMDiskCore
@@ -53,7 +54,12 @@ namespace VMDiskCore
             _size = size;
             // If the mapping already exists it is opened instead, and the loop below clears
             // whatever other processes wrote.
-            _mmf = MemoryMappedFile.CreateOrOpen(_shareName, _size);
+            // A named mapping is private to one process under Mono, so the block is the file
+            // /dev/shm/<name>, which VMDiskCore.exe maps by the same name.
+            var file = new FileStream("/dev/shm/" + _shareName, FileMode.OpenOrCreate, FileAccess.ReadWrite,
+                FileShare.ReadWrite | FileShare.Delete, 4096, FileOptions.DeleteOnClose);
+            file.SetLength(_size);
+            _mmf = MemoryMappedFile.CreateFromFile(file, null, _size, MemoryMappedFileAccess.ReadWrite, HandleInheritability.None, false);
             using (var accessor = _mmf.CreateViewAccessor(0, _size))
             {
                 byte temp = 0;

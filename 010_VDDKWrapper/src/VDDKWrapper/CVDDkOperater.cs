@@ -125,12 +125,13 @@ namespace VDDKWrapper
             var copies = new List<CDiskCopy>();
             VixConnection conn = VixDiskLib.Connect(p.serverName, p.username, p.password, p.thumbPrint, p.vmxSpec, p.snapSpec);
             string dir = p.strbackupFile;
-            // change.aci: 各磁盘的变化区依次排列, 每盘 changearealength 项.
-            byte[] changes = CFileHelper.IsFileExist(dir + "change.aci") == 1 ? File.ReadAllBytes(CFileHelper.LocalPath(dir + "change.aci")) : new byte[0];
+            // change.aci (在 strbackupLocalFile 目录, 否则在备份点): 各磁盘的变化区依次排列, 每盘 changearealength 项.
+            string changeFile = (string.IsNullOrEmpty(p.strbackupLocalFile) ? dir : p.strbackupLocalFile) + "change.aci";
+            byte[] changes = CFileHelper.IsFileExist(changeFile) == 1 ? File.ReadAllBytes(CFileHelper.LocalPath(changeFile)) : new byte[0];
             int item = 0;
             foreach (BACKUP_DISK_PARAM d in p.listDisks)
             {
-                string target = CFileHelper.LocalPath(dir + DiskFileName(d.filename));
+                string target = CFileHelper.LocalPath(dir + DiskFileName(string.IsNullOrEmpty(d.desname) ? d.filename : d.desname));
                 var copy = new CDiskCopy
                 {
                     Source = () => VixDiskLib.Open(conn, d.filename, true),
