@@ -1,6 +1,6 @@
 // Stand-in for VMware VDDK (the native vixDiskLib: ConnectEx, Open, GetInfo, Read, Write, Close, Disconnect).
 // It works on the vCenter/ESXi host model folder (helper vsphere's stand-in): the datastore path
-// "[ds] vm/vm.vmdk" is the file <root>/vmfs/volumes/ds/vm/vm.vmdk, a text descriptor whose extent
+// "[ds] vm/vm.vmdk" (or "/vmfs/volumes/ds/vm/vm.vmdk") is the file <root>/vmfs/volumes/ds/vm/vm.vmdk, a text descriptor whose extent
 // lines ("RW <sectors> VMFS|FLAT "<file>" [offset]") name the flat data files beside it. A path that is
 // not a datastore path is a local (hosted) .vmdk, as a VDDK local connection opens it.
 using System;
@@ -54,6 +54,8 @@ namespace VDDK
         public static string ResolvePath(VixConnection conn, string path)
         {
             Match m = Regex.Match(path ?? "", @"^\[([^\]]+)\]\s*(.*)$");
+            if (!m.Success && conn.Root != null && (path ?? "").StartsWith("/vmfs/volumes/"))
+                return Path.Combine(conn.Root, path.Substring(1));
             if (!m.Success)
                 return path;
             if (conn.Root == null)

@@ -83,9 +83,7 @@ namespace VDDKWrapper
             try
             {
                 List<CDiskCopy> copies;
-                if (p.iTaskMode == 1 && p.iBackupMode == 9)
-                    copies = PlanLocalToVm(p);
-                else if (p.iTaskMode == 1 && p.iBackupMode >= 1 && p.iBackupMode <= 3)
+                if (p.iTaskMode == 1 && p.iBackupMode >= 1 && p.iBackupMode <= 9 && p.iBackupMode != 6)
                     copies = PlanBackup(p);
                 else if (p.iTaskMode == 2)
                     copies = PlanRestore(p);
@@ -120,10 +118,20 @@ namespace VDDKWrapper
             return path.Substring(path.LastIndexOfAny(new[] { '/', '\\', ']' }) + 1).Trim();
         }
 
+        /// <summary>
+        /// 备份模式 1/4 完整, 2/3/5 增量/差异 (快照磁盘写入本地备份磁盘); 7 完整, 8 增量 (快照磁盘直接写入目标虚拟机
+        /// desVmxSpec 的磁盘 desname); 9 本地磁盘 filename 写入目标虚拟机磁盘 desname.
+        /// </summary>
         private List<CDiskCopy> PlanBackup(ARG_VDDK p)
         {
             var copies = new List<CDiskCopy>();
-            VixConnection conn = VixDiskLib.Connect(p.serverName, p.username, p.password, p.thumbPrint, p.vmxSpec, p.snapSpec);
+            int mode = p.iBackupMode;
+            bool full = mode == 1 || mode == 4 || mode == 7 || mode == 9, toVm = mode >= 7;
+            VixConnection conn = mode == 9 ? VixDiskLib.Connect(null, null, null, null, null, null)
+                : VixDiskLib.Connect(p.serverName, p.username, p.password, p.thumbPrint, p.vmxSpec, p.snapSpec);
+            VixConnection des = !toVm ? null : VixDiskLib.Connect(string.IsNullOrEmpty(p.desServerName) ? p.serverName : p.desServerName,
+                p.desUsername ?? p.username, p.desPassword ?? p.password, p.desThumbPrint ?? p.thumbPrint,
+                string.IsNullOrEmpty(p.desVmxSpec) ? p.vmxSpec : p.desVmxSpec, null);
             string dir = p.strbackupFile;
             // change.aci (在 strbackupLocalFile 目录, 否则在备份点): 各磁盘的变化区依次排列, 每盘 changearealength 项.
             string changeFile = (string.IsNullOrEmpty(p.strbackupLocalFile) ? dir : p.strbackupLocalFile) + "change.aci";
@@ -131,15 +139,19 @@ namespace VDDKWrapper
             int item = 0;
             foreach (BACKUP_DISK_PARAM d in p.listDisks)
             {
+                string source = mode == 9 ? CFileHelper.LocalPath(d.filename) : d.filename;
                 string target = CFileHelper.LocalPath(dir + DiskFileName(string.IsNullOrEmpty(d.desname) ? d.filename : d.desname));
                 var copy = new CDiskCopy
                 {
-                    Source = () => VixDiskLib.Open(conn, d.filename, true),
-                    Target = sectors => VixDiskLib.Create(target, sectors),
+                    Source = () => VixDiskLib.Open(conn, source, true),
+                    // 已有的备份磁盘 (create 为 0) 直接写入, 否则新建.
+                    Target = sectors => toVm ? VixDiskLib.Open(des, d.desname, false)
+                        : d.create == 0 && File.Exists(target) ? VixDiskLib.Open(VixDiskLib.Connect(null, null, null, null, null, null), target, false)
+                        : VixDiskLib.Create(target, sectors),
                     Sectors = d.total_sectors,
-                    ChangeFile = target.Substring(0, target.Length - ".vmdk".Length) + "-change.aci"
+                    ChangeFile = toVm ? null : target.Substring(0, target.Length - ".vmdk".Length) + "-change.aci"
                 };
-                if (p.iBackupMode != 1 && d.changearealength > 0)
+                if (!full && d.changearealength > 0)
                 {
                     copy.Areas = ReadAreas(changes, item, d.changearealength);
                     item += d.changearealength;
@@ -147,20 +159,6 @@ namespace VDDKWrapper
                 copies.Add(copy);
             }
             return copies;
-        }
-
-        private List<CDiskCopy> PlanLocalToVm(ARG_VDDK p)
-        {
-            VixConnection local = VixDiskLib.Connect(null, null, null, null, null, null);
-            VixConnection conn = VixDiskLib.Connect(string.IsNullOrEmpty(p.desServerName) ? p.serverName : p.desServerName,
-                p.desUsername ?? p.username, p.desPassword ?? p.password, p.desThumbPrint ?? p.thumbPrint,
-                string.IsNullOrEmpty(p.desVmxSpec) ? p.vmxSpec : p.desVmxSpec, null);
-            return p.listDisks.Cast<BACKUP_DISK_PARAM>().Select(d => new CDiskCopy
-            {
-                Source = () => VixDiskLib.Open(local, CFileHelper.LocalPath(d.filename), true),
-                Target = sectors => VixDiskLib.Open(conn, d.desname, false),
-                Sectors = d.total_sectors
-            }).ToList();
         }
 
         /// <summary>按恢复链 (完整备份在前) 依次写入: 有变化区文件的备份点只写其变化区.</summary>
