@@ -1,12 +1,18 @@
 // Stand-in for VMware VDDK (the native vixDiskLib: ConnectEx, Open, GetInfo, Read, Write, Close, Disconnect).
-// It works on the vCenter/ESXi host model folder (helper vsphere's stand-in): the datastore path
-// "[ds] vm/vm.vmdk" (or "/vmfs/volumes/ds/vm/vm.vmdk") is the file <root>/vmfs/volumes/ds/vm/vm.vmdk, a text descriptor whose extent
-// lines ("RW <sectors> VMFS|FLAT "<file>" [offset]") name the flat data files beside it. A path that is
-// not a datastore path is a local (hosted) .vmdk, as a VDDK local connection opens it.
+// It works on the vCenter/ESXi host model folder (stubs/Vim25Api/HostModel.md): a connection names a VM of
+// inventory.json ("moref=<vm id>") and, for a backup, one of its snapshots ("<vm id>-snapshot-<id>"); the datastore
+// path "[ds] vm/vm.vmdk" (or "/vmfs/volumes/ds/vm/vm.vmdk") is the file <root>/vmfs/volumes/ds/vm/vm.vmdk, a text
+// descriptor whose extent lines ("RW <sectors> VMFS|VMFSSPARSE|FLAT "<file>" [offset]") name raw data files beside it
+// (a delta's file holds the full state of its snapshot). Writes append "<epoch> <offset> <length>" to the disk's
+// changeTrackPath file when it exists. A path that is not a datastore path is a local (hosted) .vmdk, as a VDDK
+// local connection opens it.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Configuration;
+using System.Linq;
 using System.Text.RegularExpressions;
+using Newtonsoft.Json.Linq;
 
 namespace VDDK
 {
@@ -31,11 +37,13 @@ namespace VDDK
     {
         public const int SectorSize = 512;
 
-        /// <summary>The host model folder: env VSPHERE_HOST_MODEL, else &lt;temp&gt;/vsphere-hostmodel.</summary>
+        /// <summary>The host model folder: env VSPHERE_STANDIN_ROOT, else app setting VsphereStandInRoot, else &lt;temp&gt;/vsphere-standin.</summary>
         public static string HostModelRoot()
         {
-            string root = Environment.GetEnvironmentVariable("VSPHERE_HOST_MODEL");
-            return string.IsNullOrEmpty(root) ? Path.Combine(Path.GetTempPath(), "vsphere-hostmodel") : root;
+            string root = Environment.GetEnvironmentVariable("VSPHERE_STANDIN_ROOT");
+            if (string.IsNullOrEmpty(root))
+                root = ConfigurationManager.AppSettings["VsphereStandInRoot"];
+            return string.IsNullOrEmpty(root) ? Path.Combine(Path.GetTempPath(), "vsphere-standin") : root;
         }
 
         public static VixConnection Connect(string serverName, string userName, string password, string thumbPrint, string vmxSpec, string snapSpec)
@@ -44,8 +52,18 @@ namespace VDDK
             if (!string.IsNullOrEmpty(serverName))
             {
                 conn.Root = HostModelRoot();
-                if (!Directory.Exists(Path.Combine(conn.Root, "vmfs", "volumes")))
+                string inventory = Path.Combine(conn.Root, "inventory.json");
+                if (!File.Exists(inventory))
                     throw new VixError("cannot connect to " + serverName + ": no host model at " + conn.Root);
+                JObject inv = JObject.Parse(File.ReadAllText(inventory));
+                if ((string)inv["user"] != userName || (string)inv["password"] != password)
+                    throw new VixError("cannot connect to " + serverName + ": login failed for " + userName);
+                string vmId = (vmxSpec ?? "").StartsWith("moref=") ? vmxSpec.Substring(6) : null;
+                JToken vm = vmId == null ? null : inv["vms"]?.FirstOrDefault(v => (string)v["id"] == vmId);
+                if (!string.IsNullOrEmpty(vmxSpec) && vm == null)
+                    throw new VixError("VM not found: " + vmxSpec);
+                if (!string.IsNullOrEmpty(snapSpec) && vm["snapshots"]?.Any(sn => vmId + "-snapshot-" + (string)sn["id"] == snapSpec) != true)
+                    throw new VixError("snapshot " + snapSpec + " not found on VM " + vmId);
             }
             return conn;
         }
@@ -87,6 +105,7 @@ namespace VDDK
     public class VixDisk : IDisposable
     {
         private readonly List<Tuple<FileStream, long, long>> _extents = new List<Tuple<FileStream, long, long>>();
+        private string _changeTrackFile;
 
         public long Capacity { get; private set; }
 
@@ -95,10 +114,13 @@ namespace VDDK
             string dir = Path.GetDirectoryName(Path.GetFullPath(descriptor));
             foreach (string line in File.ReadAllLines(descriptor))
             {
+                Match ctk = Regex.Match(line, "^\\s*changeTrackPath\\s*=\\s*\"([^\"]+)\"");
+                if (ctk.Success && File.Exists(Path.Combine(dir, ctk.Groups[1].Value)))
+                    _changeTrackFile = Path.Combine(dir, ctk.Groups[1].Value);
                 Match m = Regex.Match(line, "^\\s*(RW|RDONLY)\\s+(\\d+)\\s+(\\w+)\\s+\"([^\"]+)\"\\s*(\\d*)");
                 if (!m.Success)
                     continue;
-                if (m.Groups[3].Value != "VMFS" && m.Groups[3].Value != "FLAT")
+                if (m.Groups[3].Value != "VMFS" && m.Groups[3].Value != "VMFSSPARSE" && m.Groups[3].Value != "FLAT")
                     throw new VixError("unsupported extent type " + m.Groups[3].Value + " in " + descriptor);
                 long sectors = long.Parse(m.Groups[2].Value);
                 long offset = m.Groups[5].Value.Length > 0 ? long.Parse(m.Groups[5].Value) : 0;
@@ -119,6 +141,11 @@ namespace VDDK
         public void Write(long startSector, long numSectors, byte[] buffer)
         {
             Transfer(startSector, numSectors, buffer, true);
+            if (_changeTrackFile != null)
+            {
+                string epoch = File.ReadAllLines(_changeTrackFile).First(l => l.StartsWith("epoch=")).Substring(6).Trim();
+                File.AppendAllText(_changeTrackFile, epoch + " " + startSector * VixDiskLib.SectorSize + " " + numSectors * VixDiskLib.SectorSize + "\n");
+            }
         }
 
         private void Transfer(long startSector, long numSectors, byte[] buffer, bool write)

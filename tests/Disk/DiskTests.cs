@@ -20,7 +20,9 @@ namespace Tests.Disk
 
         public DiskTests()
         {
-            Environment.SetEnvironmentVariable("VSPHERE_HOST_MODEL", _root);
+            Environment.SetEnvironmentVariable("VSPHERE_STANDIN_ROOT", _root);
+            Directory.CreateDirectory(_root);
+            File.WriteAllText(Path.Combine(_root, "inventory.json"), "{user:'root',password:'pw',vms:[{id:'1',snapshots:[{id:2}]},{id:'2'}]}");
             var rnd = new Random(7);
             foreach (string vm in new[] { "vm1", "vm2" })
                 for (int i = 0; i < 2; i++)
@@ -40,7 +42,7 @@ namespace Tests.Disk
 
         EXECUTE_PARAM Backup(string dir, int mode, params int[] changeAreas)
         {
-            var p = new EXECUTE_PARAM { iTaskMode = 1, iBackupMode = mode, serverName = "127.0.0.1", vmxSpec = "moref=vm-1", snapSpec = "snapshot-1",
+            var p = new EXECUTE_PARAM { iTaskMode = 1, iBackupMode = mode, serverName = "127.0.0.1", username = "root", password = "pw", vmxSpec = "moref=1", snapSpec = "1-snapshot-2",
                 strbackupFile = dir + "\\", listDisks = new ArrayList() };
             for (int i = 0; i < changeAreas.Length; i++)
                 p.listDisks.Add(new BACKUP_DISK_PARAM { index = i, total_sectors = _sectors[i], changearealength = changeAreas[i], filename = "[ds1] vm1/vm1" + (i == 0 ? "" : "_1") + ".vmdk" });
@@ -72,7 +74,7 @@ namespace Tests.Disk
             Assert.Equal(disk.Skip(100 * 512).Take(8 * 512), inc.Skip(100 * 512).Take(8 * 512));
             Assert.True(inc.Take(100 * 512).All(b => b == 0) && !File.Exists(incr + "\\vm1_1-flat.vmdk"));
 
-            var r = new EXECUTE_PARAM { iTaskMode = 2, serverName = "127.0.0.1", vmxSpec = "moref=vm-2", listRestoteFiles = new ArrayList { full, incr }, listDisks = new ArrayList() };
+            var r = new EXECUTE_PARAM { iTaskMode = 2, serverName = "127.0.0.1", username = "root", password = "pw", vmxSpec = "moref=2", listRestoteFiles = new ArrayList { full, incr }, listDisks = new ArrayList() };
             for (int i = 0; i < 2; i++)
                 r.listDisks.Add(new RESTORE_DISK_PARAM { index = i, total_sectors = _sectors[i], filename = "[ds1] vm1/vm1" + (i == 0 ? "" : "_1") + ".vmdk", newfilename = "[ds1] vm2/vm2" + (i == 0 ? "" : "_1") + ".vmdk" });
             Assert.Equal(0, new CVDDkOperater("vm2").Execute(r, ""));
