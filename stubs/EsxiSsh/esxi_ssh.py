@@ -2,14 +2,17 @@
 # Stand-in for the SSH and SFTP service of a free VMware ESXi host (the ESXi shell).
 # Serves 127.0.0.1 with Debian's python3-paramiko: password and keyboard-interactive login,
 # one command per exec channel run by /bin/sh -c with vim-cmd, vmkfstools, esxcli and vmware
-# from bin/ first on PATH, and SFTP. The host's /vmfs/volumes is the host model folder's
-# vmfs/volumes (the folder the vSphere stand-in shares, see stubs/Vim25Api/HostModel.md).
+# from bin/ first on PATH, and SFTP. The host's / is the host model folder (the one the vSphere
+# stand-in shares, see stubs/Vim25Api/HostModel.md), so /vmfs/volumes/<ds> is its datastore folder.
 #
 # Settings (flags win over environment):
-#   --port / ESXI_SSH_PORT (default 22; 0 picks a free port), --user / ESXI_SSH_USER (root),
-#   --password / ESXI_SSH_PASSWORD, --model / ESXI_HOST_MODEL (the host model folder).
+#   --port / ESXI_SSH_PORT (default 22; 0 picks a free port),
+#   --model / VSPHERE_STANDIN_ROOT (default /tmp/vsphere-standin),
+#   --user / ESXI_SSH_USER and --password / ESXI_SSH_PASSWORD (default: user and password of the
+#   model's inventory.json).
 # Prints "listening 127.0.0.1:<port>" once it accepts connections.
 import argparse
+import json
 import os
 import re
 import socket
@@ -26,16 +29,19 @@ class Settings:
     def __init__(self, argv):
         p = argparse.ArgumentParser(description="ESXi shell stand-in (SSH/SFTP)")
         p.add_argument("--port", type=int, default=int(os.environ.get("ESXI_SSH_PORT", "22")))
-        p.add_argument("--user", default=os.environ.get("ESXI_SSH_USER", "root"))
-        p.add_argument("--password", default=os.environ.get("ESXI_SSH_PASSWORD", ""))
-        p.add_argument("--model", default=os.environ.get("ESXI_HOST_MODEL", ""))
+        p.add_argument("--user", default=os.environ.get("ESXI_SSH_USER"))
+        p.add_argument("--password", default=os.environ.get("ESXI_SSH_PASSWORD"))
+        p.add_argument("--model", default=os.environ.get("VSPHERE_STANDIN_ROOT") or "/tmp/vsphere-standin")
         a = p.parse_args(argv)
-        if not a.model:
-            p.error("the host model folder is required (--model or ESXI_HOST_MODEL)")
         self.port = a.port
+        self.root = os.path.realpath(a.model)
         self.user = a.user
         self.password = a.password
-        self.root = os.path.realpath(a.model)
+        if self.user is None or self.password is None:
+            with open(os.path.join(self.root, "inventory.json"), encoding="utf-8") as f:
+                inv = json.load(f)
+            self.user = inv.get("user", "root") if self.user is None else self.user
+            self.password = inv.get("password", "") if self.password is None else self.password
 
 
 def to_host(root, text):
@@ -83,7 +89,7 @@ class Server(paramiko.ServerInterface):
         root = self.s.root
         env = dict(os.environ)
         env["PATH"] = os.path.join(HERE, "bin") + ":/usr/bin:/bin"
-        env["ESXI_HOST_MODEL"] = root
+        env["VSPHERE_STANDIN_ROOT"] = root
         env["PYTHONDONTWRITEBYTECODE"] = "1"
         try:
             p = subprocess.run(["/bin/sh", "-c", to_host(root, command)], cwd=root, env=env,
