@@ -235,6 +235,32 @@ def change_id(desc_path):
     return "%s/%d" % (uuid, epoch)
 
 
+def sync_ctk(vm):
+    """Puts the .vmx CBT switches into effect (as hostd does on reload and snapshot): a fresh ctk
+    file and the changeTrackPath line on each disk chain that has CBT on, neither where it is off."""
+    vmx, vmdir = vm_files(vm)
+    lines = read_vmx(vmx)
+    on = (vmx_get(lines, "ctkEnabled") or "").upper() == "TRUE"
+    for slot, chain in chains(vm).items():
+        want = on and (vmx_get(lines, slot + ".ctkEnabled") or "").upper() == "TRUE"
+        base = chain[-1]
+        ctk_name = os.path.basename(base)[:-len(".vmdk")] + "-ctk.vmdk"
+        ctk = os.path.join(os.path.dirname(base), ctk_name)
+        have = desc_get(read_desc(chain[0]), "changeTrackPath") and os.path.exists(ctk)
+        if want and not have:
+            with open(ctk, "w", encoding="utf-8") as f:
+                f.write("uuid=%s\nepoch=1\n" % uuid_text())
+        elif not want and os.path.exists(ctk):
+            os.remove(ctk)
+        if want != bool(have):
+            for desc in chain:
+                d = [l for l in read_desc(desc) if not l.startswith("changeTrackPath")]
+                if want:
+                    desc_set(d, "changeTrackPath", ctk_name if os.path.dirname(desc) == os.path.dirname(ctk)
+                             else host_path(ctk))
+                write_desc(desc, d)
+
+
 # ---- snapshots (one line of deltas, HostModel.md "Snapshots")
 def vm_files(vm):
     vmx = real_path(vm["vmx"])
@@ -242,6 +268,7 @@ def vm_files(vm):
 
 
 def create_snapshot(inv, vm, name, description, quiesce):
+    sync_ctk(vm)
     vmx, vmdir = vm_files(vm)
     k = inv.new_id()
     lines = read_vmx(vmx)
