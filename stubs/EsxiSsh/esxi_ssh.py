@@ -37,11 +37,18 @@ class Settings:
         self.root = os.path.realpath(a.model)
         self.user = a.user
         self.password = a.password
+
+    def accepts(self, user, password):
+        """The given user and password, else the model's as they are at this login."""
         if self.user is None or self.password is None:
-            with open(os.path.join(self.root, "inventory.json"), encoding="utf-8") as f:
-                inv = json.load(f)
-            self.user = inv.get("user", "root") if self.user is None else self.user
-            self.password = inv.get("password", "") if self.password is None else self.password
+            try:
+                with open(os.path.join(self.root, "inventory.json"), encoding="utf-8") as f:
+                    inv = json.load(f)
+            except (OSError, ValueError):
+                return False
+        want_user = inv.get("user", "root") if self.user is None else self.user
+        want_password = inv.get("password", "") if self.password is None else self.password
+        return user == want_user and password == want_password
 
 
 def to_host(root, text):
@@ -61,7 +68,7 @@ class Server(paramiko.ServerInterface):
         return "password,keyboard-interactive"
 
     def check_auth_password(self, username, password):
-        if username == self.s.user and password == self.s.password:
+        if self.s.accepts(username, password):
             return paramiko.AUTH_SUCCESSFUL
         return paramiko.AUTH_FAILED
 
@@ -72,7 +79,7 @@ class Server(paramiko.ServerInterface):
         return q
 
     def check_auth_interactive_response(self, responses):
-        if self.kbd_user == self.s.user and len(responses) == 1 and responses[0] == self.s.password:
+        if len(responses) == 1 and self.s.accepts(self.kbd_user, responses[0]):
             return paramiko.AUTH_SUCCESSFUL
         return paramiko.AUTH_FAILED
 
