@@ -92,6 +92,7 @@ namespace System.Management.Automation
         public IAsyncResult BeginInvoke<TInput, TOutput>(PSDataCollection<TInput> input, PSDataCollection<TOutput> output)
         {
             if (output == null) throw new ArgumentNullException("output");
+            output.SourceId = InstanceId;
             var result = new InvocationResult(null, null);
             var collected = new PSDataCollection<PSObject>();
             collected.DataAdded += (s, e) => output.Add((TOutput)(typeof(TOutput) == typeof(PSObject) ? collected[e.Index] : collected[e.Index].BaseObject));

@@ -34,8 +34,9 @@ namespace System.Management.Automation
             using (var s = typeof(PwshProcess).Assembly.GetManifestResourceStream("PwshHost.ps1"))
             using (var r = new StreamReader(s))
                 script = r.ReadToEnd();
-            var psi = new ProcessStartInfo(FindPwsh(),
-                "-NoLogo -NoProfile -NonInteractive -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(script)))
+            string file = Path.Combine(Path.GetTempPath(), "psh-host-" + script.GetHashCode().ToString("x8") + ".ps1");
+            if (!File.Exists(file)) File.WriteAllText(file, script);
+            var psi = new ProcessStartInfo(FindPwsh(), "-NoLogo -NoProfile -NonInteractive -ExecutionPolicy Bypass -File \"" + file + "\"")
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,

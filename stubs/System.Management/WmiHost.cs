@@ -14,13 +14,21 @@ namespace System.Management
     {
         private static readonly object sync = new object();
         private static Runspace runspace;
+        private static string module;
 
         private static List<PSObject> Call(string command, IDictionary<string, object> parameters)
         {
             lock (sync)
             {
+                // A runspace started with another stand-in module is replaced.
+                if (runspace != null && module != Environment.GetEnvironmentVariable("HYPERV_STANDIN_MODULE"))
+                {
+                    runspace.Dispose();
+                    runspace = null;
+                }
                 if (runspace == null)
                 {
+                    module = Environment.GetEnvironmentVariable("HYPERV_STANDIN_MODULE");
                     var rs = RunspaceFactory.CreateRunspace();
                     rs.Open();
                     runspace = rs;
