@@ -1240,7 +1240,7 @@ namespace GARVEVAN.SshIns
             var files = Directory.GetFiles(strLastVerPath, "*.vmdk");
             foreach(var f in files)
             {
-                string d = f.Substring(f.LastIndexOf("\\")+1);
+                string d = f.Substring(f.LastIndexOf(split)+1);
                 string dest = strDestPath + split + d;
                 bool isOk = false;
                 foreach (var df in delFiles)
@@ -1882,13 +1882,8 @@ namespace GARVEVAN.SshIns
                         continue;
                     }
                     System.IO.File.Move(fullPathF, fullPathNewF);
-                    // The -flat file only needs renaming. Its reference is updated when the loop
-                    // handles -delta, -ctk or the extent line, and only if the descriptor names
-                    // it.
-                    if (f == "-flat.vmdk")
-                    {
-                        continue;
-                    }
+                    // The descriptor's extent or changeTrackPath line naming the renamed file,
+                    // if any, is pointed at the new name.
                     //change link
                     string[] lines = ReadFileAllLines(fullPathNew);
                     StreamWriter stream = new StreamWriter(fullPathNew, false);
