@@ -497,6 +497,14 @@ namespace CSharpRPC
         }
 
         /// <summary>
+        /// 结果以整数传入
+        /// </summary>
+        public void SetTaskItemResult(int iTaskID, string strUuid, int iResult, int iError, string stringErrorMsg)
+        {
+            SetTaskItemResult(iTaskID, strUuid, (RPC.CMN.emTaskResult)iResult, iError, stringErrorMsg);
+        }
+
+        /// <summary>
         /// 设置总结果
         /// </summary>
         public void SetTaskItemResult(int iTaskID, string strUuid, RPC.CMN.emTaskResult iResult, int iError, string stringErrorMsg)
@@ -789,6 +797,14 @@ namespace CSharpRPC
         }
 
         /// <summary>
+        /// 步骤以整数传入
+        /// </summary>
+        public void SetTaskActionProgress(int iActionID, int iProgress)
+        {
+            SetTaskActionProgress((RPC.CMN.emVMTaskAction)iActionID, iProgress);
+        }
+
+        /// <summary>
         /// 设置步骤任务状态
         /// </summary>
         public virtual void SetTaskActionProgress(RPC.CMN.emVMTaskAction emActionID, RPC.CMN.emStatus emState)
@@ -1010,8 +1026,8 @@ namespace CSharpRPC
 
         public CVMDiskShareMemroy(string strGuid)
         {
-            // The "Global\\" prefix puts the mapping in the machine-wide kernel namespace, so a
-            // process in another session can open it by the same name.
+            // The "Global\\" prefix stays part of the name; the mapping is the file /dev/shm/<name>,
+            // which the external tool opens by the same name.
             _shareName = "Global\\Share_" + strGuid;
             _size = 0;
         }
@@ -1056,9 +1072,10 @@ namespace CSharpRPC
         public void Allocate(int size)
         {
             _size = size;
-            // CreateOrOpen attaches to an existing mapping with the same name instead of failing.
-            // The random guid in the name keeps each instance separate.
-            _mmf = MemoryMappedFile.CreateOrOpen(_shareName, _size);
+            // OpenOrCreate attaches to an existing mapping with the same name instead of failing.
+            // The random guid in the name keeps each instance separate. A named mapping is private to
+            // one process under Mono, so the mapping is a file of that name under /dev/shm.
+            _mmf = MemoryMappedFile.CreateFromFile("/dev/shm/" + _shareName, System.IO.FileMode.OpenOrCreate, null, _size);
         }
     }
 
