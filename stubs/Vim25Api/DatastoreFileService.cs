@@ -72,7 +72,7 @@ namespace Vim25Api
             Directory.CreateDirectory(dir);
             string key = Path.Combine(dir, "rui.key"), crt = Path.Combine(dir, "rui.crt"), pfx = Path.Combine(dir, "rui.pfx");
             Run("req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 -keyout \"" + key + "\" -out \"" + crt + "\"");
-            Run("pkcs12 -export -inkey \"" + key + "\" -in \"" + crt + "\" -out \"" + pfx + "\" -passout pass:vmware");
+            Run("pkcs12 -export -inkey \"" + key + "\" -in \"" + crt + "\" -out \"" + pfx + "\" -passout pass:vmware -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
             var cert = new X509Certificate2(File.ReadAllBytes(pfx), "vmware", X509KeyStorageFlags.Exportable);
             Directory.Delete(dir, true);
             return cert;
