@@ -17,6 +17,7 @@ namespace Tests.Disk
     {
         readonly string _root = Path.Combine(Path.GetTempPath(), "disk-test-" + Guid.NewGuid().ToString("N"));
         readonly long[] _sectors = { 6144, 2049 };
+        readonly string[] _shm = Directory.GetFiles("/dev/shm");
 
         public DiskTests()
         {
@@ -36,7 +37,11 @@ namespace Tests.Disk
                 }
         }
 
-        public void Dispose() { Directory.Delete(_root, true); }
+        public void Dispose()
+        {
+            Directory.Delete(_root, true);
+            foreach (string f in Directory.GetFiles("/dev/shm", "Global\\Share_*").Except(_shm)) File.Delete(f);
+        }
 
         string Flat(string vm, int i) { return Path.Combine(_root, "vmfs/volumes/ds1", vm, vm + (i == 0 ? "" : "_1") + "-flat.vmdk"); }
 
@@ -117,6 +122,17 @@ namespace Tests.Disk
             Assert.Equal(0, RunVMDiskCore(Backup(Path.Combine(_root, "bk/t4 FULL"), 1, 0, 0), true, out shm));
             shm.Read(8, ref status); shm.Read(512, ref result);
             Assert.Equal(new[] { 5, CVDDkOperater.ERROR_TASK_CANCEL }, new[] { status, result });
+        }
+
+        [Fact]
+        public void VMDiskCoreStartedAs004StartsItBacksUp()
+        {
+            string dir = Path.Combine(_root, "bk/t5 FULL");
+            var prog = new CSharpRPC.CVMDiskCoreProgram("vm1", JsonConvert.SerializeObject(Backup(dir, 1, 0, 0)));
+            Assert.Equal(0, prog.Startup());
+            Assert.False(prog.IsFail());
+            Assert.Equal(new ulong[] { 100, (6144 + 2049) * 512 }, new[] { (ulong)prog.GetProgress(), prog.GetTotalSize() });
+            Assert.Equal(File.ReadAllBytes(Flat("vm1", 0)), File.ReadAllBytes(dir + "\\vm1-flat.vmdk"));
         }
     }
 }
