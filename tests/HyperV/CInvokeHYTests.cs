@@ -42,7 +42,7 @@ $w.VMId.ToString() + ' ' + $d.VMId.ToString()").ToUpper();
         private static string Run(string script)
         {
             using (Runspace rs = RunspaceFactory.CreateRunspace())
-            using (PowerShell ps = PowerShell.Create())
+            using (var ps = System.Management.Automation.PowerShell.Create())
             {
                 rs.Open();
                 ps.Runspace = rs;
