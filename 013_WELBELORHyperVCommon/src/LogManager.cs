@@ -54,10 +54,10 @@ namespace WELBELOR.HyperV.Common
         public LogManager()
         {
             string path = AppDomain.CurrentDomain.BaseDirectory;
-            if (path.EndsWith("\\")) path = path.Substring(0, path.Length - 1);
+            if (path.EndsWith(Path.DirectorySeparatorChar.ToString())) path = path.Substring(0, path.Length - 1);
             // Steps up one folder from the app base; a base folder of C:\\App\\Bin\\ gives
             // C:\\App, so logs go to C:\\App\\Log\\hyperV.
-            path = path.Substring(0, path.LastIndexOf("\\"));
+            path = path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar));
             var logPath = Path.Combine(path, "Log");
             if (!Directory.Exists(logPath)) Directory.CreateDirectory(logPath);
            
