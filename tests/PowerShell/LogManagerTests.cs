@@ -3,7 +3,7 @@ using System.IO;
 using WELBELOR.HyperV.Common;
 using Xunit;
 
-namespace Tests.PowerShell
+namespace Tests.PsStandIn
 {
     public class LogManagerTests
     {

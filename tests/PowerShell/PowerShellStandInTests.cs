@@ -6,7 +6,7 @@ using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using Xunit;
 
-namespace Tests.PowerShell
+namespace Tests.PsStandIn
 {
     public class PowerShellStandInTests
     {
