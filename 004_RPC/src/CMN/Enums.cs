@@ -297,4 +297,12 @@ public static class emErrorCode
   public const int ERROR_RESTORE_DISK = 5009;
 }
 
+/// <summary>
+/// Result of an API call; 005 reports an exception as a negative progress value.
+/// </summary>
+public enum RPC_API_OPRESULT
+{
+  API_EXCEPTION = -1
+}
+
 }
