@@ -482,7 +482,7 @@ namespace WELBELOR.HyperV.API
 			return "";
         }
 
-        public string GetLongPath(string path,bool supportLongPath, bool ignoreLongPathSubDir)
+        public string GetLongPath(string path,bool supportLongPath, bool ignoreLongPathSubDir = false)
         {
             // Paths over 248 characters get the \\?\ prefix, or \\?\UNC\ for shares, when long
             // paths are supported. Without support, subdirectory callers receive an empty string

@@ -1,5 +1,4 @@
-using DORTAVIK.VmBackup.GenericController;
-using Newtonsoft.Json;
+﻿using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -9,7 +8,7 @@ using System.Management.Automation.Runspaces;
 using System.Reflection;
 using System.Text;
 using VMCommon;
-using static WELBELOR.HyperV.Common.Utilities;
+using WELBELOR.HyperV.Common;
 
 namespace WELBELOR.HyperV.API
 {
@@ -36,6 +35,8 @@ namespace WELBELOR.HyperV.API
         private WELBELOR.HyperV.Common.BackupVmConfig bakConfig = null;
         private List<WELBELOR.HyperV.Common.PSnapshotDisk> removeDisk = new List<WELBELOR.HyperV.Common.PSnapshotDisk>();
         private int version = 0;
+        /// <summary>The backup point is written into a VHDX image (false: into a folder, VmExporterV3).</summary>
+        protected bool ImageStore = true;
         public VmExporterV4(WELBELOR.HyperV.Common.BackupContext context, HyperVManager mgr)
             : base(context, "Backup", mgr)
         {
@@ -74,7 +75,7 @@ namespace WELBELOR.HyperV.API
                     {
                         try
                         {
-                            string new_file = Local_Data_Dir + "\\" + Utilities.GetFileLastName(f, false);
+                            string new_file = Local_Data_Dir + "\\" + GetFileLastName(f, false);
                             if (!System.IO.File.Exists(new_file))
                                 System.IO.File.Copy(f, new_file);
                         }
@@ -121,6 +122,14 @@ namespace WELBELOR.HyperV.API
             virtualMachine.FullVhdxPath = backupPath;
             virtualMachine.FullExportPath = backupPath;
             logs.Add(" cfg:fullpath->" + backupPath);
+            // A V1 store (VmExporterV3) keeps the backup point as a plain folder, without an image.
+            if (!ImageStore)
+            {
+                System.IO.Directory.CreateDirectory(saveDisk);
+                virtualMachine.FullExportPath = saveDisk;
+                saveDisk = "";
+                return new Tuple<int, string>(0, "");
+            }
 
             if (Context.CurrentTask.TaskStatus == 5)
             {
@@ -893,13 +902,13 @@ namespace WELBELOR.HyperV.API
                 pathDir = RemoveUNC(pathDir);
                 if (!System.IO.Directory.Exists(pathDir))
                 {
-                    var retDir = Utilities.DirHelper.CreateDirectory(pathDir, logs);
+                    var retDir = DirHelper.CreateDirectory(pathDir, logs);
                     if (retDir.Item1 != 0)
                     {
                         pathDir = AddUncPrefix(pathHead, vm.FullExportPath + "\\Virtual Hard Disks");
                         if (!System.IO.Directory.Exists(pathDir))
                         {
-                            retDir = Utilities.DirHelper.CreateDirectory(pathDir, logs);
+                            retDir = DirHelper.CreateDirectory(pathDir, logs);
                             if (retDir.Item1 != 0)
                                 return WELBELOR.HyperV.Common.WelbelorEnum.GetErrorCode(4007, "[ExpV4:" + oper + ".ExportVirtual] Create hard disk storage directory: " + pathDir + " failed:" + retDir.Item2);
                         }
@@ -1019,7 +1028,7 @@ namespace WELBELOR.HyperV.API
                 copyContext.Logs.Clear();
                 // On hosts other than Server 2012 R2 the path is resolved to its real target and
                 // the share path is rebuilt from it.
-                if (Utilities.WindowsServerVersionDetector.GetServerVersion() != Utilities.WindowsServerVersionDetector.ServerVersion.Server2012R2)
+                if (WindowsServerVersionDetector.GetServerVersion() != WindowsServerVersionDetector.ServerVersion.Server2012R2)
                 {
                     string truthPath = PShell.GetTruthPath(Context.Connect, pathMapping.Item2.Path + @"\" + currentName);
                     if (!string.IsNullOrEmpty(truthPath) && !truthPath.StartsWith("Error:"))
@@ -1117,7 +1126,7 @@ namespace WELBELOR.HyperV.API
         private string GetParentDisk(string fromPath, string dkName)
         {
             var pathVHD = currentVM.FullExportPath + @"\Virtual Hard Disks";
-            var baseName = Utilities.GetAVHDXBaseName(dkName, true).ToLower();
+            var baseName = GetAVHDXBaseName(dkName, true).ToLower();
             if (!baseName.EndsWith("x")) baseName += "x";
             if (bakConfig != null)
             {
@@ -1134,7 +1143,7 @@ namespace WELBELOR.HyperV.API
             foreach (var fi in files)
             {
                 var fileName = fi.Substring(fi.LastIndexOf("\\") + 1);
-                var compareName = Utilities.GetAVHDXBaseName(fileName, true);
+                var compareName = GetAVHDXBaseName(fileName, true);
                 if (compareName.ToLower() == baseName || compareName.ToLower() + "x" == baseName)
                 {
                     var fileInfo = new WELBELOR.HyperV.Common.PSFileInfo
@@ -1437,8 +1446,8 @@ namespace WELBELOR.HyperV.API
             {
                 // If no chain path uses the current disk extension pair, the extensions are reset
                 // so later name checks match this VM's disks.
-                if (!diskChains.Exists(d => d.Path.ToLower().EndsWith(Utilities.DiskExtension) || d.Path.ToLower().EndsWith(Utilities.DiskSnapshotExtension)))
-                    Utilities.ResetDiskExtension();
+                if (!diskChains.Exists(d => d.Path.ToLower().EndsWith(DiskExtension) || d.Path.ToLower().EndsWith(DiskSnapshotExtension)))
+                    ResetDiskExtension();
                 // Chain entries share a DiskIndex per attached disk, so each group is one virtual
                 // disk with its whole parent chain; RealSize sums the file sizes of the chain.
                 var disks = diskChains.GroupBy(d => d.DiskIndex).ToList();
@@ -1500,13 +1509,13 @@ namespace WELBELOR.HyperV.API
                 }
                 if (!System.IO.Directory.Exists(pathSnapshot))
                 {
-                    var ret = Utilities.DirHelper.CreateDirectory(pathSnapshot, logs);
+                    var ret = DirHelper.CreateDirectory(pathSnapshot, logs);
                     if (ret.Item1 != 0)
                     {
                         pathSnapshot = AddUncPrefix(pathHead, vm.FullExportPath + "\\Snapshots");
                         if (!System.IO.Directory.Exists(pathSnapshot))
                         {
-                            ret = Utilities.DirHelper.CreateDirectory(pathSnapshot, logs);
+                            ret = DirHelper.CreateDirectory(pathSnapshot, logs);
                             if (ret.Item1 != 0)
                                 return WELBELOR.HyperV.Common.WelbelorEnum.GetErrorCode(4007, "[ExpV4:" + oper + ".BakVmSnapshot] Create ss directory: " + pathSnapshot + " failed:" + ret.Item2);
                         }
@@ -1595,13 +1604,13 @@ namespace WELBELOR.HyperV.API
                 }
                 if (!System.IO.Directory.Exists(pathDir))
                 {
-                    var ret = Utilities.DirHelper.CreateDirectory(pathDir, logs);
+                    var ret = DirHelper.CreateDirectory(pathDir, logs);
                     if (ret.Item1 != 0)
                     {
                         pathDir = AddUncPrefix(pathHead, vm.FullExportPath + "\\Virtual Machines");
                         if (!System.IO.Directory.Exists(pathDir))
                         {
-                            ret = Utilities.DirHelper.CreateDirectory(pathDir, logs);
+                            ret = DirHelper.CreateDirectory(pathDir, logs);
                             if (ret.Item1 != 0)
                                 return WELBELOR.HyperV.Common.WelbelorEnum.GetErrorCode(4007, "[ExpV4:BakVmConfig] Create config directory: " + pathDir + " failed:" + ret.Item2);
                         }

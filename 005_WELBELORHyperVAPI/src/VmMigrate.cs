@@ -12,6 +12,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using NetConnectMgr = NetConnClr.CNetConnectMgr;
+using TaskStatus = WELBELOR.HyperV.Common.TaskStatus;
 
 namespace WELBELOR.HyperV.API
 {

@@ -924,7 +924,7 @@ namespace WELBELOR.HyperV.API
             string script = "";
             // When both CPU values are 0, the source processor count is used. Otherwise a 0 counts
             // as 1. Example: Cpus 2 with CpuCores 0 gives 2 × 1 = 2.
-            int cpuCores = ((this.Context.CpuCores == 0 && this.Context.Cpus == 0) ? vmConfig.ProcessorCount : ((this.Context.Cpus == 0 ? 1 : this.Context.Cpus) * (this.Context.CpuCores == 0 ? 1 : this.Context.CpuCores)));
+            int cpuCores = ((this.Context.CpuCores == 0 && this.Context.Cpus == 0) ? (int)vmConfig.ProcessorCount : ((this.Context.Cpus == 0 ? 1 : this.Context.Cpus) * (this.Context.CpuCores == 0 ? 1 : this.Context.CpuCores)));
             if (!mgr.IsLocal)
             {
                 string switchName = vmConfig.SwitchName;

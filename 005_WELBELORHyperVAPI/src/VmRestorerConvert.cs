@@ -72,7 +72,7 @@ namespace WELBELOR.HyperV.API
             {
                 vm.TotalPercent = 5;
                 OnOperationNotice("Restore", "Import", "begin download file", vm.TotalPercent);
-                if (Context.CurrentTask.TaskStatus == TaskStatus.TASK_CANCEL)
+                if (Context.CurrentTask.TaskStatus == (int)TaskStatus.TASK_CANCEL)
                 {
                     logs.Add("Task has been cancelled.");
                     return WelbelorEnum.GetErrorCode(ErrCodes.TASK_CANCELED, "");
@@ -90,7 +90,7 @@ namespace WELBELOR.HyperV.API
                     var msgMerged = "Restore failed. download backup file error！";
                     return downloadResult;
                 }
-                if (Context.CurrentTask.TaskStatus == TaskStatus.TASK_CANCEL)
+                if (Context.CurrentTask.TaskStatus == (int)TaskStatus.TASK_CANCEL)
                 {
                     logs.Add("Task has been cancelled.");
                     return WelbelorEnum.GetErrorCode(ErrCodes.TASK_CANCELED, "Task has been cancelled.");
@@ -119,7 +119,7 @@ namespace WELBELOR.HyperV.API
                 OnOperationNotice("RestoreVM", "Restore VM", "Restore VM success", vm.TotalPercent);
                 // A cancel seen after the import succeeded removes the imported VM and its disks.
                 // This applies only to imports.
-                if (Context.CurrentTask.TaskStatus == TaskStatus.TASK_CANCEL && Context.IsImport)
+                if (Context.CurrentTask.TaskStatus == (int)TaskStatus.TASK_CANCEL && Context.IsImport)
                 {
                     RemoveVirtualMachine(vm.Name, vm.VmID, Context.VhdFiles, Context.VhdDestinationPath);
                     logs.Add("Task has been cancelled.");
@@ -357,7 +357,7 @@ namespace WELBELOR.HyperV.API
             List<VmVHDisk> attachDisks = new List<VmVHDisk>();
             string systemDiskName="";
             bool generationNotMatch = false;
-            if (Context.CurrentTask.TaskStatus == TaskStatus.TASK_CANCEL)
+            if (Context.CurrentTask.TaskStatus == (int)TaskStatus.TASK_CANCEL)
             {
                 logs.Add("Task has been cancelled.");
                 return WelbelorEnum.GetErrorCode(ErrCodes.TASK_CANCELED, "Task has been cancelled.");
@@ -1095,7 +1095,7 @@ namespace WELBELOR.HyperV.API
             // second time.
             if (destPath == baseName)
                 baseName = "";
-            if (Context.CurrentTask.TaskStatus == TaskStatus.TASK_CANCEL)
+            if (Context.CurrentTask.TaskStatus == (int)TaskStatus.TASK_CANCEL)
             {
                 logs.Add("Task has been cancelled.");
                 return WelbelorEnum.GetErrorCode(ErrCodes.TASK_CANCELED, "");
@@ -2111,7 +2111,7 @@ namespace WELBELOR.HyperV.API
                 return new Tuple<int, String>(0, "");
             }
 
-            if (Context.CurrentTask.TaskStatus == TaskStatus.TASK_CANCEL)
+            if (Context.CurrentTask.TaskStatus == (int)TaskStatus.TASK_CANCEL)
             {
                 logs.Add("Task has been cancelled.");
                 return WelbelorEnum.GetErrorCode(ErrCodes.TASK_CANCELED, "");

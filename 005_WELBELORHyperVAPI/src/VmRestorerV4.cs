@@ -9,6 +9,7 @@ using System.Text;
 using System.Xml;
 using WELBELOR.HyperV.API;
 using VMCommon;
+using NetConnClr;
 using System.Threading.Tasks;
 using System.Threading;
 namespace WELBELOR.HyperV.API

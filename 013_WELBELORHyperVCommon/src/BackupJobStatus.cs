@@ -29,7 +29,11 @@ namespace WELBELOR.HyperV.Common
         RemoteNetwork = 1,
         LocalHypervsior = 2,
         S3=4,
-        ISCSI=8
-
+        ISCSI=8,
+        Unknown = -1,
+        // 其他写法
+        Local = LocalSystem, LOCAL = LocalSystem, LocalAddress = LocalSystem, LocalFolder = LocalSystem,
+        SMB = RemoteNetwork, NetPath = RemoteNetwork, NAS = RemoteNetwork, BK_NETPATH = RemoteNetwork,
+        SAN = ISCSI, iSCSI = ISCSI, Iscsi = ISCSI, Shadow = ISCSI
     }
 }

@@ -11,7 +11,10 @@ namespace WELBELOR.HyperV.Common
         TaskStatPending = 2,    // task pending in queue(for master)
         TaskStatRunning = 3,    // task running (for master/slave proxy)
         TaskStatFinnish = 4,    // task finnished (for master/slave proxy)
-        TaskStatCancel  = 5     // task cancel 
+        TaskStatCancel  = 5,    // task cancel 
+        TaskFaild = 6,          // task failed (a copy worker stops the others)
+        // 取消的其他写法
+        TaskCanced = TaskStatCancel, Aborting = TaskStatCancel, TASK_CANCEL = TaskStatCancel, ST_CANCEL = TaskStatCancel
     }
 
     /// <summary>
@@ -24,7 +27,12 @@ namespace WELBELOR.HyperV.Common
         Remote  = 1,  // 远程存储
         VMHost  = 2,
         S3 = 0x00000004,
-        ISCSI = 0x00000008
+        ISCSI = 0x00000008,
+        Tape = 0x00000010,
+        Unknown = -1,
+        // 其他写法：共享/NAS 为远程存储；SAN 与 Shadow（备份到 iSCSI 目标）为 iSCSI
+        SMB = Remote, NAS = Remote, Share = Remote,
+        SAN = ISCSI, iSCSI = ISCSI, Shadow = ISCSI
     }
 
     /// <summary>
@@ -45,7 +53,9 @@ namespace WELBELOR.HyperV.Common
         /// 非增量备份
         Original = 0,
         /// 增量备份
-        VhdxDiff = 1
+        VhdxDiff = 1,
+        // 旧版（老 Windows Server 的备份目录）与 v2（备份写入 VHDX 镜像）
+        V1 = Original, v2 = VhdxDiff
     }
 
     /// <summary>

@@ -17,7 +17,7 @@ namespace WELBELOR.HyperV.Common
             var strValue = enumValue.ToString();
             // For a value with no named member, ToString gives digits, GetField returns null, and
             // the next line throws.
-            var fieldinfo = enumValue.GetType().GetField(strValue);
+            var fieldinfo = GetDescribedField(enumValue) ?? enumValue.GetType().GetField(strValue);
             var objs = fieldinfo.GetCustomAttributes(typeof(DescriptionAttribute), false);
             if (objs == null || objs.Length == 0) return strValue;
             var da = (DescriptionAttribute)objs[0];
@@ -33,16 +33,15 @@ namespace WELBELOR.HyperV.Common
             if (!string.IsNullOrEmpty(desc)) {
                 return new Tuple<int, string>((int)enumValue, desc);
             }
-            var strValue = enumValue.ToString();
-            var fieldinfo = enumValue.GetType().GetField(strValue);
+            var fieldinfo = GetDescribedField(enumValue);
+            if (fieldinfo == null) return new Tuple<int, string>((int)enumValue, "未知错误");
             var objs = fieldinfo.GetCustomAttributes(typeof(DescriptionAttribute), false);
             if (objs == null || objs.Length == 0) return new Tuple<int, string>((int)enumValue, "未知错误");
             var da = (DescriptionAttribute)objs[0];
             return new Tuple<int, string>((int)enumValue, da.Description);
         }
         /// <summary>
-        /// Here enumValue is a plain int, so GetType() is Int32, not ErrCodes, and the lookup is on
-        /// the Int32 type.
+        /// enumValue is a plain int: the text is looked up on the ErrCodes member of that value.
         /// </summary>
         public static Tuple<int, string> GetErrorCode( int enumValue, string desc = "")
         {
@@ -50,8 +49,7 @@ namespace WELBELOR.HyperV.Common
             {
                 return new Tuple<int, string>(enumValue, desc);
             }
-            var strValue = enumValue.ToString();
-            var fieldinfo = enumValue.GetType().GetField(strValue);
+            var fieldinfo = GetDescribedField((ErrCodes)enumValue);
             // Guards the case where the digit string names no public field, so the default text
             // comes back.
             if (fieldinfo == null) return new Tuple<int, string>(enumValue, "未知错误");
@@ -59,6 +57,18 @@ namespace WELBELOR.HyperV.Common
             if (objs == null || objs.Length == 0) return new Tuple<int, string>(enumValue, "未知错误");
             var da = (DescriptionAttribute)objs[0];
             return new Tuple<int, string>(enumValue, da.Description);
+        }
+
+        /// <summary>
+        /// The member of this value that carries the Description (one meaning has several names; only
+        /// one of them is described).
+        /// </summary>
+        private static FieldInfo GetDescribedField(ErrCodes enumValue)
+        {
+            foreach (var field in typeof(ErrCodes).GetFields(BindingFlags.Public | BindingFlags.Static))
+                if ((ErrCodes)field.GetValue(null) == enumValue && field.IsDefined(typeof(DescriptionAttribute), false))
+                    return field;
+            return null;
         }
     }
 }
