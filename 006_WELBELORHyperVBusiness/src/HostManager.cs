@@ -845,6 +845,25 @@ namespace WELBELOR.HyperV.Business
         }
 
         /// <summary>
+        /// After a successful restore (V2): checks on the host that the restored VM is there (the new VM, or the
+        /// original one restored over). Returns 0 and its id, or VmNotFoundInHypervisor.
+        /// </summary>
+        public Tuple<int, string> RecoveryVirtualMachineV2(string hostIp, RestoreContext context)
+        {
+            HyperVManager hVmm = this.GetManager(hostIp);
+            string vmId = string.IsNullOrEmpty(context.NewVMID) ? context.VMId : context.NewVMID;
+            string vmName = context.GenerateNewId ? context.NewVMName : context.VmName;
+            var mRes = hVmm.GetVmMachine(vmName, vmId, context.Logs);
+            if (mRes.Item1 != 0 || mRes.Item2 == null)
+            {
+                context.Logs.Add("restored vm not found:" + vmName + "," + vmId + ":" + mRes.Item3);
+                return WelbelorEnum.GetErrorCode(ErrCodes.VmNotFoundInHypervisor, "[HM:RecVmV2] restored vm not found:" + vmName);
+            }
+            context.Logs.Add("restored vm:" + mRes.Item2.Name + "," + mRes.Item2.VmID + "," + mRes.Item2.EnabledState);
+            return new Tuple<int, string>(0, mRes.Item2.VmID);
+        }
+
+        /// <summary>
         /// Thread-pool style callback. state must be object[] { HyperVManager, RestoreContext }.
         /// </summary>
         private void StopVm(object state)
@@ -1107,7 +1126,7 @@ namespace WELBELOR.HyperV.Business
                 // A session for this disk number means the mount is an iSCSI disk (type 1);
                 // otherwise a cached local mount file is used (type 2); with neither, nothing can
                 // be released.
-                var iscsiIQN = PSHelper.GetIscsiSessionByDiskNumber(null,convertDisk);
+                var iscsiIQN = PSHelper.GetIscsiSessionByDiskNumber(null,convertDisk, "");
                 deleteCtx.Logs.Add("IQN iSCSI"+ iscsiIQN);
                 int iscsiSrcType = -1;
                 if (!string.IsNullOrEmpty(iscsiIQN))
@@ -1177,7 +1196,7 @@ namespace WELBELOR.HyperV.Business
 
                     if (insInfo != null)//代表你是从cache里取出insInfo的
                     {
-                        string CacheRestRes = InstantCache.RemoveCache(insInfo.VmID);
+                        string CacheRestRes = InstantCache.RemoveCacheByVMId(insInfo.VmID);
                         if (!string.IsNullOrEmpty(CacheRestRes))
                             deleteCtx.Logs.Add("remove instant vm:" + insInfo.VmID + " failed from cache."+ CacheRestRes);
                     }
@@ -1205,7 +1224,7 @@ namespace WELBELOR.HyperV.Business
                     // back to the target name stored in the cache.
                     if (convertDisk > 0)
                     {
-                        iqn = PSHelper.GetIscsiSessionByDiskNumber(null,convertDisk);
+                        iqn = PSHelper.GetIscsiSessionByDiskNumber(null,convertDisk, "");
                         if (string.IsNullOrEmpty(iqn)||iqn.StartsWith("Error:"))
                         {
                             deleteCtx.Logs.Add("Cannot found target name by disknum:" + convertDisk);
@@ -1311,7 +1330,7 @@ namespace WELBELOR.HyperV.Business
 
                 if (insInfo != null)//代表你是从cache里取出insInfo的
                 {
-                    string CacheRestRes = InstantCache.RemoveCache(insInfo.VmID);
+                    string CacheRestRes = InstantCache.RemoveCacheByVMId(insInfo.VmID);
                     if (!string.IsNullOrEmpty(CacheRestRes))
                         deleteCtx.Logs.Add("remove instant vm:" + insInfo.VmID + " failed from cache."+ CacheRestRes);
                 }

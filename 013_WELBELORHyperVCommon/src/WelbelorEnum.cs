@@ -10,6 +10,24 @@ namespace WELBELOR.HyperV.Common
     public class WelbelorEnum
     {
         /// <summary>
+        /// Codes of a failed backup step.
+        /// </summary>
+        public enum BackupPerrorCode
+        {
+            ExecuteFailed = ErrCodes.Err4017
+        }
+
+        /// <summary>
+        /// States of a VM that is not running, by the names VmMachineInfo.EnabledState carries (Msvm_ComputerSystem
+        /// EnabledState 3 is "Disabled"; "Off" is the name PowerShell gives the same state).
+        /// </summary>
+        public enum EnableState
+        {
+            Off = 0,
+            Disabled = 3
+        }
+
+        /// <summary>
         /// Falls back to the enum member name when the field has no DescriptionAttribute.
         /// </summary>
         public static string GetError(ErrCodes enumValue)
