@@ -405,7 +405,7 @@ function Remove-StandInDisk([int]$Number) {
 function Save-StandInVmConfig($Vm) {
     $dir = Join-Path $Vm.ConfigurationLocation 'Virtual Machines'
     New-Item -ItemType Directory -Path $dir -Force | Out-Null
-    $Vm | ConvertTo-Json -Depth 20 | Set-Content -LiteralPath (Join-Path $dir ($Vm.Id + '.vmcx')) -Encoding utf8
+    $Vm | ConvertTo-Json -Depth 20 | Set-Content -LiteralPath (Join-Path $dir ($Vm.Id.ToUpper() + '.vmcx')) -Encoding utf8
 }
 
 function ConvertTo-StandInDrive($Vm, $Drive, $Snapshot) {
@@ -560,7 +560,7 @@ function Remove-VM {
             param($s)
             foreach ($r in (Find-StandInVm $s $VM $Name $null)) {
                 if ($r.State -ne 'Off' -and -not $Force) { Write-Error "The virtual machine '$($r.Name)' must be turned off to be removed."; continue }
-                $cfg = Join-Path (Join-Path $r.ConfigurationLocation 'Virtual Machines') ($r.Id + '.vmcx')
+                $cfg = Join-Path (Join-Path $r.ConfigurationLocation 'Virtual Machines') ($r.Id.ToUpper() + '.vmcx')
                 if (Test-Path -LiteralPath $cfg) { Remove-Item -LiteralPath $cfg -Force }
                 $s.Vms = @($s.Vms | Where-Object { $_.Id -ne $r.Id })
             }
@@ -916,7 +916,7 @@ function Checkpoint-VM {
                 $r.ParentSnapshotId = $sid
                 $dir = Join-Path $r.SnapshotFileLocation 'Snapshots'
                 New-Item -ItemType Directory -Path $dir -Force | Out-Null
-                $sn | ConvertTo-Json -Depth 10 | Set-Content -LiteralPath (Join-Path $dir ($sid + '.vmcx')) -Encoding utf8
+                $sn | ConvertTo-Json -Depth 10 | Set-Content -LiteralPath (Join-Path $dir ($sid.ToUpper() + '.vmcx')) -Encoding utf8
                 Save-StandInVmConfig $r
                 $res += $sid
             }
@@ -964,7 +964,7 @@ function Remove-VMSnapshot {
                     if (-not $sn) { return }
                     Remove-StandInSnapshotRecord $r $sn
                     Save-StandInVmConfig $r
-                    $f = Join-Path (Join-Path $r.SnapshotFileLocation 'Snapshots') ($sn.Id + '.vmcx')
+                    $f = Join-Path (Join-Path $r.SnapshotFileLocation 'Snapshots') ($sn.Id.ToUpper() + '.vmcx')
                     if (Test-Path -LiteralPath $f) { Remove-Item -LiteralPath $f -Force }
                 } | Out-Null
             }
