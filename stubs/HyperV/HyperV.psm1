@@ -991,6 +991,12 @@ function Remove-StandInSnapshotRecord($Vm, $Sn) {
         $part = Read-StandInZip (Read-StandInVhdData $kid)
         foreach ($k in $part.Keys) { $map[$k] = $part[$k] }
         Write-StandInVhd $d.Path (Read-StandInVhdHeader $d.Path) (ConvertTo-StandInZip $map)
+        # The disks that were children of the merged one now have the checkpoint's disk as parent.
+        $dh = Read-StandInVhdHeader $d.Path
+        foreach ($g in @($users | Where-Object { $_.Path -and $_.Path -ne $kid -and (Test-Path -LiteralPath $_.Path) } | ForEach-Object { $_.Path } | Select-Object -Unique)) {
+            $gh = Read-StandInVhdHeader $g
+            if ($gh.Type -eq 'Differencing' -and $gh.ParentPath -eq $kid) { $gh.ParentPath = $d.Path; $gh.ParentIdentifier = $dh.DiskIdentifier; Write-StandInVhd $g $gh (Read-StandInVhdData $g) }
+        }
         Remove-Item -LiteralPath $kid -Force
         foreach ($u in $users) { if ($u.Path -eq $kid) { $u.Path = $d.Path } }
     }
