@@ -1,4 +1,4 @@
-using WELBELOR.HyperV.Common;
+﻿using WELBELOR.HyperV.Common;
 using NetConnClr;
 using System;
 using System.Collections.Generic;
@@ -18,6 +18,9 @@ namespace WELBELOR.HyperV.API
         protected string DiskExtension = ".vhdx";
         protected string DiskSnapshotExtension = ".avhdx";
 
+        /// <summary>Separator of the paths this program builds (a backslash on Windows).</summary>
+        protected static readonly string Sep = System.IO.Path.DirectorySeparatorChar.ToString();
+
         private ManagementScope _scope;
 
         private string action;
@@ -26,7 +29,7 @@ namespace WELBELOR.HyperV.API
 
 		public List<string> sharePaths = null;
 
-		public string SnapshotAddtionalName = "HarborVmGuard";
+		public string SnapshotAddtionalName = "DORTAVIKCyberBackup";
 
 		private HyperVManager mgr = null;
 
@@ -94,9 +97,9 @@ namespace WELBELOR.HyperV.API
         {
             //D:\VMs\Harddisks\TestVm_2EA43F48-DE76-45B7-A396-714D0132CA46.avhdx
             if (string.IsNullOrEmpty(configPath)) return "";
-            if (configPath.EndsWith("\\"))
+            if (configPath.EndsWith(Sep))
                 configPath = configPath.Substring(0, configPath.Length - 1);
-            int index = configPath.LastIndexOf("\\");
+            int index = configPath.LastIndexOf(Sep);
             if (index < 0)
                 return configPath;
             string rtnStr = configPath.Substring(index + 1);
@@ -163,7 +166,7 @@ namespace WELBELOR.HyperV.API
                 // collapsed.
                 path = path.Substring(0, 5) + path.Substring(5).Replace("\\\\", "\\").Replace("\\\\", "\\");
             }
-            if (path.EndsWith("\\"))
+            if (path.EndsWith(Sep))
                 path = path.Substring(0, path.Length - 1);
             return path;
         }
@@ -181,7 +184,7 @@ namespace WELBELOR.HyperV.API
 
 			string dir = "\\\\?\\" + AppDomain.CurrentDomain.BaseDirectory + "Log\\" + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss");
 
-			string longPath = dir +"\\"+ sb.ToString();
+			string longPath = dir +Sep+ sb.ToString();
 
             try
             {
@@ -284,13 +287,13 @@ namespace WELBELOR.HyperV.API
             string[] files = Directory.GetFiles(parentDir);
             foreach (string file in files)
             {
-                string dest = localDir + "\\" + GetFileLastName(file);
+                string dest = localDir + Sep + GetFileLastName(file);
                 File.Copy(file, dest,true);
             }
             string[] subDirs = Directory.GetDirectories(parentDir);
             foreach (string subDir in subDirs)
             {
-                string dest = localDir + "\\" + GetFileLastName(subDir);
+                string dest = localDir + Sep + GetFileLastName(subDir);
                 Directory.CreateDirectory(dest);
                 CopyDirectory(subDir, dest);
             }
@@ -425,7 +428,7 @@ namespace WELBELOR.HyperV.API
                 if (!string.IsNullOrEmpty(copyContext.NewVmName))
                     leveName = copyContext.dicDiskMapping[leveName.ToLower()];
 
-					string dest = localDir + "\\" + leveName;
+					string dest = localDir + Sep + leveName;
 
 				//判断任务是否取消
 				if (copyContext.CurrentTask.TaskStatus == (int)TaskStatus.TaskCanced)
@@ -472,7 +475,7 @@ namespace WELBELOR.HyperV.API
 			var subDirs = Directory.GetDirectories(root);
 			foreach (string subDir in subDirs)
 			{
-				string dest = localDir + "\\" + GetFileLastName(subDir);
+				string dest = localDir + Sep + GetFileLastName(subDir);
 				Directory.CreateDirectory(dest);
 				// Subdirectories are always copied with ignoreLongPathSubDir set. This means any
 				// over-long nested path is skipped when long paths are unsupported.
@@ -983,11 +986,11 @@ namespace WELBELOR.HyperV.API
 			if (__ListBak.Count == 0) return;
 
 			//判断是否有pc.txt
-			var pcFile = mountPoint + "\\pc.txt";
+			var pcFile = mountPoint + Sep + "pc.txt";
 			if (!File.Exists(pcFile))
 			{
 				//判断是否为单硬盘vm
-				var checkdir = mountPoint + "\\Virtual Machines1";
+				var checkdir = mountPoint + Sep + "Virtual Machines1";
 				if (Directory.Exists(checkdir)) return;
 				foreach (var bakDName in __ListBak)
 				{

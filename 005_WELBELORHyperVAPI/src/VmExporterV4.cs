@@ -44,7 +44,7 @@ namespace WELBELOR.HyperV.API
             this.logs = new List<string>();
             InitDbDir();
             // Forward slashes are normalised to backslashes before any path handling.
-            context.BackupPath = context.BackupPath.Replace("/", "\\");
+            context.BackupPath = context.BackupPath.Replace('/', System.IO.Path.DirectorySeparatorChar);
             backupPath = context.TempPath ?? @"C:\export";
             this.mgr = mgr;
             diskHelper = new WELBELOR.HyperV.API.DiskHelper(mgr);
@@ -59,7 +59,7 @@ namespace WELBELOR.HyperV.API
         {
             // A machine-wide data folder; on first creation, files shipped in the program's Data
             // folder are copied in without overwriting.
-            string share_dir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\AOMEI Cyber Backup";
+            string share_dir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + Sep + "DORTAVIK Cyber Backup";
             if (!System.IO.Directory.Exists(share_dir))
                 System.IO.Directory.CreateDirectory(share_dir);
             Local_Data_Dir = System.IO.Path.Combine(share_dir, "Data");
@@ -75,7 +75,7 @@ namespace WELBELOR.HyperV.API
                     {
                         try
                         {
-                            string new_file = Local_Data_Dir + "\\" + GetFileLastName(f, false);
+                            string new_file = Local_Data_Dir + Sep + GetFileLastName(f, false);
                             if (!System.IO.File.Exists(new_file))
                                 System.IO.File.Copy(f, new_file);
                         }
@@ -118,7 +118,7 @@ namespace WELBELOR.HyperV.API
             }
 
             saveDisk = backupPath;
-            backupPath = backupPath.Substring(0, backupPath.LastIndexOf("\\"));
+            backupPath = backupPath.Substring(0, backupPath.LastIndexOf(System.IO.Path.DirectorySeparatorChar));
             virtualMachine.FullVhdxPath = backupPath;
             virtualMachine.FullExportPath = backupPath;
             logs.Add(" cfg:fullpath->" + backupPath);
@@ -168,7 +168,7 @@ namespace WELBELOR.HyperV.API
                     // A parent path longer than 248 characters is replaced by the same file name
                     // in the folder of the new image, which is the same place.
                     if (parentFile.Length > 248)
-                        parentFile = saveDisk.Substring(0, saveDisk.LastIndexOf("\\") + 1) + parentFile.Substring(parentFile.LastIndexOf("\\") + 1);
+                        parentFile = saveDisk.Substring(0, saveDisk.LastIndexOf(Sep) + 1) + parentFile.Substring(parentFile.LastIndexOf(Sep) + 1);
                     logs.Add("cvt-p:Before:" + parentFile);
                      parentFile = ConvertToIP(parentFile,logs);
                     logs.Add("cvt-p:After:" + parentFile);
@@ -209,13 +209,13 @@ namespace WELBELOR.HyperV.API
             try
             {
                 System.Threading.Thread.Sleep(1000);
-                mountPoint = @"C:\ProgramData\DORTAVIK Cyber Backup\bak";
+                mountPoint = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DORTAVIK Cyber Backup", "bak");
                 if (!System.IO.Directory.Exists(mountPoint))
                     System.IO.Directory.CreateDirectory(mountPoint);
                 // Each mount point is unique per VM and task so two tasks never mount on the same
                 // folder; a leftover folder is deleted first because the mount needs an empty
                 // directory.
-                mountPoint += string.Format(@"\{0}_{1}", virtualMachine.VmID, Context.iTaskID);
+                mountPoint = System.IO.Path.Combine(mountPoint, string.Format(@"{0}_{1}", virtualMachine.VmID, Context.iTaskID));
                 if (System.IO.Directory.Exists(mountPoint))
                 {
                     System.IO.Directory.Delete(mountPoint, true);
@@ -640,7 +640,7 @@ namespace WELBELOR.HyperV.API
             config.SwitchName = netAdap != null ? netAdap.SwitchName ?? "" : "";
 
             //写文件
-            string cfgFile = AddUncPrefix(pathHead, vm.FullExportPath + "\\cfg.txt");
+            string cfgFile = AddUncPrefix(pathHead, vm.FullExportPath + Sep + "cfg.txt");
             // Long-path form is used only when the path exceeds 248 characters and long paths are
             // supported.
             if (cfgFile.Length > 248 && IsSupportLongPath)
@@ -717,7 +717,7 @@ namespace WELBELOR.HyperV.API
             var fileName = "";
             if (isFile)
             {
-                path = srcPath.Substring(0, srcPath.LastIndexOf("\\"));
+                path = srcPath.Substring(0, srcPath.LastIndexOf(Sep));
                 fileName = GetFileLastName(srcPath, false);
             }
 
@@ -736,7 +736,7 @@ namespace WELBELOR.HyperV.API
             // A bare drive "C:" or "C:\" always uses the drive's administrative share.
             if (srcPath.EndsWith(":") && srcPath.Length == 2)
             {
-                path += "\\";
+                path += Sep;
                 useRootShare = true;
             }
             if (srcPath.Length == 3 && srcPath.Substring(1) == @":\")
@@ -765,7 +765,7 @@ namespace WELBELOR.HyperV.API
             {
                 Path = path,
                 ShareName = shareName,
-                SharePath = mgr.IsLocal ? path : (string.IsNullOrEmpty(shareDir) ? mgr.GetFullNetSharePath(shareName) : mgr.GetFullNetSharePath(shareName) + "\\" + shareDir)
+                SharePath = mgr.IsLocal ? path : (string.IsNullOrEmpty(shareDir) ? mgr.GetFullNetSharePath(shareName) : mgr.GetFullNetSharePath(shareName) + Sep + shareDir)
             };
             if (isFile) pathMapping.Disks.Add(fileName);
             PathMappings.Add(pathMapping);
@@ -804,13 +804,13 @@ namespace WELBELOR.HyperV.API
                 }
                 else
                 {
-                    vConfigPath = FormatPath(mgr.GetFullNetSharePath(currenPath) + "\\" + psVm.ConfigurationLocation.Substring(2));
+                    vConfigPath = FormatPath(mgr.GetFullNetSharePath(currenPath) + Sep + psVm.ConfigurationLocation.Substring(2));
                 }
                 logs.Add("  cfg path:" + vConfigPath);
             }
             string[] configurations = new string[0];
             //获取每个文件的大小并累加到context.TotalSize
-            var vConfigFullPath = vConfigPath + @"\Virtual Machines";
+            var vConfigFullPath = vConfigPath + Sep + @"Virtual Machines";
             try
             {
                 logs.Add(vConfigFullPath);
@@ -842,11 +842,11 @@ namespace WELBELOR.HyperV.API
                 {
                     string currenPath = psVm.SnapshotFileLocation.Substring(0, 1) + "$";
                     bool retConn = mgr.ConnectNetShare(cnet, currenPath, sharePaths, null, null, logs, true);
-                    vSnapshotFileLocation = FormatPath(mgr.GetFullNetSharePath(currenPath) + "\\" + psVm.SnapshotFileLocation.Substring(2));
+                    vSnapshotFileLocation = FormatPath(mgr.GetFullNetSharePath(currenPath) + Sep + psVm.SnapshotFileLocation.Substring(2));
                 }
                 foreach (var snapshot in snapshots)
                 {
-                    configurations = System.IO.Directory.GetFiles(vSnapshotFileLocation + @"\Snapshots", snapshot.SnapshotID + "*");
+                    configurations = System.IO.Directory.GetFiles(vSnapshotFileLocation + Sep + @"Snapshots", snapshot.SnapshotID + "*");
                     foreach (var config in configurations)
                     {
                         var fi = new System.IO.FileInfo(config);
@@ -868,7 +868,7 @@ namespace WELBELOR.HyperV.API
                 var baseDiskName = GetAVHDXBaseName(dkName).ToLower();
                 foreach (var fi in currentDisks)
                 {
-                    if (GetAVHDXBaseName(fi.Path).ToLower() == baseDiskName && !System.IO.File.Exists(mountPoint + @"\Virtual Hard Disks\" + dkName))
+                    if (GetAVHDXBaseName(fi.Path).ToLower() == baseDiskName && !System.IO.File.Exists(mountPoint + Sep + @"Virtual Hard Disks" + Sep + dkName))
                         return false;
                 }
             }
@@ -894,7 +894,7 @@ namespace WELBELOR.HyperV.API
             WELBELOR.HyperV.Common.CopyContext copyContext, List<WELBELOR.HyperV.Common.PSHardDiskDrive> currentDisks, List<WELBELOR.HyperV.Common.DiskTree> diskTrees, bool isIncreament = false)
         {
             //create storage directory
-            string pathDir = vm.FullExportPath + "\\Virtual Hard Disks";
+            string pathDir = vm.FullExportPath + Sep + "Virtual Hard Disks";
             string oper = Context.IsFullbackup ? "Full" : "INC";
             try
             {
@@ -905,7 +905,7 @@ namespace WELBELOR.HyperV.API
                     var retDir = DirHelper.CreateDirectory(pathDir, logs);
                     if (retDir.Item1 != 0)
                     {
-                        pathDir = AddUncPrefix(pathHead, vm.FullExportPath + "\\Virtual Hard Disks");
+                        pathDir = AddUncPrefix(pathHead, vm.FullExportPath + Sep + "Virtual Hard Disks");
                         if (!System.IO.Directory.Exists(pathDir))
                         {
                             retDir = DirHelper.CreateDirectory(pathDir, logs);
@@ -1023,19 +1023,19 @@ namespace WELBELOR.HyperV.API
                 if (copyList.Contains(copyPath)) { logs.Add(" File already copy.:" + copyPath); continue; }
                 currentName = GetFileLastName(copyPath, false);
                 var pathMapping = GetSharePath(copyPath, true, true);
-                var fileName = FormatPath(pathMapping.Item2.SharePath + "\\" + currentName);
-                logs.Add("copy File: From=>" + fileName + ", dest=>" + pathDir + @"\" + currentName);
+                var fileName = FormatPath(pathMapping.Item2.SharePath + Sep + currentName);
+                logs.Add("copy File: From=>" + fileName + ", dest=>" + pathDir + Sep + currentName);
                 copyContext.Logs.Clear();
                 // On hosts other than Server 2012 R2 the path is resolved to its real target and
                 // the share path is rebuilt from it.
                 if (WindowsServerVersionDetector.GetServerVersion() != WindowsServerVersionDetector.ServerVersion.Server2012R2)
                 {
-                    string truthPath = PShell.GetTruthPath(Context.Connect, pathMapping.Item2.Path + @"\" + currentName);
+                    string truthPath = PShell.GetTruthPath(Context.Connect, pathMapping.Item2.Path + Sep + currentName);
                     if (!string.IsNullOrEmpty(truthPath) && !truthPath.StartsWith("Error:"))
                     {
                         var pathMapping2 = GetSharePath(truthPath, true, true);
                         if (pathMapping2 != null)
-                            fileName = FormatPath(pathMapping2.Item2.SharePath + "\\" + currentName);
+                            fileName = FormatPath(pathMapping2.Item2.SharePath + Sep + currentName);
                     }
                 }
                 string diskType = "";
@@ -1045,7 +1045,7 @@ namespace WELBELOR.HyperV.API
                 if (copyPath.EndsWith(".avhdx"))
                 {
                     var pName = GetAVHDXBaseName(copyPath);
-                    pDisk = copyPath.Substring(0, copyPath.LastIndexOf(@"\") + 1) + pName;
+                    pDisk = copyPath.Substring(0, copyPath.LastIndexOf(Sep) + 1) + pName;
                 }
                 if (pDisk.EndsWith(".vhdx"))
                 {
@@ -1064,14 +1064,14 @@ namespace WELBELOR.HyperV.API
                 }
                 else
                 {
-                    CopyFileV2(fileName, pathDir + "\\" + currentName, vm, copyContext, 0, isIncreament == true ? 3 : 2);
+                    CopyFileV2(fileName, pathDir + Sep + currentName, vm, copyContext, 0, isIncreament == true ? 3 : 2);
                     if (!string.IsNullOrEmpty(dk.ParentPath))
                     {
                         // pc.txt gets one line per copied differencing disk, "child;parent;0",
                         // which GetParentDisk reads back to rebuild the chain in the image.
-                        string pc = pathDir.Substring(0, pathDir.LastIndexOf("\\") + 1) + "pc.txt";
+                        string pc = pathDir.Substring(0, pathDir.LastIndexOf(Sep) + 1) + "pc.txt";
                         var stPj = new System.IO.StreamWriter(pc, true);
-                        stPj.WriteLine(currentName + ";" + dk.ParentPath.Substring(dk.ParentPath.LastIndexOf("\\") + 1) + ";0");
+                        stPj.WriteLine(currentName + ";" + dk.ParentPath.Substring(dk.ParentPath.LastIndexOf(Sep) + 1) + ";0");
                         stPj.Close();
                     }
                 }
@@ -1091,8 +1091,8 @@ namespace WELBELOR.HyperV.API
                         logs.Add("Copy failed, Check File:" + currentName + " not exist.");
                         if (copyPath.ToLower().EndsWith(".avhdx") || copyPath.ToLower().EndsWith(".avhd"))
                         {
-                            if (System.IO.File.Exists(pathDir + "\\" + currentName))
-                                System.IO.File.Delete(pathDir + "\\" + currentName);
+                            if (System.IO.File.Exists(pathDir + Sep + currentName))
+                                System.IO.File.Delete(pathDir + Sep + currentName);
                             var ret = CopyContinus(vm, item3, copyContext, copyPath, rmDisks, copyList, currentDisks, isIncreament);
                             if (ret.Item1 != 0)
                                 return WELBELOR.HyperV.Common.WelbelorEnum.GetErrorCode(ret.Item1, "[BakV4:" + oper + ".ExportVirtual.] " + ret.Item2);
@@ -1125,7 +1125,7 @@ namespace WELBELOR.HyperV.API
         /// </summary>
         private string GetParentDisk(string fromPath, string dkName)
         {
-            var pathVHD = currentVM.FullExportPath + @"\Virtual Hard Disks";
+            var pathVHD = currentVM.FullExportPath + Sep + @"Virtual Hard Disks";
             var baseName = GetAVHDXBaseName(dkName, true).ToLower();
             if (!baseName.EndsWith("x")) baseName += "x";
             if (bakConfig != null)
@@ -1142,7 +1142,7 @@ namespace WELBELOR.HyperV.API
             List<WELBELOR.HyperV.Common.PSFileInfo> listParent = new List<WELBELOR.HyperV.Common.PSFileInfo>();
             foreach (var fi in files)
             {
-                var fileName = fi.Substring(fi.LastIndexOf("\\") + 1);
+                var fileName = fi.Substring(fi.LastIndexOf(Sep) + 1);
                 var compareName = GetAVHDXBaseName(fileName, true);
                 if (compareName.ToLower() == baseName || compareName.ToLower() + "x" == baseName)
                 {
@@ -1155,7 +1155,7 @@ namespace WELBELOR.HyperV.API
                 }
             }
             //加上pc
-            var virPath = pathVHD.Substring(0, pathVHD.LastIndexOf("\\"));
+            var virPath = pathVHD.Substring(0, pathVHD.LastIndexOf(Sep));
             var pcFile = System.IO.Path.Combine(virPath, "pc.txt");
             string pcLast = "";
             if (System.IO.File.Exists(pcFile))
@@ -1197,7 +1197,7 @@ namespace WELBELOR.HyperV.API
                 WELBELOR.HyperV.API.VhdConverter vhdConverter = new WELBELOR.HyperV.API.VhdConverter(Context, copyContext);
                 vhdConverter.Percent += VhdConverter_Percent;
                 var frompath = fromPath;
-                var toPath = cfgDir + "\\" + dkName + (dkName.EndsWith(".vhdx") || dkName.EndsWith(".avhdx") ? "" : "x");
+                var toPath = cfgDir + Sep + dkName + (dkName.EndsWith(".vhdx") || dkName.EndsWith(".avhdx") ? "" : "x");
                 string parentPath = "";
                 if (fromPath.EndsWith(".avhd") || fromPath.EndsWith(".avhdx"))
                 {
@@ -1213,9 +1213,9 @@ namespace WELBELOR.HyperV.API
                     WmiHelper.Instance.RemoveShareNetFolder(null, vhdConverter.ShareName);
                 if (!string.IsNullOrEmpty(parentPath) && copyContext.Success)
                 {
-                    string pc = cfgDir.Substring(0, cfgDir.LastIndexOf("\\") + 1) + "pc.txt";
+                    string pc = cfgDir.Substring(0, cfgDir.LastIndexOf(Sep) + 1) + "pc.txt";
                     var stPj = new System.IO.StreamWriter(pc, true);
-                    stPj.WriteLine(dkName + (dkName.EndsWith(".vhdx") || dkName.EndsWith(".avhdx") ? "" : "x") + ";" + parentPath.Substring(parentPath.LastIndexOf("\\") + 1) + ";1");
+                    stPj.WriteLine(dkName + (dkName.EndsWith(".vhdx") || dkName.EndsWith(".avhdx") ? "" : "x") + ";" + parentPath.Substring(parentPath.LastIndexOf(Sep) + 1) + ";1");
                     stPj.Close();
                 }
             }
@@ -1286,7 +1286,7 @@ namespace WELBELOR.HyperV.API
                         return new Tuple<int, string>(0, "pass");
                     }
                     //增量备份附件添加的的文件，不需要再次备份
-                    string parentName = copyPath.Substring(copyPath.LastIndexOf("\\") + 1);
+                    string parentName = copyPath.Substring(copyPath.LastIndexOf(Sep) + 1);
                     if (CheckContains(rmDisks, parentName, currentDisks))
                     {
                         logs.Add("  increament:parent inc disk already backup. ignore");
@@ -1311,9 +1311,9 @@ namespace WELBELOR.HyperV.API
 
                 currentName = GetFileLastName(copyPath, false);
                 var pathMapping = GetSharePath(copyPath, true, true);
-                var pathDir = AddUncPrefix(pathHead, vm.FullExportPath + @"\Virtual Hard Disks");
-                var fileName = FormatPath(pathMapping.Item2.SharePath + "\\" + currentName);
-                logs.Add("copy File: From=>" + fileName + ", dest=>" + pathDir + @"\" + currentName);
+                var pathDir = AddUncPrefix(pathHead, vm.FullExportPath + Sep + @"Virtual Hard Disks");
+                var fileName = FormatPath(pathMapping.Item2.SharePath + Sep + currentName);
+                logs.Add("copy File: From=>" + fileName + ", dest=>" + pathDir + Sep + currentName);
                 copyContext.Logs.Clear();
 
                 string diskType = "";
@@ -1321,7 +1321,7 @@ namespace WELBELOR.HyperV.API
                 if (copyPath.EndsWith(".avhdx"))
                 {
                     var pName = GetAVHDXBaseName(copyPath);
-                    pDisk = copyPath.Substring(0, copyPath.LastIndexOf(@"\") + 1) + pName;
+                    pDisk = copyPath.Substring(0, copyPath.LastIndexOf(Sep) + 1) + pName;
                 }
                 if (pDisk.EndsWith(".vhdx"))
                 {
@@ -1336,13 +1336,13 @@ namespace WELBELOR.HyperV.API
                 }
                 else
                 {
-                    CopyFileV2(fileName, pathDir + @"\" + currentName, vm, copyContext, 0, isIncreament == true ? 3 : 2);
+                    CopyFileV2(fileName, pathDir + Sep + currentName, vm, copyContext, 0, isIncreament == true ? 3 : 2);
                     var diskInfo = mgr.GetVhdInfo(copyPath);
                     if (diskInfo.Succeeded && diskInfo.Data != null && !string.IsNullOrEmpty(diskInfo.Data.ParentPath))
                     {
-                        string pc = pathDir.Substring(0, pathDir.LastIndexOf("\\") + 1) + "pc.txt";
+                        string pc = pathDir.Substring(0, pathDir.LastIndexOf(Sep) + 1) + "pc.txt";
                         var stPj = new System.IO.StreamWriter(pc, true);
-                        stPj.WriteLine(currentName + ";" + diskInfo.Data.ParentPath.Substring(diskInfo.Data.ParentPath.LastIndexOf("\\") + 1) + ";0");
+                        stPj.WriteLine(currentName + ";" + diskInfo.Data.ParentPath.Substring(diskInfo.Data.ParentPath.LastIndexOf(Sep) + 1) + ";0");
                         stPj.Close();
                     }
                 }
@@ -1494,7 +1494,7 @@ namespace WELBELOR.HyperV.API
         private Tuple<int, string> BackupVmSnapshot(WELBELOR.HyperV.Common.VmMachineInfo vm, string snapshotFileLocation, string cfgPath, WELBELOR.HyperV.Common.CopyContext copyContext)
         {
             OnOperationNotice("Backup", "Export", "back snapshot", vm.TotalPercent);
-            string pathSnapshot = vm.FullExportPath + @"\Snapshots";
+            string pathSnapshot = vm.FullExportPath + Sep + @"Snapshots";
             string oper = new System.Diagnostics.StackFrame(1).GetMethod().Name;
             //try create directory snapshot
 
@@ -1512,7 +1512,7 @@ namespace WELBELOR.HyperV.API
                     var ret = DirHelper.CreateDirectory(pathSnapshot, logs);
                     if (ret.Item1 != 0)
                     {
-                        pathSnapshot = AddUncPrefix(pathHead, vm.FullExportPath + "\\Snapshots");
+                        pathSnapshot = AddUncPrefix(pathHead, vm.FullExportPath + Sep + "Snapshots");
                         if (!System.IO.Directory.Exists(pathSnapshot))
                         {
                             ret = DirHelper.CreateDirectory(pathSnapshot, logs);
@@ -1546,10 +1546,10 @@ namespace WELBELOR.HyperV.API
                 {
                     string currenPath = snapshotFileLocation.Substring(0, 1) + "$";
                     bool retConn = mgr.ConnectNetShare(cnet, currenPath, sharePaths, null, null, logs, true);
-                    sourceDir = FormatPath(mgr.GetFullNetSharePath(currenPath) + "\\" + snapshotFileLocation.Substring(2));
+                    sourceDir = FormatPath(mgr.GetFullNetSharePath(currenPath) + Sep + snapshotFileLocation.Substring(2));
                 }
             }
-            var snapshotPath = sourceDir + @"\Snapshots";
+            var snapshotPath = sourceDir + Sep + @"Snapshots";
             foreach (var snapshot in snapshots)
             {
                 CopyFiles(snapshotPath, pathSnapshot, vm, copyContext, true, snapshot.SnapshotID + ".*");
@@ -1571,7 +1571,7 @@ namespace WELBELOR.HyperV.API
         {
             OnOperationNotice("Backup", "Export", "back config", vm.TotalPercent);
             logs.Add("bak cfg");
-            string pathDir = vm.FullExportPath + @"\Virtual Machines";
+            string pathDir = vm.FullExportPath + Sep + @"Virtual Machines";
             try
             {
                 logs.Add("create cfg dir in destinaton storage");
@@ -1607,7 +1607,7 @@ namespace WELBELOR.HyperV.API
                     var ret = DirHelper.CreateDirectory(pathDir, logs);
                     if (ret.Item1 != 0)
                     {
-                        pathDir = AddUncPrefix(pathHead, vm.FullExportPath + "\\Virtual Machines");
+                        pathDir = AddUncPrefix(pathHead, vm.FullExportPath + Sep + "Virtual Machines");
                         if (!System.IO.Directory.Exists(pathDir))
                         {
                             ret = DirHelper.CreateDirectory(pathDir, logs);
@@ -1642,8 +1642,8 @@ namespace WELBELOR.HyperV.API
             string vConfigPath = cfgPath;
 
             #region 保存虚拟机配置
-            var vInfos = vConfigPath + @"\Virtual Machines";
-            var snapshotPath = vConfigPath + @"\Snapshots";
+            var vInfos = vConfigPath + Sep + @"Virtual Machines";
+            var snapshotPath = vConfigPath + Sep + @"Snapshots";
             try
             {
                 var vConfs = System.IO.Directory.GetFiles(vInfos);
@@ -1652,14 +1652,14 @@ namespace WELBELOR.HyperV.API
             catch (Exception ex)
             {
                 logs.Add("verify s f." + ex.Message);
-                if (cfgPath.StartsWith(@"\\"))
+                if (cfgPath.StartsWith(@Sep))
                 {
                     // When the share path cannot be listed, the part after the host (and after
                     // \\?\UNC) is taken as the share and connected again.
                     string shareBegin = cfgPath.Substring(2);
                     if (shareBegin.StartsWith("?")) shareBegin = shareBegin.Substring(2);
                     if (shareBegin.ToLower().StartsWith("unc")) shareBegin = shareBegin.Substring(3);
-                    shareBegin = shareBegin.Substring(shareBegin.Split('\\')[0].Length + 1);
+                    shareBegin = shareBegin.Substring(shareBegin.Split(System.IO.Path.DirectorySeparatorChar)[0].Length + 1);
                     logs.Add("  " + shareBegin);
                     mgr.ConnectNetShare(cnet, shareBegin, sharePaths, null, null, logs, true);
                 }
@@ -1670,8 +1670,8 @@ namespace WELBELOR.HyperV.API
             {
                 // Copying with the VmID pattern can bring a VmID subfolder; it is removed so only
                 // the config files stay.
-                if (System.IO.Directory.Exists(pathDir + @"\" + vm.VmID))
-                    System.IO.Directory.Delete(pathDir + @"\" + vm.VmID, true);
+                if (System.IO.Directory.Exists(pathDir + Sep + vm.VmID))
+                    System.IO.Directory.Delete(pathDir + Sep + vm.VmID, true);
             }
             catch (Exception ex)
             {
@@ -1703,7 +1703,7 @@ namespace WELBELOR.HyperV.API
                     return "Create local data dir ex:" + ex.Message;
                 }
                 string fileName = System.IO.Path.Combine(share_dir, vm.VmID + ".txt");
-                string pathDir = AddUncPrefix(pathHead, vm.FullExportPath + @"\Virtual Hard Disks");
+                string pathDir = AddUncPrefix(pathHead, vm.FullExportPath + Sep + @"Virtual Hard Disks");
                 if (pathDir.Length > 248 && IsSupportLongPath)
                 {
                     pathDir = GetLongPath(pathDir, IsSupportLongPath);
@@ -1717,7 +1717,7 @@ namespace WELBELOR.HyperV.API
                     return "check harddisk dir failed:" + result.ErrorMessage;
                 if (result.Datas.Count == 0)
                 {
-                    pathDir = vm.FullExportPath + "\\Virtual Hard Disks";
+                    pathDir = vm.FullExportPath + Sep + "Virtual Hard Disks";
                     result = mgr.ListDirectory(pathDir, true, logs);
                     logs.Add(" ->t2:" + (result.Succeeded ? "success:" + result.Datas.Count : "failed:" + result.ErrorMessage));
                     if (!result.Succeeded)
@@ -2722,15 +2722,15 @@ namespace WELBELOR.HyperV.API
         {
             // The merge list for this version, e.g. version 3 reads inc003.txt; each
             // "child,parent" line is re-parented, ignoring ID mismatch, and merged.
-            var mFile = mountPoint + "\\inc" + version.ToString("000") + ".txt";
+            var mFile = mountPoint + Sep + "inc" + version.ToString("000") + ".txt";
             var datas = System.IO.File.ReadAllLines(mFile);
-            var vhdDir = this.mountPoint + @"\Virtual Hard Disks";
+            var vhdDir = this.mountPoint + Sep + @"Virtual Hard Disks";
             foreach (string line in datas)
             {
                 if (string.IsNullOrEmpty(line)) continue;
                 var dks = line.Split(new char[] { ',' });
-                string dkChild = vhdDir + @"\" + dks[0];
-                string dkParent = vhdDir + @"\" + dks[1];
+                string dkChild = vhdDir + Sep + dks[0];
+                string dkParent = vhdDir + Sep + dks[1];
 
                 if (string.IsNullOrEmpty(dks[1])) continue;
                 if (!System.IO.File.Exists(dkChild))
@@ -2775,7 +2775,7 @@ namespace WELBELOR.HyperV.API
                         var baseName = GetAVHDXBaseName(curName).ToLower();
                         foreach (var fi in currentDisks)
                         {
-                            if (GetAVHDXBaseName(fi.Path).ToLower() == baseName && !System.IO.File.Exists(mountPoint + @"\Virtual Hard Disks\" + curName))
+                            if (GetAVHDXBaseName(fi.Path).ToLower() == baseName && !System.IO.File.Exists(mountPoint + Sep + @"Virtual Hard Disks" + Sep + curName))
                             {
                                 isIgnore = false;
                                 break;
@@ -2797,7 +2797,7 @@ namespace WELBELOR.HyperV.API
                 bool isVHD = !string.IsNullOrEmpty(virtualMachine.FullVhdxPath);
                 string ff = isVHD ? virtualMachine.FullVhdxPath : virtualMachine.FullExportPath;
                 if (string.IsNullOrEmpty(ff)) return;
-                if (ff.EndsWith("\\") || ff.EndsWith("/"))
+                if (ff.EndsWith(Sep) || ff.EndsWith("/"))
                     ff = ff.Substring(0, ff.Length - 1);
                 if (!isVHD && System.IO.Directory.Exists(ff))
                     System.IO.Directory.Delete(ff, true);
@@ -2891,14 +2891,14 @@ namespace WELBELOR.HyperV.API
                 for (int i = 0; i < 10000; i++)
                 {
                     inc = "inc" + (i + 1).ToString("000");
-                    string msharePath = vm.FullExportPath + @"\" + inc + ".txt";
+                    string msharePath = vm.FullExportPath + Sep + inc + ".txt";
                     if (!System.IO.File.Exists(msharePath))
                     {
                         mfileName = msharePath;
                         break;
                     }
                 }
-                var mergeFile = AddUncPrefix(pathHead, vm.FullExportPath + @"\merge.txt");
+                var mergeFile = AddUncPrefix(pathHead, vm.FullExportPath + Sep + @"merge.txt");
                 if (mergeFile.Length > 248) mergeFile = GetLongPath(mergeFile, IsSupportLongPath);
                 mfileName = AddUncPrefix(pathHead, mfileName);
                 if (mfileName.Length > 248) mfileName = GetLongPath(mfileName, IsSupportLongPath);

@@ -51,7 +51,7 @@ namespace WELBELOR.HyperV.API
             Context = context;
             logs = new List<string>();
             InitDbDir();
-            context.BackupPath = context.BackupPath.Replace("/", "\\");
+            context.BackupPath = context.BackupPath.Replace('/', System.IO.Path.DirectorySeparatorChar);
             backupPath = context.TempPath != null ? context.TempPath : @"C:\export";
             this.mgr = mgr;
             diskHelper = new DiskHelper(mgr);

@@ -1114,7 +1114,7 @@ namespace WELBELOR.HyperV.API
             this.Context.TotalSize = 0;
             foreach (RestoreFileInfo RestoreFileInfo in Context.BackupFileList)
             {
-                string startPath = RestoreFileInfo.StartPath.Replace("/", "\\").Trim();
+                string startPath = RestoreFileInfo.StartPath.Replace('/', System.IO.Path.DirectorySeparatorChar).Trim();
                 logs.Add("  bf:" + startPath);
                 startPath = FormatPath(startPath);
                 logs.Add(" total size.");

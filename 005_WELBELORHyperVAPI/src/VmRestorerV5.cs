@@ -1561,7 +1561,7 @@ namespace WELBELOR.HyperV.API
             //统计所有备份文件大小
             foreach (var tfile in Context.BackupFileList)
             {
-                var testFolder = tfile.StartPath.Replace("/", "\\").Trim();
+                var testFolder = tfile.StartPath.Replace('/', System.IO.Path.DirectorySeparatorChar).Trim();
                 logs.Add("  bf:" + testFolder);
                 testFolder = FormatPath(testFolder);
                 logs.Add(" total size.");

@@ -17,6 +17,8 @@ namespace WELBELOR.HyperV.Business
     {
         //声明线程锁
         static object lockObj = new object();
+        // 路径分隔符（Windows 上为 \）
+        static readonly string Sep = Path.DirectorySeparatorChar.ToString();
         // 依赖对象
         static object lockMgr = new object();
         /// <summary>
@@ -565,7 +567,7 @@ namespace WELBELOR.HyperV.Business
         {
             // Seeds the shared data folder under CommonApplicationData with the files shipped in
             // the application's Data folder.
-            string directoryPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\DORTAVIK Cyber Backup";
+            string directoryPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + Sep + "DORTAVIK Cyber Backup";
             if (!Directory.Exists(directoryPath))
                 Directory.CreateDirectory(directoryPath);
 
@@ -583,7 +585,7 @@ namespace WELBELOR.HyperV.Business
                 {
                     try
                     {
-                        string des = directoryPath + "\\" + f.Substring(f.LastIndexOf("\\") + 1);
+                        string des = directoryPath + Sep + f.Substring(f.LastIndexOf(Sep) + 1);
                         // Existing files are never overwritten, and copy errors are ignored so one
                         // bad file does not stop the rest.
                         if (!File.Exists(des))
@@ -601,12 +603,12 @@ namespace WELBELOR.HyperV.Business
         /// </summary>
         private bool CheckLocalData(string vmID)
         {
-            string directoryPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\DORTAVIK Cyber Backup\\Data";
+            string directoryPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + Sep + "DORTAVIK Cyber Backup" + Sep + "Data";
             // Creates the folder so a first run reads as "no data" instead of throwing.
             if (!Directory.Exists(directoryPath))
                 Directory.CreateDirectory(directoryPath);
 
-            string metafile = directoryPath + "\\" + vmID + ".txt";
+            string metafile = directoryPath + Sep + vmID + ".txt";
             if (!File.Exists(metafile))
             {
                 LogManager.Instance.WriteInfo("CheckLocalData", "local backup data not found,converto to full backup.");
@@ -716,7 +718,7 @@ namespace WELBELOR.HyperV.Business
 
                 // Slashes are converted to backslashes, so "D:/vms/a" becomes "D:\vms\a".
                 if (!string.IsNullOrEmpty(context.TargetFolderPath))
-                    context.TargetFolderPath = context.TargetFolderPath.Replace("/", "\\");
+                    context.TargetFolderPath = context.TargetFolderPath.Replace('/', System.IO.Path.DirectorySeparatorChar);
                 context.Logs.Add("init restore instance.");
                 IVmRestorer restorer = null;
                 try
@@ -814,7 +816,7 @@ namespace WELBELOR.HyperV.Business
                 OnBackupNotice(hostIp, context.VMId, context.VmName, "RestoreVM", "init restore", 2, context.iTaskID);
 
                 if (!string.IsNullOrEmpty(context.TargetFolderPath))
-                    context.TargetFolderPath = context.TargetFolderPath.Replace("/", "\\");
+                    context.TargetFolderPath = context.TargetFolderPath.Replace('/', System.IO.Path.DirectorySeparatorChar);
                 context.Logs.Add("init restore instance.");
                 IVmRestorer restorer = null;
                 try
@@ -894,7 +896,7 @@ namespace WELBELOR.HyperV.Business
             HyperVManager hvmm = this.GetManager(hostIp);
 
 
-            string bpath = Context.BackupPath.Replace("/", "\\");
+            string bpath = Context.BackupPath.Replace('/', System.IO.Path.DirectorySeparatorChar);
 
             string date = Context.BackupDate.ToString("yyyy-MM-dd HH-mm-ss");
             string subBackDir = "";
@@ -942,7 +944,7 @@ namespace WELBELOR.HyperV.Business
             vm.TotalPercent = 2;
             OnBackupNotice(hostIp, context.VMId, context.VmName, "InstantRec", "init restore", 2, context.iTaskID);
             if (!string.IsNullOrEmpty(context.TargetFolderPath))
-                context.TargetFolderPath = context.TargetFolderPath.Replace("/", "\\");
+                context.TargetFolderPath = context.TargetFolderPath.Replace('/', System.IO.Path.DirectorySeparatorChar);
             context.Logs.Add("init instant recovery instance.");
 
             IVmRestorer restorer = null;
@@ -1049,10 +1051,10 @@ namespace WELBELOR.HyperV.Business
                 // Two levels up from the disk file, then force a "\mnt" ending. "D:\r\mnt\Virtual
                 // Hard Disks\a.vhdx" becomes "D:\r\mnt", and "D:\r\x\y\a.vhdx" becomes
                 // "D:\r\x\mnt".
-                diskMntPath = diskMntPath.Substring(0, diskMntPath.LastIndexOf("\\"));
-                diskMntPath = diskMntPath.Substring(0, diskMntPath.LastIndexOf("\\"));
-                if (!diskMntPath.EndsWith("\\mnt"))
-                    diskMntPath += "\\mnt";
+                diskMntPath = diskMntPath.Substring(0, diskMntPath.LastIndexOf(Sep));
+                diskMntPath = diskMntPath.Substring(0, diskMntPath.LastIndexOf(Sep));
+                if (!diskMntPath.EndsWith(Sep + "mnt"))
+                    diskMntPath += Sep + "mnt";
                 if (!System.IO.Directory.Exists(diskMntPath))
                 {
                     deleteCtx.Logs.Add("delete vm failed,cannot find mount point path." + diskMntPath);
@@ -1202,7 +1204,7 @@ namespace WELBELOR.HyperV.Business
                     }
 
                     // Drops the "\mnt" part, so the whole work folder ("D:\r") is deleted.
-                    diskMntPath = diskMntPath.Substring(0, diskMntPath.LastIndexOf("\\"));
+                    diskMntPath = diskMntPath.Substring(0, diskMntPath.LastIndexOf(Sep));
                     try
                     {
                         if (System.IO.Directory.Exists(diskMntPath))
@@ -1278,7 +1280,7 @@ namespace WELBELOR.HyperV.Business
                             deleteCtx.Logs.Add("remove vmid:" + insInfo.VmID + " failed from cache." + restRes);
                     }
                     // As on the local-VHD branch, this deletes the parent of "\mnt".
-                    diskMntPath = diskMntPath.Substring(0, diskMntPath.LastIndexOf("\\"));
+                    diskMntPath = diskMntPath.Substring(0, diskMntPath.LastIndexOf(Sep));
                     try
                     {
                         if (System.IO.Directory.Exists(diskMntPath))
@@ -1337,9 +1339,9 @@ namespace WELBELOR.HyperV.Business
 
                 // The folder holding the VHD, one level higher if that folder is "storage":
                 // "D:\r\storage\a.vhdx" deletes "D:\r".
-                var partDir = insInfo.MountFile.Substring(0, insInfo.MountFile.LastIndexOf("\\"));
-                if (partDir.EndsWith("\\storage"))
-                    partDir = partDir.Substring(0, partDir.LastIndexOf("\\"));
+                var partDir = insInfo.MountFile.Substring(0, insInfo.MountFile.LastIndexOf(Sep));
+                if (partDir.EndsWith(Sep + "storage"))
+                    partDir = partDir.Substring(0, partDir.LastIndexOf(Sep));
 
 
                 try
@@ -1371,7 +1373,7 @@ namespace WELBELOR.HyperV.Business
             if (!string.IsNullOrEmpty(restRes))
                 deleteCtx.Logs.Add("remove target:" + insInfo.TargetIQN + " failed from cache." + restRes);
 
-            var dRoot = insInfo.MountPoint.Substring(0, insInfo.MountPoint.LastIndexOf("\\"));
+            var dRoot = insInfo.MountPoint.Substring(0, insInfo.MountPoint.LastIndexOf(Sep));
             try
             {
                 if (System.IO.Directory.Exists(dRoot))
@@ -1424,14 +1426,14 @@ namespace WELBELOR.HyperV.Business
                 return path;
 
             // MountPoint must contain a backslash; "D:\r\mnt" gives a parent of "D:\r".
-            var mntPath = MountPoint.Substring(0, MountPoint.LastIndexOf("\\"));
+            var mntPath = MountPoint.Substring(0, MountPoint.LastIndexOf(Sep));
 
-            if (!path.ToLower().StartsWith(mntPath.ToLower() + "\\") && !path.ToLower().StartsWith(MountPoint.ToLower() + "\\"))
+            if (!path.ToLower().StartsWith(mntPath.ToLower() + Sep) && !path.ToLower().StartsWith(MountPoint.ToLower() + Sep))
             {
                 //检查替换后的地址是否存在
-                string fileName = path.Substring(path.LastIndexOf("\\") + 1);
-                string pa1 = mntPath + "\\Virtual Hard Disks\\" + fileName;
-                string pa2 = MountPoint + "\\Virtual Hard Disks\\" + fileName;
+                string fileName = path.Substring(path.LastIndexOf(Sep) + 1);
+                string pa1 = mntPath + Sep + "Virtual Hard Disks" + Sep + fileName;
+                string pa2 = MountPoint + Sep + "Virtual Hard Disks" + Sep + fileName;
 
                 if (System.IO.File.Exists(pa1))
                     path = pa1;
@@ -1476,7 +1478,7 @@ namespace WELBELOR.HyperV.Business
             vm.TotalPercent = 2;
             OnBackupNotice(hostIp, context.VMId, context.VmName, "MigrateVM", "initialize", 2, context.iTaskID);
             if (!string.IsNullOrEmpty(context.TargetFolderPath))
-                context.TargetFolderPath = context.TargetFolderPath.Replace("/", "\\");
+                context.TargetFolderPath = context.TargetFolderPath.Replace('/', System.IO.Path.DirectorySeparatorChar);
             context.Logs.Add("init operator instance.");
             IVmRestorer oper = null;
 
