@@ -1334,6 +1334,12 @@ function Unregister-IscsiSession {
 Set-Alias -Name ls -Value Get-ChildItem
 Set-Alias -Name rm -Value Remove-Item
 Set-Alias -Name RD -Value Remove-Item
+# MD / mkdir: Windows PowerShell's mkdir function (on Linux the name would reach /usr/bin/mkdir).
+function mkdir {
+    [CmdletBinding()]
+    param([Parameter(Mandatory, Position = 0, ValueFromPipelineByPropertyName)][string[]]$Path, [switch]$Force)
+    process { New-Item -ItemType Directory -Path $Path -Force:$Force }
+}
 
 # icacls: grants are kept next to the file's state entry; the file must exist.
 function icacls {
