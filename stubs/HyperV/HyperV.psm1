@@ -32,6 +32,7 @@ function New-StandInState {
     $c = Join-Path (Join-Path $root 'volumes') 'C'
     New-Item -ItemType Directory -Path $c -Force | Out-Null
     $vmPath = Join-Path $root 'Hyper-V'
+    New-Item -ItemType Directory -Path (Join-Path $vmPath 'Virtual Hard Disks') -Force | Out-Null
     [ordered]@{
         Host      = [ordered]@{
             ComputerName = [Environment]::MachineName; Domain = 'WORKGROUP'; Uuid = [guid]::NewGuid().ToString().ToUpper()
