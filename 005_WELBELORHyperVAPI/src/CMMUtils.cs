@@ -1,4 +1,4 @@
-using WELBELOR.HyperV.Common;
+﻿using WELBELOR.HyperV.Common;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -13,6 +13,8 @@ namespace WELBELOR.HyperV.API
 {
     internal class CMMUtils
     {
+        // Separator of the paths this program builds (a backslash on Windows).
+        private static readonly string Sep = System.IO.Path.DirectorySeparatorChar.ToString();
         /// <summary>
         /// Returns (error code, message, success). A failed first query gives code 0 with the
         /// message; a shortfall gives CResourceNotEnough. The second query only flips success, with
@@ -91,9 +93,9 @@ namespace WELBELOR.HyperV.API
         /// </summary>
         internal static void MergeToBase(string mountPoint,int backVersion,WSManConnectionInfo connect,List<string> logs)
         {
-            string ivcTxtPath = mountPoint + "\\inc" + backVersion.ToString("000") + ".txt";
+            string ivcTxtPath = mountPoint + Sep + "inc" + backVersion.ToString("000") + ".txt";
             string[] incFiles = System.IO.File.ReadAllLines(ivcTxtPath);
-            var vhdDir = mountPoint + "\\Virtual Hard Disks";
+            var vhdDir = mountPoint + Sep + "Virtual Hard Disks";
             foreach (string line in incFiles)
             {
                 if (string.IsNullOrEmpty(line))
@@ -101,8 +103,8 @@ namespace WELBELOR.HyperV.API
                     continue;
                 }
                 var items = line.Split(',');
-                var childVhd = vhdDir + "\\" + items[0];
-                var partentVhd = vhdDir + "\\" + items[1];
+                var childVhd = vhdDir + Sep + items[0];
+                var partentVhd = vhdDir + Sep + items[1];
                 if (string.IsNullOrEmpty(items[1]))
                 {
                     continue;
@@ -134,7 +136,7 @@ namespace WELBELOR.HyperV.API
         /// </summary>
         internal static Common.BackupVmConfig GetVmConfig(string mountPoint)
         {
-            var configPath = mountPoint + "\\cfg.txt";
+            var configPath = mountPoint + Sep + "cfg.txt";
             if (!System.IO.File.Exists(configPath))
                 return null;
             var strConf = System.IO.File.ReadAllText(configPath);
@@ -168,7 +170,7 @@ namespace WELBELOR.HyperV.API
         {
             foreach (var cloneDisk in cloneDisks)
             {
-                var hardDestFile = hardPath + "\\" + cloneDisk.Substring(cloneDisk.LastIndexOf("\\") + 1);
+                var hardDestFile = hardPath + Sep + cloneDisk.Substring(cloneDisk.LastIndexOf(Sep) + 1);
                 if (System.IO.File.Exists(hardDestFile))
                 {
                     continue;
@@ -176,18 +178,18 @@ namespace WELBELOR.HyperV.API
                 // The placeholder template follows the disk format, vhdx-style or vhd-style, and
                 // whether it is a base or snapshot disk.
                 var avhdx = cloneDisk.EndsWith(".vhdx") || cloneDisk.EndsWith(".avhdx");
-                var initPath = AppDomain.CurrentDomain.BaseDirectory + "\\Init\\" + (IsPrimaryDisk(cloneDisk) ?
+                var initPath = AppDomain.CurrentDomain.BaseDirectory + Sep + "Init" + Sep + (IsPrimaryDisk(cloneDisk) ?
                     (avhdx ? "tmp.vhdx" : "test.vhd") :
                     (avhdx ? "tmp_snapshot.avhdx" : "test_snapshot.avhd"));
                 System.IO.File.Copy(initPath, hardDestFile);
 
-                var toFileName = cloneDisk.Substring(cloneDisk.LastIndexOf("\\") + 1).ToLower();
+                var toFileName = cloneDisk.Substring(cloneDisk.LastIndexOf(Sep) + 1).ToLower();
                 // The default parent comes from the base name; the parent recorded in DiskChains,
                 // matched by case-insensitive file name, takes precedence.
-                var parentPath = hardPath + "\\" + backupBase.GetAVHDXBaseName(cloneDisk.Substring(cloneDisk.LastIndexOf("\\") + 1));
+                var parentPath = hardPath + Sep + backupBase.GetAVHDXBaseName(cloneDisk.Substring(cloneDisk.LastIndexOf(Sep) + 1));
                 var childDisk = vmConfig.DiskChains.Find(dc => backupBase.GetFileLastName(dc.Path,false).ToLower() == toFileName);
                 if (childDisk != null && !string.IsNullOrEmpty(childDisk.ParentPath))
-                    parentPath = hardPath + "\\" + backupBase.GetFileLastName(childDisk.ParentPath, false);
+                    parentPath = hardPath + Sep + backupBase.GetFileLastName(childDisk.ParentPath, false);
                 // A disk that resolves to its own parent is a base disk and gets no parent link.
                 if (parentPath != hardDestFile)
                 {
@@ -199,18 +201,18 @@ namespace WELBELOR.HyperV.API
                         var newBasePath = parentPath + ".bak";
                         System.IO.File.Move(parentPath, newBasePath);
                         tempCopyFiles.Add(newBasePath);
-                        parentPath = hardPath + "\\" + parentPath.Substring(parentPath.LastIndexOf("\\") + 1);
-                        initPath = AppDomain.CurrentDomain.BaseDirectory + "\\Init\\" + 
+                        parentPath = hardPath + Sep + parentPath.Substring(parentPath.LastIndexOf(Sep) + 1);
+                        initPath = AppDomain.CurrentDomain.BaseDirectory + Sep + "Init" + Sep + 
                             (IsPrimaryDisk(parentPath) ? 
                         (avhdx ? "tmp.vhdx" : "test.vhd") :
                         (avhdx ? "tmp_snapshot.avhdx" : "test_snapshot.avhd"));
                         System.IO.File.Copy(initPath, parentPath);
 
-                        toFileName = parentPath.Substring(parentPath.LastIndexOf("\\") + 1).ToLower();
+                        toFileName = parentPath.Substring(parentPath.LastIndexOf(Sep) + 1).ToLower();
                         childDisk = vmConfig.DiskChains.Find(dc => backupBase.GetFileLastName(dc.Path, false).ToLower() == toFileName);
                         if (childDisk != null && !string.IsNullOrEmpty(childDisk.ParentPath))
                         {
-                            var parParentPath = hardPath + "\\" + backupBase.GetFileLastName(childDisk.ParentPath, false);
+                            var parParentPath = hardPath + Sep + backupBase.GetFileLastName(childDisk.ParentPath, false);
                             var cmdText = "Set-VHD -path " + QuotePS(parentPath) + " -ParentPath " + QuotePS(parParentPath) + "  -IgnoreIdMismatch";
                             PSHelper.ExecuteCommand(connect, cmdText);
                         }
@@ -264,15 +266,15 @@ namespace WELBELOR.HyperV.API
                 var destPath = Context.RestoreTo.ConfigDestPath;
                 logs.Add(" destcfgpath:" + destPath);
                 if (destPath.ToLower().EndsWith("Virtual Machines".ToLower()))
-                    destPath = destPath.Substring(0, destPath.LastIndexOf("\\"));
-                if (destPath.EndsWith("\\"))
+                    destPath = destPath.Substring(0, destPath.LastIndexOf(Sep));
+                if (destPath.EndsWith(Sep))
                     destPath = destPath.Substring(0, destPath.Length - 1);
                 if (destPath.ToLower().EndsWith(Context.NewVMName.ToLower()))
-                    destPath = destPath.Substring(0, destPath.LastIndexOf("\\"));
-                if (destPath.EndsWith("\\"))
+                    destPath = destPath.Substring(0, destPath.LastIndexOf(Sep));
+                if (destPath.EndsWith(Sep))
                     destPath = destPath.Substring(0, destPath.Length - 1);
                 if (destPath.EndsWith(":"))
-                    destPath += "\\";
+                    destPath += Sep;
                 logs.Add(" finallycfgpath:" + destPath);
                 if (Directory.Exists(destPath))
                     sbImp.Append(" -Path " + QuotePS(destPath));

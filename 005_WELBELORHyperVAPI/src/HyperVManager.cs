@@ -1,4 +1,4 @@
-namespace WELBELOR.HyperV.API
+﻿namespace WELBELOR.HyperV.API
 {
     using WELBELOR.HyperV.Common;
     using Newtonsoft.Json;
@@ -19,6 +19,8 @@ namespace WELBELOR.HyperV.API
 
     public class HyperVManager
     {
+        // Separator of the paths this program builds (a backslash on Windows).
+        private static readonly string Sep = System.IO.Path.DirectorySeparatorChar.ToString();
         /// <summary>
         /// _ipAddress is the address as given and is used for UNC paths and notices. _trustAddress
         /// is the same address, or "localhost" when it turns out to be this machine, and is used
@@ -222,7 +224,7 @@ namespace WELBELOR.HyperV.API
                     }
                     // Data folder under the application base directory. Doubled separators are
                     // collapsed because BaseDirectory usually ends with a backslash.
-                    var dataPath = AppDomain.CurrentDomain.BaseDirectory + "\\Data";
+                    var dataPath = AppDomain.CurrentDomain.BaseDirectory + Sep + "Data";
                     dataPath = dataPath.Replace("\\\\", "\\");
 
                     try
@@ -239,7 +241,7 @@ namespace WELBELOR.HyperV.API
                         return;
                     }
 
-                    var configPath = dataPath + "\\host.txt";
+                    var configPath = dataPath + Sep + "host.txt";
 
                     // A remote address is still treated as local when host.txt lists it. That file
                     // records this machine's own IPv4 addresses, so another address of the same
@@ -712,14 +714,14 @@ namespace WELBELOR.HyperV.API
                         DirectoryInfo dirInfo = new DirectoryInfo(dir);
                         // For folders, Length holds the length of the path string, not a size on
                         // disk.
-                        PSFileInfo file1 = new PSFileInfo() { LastWriteTime = dirInfo.LastWriteTime, Length = dir.Length, Mode = "d----", Name = dir.Substring(dir.LastIndexOf("\\") + 1) };
+                        PSFileInfo file1 = new PSFileInfo() { LastWriteTime = dirInfo.LastWriteTime, Length = dir.Length, Mode = "d----", Name = dir.Substring(dir.LastIndexOf(Sep) + 1) };
                         files.Add(file1);
                     }
                     var fs = string.IsNullOrEmpty(filter) ? Directory.GetFiles(backupPath) : Directory.GetFiles(backupPath, filter + "*.*");
                     foreach (var f in fs)
                     {
                         FileInfo fInfo = new FileInfo(f);
-                        PSFileInfo file1 = new PSFileInfo() { LastWriteTime = fInfo.LastWriteTime, Length = fInfo.Length, Mode = "f----", Name = f.Substring(f.LastIndexOf("\\") + 1) };
+                        PSFileInfo file1 = new PSFileInfo() { LastWriteTime = fInfo.LastWriteTime, Length = fInfo.Length, Mode = "f----", Name = f.Substring(f.LastIndexOf(Sep) + 1) };
                         files.Add(file1);
                     }
                   
@@ -728,7 +730,7 @@ namespace WELBELOR.HyperV.API
                 {
                     logs.Add(" list file: " + backupPath);
                     FileInfo fInfo = new FileInfo(backupPath);
-                    PSFileInfo file1 = new PSFileInfo() { LastWriteTime = fInfo.LastWriteTime, Length = fInfo.Length, Mode = "f----", Name = backupPath.Substring(backupPath.LastIndexOf("\\") + 1) };
+                    PSFileInfo file1 = new PSFileInfo() { LastWriteTime = fInfo.LastWriteTime, Length = fInfo.Length, Mode = "f----", Name = backupPath.Substring(backupPath.LastIndexOf(Sep) + 1) };
                     files.Add(file1);
                 }
                 // A path that is neither a folder nor a file still returns success with an empty
@@ -1213,7 +1215,7 @@ namespace WELBELOR.HyperV.API
                         Name = d.Name == null ? "" : d.Name,
 						Notes = d.Notes,
                         ParentSnapshotId = d.ParentSnapshotId.ToString(),
-                        Path = d.Path + "\\Snapshots",
+                        Path = d.Path + Sep + "Snapshots",
                         IsDeleted = d.IsDeleted,
                         ParentSnapshotName = d.ParentSnapshotName
                     };
@@ -1425,7 +1427,7 @@ namespace WELBELOR.HyperV.API
             var path = psDisk[0].Path;
             // Returns the folder of the first disk. A path with no backslash gives pos -1, and
             // Substring throws.
-            int pos = path.ToLower().LastIndexOf("\\");
+            int pos = path.ToLower().LastIndexOf(Sep);
             return path.Substring(0, pos);
         }
         public bool RemoveFile(string filePath)

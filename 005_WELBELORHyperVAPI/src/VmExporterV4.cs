@@ -1652,7 +1652,7 @@ namespace WELBELOR.HyperV.API
             catch (Exception ex)
             {
                 logs.Add("verify s f." + ex.Message);
-                if (cfgPath.StartsWith(@Sep))
+                if (cfgPath.StartsWith(@"\\"))
                 {
                     // When the share path cannot be listed, the part after the host (and after
                     // \\?\UNC) is taken as the share and connected again.

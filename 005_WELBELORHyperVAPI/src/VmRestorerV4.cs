@@ -47,7 +47,7 @@ namespace WELBELOR.HyperV.API
         /// <summary>
         /// 当前磁盘名称对应原名称
         /// </summary>
-        private Dictionary<string, string> dicDiskNames = new Dictionary<string, string>();
+        private Dictionary<string, string> dicDiskNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         private CopyContext CopyCtx = null;
 
@@ -146,9 +146,9 @@ namespace WELBELOR.HyperV.API
                     return WelbelorEnum.GetErrorCode(ErrCodes.FoundBaseVhdFailed, fileError);
                 }
                 if (Context.RestoreTo.HardDiskDestPath.ToLower().StartsWith(@"C:\Users\Public\Documents\Hyper-V".ToLower()) || Context.RestoreTo.ConfigFileExtensionName == ".xml")
-                    Context.ConfigFilePath = Context.RestoreTo.ConfigDestPath + "\\" + vm.VmID + Context.RestoreTo.ConfigFileExtensionName;
+                    Context.ConfigFilePath = Context.RestoreTo.ConfigDestPath + Sep + vm.VmID + Context.RestoreTo.ConfigFileExtensionName;
                 else
-                    Context.ConfigFilePath = Context.RestoreTo.ConfigDestPath + "\\" + vm.VmID + Context.RestoreTo.ConfigFileExtensionName;
+                    Context.ConfigFilePath = Context.RestoreTo.ConfigDestPath + Sep + vm.VmID + Context.RestoreTo.ConfigFileExtensionName;
 
                 vm.TotalPercent += 1;
                 OnOperationNotice("RestoreVM", "MergeVHD", "Stat file size", vm.TotalPercent);
@@ -301,8 +301,8 @@ namespace WELBELOR.HyperV.API
                 string normalPath = @"\\?\" + Context.BackupFileFullFolder;
                 try
                 {
-                    System.IO.Directory.CreateDirectory(normalPath + "\\tt");
-                    System.IO.Directory.Delete(normalPath + "\\tt");
+                    System.IO.Directory.CreateDirectory(normalPath + Sep + "tt");
+                    System.IO.Directory.Delete(normalPath + Sep + "tt");
                     Context.BackupFileFullFolder = normalPath;
                 }
                 catch
@@ -355,10 +355,10 @@ namespace WELBELOR.HyperV.API
             string longetPath = "";
             foreach (var fi in Context.BackupFileList)
             {
-                var pFilePath = Context.BackupFileFullFolder + "\\" + fi.Name;
+                var pFilePath = Context.BackupFileFullFolder + Sep + fi.Name;
                 foreach (var cd in ChkDir)
                 {
-                    var chkPath = pFilePath + "\\" + cd;
+                    var chkPath = pFilePath + Sep + cd;
                     if (chkPath.Length > 248)
                         return -1;
                     var fileList = Directory.GetFiles(chkPath);
@@ -382,7 +382,7 @@ namespace WELBELOR.HyperV.API
         private void ResetVirtualSaveState(VmMachineInfo vm, string basePath, string snapPath, string cfgPath)
         {
             System.Xml.XmlDocument xml = new XmlDocument();
-            string path = basePath + "\\Virtual Machines\\" + vm.VmID + ".xml";
+            string path = basePath + Sep + "Virtual Machines" + Sep + vm.VmID + ".xml";
             // The configuration is looked for first under the copied backup layout and then in the
             // configuration destination. cfgPath is expected to end with a separator, because it
             // is joined without one.
@@ -399,7 +399,7 @@ namespace WELBELOR.HyperV.API
                 return;
 
             //snapshot saved state file
-            string snapshotPath = basePath + "\\Snapshots\\" + pid + ".xml";
+            string snapshotPath = basePath + Sep + "Snapshots" + Sep + pid + ".xml";
             if (!System.IO.File.Exists(snapshotPath))
             {
                 snapshotPath = snapPath + pid + ".xml";
@@ -492,7 +492,7 @@ namespace WELBELOR.HyperV.API
                 // snapshot file path is reduced to its base name by cutting at the last "_",
                 // because the chain was merged into the base disk.
                 attachDiskList = vmConfig.DiskInfos.Where(d => d.ControllerNumber == minNumber).ToList().OrderBy(dl => dl.ControllerLocation).ToList();
-                string sdiskName = attachDiskList[0].Path.Substring(attachDiskList[0].Path.LastIndexOf("\\") + 1);
+                string sdiskName = attachDiskList[0].Path.Substring(attachDiskList[0].Path.LastIndexOf(Sep) + 1);
                 if (sdiskName.ToLower().EndsWith(".avhd"))
                     sdiskName = sdiskName.Substring(0, sdiskName.LastIndexOf("_")) + ".vhd";
                 else if (sdiskName.ToLower().EndsWith(".avhdx"))
@@ -501,7 +501,7 @@ namespace WELBELOR.HyperV.API
                 systemDiskName = sdiskName;
                 logs.Add("generation:" + vmConfig.Generation);
                 StringBuilder sbImp = new StringBuilder("");
-                sbImp.Append("New-VM -VHDPath \"" + EscapeForDoubleQuotes(Context.RestoreTo.HardDiskDestPath + "\\" + sdiskName) + "\"");
+                sbImp.Append("New-VM -VHDPath \"" + EscapeForDoubleQuotes(Context.RestoreTo.HardDiskDestPath + Sep + sdiskName) + "\"");
                 sbImp.Append(string.Format(" -Generation {0}", vmConfig.Generation == 0 ? 1 : vmConfig.Generation));
                 sbImp.Append(string.Format(" -MemoryStartupBytes {0}", Context.MemorySize));
                 sbImp.Append(" -Name \"" + EscapeForDoubleQuotes(Context.NewVMName) + "\"");
@@ -537,7 +537,7 @@ namespace WELBELOR.HyperV.API
                         logs.Add(bbbres);
                 }
 
-                restoreErrorMessage = "Import-VM  -Path \"" + EscapeForDoubleQuotes(this.firstConfigPath + "\\" + vm.VmID + Context.RestoreTo.ConfigFileExtensionName) +"\" ";
+                restoreErrorMessage = "Import-VM  -Path \"" + EscapeForDoubleQuotes(this.firstConfigPath + Sep + vm.VmID + Context.RestoreTo.ConfigFileExtensionName) +"\" ";
                 logs.Add(restoreErrorMessage);
                 res = PSHelper.ExecuteCommandWithProcess(Context.Connect, restoreErrorMessage, true);
             }
@@ -652,7 +652,7 @@ namespace WELBELOR.HyperV.API
                 {
                     // A disk that is missing from any of those outside folders is dropped from the
                     // attach list.
-                    string bfileName = GetOriginDiskName(bfile.VhdFile.Substring(bfile.VhdFile.LastIndexOf("\\") + 1)).ToLower();
+                    string bfileName = GetOriginDiskName(bfile.VhdFile.Substring(bfile.VhdFile.LastIndexOf(Sep) + 1)).ToLower();
                     foreach (var op in ordpth)
                     {
                         if (!op.Disks.Select(d => d.ToLower()).Contains(bfileName))
@@ -668,8 +668,8 @@ namespace WELBELOR.HyperV.API
             foreach (var disk in baseFiles)
             {
                 string baseFileName = disk.VhdFile;
-                if (baseFileName.IndexOf("\\") > 0)
-                    baseFileName = baseFileName.Substring(baseFileName.LastIndexOf("\\") + 1);
+                if (baseFileName.IndexOf(Sep) > 0)
+                    baseFileName = baseFileName.Substring(baseFileName.LastIndexOf(Sep) + 1);
                 // Looks up the slot by comparing the base name of each recorded path with the
                 // original name of the disk. The full config list is the fallback when the
                 // boot-controller list has no match.
@@ -717,9 +717,9 @@ namespace WELBELOR.HyperV.API
                 // The original VM keeps its disk folder and gets the restored file name. A new VM
                 // uses the new disk folder.
                 if (!this.Context.GenerateNewId)
-                    baseDiskPath = attachDisk.Path.Substring(0, attachDisk.Path.LastIndexOf("\\") + 1)  + baseDiskPath;
+                    baseDiskPath = attachDisk.Path.Substring(0, attachDisk.Path.LastIndexOf(Sep) + 1)  + baseDiskPath;
                 else
-                    baseDiskPath = Context.RestoreTo.HardDiskDestPath + "\\" + baseDiskPath;
+                    baseDiskPath = Context.RestoreTo.HardDiskDestPath + Sep + baseDiskPath;
                 if (!this.Context.GenerateNewId)
                 {
                     // The existing drive at that slot is removed first so that Add-VMHardDiskDrive
@@ -766,7 +766,7 @@ namespace WELBELOR.HyperV.API
                 string originName = GetOriginDiskName(GetFileLastName(file4.VhdFile));
                 string fiPath = GetFileMppingPath(originName);
 
-                string dfFile = fiPath + "\\" + file4.VhdFile;
+                string dfFile = fiPath + Sep + file4.VhdFile;
                 // Disks whose header cannot be read are skipped and never enter the merge list, so
                 // the remove pass never tries to merge them.
                 var fi = mgr.GetVhdInfo(dfFile);
@@ -775,7 +775,7 @@ namespace WELBELOR.HyperV.API
                     continue;
                 }
                 string srcFile = fi.Data.Path;
-                string destFile = fiPath + "\\" + GetMappingDiskName(GetFileLastName(fi.Data.ParentPath));
+                string destFile = fiPath + Sep + GetMappingDiskName(GetFileLastName(fi.Data.ParentPath));
                 string cmdMerge1 = "Set-VHD -Path \"" + EscapeForDoubleQuotes(srcFile) + "\" -ParentPath \"" + EscapeForDoubleQuotes(destFile) + "\" -IgnoreIdMismatch";
                 string retMerge1 = PSHelper.ExecuteCommandWithProcess(Context.Connect, cmdMerge1);
                 dict.Add(new Tuple<string, string>(srcFile, destFile));
@@ -810,7 +810,7 @@ namespace WELBELOR.HyperV.API
             // The configuration is read from the newest backup, which is last after the sort by
             // write time. A long-path form is used when the path passes 248 characters.
             RestoreFileInfo backupFileInfo = this.Context.BackupFileList[this.Context.BackupFileList.Count - 1];
-            string destCfgFile = FormatPath(backupFileInfo.StartPath + "\\" + backupFileInfo.Name + "\\cfg.txt");
+            string destCfgFile = FormatPath(backupFileInfo.StartPath + Sep + backupFileInfo.Name + Sep + "cfg.txt");
             if(destCfgFile.Length > 248 && IsSupportLongPath)
             {
                 destCfgFile = GetLongPath(destCfgFile, IsSupportLongPath,false);
@@ -835,7 +835,7 @@ namespace WELBELOR.HyperV.API
                     {
                         //新建虚拟机，没有指定目标文件夹
                         if (vmc.DiskInfos.Count > 0)
-                            this.Context.TargetFolderPath = vmc.DiskInfos[0].Path.Substring(0, vmc.DiskInfos[0].Path.LastIndexOf("\\"));
+                            this.Context.TargetFolderPath = vmc.DiskInfos[0].Path.Substring(0, vmc.DiskInfos[0].Path.LastIndexOf(Sep));
                         else
                             this.Context.TargetFolderPath = mgr.GetVirtualMachineHardDiskPath(vm,logs);
                     }
@@ -975,8 +975,8 @@ namespace WELBELOR.HyperV.API
             {
                 //Reset disk file chain
                 string file4Name = file4.VhdFile;
-                if (file4Name.IndexOf("\\") > 0)
-                    file4Name = file4Name.Substring(file4Name.LastIndexOf("\\") + 1);
+                if (file4Name.IndexOf(Sep) > 0)
+                    file4Name = file4Name.Substring(file4Name.LastIndexOf(Sep) + 1);
                 //加载对应的文件、
                 List<RestoreVhdInfo> chainDisks = Context.VhdFiles.Where(vf => vf.VhdFile.StartsWith((file4Name.Substring(0, file4Name.ToLower().IndexOf(".vhd")) + "_"))).ToList().OrderByDescending(f => f.BackupDate).ToList();
                 int chainCount = -1;
@@ -986,8 +986,8 @@ namespace WELBELOR.HyperV.API
                     if (dmDisk.VhdFile == file4.VhdFile)
                         continue;
                     string vfName = dmDisk.VhdFile;
-                    if (vfName.IndexOf("\\") > 0)
-                        vfName = vfName.Substring(vfName.LastIndexOf("\\") + 1);
+                    if (vfName.IndexOf(Sep) > 0)
+                        vfName = vfName.Substring(vfName.LastIndexOf(Sep) + 1);
                     string parentFile = "";
                     // The parent recorded in the backup config is preferred. The parent stored in
                     // the VHD header is only read when the config has no entry for this file,
@@ -1006,7 +1006,7 @@ namespace WELBELOR.HyperV.API
                     string oriDir = GetFileMppingPath(GetOriginDiskName(vfName));
                     if (string.IsNullOrEmpty(parentFile))
                     {
-                        var dInf = mgr.GetVhdInfo(oriDir + "\\" + vfName);
+                        var dInf = mgr.GetVhdInfo(oriDir + Sep + vfName);
                         if (!dInf.Succeeded || dInf.Data == null || string.IsNullOrEmpty(dInf.Data.ParentPath))
                         {
                             continue;
@@ -1014,15 +1014,15 @@ namespace WELBELOR.HyperV.API
                         parentFile = GetMappingDiskName(GetFileLastName(dInf.Data.ParentPath));
                     }
                     string oriParDir = GetFileMppingPath(GetOriginDiskName(parentFile));
-                    string cmdMerge1 = string.Format("Set-VHD -Path \"" + EscapeForDoubleQuotes(oriDir + "\\" + vfName) + "\" -ParentPath \"" + EscapeForDoubleQuotes(oriParDir + "\\" + parentFile) + "\"", new object[0]);
+                    string cmdMerge1 = string.Format("Set-VHD -Path \"" + EscapeForDoubleQuotes(oriDir + Sep + vfName) + "\" -ParentPath \"" + EscapeForDoubleQuotes(oriParDir + Sep + parentFile) + "\"", new object[0]);
                     string retMerge1 = PSHelper.ExecuteCommandWithProcess(Context.Connect, cmdMerge1);
                     // A failed Set-VHD is treated as success when the disk already reports the
                     // wanted parent path, compared without regard to case. Otherwise the whole
                     // chain reset is aborted.
                     if (!string.IsNullOrEmpty(retMerge1))
                     {
-                        var infC = mgr.GetVhdInfo(oriDir + "\\" + vfName);
-                        if (infC.Succeeded && infC.Data.ParentPath.ToLower() == (oriParDir + "\\" + parentFile).ToLower())
+                        var infC = mgr.GetVhdInfo(oriDir + Sep + vfName);
+                        if (infC.Succeeded && infC.Data.ParentPath.ToLower() == (oriParDir + Sep + parentFile).ToLower())
                         {
                             continue;
                         }
@@ -1047,7 +1047,7 @@ namespace WELBELOR.HyperV.API
             string fileName = "";
             if (isFile)
             {
-                path = srcPath.Substring(0, srcPath.LastIndexOf("\\"));
+                path = srcPath.Substring(0, srcPath.LastIndexOf(Sep));
                 fileName = GetFileLastName(srcPath);
             }
             PathMapping pmp = PathMappings.Find(p => p.Path.ToLower() == path.ToLower());
@@ -1069,7 +1069,7 @@ namespace WELBELOR.HyperV.API
             string remotePath = "";
             if (srcPath.EndsWith(":") && srcPath.Length == 2)
             {
-                path += "\\";
+                path += Sep;
                 useRootShare = true;
             }
             if (srcPath.Length == 3 && srcPath.Substring(1) == ":\\")
@@ -1118,7 +1118,7 @@ namespace WELBELOR.HyperV.API
                 logs.Add("  bf:" + startPath);
                 startPath = FormatPath(startPath);
                 logs.Add(" total size.");
-                var dir = StatFileSize(startPath + "\\" + RestoreFileInfo.Name, logs, 0, IsSupportLongPath);
+                var dir = StatFileSize(startPath + Sep + RestoreFileInfo.Name, logs, 0, IsSupportLongPath);
                 if (dir.Item1 != 0)
                 {
                     return dir;
@@ -1197,7 +1197,7 @@ namespace WELBELOR.HyperV.API
             OnOperationNotice("Restore", "Import", "copy file", vm.TotalPercent);
             logs.Add("begin copy file..");
             CopyContext copyContext = this.InitCopyContext();
-            string bfDestPath = string.IsNullOrEmpty(vmName) ? destPath : destPath.EndsWith("\\") ? destPath + vmName : destPath + "\\" + vmName;
+            string bfDestPath = string.IsNullOrEmpty(vmName) ? destPath : destPath.EndsWith(Sep) ? destPath + vmName : destPath + Sep + vmName;
             Tuple<int, string> ret8 = DownloadHardDisk(vm, copyContext, bfDestPath);
             if (ret8.Item1 != 0)
             {
@@ -1254,15 +1254,15 @@ namespace WELBELOR.HyperV.API
                 this.Context.RestoreTo.ConfigFileExtensionName = ".vmcx";
             }
 
-            string bufPath = fi.StartPath + "\\" + fi.Name;
-            string cfgPath = fi.StartPath + "\\" + fi.Name + "\\Virtual Machines";
+            string bufPath = fi.StartPath + Sep + fi.Name;
+            string cfgPath = fi.StartPath + Sep + fi.Name + Sep + "Virtual Machines";
 
 
             if (System.IO.Directory.Exists(bufPath))
             {
                 string[] dr = System.IO.Directory.GetDirectories(bufPath);
                 if (dr.Length != 0)
-                    cfgPath = fi.StartPath + "\\" + fi.Name + "\\Virtual Machines";
+                    cfgPath = fi.StartPath + Sep + fi.Name + Sep + "Virtual Machines";
                 logs.Add(" cfg path:" + cfgPath);
             }
             //判断配置文件后缀
@@ -1278,7 +1278,7 @@ namespace WELBELOR.HyperV.API
             // A bare drive such as "D:" is given a trailing separator, because "D:" alone means
             // the current directory on that drive.
             if (this.Context.ShareFolderPath.EndsWith(":"))
-                this.Context.ShareFolderPath += "\\";
+                this.Context.ShareFolderPath += Sep;
             return 0;
         }
 
@@ -1302,11 +1302,11 @@ namespace WELBELOR.HyperV.API
                     // lowest controller, and its parent becomes the share folder.
                     int minNumber = hds.Min(d => d.ControllerNumber);
                     var diskList = hds.Where(d => d.ControllerNumber == minNumber).ToList().OrderBy(dl => dl.ControllerLocation).ToList();
-                    string hdDir = diskList[0].Path.Substring(0, diskList[0].Path.LastIndexOf("\\"));
+                    string hdDir = diskList[0].Path.Substring(0, diskList[0].Path.LastIndexOf(Sep));
 
                     Context.RestoreTo.HardDiskDestPath = hdDir;
-                    if (hdDir.IndexOf("\\") > 0)
-                        Context.ShareFolderPath = hdDir.Substring(0, hdDir.LastIndexOf("\\"));
+                    if (hdDir.IndexOf(Sep) > 0)
+                        Context.ShareFolderPath = hdDir.Substring(0, hdDir.LastIndexOf(Sep));
                     else
                         Context.ShareFolderPath = hdDir;
 
@@ -1324,10 +1324,10 @@ namespace WELBELOR.HyperV.API
                         Context.RestoreTo.SnapshotDestPath = System.IO.Path.Combine(vmc.SnapshotFileLocation, "Snapshots");
                         int minNumber = vmc.DiskInfos.Min(d => d.ControllerNumber);
                         var diskList = vmc.DiskInfos.Where(d => d.ControllerNumber == minNumber).ToList().OrderBy(dl => dl.ControllerLocation).ToList();
-                        string hdDir = diskList[0].Path.Substring(0, diskList[0].Path.LastIndexOf("\\"));
+                        string hdDir = diskList[0].Path.Substring(0, diskList[0].Path.LastIndexOf(Sep));
                         Context.RestoreTo.HardDiskDestPath = hdDir;
-                        if (hdDir.IndexOf("\\") > 0)
-                            Context.ShareFolderPath = hdDir.Substring(0, hdDir.LastIndexOf("\\"));
+                        if (hdDir.IndexOf(Sep) > 0)
+                            Context.ShareFolderPath = hdDir.Substring(0, hdDir.LastIndexOf(Sep));
                         else
                             Context.ShareFolderPath = hdDir;
                     }
@@ -1371,7 +1371,7 @@ namespace WELBELOR.HyperV.API
                 int diskCheckRet = diskHelper.CheckDiskSpace(vm, Context.ScopeWin32, (double)Context.TotalSize, logs, Context.TargetFolderPath.Substring(0, 1));
                 if (diskCheckRet != (int)ErrCodes.Success)
                     return diskCheckRet;
-                vm.ExportPath = FormatPath(Context.TargetFolderPath + "\\" + Context.NewVMName);
+                vm.ExportPath = FormatPath(Context.TargetFolderPath + Sep + Context.NewVMName);
                 string ret = PSHelper.ExecuteCommandWithProcess(Context.Connect, "MD -path \"" + EscapeForDoubleQuotes(vm.ExportPath) + "\"");
                 if (string.IsNullOrEmpty(ret))
                     Context.CurrentTask.CopyFiles.Add(vm.ExportPath);
@@ -1383,16 +1383,16 @@ namespace WELBELOR.HyperV.API
                 if (diskCheckRet != (int)ErrCodes.Success)
                     return diskCheckRet;
                 Context.TargetFolderPath = vm.ExportPath;
-                vm.ExportPath = FormatPath(vm.ExportPath + "\\" + Context.NewVMName);
+                vm.ExportPath = FormatPath(vm.ExportPath + Sep + Context.NewVMName);
                 string ret = PSHelper.ExecuteCommandWithProcess(Context.Connect, "MD -path \"" + EscapeForDoubleQuotes(vm.ExportPath) + "\"");
                 if (string.IsNullOrEmpty(ret))
                     Context.CurrentTask.CopyFiles.Add(vm.ExportPath);
                 Context.ShareFolderPath = vm.ExportPath;
             }
 
-            Context.RestoreTo.HardDiskDestPath = vm.ExportPath + "\\Virtual Hard Disks";
-            Context.RestoreTo.ConfigDestPath = vm.ExportPath + "\\Virtual Machines";
-            Context.RestoreTo.SnapshotDestPath = vm.ExportPath + "\\Snapshots";
+            Context.RestoreTo.HardDiskDestPath = vm.ExportPath + Sep + "Virtual Hard Disks";
+            Context.RestoreTo.ConfigDestPath = vm.ExportPath + Sep + "Virtual Machines";
+            Context.RestoreTo.SnapshotDestPath = vm.ExportPath + Sep + "Snapshots";
             string ret2 = PSHelper.ExecuteCommandWithProcess(Context.Connect, "MD -path \"" + EscapeForDoubleQuotes(Context.RestoreTo.HardDiskDestPath) + "\"");
             if (string.IsNullOrEmpty(ret2))
                 Context.CurrentTask.CopyFiles.Add(Context.RestoreTo.HardDiskDestPath);
@@ -1423,10 +1423,10 @@ namespace WELBELOR.HyperV.API
                 // connection may have been dropped during long copies.
                 if (Context.LocationType == BackupLocationType.NetPath)
                     mgr.ConnectNetShare(cnet, StoreSharePath, sharePaths, Context.UserName, Context.Password, logs);
-                string backupFullPath = backupFileInfo.StartPath + "\\" + backupFileInfo.Name;
+                string backupFullPath = backupFileInfo.StartPath + Sep + backupFileInfo.Name;
                 this.LoadConfig(backupFullPath);
                 var writeTime = backupFileInfo.LastWriteTime;
-                string backFilepath = backupFullPath + "\\Virtual Hard Disks";
+                string backFilepath = backupFullPath + Sep + "Virtual Hard Disks";
                 backFilepath = GetLongPath(backFilepath, IsSupportLongPath);
                 var dd = mgr.ListDirectory(backFilepath, true, logs);
                 var vhdFiles = new List<PSFileInfo>();
@@ -1473,14 +1473,14 @@ namespace WELBELOR.HyperV.API
                                 destTemp = destTemp.Substring(2);
                             if (destTemp.ToLower().StartsWith("unc"))
                                 destTemp = destTemp.Substring(3);
-                            destTemp = destTemp.Substring(destTemp.Split('\\')[0].Length + 1);
+                            destTemp = destTemp.Substring(destTemp.Split(System.IO.Path.DirectorySeparatorChar)[0].Length + 1);
                             mgr.ConnectNetShare(cnet, destTemp, sharePaths, null, null, logs, true);
                         }
                         if (Context.LocationType == BackupLocationType.NetPath)
                             mgr.ConnectNetShare(cnet, StoreSharePath, sharePaths, Context.UserName, Context.Password, logs);
-                        logs.Add("cp file from：'" + backFilepath + "\\" + originName + "',to:'" + fullDestPath + "\\" + renFile + "' ");
+                        logs.Add("cp file from：'" + backFilepath + Sep + originName + "',to:'" + fullDestPath + Sep + renFile + "' ");
                         copyContext.Logs.Clear();
-                        CopyFile(backFilepath + "\\" + originName, fullDestPath + "\\" + renFile, vm, copyContext);
+                        CopyFile(backFilepath + Sep + originName, fullDestPath + Sep + renFile, vm, copyContext);
                         logs.AddRange(copyContext.Logs);
                         PathMapping pmc = this.PathMappings.Find(p => p.Path.ToLower() == dire.ToLower());
                         if (pmc != null)
@@ -1497,23 +1497,23 @@ namespace WELBELOR.HyperV.API
                     #endregion
                     else
                     {
-                        string dir = bakDisk.Path.Substring(0, bakDisk.Path.LastIndexOf("\\"));
-                        var info = GetSharePath(dir + "\\" + originName, true, true);
+                        string dir = bakDisk.Path.Substring(0, bakDisk.Path.LastIndexOf(Sep));
+                        var info = GetSharePath(dir + Sep + originName, true, true);
 
                         try { if (!Directory.Exists(info.Item2.SharePath)) Directory.CreateDirectory(info.Item2.SharePath); }
                         catch (Exception ctEx) { return WelbelorEnum.GetErrorCode(ErrCodes.ERR_Create_IO_Folder_Failed, "create restore path failed:" + info.Item2.SharePath + "," + ctEx.Message); }
 
                         if (Context.LocationType == BackupLocationType.NetPath)
                             mgr.ConnectNetShare(cnet, StoreSharePath, sharePaths, Context.UserName, Context.Password, logs);
-                        logs.Add("cp file from：'" + backFilepath + "\\" + originName + "',to:'" + info.Item2.SharePath + "\\" + renFile + "' ");
+                        logs.Add("cp file from：'" + backFilepath + Sep + originName + "',to:'" + info.Item2.SharePath + Sep + renFile + "' ");
                         copyContext.Logs.Clear();
-                        CopyFile(backFilepath + "\\" + originName, info.Item2.SharePath + "\\" + renFile, vm, copyContext);
+                        CopyFile(backFilepath + Sep + originName, info.Item2.SharePath + Sep + renFile, vm, copyContext);
                         logs.AddRange(copyContext.Logs);
 
                         //需要被复制
                         if (!Context.GenerateNewId && dir.ToLower() != Context.RestoreTo.HardDiskDestPath.ToLower())
                         {
-                            string rplDisk = fullDestPath + "\\" + renFile;
+                            string rplDisk = fullDestPath + Sep + renFile;
                             bool isVhdx = renFile.ToLower().EndsWith("vhdx");
                             string replDiskPath = AppDomain.CurrentDomain.BaseDirectory + "\\Init\\"
                                 + (IsPrimaryDisk(renFile) ? (isVhdx ? "tmp.vhdx" : "test.vhd")
@@ -1521,10 +1521,10 @@ namespace WELBELOR.HyperV.API
                             copyContext.Logs.Clear();
                             CopyFile(replDiskPath, rplDisk, vm, copyContext);
                             logs.AddRange(copyContext.Logs);
-                            var pdInf = mgr.GetVhdInfo(info.Item2.SharePath + "\\" + renFile);
+                            var pdInf = mgr.GetVhdInfo(info.Item2.SharePath + Sep + renFile);
                             if (pdInf.Succeeded && pdInf.Data != null && !string.IsNullOrEmpty(pdInf.Data.ParentPath))
                             {
-                                string rpl = fullDestPath + "\\" + GetFileLastName(pdInf.Data.ParentPath);
+                                string rpl = fullDestPath + Sep + GetFileLastName(pdInf.Data.ParentPath);
                                 string cmdMerge1 = string.Format("Set-VHD -Path \"" + EscapeForDoubleQuotes(rplDisk) + "\" -ParentPath \"" + EscapeForDoubleQuotes(rpl) + "\" -IgnoreIdMismatch", new object[0]);
                                 string retMerge1 = PSHelper.ExecuteCommandWithProcess(Context.Connect, cmdMerge1);
                                 if (!string.IsNullOrEmpty(retMerge1))
@@ -1642,13 +1642,13 @@ namespace WELBELOR.HyperV.API
             {
                 if (dicDiskNames.Count == 0)
                 {
-                    dicDiskNames.Add(file.Name.ToLower(), this.Context.NewVMName + bufExtension);
+                    dicDiskNames.Add(file.Name, this.Context.NewVMName + bufExtension);
                     file.Name = this.Context.NewVMName + bufExtension;
                 }
                 else
                 {
                     string bufName = string.Format("{0}-{1}{2}", this.Context.NewVMName, dicDiskNames.Count, bufExtension);
-                    dicDiskNames.Add(file.Name.ToLower(), bufName);
+                    dicDiskNames.Add(file.Name, bufName);
                     file.Name = bufName;
                 }
             }
@@ -1684,7 +1684,7 @@ namespace WELBELOR.HyperV.API
                     // names.
                     newFileName = string.Format("{0}-{1}-{2}", this.Context.NewVMName, dicDiskNames.Count, file.Name);
                 }
-                dicDiskNames.Add(file.Name.ToLower(), newFileName);
+                dicDiskNames.Add(file.Name, newFileName);
                 file.Name = newFileName;
             }
         }
@@ -1720,14 +1720,14 @@ namespace WELBELOR.HyperV.API
         private Tuple<int, string> DownloadConfig(VmMachineInfo vm, CopyContext copyContext, string destPath, string snapPath, string cfgPath)
         {
             RestoreFileInfo backupFileInfo = this.Context.BackupFileList[this.Context.BackupFileList.Count - 1];
-            string backupPath = backupFileInfo.StartPath + "\\" + backupFileInfo.Name;
+            string backupPath = backupFileInfo.StartPath + Sep + backupFileInfo.Name;
             backupPath = GetLongPath(backupPath, IsSupportLongPath);
             string errMsg = "";
             if (Context.LocationType == BackupLocationType.NetPath)
                 mgr.ConnectNetShare(cnet, StoreSharePath, sharePaths, Context.UserName, Context.Password, logs);
             if (!Directory.Exists(backupPath))
             {
-                errMsg = " under path：" + Context.BackupFileFullFolder + "\\" + backupFileInfo.Name + " can not found directory releave vm。";
+                errMsg = " under path：" + Context.BackupFileFullFolder + Sep + backupFileInfo.Name + " can not found directory releave vm。";
                 logs.Add(" " + errMsg);
                 return new Tuple<int, string>((int)ErrCodes.NotFindBackupConfigFile, errMsg);
             }
@@ -1740,7 +1740,7 @@ namespace WELBELOR.HyperV.API
             for (int i = 0; i < ChkDir.Length; ++i)
             {
                 logs.Add(" begin copy " + ChkDir[i] + ".");
-                string dir = backupPath + "\\" + ChkDir[i];
+                string dir = backupPath + Sep + ChkDir[i];
                 string targetPath = FormatPath(targDir[i]);
                 if (!mgr.IsLocal)
                 {
@@ -1752,11 +1752,11 @@ namespace WELBELOR.HyperV.API
                     if(destPath.StartsWith(@"\\"))
                     {
                         constTargetPath = destPath.Substring(2);
-                        string[] constStr = constTargetPath.Split('\\');
+                        string[] constStr = constTargetPath.Split(System.IO.Path.DirectorySeparatorChar);
                         constTargetPath = constTargetPath.Substring(constStr[0].Length);
-                        if (constTargetPath.EndsWith("\\"))
+                        if (constTargetPath.EndsWith(Sep))
                             constTargetPath = constTargetPath.Substring(0, constTargetPath.Length - 1);
-                        if (constTargetPath.StartsWith("\\"))
+                        if (constTargetPath.StartsWith(Sep))
                             constTargetPath = constTargetPath.Substring(1);
                         constTargetPath = constTargetPath.Replace(":", "$");
                     }
@@ -1776,7 +1776,7 @@ namespace WELBELOR.HyperV.API
                 foreach (string configFile in configFiles)
                 {
                     copyContext.Logs.Clear();
-                    string disFile = targetPath + "\\" + GetFileLastName(configFile);
+                    string disFile = targetPath + Sep + GetFileLastName(configFile);
                     CopyFile(configFile, disFile, vm, copyContext);
                     logs.AddRange(copyContext.Logs);
                     if (!copyContext.Success)
@@ -1797,7 +1797,7 @@ namespace WELBELOR.HyperV.API
                 logs.Add("move cfg to ori path...:" + Context.RestoreTo.ConfigDestPath);
                 if (Context.RestoreTo.ConfigFileExtensionName.ToLower() == ".xml")
                 {
-                    Context.ConfigFilePath = Context.RestoreTo.ConfigDestPath + "\\" + vm.VmID + ".xml";
+                    Context.ConfigFilePath = Context.RestoreTo.ConfigDestPath + Sep + vm.VmID + ".xml";
                     logs.Add("configPath:" + Context.ConfigFilePath);
                 }
             }
@@ -1818,7 +1818,7 @@ namespace WELBELOR.HyperV.API
             for (int i = 0; i < this.Context.BackupFileList.Count - 1; ++i)
             {
                 RestoreFileInfo backupFileInfo = this.Context.BackupFileList[i];
-                string mergeFile = backupFileInfo.StartPath + "\\" + backupFileInfo.Name + "\\merge.txt";
+                string mergeFile = backupFileInfo.StartPath + Sep + backupFileInfo.Name + Sep + "merge.txt";
                 mergeFile = GetLongPath(mergeFile, IsSupportLongPath);
 
                 if (!File.Exists(mergeFile))
@@ -1868,9 +1868,9 @@ namespace WELBELOR.HyperV.API
             }
             // cs[0] and cs[1] are original disk names. Both are translated to the names used in
             // the restore folder, and both files are expected in the folder of the source disk.
-            string srcFile = patha + "\\" + GetMappingDiskName(cs[0]);
+            string srcFile = patha + Sep + GetMappingDiskName(cs[0]);
             
-            string destFile = patha + "\\" + GetMappingDiskName(cs[1]);
+            string destFile = patha + Sep + GetMappingDiskName(cs[1]);
             string cmd = "Merge-VHD -Path \"" + EscapeForDoubleQuotes(srcFile) + "\" -Destination \"" + EscapeForDoubleQuotes(destFile) + "\"";//merge vhd
 
             logs.Add(" ");
@@ -1962,8 +1962,8 @@ namespace WELBELOR.HyperV.API
         }
 
         /// <summary>
-        /// The reverse lookup of GetMappingDiskName. It scans all values and returns the lower-case
-        /// original key for the first match, or the input when there is none.
+        /// The reverse lookup of GetMappingDiskName. It scans all values and returns the
+        /// original name (the key, as the backup holds it) for the first match, or the input when there is none.
         /// </summary>
         private string GetOriginDiskName(string srcDiskName)
         {
@@ -2044,7 +2044,7 @@ namespace WELBELOR.HyperV.API
                     logs.Add("base path not found." + disk.VhdFile);
                     continue;
                 }
-                string diskpath = baseFile + "\\" + disk.VhdFile;
+                string diskpath = baseFile + Sep + disk.VhdFile;
                 string rmRes4 = PSHelper.ExecuteCommandWithProcess(Context.Connect, "Remove-Item \"" + EscapeForDoubleQuotes(diskpath) + "\" -recurse");
                 if (!string.IsNullOrEmpty(rmRes4))
                 {
@@ -2084,7 +2084,7 @@ namespace WELBELOR.HyperV.API
 
                 if (vmHost != null)
                 {
-                    string cfgFile = vmHost.VirtualMachinePath + "\\" + vm.VmID + Context.RestoreTo.ConfigFileExtensionName;
+                    string cfgFile = vmHost.VirtualMachinePath + Sep + vm.VmID + Context.RestoreTo.ConfigFileExtensionName;
                     string ret = PSHelper.ExecuteCommandWithProcess(Context.Connect, "Remove-Item \"" + EscapeForDoubleQuotes(cfgFile) + "\" -recurse");
                     if (!string.IsNullOrEmpty(ret))
                         logs.Add("remove '" + cfgFile + "' failed.. " + ret);
@@ -2157,7 +2157,7 @@ namespace WELBELOR.HyperV.API
             }
             if (vmHost != null)
             {
-                string cfgFile = vmHost.VirtualMachinePath + "\\" + vm.VmID + Context.RestoreTo.ConfigFileExtensionName;
+                string cfgFile = vmHost.VirtualMachinePath + Sep + vm.VmID + Context.RestoreTo.ConfigFileExtensionName;
                 string ret = PSHelper.ExecuteCommandWithProcess(Context.Connect, "Remove-Item \"" + EscapeForDoubleQuotes(cfgFile) + "\" -recurse");
                 if (!string.IsNullOrEmpty(ret))
                     logs.Add("remove '" + cfgFile + "' failed." + ret);

@@ -99,7 +99,7 @@ namespace WELBELOR.HyperV.Common
 
         /// <summary>
         /// Returns the parent folder of SnapshotDestPath, e.g. D:\VM\Snapshots\ gives D:\VM. Trims
-        /// a trailing backslash and stores the trimmed value back. Throws if no backslash remains,
+        /// a trailing separator and stores the trimmed value back. Throws if no separator remains,
         /// and returns empty when the path is empty.
         /// </summary>
         public string GetSnapshotPath()
@@ -108,9 +108,9 @@ namespace WELBELOR.HyperV.Common
             if (string.IsNullOrEmpty(SnapshotDestPath))
                 return "";
 
-            if (SnapshotDestPath.EndsWith("\\"))
+            if (SnapshotDestPath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
                 SnapshotDestPath = SnapshotDestPath.Substring(0, SnapshotDestPath.Length - 1);
-            return SnapshotDestPath.Substring(0, SnapshotDestPath.LastIndexOf("\\"));
+            return SnapshotDestPath.Substring(0, SnapshotDestPath.LastIndexOf(System.IO.Path.DirectorySeparatorChar));
         }
     }
 }
