@@ -95,14 +95,17 @@ namespace WELBELOR.HyperV.API
 
         /// <summary>
         /// The drives of the backed-up VM in controller order, each with the disk it runs from in the mounted point:
-        /// the newest file of its chain, with the chain's parents relinked inside the mount.
+        /// the file it used when backed up (the head of its chain, Sort 0), with the chain's parents relinked inside
+        /// the mount.
         /// </summary>
         private List<Tuple<VmVHDisk, string>> GetDisks(BackupVmConfig cfg, string diskDir)
         {
             var disks = new List<Tuple<VmVHDisk, string>>();
+            var chains = cfg.DiskChains ?? new List<DiskChain>();
             foreach (var info in (cfg.DiskInfos ?? new List<VmVHDisk>()).OrderBy(d => d.ControllerType).ThenBy(d => d.ControllerNumber).ThenBy(d => d.ControllerLocation))
             {
-                var chain = (cfg.DiskChains ?? new List<DiskChain>()).Where(c => c.DiskIndex == info.DiskNumber).OrderBy(c => c.Sort).ToList();
+                var head = chains.FirstOrDefault(c => c.Path == info.Path);
+                var chain = head == null ? new List<DiskChain>() : chains.Where(c => c.DiskIndex == head.DiskIndex).OrderByDescending(c => c.Sort).ToList();
                 string top = null;
                 foreach (var link in chain)
                 {
@@ -113,7 +116,9 @@ namespace WELBELOR.HyperV.API
                         PSHelper.ExecuteCommandWithProcess(Context.Connect, string.Format("Set-VHD -path \"{0}\" -ParentPath \"{1}\" -IgnoreIdMismatch", file, top));
                     top = file;
                 }
-                if (top != null)
+                if (top == null)
+                    top = Path.Combine(diskDir, GetFileLastName(info.Path, false));
+                if (File.Exists(top))
                     disks.Add(new Tuple<VmVHDisk, string>(info, top));
             }
             return disks;

@@ -1125,13 +1125,13 @@ namespace WELBELOR.HyperV.Business
                 /*查磁盘路径*/
                 string vhdFile = "";
 
-                // A session for this disk number means the mount is an iSCSI disk (type 1);
+                // A session for this disk number ("Error:..." when it has none) means the mount is an iSCSI disk (type 1);
                 // otherwise a cached local mount file is used (type 2); with neither, nothing can
                 // be released.
                 var iscsiIQN = PSHelper.GetIscsiSessionByDiskNumber(null,convertDisk, "");
                 deleteCtx.Logs.Add("IQN iSCSI"+ iscsiIQN);
                 int iscsiSrcType = -1;
-                if (!string.IsNullOrEmpty(iscsiIQN))
+                if (!string.IsNullOrEmpty(iscsiIQN) && !iscsiIQN.StartsWith("Error:"))
                 {
                     //可能存在ISCSI，也可能不存在
                     vhdFile = string.Format(" get-disk -Number {0} | select-object Location", convertDisk);

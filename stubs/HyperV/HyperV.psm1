@@ -1070,7 +1070,7 @@ function ConvertTo-StandInPartition($D, $P) {
     [pscustomobject]@{
         PSTypeName = 'Microsoft.Management.Infrastructure.CimInstance#ROOT/Microsoft/Windows/Storage/MSFT_Partition'
         DiskNumber = [int]$D.Number; PartitionNumber = [int]$P.PartitionNumber; DriveLetter = $(if ($P.DriveLetter) { [char]$P.DriveLetter } else { [char]0 })
-        AccessPaths = @($P.AccessPaths | Where-Object { $_ }); Size = (Get-StandInPartitionSize $P); Type = $P.Type; IsOffline = [bool]$D.IsOffline; IsReadOnly = [bool]$D.IsReadOnly
+        AccessPaths = [string[]]@($P.AccessPaths | Where-Object { $_ }); Size = (Get-StandInPartitionSize $P); Type = $P.Type; IsOffline = [bool]$D.IsOffline; IsReadOnly = [bool]$D.IsReadOnly
         DiskPath = '\\?\disk' + $D.Guid; Guid = '{' + [guid]::new(([Security.Cryptography.MD5]::HashData([Text.Encoding]::UTF8.GetBytes($D.Guid + $P.PartitionNumber)))) + '}'
     }
 }
