@@ -549,11 +549,12 @@ namespace WELBELOR.HyperV.API
 						{
 							do
 							{
-								// Setting the position from lastPos on every pass lets a retry
+								// Setting both positions from lastPos on every pass lets a retry
 								// after an exception resume at the last written offset instead of
 								// restarting. Because of this, retryTimes is reset after each
 								// successful block.
 								fileStream1.Position = lastPos;
+								fileStream2.Position = lastPos;
 								// Near the end of the file, the read is limited to the bytes that
 								// remain. A read shorter than maxLength then ends the do-while
 								// loop.

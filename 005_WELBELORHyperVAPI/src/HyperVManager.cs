@@ -614,7 +614,7 @@
                         PSNetworkAdapter adapter = GetVMNetwork(wmi.ElementName, logs, wmi.InstanceID);
                         VmMachineInfo vmInfo = new VmMachineInfo() { VmID = wmi.InstanceID, VMPath = wmi.VMPath };
                         vmInfo.EnabledState = WMIVmInfo.ConvertStrToVMState(wmi.EnabledState.ToString()).ToString();
-                        vmInfo.IpAddress = adapter == null ? "" : adapter.IPAddresses == null ? "" : adapter.IPAddresses.ToString();
+                        vmInfo.IpAddress = adapter == null ? "" : adapter.IPAddresses == null ? "" : string.Join(",", adapter.IPAddresses);
                         vmInfo.MacAddress = adapter == null ? "" : adapter.MacAddress;
                         vmInfo.Name = wmi.ElementName;
                         vmInfo.OSType = "";

@@ -3166,7 +3166,7 @@ namespace WELBELOR.HyperV.API
             try
             {
                 string cmd = "$vm=Get-VM -ID '" + vmName.Replace("'", "''") + "';" +
-                    "Get-VMSnapshot -VM $vm | Where-Object {$_.Name -in @(\"" + string.Join(",", snapshotNames) + "\") } | Remove-VMSnapshot";
+                    "Get-VMSnapshot -VM $vm | Where-Object {$_.Name -in @('" + string.Join(",", snapshotNames) + "') } | Remove-VMSnapshot";
                 // Turns "a,b" into "a','b" in the PowerShell list; a comma inside a snapshot name
                 // would split it too.
                 cmd = cmd.Replace(",", "','");

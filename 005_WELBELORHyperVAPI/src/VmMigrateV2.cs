@@ -1372,7 +1372,7 @@ namespace WELBELOR.HyperV.API
                 // The names are joined with commas, and every comma is then replaced by "','", so
                 // each name becomes its own quoted item in the -in list. A name containing a comma
                 // would be split by this.
-                var script = "$vm=Get-VM -ID '" + vmName + "';Get-VMSnapshot -VM $vm | Where-Object {$_.Name -in @(\"" + string.Join(",", snapshotNames) + "\") } | Remove-VMSnapshot";
+                var script = "$vm=Get-VM -ID '" + vmName + "';Get-VMSnapshot -VM $vm | Where-Object {$_.Name -in @('" + string.Join(",", snapshotNames) + "') } | Remove-VMSnapshot";
                 script = script.Replace(",", "','");
                 string rt = PSHelper.ExecuteCommandWithProcess(this.Context.Connect, script);
                 logs.Add("Remove Snapshot:" + string.Join(",", snapshotNames) + " " + (string.IsNullOrEmpty(rt) ? "success." : "failed.") + ", Error:" + rt);

@@ -1237,7 +1237,7 @@ namespace WELBELOR.HyperV.API
             {
                 // Names are joined with "," and every comma is then turned into "','", so each
                 // name becomes a quoted array item. A name containing a comma would be split.
-                string removeCommand = "$vm=Get-VM -ID '" + vmName + "';Get-VMSnapshot -VM $vm | Where-Object {$_.Name -in @(\"" + string.Join(",", snapshotNames) + "\") } | Remove-VMSnapshot";
+                string removeCommand = "$vm=Get-VM -ID '" + vmName + "';Get-VMSnapshot -VM $vm | Where-Object {$_.Name -in @('" + string.Join(",", snapshotNames) + "') } | Remove-VMSnapshot";
                 removeCommand = removeCommand.Replace(",", "','");
                 string errString = PSHelper.ExecuteCommandWithProcess(this.Context.Connect, removeCommand);
                 logs.Add("Remove Snapshot:" + string.Join(",", snapshotNames) + " " + (string.IsNullOrEmpty(errString) ? "success." : "failed.") + ", Error:" + errString);
