@@ -1,0 +1,1 @@
+HVSTANDIN-VHD {"Format":"VHD","Type":"Dynamic","Size":1073741824,"DiskIdentifier":"95F27E8B-0295-4353-8FA9-3D24340FDE86","ParentPath":null,"ParentIdentifier":null,"LogicalSectorSize":512,"PhysicalSectorSize":4096,"BlockSize":33554432,"Partitions":[]}
