@@ -67,4 +67,12 @@ namespace VDDKWrapper
         public string newuuid;
         public string newfilename;      //恢复目标磁盘 "[ds] vm/vm.vmdk"
     }
+
+    /// <summary>即时恢复: 一个备份点 (restoreFile) 及其中的磁盘文件 (listDisks).</summary>
+    public class InstantRestoreFile
+    {
+        public string restoreFile;
+        public ArrayList listDisks;
+        public int samePath;
+    }
 }
