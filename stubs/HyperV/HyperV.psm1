@@ -1426,7 +1426,7 @@ function Get-StandInWmiModel([string]$Namespace) {
                     $port = & $row 'Msvm_SyntheticEthernetPortSettingData' @('InstanceID') ([ordered]@{ InstanceID = "Microsoft:$id\$($n.Id)"; ElementName = $n.Name; Address = $n.MacAddress; StaticMacAddress = $false; ResourceType = [uint16]10 })
                     & $link 'Msvm_VirtualSystemSettingDataComponent' $vssd 'GroupComponent' $port 'PartComponent'
                     $gnc = & $row 'Msvm_GuestNetworkAdapterConfiguration' @('InstanceID') ([ordered]@{ InstanceID = "Microsoft:GuestNetwork\$id\$($n.Id)"
-                            IPAddresses = $(if ($v.State -eq 'Running' -and @($n.IPAddresses).Count) { [string[]]@($n.IPAddresses) } else { $null }); DHCPEnabled = $true; ProtocolIFType = [uint16]4096
+                            IPAddresses = $(if ($v.State -eq 'Running' -and @($n.IPAddresses).Count) { , [string[]]@($n.IPAddresses) } else { $null }); DHCPEnabled = $true; ProtocolIFType = [uint16]4096
                         })
                     & $link 'Msvm_SettingDataComponent' $port 'GroupComponent' $gnc 'PartComponent'
                 }

@@ -28,7 +28,7 @@ New-VHD -Path '{dir}/web.vhdx' -SizeBytes 40GB | Out-Null; New-VHD -Path '{dir}/
 $w = New-VM -Name '{Switch}-web' -Generation 2 -MemoryStartupBytes 4GB -VHDPath '{dir}/web.vhdx' -SwitchName '{Switch}'
 $d = New-VM -Name '{Switch}-db' -MemoryStartupBytes 8GB -VHDPath '{dir}/db.vhdx' -SwitchName '{Switch}'
 Set-VMProcessor -VMName '{Switch}-web' -Count 2; Start-VM -Name '{Switch}-web'
-Set-StandInVMGuest -VMName '{Switch}-web' -OperatingSystem 'Windows Server 2016 Datacenter'
+Set-StandInVMGuest -VMName '{Switch}-web' -OperatingSystem 'Windows Server 2016 Datacenter' -IPAddresses 10.0.0.5
 $w.VMId.ToString() + ' ' + $d.VMId.ToString()").ToUpper();
             Db = Web.Split(' ')[1];
             Web = Web.Split(' ')[0];
