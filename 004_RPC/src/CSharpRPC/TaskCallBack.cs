@@ -1148,7 +1148,7 @@ namespace CSharpRPC
             // The tool is looked up relative to the application base directory, not the current
             // directory.
             startInfo.WorkingDirectory = AppContext.BaseDirectory;
-            startInfo.FileName = "VMDiskCore.exe";
+            startInfo.FileName = System.IO.Path.Combine(AppContext.BaseDirectory, "VMDiskCore.exe");
             startInfo.Arguments = "-g " + _strGuid + " -vm " + strVMNameArg;
             startInfo.UseShellExecute = false;
             startInfo.CreateNoWindow = true;
