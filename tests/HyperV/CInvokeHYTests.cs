@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using System.Runtime.InteropServices;
 using CInvokeHY;
@@ -42,7 +41,7 @@ $w.VMId.ToString() + ' ' + $d.VMId.ToString()").ToUpper();
         private static string Run(string script)
         {
             using (Runspace rs = RunspaceFactory.CreateRunspace())
-            using (PowerShell ps = PowerShell.Create())
+            using (var ps = System.Management.Automation.PowerShell.Create())
             {
                 rs.Open();
                 ps.Runspace = rs;
