@@ -8,7 +8,6 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using Vim25Service;
 using VDDKWrapper;
 using RPC;
 using RPC.CMN;

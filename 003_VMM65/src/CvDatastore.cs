@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Vim25Api;
 using VMHelper.Logging;
 using VMHelper;
-using VMHelper.Xml;
 
 
 namespace VMM65

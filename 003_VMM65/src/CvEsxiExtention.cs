@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 
 using VMHelper;
 using Vim25Api;
-using VMCommon.Enums;
 using CSharpRPC;
 using System.Net;
 

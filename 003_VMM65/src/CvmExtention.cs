@@ -10,7 +10,6 @@ using CSharpRPC;
 using Thrift;
 using VMHelper.Logging;
 using Vim25Api;
-using VMware_DiskLib;
 
 namespace VMM65
 {

@@ -6,12 +6,10 @@ using System.Collections;
 using System.ServiceModel;
 using System.Threading;
 using Vim25Api;
-using STSService;
 using RPC.CMN;
 using VDDKWrapper;
 using Renci.SshNet;
 using VMHelper;
-using GARVEVAN.ConnectRemoteIPC;
 
 namespace VMM65
 {

@@ -1,11 +1,8 @@
-using CommonLogger;
 using System;
 using System.Linq;
 using System.Text;
 using VMM65;
-using VMM65.Common;
 using System.IO;
-using VMM65.SSHBackupAndRestore;
 using VMHelper;
 using System.Net.NetworkInformation;
 using System.ServiceModel;

@@ -11,7 +11,6 @@ using System.Threading;
 using VDDKWrapper;
 using Vim25Api;
 using GARVEVAN.SshIns;
-using VMM65.SshExsi;
 using VMHelper.Relocate;
 
 namespace VMM65

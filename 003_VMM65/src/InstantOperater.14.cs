@@ -12,7 +12,6 @@ using System.Security.Cryptography;
 using System.Linq;
 
 using NetConnClr;
-using VMM;
 
 namespace VMM65
 {

@@ -24,7 +24,7 @@ namespace VMM65
     /// m_callBack when it is set; returns 0 (EC.SUCCEEDED) on success, 4273 when some disks were
     /// skipped, or another error code.
     /// </summary>
-    public class InstantOperater
+    public partial class InstantOperater
     {
         /// <summary>
         /// BackupModel is 1 for full, 2 for differential and 3 for incremental; any other value is

@@ -6,15 +6,12 @@ using System.Management;
 using System.Threading;
 using System.Security.Cryptography;
 using VDDKWrapper;
-using Vim25Service;
 using Vim25Api;
 using VMDiskCore;
 using Newtonsoft.Json;
-using STSService;
 using System.Runtime.InteropServices.ComTypes;
 using GARVEVAN.SshIns;
 using System.Runtime.InteropServices;
-using VMM65.PartianRestore;
 using VMHelper;
 
 namespace VMM65

@@ -11,11 +11,8 @@ using VMHelper;
 using System.Web.Script.Serialization;
 using GARVEVAN.SshIns;
 using System.Threading;
-using GARVEVAN.SshStub;
 using Newtonsoft.Json.Linq;
 using System.Security.Principal;
-using GARVEVAN.SshIns.Tasks;
-using GARVEVAN.SshIns.Model;
 
 namespace VMM65
 {

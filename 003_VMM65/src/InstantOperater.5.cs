@@ -4,12 +4,10 @@ using System.IO;
 using System.Linq;
 using System.ServiceProcess;
 using Vim25Api;
-using Vim25Api.VimVsanService;
 using VMCommon;
 using VMHelper;
 using RPC.TASK;
 using RPC.CMN;
-using RPCHelper;
 
 namespace VMM65
 {

@@ -10,7 +10,6 @@ using VMCommon;
 using GARVEVAN.SshIns;
 using System.Management;
 
-using STSService;
 using Vim25Api;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;

@@ -3,7 +3,6 @@ using Renci.SshNet.Common;
 using Renci.SshNet.Sftp;
 using RPC.CMN;
 using RPC.TASK;
-using RPC.VMHOST;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -13,7 +12,6 @@ using System.Management;
 using System.Threading;
 using VDDKWrapper;
 using Vim25Api;
-using VM_HELPER;
 
 namespace VMM65
 {

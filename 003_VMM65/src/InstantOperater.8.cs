@@ -3,28 +3,16 @@ using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
 using System.IO;
-using Dortavik.VM.Common;
-using Vmware.Api;
 using Vim25Api;
 using System.Security.Cryptography;
 using VDDKWrapper;
 using System.Management;
-using VM.Common;
 using System.Management.Automation;
 
 namespace VMM65
 {
     public partial class InstantOperater
     {
-        ServiceUtil m_svrUtil;
-        int m_iProgress;
-        RPC.TASK.ITaskCallBack m_callBack;
-        CErrorInfo m_ErrorInfo;
-        CvExsi esxi;
-
-        ClearEntity clearEntity;
-        FreeEsxiHelper freeEsxi;
-
 
         /// <summary>
         /// Builds an instantly restored VM on the host from the last backup version, which is

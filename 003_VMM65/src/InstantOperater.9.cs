@@ -1,4 +1,3 @@
-using NetConLib;
 
 using System;
 using System.Collections.Generic;

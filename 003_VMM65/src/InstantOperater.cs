@@ -4,9 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
-using Renci.SshIns;
 using VDDKWrapper;
-using DataProtocol;
 
 namespace VMM65
 {

@@ -4,10 +4,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using VMHelper.Relocate;
-using VMwareMod;
 using Newtonsoft.Json.Linq;
 using VMHelper;
-using VMHelper.Relocate.service;
 using System.Runtime.InteropServices;
 using RPC;
 using RPC.TASK;
@@ -15,11 +13,8 @@ using Vim25Api;
 using GARVEVAN.SshIns;
 using VDDKWrapper;
 using NetConnClr;
-using RPC.NFS;
 using RPC.CMN;
-using VMwareDisk;
 using VMM65;
-using VMM65.RecoveryOperator;
 
 namespace VMM65
 {

@@ -7,8 +7,6 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Linq;
 using System.Text.RegularExpressions;
-using GARVEVAN.BackupCommon;
-using VMM65.Scheduler;
 
 namespace VMM65
 {

@@ -3,10 +3,8 @@
 namespace VMM65 {
 using Newtonsoft.Json;
 using NetConnClr;
-using nfs;
 using RPC.CMN;
 using RPC.TASK;
-using STSService;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -16,13 +14,7 @@ using System.Text.RegularExpressions;
 using Vim25Api;
 using VMCommon;
 using VMHelper.Restore;
-using VMHelper.Samples;
 using VMHelper;
-using VMM65.Diagnostics;
-using VMM65.Type;
-using VMM65.Vhd;
-using VMM65.VmwareClient;
-using VMThrift.TaskMgr;
 using VDDKWrapper;  
 
 

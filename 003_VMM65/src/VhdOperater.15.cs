@@ -6,12 +6,9 @@ using System.Threading;
 using RPC.CMN;
 using System.Linq;
 using RPC.TASK;
-using RPC.TASK.TASKITEMINFO;
 using System.Configuration;
 using Vim25Api;
-using RPC.REMOTEFILE;
 using VDDKWrapper;
-using static VMHelper.SysOp;
 namespace VMM65
 {
     public partial class VhdOperater

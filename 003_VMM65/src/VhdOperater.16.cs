@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Configuration;
 
-using CBTInterface;
 
 using CSharpRPC;
 
@@ -22,12 +21,9 @@ using VDDKWrapper;
 using Vim25Api;
 using VMHelper;
 using VMHelper.Restore;
-using VMM65.vADP;
 
 using NetConnClr;
-using Renci.SshIns;
 
-using NorsaVo.vADP;
 
 using System.Linq.Expressions;
 using System.Management;
@@ -40,20 +36,8 @@ namespace VMM65
     /// Runs restore operations for one task, holding progress, error state and the cancellation
     /// hook shared with stop requests.
     /// </summary>
-    public class VhdOperater
+    public partial class VhdOperater
     {
-        private ServiceUtil m_svrUtil; 
-        private int m_iProgress;
-        private ITaskCallBack m_callBack;
-        private int m_iTaskId;
-        private long m_taskTotalsize;
-        private CErrorInfo m_ErrorInfo;
-        private int m_status;
-        private CancellationTokenSource m_restoreCancellation;
-        private CVDDkOperater m_wrapprer;
-        private NetConnClr.CNetConnectMgr _mgr;
-
-        private string codeVer = null;
         /// <summary>
         /// Restores a backup as a new virtual machine on a paid host, through the legacy SDK flow.
         /// It returns 0 on success or an emErrCode value, with details in m_ErrorInfo.

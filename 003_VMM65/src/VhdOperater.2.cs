@@ -11,18 +11,13 @@ using GARVEVAN;
 using VMCommon;
 using VMDiskCore;
 using VMHelper.Logging;
-using RPC.BASE;
 using RPC.CMN;
 using RPC.VM;
 using VDDKWrapper;
-using VMM65.lib;
-using VMM65.SshIns;
-using SafeViewer.CommonTool;
-using VMDiskCore.pojo;
 
 namespace VMM65
 {
-    public class VhdOperater
+    public partial class VhdOperater
     {
         public int BackupVirtualMachine(CVirtualMachine vm, int BackupModel, int Version, string strThumbprint,
             string strLastVerPath, string strDesPath, string strUserName, string strPW, bool isFreeESXi,string nfsBasePath="")

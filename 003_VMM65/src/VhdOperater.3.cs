@@ -5,13 +5,10 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using UtilsService;
 using Vim25Api;
 using GARVEVAN.SshIns;
 using VMCommon;
-using VMCommon.CompatibleVhdOption;
 using VMHelper.Logging;
-using VMHelper.Logging.V3Backup;
 
 namespace VMM65
 {

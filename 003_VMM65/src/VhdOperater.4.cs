@@ -14,10 +14,8 @@ using System.Threading.Tasks;
 using System.Diagnostics;
 
 using GARVEVAN.SshIns;
-using VM;
 
 using GARVEVAN;
-using STBaseBll;
 
 using VMHelper;
 using VMHelper.Logging;

@@ -6,9 +6,7 @@ using System.Threading;
 using Newtonsoft.Json.Linq;
 using RPC;
 using RPC.CMN;
-using RPC.ENABLE;
 using RPC.TASK;
-using RPC.VDISK;
 using Vim25Api;
 
 namespace VMM65

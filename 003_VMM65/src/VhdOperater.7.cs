@@ -14,7 +14,6 @@ using GARVEVAN;
 using System.Runtime.Serialization.Json;
 using Newtonsoft.Json;
 using System.Security.Cryptography;
-using CVMM;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using VMHelper;

@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Diagnostics;
 using System.ServiceProcess;
-using VMHelper.Calculators;
-using VMHelper.Errors;
 using VMHelper.Logging;
 using VMHelper.Restore;
 using Vim25Api;
