@@ -6,6 +6,9 @@ namespace VMM65
     /// </summary>
     public class CErrorInfo
     {
+        public const int COMPLETECODE_SUCCESS = 0;
+        public const int OWN = 1;
+
         public int m_nErrorCode;
         public int m_nType;
         public string m_strErrorInfo;
@@ -29,7 +32,7 @@ namespace VMM65
         /// <param name="nErrorCode">错误码</param>
         /// <param name="nType">1：返回错误信息 0：返回正确信息</param>
         /// <param name="strErrorInfo">错误信息</param>
-        public void SetErrorInfo(int nErrorCode, int nType, string strErrorInfo)
+        public void SetErrorInfo(int nErrorCode, int nType, string strErrorInfo = "")
         {
             m_nErrorCode = nErrorCode;
             m_nType = nType;

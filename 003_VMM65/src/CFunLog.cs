@@ -183,7 +183,7 @@ namespace VMM65
         /// Returns null when not in Failure mode, already flushed, or no step is known; the
         /// snapshot copies the frames, so later Reset or Flush does not change it.
         /// </summary>
-        public static FailureChainSnapshot Capture(FailureChainContext context, object fallbackFailure)
+        public static FailureChainSnapshot Capture(FailureChainContext context, object fallbackFailure = null)
         {
             if (context == null || context.Mode != LogMode.Failure) return null;
 
@@ -228,8 +228,8 @@ namespace VMM65
 
         public static void Flush(
             FailureChainContext context,
-            FailureChainSnapshot snapshot,
-            bool taskFailed)
+            FailureChainSnapshot snapshot = null,
+            bool taskFailed = false)
         {
             if (context == null) return;
 
@@ -333,7 +333,7 @@ namespace VMM65
                 value => TestWriter.Value = value);
         }
 
-        public static string DescribeSystemError(int nativeOrHresult, string productDescription)
+        public static string DescribeSystemError(int nativeOrHresult, string productDescription = null)
         {
             if (!string.IsNullOrWhiteSpace(productDescription))
                 return Sanitize(productDescription, MaxErrorLength);

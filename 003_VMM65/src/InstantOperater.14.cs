@@ -17,7 +17,7 @@ namespace VMM65
 {
 	public partial class InstantOperater
 	{
-		private static object lockDir = new object();
+		internal static object lockDir = new object();
 
 
 		private CErrorInfo CreateVMBySSH(CvExsi vExsi, string m_strName, CvDeviceContext context, ref CVirtualMachine vMachine, string cfgFile, string vmDir) {
@@ -299,7 +299,7 @@ namespace VMM65
 		}
 
 		//获取硬盘快照标识符
-		private bool GetLastChangeIdTable(string strConfigpath, ref Hashtable table, bool iscsi = false)
+		internal bool GetLastChangeIdTable(string strConfigpath, ref Hashtable table, bool iscsi = false)
 		{
 			VirtualMachineConfigInfo info = new VirtualMachineConfigInfo();
 			string strorgpath = strConfigpath;
@@ -353,7 +353,7 @@ namespace VMM65
 			return true;
 		}
 
-		private string GetLastChangeId(Hashtable table, string strUUID)
+		internal static string GetLastChangeId(Hashtable table, string strUUID)
 		{
 			string strRet = "*";
 			if (table != null)
@@ -367,7 +367,7 @@ namespace VMM65
 		}
 
 		//保存设备快照更改
-		private bool SaveChangeAreas(string strfilename, ArrayList lstChangeExtent, bool isFirst)
+		internal bool SaveChangeAreas(string strfilename, ArrayList lstChangeExtent, bool isFirst)
 		{
 			int iErr = 0;
 			bool isRet = false;
@@ -415,7 +415,7 @@ namespace VMM65
 			return isRet;
 		}
 
-		private void DeleteFile(string strFileName)
+		internal static void DeleteFile(string strFileName)
 		{
 			try
 			{
@@ -428,7 +428,7 @@ namespace VMM65
 			}
 		}
 
-		private long GetFileSize(string strFileName)
+		internal static long GetFileSize(string strFileName)
 		{
 			long lRet = 0;
 			try
@@ -470,7 +470,7 @@ namespace VMM65
 			return err;
 		}
 
-		public string NormalPathToPrefixPath(string strPath)
+		public static string NormalPathToPrefixPath(string strPath)
 		{
 			string strPrefix;
 			if (strPath.Length > 2 && strPath[0] == '\\' && strPath[1] == '\\')

@@ -525,7 +525,7 @@ namespace VMM65
             {
                 CLog.WriteLine("begin test restore dir weath valid:" + insDir + "\\" + newVmName);
                 retDir = newVmName;
-                lock (lockDir)
+                lock (InstantOperater.lockDir)
                 {
                     // lockDir stops two restores from picking the same free folder name. A
                     // non-ASCII VM name is replaced with a fixed ASCII name. A matching existing

@@ -76,7 +76,7 @@ namespace VMM65
                 }
                 CLog.WriteLine(VMHelper.Logging.V3StructuredLog.Backup.Completed("storage-connect", "success", 0).ToString());
                 strOldDesPath = strDesPath;
-                strDesPath = NormalPathToPrefixPath(strDesPath);
+                strDesPath = InstantOperater.NormalPathToPrefixPath(strDesPath);
             }
             //< dest path modify...
             string strDiskFileSavePath = "";
@@ -1236,7 +1236,7 @@ namespace VMM65
                     {
                         // After detaching, any non-zero size is replaced by the size of the
                         // container file.
-                        m_taskTotalsize = GetFileSize(strDiskFileSavePath);
+                        m_taskTotalsize = InstantOperater.GetFileSize(strDiskFileSavePath);
                     }
 
                     if (this.m_callBack != null)
@@ -1255,7 +1255,7 @@ namespace VMM65
                     }
 
                     if (!string.IsNullOrEmpty(clearEntity.RecFile) && File.Exists(clearEntity.RecFile))
-                        DeleteFile(clearEntity.RecFile);
+                        InstantOperater.DeleteFile(clearEntity.RecFile);
 
                     m_bFailed = false;
                     ClearUp(true, false); //execute after backup success
@@ -1263,7 +1263,7 @@ namespace VMM65
 
                 // The change-area file is kept for iSCSI targets and deleted otherwise.
                 if (!string.IsNullOrEmpty(changeAreaPath) && !clearEntity.iscsi && File.Exists(changeAreaPath))
-                    DeleteFile(changeAreaPath);
+                    InstantOperater.DeleteFile(changeAreaPath);
             }
             finally
             {

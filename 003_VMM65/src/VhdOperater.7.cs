@@ -268,7 +268,7 @@ namespace VMM65
                     {
                         // A null or "*" change id counts as a problem disk. The disk is still
                         // added to lstDisks below, with changearealength 0.
-                        string lastChgId = GetLastChangeId(table, uuid);
+                        string lastChgId = InstantOperater.GetLastChangeId(table, uuid);
                         if (lastChgId != null && lastChgId != "*")
                         {
                             //바낀구역가져오기	

@@ -307,7 +307,7 @@ namespace VMM65
                     CLog.WriteLine(snapshotFailureLog.ToString());
                     CFunLog.SetFailureStep(snapshotFailureLog);
                     CFunLog.RecordFailure(caller, snapshot.ErrorCode, snapshotFailureDetail,
-                        args: CFunLog.Args(CFunLog.Mask, bquisce));
+                        null, CFunLog.Args(CFunLog.Mask, bquisce));
                     CFunLog.RecordReturn("CreateVMSnapshot", snapshot.ErrorCode, CFunLog.Args(CFunLog.Mask, bquisce));
                     return null;
                 }
