@@ -15,8 +15,6 @@ namespace Vim25Api
         RetrievePropertiesExResponse RetrievePropertiesEx(RetrievePropertiesExRequest request);
         ManagedObjectReference CreateFilter(ManagedObjectReference _this, PropertyFilterSpec spec, bool partialUpdates);
         void DestroyPropertyFilter(ManagedObjectReference _this);
-        ManagedObjectReference CreatePropertyCollector(ManagedObjectReference _this);
-        void DestroyPropertyCollector(ManagedObjectReference _this);
         UpdateSet WaitForUpdatesEx(ManagedObjectReference _this, string version, WaitOptions options);
         void CancelWaitForUpdates(ManagedObjectReference _this);
         void CancelTask(ManagedObjectReference _this);

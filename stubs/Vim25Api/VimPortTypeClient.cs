@@ -318,15 +318,6 @@ namespace Vim25Api
             Filters.TryRemove(_this.Value, out s);
         }
 
-        /// <summary>A collector of this session; its filters are reported with the session's others.</summary>
-        public MOR CreatePropertyCollector(MOR _this)
-        {
-            Inv();
-            return Mor("PropertyCollector", "session[" + m_session + "]collector" + Interlocked.Increment(ref s_taskSeq));
-        }
-
-        public void DestroyPropertyCollector(MOR _this) { Inv(); }
-
         /// <summary>
         /// The first call (version "") reports the filtered objects as they are; tasks of this host finish when they
         /// are started, so later calls have no change to report and return null as a wait that timed out does.
