@@ -13,6 +13,8 @@ namespace Vim25Api
         // property collector and tasks
         RetrievePropertiesResponse RetrieveProperties(RetrievePropertiesRequest request);
         RetrievePropertiesExResponse RetrievePropertiesEx(RetrievePropertiesExRequest request);
+        ManagedObjectReference CreatePropertyCollector(ManagedObjectReference _this);
+        void DestroyPropertyCollector(ManagedObjectReference _this);
         ManagedObjectReference CreateFilter(ManagedObjectReference _this, PropertyFilterSpec spec, bool partialUpdates);
         void DestroyPropertyFilter(ManagedObjectReference _this);
         UpdateSet WaitForUpdatesEx(ManagedObjectReference _this, string version, WaitOptions options);

@@ -304,6 +304,15 @@ namespace Vim25Api
         }
 
         // ---------------- change notifications ----------------
+        /// <summary>A collector of this session; its filters are the session's (one collector's view is the session's).</summary>
+        public MOR CreatePropertyCollector(MOR _this)
+        {
+            Inv();
+            return Mor("PropertyCollector", "session[" + m_session + "]collector" + Interlocked.Increment(ref s_taskSeq));
+        }
+
+        public void DestroyPropertyCollector(MOR _this) { Inv(); }
+
         public MOR CreateFilter(MOR _this, PropertyFilterSpec spec, bool partialUpdates)
         {
             Inv();
