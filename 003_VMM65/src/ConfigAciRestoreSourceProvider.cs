@@ -209,7 +209,7 @@ namespace VMM65
 
             return new VmRestoreSourceCompatibility(
                 _config.version,
-                string.Equals(_config.firmware, "efi", StringComparison.OrdinalIgnoreCase) ? VmRestoreFirmware.EFI : VmRestoreFirmware.BIOS,
+                string.Equals(_config.firmware, "efi", StringComparison.OrdinalIgnoreCase) ? VmRestoreFirmware.Efi : VmRestoreFirmware.Bios,
                 _config.bootOptions != null && _config.bootOptions.efiSecureBootEnabledSpecified && _config.bootOptions.efiSecureBootEnabled,
                 hardware.OrderBy(item => item, StringComparer.Ordinal));
         }

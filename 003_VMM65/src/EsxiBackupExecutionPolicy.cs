@@ -25,9 +25,9 @@ namespace VMM65
             bool isFreeEsxi)
         {
             EsxiBackupSnapshotRoute route = hasV3ControlSession
-                ? EsxiBackupSnapshotRoute.V3Session
+                ? EsxiBackupSnapshotRoute.V3Provider
                 : isFreeEsxi
-                ? EsxiBackupSnapshotRoute.LegacyFree
+                ? EsxiBackupSnapshotRoute.LegacyFreeSsh
                 : EsxiBackupSnapshotRoute.EnterpriseSoap;
             return new EsxiBackupExecutionPolicy(
                 hasV3ControlSession,

@@ -162,7 +162,7 @@ namespace VMM65
         private static int OptionalSortGroup(VmRestoreOptionalDeviceKind kind)
         {
             return VmRestoreOptionalDevice.IsController(kind)
-                ? 0 : (kind == VmRestoreOptionalDeviceKind.Usb ? 1 : 2);
+                ? 0 : (kind == VmRestoreOptionalDeviceKind.UsbDevice ? 1 : 2);
         }
 
         private IDictionary<string, ExistVmDeviceMatch> MatchNetworks(

@@ -83,8 +83,8 @@ namespace VMM65
 			switch (family)
 			{
 			case VmRestoreControllerFamily.ScsiParaVirtual: return 2;
-			case VmRestoreControllerFamily.SataAhci:
-			case VmRestoreControllerFamily.IdeLegacy: return 1;
+			case VmRestoreControllerFamily.Sata:
+			case VmRestoreControllerFamily.Ide: return 1;
 			default: return 3;
 			}
 		}

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using COMMLibrary;
-using coToolLibrary;
 
 namespace VMM65
 {

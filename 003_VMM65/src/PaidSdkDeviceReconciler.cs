@@ -421,7 +421,8 @@ namespace VMM65
             return V3StructuredLog.Restore.Completed(
                 "device-reconcile",
                 "success",
-                details: new[]
+                0,
+                fields: new[]
                 {
                     V3LogField.Value("deviceIndex", deviceIndex),
                     V3LogField.Value("deviceKey", disk == null ? -1 : disk.key),
@@ -1431,7 +1432,7 @@ namespace VMM65
                 "warning",
                 exception == null ? 0 : exception.HResult,
                 step,
-                stage: EsxiBackupControlSanitizer.Sanitize(message)));
+                message: EsxiBackupControlSanitizer.Sanitize(message)));
             if (exception != null)
             {
                 CLog.WriteLine("[resource-cleanup] exception stack:" + Environment.NewLine + exception);

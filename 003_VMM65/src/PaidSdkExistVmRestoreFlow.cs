@@ -377,7 +377,7 @@ namespace VMM65
                 success ? "success" : "failed",
                 code,
                 fields: null,
-                detail: "phase=" + step
+                message: "phase=" + step
                     + (string.IsNullOrWhiteSpace(message) ? string.Empty : ", " + message))
                 .ToString());
         }

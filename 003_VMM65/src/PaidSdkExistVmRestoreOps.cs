@@ -119,7 +119,7 @@ namespace VMM65
                         V3LogField.Value("sdkTask", upgradeTask.Value),
                         V3LogField.Value("sdkState", wait == null ? "missing-result" : wait.State)
                     },
-                    detail: hresult == 0 || wait == null ? null : wait.ToDiagnosticText()).ToString());
+                    message: hresult == 0 || wait == null ? null : wait.ToDiagnosticText()).ToString());
 
                 if (wait != null && wait.Success)
                 {
@@ -295,7 +295,7 @@ namespace VMM65
                 "resource-cleanup",
                 "success",
                 0,
-                detail: "phase=disk-backing-inventory, protected=" + protectedDisks.Count + " candidates=" + candidates.Count).ToString());
+                message: "phase=disk-backing-inventory, protected=" + protectedDisks.Count + " candidates=" + candidates.Count).ToString());
             return candidates.ToList().AsReadOnly();
         }
 
@@ -370,7 +370,7 @@ namespace VMM65
                         V3LogField.Value("sdkTask", task.Value),
                         V3LogField.Value("sdkState", wait == null ? "missing-result" : wait.State)
                     },
-                    detail: successful
+                    message: successful
                         ? "phase=disk-backing-delete, file=" + fileName
                             + ", datastoreMor=" + ManagedObjectIdentity(datastore.m_datastoreMor)
                             + ", datacenterMor=" + ManagedObjectIdentity(datacenter)
@@ -404,7 +404,7 @@ namespace VMM65
                     "failed",
                     4218,
                     operation: "VimPortType.DeleteVirtualDisk_Task",
-                    detail: "phase=disk-backing-delete, " + ex.GetType().Name + ": " + ex.Message).ToString());
+                    message: "phase=disk-backing-delete, " + ex.GetType().Name + ": " + ex.Message).ToString());
                 var result = PaidSdkTaskResult.Failed(
                     operation,
                     ex.GetType().Name,

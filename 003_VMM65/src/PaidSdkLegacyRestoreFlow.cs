@@ -329,8 +329,8 @@ namespace VMM65
                 context.VmDirectoryName,
                 vmCreated: vmCreated == null ? (Action<Vim25Api.ManagedObjectReference>)null :
                     mor => vmCreated(mor, null),
-                vspherePlacement: null,
-                diskPlacement: null);
+                hostPlacement: null,
+                dsPlacement: null);
             if (result != 0)
             {
                 var errorInfo = _esxi.GetErrorInfo();

@@ -124,7 +124,7 @@ namespace VMM65
                 "success",
                 0,
                 durationMs: compileStopwatch.ElapsedMilliseconds,
-                context: new V3LogField[]
+                fields: new V3LogField[]
                 {
                     V3LogField.Value("provider", "PaidSdk"),
                     V3LogField.Value("controllerCount", hardware.Controllers.Count),
@@ -349,9 +349,9 @@ namespace VMM65
                 "vm-create-or-register",
                 "success",
                 0,
-                dependency: "VimPortType.CreateVM_Task",
+                operation: "VimPortType.CreateVM_Task",
                 durationMs: createStopwatch.ElapsedMilliseconds,
-                context: new V3LogField[]
+                fields: new V3LogField[]
                 {
                     V3LogField.Value("provider", "PaidSdk"),
                     V3LogField.Value("vmIdentity", result.VirtualMachine.GetVmMorValue())

@@ -59,6 +59,11 @@ namespace VMM65
 
     internal sealed class VmRestoreSourceSnapshotLoader
     {
+        /// <summary>
+        /// Warning code of source-configuration disks that are not in the backup.
+        /// </summary>
+        internal const string V5011NotFoundInConfigCode = "restore-source-disk-not-backed-up";
+
         internal VmRestoreSourceSnapshotLoadResult Load(string mountedRestoreRoot, VirtualMachineConfigInfo config)
         {
             if (string.IsNullOrWhiteSpace(mountedRestoreRoot) || !Directory.Exists(mountedRestoreRoot))
@@ -113,7 +118,7 @@ namespace VMM65
             // with a subset of disks.
             if (backedDisks.Count != source.Disks.Count)
             {
-                warnings.Add(new VmRestoreHardwarePlanDiagnostic("restore-source-disk-not-backed-up",
+                warnings.Add(new VmRestoreHardwarePlanDiagnostic(V5011NotFoundInConfigCode,
                     "Restore source configuration contains " + source.Disks.Count + " disk(s), but the Backup Manifest contains " +
                     backedDisks.Count + "; disks absent from the Manifest were ignored."));
             }
@@ -158,7 +163,7 @@ namespace VMM65
             var backedIds = new HashSet<string>((backedDisks ?? Enumerable.Empty<VmRestoreSourceDisk>()).Select(disk => disk.LogicalId), StringComparer.Ordinal);
             // Non-disk boot devices always stay in the order; disk entries stay only when their
             // logical id is among the backed disks, compared ordinally.
-            var entries = source.Order.Where(device => device.Kind != VmRestoreSourceBootDeviceKind.Disk ||
+            var entries = source.Order.Where(device => device.Kind != VmRestoreBootDeviceKind.Disk ||
                 backedIds.Contains(device.DeviceLogicalId));
             return new VmRestoreSourceBoot(source.BootDelay, source.BootRetryEnabled, source.BootRetryDelay,
                 source.EnterBiosSetup, source.NetworkBootProtocol, source.SecureBoot, entries);
@@ -231,7 +236,7 @@ namespace VMM65
             if (!IsSafeDatastorePath(datastorePath)) throw new ArgumentException("Target datastore path is invalid.", "datastorePath");
             // A free-host SSH target never carries vSphere placement; the constructor throws
             // rather than ignoring it.
-            if (providerKind == VmRestoreProviderKind.FreeHostSsh && vspherePlacement != null)
+            if (providerKind == VmRestoreProviderKind.FreeSsh && vspherePlacement != null)
             {
                 throw new ArgumentException("Free SSH target must not carry vSphere placement.", "vspherePlacement");
             }

@@ -259,13 +259,13 @@ namespace VMM65
         }
 
         /// <summary>
-        /// Picks a target file name that is unique within this VM's plan. Backslash normalization
-        /// lets GetFileName split datastore paths that use forward slashes.
+        /// Picks a target file name that is unique within this VM's plan. Slash normalization
+        /// lets GetFileName split datastore paths on any platform.
         /// </summary>
         private static string TargetName(VmSnapshotDisk disk, string vmMor,
             ISet<string> usedNames)
         {
-            string normalized = (disk.SourcePath ?? string.Empty).Replace('/', '\\');
+            string normalized = (disk.SourcePath ?? string.Empty).Replace('\\', '/');
             string fileName = Path.GetFileName(normalized);
             if (string.IsNullOrWhiteSpace(fileName))
                 fileName = "disk-" + disk.SourceDeviceKey + ".vmdk";

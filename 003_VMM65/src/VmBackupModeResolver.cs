@@ -46,7 +46,7 @@ namespace VMM65
         {
             return new VmBackupModeDecision(canProceed, requestedMode, actualMode, mustEnableCbt, reason, diskId)
             {
-                RequiresFullDiskRead = canProceed && actualMode == 1 && reason != VmBackupModeReason.None
+                RequiresFullDiskRead = canProceed && actualMode == 1 && reason != VmBackupModeReason.RequestedFull
             };
         }
 

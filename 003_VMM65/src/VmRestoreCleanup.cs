@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using CSTrace;
 using VMHelper.Restore;
 
 namespace VMM65 {
@@ -404,7 +403,8 @@ namespace VMM65 {
     internal sealed class FileSystemVmRestoreLocalCleanupOperations :
         IVmRestoreLocalCleanupOperations {
         public bool Unmount(string volumePath, out int errorCode) {
-            return VMCommon.VHDHelper.Unmount(volumePath, out errorCode);
+            errorCode = 0;
+            return VMCommon.VHDHelper.Unmount(volumePath, ref errorCode);
         }
 
         public bool DeleteDirectory(string directoryPath, out string errorMessage) {

@@ -398,9 +398,9 @@ namespace VMM65
             var decision = VmRestoreHardwareVersionPolicy.PreserveSource(
                 draft.HardwarePlan.SourceHardwareVersion,
                 capabilities.HardwareVersions);
-            // The VMX guest OS is resolved only for Native providers. With no source file set, an
+            // The VMX guest OS is resolved only for the free SSH provider. With no source file set, an
             // empty VMX path is passed.
-            var vmxGuestOs = draft.Target.ProviderKind == VmRestoreProviderKind.Native
+            var vmxGuestOs = draft.Target.ProviderKind == VmRestoreProviderKind.FreeSsh
                 ? VmxGuestOsResolver.Resolve(
                     draft.Source == null || draft.Source.Files == null
                         ? string.Empty

@@ -51,10 +51,10 @@ namespace VMM65
 
         private static string FileName(string path)
         {
-            // Forward slashes become backslashes so that datastore-style paths give their last
-            // segment on Windows.
+            // Backslashes become forward slashes so that datastore-style paths give their last
+            // segment on any platform.
             return Path.GetFileName((path ?? string.Empty)
-                .Replace('/', '\\'));
+                .Replace('\\', '/'));
         }
     }
 }

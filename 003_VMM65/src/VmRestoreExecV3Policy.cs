@@ -15,8 +15,8 @@ namespace VMM65 {
             if (virtualMachineFound) return VmRestoreOriginalVmDecision.RestoreExisting;
             // 4267 is the only lookup code treated as definitely not found.
             return lookupErrorCode == 4267
-                ? VmRestoreOriginalVmDecision.CreateNew
-                : VmRestoreOriginalVmDecision.LookupFailed;
+                ? VmRestoreOriginalVmDecision.ExistVmMissingFallbackToNew
+                : VmRestoreOriginalVmDecision.ConnectionStateFailure;
         }
     }
     // Native add-in results may be delivered from more than one thread. This

@@ -65,9 +65,9 @@ namespace VMM65
             }
             if (nvram.Action == VmRestoreNvramAction.Regenerate)
                 warnings.Add(new VmRestoreHardwarePlanDiagnostic(nvram.Code, nvram.Message));
-            // Any recorded change makes the mode BootSafe. Normal is returned only when nothing
+            // Any recorded change makes the mode BootSafe. FullFidelity is returned only when nothing
             // was adjusted.
-            return new ResolvedVmRestoreHardwarePlanResult(plan, changed ? VmRestoreResolutionMode.BootSafe : VmRestoreResolutionMode.Normal, adjustments, warnings, errors, nvram.Action);
+            return new ResolvedVmRestoreHardwarePlanResult(plan, changed ? VmRestoreResolutionMode.BootSafe : VmRestoreResolutionMode.FullFidelity, adjustments, warnings, errors, nvram.Action);
         }
 
         static string SelectHardwareVersion(string sourceVersion, IEnumerable<string> targetVersions)

@@ -29,7 +29,7 @@ namespace VMM65
             }
 
             route = mode == PaidRestoreVmConfigMode.Legacy
-                ? VmRestoreNewVmRoute.LegacyPaidSdk
+                ? VmRestoreNewVmRoute.PaidSdkLegacy
                 : VmRestoreNewVmRoute.PlannedPaidSdk;
             return true;
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using CSTrace;
 using VMHelper.Restore;
 using VMM65;
 
@@ -22,7 +21,7 @@ namespace VMM65 {
             return new VmRestoreProvisioningResult(true, 0, string.Empty, false, lease);
         }
         internal static VmRestoreProvisioningResult Failed(int errorCode, string errorMessage,
-            VmRestoreProvisioningLease lease) {
+            VmRestoreProvisioningLease lease = null) {
             return new VmRestoreProvisioningResult(false, errorCode, errorMessage, false, lease);
         }
         /// <summary>
@@ -30,7 +29,7 @@ namespace VMM65 {
         /// what was provisioned.
         /// </summary>
         internal static VmRestoreProvisioningResult Cancelled(
-            VmRestoreProvisioningLease lease) {
+            VmRestoreProvisioningLease lease = null) {
             return new VmRestoreProvisioningResult(false, 4300,
                 "task has been canceled", true, lease);
         }

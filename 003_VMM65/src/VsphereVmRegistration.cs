@@ -104,8 +104,7 @@ internal static class VsphereVmRegistration
             VsphereTaskWaitOptions.ForSdkTask(
                 "vm-create-or-register",
                 "VimPortType.RegisterVM_Task",
-                1200,
-                allowSoapFaultFallback: false));
+                1200));
         if (waitResult != null && waitResult.Success)
         {
             Write(

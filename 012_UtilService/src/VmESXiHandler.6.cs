@@ -208,7 +208,7 @@ namespace UtilService
                 bool createNew = currentItem.BIsNew;
                 // This default only matters when a new VM is created. TrySelect overwrites it on
                 // that route.
-                var newVmRoute = VmRestoreNewVmRoute.LegacySnapshot;
+                var newVmRoute = VmRestoreNewVmRoute.PlannedPaidSdk;
                 CVirtualMachine existingVm = null;
                 if (!createNew)
                 {
@@ -216,7 +216,7 @@ namespace UtilService
                     // The lookup's error code lets the policy tell a VM that is truly missing from
                     // a failed lookup. Only a failed lookup aborts the task.
                     var originalDecision = VmRestoreExecV3Policy.DecideOriginalVm(existingVm != null, exsi.GetErrorInfo().GetErrorCode());
-                    if (originalDecision == VmRestoreOriginalVmDecision.Failure)
+                    if (originalDecision == VmRestoreOriginalVmDecision.ConnectionStateFailure)
                     {
                         failureError = 4268;
                         failureInfo = exsi.GetErrorInfo().GetErrorInfo();
@@ -225,7 +225,7 @@ namespace UtilService
                         CFunLog.RecordFailure("CvExsi.GetSpecificVirtualMachine", failureError, failureInfo, null, CFunLog.Args(CFunLog.Mask, CFunLog.Mask));
                         throw new InvalidOperationException(failureInfo);
                     }
-                    if (originalDecision == VmRestoreOriginalVmDecision.MissingFallback)
+                    if (originalDecision == VmRestoreOriginalVmDecision.ExistVmMissingFallbackToNew)
                     {
                         // When the original VM is missing, the task switches to creating a new VM
                         // instead of failing.
@@ -325,7 +325,7 @@ namespace UtilService
                 // The worker name is fixed before the thread starts, because both the logs and the
                 // worker's failure record use it.
                 workerName = createNew
-                    ? (newVmRoute == VmRestoreNewVmRoute.EsxiSsh
+                    ? (newVmRoute == VmRestoreNewVmRoute.PaidSdkLegacy
                         ? nameof(VhdOperater.RestoreNewVmLegacy)
                         : nameof(VhdOperater.RestoreNewVmPlanned))
                     : nameof(VhdOperater.RestoreExistVirtualMachine);
@@ -346,7 +346,7 @@ namespace UtilService
                         {
                             if (createNew)
                             {
-                                if (newVmRoute == VmRestoreNewVmRoute.EsxiSsh)
+                                if (newVmRoute == VmRestoreNewVmRoute.PaidSdkLegacy)
                                 {
                                     workerError = vhdOperater.RestoreNewVmLegacy(
                                         exsi,
@@ -362,7 +362,7 @@ namespace UtilService
                                         currentItem.BackupStorage.StrUserName,
                                         currentItem.BackupStorage.StrPassword);
                                 }
-                                else if (newVmRoute >= VmRestoreNewVmRoute.LegacySnapshot && newVmRoute < VmRestoreNewVmRoute.EsxiSsh)
+                                else if (newVmRoute >= VmRestoreNewVmRoute.PlannedPaidSdk && newVmRoute < VmRestoreNewVmRoute.PaidSdkLegacy)
                                 {
                                     workerError = vhdOperater.RestoreNewVmPlanned(
                                         exsi,
