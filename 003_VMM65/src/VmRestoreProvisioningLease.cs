@@ -34,7 +34,7 @@ namespace VMM65
         internal static VmRestoreCleanupResult Failed(string errorMessage)
             { return Failed("cleanup-failed", errorMessage, true, false); }
         internal static VmRestoreCleanupResult Failed(string code, string errorMessage,
-            bool retryable, bool blocksDependents) {
+            bool retryable = false, bool blocksDependents = true) {
             return new VmRestoreCleanupResult(false, code, errorMessage, retryable, blocksDependents); }
     }
 
