@@ -10,6 +10,13 @@ namespace Vim25Api
 {
     public partial class VimPortTypeClient
     {
+        /// <summary>The folders of the host model are fixed (as on a standalone ESXi): a new one is refused.</summary>
+        public MOR CreateFolder(MOR _this, string name)
+        {
+            Inv();
+            throw Fault(new NotSupported(), "The folders of this host are fixed; folder " + name + " was not created.");
+        }
+
         internal static string ComputeId(ModelHost h) { return h.id + "-compute-res"; }
         internal static string PoolId(ModelHost h) { return h.id + "-root-pool"; }
         internal static string NetworkId(string pg) { return "HaNetwork-" + pg; }

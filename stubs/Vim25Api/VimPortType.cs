@@ -27,6 +27,7 @@ namespace Vim25Api
         ManagedObjectReference CreateVM_Task(ManagedObjectReference _this, VirtualMachineConfigSpec config, ManagedObjectReference pool, ManagedObjectReference host);
         ManagedObjectReference RegisterVM_Task(ManagedObjectReference _this, string path, string name, bool asTemplate, ManagedObjectReference pool, ManagedObjectReference host);
         void UnregisterVM(ManagedObjectReference _this);
+        ManagedObjectReference CreateFolder(ManagedObjectReference _this, string name);
         ManagedObjectReference Destroy_Task(ManagedObjectReference _this);
         ManagedObjectReference Rename_Task(ManagedObjectReference _this, string newName);
         void Reload(ManagedObjectReference _this);
