@@ -11,7 +11,7 @@ using System.Management.Automation.Runspaces;
 
 namespace VMCommon
 {
-    public static class VHDHelper
+    public static partial class VHDHelper
     {
         const int ERROR_FILE_NOT_FOUND = 2;
         const int ERROR_GEN_FAILURE = 31;
