@@ -6,7 +6,7 @@ using System.IO;
 
 namespace NetConnClr
 {
-    public class CNetConnectMgr
+    public partial class CNetConnectMgr
     {
         const uint NO_ERROR = 0;
         const uint ERROR_BAD_NETPATH = 53;
