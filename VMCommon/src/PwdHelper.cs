@@ -22,5 +22,12 @@ namespace VMCommon
             byte[] plain = cipher.DoFinal(data);
             return Encoding.UTF8.GetString(plain);
         }
+
+        public static string EncryptString(string plainText, byte[] key, byte[] iv)
+        {
+            var cipher = new PaddedBufferedBlockCipher(new CbcBlockCipher(new DesEngine()), new Pkcs7Padding());
+            cipher.Init(true, new ParametersWithIV(new KeyParameter(key), iv));
+            return Convert.ToBase64String(cipher.DoFinal(Encoding.UTF8.GetBytes(plainText)));
+        }
     }
 }
