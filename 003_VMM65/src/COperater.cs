@@ -9,6 +9,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using VDDKWrapper;
+using NetConnClr;
 using RPC;
 using RPC.CMN;
 using RPC.VM;
@@ -208,7 +209,7 @@ namespace VMM65
                 strPath += strArray[1];
 
                 CNetConnectMgr netMgr = new CNetConnectMgr();
-                int iRet = netMgr.Connect(strPath, strUser, strPW);
+                int iRet = (int)netMgr.Connect(strPath, strUser, strPW);
                 if (iRet != 0)
                 {
                     bRet = emErrorCode.ERROR_NET_CONNECT;
@@ -225,7 +226,7 @@ namespace VMM65
             if (strNasPath.Contains(@"\\"))
             {
                 CNetConnectMgr netMgr = new CNetConnectMgr();
-                int iRet = netMgr.Disconnect(strNasPath);
+                int iRet = (int)netMgr.Disconnect(strNasPath);
                 if (iRet != 0)
                 {
                     CLog.WriteLine("DisConnectRemotePath Falid! Path " + strNasPath + ", code " + iRet);

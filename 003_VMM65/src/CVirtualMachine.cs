@@ -658,7 +658,7 @@ namespace VMM65
                 if (task == null)
                 {
                     taskWaitResult = VsphereTaskWaitResult.Failed("missing-task", "ReconfigVM_Task returned no task reference.");
-                    CFunLog.SetFailureStep(V3StructuredLog.Restore.Completed("device-reconcile", "failed", 4218, realOutcome: "VimPortType.ReconfigVM_Task", errorText: "ReconfigVM_Task returned no task reference."));
+                    CFunLog.SetFailureStep(V3StructuredLog.Restore.Completed("device-reconcile", "failed", 4218, operation: "VimPortType.ReconfigVM_Task", message: "ReconfigVM_Task returned no task reference."));
                     CFunLog.RecordFailure("VimPortType.ReconfigVM_Task", 4218, "ReconfigVM_Task returned no task reference.", "MissingTaskReference", CFunLog.Args(CFunLog.Mask, CFunLog.Mask));
                     var missing = PaidSdkTaskResult.Failed(operation, "MissingTaskReference", "ReconfigVM_Task returned no task reference.", 4218);
                     LogReconfigureResult(missing, taskId, task, taskWaitResult);
@@ -690,7 +690,7 @@ namespace VMM65
                 string error = taskWaitResult != null && !string.IsNullOrWhiteSpace(taskWaitResult.ErrorMessage)
                     ? taskWaitResult.ErrorMessage
                     : raw;
-                CFunLog.SetFailureStep(V3StructuredLog.Restore.Completed("device-reconcile", "failed", 4218, realOutcome: "VimPortType.ReconfigVM_Task", errorText: error));
+                CFunLog.SetFailureStep(V3StructuredLog.Restore.Completed("device-reconcile", "failed", 4218, operation: "VimPortType.ReconfigVM_Task", message: error));
                 CFunLog.RecordFailure("ServiceUtil.WaitForTask", 4218, raw, errorCode + ": " + error, CFunLog.Args(CFunLog.Mask));
                 m_ErrorInfo.SetErrorInfo((int)EnumError.ErrorVMReconfigure, 0, errorCode + ": " + error);
                 var failed = PaidSdkTaskResult.Failed(operation, errorCode, error, 4218);
@@ -710,7 +710,7 @@ namespace VMM65
                 string failStep = taskSubmitted ? "ServiceUtil.WaitForTask" : "VimPortType.ReconfigVM_Task";
                 // An exception with HResult 0 is logged as 4218, so the recorded code is never 0
                 // on failure.
-                CFunLog.SetFailureStep(V3StructuredLog.Restore.Completed("device-reconcile", "failed", ex.HResult == 0 ? 4218 : ex.HResult, realOutcome: failStep, errorText: ex.Message));
+                CFunLog.SetFailureStep(V3StructuredLog.Restore.Completed("device-reconcile", "failed", ex.HResult == 0 ? 4218 : ex.HResult, operation: failStep, message: ex.Message));
                 CFunLog.RecordFailure(failStep, ex.HResult == 0 ? 4218 : ex.HResult,
                     ex.Message, ex.GetType().Name + ": " + ex.Message, taskSubmitted ? CFunLog.Args(CFunLog.Mask) : CFunLog.Args(CFunLog.Mask, CFunLog.Mask));
                 m_ErrorInfo.SetErrorInfo((int)EnumError.ErrorVMReconfigure, ex.HResult,
@@ -749,8 +749,8 @@ namespace VMM65
             AddReconfigureFaultFields(fields, taskWaitResult);
             bool c = errorCode == 0;
             return V3StructuredLog.Restore.Completed("device-reconcile", c ? "success" : "failed", c ? 0 : errorCode,
-                realOutcome: "VimPortType.ReconfigVM_Task", fields: fields,
-                errorText: !c && taskWaitResult != null ? taskWaitResult.ErrorMessage : null).ToString();
+                operation: "VimPortType.ReconfigVM_Task", fields: fields,
+                message: !c && taskWaitResult != null ? taskWaitResult.ErrorMessage : null).ToString();
         }
 
         private static void AddReconfigureFaultFields(ICollection<V3LogField> fields, VsphereTaskWaitResult taskWaitResult)
@@ -1105,11 +1105,11 @@ namespace VMM65
                     : wait != null && wait.HResult != 0 ? wait.HResult : 4218;
                 string waitDiagnostic = ServiceUtil.LegacyTaskWaitText(wait);
                 CLog.WriteLine(V3StructuredLog.Restore.Completed("snapshot-cleanup",
-                    code == 0 ? "success" : "failed", code, realOutcome: "VimPortType.RemoveAllSnapshots_Task",
+                    code == 0 ? "success" : "failed", code, operation: "VimPortType.RemoveAllSnapshots_Task",
                     fields: new[] { V3LogField.Value("vmMor", m_vmMor == null ? "*" : m_vmMor.Value),
                         V3LogField.Value("sdkTask", task.Value),
                         V3LogField.Value("sdkState", wait == null ? "missing-result" : wait.State) },
-                    errorText: code == 0 ? null : waitDiagnostic).ToString());
+                    message: code == 0 ? null : waitDiagnostic).ToString());
                 if (wait == null || !wait.Success)
                 {
                     errorMessage = waitDiagnostic;
@@ -1352,10 +1352,10 @@ namespace VMM65
                 int code = wait != null && wait.Success ? 0
                     : wait != null && wait.HResult != 0 ? wait.HResult : (int)EnumError.ErrorVMRemoveSnapshot;
                 CLog.WriteLine(V3StructuredLog.Backup.Completed("snapshot-cleanup", code == 0 ? "success" : "failed",
-                    code, realOutcome: "VimPortType.RemoveSnapshot_Task",
+                    code, operation: "VimPortType.RemoveSnapshot_Task",
                     fields: new[] { V3LogField.Value("sdkTask", snap_task_mor.Value),
                         V3LogField.Value("sdkState", wait == null ? "missing-result" : wait.State) },
-                    errorText: code == 0 || wait == null ? null : wait.ToDiagnosticText()).ToString());
+                    message: code == 0 || wait == null ? null : wait.ToDiagnosticText()).ToString());
 
                 if (wait != null && wait.Success)
                 {
@@ -1574,11 +1574,11 @@ namespace VMM65
                 int code = wait != null && wait.Success ? 0
                     : wait != null && wait.HResult != 0 ? wait.HResult : (int)EnumError.ErrorVMIsEnableChangeBlock;
                 CLog.WriteLine(V3StructuredLog.Backup.Completed("cbt-prepare", code == 0 ? "success" : "failed",
-                    code, realOutcome: "VimPortType.ReconfigVM_Task",
+                    code, operation: "VimPortType.ReconfigVM_Task",
                     fields: new[] { V3LogField.Value("enabled", bEnable),
                         V3LogField.Value("sdkTask", task_mor == null ? "*" : task_mor.Value),
                         V3LogField.Value("sdkState", wait == null ? "missing-result" : wait.State) },
-                    errorText: code == 0 || wait == null ? null : wait.ToDiagnosticText()).ToString());
+                    message: code == 0 || wait == null ? null : wait.ToDiagnosticText()).ToString());
                 if (wait != null && wait.Success)
                 {
                     break;
@@ -1748,12 +1748,12 @@ namespace VMM65
                     int code = wait != null && wait.Success ? 0
                         : wait != null && wait.HResult != 0 ? wait.HResult : 4218;
                     CLog.WriteLine(V3StructuredLog.Restore.Completed("vm-power-off", code == 0 ? "success" : "failed",
-                        code, realOutcome: "VimPortType.PowerOffVM_Task",
+                        code, operation: "VimPortType.PowerOffVM_Task",
                         fields: new[] { V3LogField.Value("vmMor", m_vmMor == null ? "*" : m_vmMor.Value),
                             V3LogField.Value("sdkTask", task_mor == null ? "*" : task_mor.Value),
                             V3LogField.Value("sdkState", wait == null ? "missing-result" : wait.State),
                             V3LogField.Value("attempt", loopcnt + 1) },
-                        errorText: code == 0 ? null : result).ToString());
+                        message: code == 0 ? null : result).ToString());
                     // A result is accepted on the task's own success text, on text mentioning
                     // "Powered off", or on a live power-state check. The check comes after the log
                     // so that every attempt is recorded.

@@ -336,7 +336,7 @@ namespace VMM65
                 "success",
                 CErrorInfo.COMPLETECODE_SUCCESS,
                 nameof(CvCenter) + "." + nameof(ListEsxiHost),
-                extra: $"visible-hosts={AllHosts.Keys.Count}, eligible-hosts={eligibleHostCount}"
+                message: $"visible-hosts={AllHosts.Keys.Count}, eligible-hosts={eligibleHostCount}"
             ).ToString(), System.Reflection.MethodInfo.GetCurrentMethod());
 
             return eligibleHostCount;

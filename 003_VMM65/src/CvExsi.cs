@@ -1542,12 +1542,12 @@ namespace VMM65
                         finalHResult,
                         null,
                         "VimPortType.CreateVM_Task",
-                        operationFields: new[]
+                        fields: new[]
                         {
                             V3LogField.Value("sdkTask", taskmor == null ? "*" : taskmor.Value),
                             V3LogField.Value("sdkState", waited == null ? "missing-result" : waited.State)
                         },
-                        detailOverride: finalHResult == 0 ? null : taskState).ToString());
+                        message: finalHResult == 0 ? null : taskState).ToString());
                     if (waited != null && waited.Success)
                     {
                         strStep = "21";
@@ -1587,12 +1587,12 @@ namespace VMM65
                                     renameResult,
                                     null,
                                     "VimPortType.Rename_Task",
-                                    operationFields: new[]
+                                    fields: new[]
                                     {
                                         V3LogField.Value("sdkTask", renameTask == null ? "*" : renameTask.Value),
                                         V3LogField.Value("sdkState", renameTask2 == null ? "missing-result" : renameTask2.State)
                                     },
-                                    detailOverride: renameResult == 0 ? null : renameState).ToString());
+                                    message: renameResult == 0 ? null : renameState).ToString());
                                 if (renameTask2 != null && renameTask2.Success)
                                     vor.m_strName = strNewVmName;
                                 else
@@ -2845,20 +2845,20 @@ namespace VMM65
                         nErrorCode,
                         null,
                         "VimPortType.CreateVM_Task",
-                        operationFields: new[]
+                        fields: new[]
                         {
                             V3LogField.Value("failurePhase", "task-wait"),
                             V3LogField.Value("sdkTask", taskmor.Value),
                             V3LogField.Value("sdkState", waited == null ? "missing-result" : waited.State)
                         },
-                        detailOverride: taskDiagnostic).ToString());
+                        message: taskDiagnostic).ToString());
                     throw new InvalidOperationException("CreateVM task failed: " + taskDiagnostic);
                 }
                 CLog.WriteLine(V3StructuredLog.Restore.Completed("vm-create-or-register", "success",
                     0,
                     null,
                     "VimPortType.CreateVM_Task",
-                    operationFields: new[]
+                    fields: new[]
                     {
                         V3LogField.Value("sdkTask", taskmor.Value),
                         V3LogField.Value("sdkState", waited.State),
@@ -2929,8 +2929,8 @@ namespace VMM65
                     nErrorCode,
                     null,
                     failurePhase,
-                    operationFields: new[] { V3LogField.Value("failurePhase", operation), V3LogField.Value("sdkTask", taskmor == null ? "*" : taskmor.Value) },
-                    detailOverride: sanitized + "; targetHostMor=" + targetIdentity + ", datacenterMor=" + datacenterIdentity + ", computeResourceMor=" + computeResourceIdentity));
+                    fields: new[] { V3LogField.Value("failurePhase", operation), V3LogField.Value("sdkTask", taskmor == null ? "*" : taskmor.Value) },
+                    message: sanitized + "; targetHostMor=" + targetIdentity + ", datacenterMor=" + datacenterIdentity + ", computeResourceMor=" + computeResourceIdentity));
                 if (failurePhase != null)
                 {
                     CFunLog.RecordFailure(failurePhase, nErrorCode, sanitized,
@@ -3025,8 +3025,8 @@ namespace VMM65
                 discovery.State == PaidSdkPartialVmDiscoveryState.Unknown ? (int)EnumError.ErrorRestoreCreateNewVm : (int)EnumError.ErrorSuccess,
                 "restore-execution",
                 null,
-                operationFields: fields,
-                detailOverride: discovery.Diagnostic).ToString());
+                fields: fields,
+                message: discovery.Diagnostic).ToString());
         }
 
         internal Vim25Api.VirtualMachineConfigOption QueryRestoreConfigOption(string version)
@@ -3361,7 +3361,7 @@ namespace VMM65
                     finalHResult,
                     null,
                     "VimPortType.Destroy_Task",
-                    operationFields: new[]
+                    fields: new[]
                     {
                         V3LogField.Value("vmMor", vmMor.Value),
                         V3LogField.Value("sdkTask", taskmor == null ? "*" : taskmor.Value),
@@ -3369,7 +3369,7 @@ namespace VMM65
                         V3LogField.Value("retryable", result.Retryable),
                         V3LogField.Value("blocksDependents", result.BlocksDependents)
                     },
-                    detailOverride: result.Success ? null : result.ErrorMessage).ToString());
+                    message: result.Success ? null : result.ErrorMessage).ToString());
                 return result;
             }
             catch (Exception ex)

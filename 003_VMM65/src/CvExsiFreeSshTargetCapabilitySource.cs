@@ -70,7 +70,7 @@ namespace VMM65
                 capabilities.Datastores = datastores;
                 capabilities.EnvironmentValidationMode = datastores.Count == 0
                     ? TargetEnvironmentValidationMode.DeferredToProvisioning
-                    : TargetEnvironmentValidationMode.StrictDatastoreCapacity;
+                    : TargetEnvironmentValidationMode.Prevalidated;
             }
             var networks = ReadStandardNetworks(diagnostics, cancellationToken, out canceled);
             if (canceled || cancellationToken.IsCancellationRequested) return TargetEsxiCapabilityResult.Cancelled();
@@ -208,33 +208,33 @@ namespace VMM65
         // Keep every raw target command isolated inside this source.
         private RestoreSshCommandResult GetEsxiVersionBySsh(CancellationToken cancellationToken)
         {
-            return _transport.Execute("vmware -v", RestoreSshStage.QueryingCapabilities,
+            return _transport.Execute("vmware -v", RestoreSshStage.Command,
                 CommandTimeout, cancellationToken);
         }
 
         private RestoreSshCommandResult GetHostCpuBySsh(CancellationToken cancellationToken)
         {
             return _transport.Execute("esxcli --formatter=csv hardware cpu global get",
-                RestoreSshStage.QueryingCapabilities, CommandTimeout, cancellationToken);
+                RestoreSshStage.Command, CommandTimeout, cancellationToken);
         }
 
         private RestoreSshCommandResult GetHostMemoryBySsh(CancellationToken cancellationToken)
         {
             return _transport.Execute("esxcli --formatter=csv hardware memory get",
-                RestoreSshStage.QueryingCapabilities, CommandTimeout, cancellationToken);
+                RestoreSshStage.Command, CommandTimeout, cancellationToken);
         }
 
         private RestoreSshCommandResult GetDatastoresBySsh(CancellationToken cancellationToken)
         {
             return _transport.Execute("esxcli --formatter=csv storage filesystem list",
-                RestoreSshStage.QueryingCapabilities, CommandTimeout, cancellationToken);
+                RestoreSshStage.Command, CommandTimeout, cancellationToken);
         }
 
         private RestoreSshCommandResult GetStandardNetworksBySsh(CancellationToken cancellationToken)
         {
             return _transport.Execute(
                 "esxcli --formatter=csv network vswitch standard portgroup list",
-                RestoreSshStage.QueryingCapabilities, CommandTimeout, cancellationToken);
+                RestoreSshStage.Command, CommandTimeout, cancellationToken);
         }
 
         /// <summary>
@@ -245,15 +245,15 @@ namespace VMM65
         private static TargetEsxiCapabilityResult ConnectionFailure(RestoreSshResult connected)
         {
             if (connected.Canceled) return TargetEsxiCapabilityResult.Cancelled();
-            bool auth = connected.Stage == RestoreSshStage.Authenticating;
+            bool auth = connected.Stage == RestoreSshStage.Authentication;
             return TargetEsxiCapabilityResult.Failed(
                 auth ? "target-ssh-authentication-failed" : "target-ssh-connect-failed",
                 auth ? "目标 ESXi SSH 身份验证失败。请确认 SSH 用户名、密码及远程登录权限，然后重试。底层错误："
                         + Safe(connected.Message)
                      : "无法连接目标 ESXi 的 SSH 服务。请在目标 ESXi 的“管理 > 服务”中启动 TSM-SSH，确认 SSH 端口可访问，然后重试。底层错误："
                         + Safe(connected.Message),
-                auth ? TargetEsxiCapabilityFailureKind.Authorization
-                     : TargetEsxiCapabilityFailureKind.Connectivity);
+                auth ? TargetEsxiCapabilityFailureKind.SshAuthentication
+                     : TargetEsxiCapabilityFailureKind.SshConnection);
         }
 
         private static void AddCommandDiagnostic(

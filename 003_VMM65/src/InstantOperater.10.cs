@@ -194,7 +194,7 @@ namespace VMM65
                     {
                         CLog.WriteLine("esxi is free!");
                         string vmName = vm.m_strName;
-                        string fl = GARVEVAN.SshIns.InstantHelper.GetConfigFile(strBackupPath, false, ref vmName, remote_device, true);
+                        string fl = GARVEVAN.SshIns.InstantHelper.GetConfigFile(strBackupPath, false, out vmName, remote_device, true);
                         // The helper reports failure as a string that starts with "Error:" rather
                         // than by throwing.
                         if(fl.StartsWith("Error:"))

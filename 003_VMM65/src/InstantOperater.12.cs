@@ -321,7 +321,7 @@ namespace VMM65
                 m_callBack.SetTaskActionProgress(40);
                 // The ordinary creation call is tried first. On a free host a failure falls back
                 // to building the VM over SSH from a config file taken from the backup.
-                nError = vExsi.CreateNewVirtualMachine(vmConfigInfo, strNewVmName, strDatestoreName, null, listDisks, newCpus, newMemorySize, out htDiskKeyAndUUID, out newvm, srcDisks, strTempPath);
+                nError = vExsi.CreateNewVirtualMachine(vmConfigInfo, strNewVmName, strDatestoreName, null, listDisks, newCpus, newMemorySize, ref htDiskKeyAndUUID, ref newvm, srcDisks, strTempPath);
                 if (nError != 0)
                 {
                     if (bFree)
@@ -329,7 +329,7 @@ namespace VMM65
                         string remotePath = strBackupPath;
                         string tempfile = "";
                         CLog.WriteLine("esxi is freedom,restore vm from ssh:" + strBackupPath);
-                        var hr = InstantHelper.GetConfigFile(strBackupPath, restore : false, localpath : out tempfile, backupDs: strBackupDsName, isLoopback:true);
+                        var hr = InstantHelper.GetConfigFile(strBackupPath, changeId: false, vmName: out tempfile, dsName: strBackupDsName, returnLocalFile: true);
                         if (hr.StartsWith("Error:"))
                         {
                             nError = 4218;
@@ -339,7 +339,7 @@ namespace VMM65
                         }
                         else
                         {
-                            var cerr = CreateVMBySSH(vExsi, strNewVmName, vExsi.RestoreContext, out newvm, hr, strTempPath);
+                            var cerr = CreateVMBySSH(vExsi, strNewVmName, vExsi.RestoreContext, ref newvm, hr, strTempPath);
                             // The temporary config file is deleted whatever SSH creation returns,
                             // and a failed delete is ignored so it cannot hide the real result.
                             try { if (File.Exists(hr)) File.Delete(hr); } catch { }
@@ -525,7 +525,7 @@ namespace VMM65
                                 //有错误再复制一次
                                 if (encodeError && !hasRetryCopy)
                                 {
-                                    InstantHelper.ChangePath(strLastBackupPath, force: true);
+                                    InstantHelper.ChangePath(strLastBackupPath, operCode: true);
                                     hasRetryCopy = true;
                                     m_wrapprer = new CVDDkOperater(strNewVmName);
 

@@ -200,7 +200,7 @@ namespace VMM65
                                 }
                             }
                         }
-                        CvDatastore areaDisk = tuple.Item2.Find(d => d.m_strName == strDatestoreName);
+                        CvDatastore areaDisk = tuple.Item2.Find(d => d.m_strDevName == strDatestoreName);
                         string _actualPath;
                         if (areaDisk == null)
                         {
@@ -289,7 +289,7 @@ namespace VMM65
                                     //esxi is freedom,restore from ssh
                                     string onlyConfgPath = "";
                                     CLog.WriteLine("esxi is freedom,restore vm from ssh:" + strBackupPath);
-                                    string ret = InstantHelper.GetConfigFile(strBackupPath, false, ref onlyConfgPath, cfgDataStore, true);
+                                    string ret = InstantHelper.GetConfigFile(strBackupPath, false, out onlyConfgPath, cfgDataStore, true);
                                     if (ret.StartsWith("Error:"))
                                     {
                                         nError = 4218;

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using VDDKWrapper;
+using NetConnClr;
 
 namespace VMM65
 {
@@ -208,13 +209,13 @@ namespace VMM65
             }
            
             CNetConnectMgr netConnect = new CNetConnectMgr();
-            int dwRet = netConnect.Connect(realPath, strUser, strPW);
+            int dwRet = (int)netConnect.Connect(realPath, strUser, strPW);
             // Only for NFS, a failed backslash connect is tried once more with forward slashes;
             // the result of that second try decides the returned code.
             if (dwRet != 0 & isNfs && realPath.StartsWith("\\\\"))
             {
                 realPath = realPath.Replace("\\", "/");
-                dwRet = netConnect.Connect(realPath, strUser, strPW);
+                dwRet = (int)netConnect.Connect(realPath, strUser, strPW);
             }
 
 
@@ -234,7 +235,7 @@ namespace VMM65
             if (strNasPath.Contains("\\\\"))
             {
                 CNetConnectMgr netConnect = new CNetConnectMgr();
-                int dwRet = netConnect.Disconnect(strNasPath);
+                int dwRet = (int)netConnect.Disconnect(strNasPath);
                 if (dwRet != 0)
                 {
                     CLog.WriteLine("DisConnectRemotePath Falid! Path " + strNasPath + ", code " + dwRet);

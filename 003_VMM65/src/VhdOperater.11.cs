@@ -89,7 +89,7 @@ namespace VMM65
                                                remotePath,
                                                t => (int)_mgrLocal.Connect(t, req.StorageUser, req.StoragePass),
                                                () => (int)_mgrLocal.Disconnect(),
-                                               ref _smbLease);
+                                               out _smbLease);
                         if (smbRes != 0)
                         {
                             m_ErrorInfo.SetErrorInfo(4229, smbRes, "[Vhd:InstantMountMachine] ConnectRemotePath failed.");

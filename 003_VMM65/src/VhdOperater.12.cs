@@ -25,7 +25,7 @@ namespace VMM65
             if (!String.IsNullOrEmpty(lastVer))
             {
                 int ret = 0;
-                VMCommon.VHDHelper.Unmount(lastVer, out ret);
+                VMCommon.VHDHelper.Unmount(lastVer, ref ret);
             }
             try
             {

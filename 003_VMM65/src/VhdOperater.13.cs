@@ -254,7 +254,7 @@ namespace VMM65
                     AvailableNetworks = ExistVmRestoreInventoryReader.ReadAccessibleNetworkIds(esxi)
                 };
 
-                var providerKind = isFreeESXi ? VmRestoreProviderKind.Free : VmRestoreProviderKind.Paid;
+                var providerKind = isFreeESXi ? VmRestoreProviderKind.FreeSsh : VmRestoreProviderKind.PaidSdk;
                 flow = ExistVmRestoreFlowFactory.Create(providerKind, m_svrUtil, esxi, m_iTaskId, m_ErrorInfo);
                 // failureStage is set before each call, so Rollback learns which step was in
                 // progress when a failure or exception happened. It always names the last stage
@@ -519,7 +519,7 @@ namespace VMM65
                 if (!string.IsNullOrEmpty(strUriPath))
                 {
                     unmountPerformed = true;
-                    VMCommon.VHDHelper.Unmount(strUriPath, out unmountCode);
+                    VMCommon.VHDHelper.Unmount(strUriPath, ref unmountCode);
                 }
 
                 //清理临时期间文件(DDb\Mount,vd.vhd,mnt)

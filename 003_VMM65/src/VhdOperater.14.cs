@@ -195,7 +195,7 @@ using VDDKWrapper;
                     int connectResult = VMHelper.Relocate.VmRecoverySmbConnectionLease.TryOpen(strBackupPath,
                         shareRoot => (int)connectionManager.Connect(shareRoot, strUserName, strPW),
                         () => (int)connectionManager.Disconnect(),
-                        ref smbLease);
+                        out smbLease);
                     if (connectResult != 0)
                     {
                         error = 4229;
@@ -596,7 +596,7 @@ using VDDKWrapper;
                         int err = 0;
                         // The backup image is unmounted before ClearTemp deletes the working
                         // directory that contains its mount point.
-                        VMCommon.VHDHelper.Unmount(nonBackupOtherInfoDir, out err);
+                        VMCommon.VHDHelper.Unmount(nonBackupOtherInfoDir, ref err);
                     }
                     if (!string.IsNullOrEmpty(strOtherInfodir) && Directory.Exists(strOtherInfodir)) { 
                         ClearTemp(strOtherInfodir);

@@ -606,8 +606,8 @@ namespace VMM65
                             sshClient,
                             delegate (int prepareCode, string prepareMessage)
                             {
-                                return this.RestoreBuildVmWithParamErrorMessage(
-                                    prepareCode, inPara, null, prepareMessage);
+                                return inPara.vExsi.AddVirtualMachine(
+                                    prepareCode.ToString(), prepareMessage);
                             });
                         string freeSshVersionObservation = inPara.vExsi.ConfigInfo == null
                             || inPara.vExsi.ConfigInfo.product == null
@@ -657,12 +657,15 @@ namespace VMM65
                                 VmRestoreExecutionPlan committedPlan,
                                 CancellationToken token)
                             {
-                                return this.RestoreBuildVM(
-                                    inPara,
-                                    vmConfigInfo,
-                                    volList,
+                                return this.RestoreProvisionedVm(
                                     lease,
                                     committedPlan,
+                                    inPara.strThumbprint,
+                                    inPara.strNasPath,
+                                    inPara.strUserName,
+                                    inPara.strPW,
+                                    inPara.strSubUuid,
+                                    inPara.isFreeESXi,
                                     token);
                             },
                             delegate (CancellationToken token)

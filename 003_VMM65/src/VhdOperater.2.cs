@@ -33,8 +33,7 @@ namespace VMM65
                 "request-check",
                 "success",
                 0,
-                guestId: null,
-                detail: "backup-mode=" + BackupModel + ", version=" + Version +
+                message: "backup-mode=" + BackupModel + ", version=" + Version +
                 ", provider=" + (m_backupControlSession == null ? (isFreeESXi ? "legacy-free" : "legacy-paid") : m_backupControlSession.ProviderName)).ToString());
             m_vmdiskProgram = new CVMDiskCoreProgram();
             m_vmdiskProgram.ManifestSourcePassword = m_svrUtil != null ? m_svrUtil.GetPassword() ?? string.Empty : string.Empty;
@@ -129,7 +128,7 @@ namespace VMM65
                         "failed",
                         errorCode,
                         operation: cbtPrepareOperation,
-                        detail: failureDetail);
+                        message: failureDetail);
                     CLog.WriteLine(cbtFailureStep.ToString());
                     CFunLog.SetFailureStep(cbtFailureStep);
                     CFunLog.RecordFailure(cbtPrepareOperation, errorCode, failureDetail, null, CFunLog.Args(CFunLog.Mask));
@@ -189,7 +188,7 @@ namespace VMM65
                     {
                         string strFullPathDisk = this.ConvertToIP(lastVerFile);
                         int errmount = 0;
-                        VMCommon.VHDHelper.Unmount(strFullPathDisk, out errmount);
+                        VMCommon.VHDHelper.Unmount(strFullPathDisk, ref errmount);
                         if (File.Exists(strFullPathDisk))
                         {
                             File.Delete(strFullPathDisk);
@@ -302,7 +301,7 @@ namespace VMM65
                         "failed",
                         4242,
                         operation: "VhdOperater.ReadSnapshotConfig",
-                        detail: "snapshot config is missing").ToString());
+                        message: "snapshot config is missing").ToString());
                     m_ErrorInfo.SetErrorInfo(4242, 0,
                         "[Vhd:BackupVirtualMachine] snapshot config is missing.");
                     // A snapshot was already created, so it is removed before returning.
@@ -420,7 +419,7 @@ namespace VMM65
             {
                 string fullPathLastVerFile = ConvertToIP(lastVerFile);
                 int err = 0;
-                bool bRet = VMCommon.VHDHelper.Unmount(fullPathLastVerFile, out err);
+                bool bRet = VMCommon.VHDHelper.Unmount(fullPathLastVerFile, ref err);
                 ReleaseTemporaryDriveLetter(strMountPoint);
                 try
                 {
@@ -531,7 +530,7 @@ namespace VMM65
                 if (!string.IsNullOrEmpty(strDiskFileSavePath))
                 {
                     int errorDowngrade = 0;
-                    VMCommon.VHDHelper.Unmount(strDiskFileSavePath, out errorDowngrade);
+                    VMCommon.VHDHelper.Unmount(strDiskFileSavePath, ref errorDowngrade);
                     if (File.Exists(strDiskFileSavePath))
                     {
                         File.Delete(strDiskFileSavePath);
@@ -744,7 +743,7 @@ namespace VMM65
                                         "failed",
                                         diskPlan.ErrorCode,
                                         operation: "VmBackupDiskPlanBuilder.Build",
-                                        detail: diskPlan.ErrorMessage);
+                                        message: diskPlan.ErrorMessage);
                                     CLog.WriteLine(diskPlanFailure.ToString());
                                     nRet = diskPlan.ErrorCode;
                                     m_ErrorInfo.SetErrorInfo(nRet, 0, diskPlan.ErrorMessage);
@@ -985,7 +984,7 @@ namespace VMM65
                                 "failed",
                                 nRet,
                                 operation: "VhdOperater.SaveBackupManifestV3",
-                                detail: m_ErrorInfo.GetErrorInfo()));
+                                message: m_ErrorInfo.GetErrorInfo()));
                             CFunLog.RecordReturn("SaveBackupManifestV3", nRet, CFunLog.Args(CFunLog.Mask));
                         }
                         else
@@ -1005,7 +1004,7 @@ namespace VMM65
                                 "worker-dispatch",
                                 "failed",
                                 nRet,
-                                detail: m_ErrorInfo.GetErrorInfo()));
+                                message: m_ErrorInfo.GetErrorInfo()));
                             CFunLog.RecordReturn("BackupVirtualMachine", nRet, CFunLog.Args(CFunLog.Mask));
                         }
                         else
@@ -1050,7 +1049,7 @@ namespace VMM65
                                     "failed",
                                     nRet,
                                     operation: "VhdOperater.CommitBackupManifestV3",
-                                    detail: m_ErrorInfo.GetErrorInfo()));
+                                    message: m_ErrorInfo.GetErrorInfo()));
                                 CFunLog.RecordReturn("CommitBackupManifestV3", nRet, CFunLog.Args(CFunLog.Mask));
                                 goto ONVMBACKUP_END;
                             }
@@ -1225,7 +1224,7 @@ namespace VMM65
                             {
                                 if (vhdfile.EndsWith(".vmdk")) continue;
 
-                                FileInfo fi = new FileInfo(vhdfile);
+                                System.IO.FileInfo fi = new System.IO.FileInfo(vhdfile);
                                 m_taskTotalsize += fi.Length; //get target vm size
                             }
                         }

@@ -51,7 +51,7 @@ namespace VMM65
             if (!string.IsNullOrEmpty(saveDisk))
             {
                 saveDisk = ConvertToIP(saveDisk);
-                VMCommon.VHDHelper.Unmount(saveDisk, out cod);
+                VMCommon.VHDHelper.Unmount(saveDisk, ref cod);
             }
             try
             {
@@ -131,7 +131,7 @@ namespace VMM65
                 {
                     int detachCode = 0;
                     CLog.WriteLine($"[VhdOper:{strFn}.MountExistingDisk] existing disk is busy, try detach stale mount:{saveDisk}");
-                    VMCommon.VHDHelper.Unmount(saveDisk, out detachCode);
+                    VMCommon.VHDHelper.Unmount(saveDisk, ref detachCode);
                     CLog.WriteLine($"[VhdOper:{strFn}.MountExistingDisk] stale detach result:{detachCode}");
                     Thread.Sleep(1000);
 
@@ -466,7 +466,7 @@ namespace VMM65
                     "failed",
                     productCode,
                     operation: operation,
-                    logFields: new[]
+                    fields: new[]
                     {
                         V3LogField.Value("nativeCode", $"0x{(uint)nativeCode:X8}")
                     },

@@ -386,8 +386,8 @@ namespace VMM65
                 int missingRequestError = VMException.INVALID_PARAM;
                 m_ErrorInfo.SetErrorInfo(missingRequestError, 0, "V3 backup request is missing.");
                 CFunLog.SetFailureStep(V3StructuredLog.Backup.Completed(
-                    V3StructuredLog.Operations.RequestCheck,
-                    V3StructuredLog.Outcomes.Failed,
+                    V3LogSteps.Backup.RequestCheck,
+                    "failed",
                     missingRequestError,
                     message: "V3 backup request is missing."));
                 CFunLog.RecordReturn("BackupVirtualMachineV3", missingRequestError, CFunLog.Args(CFunLog.Mask, CFunLog.Mask));
@@ -395,7 +395,7 @@ namespace VMM65
             }
 
             m_backupV3Request = request;
-            m_backupV3CurrentStep = V3StructuredLog.Operations.CapabilityProbe;
+            m_backupV3CurrentStep = V3LogSteps.Backup.CapabilityProbe;
             m_backupV3CurrentOperation = "VhdOperater.BackupVirtualMachineV3";
             m_backupExecutionTrace.Reset(request.BackupMode);
             try
@@ -417,22 +417,22 @@ namespace VMM65
                     m_ErrorInfo.SetErrorInfo(providerProbe.ErrorCode, 0, providerProbe.ErrorMessage);
                     string providerErrorOperation = sshClose ? "IEsxiBackupSshTransport.Execute" : null;
                     CFunLog.SetFailureStep(V3StructuredLog.Backup.Completed(
-                        V3StructuredLog.Operations.CapabilityProbe,
-                        V3StructuredLog.Outcomes.Failed,
+                        V3LogSteps.Backup.CapabilityProbe,
+                        "failed",
                         providerProbe.ErrorCode,
-                        errorOperation: providerErrorOperation,
+                        operation: providerErrorOperation,
                         message: providerProbe.ErrorMessage));
                     CFunLog.RecordFailure(providerErrorOperation, providerProbe.ErrorCode, providerProbe.ErrorMessage, null, CFunLog.Args(CFunLog.Mask));
                     CFunLog.RecordReturn("BackupVirtualMachineV3", providerProbe.ErrorCode, CFunLog.Args(CFunLog.Mask, "Provider:" + esxiBackupControl.ProviderName));
                     return providerProbe.ErrorCode;
                 }
                 CLog.WriteLine(V3StructuredLog.Backup.Completed(
-                    V3StructuredLog.Operations.CapabilityProbe,
-                    V3StructuredLog.Outcomes.Success,
+                    V3LogSteps.Backup.CapabilityProbe,
+                    "success",
                     0,
-                    errorOperation: sshClose ? "IEsxiBackupSshTransport.Execute" : null,
+                    operation: sshClose ? "IEsxiBackupSshTransport.Execute" : null,
                     message: "provider=" + esxiBackupControl.ProviderName).ToString());
-                SetCurrentBackupV3Operation(V3StructuredLog.Operations.RequestCheck, "VhdOperater.BackupVirtualMachineV3");
+                SetCurrentBackupV3Operation(V3LogSteps.Backup.RequestCheck, "VhdOperater.BackupVirtualMachineV3");
                 // The 1 passed here is an argument of BackupVirtualMachine whose meaning is
                 // defined there, not here.
                 int iRet = BackupVirtualMachine(

@@ -316,7 +316,7 @@ namespace VMM65
                 } else {
                     // Adds a trailing separator in the path's own style before downloading.
                     string fsep = strPath.IndexOf(@"\") >= 0 ? @"\" : "/";
-                    dlcfg = vm.DownloadConfig(strPath.EndsWith(fsep) ? strPath : strPath + fsep, (VMHelper.Backup.DatastoreHttpAttempt attempt) => CLog.WriteLine(VMHelper.Backup.BackupDatastoreHttpLog.Completed("vm-config-download", "CvmExtention.DownloadConfig", attempt).ToString()));
+                    dlcfg = vm.DownloadConfig(strPath.EndsWith(fsep) ? strPath : strPath + fsep, (DatastoreHttpAttempt attempt) => CLog.WriteLine(BackupDatastoreHttpLog.Completed("vm-config-download", "CvmExtention.DownloadConfig", attempt).ToString()));
                 }
             } catch (VsphereDsResolutionException ex) {
                 SetCurrentBackupV3Operation("vm-config-download", "VsphereDsPlacementResolver.ResolveVirtualMachineDatastore");
@@ -377,7 +377,7 @@ namespace VMM65
                 // Swaps the .vmx file name for the NVRAM file name and keeps the "[ds] folder/"
                 // prefix.
                 strServerVmPath = strServerVmPath.Substring(0, strServerVmPath.LastIndexOf("/") + 1) + nvramcfgfile.FullPath;
-                string downloadResult = esxi.DownloadFile(strLocalNvram, strServerVmPath, (VMHelper.Backup.DatastoreHttpAttempt attempt) => CLog.WriteLine(VMHelper.Backup.BackupDatastoreHttpLog.Completed("nvram-backup", "VhdOperater.BackupVirtualMachineNvram", attempt).ToString()));
+                string downloadResult = esxi.DownloadFile(strLocalNvram, strServerVmPath, (DatastoreHttpAttempt attempt) => CLog.WriteLine(BackupDatastoreHttpLog.Completed("nvram-backup", "VhdOperater.BackupVirtualMachineNvram", attempt).ToString()));
                 if (!string.IsNullOrEmpty(downloadResult))
                 {
                     throw new Exception("[Vhd:BackupNvram]" + downloadResult);
@@ -529,7 +529,7 @@ namespace VMM65
                 ret = 4218;
                 m_ErrorInfo.SetErrorInfo(ret, ex.HResult, errorMessage);
                 CFunLog.SetFailureStep(RestoreStageLog.Create("vm-create-or-register", "failed",
-                    ret, "nvram-restore", errorMessage: errorMessage));
+                    ret, "nvram-restore", message: errorMessage));
             }
             return ret;
         }

@@ -247,7 +247,7 @@ namespace VMM65
                         int ntfsError = 0;
                         // The image is deleted even if the unmount reports failure. A delete error
                         // is only logged.
-                        bool umntRs = VMCommon.VHDHelper.Unmount(dkDic, out ntfsError);
+                        bool umntRs = VMCommon.VHDHelper.Unmount(dkDic, ref ntfsError);
                         CLog.WriteLine("umnt:" + (umntRs ? "success" : "failed"));
                         try
                         {
@@ -287,7 +287,7 @@ namespace VMM65
                 // A quiesced request asks for filesystem consistency. The resolver may lower that
                 // when the VDDK disk library plugin is missing, and the consistency actually
                 // reached is recorded in the trace.
-                SnapshotConsistency requestedConsistency = bquisce ? SnapshotConsistency.FilesystemConsistent : SnapshotConsistency.Crash;
+                SnapshotConsistency requestedConsistency = bquisce ? SnapshotConsistency.ApplicationConsistent : SnapshotConsistency.CrashConsistent;
                 bool diskLibAvailable = VddkRuntimeCapabilities.IsDiskLibPluginAvailable(System.AppDomain.CurrentDomain.BaseDirectory);
                 SnapshotConsistencyResolution consistencyResolution =
                     SnapshotConsistencyResolver.Resolve(requestedConsistency, diskLibAvailable);
@@ -302,8 +302,8 @@ namespace VMM65
                         "snapshot-create",
                         "failed",
                         snapshot.ErrorCode,
-                        diagnosticFunctionName: caller,
-                        details: snapshotFailureDetail);
+                        operation: caller,
+                        message: snapshotFailureDetail);
                     CLog.WriteLine(snapshotFailureLog.ToString());
                     CFunLog.SetFailureStep(snapshotFailureLog);
                     CFunLog.RecordFailure(caller, snapshot.ErrorCode, snapshotFailureDetail,
@@ -315,8 +315,8 @@ namespace VMM65
                     "snapshot-create",
                     "success",
                     0,
-                    diagnosticFunctionName: caller,
-                    details: SnapshotConsistencyLogFormatter.Format(snapshot)).ToString());
+                    operation: caller,
+                    message: SnapshotConsistencyLogFormatter.Format(snapshot)).ToString());
                 m_backupExecutionTrace.RecordSnapshotConsistency(snapshot.FinalConsistency.ToString());
                 return snapshot.SnapshotMor;
             }
@@ -427,8 +427,8 @@ namespace VMM65
                     "cbt-prepare",
                     "warning",
                     prepared.ErrorCode,
-                    diagnosticFunctionName: "VhdOperater.PrepareBackupMode",
-                    details: "provider=" + prepared.Provider +
+                    operation: "VhdOperater.PrepareBackupMode",
+                    message: "provider=" + prepared.Provider +
                              ", requestedMode=" + requestedMode +
                              ", actualMode=1" +
                              ", reason=CbtUnavailable" +
@@ -502,8 +502,8 @@ namespace VMM65
                     "backup-mode-resolve",
                     "failed",
                     4225,
-                    diagnosticFunctionName: "VhdOperater.ApplyResolvedBackupMode",
-                    details: "CBT could not be prepared for backup").ToString());
+                    operation: "VhdOperater.ApplyResolvedBackupMode",
+                    message: "CBT could not be prepared for backup").ToString());
                 return false;
             }
 
@@ -511,8 +511,8 @@ namespace VMM65
                 "backup-mode-resolve",
                 "success",
                 0,
-                diagnosticFunctionName: "VhdOperater.ApplyResolvedBackupMode",
-                details: "provider=" + (m_backupControlSession == null ? "legacy" : m_backupControlSession.ProviderName) +
+                operation: "VhdOperater.ApplyResolvedBackupMode",
+                message: "provider=" + (m_backupControlSession == null ? "legacy" : m_backupControlSession.ProviderName) +
                          ", task=" + m_iTaskId +
                          ", requested-mode=" + decision.RequestedMode +
                          ", actual-mode=" + decision.ActualMode +
