@@ -10,6 +10,7 @@ import re
 import shutil
 import subprocess
 import sys
+import time
 
 ROOT = os.path.realpath(os.environ.get("VSPHERE_STANDIN_ROOT") or "/tmp/vsphere-standin")
 DISK_KEY = re.compile(r"^((?:scsi|sata|ide|nvme)\d+:\d+)\.fileName$", re.I)
@@ -26,8 +27,15 @@ class Inventory:
     def __enter__(self):
         self.lock = open(os.path.join(ROOT, "inventory.json.lock"), "a")
         fcntl.flock(self.lock, fcntl.LOCK_EX)
-        with open(os.path.join(ROOT, "inventory.json"), encoding="utf-8") as f:
-            self.data = json.load(f)
+        for attempt in range(50):  # the vSphere stand-in replaces the file by delete and move
+            try:
+                with open(os.path.join(ROOT, "inventory.json"), encoding="utf-8") as f:
+                    self.data = json.load(f)
+                break
+            except (FileNotFoundError, ValueError):
+                if attempt == 49:
+                    raise
+                time.sleep(0.02)
         self.changed = False
         return self
 
@@ -300,10 +308,11 @@ def create_snapshot(inv, vm, name, description, quiesce):
         write_desc(delta, d)
         vmx_set(lines, slot + ".fileName", file_name(vmdir, delta))
     write_vmx(vmx, lines)
-    vm.setdefault("snapshots", []).append({
+    vm["snapshots"] = (vm.get("snapshots") or []) + [{
         "id": k, "name": name, "description": description,
-        "created": datetime.datetime.utcnow().strftime("%Y-%m-%dT%H:%M:%SZ"), "quiesced": quiesce,
-        "parent": int(vm.get("currentSnapshot") or 0), "vmsn": vmsn, "changeIds": change_ids})
+        "created": datetime.datetime.utcnow().strftime("%Y-%m-%dT%H:%M:%S.%f")[:-3] + "Z",
+        "quiesced": quiesce and vm.get("power") == "poweredOn",
+        "parent": int(vm.get("currentSnapshot") or 0), "vmsn": vmsn, "changeIds": change_ids}]
     vm["currentSnapshot"] = k
     inv.save()
     return k
@@ -325,30 +334,35 @@ def chains(vm):
 
 
 def merge_down(vm, delta, parent, child):
-    """The delta's data replace its parent's; whoever used the delta now uses the parent."""
+    """The delta's data replace its parent's; whoever used the delta (the child delta, the .vmx
+    and the other snapshots' .vmsn copies) now uses the parent."""
     d = os.path.dirname(delta)
     os.replace(os.path.join(d, extents(read_desc(delta))[0][3]),
                os.path.join(os.path.dirname(parent), extents(read_desc(parent))[0][3]))
     os.remove(delta)
-    if child is None:
-        vmx, vmdir = vm_files(vm)
-        lines = read_vmx(vmx)
+    vmx, vmdir = vm_files(vm)
+    for cfg in [vmx] + [os.path.join(vmdir, s["vmsn"]) for s in vm.get("snapshots") or [] if s.get("vmsn")]:
+        if not os.path.exists(cfg):
+            continue
+        lines = read_vmx(cfg)
         for i, k, v in list(vmx_items(lines)):
             if DISK_KEY.match(k) and disk_file(vmdir, v) == delta:
                 lines[i] = '%s = "%s"' % (k, file_name(vmdir, parent))
-        write_vmx(vmx, lines)
-    else:
+        write_vmx(cfg, lines)
+    if child is not None:
         c = read_desc(child)
         desc_set(c, "parentFileNameHint", os.path.basename(parent) if os.path.dirname(parent) == os.path.dirname(child)
                  else host_path(parent))
+        desc_set(c, "parentCID", desc_get(read_desc(parent), "CID") or "ffffffff", quote=False)
         write_desc(child, c)
 
 
 def remove_snapshot(inv, vm, k):
-    snaps = vm.get("snapshots", [])
+    snaps = vm.get("snapshots") or []
     snap = next((s for s in snaps if int(s["id"]) == int(k)), None)
     if snap is None:
         return False
+    snaps.remove(snap)
     suffix = "-%06d.vmdk" % int(k)
     for chain in chains(vm).values():
         for i, desc in enumerate(chain):
@@ -356,14 +370,13 @@ def remove_snapshot(inv, vm, k):
                 merge_down(vm, desc, chain[i + 1], chain[i - 1] if i > 0 else None)
                 break
     _, vmdir = vm_files(vm)
-    if os.path.exists(os.path.join(vmdir, snap["vmsn"])):
+    if snap.get("vmsn") and os.path.exists(os.path.join(vmdir, snap["vmsn"])):
         os.remove(os.path.join(vmdir, snap["vmsn"]))
     for s in snaps:
         if int(s.get("parent") or 0) == int(k):
             s["parent"] = snap.get("parent", 0)
     if int(vm.get("currentSnapshot") or 0) == int(k):
         vm["currentSnapshot"] = snap.get("parent", 0)
-    snaps.remove(snap)
     inv.save()
     return True
 
@@ -373,8 +386,8 @@ def remove_all_snapshots(inv, vm):
         for i in range(len(chain) - 1):
             merge_down(vm, chain[i], chain[i + 1], None)
     _, vmdir = vm_files(vm)
-    for s in vm.get("snapshots", []):
-        if os.path.exists(os.path.join(vmdir, s["vmsn"])):
+    for s in vm.get("snapshots") or []:
+        if s.get("vmsn") and os.path.exists(os.path.join(vmdir, s["vmsn"])):
             os.remove(os.path.join(vmdir, s["vmsn"]))
     vm["snapshots"] = []
     vm["currentSnapshot"] = 0
