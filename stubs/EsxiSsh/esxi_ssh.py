@@ -2,7 +2,7 @@
 # Stand-in for the SSH and SFTP service of a free VMware ESXi host (the ESXi shell).
 # Serves 127.0.0.1 with Debian's python3-paramiko: password and keyboard-interactive login,
 # one command per exec channel run by /bin/sh -c with vim-cmd, vmkfstools, esxcli and vmware
-# from bin/ first on PATH, and SFTP. The host's / is the host model folder (the one the vSphere
+# from commands/ first on PATH, and SFTP. The host's / is the host model folder (the one the vSphere
 # stand-in shares, see stubs/Vim25Api/HostModel.md), so /vmfs/volumes/<ds> is its datastore folder.
 #
 # Settings (flags win over environment):
@@ -95,7 +95,7 @@ class Server(paramiko.ServerInterface):
     def run(self, channel, command):
         root = self.s.root
         env = dict(os.environ)
-        env["PATH"] = os.path.join(HERE, "bin") + ":/usr/bin:/bin"
+        env["PATH"] = os.path.join(HERE, "commands") + ":/usr/bin:/bin"
         env["VSPHERE_STANDIN_ROOT"] = root
         env["PYTHONDONTWRITEBYTECODE"] = "1"
         try:
