@@ -215,7 +215,8 @@ def create_disk(path, size, fmt):
 def delete_disk(path):
     lines = read_desc(path)
     d = os.path.dirname(path)
-    for _, _, _, name in extents(lines):
+    ctk = desc_get(lines, "changeTrackPath")
+    for name in [e[3] for e in extents(lines)] + ([ctk] if ctk else []):
         if os.path.exists(os.path.join(d, name)):
             os.remove(os.path.join(d, name))
     os.remove(path)
