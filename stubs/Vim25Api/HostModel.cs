@@ -36,9 +36,14 @@ namespace Vim25Api
         public Dictionary<string, string> changeIds = new Dictionary<string, string>();
     }
 
+    public class ModelFolder
+    {
+        public string id, name, parent;
+    }
+
     public class ModelVm
     {
-        public string id, name, host, vmx, power = "poweredOff";
+        public string id, name, host, vmx, power = "poweredOff", folder;
         public int currentSnapshot;
         public List<ModelSnapshot> snapshots = new List<ModelSnapshot>();
     }
@@ -51,6 +56,7 @@ namespace Vim25Api
         public List<ModelHost> hosts = new List<ModelHost>();
         public List<ModelDatastore> datastores = new List<ModelDatastore>();
         public List<ModelVm> vms = new List<ModelVm>();
+        public List<ModelFolder> folders = new List<ModelFolder>();
     }
 
     /// <summary>The host model on disk: the inventory plus the datastore folders.</summary>

@@ -219,7 +219,8 @@ namespace Vim25Api
     }
     [Serializable] public class HostFileSystemVolume : DynamicData { public string type, name; public long capacity; }
     [Serializable] public class HostNasVolume : HostFileSystemVolume { public string remoteHost, remotePath, userName, protocolType; public string[] remoteHostNames; }
-    [Serializable] public class HostVmfsVolume : HostFileSystemVolume { public int blockSizeMb; public int blockSize; public bool blockSizeSpecified; public int maxBlocks; public int majorVersion; public string version, uuid; public bool local; public bool localSpecified; public bool ssd; public bool ssdSpecified; }
+    [Serializable] public class HostScsiDiskPartition : DynamicData { public string diskName; public int partition; }
+    [Serializable] public class HostVmfsVolume : HostFileSystemVolume { public HostScsiDiskPartition[] extent; public int blockSizeMb; public int blockSize; public bool blockSizeSpecified; public int maxBlocks; public int majorVersion; public string version, uuid; public bool local; public bool localSpecified; public bool ssd; public bool ssdSpecified; }
     [Serializable] public class HostConfigInfo : DynamicData
     {
         public ManagedObjectReference host;
@@ -367,7 +368,13 @@ namespace Vim25Api
         public bool vAssertsEnabled; public bool vAssertsEnabledSpecified;
         public bool nestedHVEnabled; public bool nestedHVEnabledSpecified;
         public CryptoKeyId keyId;
+        public FaultToleranceConfigInfo ftInfo;
+        public LatencySensitivity latencySensitivity;
+        public bool guestAutoLockEnabled; public bool guestAutoLockEnabledSpecified;
     }
+    [Serializable] public class FaultToleranceConfigInfo : DynamicData { public int role; public string[] instanceUuids, configPaths; }
+    [Serializable] public enum LatencySensitivitySensitivityLevel { low, normal, medium, high, custom }
+    [Serializable] public class LatencySensitivity : DynamicData { public LatencySensitivitySensitivityLevel level; public int sensitivity; public bool sensitivitySpecified; }
     [Serializable] public class VirtualMachineConfigSpec : DynamicData
     {
         public string changeVersion, name, version, uuid, instanceUuid, locationId, guestId, alternateGuestName, annotation, firmware, swapPlacement;
@@ -386,6 +393,9 @@ namespace Vim25Api
         public bool changeTrackingEnabled; public bool changeTrackingEnabledSpecified;
         public bool nestedHVEnabled; public bool nestedHVEnabledSpecified;
         public bool vPMCEnabled; public bool vPMCEnabledSpecified;
+        public FaultToleranceConfigInfo ftInfo;
+        public LatencySensitivity latencySensitivity;
+        public bool guestAutoLockEnabled; public bool guestAutoLockEnabledSpecified;
     }
     [Serializable] public class VirtualMachineRuntimeInfo : DynamicData
     {

@@ -127,6 +127,15 @@ namespace Vim25Api
         object FolderProperty(Inventory inv, string id, string p, ref int used)
         {
             string[] known = { "ha-folder-root", "ha-folder-vm", "ha-folder-host", "ha-folder-datastore", "ha-folder-network" };
+            var sub = inv.folders.FirstOrDefault(f => f.id == id);
+            if (sub != null)
+                switch (p)
+                {
+                    case "name": return sub.name;
+                    case "parent": return Mor("Folder", sub.parent);
+                    case "childType": return new[] { "Folder", "VirtualMachine" };
+                    case "childEntity": return VmFolderChildren(inv, id);
+                }
             if (!known.Contains(id)) { used = 0; return null; }
             switch (p)
             {
@@ -139,7 +148,7 @@ namespace Vim25Api
                     switch (id)
                     {
                         case "ha-folder-root": return new[] { Mor("Datacenter", "ha-datacenter") };
-                        case "ha-folder-vm": return inv.vms.Select(v => Mor("VirtualMachine", v.id)).ToArray();
+                        case "ha-folder-vm": return VmFolderChildren(inv, id);
                         case "ha-folder-host": return inv.hosts.Select(h => Mor("ComputeResource", ComputeId(h))).ToArray();
                         case "ha-folder-datastore": return inv.datastores.Select(d => Mor("Datastore", d.id)).ToArray();
                         default: return inv.hosts.SelectMany(h => h.portgroups).Distinct().Select(n => Mor("Network", NetworkId(n))).ToArray();
@@ -147,6 +156,12 @@ namespace Vim25Api
             }
             used = 0;
             return null;
+        }
+
+        static MOR[] VmFolderChildren(Inventory inv, string id)
+        {
+            return inv.folders.Where(f => f.parent == id).Select(f => Mor("Folder", f.id))
+                .Concat(inv.vms.Where(v => (v.folder ?? "ha-folder-vm") == id).Select(v => Mor("VirtualMachine", v.id))).ToArray();
         }
 
         object DatacenterProperty(Inventory inv, string p, ref int used)
@@ -290,7 +305,7 @@ namespace Vim25Api
                         string url = "ds:///vmfs/volumes/" + ds.id + "/";
                         if (ds.type == "NFS")
                             return new NasDatastoreInfo { name = ds.name, url = url, freeSpace = free, maxFileSize = 62L << 40, maxVirtualDiskCapacity = 62L << 40, maxVirtualDiskCapacitySpecified = true, nas = new HostNasVolume { type = "NFS", name = ds.name, remoteHost = ds.remoteHost, remotePath = ds.remotePath, capacity = ds.capacityMB << 20 } };
-                        return new VmfsDatastoreInfo { name = ds.name, url = url, freeSpace = free, maxFileSize = 62L << 40, maxVirtualDiskCapacity = 62L << 40, maxVirtualDiskCapacitySpecified = true, vmfs = new HostVmfsVolume { type = "VMFS", name = ds.name, capacity = ds.capacityMB << 20, blockSizeMb = 1, majorVersion = 6, version = "6.82", uuid = ds.id, local = true, localSpecified = true } };
+                        return new VmfsDatastoreInfo { name = ds.name, url = url, freeSpace = free, maxFileSize = 62L << 40, maxVirtualDiskCapacity = 62L << 40, maxVirtualDiskCapacitySpecified = true, vmfs = new HostVmfsVolume { type = "VMFS", name = ds.name, capacity = ds.capacityMB << 20, blockSizeMb = 1, majorVersion = 6, version = "6.82", uuid = ds.id, local = true, localSpecified = true, extent = new[] { new HostScsiDiskPartition { diskName = "mpx.vmhba0:C0:T0:L0", partition = 3 } } } };
                     }
                 case "host": return hosts.Select(h => new DatastoreHostMount { key = Mor("HostSystem", h.id) }).ToArray();
                 case "vm": return inv.vms.Where(v => v.vmx != null && v.vmx.StartsWith("[" + ds.name + "]")).Select(v => Mor("VirtualMachine", v.id)).ToArray();
@@ -327,7 +342,7 @@ namespace Vim25Api
             switch (p)
             {
                 case "name": return vm.name;
-                case "parent": return Mor("Folder", "ha-folder-vm");
+                case "parent": return Mor("Folder", vm.folder ?? "ha-folder-vm");
                 case "resourcePool": return Mor("ResourcePool", PoolId(h));
                 case "environmentBrowser": return Mor("EnvironmentBrowser", h.id + "-env-browser");
                 case "config": return vmxLocal != null && File.Exists(vmxLocal) ? VmConfig(inv, vm, Vmx.Read(vmxLocal), null) : null;

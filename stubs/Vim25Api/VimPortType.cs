@@ -22,6 +22,7 @@ namespace Vim25Api
         ReadNextTasksResponse ReadNextTasks(ReadNextTasksRequest request);
 
         // virtual machines
+        ManagedObjectReference CreateFolder(ManagedObjectReference _this, string name);
         ManagedObjectReference CreateVM_Task(ManagedObjectReference _this, VirtualMachineConfigSpec config, ManagedObjectReference pool, ManagedObjectReference host);
         ManagedObjectReference RegisterVM_Task(ManagedObjectReference _this, string path, string name, bool asTemplate, ManagedObjectReference pool, ManagedObjectReference host);
         void UnregisterVM(ManagedObjectReference _this);

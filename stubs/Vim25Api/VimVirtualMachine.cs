@@ -289,6 +289,7 @@ namespace Vim25Api
                 changeTrackingEnabled = vmx.IsTrue("ctkEnabled"), changeTrackingEnabledSpecified = true,
                 extraConfig = vmx.Lines.Where(kv => kv.Key == "nvram" || kv.Key.StartsWith("guestinfo.") || kv.Key.StartsWith("ctkEnabled") || kv.Key.EndsWith(".ctkEnabled")).Select(kv => new OptionValue { key = kv.Key, value = kv.Value }).ToArray(),
                 datastoreUrl = new[] { new VirtualMachineConfigInfoDatastoreUrlPair { name = ds, url = "/vmfs/volumes/" + ds } },
+                latencySensitivity = new LatencySensitivity { level = LatencySensitivitySensitivityLevel.normal },
                 cpuHotAddEnabled = vmx.IsTrue("vcpu.hotadd"), cpuHotAddEnabledSpecified = true, memoryHotAddEnabled = vmx.IsTrue("mem.hotadd"), memoryHotAddEnabledSpecified = true,
             };
         }
@@ -577,6 +578,31 @@ namespace Vim25Api
             throw Fault(new InvalidArgument { invalidProperty = "host" }, "A specified parameter was not correct: host");
         }
 
+        static string VmFolder(Inventory inv, MOR folder)
+        {
+            if (folder == null || folder.Value == "ha-folder-vm") return null;
+            if (inv.folders.Any(f => f.id == folder.Value)) return folder.Value;
+            throw Fault(new ManagedObjectNotFound { obj = folder }, "The object 'vim.Folder:" + folder.Value + "' has already been deleted or has not been completely created");
+        }
+
+        public MOR CreateFolder(MOR _this, string name)
+        {
+            lock (HostModel.Sync)
+            {
+                var inv = Inv();
+                string parent = _this == null ? null : _this.Value;
+                if (parent != "ha-folder-vm" && !inv.folders.Any(f => f.id == parent))
+                    throw Fault(new NotSupported(), "The operation is not supported on the object.");
+                if (string.IsNullOrEmpty(name) || name.Length > 80) throw Fault(new InvalidName { name = name }, "The name '" + name + "' is invalid.");
+                if (inv.folders.Any(f => f.parent == parent && f.name == name) || inv.vms.Any(v => (v.folder ?? "ha-folder-vm") == parent && v.name == name))
+                    throw Fault(new DuplicateName { name = name }, "The name '" + name + "' already exists.");
+                var folder = new ModelFolder { id = "group-v" + inv.nextId++, name = name, parent = parent };
+                inv.folders.Add(folder);
+                m_model.Save(inv);
+                return Mor("Folder", folder.id);
+            }
+        }
+
         public MOR CreateVM_Task(MOR _this, VirtualMachineConfigSpec config, MOR pool, MOR host)
         {
             var inv = Inv();
@@ -600,7 +626,7 @@ namespace Vim25Api
                 string local = m_model.LocalPath(ds, vmxRel);
                 if (File.Exists(local)) throw Fault(new FileAlreadyExists { file = "[" + ds + "] " + vmxRel }, "Cannot complete the operation because the file or folder [" + ds + "] " + vmxRel + " already exists");
                 Directory.CreateDirectory(Path.GetDirectoryName(local));
-                var vm = new ModelVm { id = (inv.nextId++).ToString(), name = name, host = h.id, vmx = "[" + ds + "] " + vmxRel };
+                var vm = new ModelVm { id = (inv.nextId++).ToString(), name = name, host = h.id, vmx = "[" + ds + "] " + vmxRel, folder = VmFolder(inv, _this) };
                 var vmx = new Vmx();
                 vmx["config.version"] = "8";
                 vmx["virtualHW.version"] = "13";
@@ -637,7 +663,7 @@ namespace Vim25Api
                 if (vmx["vc.uuid"] == null) vmx["vc.uuid"] = DiskDescriptor.NewUuidBytes().Insert(23, "-").Remove(24, 1);
                 if (!string.IsNullOrEmpty(name)) vmx["displayName"] = name;
                 vmx.Write(local);
-                var vm = new ModelVm { id = (inv.nextId++).ToString(), name = vmx["displayName"] ?? Path.GetFileNameWithoutExtension(local), host = h.id, vmx = norm };
+                var vm = new ModelVm { id = (inv.nextId++).ToString(), name = vmx["displayName"] ?? Path.GetFileNameWithoutExtension(local), host = h.id, vmx = norm, folder = VmFolder(inv, _this) };
                 inv.vms.Add(vm);
                 m_model.Save(inv);
                 return Mor("VirtualMachine", vm.id);
