@@ -63,6 +63,7 @@ namespace Vim25Api
     public class HostModel
     {
         public static readonly object Sync = new object();
+        [System.Runtime.InteropServices.DllImport("libc", SetLastError = true)] static extern int rename(string from, string to);
         public string Root { get; private set; }
 
         public HostModel(string root = null)
@@ -98,8 +99,8 @@ namespace Vim25Api
             Directory.CreateDirectory(Root);
             string tmp = InventoryPath + ".tmp";
             File.WriteAllText(tmp, JsonConvert.SerializeObject(inv, Formatting.Indented));
-            if (File.Exists(InventoryPath)) File.Delete(InventoryPath);
-            File.Move(tmp, InventoryPath);
+            // rename(2) swaps the file in one step, so a reader never finds it missing
+            if (rename(tmp, InventoryPath) != 0) throw new IOException("cannot replace " + InventoryPath);
         }
 
         public string DatastoreFolder(string ds) { return Path.Combine(Root, "vmfs", "volumes", ds); }

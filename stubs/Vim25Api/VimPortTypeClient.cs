@@ -206,6 +206,9 @@ namespace Vim25Api
                 foreach (var os in spec.objectSet ?? new ObjectSpec[0])
                 {
                     if (os.obj == null) continue;
+                    object probe;
+                    if (PropertyNames.ContainsKey(os.obj.type) && !AllProperties(os.obj.type).Any(p => TryGetProperty(inv, os.obj, p, out probe)))
+                        throw Fault(new ManagedObjectNotFound { obj = os.obj }, "The object 'vim." + os.obj.type + ":" + os.obj.Value + "' has already been deleted or has not been completely created");
                     if (!os.skip) Add(objs, os.obj);
                     Traverse(inv, os.obj, os.selectSet, named, objs, new HashSet<string>());
                 }
