@@ -89,7 +89,7 @@ namespace Vim25Api
                 inv.hosts.Add(new ModelHost { datastores = { "datastore1" } });
                 Save(inv);
             }
-            var loaded = JsonConvert.DeserializeObject<Inventory>(File.ReadAllText(InventoryPath));
+            var loaded = JsonConvert.DeserializeObject<Inventory>(File.ReadAllText(InventoryPath), new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
             foreach (var ds in loaded.datastores) Directory.CreateDirectory(DatastoreFolder(ds.name));
             return loaded;
         }
