@@ -249,9 +249,16 @@ namespace Vim25Api
         public string ExtentLocal { get { return System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Path), ExtentFile); } }
         public long CapacityBytes { get { return Sectors * 512; } }
         public string ParentHint { get { return Get("parentFileNameHint"); } }
-        public string CtkLocal
+        public string CtkLocal { get { return Resolve(Get("changeTrackPath")); } }
+        public string ParentLocal { get { return Resolve(ParentHint); } }
+
+        /// <summary>A file a descriptor names: beside it, or "/vmfs/volumes/ds/..." under the same host model root.</summary>
+        public string Resolve(string name)
         {
-            get { string c = Get("changeTrackPath"); return c == null ? null : System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Path), c); }
+            if (name == null) return null;
+            int vol = Path.IndexOf("/vmfs/volumes/");
+            if (name.StartsWith("/vmfs/volumes/") && vol >= 0) return Path.Substring(0, vol) + name;
+            return System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Path), name);
         }
 
         public static DiskDescriptor Create(string path, long capacityBytes, string adapterType, bool thin)

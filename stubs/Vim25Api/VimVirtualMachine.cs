@@ -143,8 +143,7 @@ namespace Vim25Api
             if (d.CtkLocal != null && File.Exists(d.CtkLocal)) b.changeId = changeId ?? ChangeTracking.Read(d.CtkLocal).ChangeId;
             if (d.ParentHint != null)
             {
-                int slash = rel.LastIndexOf('/');
-                b.parent = DiskBacking(inv, "[" + ds + "] " + (slash < 0 ? "" : rel.Substring(0, slash + 1)) + d.ParentHint, mode, null);
+                b.parent = DiskBacking(inv, m_model.DsPathOf(d.ParentLocal), mode, null);
                 b.parent.changeId = null;
                 b.deltaDiskFormat = "redoLogFormat";
             }
@@ -523,7 +522,7 @@ namespace Vim25Api
                 if (File.Exists(d.ExtentLocal)) File.Delete(d.ExtentLocal);
                 if (d.ParentHint == null && d.CtkLocal != null && File.Exists(d.CtkLocal)) File.Delete(d.CtkLocal);
                 File.Delete(local);
-                local = d.ParentHint == null ? null : Path.Combine(Path.GetDirectoryName(local), d.ParentHint);
+                local = d.ParentLocal;
             }
         }
 
@@ -535,7 +534,7 @@ namespace Vim25Api
             {
                 var d = DiskDescriptor.Read(p);
                 list.Add(d);
-                p = d.ParentHint == null ? null : Path.Combine(Path.GetDirectoryName(p), d.ParentHint);
+                p = d.ParentLocal;
             }
             return list;
         }
