@@ -156,7 +156,14 @@ namespace Vim25Api
                     if (!MatchesQuery(fi, spec)) continue;
                     var details = spec == null ? null : spec.details;
                     fi.path = e.Name;
-                    if (details == null || details.fileSize) { fi.fileSize = e is System.IO.FileInfo ? ((System.IO.FileInfo)e).Length : 0; fi.fileSizeSpecified = true; }
+                    if (details == null || details.fileSize)
+                    {
+                        fi.fileSize = e is System.IO.FileInfo ? ((System.IO.FileInfo)e).Length : 0;
+                        // a disk's size counts its data file too
+                        var extent = fi is VmDiskFileInfo ? new System.IO.FileInfo(Path.Combine(dir.FullName, ((VmDiskFileInfo)fi).diskExtents[0])) : null;
+                        if (extent != null && extent.Exists) fi.fileSize += extent.Length;
+                        fi.fileSizeSpecified = true;
+                    }
                     if (details == null || details.modification) { fi.modification = e.LastWriteTimeUtc; fi.modificationSpecified = true; }
                     if (details != null && details.fileOwner) fi.owner = "root";
                     files.Add(fi);
