@@ -31,14 +31,18 @@ namespace Vim25Api
 
         public static byte[] CertificateDer { get { return s_cert == null ? null : s_cert.RawData; } }
 
-        /// <summary>Starts the service on 127.0.0.1:port for the host model at root, once per port.</summary>
+        /// <summary>Starts the service on 127.0.0.1:port for the host model at root, once per port; null when another process has the port.</summary>
         public static DatastoreFileService EnsureStarted(int port, string root)
         {
             lock (Running)
             {
                 DatastoreFileService s;
                 if (Running.TryGetValue(port, out s)) return s;
-                s = new DatastoreFileService(port, root);
+                try { s = new DatastoreFileService(port, root); }
+                catch (SocketException ex) when (ex.SocketErrorCode == SocketError.AddressAlreadyInUse)
+                {
+                    return null;   // another process of this host serves the port
+                }
                 Running[port] = s;
                 return s;
             }
