@@ -6,6 +6,7 @@ pkgs=()
 command -v mono >/dev/null || pkgs+=(mono-runtime mono-devel)
 command -v mono-service >/dev/null || pkgs+=(mono-4.0-service)
 /usr/bin/python3 -c 'import paramiko' 2>/dev/null || pkgs+=(python3-paramiko)
+command -v openssl >/dev/null || pkgs+=(openssl)
 if [ ${#pkgs[@]} -gt 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${pkgs[@]}" >/dev/null
