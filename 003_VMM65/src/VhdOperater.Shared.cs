@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using Vim25Api;
 
 namespace VMM65
@@ -39,6 +40,16 @@ namespace VMM65
         {
             var helper = new InstantOperater(m_svrUtil, esxi);
             return KeepError(helper, helper.SaveChangeAreas(strfilename, lstChangeExtent, isFirst));
+        }
+
+        /// <summary>
+        /// The instant recovery that 012 starts for one VM: InstantMountMachine over the backup
+        /// points (the disks come from the backup's own configuration).
+        /// </summary>
+        public int InstantRestoreVm(List<RESTORE_DISK> disks, List<string> listVerPaths, InstantRequest req)
+        {
+            string strVmFolder = "";
+            return InstantMountMachine(req, listVerPaths, ref strVmFolder);
         }
     }
 }
