@@ -1317,17 +1317,14 @@ namespace VMM65
             {
                 // 创建任务收集器
                 TaskFilterSpec filterSpec = new TaskFilterSpec();
-                ManagedObjectReference taskCollector = service.CreateCollectorForTasks(taskManager, filterSpec);
 
                 // 设置过滤条件
                 TaskFilterSpecByEntity taskFilterSpecByEntity = new TaskFilterSpecByEntity();
                 taskFilterSpecByEntity.entity = m_svrUtil.GetSrvConnection().ServiceContent.rootFolder;
               
-                // The entity and state filters are set only after the collector has been created,
-                // so the collector was built from the empty spec and these settings do not filter
-                // it.
                 filterSpec.entity = taskFilterSpecByEntity;
                 filterSpec.state = new TaskInfoState[] { TaskInfoState.running };
+                ManagedObjectReference taskCollector = service.CreateCollectorForTasks(taskManager, filterSpec);
 
                 ReadNextTasksRequest req = new ReadNextTasksRequest()
                 {

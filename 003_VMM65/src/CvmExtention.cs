@@ -301,8 +301,7 @@ namespace VMM65
                 throw;
             }
             CLog.WriteLine("get list file cnt:" + ((object)fileNameArray == null ? "null" : fileNameArray.Length + ""));
-            // The loop starts at index 1, so the first link in the listing is never considered.
-            for (int i = 1; i < fileNameArray.Length; i++)
+            for (int i = 0; i < fileNameArray.Length; i++)
             {
                 // This accepts links containing ".vmx" but not ".vmxf", so only the main
                 // configuration file is taken.

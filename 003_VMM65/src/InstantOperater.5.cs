@@ -575,8 +575,8 @@ namespace VMM65
             }
 
             CLog.WriteLine("del-folder0:" + strVMFilePath);
-            // With no "] " present, IndexOf gives -1 and the substring starts at index 1.
-            string folder = strVMFilePath.Substring(strVMFilePath.IndexOf("] ") + 2);
+            // With no "] " present the path is taken as it is.
+            string folder = strVMFilePath.IndexOf("] ") < 0 ? strVMFilePath : strVMFilePath.Substring(strVMFilePath.IndexOf("] ") + 2);
             CLog.WriteLine("del-folder1:" + folder);
             // Keeps the folder part and converts it to Windows separators; "vm1/disk.vmdk" gives
             // "vm1".
