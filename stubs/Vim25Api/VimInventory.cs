@@ -104,9 +104,13 @@ namespace Vim25Api
                         break;
                     }
                 case "LicenseManager":
-                    if (p == "licenses") return inv.hosts.Select(h => h.licence).Distinct().Select(Licence).ToArray();
-                    if (p == "licensedEdition") return Licence(inv.hosts.Count > 0 ? inv.hosts[0].licence : "free").editionKey;
-                    break;
+                    {
+                        // a host's own licence manager (configManager.licenseManager) answers for that host only
+                        var hosts = inv.hosts.Where(h => !obj.Value.EndsWith("-licensemanager") || h.id + "-licensemanager" == obj.Value).ToList();
+                        if (p == "licenses") return hosts.Select(h => h.licence).Distinct().Select(Licence).ToArray();
+                        if (p == "licensedEdition") return Licence(hosts.Count > 0 ? hosts[0].licence : "free").editionKey;
+                        break;
+                    }
             }
             used = 0;
             return null;
@@ -286,7 +290,7 @@ namespace Vim25Api
                 networkSystem = Mor("HostNetworkSystem", h.id + "-networksystem"),
                 serviceSystem = Mor("HostServiceSystem", h.id + "-servicesystem"),
                 advancedOption = Mor("OptionManager", h.id + "-advopt"),
-                licenseManager = Mor("HostLicenseManager", h.id + "-licensemanager"),
+                licenseManager = Mor("LicenseManager", h.id + "-licensemanager"),
             };
         }
 
