@@ -90,8 +90,9 @@ namespace System.Management
                 Match m = Shape.Match(value ?? string.Empty);
                 Server = m.Groups["server"].Success ? m.Groups["server"].Value : string.Empty;
                 string rest = m.Groups["rest"].Value;
+                // The namespace ends at the first colon ahead of the class's key part (key values may hold colons).
                 int colon = rest.IndexOf(':');
-                if (colon >= 0)
+                if (colon >= 0 && rest.IndexOfAny(new[] { '.', '=', '"', '\'' }) is int key && (key < 0 || colon < key))
                 {
                     NamespacePath = rest.Substring(0, colon);
                     RelativePath = rest.Substring(colon + 1);

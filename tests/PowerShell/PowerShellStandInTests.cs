@@ -70,7 +70,9 @@ namespace Tests.PsStandIn
                 Assert.Equal("B2", vm["Name"]);
                 Assert.Equal(3, Convert.ToUInt16(vm.Properties["EnabledState"].Value));
 
-                var settings = new ManagementObjectSearcher(scope, new ObjectQuery("ASSOCIATORS OF {Msvm_ComputerSystem.Name='A1'} WHERE ResultClass = Msvm_VirtualSystemSettingData")).Get();
+                var owner = new ManagementObjectSearcher(scope, new ObjectQuery("ASSOCIATORS OF {Msvm_VirtualSystemSettingData.InstanceID='Microsoft:A1'} WHERE ResultClass = Msvm_ComputerSystem")).Get();
+                ManagementObject a1 = owner.Cast<ManagementObject>().Single();
+                var settings = a1.GetRelated("Msvm_VirtualSystemSettingData", "Msvm_SettingsDefineState", null, null, "SettingData", "ManagedElement", false, null);
                 Assert.Equal("Microsoft:A1", settings.Cast<ManagementObject>().Single()["InstanceID"]);
                 Assert.Throws<ManagementException>(() => new ManagementObjectSearcher(scope, new ObjectQuery("ASSOCIATORS OF {Msvm_ComputerSystem.Name='A1'} WHERE ResultClass = X AND Y = 'z'")).Get());
 

@@ -8,7 +8,7 @@ $script:objs = @(
 function Get-StandInWmiObject($Namespace, $ClassName) { $script:objs | Where-Object { $_.__CLASS -eq $ClassName } }
 function Get-StandInWmiRelated($Namespace, $Path, $ResultClass, $AssociationClass) {
     $src = $script:objs | Where-Object { $_.__PATH -eq $Path }
-    $script:objs | Where-Object { $_.__CLASS -eq $ResultClass -and $_.Owner -eq $src.Name }
+    $script:objs | Where-Object { $_.__CLASS -eq $ResultClass -and (($src.Name -and $_.Owner -eq $src.Name) -or ($src.Owner -and $_.Name -eq $src.Owner)) }
 }
 function Invoke-StandInWmiMethod($Namespace, $Path, $Method, $Arguments) {
     if ($Method -ne 'Create') { Write-Error "Method $Method not found"; return }
