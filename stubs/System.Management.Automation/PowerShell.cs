@@ -140,6 +140,8 @@ namespace System.Management.Automation
         {
             if (InvocationStateInfo.State == PSInvocationState.Failed && InvocationStateInfo.Reason != null)
                 throw InvocationStateInfo.Reason;
+            if (InvocationStateInfo.State == PSInvocationState.Stopped)
+                throw new PipelineStoppedException();
         }
 
         /// <summary>Runs the commands to the end; the outcome goes to InvocationStateInfo, never out as an exception.</summary>

@@ -67,6 +67,11 @@ namespace System.Management.Automation
         public ErrorRecord ErrorRecord { get; internal set; }
     }
 
+    public class PipelineStoppedException : RuntimeException
+    {
+        public PipelineStoppedException() : base("The pipeline has been stopped.") { }
+    }
+
     public class InvalidRunspaceStateException : SystemException
     {
         public InvalidRunspaceStateException(string message) : base(message) { }
