@@ -27,9 +27,51 @@ namespace System.Management.Automation
         private readonly object runLock = new object();
         private readonly object writeLock = new object();
         private readonly StringBuilder stderr = new StringBuilder();
+        private readonly string key;
 
-        internal PwshProcess()
+        // One process is started ahead for the next Open (pwsh and the module take a second or two to load); it is
+        // used only while the settings it was started with still hold.
+        private static PwshProcess spare;
+        private static readonly object spareLock = new object();
+
+        internal static PwshProcess Start()
         {
+            PwshProcess p;
+            lock (spareLock)
+            {
+                p = spare;
+                spare = null;
+            }
+            if (p != null && (p.key != Key() || p.process.HasExited))
+            {
+                p.Dispose();
+                p = null;
+            }
+            if (p == null) p = new PwshProcess();
+            try
+            {
+                var next = new PwshProcess();
+                lock (spareLock)
+                {
+                    if (spare == null) { spare = next; next = null; }
+                }
+                next?.Dispose();
+            }
+            catch { }
+            p.WaitReady();
+            return p;
+        }
+
+        /// <summary>What a started process depends on: pwsh, module, host state folder and working folder.</summary>
+        private static string Key()
+        {
+            return string.Join("|", Environment.GetEnvironmentVariable("PWSH"), Environment.GetEnvironmentVariable("HYPERV_STANDIN_MODULE"),
+                Environment.GetEnvironmentVariable("HYPERV_STANDIN_STATE"), Directory.GetCurrentDirectory());
+        }
+
+        private PwshProcess()
+        {
+            key = Key();
             string script;
             using (var s = typeof(PwshProcess).Assembly.GetManifestResourceStream("PwshHost.ps1"))
             using (var r = new StreamReader(s))
@@ -53,9 +95,24 @@ namespace System.Management.Automation
             output = process.StandardOutput;
             process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (stderr) stderr.AppendLine(e.Data); };
             process.BeginErrorReadLine();
-            JObject ready = ReadRecord();
-            if (ready == null || (string)ready["k"] != "ready")
-                throw new InvalidOperationException("pwsh did not start: " + StdErr());
+        }
+
+        private bool ready;
+
+        /// <summary>Waits for the host loop's first record, once.</summary>
+        private void WaitReady()
+        {
+            lock (runLock)
+            {
+                if (ready) return;
+                JObject first = ReadRecord();
+                if (first == null || (string)first["k"] != "ready")
+                {
+                    Dispose();
+                    throw new InvalidOperationException("pwsh did not start: " + StdErr());
+                }
+                ready = true;
+            }
         }
 
         private string StdErr()
@@ -100,15 +157,19 @@ namespace System.Management.Automation
             return null;
         }
 
+        /// <summary>Closes stdin, which ends the host loop; a process still running 5 seconds later is killed.</summary>
         public void Dispose()
         {
-            try
+            try { input.Close(); } catch { }
+            Threading.ThreadPool.QueueUserWorkItem(_ =>
             {
-                input.Close();
-                if (!process.WaitForExit(5000)) process.Kill();
-            }
-            catch { }
-            process.Dispose();
+                try
+                {
+                    if (!process.WaitForExit(5000)) process.Kill();
+                }
+                catch { }
+                process.Dispose();
+            });
         }
 
         private static string FindPwsh()

@@ -45,7 +45,7 @@ namespace System.Management.Automation.Runspaces
                     throw new InvalidRunspaceStateException("The runspace is already open.");
                 try
                 {
-                    process = new PwshProcess();
+                    process = PwshProcess.Start();
                     RunspaceStateInfo = new RunspaceStateInfo(RunspaceState.Opened, null);
                 }
                 catch (Exception ex)
