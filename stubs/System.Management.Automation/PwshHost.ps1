@@ -28,11 +28,14 @@ function Conv($v, [int]$d) {
             f = $t.IsDefined([FlagsAttribute], $false); m = [Enum]::GetNames($t); mv = $vals.ToArray() }
     }
     if ($b -is [double] -or $b -is [single]) { return @{ t = $t.FullName; v = $b.ToString('R', $inv) } }
+    if ($b -is [IntPtr] -or $b -is [UIntPtr]) { return @{ t = 'System.Int64'; v = [string]$b.ToInt64() } }
     if ($t.IsPrimitive -or $b -is [decimal]) { return @{ t = $t.FullName; v = [Convert]::ToString($b, $inv) } }
     if ($b -is [guid]) { return @{ t = 'System.Guid'; v = $b.ToString() } }
     if ($b -is [datetime]) { return @{ t = 'System.DateTime'; v = $b.Ticks; k = [int]$b.Kind } }
     if ($b -is [timespan]) { return @{ t = 'System.TimeSpan'; v = $b.Ticks } }
-    if ($d -ge 4 -or $b -is [scriptblock] -or $b -is [type]) { return @{ t = 'System.String'; v = [string]$b } }
+    # Nested .NET objects (not custom objects, arrays or dictionaries) stop one level down.
+    $net = $b -isnot [System.Management.Automation.PSCustomObject] -and $b -isnot [System.Collections.IEnumerable]
+    if ($d -ge 4 -or ($net -and $d -ge 2) -or $b -is [scriptblock] -or $b -is [type]) { return @{ t = 'System.String'; v = [string]$b } }
     if ($b -is [System.Collections.IDictionary]) {
         $ks = [System.Collections.Generic.List[object]]::new(); $vs = [System.Collections.Generic.List[object]]::new()
         foreach ($k in $b.Keys) { $ks.Add((Conv $k ($d + 1))); $vs.Add((Conv $b[$k] ($d + 1))) }

@@ -234,7 +234,7 @@ namespace System.Management.Automation
                     return obj;
                 default:
                     Type type = Type.GetType(t);
-                    if (type == null) return (string)v;
+                    if (type == null || !typeof(IConvertible).IsAssignableFrom(type)) return (string)v;
                     return Convert.ChangeType((string)v, type, CultureInfo.InvariantCulture);
             }
         }
