@@ -2,8 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Management;
-using System.Management.Automation;
-using System.Management.Automation.Runspaces;
+using AM.TransferCore;
+using WELBELOR.HyperV.Common;
 using Xunit;
 
 namespace Tests.PsStandIn
@@ -11,50 +11,28 @@ namespace Tests.PsStandIn
     public class PowerShellStandInTests
     {
         [Fact]
-        public void ScriptOutputComesBackWithTypedProperties()
+        public void ScriptOutputMapsOntoTheCallersTypesByProperty()
         {
-            using (Runspace rs = RunspaceFactory.CreateRunspace())
-            using (var ps = System.Management.Automation.PowerShell.Create())
-            {
-                rs.Open();
-                ps.Runspace = rs;
-                ps.AddScript("[pscustomobject]@{Name='vm1';Cpu=[int]2;Mem=[uint64]4GB;On=$true;Id=[guid]'6f1d5c1e-0000-4000-8000-000000000001';Disks=@([pscustomobject]@{Path='/a.vhdx'})}");
-                PSObject vm = ps.Invoke().Single();
-                Assert.Equal("vm1", (string)vm.Properties["Name"].Value);
-                Assert.Equal(2, (int)vm.Properties["Cpu"].Value);
-                Assert.Equal(4UL << 30, (ulong)vm.Properties["Mem"].Value);
-                Assert.True((bool)vm.Properties["On"].Value);
-                Assert.Equal(new Guid("6f1d5c1e-0000-4000-8000-000000000001"), (Guid)vm.Properties["Id"].Value);
-                var disk = (PSObject)((Array)vm.Properties["Disks"].Value).GetValue(0);
-                Assert.Equal("/a.vhdx", disk.Properties["Path"].Value);
-            }
+            PsResults<PSVmInfo> vms = TransferPSHelper.ExecuteCommands<PSVmInfo>(null,
+                "[pscustomobject]@{Name='vm1';VMId=[guid]'6f1d5c1e-0000-4000-8000-000000000001';ProcessorCount=2;MemoryStartup=4GB;IsClustered=$true;CreationTime=[datetime]'2024-01-02'}");
+            PSVmInfo vm = vms.Datas.Single();
+            Assert.Equal("vm1", vm.Name);
+            Assert.Equal(new Guid("6f1d5c1e-0000-4000-8000-000000000001"), vm.VMId);
+            Assert.Equal(2, vm.ProcessorCount);
+            Assert.Equal(4L << 30, vm.MemoryStartup);
+            Assert.True(vm.IsClustered);
+            Assert.Equal(new DateTime(2024, 1, 2), vm.CreationTime);
+            var target = TransferPSHelper.ExecuteCommands<IscsiServerTarget>(null, "[pscustomobject]@{TargetName='t1';InitiatorIds=@('IQN:a','IQN:b')}").Datas.Single();
+            Assert.Equal(new[] { "IQN:a", "IQN:b" }, target.InitiatorIds);
         }
 
         [Fact]
-        public void ErrorsReachTheErrorStreamAndATerminatingErrorFails()
+        public void ErrorsComeBackAsTheRunnerReportsThem()
         {
-            using (Runspace rs = RunspaceFactory.CreateRunspace())
-            {
-                rs.Open();
-                var ps = System.Management.Automation.PowerShell.Create();
-                ps.Runspace = rs;
-                ps.AddScript("Write-Error 'disk busy'; 'after'");
-                Guid seen = Guid.Empty;
-                ps.Streams.Error.DataAdded += (s, e) => seen = e.PowerShellInstanceId;
-                var output = new PSDataCollection<PSObject>();
-                ps.EndInvoke(ps.BeginInvoke<PSObject, PSObject>(null, output));
-                Assert.True(ps.HadErrors);
-                Assert.Equal("disk busy", ps.Streams.Error[0].Exception.Message);
-                Assert.Equal(ps.InstanceId, seen);
-                Assert.Equal("after", output[0].ToString());
-                Assert.Equal(PSInvocationState.Completed, ps.InvocationStateInfo.State);
-
-                var failing = System.Management.Automation.PowerShell.Create();
-                failing.Runspace = rs;
-                failing.AddScript("throw 'no such VM'");
-                Assert.Equal("no such VM", Assert.Throws<RuntimeException>(() => failing.Invoke()).Message);
-                Assert.Equal(PSInvocationState.Failed, failing.InvocationStateInfo.State);
-            }
+            Assert.Equal("disk busy", TransferPSHelper.ExecuteCommandWithProcess("Write-Error 'disk busy'; 'after'"));
+            Assert.Equal("Error:no such VM", TransferPSHelper.ExecuteCommandWithProcess("throw 'no such VM'"));
+            Assert.Equal("abc", TransferPSHelper.ExecuteCommandWithProcess(null, "[pscustomobject]@{vmid='abc'}", true));
+            Assert.False(TransferPSHelper.ExecuteCommands<PSVmInfo>(null, "Get-Item /no/such/file -ErrorAction Stop").Succeeded);
         }
 
         [Fact]
