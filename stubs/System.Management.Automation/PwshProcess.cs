@@ -77,7 +77,12 @@ namespace System.Management.Automation
             using (var r = new StreamReader(s))
                 script = r.ReadToEnd();
             string file = Path.Combine(Path.GetTempPath(), "psh-host-" + script.GetHashCode().ToString("x8") + ".ps1");
-            if (!File.Exists(file)) File.WriteAllText(file, script);
+            if (!File.Exists(file))
+            {
+                string part = file + "." + Process.GetCurrentProcess().Id;
+                File.WriteAllText(part, script);
+                try { File.Move(part, file); } catch (IOException) { File.Delete(part); }
+            }
             var psi = new ProcessStartInfo(FindPwsh(), "-NoLogo -NoProfile -NonInteractive -ExecutionPolicy Bypass -File \"" + file + "\"")
             {
                 UseShellExecute = false,

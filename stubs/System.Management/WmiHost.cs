@@ -20,15 +20,16 @@ namespace System.Management
         {
             lock (sync)
             {
-                // A runspace started with another stand-in module is replaced.
-                if (runspace != null && module != Environment.GetEnvironmentVariable("HYPERV_STANDIN_MODULE"))
+                // A runspace started with another stand-in module or host state folder is replaced.
+                string settings = Environment.GetEnvironmentVariable("HYPERV_STANDIN_MODULE") + "|" + Environment.GetEnvironmentVariable("HYPERV_STANDIN_STATE");
+                if (runspace != null && module != settings)
                 {
                     runspace.Dispose();
                     runspace = null;
                 }
                 if (runspace == null)
                 {
-                    module = Environment.GetEnvironmentVariable("HYPERV_STANDIN_MODULE");
+                    module = settings;
                     var rs = RunspaceFactory.CreateRunspace();
                     rs.Open();
                     runspace = rs;
