@@ -14,7 +14,7 @@ namespace System.Management
     {
         private static readonly object sync = new object();
         private static Runspace runspace;
-        private static string module;
+        private static string startedWith;
 
         private static List<PSObject> Call(string command, IDictionary<string, object> parameters)
         {
@@ -22,14 +22,14 @@ namespace System.Management
             {
                 // A runspace started with another stand-in module or host state folder is replaced.
                 string settings = Environment.GetEnvironmentVariable("HYPERV_STANDIN_MODULE") + "|" + Environment.GetEnvironmentVariable("HYPERV_STANDIN_STATE");
-                if (runspace != null && module != settings)
+                if (runspace != null && startedWith != settings)
                 {
                     runspace.Dispose();
                     runspace = null;
                 }
                 if (runspace == null)
                 {
-                    module = settings;
+                    startedWith = settings;
                     var rs = RunspaceFactory.CreateRunspace();
                     rs.Open();
                     runspace = rs;
