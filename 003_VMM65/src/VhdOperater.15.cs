@@ -670,6 +670,7 @@ namespace VMM65
                             },
                             delegate (CancellationToken token)
                             {
+                                inPara.localCleanupHandled = true;
                                 return inPara.localCleanup.Execute(
                                     savedisk,
                                     inPara.tmpRestoreDir,

@@ -598,13 +598,11 @@ namespace VMM65
         /// <returns></returns>
         private string GetMountPoint(int m_iTaskId, string vmId)
         {
-            // This is the drive of the AppData folder, for example "C:". The per-task folder is
-            // created under that drive's Windows\Temp.
-            var driverLetter = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData).Substring(0, 2);
-
-            string tempTask = driverLetter + @"\Windows\Temp\aomeiacbn";
+            // The per-task folder is created under the system temp folder (Windows\Temp for the
+            // service), joined with the platform's separator.
+            string tempTask = Path.Combine(Path.GetTempPath(), "aomeiacbn");
             if (!Directory.Exists(tempTask)) Directory.CreateDirectory(tempTask);
-            tempTask += $"\\{m_iTaskId}_{vmId}";
+            tempTask = Path.Combine(tempTask, $"{m_iTaskId}_{vmId}");
             if (!Directory.Exists(tempTask)) Directory.CreateDirectory(tempTask);
             return tempTask;
         }

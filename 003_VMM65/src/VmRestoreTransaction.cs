@@ -94,8 +94,8 @@ namespace VMM65 {
 
         internal void UseMountedVolume(string mountedVolumePath) {
             if (string.IsNullOrWhiteSpace(mountedVolumePath)) throw new ArgumentException("mounted volume path is required", "mountedVolumePath");
-            // A single trailing backslash is normalized on, so Combine joins paths consistently.
-            MountedVolumePath = mountedVolumePath.TrimEnd('\\', '/') + "\\";
+            // A single trailing separator is normalized on, so Combine joins paths consistently.
+            MountedVolumePath = mountedVolumePath.TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
         }
 
         internal string Resolve(string relativePath) {
