@@ -250,8 +250,9 @@ namespace VMM65
             ServerUuid = serverUuid; HostUuid = hostUuid; DatastoreUuid = datastoreUuid;
             VspherePlacement = vspherePlacement;
             // Trailing slashes on the datastore path are dropped first, so "/vmfs/volumes/ds1/"
-            // and "/vmfs/volumes/ds1" both give "/vmfs/volumes/ds1/<dir>".
-            RemoteDirectoryPath = datastorePath.TrimEnd('/') + "/" + VmDirectoryName;
+            // and "/vmfs/volumes/ds1" both give "/vmfs/volumes/ds1/<dir>"; a "ds://" URL gives the
+            // same shell path.
+            RemoteDirectoryPath = (datastorePath.StartsWith("ds://", StringComparison.Ordinal) ? datastorePath.Substring(5) : datastorePath).TrimEnd('/') + "/" + VmDirectoryName;
         }
 
         internal VmRestoreProviderKind ProviderKind { get; private set; }
