@@ -87,8 +87,8 @@ namespace VMM65
                 // The last path segment is used as a file-name prefix, and the search runs in its
                 // parent folder. For example, "\\\\srv\\bk\\vm1" searches "\\\\srv\\bk" for
                 // "vm1*".
-                string fileName = strBackupPath.Substring(strBackupPath.LastIndexOf("\\") + 1);
-                strBackupPath = strBackupPath.Substring(0, strBackupPath.LastIndexOf("\\"));
+                string fileName = strBackupPath.Substring(strBackupPath.LastIndexOfAny(new[] { '\\', '/' }) + 1);
+                strBackupPath = strBackupPath.Substring(0, strBackupPath.LastIndexOfAny(new[] { '\\', '/' }));
                 var strVHDFile = "";
 
                 // The first match that is not a .json sidecar is taken as the disk image. If only

@@ -143,8 +143,8 @@ namespace VMM65
                     // prefix. For example, "\\nas\bk\vm1" gives folder "\\nas\bk" and prefix
                     // "vm1". The first file in that folder that starts with the prefix and does
                     // not end in ".json" becomes the image to mount.
-                    string p_strPointVmPath = strBackupPath.Substring(strBackupPath.LastIndexOf(@"\") + 1);
-                    strBackupPath = strBackupPath.Substring(0, strBackupPath.LastIndexOf(@"\"));
+                    string p_strPointVmPath = strBackupPath.Substring(strBackupPath.LastIndexOfAny(new[] { '\\', '/' }) + 1);
+                    strBackupPath = strBackupPath.Substring(0, strBackupPath.LastIndexOfAny(new[] { '\\', '/' }));
                     string mountTargetPath = "";
                     foreach (string filePath in Directory.GetFiles(strBackupPath, p_strPointVmPath + "*"))
                     {
