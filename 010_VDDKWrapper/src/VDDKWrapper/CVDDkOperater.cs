@@ -83,7 +83,7 @@ namespace VDDKWrapper
             try
             {
                 List<CDiskCopy> copies;
-                if (p.iTaskMode == 1 && p.iBackupMode >= 1 && p.iBackupMode <= 9 && p.iBackupMode != 6)
+                if (p.iTaskMode == 1 && p.iBackupMode >= 1 && p.iBackupMode <= 10 && p.iBackupMode != 6)
                     copies = PlanBackup(p);
                 else if (p.iTaskMode == 2)
                     copies = PlanRestore(p);
@@ -120,14 +120,14 @@ namespace VDDKWrapper
 
         /// <summary>
         /// 备份模式 1/4 完整, 2/3/5 增量/差异 (快照磁盘写入本地备份磁盘); 7 完整, 8 增量 (快照磁盘直接写入目标虚拟机
-        /// desVmxSpec 的磁盘 desname); 9 本地磁盘 filename 写入目标虚拟机磁盘 desname.
+        /// desVmxSpec 的磁盘 desname); 9 本地磁盘 filename 写入目标虚拟机磁盘 desname, 10 同 9 (从挂载的还原点恢复原虚拟机).
         /// </summary>
         private List<CDiskCopy> PlanBackup(ARG_VDDK p)
         {
             var copies = new List<CDiskCopy>();
             int mode = p.iBackupMode;
-            bool full = mode == 1 || mode == 4 || mode == 7 || mode == 9, toVm = mode >= 7;
-            VixConnection conn = mode == 9 ? VixDiskLib.Connect(null, null, null, null, null, null)
+            bool full = mode == 1 || mode == 4 || mode == 7 || mode >= 9, toVm = mode >= 7;
+            VixConnection conn = mode >= 9 ? VixDiskLib.Connect(null, null, null, null, null, null)
                 : VixDiskLib.Connect(p.serverName, p.username, p.password, p.thumbPrint, p.vmxSpec, p.snapSpec);
             VixConnection des = !toVm ? null : VixDiskLib.Connect(string.IsNullOrEmpty(p.desServerName) ? p.serverName : p.desServerName,
                 p.desUsername ?? p.username, p.desPassword ?? p.password, p.desThumbPrint ?? p.thumbPrint,
@@ -139,7 +139,7 @@ namespace VDDKWrapper
             int item = 0;
             foreach (BACKUP_DISK_PARAM d in p.listDisks)
             {
-                string source = mode == 9 ? CFileHelper.LocalPath(d.filename) : d.filename;
+                string source = mode >= 9 ? CFileHelper.LocalPath(d.filename) : d.filename;
                 string target = CFileHelper.LocalPath(dir + DiskFileName(string.IsNullOrEmpty(d.desname) ? d.filename : d.desname));
                 var copy = new CDiskCopy
                 {
