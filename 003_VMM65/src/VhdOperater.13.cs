@@ -78,10 +78,10 @@ namespace VMM65
                 }
 
                 strMountPoint = GetMountPoint(m_iTaskId, "res");
-                strResPath = strMountPoint + "\\data";
+                strResPath = Path.Combine(strMountPoint, "data");
 
                 if (!Directory.Exists(strResPath)) Directory.CreateDirectory(strResPath);
-                strMountPoint += "\\mnt";
+                strMountPoint = Path.Combine(strMountPoint, "mnt");
                 if (!Directory.Exists(strMountPoint)) Directory.CreateDirectory(strMountPoint);
 
                 // The last path segment is used as a file-name prefix, and the search runs in its
@@ -109,7 +109,7 @@ namespace VMM65
                 }
 
                 //临时vhd虚拟磁盘链，输出临时vhd文件，格式"data\res"
-                strUriPath = strResPath + "\\res";
+                strUriPath = Path.Combine(strResPath, "res");
                 int vhderrType = 0;
 
                 // Error code 4260 is used when the helper reports type 1 or leaves no code of its
@@ -143,7 +143,7 @@ namespace VMM65
                     goto END;
                 }
 
-                string strLocalCfgFile = strMountPoint + "\\" + "config.aci";
+                string strLocalCfgFile = Path.Combine(strMountPoint, "config.aci");
                 if (!ReadVmCongfigInfo(strLocalCfgFile, ref config))
                 {
                     iRetCode = m_ErrorInfo.GetErrorCode();
@@ -340,11 +340,11 @@ namespace VMM65
                 //恢复磁盘参数设置
 
                 EXECUTE_PARAM execParam = GetBackupArgusment(1, 1, 1, "", "", strThumbprint, "", strMountPoint, diskArray);
-                var chgvPath = strMountPoint + "\\" + "change1.aci";
+                var chgvPath = Path.Combine(strMountPoint, "change1.aci");
                 // The local file setting must be the mount-point folder with a trailing backslash.
                 // Cutting at the last backslash keeps that separator, so "X:\\mnt\\change1.aci"
                 // becomes "X:\\mnt\\".
-                execParam.strbackupLocalFile = string.IsNullOrEmpty(chgvPath) ? "" : chgvPath.Substring(0, chgvPath.LastIndexOf("\\") + 1);
+                execParam.strbackupLocalFile = string.IsNullOrEmpty(chgvPath) ? "" : chgvPath.Substring(0, chgvPath.LastIndexOfAny(new[] { '\\', '/' }) + 1);
                 execParam.strbackupUser = strUserName;
                 execParam.strbackupPW = strPW;
                 execParam.iBackupMode = (int)emBackupMode.RestoreFromSnap; //本地恢复
