@@ -561,7 +561,7 @@ namespace VMM65
         /// <param name="dir"></param>
         private void ClearTemp(string dir)
         {
-            // Deletes the directory and then its parent. A path with no backslash makes the
+            // Deletes the directory and then its parent. A path with no separator makes the
             // substring call throw; that exception is only logged, like any other delete failure.
             if (!string.IsNullOrEmpty(dir) && Directory.Exists(dir))
             {
@@ -574,7 +574,7 @@ namespace VMM65
                     }
 
                     Directory.Delete(dir, true);
-                    dir = dir.Substring(0, dir.LastIndexOf(@"\"));
+                    dir = dir.Substring(0, dir.LastIndexOfAny(new[] { '\\', '/' }));
                     if (Directory.Exists(dir))
                         Directory.Delete(dir, true);
                 }
