@@ -202,10 +202,24 @@ namespace VMM65
         }
 
         /// <summary>
-        /// The objects of a type below root (the root folder when null). filter holds pairs
-        /// {property path, value}: only objects whose property has that text are kept.
+        /// The objects of a type below root (the root folder when null), each as {mor, name}.
         /// </summary>
-        public ArrayList GetDecendentMoRefs(ManagedObjectReference root, string type, string[][] filter = null)
+        public ArrayList GetDecendentMoRefs(ManagedObjectReference root, string type)
+        {
+            var list = new ArrayList();
+            foreach (ObjectContent oc in GetContentsRecursively(root, type, new[] { "name" }, false))
+            {
+                DynamicProperty dp = (oc.propSet ?? new DynamicProperty[0]).FirstOrDefault(p => p.name == "name");
+                list.Add(new object[] { oc.obj, dp == null ? null : dp.val });
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// The references of the objects of a type below root (the root folder when null). filter
+        /// holds pairs {property path, value}: only objects whose property has that text are kept.
+        /// </summary>
+        public ArrayList GetDecendentMoRefs(ManagedObjectReference root, string type, string[][] filter)
         {
             string[] props = filter == null ? new[] { "name" } : filter.Select(f => f[0]).ToArray();
             var list = new ArrayList();

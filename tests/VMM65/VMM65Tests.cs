@@ -64,6 +64,20 @@ namespace Tests.VMM65
         }
 
         [Fact]
+        public void DetailOfAMachine()
+        {
+            // 012 GetVMDetail: every host with its VMs, the machine found by its real uuid
+            var vc = new CvCenter();
+            Assert.Equal(0, vc.connect("127.0.0.1", "root", "vmware", m_port));
+            vc.FastEnumAllExsiAndVirtualMachine();
+            CVirtualMachine vm = vc.GetExsi(0).m_lstVMachine.Cast<CVirtualMachine>().Single(m => m.m_strRealUuid == "564d0d6b-1a47-2c5b-a821-2b4b2e371e9b_1");
+            Assert.Equal(2, vm.m_iCpu);
+            Assert.Equal(1L << 30, vm.m_iMemorySize);
+            Assert.Equal("[datastore1] vm1/vm1.vmx", vm.m_strVmFile);
+            vc.disconnect();
+        }
+
+        [Fact]
         public void WrongPasswordIsAConnectError()
         {
             Assert.Equal(RPC.CMN.emErrorCode.ERROR_NET_CONNECT, new CvCenter().connect("127.0.0.1", "root", "wrong", m_port));
