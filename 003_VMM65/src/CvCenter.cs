@@ -889,8 +889,7 @@ namespace VMM65
 
             bytes = System.Text.Encoding.Unicode.GetBytes(strCrt);
 
-            cert = new X509Certificate2();
-            cert.Import(bytes);
+            cert = new X509Certificate2(bytes);
 
             // A colon goes before every even position except the first. For example, "A1B2C3"
             // becomes "A1:B2:C3", and a 40-character thumbprint becomes 59 characters.

@@ -1292,8 +1292,7 @@ namespace VMM65
                     prop = propObjs[0].propSet;
 
                     byte[] data = (byte[])prop[0].val;
-                    System.Security.Cryptography.X509Certificates.X509Certificate2 cert = new System.Security.Cryptography.X509Certificates.X509Certificate2();
-                    cert.Import(data);
+                    System.Security.Cryptography.X509Certificates.X509Certificate2 cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(data);
                     for (int i = 0; i < cert.Thumbprint.Length; i++)
                     {
                         // Inserts ':' before every even index except 0. Example: "AB12CD" becomes

@@ -78,6 +78,34 @@ namespace Tests.VMM65
         }
 
         [Fact]
+        public void FullBackupThroughVddk()
+        {
+            // 012 BackupExec on a paid host: the host, its thumbprint, the VM, COperater's backup
+            var model = new HostModel(m_root);
+            var inv = model.Load();
+            inv.hosts[0].licence = "paid";
+            model.Save(inv);
+            byte[] data = Enumerable.Range(0, 4096).Select(i => (byte)i).ToArray();
+            using (var f = new FileStream(Path.Combine(model.LocalPath("datastore1", "vm1"), "vm1-flat.vmdk"), FileMode.Open)) f.Write(data, 0, data.Length);
+            var vc = new CvCenter();
+            Assert.Equal(0, vc.connect("127.0.0.1", "root", "vmware", m_port));
+            vc.ListEsxiHost(null, true, true);
+            CvExsi esxi = vc.GetExsi("127.0.0.1");
+            Assert.False(esxi.m_bFree);
+            string thumbprint = esxi.GetThumbprint();
+            Assert.NotEqual("", thumbprint);
+            CVirtualMachine vm = esxi.GetSpecificVirtualMachine("564d0d6b-1a47-2c5b-a821-2b4b2e371e9b_1", "vm1");
+            string backup = Path.Combine(m_root, "backup", "vm1", "20261214");
+            var op = new COperater(vc.GetConnect());
+            Assert.Equal(0, op.BackupVirtualMachine(vm, 1, 0, thumbprint, "", backup, "", "", esxi.m_bFree));
+            // the disk as it was at the snapshot, and the snapshot gone again
+            string flat = Directory.GetFiles(Path.Combine(m_root, "backup"), "*vm1-flat.vmdk", SearchOption.AllDirectories).Single();
+            Assert.Equal(data, File.ReadAllBytes(flat).Take(data.Length));
+            Assert.Empty(model.Load().vms[0].snapshots);
+            vc.disconnect();
+        }
+
+        [Fact]
         public void WrongPasswordIsAConnectError()
         {
             Assert.Equal(RPC.CMN.emErrorCode.ERROR_NET_CONNECT, new CvCenter().connect("127.0.0.1", "root", "wrong", m_port));
