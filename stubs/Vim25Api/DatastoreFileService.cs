@@ -31,14 +31,18 @@ namespace Vim25Api
 
         public static byte[] CertificateDer { get { return s_cert == null ? null : s_cert.RawData; } }
 
-        /// <summary>Starts the service on 127.0.0.1:port for the host model at root, once per port.</summary>
+        /// <summary>Starts the service on 127.0.0.1:port for the host model at root, once per port; null when another process has the port.</summary>
         public static DatastoreFileService EnsureStarted(int port, string root)
         {
             lock (Running)
             {
                 DatastoreFileService s;
                 if (Running.TryGetValue(port, out s)) return s;
-                s = new DatastoreFileService(port, root);
+                try { s = new DatastoreFileService(port, root); }
+                catch (SocketException ex) when (ex.SocketErrorCode == SocketError.AddressAlreadyInUse)
+                {
+                    return null;   // another process of this host serves the port
+                }
                 Running[port] = s;
                 return s;
             }
@@ -72,7 +76,7 @@ namespace Vim25Api
             Directory.CreateDirectory(dir);
             string key = Path.Combine(dir, "rui.key"), crt = Path.Combine(dir, "rui.crt"), pfx = Path.Combine(dir, "rui.pfx");
             Run("req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 -keyout \"" + key + "\" -out \"" + crt + "\"");
-            Run("pkcs12 -export -inkey \"" + key + "\" -in \"" + crt + "\" -out \"" + pfx + "\" -passout pass:vmware");
+            Run("pkcs12 -export -inkey \"" + key + "\" -in \"" + crt + "\" -out \"" + pfx + "\" -passout pass:vmware -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
             var cert = new X509Certificate2(File.ReadAllBytes(pfx), "vmware", X509KeyStorageFlags.Exportable);
             Directory.Delete(dir, true);
             return cert;

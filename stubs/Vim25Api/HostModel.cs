@@ -36,9 +36,14 @@ namespace Vim25Api
         public Dictionary<string, string> changeIds = new Dictionary<string, string>();
     }
 
+    public class ModelFolder
+    {
+        public string id, name, parent;
+    }
+
     public class ModelVm
     {
-        public string id, name, host, vmx, power = "poweredOff";
+        public string id, name, host, vmx, power = "poweredOff", folder;
         public int currentSnapshot;
         public List<ModelSnapshot> snapshots = new List<ModelSnapshot>();
     }
@@ -51,12 +56,14 @@ namespace Vim25Api
         public List<ModelHost> hosts = new List<ModelHost>();
         public List<ModelDatastore> datastores = new List<ModelDatastore>();
         public List<ModelVm> vms = new List<ModelVm>();
+        public List<ModelFolder> folders = new List<ModelFolder>();
     }
 
     /// <summary>The host model on disk: the inventory plus the datastore folders.</summary>
     public class HostModel
     {
         public static readonly object Sync = new object();
+        [System.Runtime.InteropServices.DllImport("libc", SetLastError = true)] static extern int rename(string from, string to);
         public string Root { get; private set; }
 
         public HostModel(string root = null)
@@ -82,7 +89,7 @@ namespace Vim25Api
                 inv.hosts.Add(new ModelHost { datastores = { "datastore1" } });
                 Save(inv);
             }
-            var loaded = JsonConvert.DeserializeObject<Inventory>(File.ReadAllText(InventoryPath));
+            var loaded = JsonConvert.DeserializeObject<Inventory>(File.ReadAllText(InventoryPath), new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
             foreach (var ds in loaded.datastores) Directory.CreateDirectory(DatastoreFolder(ds.name));
             return loaded;
         }
@@ -92,8 +99,8 @@ namespace Vim25Api
             Directory.CreateDirectory(Root);
             string tmp = InventoryPath + ".tmp";
             File.WriteAllText(tmp, JsonConvert.SerializeObject(inv, Formatting.Indented));
-            if (File.Exists(InventoryPath)) File.Delete(InventoryPath);
-            File.Move(tmp, InventoryPath);
+            // rename(2) swaps the file in one step, so a reader never finds it missing
+            if (rename(tmp, InventoryPath) != 0) throw new IOException("cannot replace " + InventoryPath);
         }
 
         public string DatastoreFolder(string ds) { return Path.Combine(Root, "vmfs", "volumes", ds); }
@@ -242,9 +249,16 @@ namespace Vim25Api
         public string ExtentLocal { get { return System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Path), ExtentFile); } }
         public long CapacityBytes { get { return Sectors * 512; } }
         public string ParentHint { get { return Get("parentFileNameHint"); } }
-        public string CtkLocal
+        public string CtkLocal { get { return Resolve(Get("changeTrackPath")); } }
+        public string ParentLocal { get { return Resolve(ParentHint); } }
+
+        /// <summary>A file a descriptor names: beside it, or "/vmfs/volumes/ds/..." under the same host model root.</summary>
+        public string Resolve(string name)
         {
-            get { string c = Get("changeTrackPath"); return c == null ? null : System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Path), c); }
+            if (name == null) return null;
+            int vol = Path.IndexOf("/vmfs/volumes/");
+            if (name.StartsWith("/vmfs/volumes/") && vol >= 0) return Path.Substring(0, vol) + name;
+            return System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Path), name);
         }
 
         public static DiskDescriptor Create(string path, long capacityBytes, string adapterType, bool thin)
