@@ -63,6 +63,7 @@ namespace Tests.EsxiSsh
 
         [Theory]
         [InlineData(RestoreSshVmCreationMode.LegacyDummyVm)]
+        [InlineData(RestoreSshVmCreationMode.DirectVmx)]
         public void RestoreProvisionsAVmWithItsDisk(RestoreSshVmCreationMode mode)
         {
             using (var host = new EsxiShellHost())

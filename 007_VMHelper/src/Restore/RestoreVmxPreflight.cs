@@ -297,9 +297,9 @@ namespace VMHelper.Restore
 
         private static string FileName(string value)
         {
-            // Changes '/' to '\' so that Path.GetFileName can split host-style paths while running
-            // on Windows.
-            return System.IO.Path.GetFileName((value ?? string.Empty).Replace('/', '\\'));
+            // Changes '\' to '/' so that Path.GetFileName splits host-style and Windows paths alike on
+            // every platform.
+            return System.IO.Path.GetFileName((value ?? string.Empty).Replace('\\', '/'));
         }
     }
 }
