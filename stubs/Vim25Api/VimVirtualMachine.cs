@@ -288,9 +288,27 @@ namespace Vim25Api
                 changeTrackingEnabled = vmx.IsTrue("ctkEnabled"), changeTrackingEnabledSpecified = true,
                 extraConfig = vmx.Lines.Where(kv => kv.Key == "nvram" || kv.Key.StartsWith("guestinfo.") || kv.Key.StartsWith("ctkEnabled") || kv.Key.EndsWith(".ctkEnabled")).Select(kv => new OptionValue { key = kv.Key, value = kv.Value }).ToArray(),
                 datastoreUrl = new[] { new VirtualMachineConfigInfoDatastoreUrlPair { name = ds, url = "/vmfs/volumes/" + ds } },
+                cpuFeatureMask = CpuFeatureMask(vmx),
                 latencySensitivity = new LatencySensitivity { level = LatencySensitivitySensitivityLevel.normal },
                 cpuHotAddEnabled = vmx.IsTrue("vcpu.hotadd"), cpuHotAddEnabledSpecified = true, memoryHotAddEnabled = vmx.IsTrue("mem.hotadd"), memoryHotAddEnabledSpecified = true,
             };
+        }
+
+        /// <summary>The VM's CPUID masks: .vmx keys cpuid.&lt;hex level&gt;.&lt;register&gt;[.&lt;vendor&gt;] (none: an empty list).</summary>
+        static HostCpuIdInfo[] CpuFeatureMask(Vmx vmx)
+        {
+            var masks = new Dictionary<string, HostCpuIdInfo>();
+            foreach (var kv in vmx.Lines)
+            {
+                var p = kv.Key.Split('.');
+                int level;
+                if (p.Length < 3 || p[0] != "cpuid" || !int.TryParse(p[1], System.Globalization.NumberStyles.HexNumber, null, out level) || !new[] { "eax", "ebx", "ecx", "edx" }.Contains(p[2])) continue;
+                string vendor = p.Length > 3 ? p[3] : null;
+                HostCpuIdInfo m;
+                if (!masks.TryGetValue(p[1] + "." + vendor, out m)) masks[p[1] + "." + vendor] = m = new HostCpuIdInfo { level = level, vendor = vendor };
+                typeof(HostCpuIdInfo).GetField(p[2]).SetValue(m, kv.Value);
+            }
+            return masks.Values.ToArray();
         }
 
         static void AddController(List<VirtualDevice> devices, VirtualController c, string bus, int n, string label)
