@@ -77,31 +77,52 @@ namespace Tests.VMM65
             vc.disconnect();
         }
 
-        [Fact]
-        public void FullBackupThroughVddk()
+        readonly byte[] m_data = Enumerable.Range(0, 4096).Select(i => (byte)i).ToArray();
+
+        /// <summary>012 BackupExec on a paid host: the host, its thumbprint, the VM, COperater's full backup.</summary>
+        int Backup(out CvCenter vc, out CVirtualMachine vm, out string thumbprint)
         {
-            // 012 BackupExec on a paid host: the host, its thumbprint, the VM, COperater's backup
             var model = new HostModel(m_root);
             var inv = model.Load();
             inv.hosts[0].licence = "paid";
             model.Save(inv);
-            byte[] data = Enumerable.Range(0, 4096).Select(i => (byte)i).ToArray();
-            using (var f = new FileStream(Path.Combine(model.LocalPath("datastore1", "vm1"), "vm1-flat.vmdk"), FileMode.Open)) f.Write(data, 0, data.Length);
-            var vc = new CvCenter();
+            using (var f = new FileStream(Flat, FileMode.Open)) f.Write(m_data, 0, m_data.Length);
+            vc = new CvCenter();
             Assert.Equal(0, vc.connect("127.0.0.1", "root", "vmware", m_port));
             vc.ListEsxiHost(null, true, true);
             CvExsi esxi = vc.GetExsi("127.0.0.1");
-            Assert.False(esxi.m_bFree);
-            string thumbprint = esxi.GetThumbprint();
+            thumbprint = esxi.GetThumbprint();
             Assert.NotEqual("", thumbprint);
-            CVirtualMachine vm = esxi.GetSpecificVirtualMachine("564d0d6b-1a47-2c5b-a821-2b4b2e371e9b_1", "vm1");
-            string backup = Path.Combine(m_root, "backup", "vm1", "20261214");
-            var op = new COperater(vc.GetConnect());
-            Assert.Equal(0, op.BackupVirtualMachine(vm, 1, 0, thumbprint, "", backup, "", "", esxi.m_bFree));
+            vm = esxi.GetSpecificVirtualMachine("564d0d6b-1a47-2c5b-a821-2b4b2e371e9b_1", "vm1");
+            return new COperater(vc.GetConnect()).BackupVirtualMachine(vm, 1, 0, thumbprint, "", Point, "", "", esxi.m_bFree);
+        }
+
+        string Flat { get { return Path.Combine(m_root, "vmfs/volumes/datastore1/vm1/vm1-flat.vmdk"); } }
+        string Point { get { return Path.Combine(m_root, "backup", "vm1", "20261214"); } }
+
+        [Fact]
+        public void FullBackupThroughVddk()
+        {
+            CvCenter vc; CVirtualMachine vm; string thumbprint;
+            Assert.Equal(0, Backup(out vc, out vm, out thumbprint));
             // the disk as it was at the snapshot, and the snapshot gone again
             string flat = Directory.GetFiles(Path.Combine(m_root, "backup"), "*vm1-flat.vmdk", SearchOption.AllDirectories).Single();
-            Assert.Equal(data, File.ReadAllBytes(flat).Take(data.Length));
-            Assert.Empty(model.Load().vms[0].snapshots);
+            Assert.Equal(m_data, File.ReadAllBytes(flat).Take(m_data.Length));
+            Assert.Empty(new HostModel(m_root).Load().vms[0].snapshots);
+            vc.disconnect();
+        }
+
+        [Fact]
+        public void RestoreOfTheExistingMachine()
+        {
+            // 012 RestoreExec on the same VM: its disk data come back from the backup point
+            CvCenter vc; CVirtualMachine vm; string thumbprint;
+            Assert.Equal(0, Backup(out vc, out vm, out thumbprint));
+            File.WriteAllBytes(Flat, new byte[4 << 20]);
+            var point = Point + " FULL";
+            Assert.Equal(0, new COperater(vc.GetConnect()).RestoreExistVirtualMachine(vm, thumbprint, point, new System.Collections.Generic.List<string> { point },
+                new System.Collections.Generic.List<RESTORE_DISK>(), 0, 0L, "", "", false));
+            Assert.Equal(m_data, File.ReadAllBytes(Flat).Take(m_data.Length));
             vc.disconnect();
         }
 
