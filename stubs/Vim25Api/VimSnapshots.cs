@@ -334,6 +334,7 @@ namespace Vim25Api
                     supportsCpuHotAdd = true, supportsMemoryHotAdd = true,
                 }).ToArray(),
                 supportedMonitorType = new[] { "release", "debug", "stats" },
+                defaultDevice = FixedDevices().ToArray(),
             };
         }
 

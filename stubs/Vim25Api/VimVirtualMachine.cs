@@ -150,14 +150,10 @@ namespace Vim25Api
             return b;
         }
 
-        internal VirtualMachineConfigInfo VmConfig(Inventory inv, ModelVm vm, Vmx vmx, ModelSnapshot snap)
+        /// <summary>The devices of every VM (also the environment browser's default devices).</summary>
+        internal static List<VirtualDevice> FixedDevices()
         {
-            string ds, rel;
-            HostModel.SplitDsPath(vm.vmx, out ds, out rel);
-            string folder = "[" + ds + "] " + (rel.LastIndexOf('/') < 0 ? "" : rel.Substring(0, rel.LastIndexOf('/') + 1));
-            string guestId = GuestId(vmx["guestOS"]);
             var devices = new List<VirtualDevice>();
-            // fixed devices of every VM
             devices.Add(new VirtualIDEController { key = 200, busNumber = 0, deviceInfo = new Description { label = "IDE 0", summary = "IDE 0" } });
             devices.Add(new VirtualIDEController { key = 201, busNumber = 1, deviceInfo = new Description { label = "IDE 1", summary = "IDE 1" } });
             devices.Add(new VirtualPS2Controller { key = 300, busNumber = 0, device = new[] { 600, 700 }, deviceInfo = new Description { label = "PS2 controller 0", summary = "PS2 controller 0" } });
@@ -167,6 +163,16 @@ namespace Vim25Api
             devices.Add(new VirtualPointingDevice { key = 700, controllerKey = 300, controllerKeySpecified = true, unitNumber = 1, unitNumberSpecified = true, backing = new VirtualPointingDeviceDeviceBackingInfo { deviceName = "", hostPointingDevice = "autodetect", useAutoDetect = false, useAutoDetectSpecified = true }, deviceInfo = new Description { label = "Pointing device", summary = "Pointing device; Device" } });
             devices.Add(new VirtualMachineVideoCard { key = 500, controllerKey = 100, controllerKeySpecified = true, unitNumber = 0, unitNumberSpecified = true, videoRamSizeInKB = 4096, videoRamSizeInKBSpecified = true, numDisplays = 1, numDisplaysSpecified = true, graphicsMemorySizeInKB = 262144, graphicsMemorySizeInKBSpecified = true, deviceInfo = new Description { label = "Video card ", summary = "Video card" } });
             devices.Add(new VirtualMachineVMCIDevice { key = 12000, controllerKey = 100, controllerKeySpecified = true, unitNumber = 17, unitNumberSpecified = true, id = 1, idSpecified = true, filterEnable = true, filterEnableSpecified = true, deviceInfo = new Description { label = "VMCI device", summary = "Device on the virtual machine PCI bus that provides support for the virtual machine communication interface" } });
+            return devices;
+        }
+
+        internal VirtualMachineConfigInfo VmConfig(Inventory inv, ModelVm vm, Vmx vmx, ModelSnapshot snap)
+        {
+            string ds, rel;
+            HostModel.SplitDsPath(vm.vmx, out ds, out rel);
+            string folder = "[" + ds + "] " + (rel.LastIndexOf('/') < 0 ? "" : rel.Substring(0, rel.LastIndexOf('/') + 1));
+            string guestId = GuestId(vmx["guestOS"]);
+            var devices = FixedDevices();
             // controllers
             for (int n = 0; n < 4; n++)
             {
