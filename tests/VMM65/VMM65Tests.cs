@@ -127,6 +127,21 @@ namespace Tests.VMM65
         }
 
         [Fact]
+        public void RestoreToANewMachine()
+        {
+            // 012 RestoreExec with a new target: a VM made from the point's configuration, its disk filled from the point
+            CvCenter vc; CVirtualMachine vm; string thumbprint;
+            Assert.Equal(0, Backup(out vc, out vm, out thumbprint));
+            var point = Point + " FULL";
+            Assert.Equal(0, new COperater(vc.GetConnect()).RestoreNewVirtualMachine(vc.GetExsi("127.0.0.1"), thumbprint, "src-uuid", "vm2", "ds:///vmfs/volumes/datastore1/", point,
+                new System.Collections.Generic.List<string> { point }, new System.Collections.Generic.List<RESTORE_DISK>(), 0, 0L, "", ""));
+            var vm2 = new HostModel(m_root).Load().vms.Single(v => v.name == "vm2");
+            string flat = Directory.GetFiles(Path.Combine(m_root, "vmfs/volumes/datastore1/vm2"), "*-flat.vmdk").Single();
+            Assert.Equal(m_data, File.ReadAllBytes(flat).Take(m_data.Length));
+            vc.disconnect();
+        }
+
+        [Fact]
         public void WrongPasswordIsAConnectError()
         {
             Assert.Equal(RPC.CMN.emErrorCode.ERROR_NET_CONNECT, new CvCenter().connect("127.0.0.1", "root", "wrong", m_port));
