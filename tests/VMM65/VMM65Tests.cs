@@ -113,6 +113,23 @@ namespace Tests.VMM65
         }
 
         [Fact]
+        public void IncrementalBackupTakesTheChangedBlocks()
+        {
+            // 012 BackupExec in mode 3 after a full point: CBT's changes since the full point's change ids
+            CvCenter vc; CVirtualMachine vm; string thumbprint;
+            Assert.Equal(0, Backup(out vc, out vm, out thumbprint));
+            var top = DiskDescriptor.Read(Path.Combine(Path.GetDirectoryName(Flat), "vm1.vmdk"));
+            using (var f = new FileStream(top.ExtentLocal, FileMode.Open)) { f.Position = 1 << 20; f.Write(new byte[512], 0, 512); }
+            ChangeTracking.RecordWrite(top, 1 << 20, 512);
+            string point2 = Path.Combine(m_root, "backup", "vm1", "20261215");
+            Assert.Equal(0, new COperater(vc.GetConnect()).BackupVirtualMachine(vm, 3, 0, thumbprint, Point + " FULL", point2, "", "", false));
+            string change = Directory.GetFiles(Path.Combine(m_root, "backup"), "*20261215 INCR*change.aci", SearchOption.AllDirectories).Single();
+            byte[] areas = File.ReadAllBytes(change);   // (first sector, sectors) of each changed area
+            Assert.Equal(new long[] { 2048, 1 }, new[] { BitConverter.ToInt64(areas, 0), BitConverter.ToInt64(areas, 8) });
+            vc.disconnect();
+        }
+
+        [Fact]
         public void RestoreOfTheExistingMachine()
         {
             // 012 RestoreExec on the same VM: its disk data come back from the backup point
