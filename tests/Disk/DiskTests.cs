@@ -104,7 +104,7 @@ namespace Tests.Disk
                 Assert.True(pipe.WaitForConnectionAsync().Wait(20000));
                 string log = new StreamReader(pipe).ReadToEnd();
                 Assert.True(proc.WaitForExit(20000), log);
-                Assert.Contains("result", log);
+                Assert.True(log.Contains("result"), log);
                 return proc.ExitCode;
             }
         }
