@@ -1,6 +1,6 @@
 // Stand-in for VMCommon.VHDHelper (see VHDHelper.cs): the overloads 003_VMM65 calls, over the same Hyper-V
-// stand-in calls. Mount2 attaches the image at a folder of its own under the temp folder and returns that folder
-// as the mount point.
+// stand-in calls. Mount2 attaches the image at a folder of its own under the temp folder and returns that folder,
+// with a trailing separator as a volume path has, as the mount point.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -47,7 +47,7 @@ namespace VMCommon
             string folder = Path.Combine(Path.GetTempPath(), "vhd-mount", Path.GetFileNameWithoutExtension(path) + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             if (!Mount(path, 0, folder, ref errorCode))
                 return false;
-            mountPoint.Append(folder);
+            mountPoint.Append(folder + Path.DirectorySeparatorChar);
             return true;
         }
     }
