@@ -35,6 +35,8 @@ namespace Tests.VMM65
                 + "uuid.bios = \"56 4d 0d 6b 1a 47 2c 5b-a8 21 2b 4b 2e 37 1e 9b\"\nscsi0.present = \"TRUE\"\nscsi0.virtualDev = \"pvscsi\"\n"
                 + "scsi0:0.present = \"TRUE\"\nscsi0:0.fileName = \"vm1.vmdk\"\n");
             Environment.SetEnvironmentVariable("VSPHERE_STANDIN_ROOT", m_root);
+            // the host's self-signed certificate is trusted, as a deployment trusts its hosts
+            ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => true;
         }
 
         public void Dispose()
@@ -82,6 +84,12 @@ namespace Tests.VMM65
         /// <summary>012 BackupExec on a paid host: the host, its thumbprint, the VM, COperater's full backup.</summary>
         int Backup(out CvCenter vc, out CVirtualMachine vm, out string thumbprint)
         {
+            Connect(out vc, out vm, out thumbprint);
+            return new COperater(vc.GetConnect()).BackupVirtualMachine(vm, 1, 0, thumbprint, "", Point, "", "", false);
+        }
+
+        void Connect(out CvCenter vc, out CVirtualMachine vm, out string thumbprint)
+        {
             var model = new HostModel(m_root);
             var inv = model.Load();
             inv.hosts[0].licence = "paid";
@@ -94,7 +102,6 @@ namespace Tests.VMM65
             thumbprint = esxi.GetThumbprint();
             Assert.NotEqual("", thumbprint);
             vm = esxi.GetSpecificVirtualMachine("564d0d6b-1a47-2c5b-a821-2b4b2e371e9b_1", "vm1");
-            return new COperater(vc.GetConnect()).BackupVirtualMachine(vm, 1, 0, thumbprint, "", Point, "", "", esxi.m_bFree);
         }
 
         string Flat { get { return Path.Combine(m_root, "vmfs/volumes/datastore1/vm1/vm1-flat.vmdk"); } }
@@ -155,6 +162,26 @@ namespace Tests.VMM65
             var vm2 = new HostModel(m_root).Load().vms.Single(v => v.name == "vm2");
             string flat = Directory.GetFiles(Path.Combine(m_root, "vmfs/volumes/datastore1/vm2"), "*-flat.vmdk").Single();
             Assert.Equal(m_data, File.ReadAllBytes(flat).Take(m_data.Length));
+            vc.disconnect();
+        }
+
+        [Fact]
+        public void BackupV3IntoAVirtualDisk()
+        {
+            // 012 BackupExecV3 on a paid host: the VM's disk, config and manifest in a new virtual disk image
+            CvCenter vc; CVirtualMachine vm; string thumbprint;
+            Connect(out vc, out vm, out thumbprint);
+            string storage = Path.Combine(m_root, "v3"), image = Path.Combine(storage, "vm1", "20261216 FULL"), look = Path.Combine(m_root, "look");
+            Assert.Equal(0, new VhdOperater(vc.GetConnect(), vc.GetExsi("127.0.0.1")).BackupVirtualMachineV3(vm, new VmBackupCoordinatorV3Request { TaskId = 1,
+                VmUuid = "u1", VmInstanceUuid = "564d0d6b-1a47-2c5b-a821-2b4b2e371e9b_1", VmName = "vm1", BackupMode = 1, BackupFolder = "vm1", BackupTime = "20261216",
+                StorageType = 1, StoragePath = storage, DestinationPath = Path.Combine(storage, "vm1", "20261216"), LastVersionPath = "", VHostIP = "127.0.0.1", Thumbprint = thumbprint }));
+            Directory.CreateDirectory(look);
+            uint err = 0;
+            int code = 0;
+            Assert.True(VMCommon.VHDHelper.MountPA(image, 0, look, ref err));
+            Assert.Equal(m_data, File.ReadAllBytes(Path.Combine(look, "vm1-flat.vmdk")).Take(m_data.Length));
+            Assert.True(File.Exists(Path.Combine(look, "backup_manifest.json")));
+            VMCommon.VHDHelper.Unmount(image, ref code);
             vc.disconnect();
         }
 
