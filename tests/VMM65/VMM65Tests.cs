@@ -25,6 +25,7 @@ namespace Tests.VMM65
             l.Stop();
             var model = new HostModel(m_root);
             var inv = model.Load();
+            inv.hosts[0].licence = "paid";
             inv.vms.Add(new ModelVm { id = "1", name = "vm1", host = "ha-host", vmx = "[datastore1] vm1/vm1.vmx" });
             inv.nextId = 2;
             model.Save(inv);
@@ -57,7 +58,7 @@ namespace Tests.VMM65
             Assert.Equal(1, vc.ListEsxiHost(null, true, true));
             CvExsi esxi = vc.GetExsi(0);
             Assert.False(string.IsNullOrEmpty(esxi.GetDeviceUudi()));
-            Assert.True(esxi.m_bFree);
+            Assert.False(esxi.m_bFree);
             Assert.Equal("datastore1", esxi.m_lstDatastores.Cast<CvDatastore>().Single().m_strDevName);
             CVirtualMachine vm = esxi.m_lstVMachine.Cast<CVirtualMachine>().Single();
             Assert.Equal("vm1", vm.m_strName);
@@ -90,10 +91,6 @@ namespace Tests.VMM65
 
         void Connect(out CvCenter vc, out CVirtualMachine vm, out string thumbprint)
         {
-            var model = new HostModel(m_root);
-            var inv = model.Load();
-            inv.hosts[0].licence = "paid";
-            model.Save(inv);
             using (var f = new FileStream(Flat, FileMode.Open)) f.Write(m_data, 0, m_data.Length);
             vc = new CvCenter();
             Assert.Equal(0, vc.connect("127.0.0.1", "root", "vmware", m_port));
@@ -182,6 +179,23 @@ namespace Tests.VMM65
             Assert.Equal(m_data, File.ReadAllBytes(Path.Combine(look, "vm1-flat.vmdk")).Take(m_data.Length));
             Assert.True(File.Exists(Path.Combine(look, "backup_manifest.json")));
             VMCommon.VHDHelper.Unmount(image, ref code);
+            vc.disconnect();
+        }
+
+        [Fact]
+        public void DeleteOfARecoveredMachine()
+        {
+            // 012 FastRestoreDelete: the VM unregistered, then its folder deleted from the datastore
+            var vc = new CvCenter();
+            Assert.Equal(0, vc.connect("127.0.0.1", "root", "vmware", m_port));
+            vc.ListEsxiHost(null, true, true);
+            CvExsi esxi = vc.GetExsi("127.0.0.1");
+            var op = new VhdOperater(vc.GetConnect(), esxi, null, null);
+            var unreg = op.UnresgisterVM(esxi.m_bFree, "vm1", esxi.GetVirtualMachineByName("vm1").VmId);
+            Assert.Equal(0, unreg.Item1);
+            Assert.Equal("", op.DeleteFileOrFolder(unreg.Item2));
+            Assert.Empty(new HostModel(m_root).Load().vms);
+            Assert.False(Directory.Exists(Path.GetDirectoryName(Flat)));
             vc.disconnect();
         }
 
