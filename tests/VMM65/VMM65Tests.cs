@@ -25,6 +25,7 @@ namespace Tests.VMM65
             l.Stop();
             var model = new HostModel(m_root);
             var inv = model.Load();
+            inv.hosts[0].licence = "paid";
             inv.vms.Add(new ModelVm { id = "1", name = "vm1", host = "ha-host", vmx = "[datastore1] vm1/vm1.vmx" });
             inv.nextId = 2;
             model.Save(inv);
@@ -35,6 +36,8 @@ namespace Tests.VMM65
                 + "uuid.bios = \"56 4d 0d 6b 1a 47 2c 5b-a8 21 2b 4b 2e 37 1e 9b\"\nscsi0.present = \"TRUE\"\nscsi0.virtualDev = \"pvscsi\"\n"
                 + "scsi0:0.present = \"TRUE\"\nscsi0:0.fileName = \"vm1.vmdk\"\n");
             Environment.SetEnvironmentVariable("VSPHERE_STANDIN_ROOT", m_root);
+            // the host's self-signed certificate is trusted, as a deployment trusts its hosts
+            ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => true;
         }
 
         public void Dispose()
@@ -55,11 +58,144 @@ namespace Tests.VMM65
             Assert.Equal(1, vc.ListEsxiHost(null, true, true));
             CvExsi esxi = vc.GetExsi(0);
             Assert.False(string.IsNullOrEmpty(esxi.GetDeviceUudi()));
-            Assert.True(esxi.m_bFree);
+            Assert.False(esxi.m_bFree);
             Assert.Equal("datastore1", esxi.m_lstDatastores.Cast<CvDatastore>().Single().m_strDevName);
             CVirtualMachine vm = esxi.m_lstVMachine.Cast<CVirtualMachine>().Single();
             Assert.Equal("vm1", vm.m_strName);
             Assert.Equal("564d0d6b-1a47-2c5b-a821-2b4b2e371e9b_1", vm.m_strRealUuid);
+            vc.disconnect();
+        }
+
+        [Fact]
+        public void DetailOfAMachine()
+        {
+            // 012 GetVMDetail: every host with its VMs, the machine found by its real uuid
+            var vc = new CvCenter();
+            Assert.Equal(0, vc.connect("127.0.0.1", "root", "vmware", m_port));
+            vc.FastEnumAllExsiAndVirtualMachine();
+            CVirtualMachine vm = vc.GetExsi(0).m_lstVMachine.Cast<CVirtualMachine>().Single(m => m.m_strRealUuid == "564d0d6b-1a47-2c5b-a821-2b4b2e371e9b_1");
+            Assert.Equal(2, vm.m_iCpu);
+            Assert.Equal(1L << 30, vm.m_iMemorySize);
+            Assert.Equal("[datastore1] vm1/vm1.vmx", vm.m_strVmFile);
+            vc.disconnect();
+        }
+
+        readonly byte[] m_data = Enumerable.Range(0, 4096).Select(i => (byte)i).ToArray();
+
+        /// <summary>012 BackupExec on a paid host: the host, its thumbprint, the VM, COperater's full backup.</summary>
+        int Backup(out CvCenter vc, out CVirtualMachine vm, out string thumbprint)
+        {
+            Connect(out vc, out vm, out thumbprint);
+            return new COperater(vc.GetConnect()).BackupVirtualMachine(vm, 1, 0, thumbprint, "", Point, "", "", false);
+        }
+
+        void Connect(out CvCenter vc, out CVirtualMachine vm, out string thumbprint)
+        {
+            using (var f = new FileStream(Flat, FileMode.Open)) f.Write(m_data, 0, m_data.Length);
+            vc = new CvCenter();
+            Assert.Equal(0, vc.connect("127.0.0.1", "root", "vmware", m_port));
+            vc.ListEsxiHost(null, true, true);
+            CvExsi esxi = vc.GetExsi("127.0.0.1");
+            thumbprint = esxi.GetThumbprint();
+            Assert.NotEqual("", thumbprint);
+            vm = esxi.GetSpecificVirtualMachine("564d0d6b-1a47-2c5b-a821-2b4b2e371e9b_1", "vm1");
+        }
+
+        string Flat { get { return Path.Combine(m_root, "vmfs/volumes/datastore1/vm1/vm1-flat.vmdk"); } }
+        string Point { get { return Path.Combine(m_root, "backup", "vm1", "20261214"); } }
+
+        [Fact]
+        public void FullBackupThroughVddk()
+        {
+            CvCenter vc; CVirtualMachine vm; string thumbprint;
+            Assert.Equal(0, Backup(out vc, out vm, out thumbprint));
+            // the disk as it was at the snapshot, and the snapshot gone again
+            string flat = Directory.GetFiles(Path.Combine(m_root, "backup"), "*vm1-flat.vmdk", SearchOption.AllDirectories).Single();
+            Assert.Equal(m_data, File.ReadAllBytes(flat).Take(m_data.Length));
+            Assert.Empty(new HostModel(m_root).Load().vms[0].snapshots);
+            vc.disconnect();
+        }
+
+        [Fact]
+        public void IncrementalBackupTakesTheChangedBlocks()
+        {
+            // 012 BackupExec in mode 3 after a full point: CBT's changes since the full point's change ids
+            CvCenter vc; CVirtualMachine vm; string thumbprint;
+            Assert.Equal(0, Backup(out vc, out vm, out thumbprint));
+            var top = DiskDescriptor.Read(Path.Combine(Path.GetDirectoryName(Flat), "vm1.vmdk"));
+            using (var f = new FileStream(top.ExtentLocal, FileMode.Open)) { f.Position = 1 << 20; f.Write(new byte[512], 0, 512); }
+            ChangeTracking.RecordWrite(top, 1 << 20, 512);
+            string point2 = Path.Combine(m_root, "backup", "vm1", "20261215");
+            Assert.Equal(0, new COperater(vc.GetConnect()).BackupVirtualMachine(vm, 3, 0, thumbprint, Point + " FULL", point2, "", "", false));
+            string change = Directory.GetFiles(Path.Combine(m_root, "backup"), "*20261215 INCR*change.aci", SearchOption.AllDirectories).Single();
+            byte[] areas = File.ReadAllBytes(change);   // (first sector, sectors) of each changed area
+            Assert.Equal(new long[] { 2048, 1 }, new[] { BitConverter.ToInt64(areas, 0), BitConverter.ToInt64(areas, 8) });
+            vc.disconnect();
+        }
+
+        [Fact]
+        public void RestoreOfTheExistingMachine()
+        {
+            // 012 RestoreExec on the same VM: its disk data come back from the backup point
+            CvCenter vc; CVirtualMachine vm; string thumbprint;
+            Assert.Equal(0, Backup(out vc, out vm, out thumbprint));
+            File.WriteAllBytes(Flat, new byte[4 << 20]);
+            var point = Point + " FULL";
+            Assert.Equal(0, new COperater(vc.GetConnect()).RestoreExistVirtualMachine(vm, thumbprint, point, new System.Collections.Generic.List<string> { point },
+                new System.Collections.Generic.List<RESTORE_DISK>(), 0, 0L, "", "", false));
+            Assert.Equal(m_data, File.ReadAllBytes(Flat).Take(m_data.Length));
+            vc.disconnect();
+        }
+
+        [Fact]
+        public void RestoreToANewMachine()
+        {
+            // 012 RestoreExec with a new target: a VM made from the point's configuration, its disk filled from the point
+            CvCenter vc; CVirtualMachine vm; string thumbprint;
+            Assert.Equal(0, Backup(out vc, out vm, out thumbprint));
+            var point = Point + " FULL";
+            Assert.Equal(0, new COperater(vc.GetConnect()).RestoreNewVirtualMachine(vc.GetExsi("127.0.0.1"), thumbprint, "src-uuid", "vm2", "ds:///vmfs/volumes/datastore1/", point,
+                new System.Collections.Generic.List<string> { point }, new System.Collections.Generic.List<RESTORE_DISK>(), 0, 0L, "", ""));
+            var vm2 = new HostModel(m_root).Load().vms.Single(v => v.name == "vm2");
+            string flat = Directory.GetFiles(Path.Combine(m_root, "vmfs/volumes/datastore1/vm2"), "*-flat.vmdk").Single();
+            Assert.Equal(m_data, File.ReadAllBytes(flat).Take(m_data.Length));
+            vc.disconnect();
+        }
+
+        [Fact]
+        public void BackupV3IntoAVirtualDisk()
+        {
+            // 012 BackupExecV3 on a paid host: the VM's disk, config and manifest in a new virtual disk image
+            CvCenter vc; CVirtualMachine vm; string thumbprint;
+            Connect(out vc, out vm, out thumbprint);
+            string storage = Path.Combine(m_root, "v3"), image = Path.Combine(storage, "vm1", "20261216 FULL"), look = Path.Combine(m_root, "look");
+            Assert.Equal(0, new VhdOperater(vc.GetConnect(), vc.GetExsi("127.0.0.1")).BackupVirtualMachineV3(vm, new VmBackupCoordinatorV3Request { TaskId = 1,
+                VmUuid = "u1", VmInstanceUuid = "564d0d6b-1a47-2c5b-a821-2b4b2e371e9b_1", VmName = "vm1", BackupMode = 1, BackupFolder = "vm1", BackupTime = "20261216",
+                StorageType = 1, StoragePath = storage, DestinationPath = Path.Combine(storage, "vm1", "20261216"), LastVersionPath = "", VHostIP = "127.0.0.1", Thumbprint = thumbprint }));
+            Directory.CreateDirectory(look);
+            uint err = 0;
+            int code = 0;
+            Assert.True(VMCommon.VHDHelper.MountPA(image, 0, look, ref err));
+            Assert.Equal(m_data, File.ReadAllBytes(Path.Combine(look, "vm1-flat.vmdk")).Take(m_data.Length));
+            Assert.True(File.Exists(Path.Combine(look, "backup_manifest.json")));
+            VMCommon.VHDHelper.Unmount(image, ref code);
+            vc.disconnect();
+        }
+
+        [Fact]
+        public void DeleteOfARecoveredMachine()
+        {
+            // 012 FastRestoreDelete: the VM unregistered, then its folder deleted from the datastore
+            var vc = new CvCenter();
+            Assert.Equal(0, vc.connect("127.0.0.1", "root", "vmware", m_port));
+            vc.ListEsxiHost(null, true, true);
+            CvExsi esxi = vc.GetExsi("127.0.0.1");
+            var op = new VhdOperater(vc.GetConnect(), esxi, null, null);
+            var unreg = op.UnresgisterVM(esxi.m_bFree, "vm1", esxi.GetVirtualMachineByName("vm1").VmId);
+            Assert.Equal(0, unreg.Item1);
+            Assert.Equal("", op.DeleteFileOrFolder(unreg.Item2));
+            Assert.Empty(new HostModel(m_root).Load().vms);
+            Assert.False(Directory.Exists(Path.GetDirectoryName(Flat)));
             vc.disconnect();
         }
 

@@ -297,8 +297,8 @@ namespace VMHelper.Restore
 
         private static string FileName(string value)
         {
-            // Changes '\' to '/' so that Path.GetFileName can split host-style paths on any
-            // platform.
+            // Changes '\' to '/' so that Path.GetFileName splits host-style and Windows paths alike on
+            // every platform.
             return System.IO.Path.GetFileName((value ?? string.Empty).Replace('\\', '/'));
         }
     }
