@@ -210,12 +210,12 @@ using VDDKWrapper;
                 }
                 m_callBack.SetTaskActionProgress(60);
                 strMountPoint = GetMountPoint(m_iTaskId, "res");
-                strOtherInfodir = strMountPoint + "\\data";
+                strOtherInfodir = Path.Combine(strMountPoint, "data");
                 if (!Directory.Exists(strOtherInfodir))
                 {
                     Directory.CreateDirectory(strOtherInfodir);
                 }
-                strMountPoint = strMountPoint + "\\mnt";
+                strMountPoint = Path.Combine(strMountPoint, "mnt");
                 if (!Directory.Exists(strMountPoint))
                 {
                     Directory.CreateDirectory(strMountPoint);
@@ -223,9 +223,9 @@ using VDDKWrapper;
 
                 CLog.WriteLine("LastVer " + strBackupPath);
                 // Splits off the last path component as the version name. "\\srv\bk\v3" gives
-                // lastVerName "v3" and the directory "\\srv\bk".
-                String lastVerName = strBackupPath.Substring(strBackupPath.LastIndexOf("\\") + 1);
-                strBackupPath = strBackupPath.Substring(0, strBackupPath.LastIndexOf("\\"));
+                // lastVerName "v3" and the directory "\\srv\bk" (at the platform's separator).
+                String lastVerName = Path.GetFileName(strBackupPath);
+                strBackupPath = Path.GetDirectoryName(strBackupPath);
                 String metaDataFile = "";
                 // Takes the first file in the directory whose name starts with the version name
                 // and is not a .json file. If none exists, metaDataFile stays empty.
@@ -236,9 +236,9 @@ using VDDKWrapper;
                     metaDataFile = strMetaDataFile;
                     break;
                 }
-                nonBackupOtherInfoDir = strOtherInfodir + "\\res";
+                nonBackupOtherInfoDir = Path.Combine(strOtherInfodir, "res");
                 int vhdHandler = 0;
-                if (!CreateAndMountDisk(nonBackupOtherInfoDir, metaDataFile, ref strMountPoint, out vhdHandler)) return error;
+                if (!CreateAndMountDisk(nonBackupOtherInfoDir, metaDataFile, ref strMountPoint, out vhdHandler)) return m_ErrorInfo.GetErrorCode();
 
                 listVerPaths.Clear();
                 listVerPaths.Add(strMountPoint);
@@ -259,7 +259,7 @@ using VDDKWrapper;
                 ArrayList srciDskList = new ArrayList();
                 //vm config read
                 CLog.WriteLine("VirtualMachine Name "+ strNewVmName + ": Get VirtualMachine Configinfo of Bacuppoint!");
-                string vmcfgpath = strMountPoint + "\\config.aci";
+                string vmcfgpath = Path.Combine(strMountPoint, "config.aci");
                 if (!ReadVmCongfigInfo(vmcfgpath, ref aciVMConfigInfo))
                 {
                     CLog.WriteLine("Read VirtualMachine config is failed!");
@@ -422,7 +422,7 @@ using VDDKWrapper;
                 ArrayList disklist = new ArrayList();
                 Hashtable controllerHash = new Hashtable();
 
-                string mapPath = strMountPoint + "\\map.txt";
+                string mapPath = Path.Combine(strMountPoint, "map.txt");
                 string[] maps = new string[] { };
                 if(File.Exists(mapPath))
                     maps = File.ReadAllLines(mapPath);
@@ -479,7 +479,7 @@ using VDDKWrapper;
                         // paravirtual SCSI.
                         backParam.adapterType = (int)controllerHash[device.controllerKey];
                         var mapname=GetMappingName(tmpBackInfo.fileName, tmpBackInfo.fileName, maps);
-                        backParam.filename = strMountPoint + @"\"+ mapname;
+                        backParam.filename = Path.Combine(strMountPoint, mapname);
                         backParam.desname= backingInfo.fileName;
                         disklist.Add(backParam);
                         nIndex++;

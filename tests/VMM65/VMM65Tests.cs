@@ -162,16 +162,24 @@ namespace Tests.VMM65
             vc.disconnect();
         }
 
+        /// <summary>012 BackupExecV3 on the paid host into storage/vm1/"20261216 FULL" (a virtual disk image).</summary>
+        string BackupV3(CvCenter vc, CVirtualMachine vm, string thumbprint)
+        {
+            string storage = Path.Combine(m_root, "v3");
+            Assert.Equal(0, new VhdOperater(vc.GetConnect(), vc.GetExsi("127.0.0.1")).BackupVirtualMachineV3(vm, new VmBackupCoordinatorV3Request { TaskId = 1,
+                VmUuid = "u1", VmInstanceUuid = "564d0d6b-1a47-2c5b-a821-2b4b2e371e9b_1", VmName = "vm1", BackupMode = 1, BackupFolder = "vm1", BackupTime = "20261216",
+                StorageType = 1, StoragePath = storage, DestinationPath = Path.Combine(storage, "vm1", "20261216"), LastVersionPath = "", VHostIP = "127.0.0.1", Thumbprint = thumbprint }));
+            return Path.Combine(storage, "vm1", "20261216 FULL");
+        }
+
         [Fact]
         public void BackupV3IntoAVirtualDisk()
         {
             // 012 BackupExecV3 on a paid host: the VM's disk, config and manifest in a new virtual disk image
             CvCenter vc; CVirtualMachine vm; string thumbprint;
             Connect(out vc, out vm, out thumbprint);
-            string storage = Path.Combine(m_root, "v3"), image = Path.Combine(storage, "vm1", "20261216 FULL"), look = Path.Combine(m_root, "look");
-            Assert.Equal(0, new VhdOperater(vc.GetConnect(), vc.GetExsi("127.0.0.1")).BackupVirtualMachineV3(vm, new VmBackupCoordinatorV3Request { TaskId = 1,
-                VmUuid = "u1", VmInstanceUuid = "564d0d6b-1a47-2c5b-a821-2b4b2e371e9b_1", VmName = "vm1", BackupMode = 1, BackupFolder = "vm1", BackupTime = "20261216",
-                StorageType = 1, StoragePath = storage, DestinationPath = Path.Combine(storage, "vm1", "20261216"), LastVersionPath = "", VHostIP = "127.0.0.1", Thumbprint = thumbprint }));
+            string look = Path.Combine(m_root, "look");
+            string image = BackupV3(vc, vm, thumbprint);
             Directory.CreateDirectory(look);
             uint err = 0;
             int code = 0;
@@ -179,6 +187,25 @@ namespace Tests.VMM65
             Assert.Equal(m_data, File.ReadAllBytes(Path.Combine(look, "vm1-flat.vmdk")).Take(m_data.Length));
             Assert.True(File.Exists(Path.Combine(look, "backup_manifest.json")));
             VMCommon.VHDHelper.Unmount(image, ref code);
+            vc.disconnect();
+        }
+
+        [Fact]
+        public void RelocateFromAV3Point()
+        {
+            // 012 RelocateVMachine from a V3 point: a new VM on the target host built from the point's image
+            CvCenter vc; CVirtualMachine vm; string thumbprint;
+            Connect(out vc, out vm, out thumbprint);
+            CvExsi esxi = vc.GetExsi("127.0.0.1");
+            string image = BackupV3(vc, vm, thumbprint);
+            var op = new VhdOperater(vc.GetConnect(), esxi);
+            op.SetCallBack(new CSharpRPC.TaskCallBack("127.0.0.1", 9), 1);   // no task service: the reports are dropped
+            int r = op.MigrateVmByBackupPoint(esxi, thumbprint, "u1", "vm1-moved", "ds:///vmfs/volumes/datastore1/", image, new System.Collections.Generic.List<string> { image },
+                new System.Collections.Generic.List<RESTORE_DISK>(), 2, 0, "", "", vm.m_listDisks);
+            Assert.Equal(0, r);
+            Assert.Single(new HostModel(m_root).Load().vms, v => v.name == "vm1-moved");
+            string flat = Directory.GetFiles(Path.Combine(m_root, "vmfs/volumes/datastore1/vm1-moved"), "*-flat.vmdk").Single();
+            Assert.Equal(m_data, File.ReadAllBytes(flat).Take(m_data.Length));
             vc.disconnect();
         }
 
