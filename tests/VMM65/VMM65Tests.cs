@@ -210,6 +210,22 @@ namespace Tests.VMM65
         }
 
         [Fact]
+        public void RestoreV3PointIntoTheExistingMachine()
+        {
+            // 012 RestoreExecV2 with a V3 point (an image, not a folder): the paid-SDK flow brings the disk back
+            CvCenter vc; CVirtualMachine vm; string thumbprint;
+            Connect(out vc, out vm, out thumbprint);
+            string image = BackupV3(vc, vm, thumbprint);
+            File.WriteAllBytes(Flat, new byte[4 << 20]);
+            var op = new VhdOperater(vc.GetConnect(), vc.GetExsi("127.0.0.1"), null, null);
+            op.SetCallBack(new CSharpRPC.TaskCallBack("127.0.0.1", 9), 1);   // no task service: the reports are dropped
+            int r = op.RestoreExistVirtualMachine(vm, thumbprint, image, new System.Collections.Generic.List<string> { image }, new System.Collections.Generic.List<RESTORE_DISK>(), 0, 0, "", "", false);
+            Assert.Equal(0, r);
+            Assert.Equal(m_data, File.ReadAllBytes(Flat).Take(m_data.Length));
+            vc.disconnect();
+        }
+
+        [Fact]
         public void DeleteOfARecoveredMachine()
         {
             // 012 FastRestoreDelete: the VM unregistered, then its folder deleted from the datastore
