@@ -226,6 +226,23 @@ namespace Tests.VMM65
         }
 
         [Fact]
+        public void RestoreV3PointToANewMachine()
+        {
+            // 012 RestoreExecV2 to a new VM from a V3 point
+            CvCenter vc; CVirtualMachine vm; string thumbprint;
+            Connect(out vc, out vm, out thumbprint);
+            string image = BackupV3(vc, vm, thumbprint);
+            var op = new VhdOperater(vc.GetConnect(), vc.GetExsi("127.0.0.1"), null, null);
+            op.SetCallBack(new CSharpRPC.TaskCallBack("127.0.0.1", 9), 1);   // no task service: the reports are dropped
+            int r = op.RestoreNewVirtualMachine(vc.GetExsi("127.0.0.1"), thumbprint, "u1", "vm3", "ds:///vmfs/volumes/datastore1/", image, new System.Collections.Generic.List<string> { image },
+                new System.Collections.Generic.List<RESTORE_DISK>(), 0, 0, "", "");
+            Assert.Equal(0, r);
+            string flat = Directory.GetFiles(Path.Combine(m_root, "vmfs/volumes/datastore1/vm3"), "*-flat.vmdk").Single();
+            Assert.Equal(m_data, File.ReadAllBytes(flat).Take(m_data.Length));
+            vc.disconnect();
+        }
+
+        [Fact]
         public void DeleteOfARecoveredMachine()
         {
             // 012 FastRestoreDelete: the VM unregistered, then its folder deleted from the datastore
