@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -101,6 +102,9 @@ namespace Tests.VMM65
             vm = esxi.GetSpecificVirtualMachine("564d0d6b-1a47-2c5b-a821-2b4b2e371e9b_1", "vm1");
         }
 
+        /// <summary>012's task callback with no task service listening: the reports are dropped.</summary>
+        static readonly CSharpRPC.TaskCallBack NoTaskService = new CSharpRPC.TaskCallBack("127.0.0.1", 9);
+
         string Flat { get { return Path.Combine(m_root, "vmfs/volumes/datastore1/vm1/vm1-flat.vmdk"); } }
         string Point { get { return Path.Combine(m_root, "backup", "vm1", "20261214"); } }
 
@@ -141,8 +145,8 @@ namespace Tests.VMM65
             Assert.Equal(0, Backup(out vc, out vm, out thumbprint));
             File.WriteAllBytes(Flat, new byte[4 << 20]);
             var point = Point + " FULL";
-            Assert.Equal(0, new COperater(vc.GetConnect()).RestoreExistVirtualMachine(vm, thumbprint, point, new System.Collections.Generic.List<string> { point },
-                new System.Collections.Generic.List<RESTORE_DISK>(), 0, 0L, "", "", false));
+            Assert.Equal(0, new COperater(vc.GetConnect()).RestoreExistVirtualMachine(vm, thumbprint, point, new List<string> { point },
+                new List<RESTORE_DISK>(), 0, 0L, "", "", false));
             Assert.Equal(m_data, File.ReadAllBytes(Flat).Take(m_data.Length));
             vc.disconnect();
         }
@@ -155,7 +159,7 @@ namespace Tests.VMM65
             Assert.Equal(0, Backup(out vc, out vm, out thumbprint));
             var point = Point + " FULL";
             Assert.Equal(0, new COperater(vc.GetConnect()).RestoreNewVirtualMachine(vc.GetExsi("127.0.0.1"), thumbprint, "src-uuid", "vm2", "ds:///vmfs/volumes/datastore1/", point,
-                new System.Collections.Generic.List<string> { point }, new System.Collections.Generic.List<RESTORE_DISK>(), 0, 0L, "", ""));
+                new List<string> { point }, new List<RESTORE_DISK>(), 0, 0L, "", ""));
             var vm2 = new HostModel(m_root).Load().vms.Single(v => v.name == "vm2");
             string flat = Directory.GetFiles(Path.Combine(m_root, "vmfs/volumes/datastore1/vm2"), "*-flat.vmdk").Single();
             Assert.Equal(m_data, File.ReadAllBytes(flat).Take(m_data.Length));
@@ -199,9 +203,9 @@ namespace Tests.VMM65
             CvExsi esxi = vc.GetExsi("127.0.0.1");
             string image = BackupV3(vc, vm, thumbprint);
             var op = new VhdOperater(vc.GetConnect(), esxi);
-            op.SetCallBack(new CSharpRPC.TaskCallBack("127.0.0.1", 9), 1);   // no task service: the reports are dropped
-            int r = op.MigrateVmByBackupPoint(esxi, thumbprint, "u1", "vm1-moved", "ds:///vmfs/volumes/datastore1/", image, new System.Collections.Generic.List<string> { image },
-                new System.Collections.Generic.List<RESTORE_DISK>(), 2, 0, "", "", vm.m_listDisks);
+            op.SetCallBack(NoTaskService, 1);
+            int r = op.MigrateVmByBackupPoint(esxi, thumbprint, "u1", "vm1-moved", "ds:///vmfs/volumes/datastore1/", image, new List<string> { image },
+                new List<RESTORE_DISK>(), 2, 0, "", "", vm.m_listDisks);
             Assert.Equal(0, r);
             Assert.Single(new HostModel(m_root).Load().vms, v => v.name == "vm1-moved");
             string flat = Directory.GetFiles(Path.Combine(m_root, "vmfs/volumes/datastore1/vm1-moved"), "*-flat.vmdk").Single();
@@ -218,8 +222,8 @@ namespace Tests.VMM65
             string image = BackupV3(vc, vm, thumbprint);
             File.WriteAllBytes(Flat, new byte[4 << 20]);
             var op = new VhdOperater(vc.GetConnect(), vc.GetExsi("127.0.0.1"), null, null);
-            op.SetCallBack(new CSharpRPC.TaskCallBack("127.0.0.1", 9), 1);   // no task service: the reports are dropped
-            int r = op.RestoreExistVirtualMachine(vm, thumbprint, image, new System.Collections.Generic.List<string> { image }, new System.Collections.Generic.List<RESTORE_DISK>(), 0, 0, "", "", false);
+            op.SetCallBack(NoTaskService, 1);
+            int r = op.RestoreExistVirtualMachine(vm, thumbprint, image, new List<string> { image }, new List<RESTORE_DISK>(), 0, 0, "", "", false);
             Assert.Equal(0, r);
             Assert.Equal(m_data, File.ReadAllBytes(Flat).Take(m_data.Length));
             vc.disconnect();
@@ -233,9 +237,9 @@ namespace Tests.VMM65
             Connect(out vc, out vm, out thumbprint);
             string image = BackupV3(vc, vm, thumbprint);
             var op = new VhdOperater(vc.GetConnect(), vc.GetExsi("127.0.0.1"), null, null);
-            op.SetCallBack(new CSharpRPC.TaskCallBack("127.0.0.1", 9), 1);   // no task service: the reports are dropped
-            int r = op.RestoreNewVirtualMachine(vc.GetExsi("127.0.0.1"), thumbprint, "u1", "vm3", "ds:///vmfs/volumes/datastore1/", image, new System.Collections.Generic.List<string> { image },
-                new System.Collections.Generic.List<RESTORE_DISK>(), 0, 0, "", "");
+            op.SetCallBack(NoTaskService, 1);
+            int r = op.RestoreNewVirtualMachine(vc.GetExsi("127.0.0.1"), thumbprint, "u1", "vm3", "ds:///vmfs/volumes/datastore1/", image, new List<string> { image },
+                new List<RESTORE_DISK>(), 0, 0, "", "");
             Assert.Equal(0, r);
             string flat = Directory.GetFiles(Path.Combine(m_root, "vmfs/volumes/datastore1/vm3"), "*-flat.vmdk").Single();
             Assert.Equal(m_data, File.ReadAllBytes(flat).Take(m_data.Length));
