@@ -117,17 +117,17 @@ namespace AM.TransferServer
             int ok = 1;
             string path = pList[0].Path;
 
-            path = path.Substring(path.LastIndexOf("\\") + 1);
+            path = path.Substring(path.LastIndexOf(Path.DirectorySeparatorChar) + 1);
             if (!entity.RegSnapshotDisk)
             {
                 path = GetAVHDXBaseName(path);
             }
-            string parent = entity.realDisks[0].Substring(0, entity.realDisks[0].LastIndexOf("\\"));
+            string parent = entity.realDisks[0].Substring(0, entity.realDisks[0].LastIndexOf(Path.DirectorySeparatorChar));
             path = System.IO.Path.Combine(parent, path);
-            string deployPath = parent.Substring(0, parent.LastIndexOf("\\"));
-            if (deployPath.IndexOf("\\") > 0)
+            string deployPath = parent.Substring(0, parent.LastIndexOf(Path.DirectorySeparatorChar));
+            if (deployPath.LastIndexOf(Path.DirectorySeparatorChar) > 0)
             {
-                deployPath = deployPath.Substring(0, deployPath.LastIndexOf("\\"));
+                deployPath = deployPath.Substring(0, deployPath.LastIndexOf(Path.DirectorySeparatorChar));
             }
             response.Logs.Add("generation:" + entity.Generation);
             StringBuilder builder = new StringBuilder("");
@@ -193,7 +193,7 @@ namespace AM.TransferServer
                     }
                     else
                     {
-                        string name = entity.hardDisks[i].Path.Substring(entity.hardDisks[i].Path.LastIndexOf("\\") + 1);
+                        string name = entity.hardDisks[i].Path.Substring(entity.hardDisks[i].Path.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                         if (!entity.RegSnapshotDisk)
                         {
                             //remove _VHDX_, _VHD_
@@ -378,10 +378,10 @@ namespace AM.TransferServer
             else
             {
                 entity.LastVMName = lastVmName;
-                entity.ExportPath = entity.TargetFolderPath + "\\" + lastVmName;
-                Directory.CreateDirectory(entity.ExportPath + "\\Virtual Hard Disks");
-                Directory.CreateDirectory(entity.ExportPath + "\\Virtual Machines");
-                Directory.CreateDirectory(entity.ExportPath + "\\Snapshots");
+                entity.ExportPath = entity.TargetFolderPath + Path.DirectorySeparatorChar + lastVmName;
+                Directory.CreateDirectory(entity.ExportPath + Path.DirectorySeparatorChar + "Virtual Hard Disks");
+                Directory.CreateDirectory(entity.ExportPath + Path.DirectorySeparatorChar + "Virtual Machines");
+                Directory.CreateDirectory(entity.ExportPath + Path.DirectorySeparatorChar + "Snapshots");
             }
             response.ResponseAttach = JsonConvert.SerializeObject(entity);
             return JsonConvert.SerializeObject(response);
@@ -390,7 +390,7 @@ namespace AM.TransferServer
         private string GetAndCreateRestoreDirectory(string targetFolderPath, string vmName)
         {
             string lastName = vmName;
-            string dir = targetFolderPath + "\\" + lastName;
+            string dir = targetFolderPath + Path.DirectorySeparatorChar + lastName;
             int index = 0;
             while (true)
             {
@@ -418,7 +418,7 @@ namespace AM.TransferServer
                 {
                     lastName += string.Format("({0})", index);
                 }
-                dir = targetFolderPath + "\\" + lastName;
+                dir = targetFolderPath + Path.DirectorySeparatorChar + lastName;
             }
         }
    
