@@ -326,7 +326,7 @@ namespace AM.TransferServer
         static bool CheckWorkTask()
         {
             //本地系统盘\\ProgramData\\DORTAVIK Cyber Backup\\bak
-            string bakTaskPath = Environment.SystemDirectory.Substring(0, 2) + "\\ProgramData\\DORTAVIK Cyber Backup\\bak";
+            string bakTaskPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\DORTAVIK Cyber Backup\\bak";
             List<string> taskDirs = new List<string>();
             if (Directory.Exists(bakTaskPath))
             {
@@ -334,7 +334,7 @@ namespace AM.TransferServer
                 taskDirs.AddRange(Directory.GetDirectories(bakTaskPath));
             }
             //本地系统盘ProgramData\\DORTAVIK Cyber Backup\\res
-            string resTaskPath = Environment.SystemDirectory.Substring(0, 2) + "\\ProgramData\\DORTAVIK Cyber Backup\\res";
+            string resTaskPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\DORTAVIK Cyber Backup\\res";
             if (Directory.Exists(resTaskPath))
             {
                 //res下如果有目录，表示有还原任务正在执行
@@ -495,9 +495,9 @@ namespace AM.TransferServer
                                                 VHDHelper.Unmount(ins.MountFile, ref errorCode);
                                             }
 
-                                            string dir = ins.MountPoint.Substring(0, ins.MountPoint.LastIndexOf("\\"));
+                                            string dir = ins.MountPoint.Substring(0, ins.MountPoint.LastIndexOf(Path.DirectorySeparatorChar));
                                             int fileCount = 0;
-                                            if (Directory.Exists(dir + "\\storage")) fileCount = Directory.GetFiles(dir + "\\storage").Length;
+                                            if (Directory.Exists(dir + Path.DirectorySeparatorChar + "storage")) fileCount = Directory.GetFiles(dir + Path.DirectorySeparatorChar + "storage").Length;
                                             if (Directory.Exists(ins.MountPoint) && fileCount == 0)
                                             {
                                                 Directory.Delete(ins.MountPoint, true);
@@ -530,9 +530,9 @@ namespace AM.TransferServer
                                 {
                                     if (!string.IsNullOrEmpty(ins.MountFile))
                                     {
-                                        string dir = ins.MountPoint.Substring(0, ins.MountPoint.LastIndexOf("\\"));
+                                        string dir = ins.MountPoint.Substring(0, ins.MountPoint.LastIndexOf(Path.DirectorySeparatorChar));
                                         int fileCount = 0;
-                                        if (Directory.Exists(dir + "\\storage")) fileCount = Directory.GetFiles(dir + "\\storage").Length;
+                                        if (Directory.Exists(dir + Path.DirectorySeparatorChar + "storage")) fileCount = Directory.GetFiles(dir + Path.DirectorySeparatorChar + "storage").Length;
                                         if (Directory.Exists(ins.MountPoint) && fileCount == 0)
                                         {
                                             Directory.Delete(ins.MountPoint, true);
@@ -552,9 +552,9 @@ namespace AM.TransferServer
 
                                 try
                                 {
-                                    string dir = ins.MountPoint.Substring(0, ins.MountPoint.LastIndexOf("\\"));
+                                    string dir = ins.MountPoint.Substring(0, ins.MountPoint.LastIndexOf(Path.DirectorySeparatorChar));
                                     int fileCount = 0;
-                                    if (Directory.Exists(dir + "\\storage")) fileCount = Directory.GetFiles(dir + "\\storage").Length;
+                                    if (Directory.Exists(dir + Path.DirectorySeparatorChar + "storage")) fileCount = Directory.GetFiles(dir + Path.DirectorySeparatorChar + "storage").Length;
                                     if (Directory.Exists(dir) && fileCount == 0)
                                     {
                                         Directory.Delete(dir, true);
