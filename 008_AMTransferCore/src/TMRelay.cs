@@ -40,7 +40,7 @@ namespace AM.TransferCore
                 try
                 {
                     var client = await _listener.AcceptTcpClientAsync();
-                    _ = HandleClientAsync(client);
+                    _ = Task.Run(() => HandleClientAsync(client));
                 }
                 catch (Exception ex)
                 {
