@@ -1,0 +1,223 @@
+using System;
+using System.IO;
+using System.Net.Sockets;
+using System.Reflection;
+using System.ServiceProcess;
+using System.Collections.Generic;
+using System.Threading;
+using AM.RelayServer;
+using AM.TransferCore;
+using AM.TransferServer;
+using Newtonsoft.Json;
+using WELBELOR.HyperV.Common;
+using Xunit;
+
+namespace Tests.Transfer
+{
+    /// <summary>The transfer server (9086) and the relay (9087) started as their services start them.</summary>
+    public sealed class TransferServices : IDisposable
+    {
+        readonly AMTcpService server = new AMTcpService();
+        readonly RelayService relay = new RelayService();
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "transfer-tests-" + Guid.NewGuid().ToString("N"));
+        readonly string cwd = Environment.CurrentDirectory, state = Environment.GetEnvironmentVariable("HYPERV_STANDIN_STATE");
+
+        public TransferServices()
+        {
+            Directory.CreateDirectory(Dir);
+            Environment.SetEnvironmentVariable("HYPERV_STANDIN_STATE", Path.Combine(Dir, "hyperv"));
+            Environment.CurrentDirectory = Dir; // the service's C:\ProgramData\... files land here
+            // Two instant-recovery VMs for the monitor's first round: one running off a share's disk, one deleted.
+            Directory.CreateDirectory(Path.Combine(Dir, "live", "mnt"));
+            Directory.CreateDirectory(Path.Combine(Dir, "gone", "mnt"));
+            string id = TransferPSHelper.ExecuteCommand(null, $"New-VHD -Path '{Dir}/os.vhdx' -SizeBytes 10MB | Out-Null; New-VHD -Path '{Dir}/mount.vhdx' -SizeBytes 10MB | Out-Null; (New-VM -Name live -VHDPath '{Dir}/os.vhdx').VMId.ToString()");
+            InstantCache.AddCache(new InstantCache { VmID = id, MountPoint = Path.Combine(Dir, "live", "mnt"), MountFile = Dir + "/mount.vhdx", SharePath = Dir, ShareKey = "msuxLxvlzQAqlZ1L6fvIyw==" }); // "user;pwd"
+            InstantCache.AddCache(new InstantCache { VmID = Guid.NewGuid().ToString(), MountPoint = Path.Combine(Dir, "gone", "mnt"), MountFile = Dir + "/gone.vhdx" });
+            server.Start(null);
+            relay.Start(null);
+            TransferClient.SetTransferAddress("127.0.0.1", 9086, 9087);
+        }
+
+        public void Dispose()
+        {
+            foreach (ServiceBase s in new ServiceBase[] { server, relay })
+                typeof(ServiceBase).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(s, null);
+            Environment.CurrentDirectory = cwd;
+            Environment.SetEnvironmentVariable("HYPERV_STANDIN_STATE", state);
+            Directory.Delete(Dir, true);
+        }
+    }
+
+    public class TransferTests : IClassFixture<TransferServices>
+    {
+        readonly string dir;
+        public TransferTests(TransferServices services) { dir = services.Dir; }
+
+        string RandomFile(string name, int size)
+        {
+            var data = new byte[size];
+            new Random(size).NextBytes(data);
+            string path = Path.Combine(dir, name);
+            File.WriteAllBytes(path, data);
+            return path;
+        }
+
+        static string Send(string src, string dest, bool relay = false, string id = null)
+        {
+            TransferClient.SendFile(new SendFileRequest { TargetServerIP = "127.0.0.1", FilePath = src, DestPath = dest, TransferID = id }, relay);
+            return TransferClient.GetLastError();
+        }
+
+        // The client is done once its bytes are sent; the in-process server may still hold the file.
+        static FileStream Received(string path)
+        {
+            for (int i = 0; ; i++)
+            {
+                try { return File.OpenRead(path); }
+                catch (IOException) when (i < 100) { Thread.Sleep(100); }
+            }
+        }
+
+        static void AssertSame(string a, string b)
+        {
+            using (var fa = File.OpenRead(a))
+            using (var fb = Received(b))
+            {
+                Assert.Equal(fa.Length, fb.Length);
+                byte[] ba = new byte[1 << 20], bb = new byte[1 << 20];
+                for (int n; (n = fa.Read(ba, 0, ba.Length)) > 0;)
+                {
+                    fb.Read(bb, 0, n);
+                    for (int i = 0; i < n; i++) if (ba[i] != bb[i]) Assert.True(false, "differs at " + (fa.Position - n + i));
+                }
+            }
+        }
+
+        [Fact]
+        public void DirectSendArrivesWhole()
+        {
+            string src = RandomFile("direct.bin", 3 * 1024 * 1024 + 7), dest = Path.Combine(dir, "direct.out");
+            Assert.Equal("", Send(src, dest));
+            AssertSame(src, dest);
+        }
+
+        [Fact]
+        public void RelayedSendArrivesWhole()
+        {
+            string src = RandomFile("relay.bin", 2 * 1024 * 1024 + 5), dest = Path.Combine(dir, "relay.out");
+            Assert.Equal("", Send(src, dest, relay: true));
+            AssertSame(src, dest);
+        }
+
+        // Over 1 GiB goes over 4 streams; with a size not a multiple of 4 the server's part offsets
+        // must match the client's split, or the bytes at each part start are never sent.
+        [Fact]
+        public void MultiStreamPartsLineUp()
+        {
+            long size = (1L << 30) + 3;
+            string src = Path.Combine(dir, "multi.bin"), dest = Path.Combine(dir, "multi.out");
+            using (var f = new FileStream(src, FileMode.Create))
+            {
+                f.SetLength(size);
+                var rnd = new Random(1);
+                for (int i = 0; i <= 4; i++)
+                {
+                    var mark = new byte[64];
+                    rnd.NextBytes(mark);
+                    f.Seek(Math.Min(size - 64, Math.Max(0, i * (size / 4) - 32)), SeekOrigin.Begin);
+                    f.Write(mark, 0, mark.Length);
+                }
+            }
+            try
+            {
+                Assert.Equal("", Send(src, dest));
+                AssertSame(src, dest);
+            }
+            finally { File.Delete(dest); File.Delete(src); }
+        }
+
+        // A connection that drops half-way leaves the server's progress; the next send with the same
+        // id goes on from there (the first half is not sent again: its source bytes changed since).
+        [Fact]
+        public void InterruptedTransferResumes()
+        {
+            string src = RandomFile("resume.bin", 1024 * 1024), dest = Path.Combine(dir, "resume.out"), id = Guid.NewGuid().ToString();
+            byte[] original = File.ReadAllBytes(src);
+            using (var c = new TcpClient("127.0.0.1", 9086))
+            using (var w = new BinaryWriter(c.GetStream()))
+            {
+                var ms = new MemoryStream();
+                var p = new BinaryWriter(ms);
+                p.Write(id); p.Write("resume.bin"); p.Write((long)original.Length); p.Write(dest);
+                w.Write((byte)1); w.Write((int)ms.Length); w.Write(ms.ToArray());
+                Assert.Equal(0L, new BinaryReader(c.GetStream()).ReadInt64());
+                w.Write(original, 0, original.Length / 2);
+            }
+            for (int i = 0; i < 50 && Offset(id) < original.Length / 2; i++) Thread.Sleep(100);
+            Received(dest).Dispose(); // the server has let go of the dropped connection's file
+            byte[] changed = (byte[])original.Clone();
+            Array.Clear(changed, 0, changed.Length / 2);
+            File.WriteAllBytes(src, changed);
+            Assert.Equal("", Send(src, dest, id: id));
+            Received(dest).Dispose();
+            Assert.Equal(original, File.ReadAllBytes(dest));
+        }
+
+        static long Offset(string id)
+        {
+            using (var c = new TcpClient("127.0.0.1", 9086))
+            {
+                var w = new BinaryWriter(c.GetStream());
+                w.Write((byte)5); w.Write(id);
+                return new BinaryReader(c.GetStream()).ReadInt64();
+            }
+        }
+
+        // UtilMonitor's first round: the live VM's disk is mounted (credentials decrypted, share connected),
+        // the deleted VM's folders and cache entry are removed.
+        [Fact]
+        public void MonitorMountsInstantDisksAndCleansDeletedVms()
+        {
+            string attached = "";
+            for (var t = System.Diagnostics.Stopwatch.StartNew(); t.Elapsed.TotalSeconds < 30 && (attached != "True" || Directory.Exists(Path.Combine(dir, "gone")));)
+            {
+                Thread.Sleep(200);
+                attached = TransferPSHelper.ExecuteCommand(null, $"(Get-VHD -Path '{dir}/mount.vhdx').Attached");
+            }
+            Assert.Equal("True", attached);
+            Assert.False(Directory.Exists(Path.Combine(dir, "gone")));
+            Assert.Equal(new[] { "live" }, InstantCache.ListInstantVMs().ConvertAll(c => Path.GetFileName(Path.GetDirectoryName(c.MountPoint))));
+        }
+
+        static TransferResponse Command(TransCmd cmd, object body)
+        {
+            string json = JsonConvert.SerializeObject(new TransferCommand { Command = cmd, CommandBodyJsonString = body as string ?? JsonConvert.SerializeObject(body) });
+            return JsonConvert.DeserializeObject<TransferResponse>(TransferClient.SendOprateCommand("127.0.0.1", json));
+        }
+
+        [Fact]
+        public void UnknownCommandIsRefused()
+        {
+            string cmd = JsonConvert.SerializeObject(new TransferCommand { Command = (TransCmd)99, CommandBodyJsonString = "" });
+            Assert.Equal("Error:unknown command.", TransferClient.SendOprateCommand("127.0.0.1", cmd));
+        }
+
+        // The migration target: a VM folder under the target, then the VM registered on its sent disk.
+        [Fact]
+        public void RegisterVmCreatesTheVm()
+        {
+            var init = Command(TransCmd.InitDirectory, new RemoteInitDirectory { TotalSize = 1 << 20, TargetFolderPath = dir, NewVMName = "mig" });
+            string export = JsonConvert.DeserializeObject<RemoteInitDirectory>(init.ResponseAttach).ExportPath;
+            Assert.Equal(Path.Combine(dir, "mig"), export);
+            string vhd = Path.Combine(export, "Virtual Hard Disks", "d.vhdx");
+            Assert.Equal("", TransferPSHelper.ExecuteCommandWithProcess("New-VHD -Path '" + vhd + "' -SizeBytes 10MB"));
+            var rsp = Command(TransCmd.RegVm, new RemoteRegVmEntity
+            {
+                hardDisks = new List<PSHardDiskDrive> { new PSHardDiskDrive { ControllerType = "SCSI", Path = "/src/mig/d.vhdx" } },
+                realDisks = new List<string> { vhd }, VmName = "mig", Generation = 2, MemorySize = 1 << 30, CpuCores = 2, SnapshotPath = export
+            });
+            Assert.Equal(0, rsp.ErrCode);
+            Assert.Equal("mig|2|" + export, TransferPSHelper.ExecuteCommand(null, "$v = Get-VM -Id '" + rsp.ResponseAttach + "'; $v.Name; $v.ProcessorCount; $v.Path"));
+        }
+    }
+}
