@@ -62,9 +62,9 @@ namespace Tests.Transfer
             return path;
         }
 
-        static string Send(string src, string dest, bool relay = false, string id = null)
+        static string Send(string src, string dest, bool relay = false, string id = null, SendFileRequest req = null)
         {
-            TransferClient.SendFile(new SendFileRequest { TargetServerIP = "127.0.0.1", FilePath = src, DestPath = dest, TransferID = id }, relay);
+            TransferClient.SendFile(req ?? new SendFileRequest { TargetServerIP = "127.0.0.1", FilePath = src, DestPath = dest, TransferID = id }, relay);
             return TransferClient.GetLastError();
         }
 
@@ -109,10 +109,11 @@ namespace Tests.Transfer
             AssertSame(src, dest);
         }
 
-        // Over 1 GiB goes over 4 streams; with a size not a multiple of 4 the server's part offsets
-        // must match the client's split, or the bytes at each part start are never sent.
+        // Over 1 GiB goes over several streams; with a size not a multiple of their count the server's
+        // part offsets must match the client's split, or the bytes at each part start are never sent.
+        // Sent again through the relay (2 streams), every part is already there and the send must end.
         [Fact]
-        public void MultiStreamPartsLineUp()
+        public void MultiStreamPartsLineUpAndRelayResumeEnds()
         {
             long size = (1L << 30) + 3;
             string src = Path.Combine(dir, "multi.bin"), dest = Path.Combine(dir, "multi.out");
@@ -130,8 +131,14 @@ namespace Tests.Transfer
             }
             try
             {
-                Assert.Equal("", Send(src, dest));
+                var req = new SendFileRequest { TargetServerIP = "127.0.0.1", FilePath = src, DestPath = dest, TransferID = Guid.NewGuid().ToString(), ThreadCount = 2 };
+                Assert.Equal("", Send(null, null, req: req));
                 AssertSame(src, dest);
+                var again = System.Threading.Tasks.Task.Run(() => Send(null, null, relay: true, req: req));
+                bool ended = again.Wait(TimeSpan.FromSeconds(90));
+                req.IsCancel = 1;
+                Assert.True(ended, "the relayed resume never ended");
+                Assert.Equal("", again.Result);
             }
             finally { File.Delete(dest); File.Delete(src); }
         }
