@@ -9,6 +9,7 @@ using System.Text;
 using System.Xml;
 using WELBELOR.HyperV.API;
 using VMCommon;
+using NetConnClr;
 using System.Threading.Tasks;
 using System.Threading;
 namespace WELBELOR.HyperV.API
@@ -1113,7 +1114,7 @@ namespace WELBELOR.HyperV.API
             this.Context.TotalSize = 0;
             foreach (RestoreFileInfo RestoreFileInfo in Context.BackupFileList)
             {
-                string startPath = RestoreFileInfo.StartPath.Replace("/", "\\").Trim();
+                string startPath = RestoreFileInfo.StartPath.Replace('/', System.IO.Path.DirectorySeparatorChar).Trim();
                 logs.Add("  bf:" + startPath);
                 startPath = FormatPath(startPath);
                 logs.Add(" total size.");
