@@ -3,10 +3,8 @@
 namespace VMM65 {
 using Newtonsoft.Json;
 using NetConnClr;
-using nfs;
 using RPC.CMN;
 using RPC.TASK;
-using STSService;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -16,13 +14,7 @@ using System.Text.RegularExpressions;
 using Vim25Api;
 using VMCommon;
 using VMHelper.Restore;
-using VMHelper.Samples;
 using VMHelper;
-using VMM65.Diagnostics;
-using VMM65.Type;
-using VMM65.Vhd;
-using VMM65.VmwareClient;
-using VMThrift.TaskMgr;
 using VDDKWrapper;  
 
 
@@ -203,7 +195,7 @@ using VDDKWrapper;
                     int connectResult = VMHelper.Relocate.VmRecoverySmbConnectionLease.TryOpen(strBackupPath,
                         shareRoot => (int)connectionManager.Connect(shareRoot, strUserName, strPW),
                         () => (int)connectionManager.Disconnect(),
-                        ref smbLease);
+                        out smbLease);
                     if (connectResult != 0)
                     {
                         error = 4229;
@@ -604,7 +596,7 @@ using VDDKWrapper;
                         int err = 0;
                         // The backup image is unmounted before ClearTemp deletes the working
                         // directory that contains its mount point.
-                        VMCommon.VHDHelper.Unmount(nonBackupOtherInfoDir, out err);
+                        VMCommon.VHDHelper.Unmount(nonBackupOtherInfoDir, ref err);
                     }
                     if (!string.IsNullOrEmpty(strOtherInfodir) && Directory.Exists(strOtherInfodir)) { 
                         ClearTemp(strOtherInfodir);

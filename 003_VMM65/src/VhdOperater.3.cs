@@ -5,13 +5,10 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using UtilsService;
 using Vim25Api;
 using GARVEVAN.SshIns;
 using VMCommon;
-using VMCommon.CompatibleVhdOption;
 using VMHelper.Logging;
-using VMHelper.Logging.V3Backup;
 
 namespace VMM65
 {
@@ -54,7 +51,7 @@ namespace VMM65
             if (!string.IsNullOrEmpty(saveDisk))
             {
                 saveDisk = ConvertToIP(saveDisk);
-                VMCommon.VHDHelper.Unmount(saveDisk, out cod);
+                VMCommon.VHDHelper.Unmount(saveDisk, ref cod);
             }
             try
             {
@@ -134,7 +131,7 @@ namespace VMM65
                 {
                     int detachCode = 0;
                     CLog.WriteLine($"[VhdOper:{strFn}.MountExistingDisk] existing disk is busy, try detach stale mount:{saveDisk}");
-                    VMCommon.VHDHelper.Unmount(saveDisk, out detachCode);
+                    VMCommon.VHDHelper.Unmount(saveDisk, ref detachCode);
                     CLog.WriteLine($"[VhdOper:{strFn}.MountExistingDisk] stale detach result:{detachCode}");
                     Thread.Sleep(1000);
 
@@ -469,7 +466,7 @@ namespace VMM65
                     "failed",
                     productCode,
                     operation: operation,
-                    logFields: new[]
+                    fields: new[]
                     {
                         V3LogField.Value("nativeCode", $"0x{(uint)nativeCode:X8}")
                     },
@@ -601,13 +598,11 @@ namespace VMM65
         /// <returns></returns>
         private string GetMountPoint(int m_iTaskId, string vmId)
         {
-            // This is the drive of the AppData folder, for example "C:". The per-task folder is
-            // created under that drive's Windows\Temp.
-            var driverLetter = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData).Substring(0, 2);
-
-            string tempTask = driverLetter + @"\Windows\Temp\aomeiacbn";
+            // The per-task folder is created under the system temp folder (Windows\Temp for the
+            // service), joined with the platform's separator.
+            string tempTask = Path.Combine(Path.GetTempPath(), "aomeiacbn");
             if (!Directory.Exists(tempTask)) Directory.CreateDirectory(tempTask);
-            tempTask += $"\\{m_iTaskId}_{vmId}";
+            tempTask = Path.Combine(tempTask, $"{m_iTaskId}_{vmId}");
             if (!Directory.Exists(tempTask)) Directory.CreateDirectory(tempTask);
             return tempTask;
         }
