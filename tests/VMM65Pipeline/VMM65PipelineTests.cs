@@ -140,8 +140,9 @@ namespace Tests.VMM65Pipeline
         }
 
         [Fact]
-        public void FreeHostBackupAndPlannedRestoreOverSsh()
+        public void FreeHostRoutesOverSsh()
         {
+            // backup, restore to a new machine, restore into the existing one: each over the ESXi shell
             FreeHost();
             CvExsi esxi; CVirtualMachine vm; string thumbprint;
             string point = Backup(out esxi, out vm, out thumbprint);
@@ -150,6 +151,9 @@ namespace Tests.VMM65Pipeline
             Assert.Equal(0, Restorer(esxi).RestoreNewVmPlanned(esxi, thumbprint, "u1", "vm1r", "datastore1", point, new List<string> { point }, 2, 1L << 30, "", ""));
             Assert.True(Registered("vm1r"));
             Assert.Equal(m_data, Read("vm1r"));
+            Write("vm1", new byte[m_data.Length]);
+            Assert.Equal(0, Restorer(esxi).RestoreExistVirtualMachine(vm, thumbprint, point, new List<string> { point }, new List<RESTORE_DISK>(), 0, 0, "", "", true));
+            Assert.Equal(m_data, Read("vm1"));
         }
 
         [Fact]
