@@ -322,6 +322,17 @@ namespace WELBELOR.HyperV.API
                 }
             }
         }
+        /// <summary>
+        /// The physical path (MSFT_Disk Path) of the first disk the command returns, or "" when it returns none or
+        /// fails.
+        /// </summary>
+        public static string GetDiskPysicalPath(WSManConnectionInfo connection, string command)
+        {
+            var res = ExecuteCommands<PSDiskInfo>(connection, command);
+            if (res.Succeeded && res.Datas != null && res.Datas.Count > 0)
+                return res.Datas[0].Path ?? "";
+            return "";
+        }
         #endregion
 
         /// <summary>

@@ -15,6 +15,9 @@ using DiskAccessLibrary.Win32;
 using ISCSI.Server;
 using Newtonsoft.Json;
 using Utilities;
+using WELBELOR.HyperV.Common;
+using AddTargetRequest = WELBELOR.HyperV.Common.AddTargetReq;
+using PSHelper = WELBELOR.HyperV.API.PSHelper;
 
 namespace ISCSIService
 {
@@ -44,14 +47,14 @@ namespace ISCSIService
                 IPEndPoint serverEP = new IPEndPoint(ipAddress, port);
                 try
                 {
-                    Program.OpenLogFile(Program.GetLogFile());
+                    Program.OpenLogFile(GetLogFile());
                     Program.OnLogEntry("init", "port:" + port.ToString());
                     m_server.Start(serverEP);
-                    System.Threading.Tasks.Task.Delay(1000);
+                    System.Threading.Tasks.Task.Delay(1000).Wait();
                     foreach (string iqn in hiss.Keys)
                     {
                         LoadTarget(iqn, hiss[iqn]);
-                        System.Threading.Tasks.Task.Delay(100);
+                        System.Threading.Tasks.Task.Delay(100).Wait();
                     }
                     monitorTimer = new System.Timers.Timer(2000);
                     monitorTimer.Elapsed += MonitorTimer_Elapsed;
@@ -91,7 +94,7 @@ namespace ISCSIService
             foreach (string iqn in hiss.Keys)
             {
                 LoadTarget(iqn, hiss[iqn]);
-                System.Threading.Tasks.Task.Delay(100);
+                System.Threading.Tasks.Task.Delay(100).Wait();
             }
             monitorTimer.Start();
         }
@@ -195,7 +198,7 @@ namespace ISCSIService
                 File.Delete(rm.Path);
             }
             //Also remove out other files.
-            var tpBKFile = Environment.SystemDirectory.Substring(0, 2) + "\\Windows\\Temp\\DORTAVIK Cyber Backup\\bak\\";
+            var tpBKFile = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + "\\Temp\\DORTAVIK Cyber Backup\\bak\\";
             if (rm.Path.StartsWith(tpBKFile))
             {
                 var tempPath = rm.Path.Substring(0, rm.Path.LastIndexOf("\\"));
@@ -423,7 +426,7 @@ namespace ISCSIService
             {
                 File.Delete(path);
             }
-            var tempPath = System.Environment.SystemDirectory.Substring(0, 2) + "\\Windows\\Temp\\DORTAVIK Cyber Backup\\bak\\";
+            var tempPath = System.Environment.GetFolderPath(Environment.SpecialFolder.Windows) + "\\Temp\\DORTAVIK Cyber Backup\\bak\\";
             if (path.StartsWith(tempPath))
             {
                 var p = path.Substring(0, path.LastIndexOf("\\"));
@@ -677,8 +680,8 @@ namespace ISCSIService
                                     if (rmFlag == "0" || rmFlag == "1")
                                     {
                                         // temp files
-                                        var tempPath = Environment.SystemDirectory.Substring(0, 2) +
-                                            "\\Windows\\Temp\\DORTAVIK Cyber Backup\\bak\\";
+                                        var tempPath = Environment.GetFolderPath(Environment.SpecialFolder.Windows) +
+                                            "\\Temp\\DORTAVIK Cyber Backup\\bak\\";
                                         if (db.Path.StartsWith(tempPath))
                                         {
                                             var tempPath2 = db.Path.Substring(0, db.Path.LastIndexOf("\\"));
@@ -821,7 +824,7 @@ namespace ISCSIService
                         return "Error:Was not able to take the disk offline.";
                     }
                 }
-                else if (!LogicalDiskManager.DynamicDisk.IsDynamicDisk(disk))
+                else if (!DiskAccessLibrary.LogicalDiskManager.DynamicDisk.IsDynamicDisk(disk))
                 {
                     LockStatus status = LockHelper.LockBasicDiskAndVolumesOrNone(disk);
                     if (status == LockStatus.LockFailedBasicDiskLock)

@@ -74,7 +74,7 @@ namespace ISCSIService
                     }
                     try
                     {
-                        int result = cNet.Connect(path, userName, password);
+                        int result = (int)cNet.Connect(path, userName, password);
                         if (result != 0)
                         {
                             return result.ToString();
@@ -104,7 +104,7 @@ namespace ISCSIService
                         {
                             // Reconnects a link that stopped working, but the count is not
                             // incremented on this path, so this caller holds no extra reference.
-                            int result = cNet.Connect(path, userName, password);
+                            int result = (int)cNet.Connect(path, userName, password);
                             if (result != 0)
                             {
                                 return result.ToString();

@@ -15,5 +15,10 @@ namespace WELBELOR.HyperV.Common
         public string BusType { get; set; }
 
         public string Location { get; set; }
+
+        /// <summary>
+        /// Physical path of the disk (MSFT_Disk Path).
+        /// </summary>
+        public string Path { get; set; }
     }
 }

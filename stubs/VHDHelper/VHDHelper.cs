@@ -42,5 +42,42 @@ namespace VMCommon
             }
             return errorCode == 0;
         }
-    }
+
+        /// <summary>
+        /// Attaches the virtual disk file with no drive letters; diskIndex gets the number of the disk it is attached
+        /// as, loadId the Win32 code when it fails.
+        /// </summary>
+        public static bool MountPA2(string path, bool readOnly, ref int diskIndex, ref int loadId)
+        {
+            if (!File.Exists(path))
+            {
+                loadId = ERROR_FILE_NOT_FOUND;
+                return false;
+            }
+            using (Runspace runspace = RunspaceFactory.CreateRunspace())
+            {
+                runspace.Open();
+                using (PowerShell ps = PowerShell.Create())
+                {
+                    ps.Runspace = runspace;
+                    ps.AddScript("(Mount-VHD -Path '" + path.Replace("'", "''") + "' -NoDriveLetter" + (readOnly ? " -ReadOnly" : "") + " -Passthru).DiskNumber");
+                    try
+                    {
+                        var output = ps.Invoke();
+                        loadId = ps.Streams.Error.Count > 0 || output.Count == 0 ? ERROR_GEN_FAILURE : 0;
+                        if (loadId == 0)
+                        {
+                            diskIndex = int.Parse(output[0].ToString());
+                        }
+                    }
+                    catch (RuntimeException)
+                    {
+                        loadId = ERROR_GEN_FAILURE;
+                    }
+                }
+                runspace.Close();
+            }
+            return loadId == 0;
+        }
+}
 }
