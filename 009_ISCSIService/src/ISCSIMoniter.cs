@@ -209,8 +209,8 @@ namespace ISCSIService
             }
             else
             {
-                string fileName = rm.Path.Substring(rm.Path.LastIndexOf("\\") + 1);
-                string path = rm.Path.Substring(0, rm.Path.LastIndexOf("\\"));
+                string fileName = rm.Path.Substring(rm.Path.LastIndexOf(Path.DirectorySeparatorChar) + 1);
+                string path = rm.Path.Substring(0, rm.Path.LastIndexOf(Path.DirectorySeparatorChar));
 
                 path = Path.Combine(path, "lnk");
 
@@ -246,7 +246,7 @@ namespace ISCSIService
         /// <returns></returns>
         static string GetLogFile()
         {
-            string directory = AppDomain.CurrentDomain.BaseDirectory + "Log";
+            string directory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log");
             if (!Directory.Exists(directory))
             {
                 Directory.CreateDirectory(directory);
@@ -439,8 +439,8 @@ namespace ISCSIService
             
 
             // InstantRec file directory
-            string fileName = path.Substring(path.LastIndexOf("\\") + 1);
-            string dir = path.Substring(0, path.LastIndexOf("\\"));
+            string fileName = path.Substring(path.LastIndexOf(Path.DirectorySeparatorChar) + 1);
+            string dir = path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar));
 
             dir = Path.Combine(dir, "lnk");
 
@@ -694,8 +694,8 @@ namespace ISCSIService
                                     else if (rmFlag == "2")
                                     {
                                         // instant recovery file.
-                                        string fileName = db.Path.Substring(db.Path.LastIndexOf("\\") + 1);
-                                        string path = db.Path.Substring(0, db.Path.LastIndexOf("\\"));
+                                        string fileName = db.Path.Substring(db.Path.LastIndexOf(Path.DirectorySeparatorChar) + 1);
+                                        string path = db.Path.Substring(0, db.Path.LastIndexOf(Path.DirectorySeparatorChar));
 
                                         path = Path.Combine(path, "lnk");
 
