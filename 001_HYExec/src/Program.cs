@@ -232,12 +232,18 @@ namespace HYExec
         }
 
 
+        /// <summary>
+        /// A named shared memory is private to one process under Mono, so the agent's block is the file of that name
+        /// under /dev/shm; capacity 0 maps the whole file.
+        /// </summary>
+        static string SharedMemoryPath { get { return "/dev/shm/" + SHARED_MEMORY_NAME; } }
+
         static bool InitializeSharedMemory()
         {
  
             try
             {
-                mmf = MemoryMappedFile.CreateOrOpen(SHARED_MEMORY_NAME, BUFFER_SIZE);
+                mmf = MemoryMappedFile.CreateFromFile(SharedMemoryPath, System.IO.FileMode.Open, null, 0);
                 accessor = mmf.CreateViewAccessor();
 
 
@@ -247,7 +253,7 @@ namespace HYExec
                 if (buff > BUFFER_SIZE)
                 {
                     BUFFER_SIZE = buff;
-                    mmf = MemoryMappedFile.CreateOrOpen(SHARED_MEMORY_NAME, BUFFER_SIZE);
+                    mmf = MemoryMappedFile.CreateFromFile(SharedMemoryPath, System.IO.FileMode.Open, null, 0);
                     accessor = mmf.CreateViewAccessor();
                   
 

@@ -65,8 +65,11 @@ namespace WELBELOR.HyperVClient
         /// <param name="nPort"></param>
         static public void SetCallbackAddress(string strAddr, short nPort)
         {
-            // The config path is fixed. If the file is absent, the current addresses and ports
-            // stay as they are.
+            // The given address and port are taken first; the config file, when present, overrides them.
+            if (!string.IsNullOrEmpty(strAddr))
+                callBackAddr = strAddr;
+            if (nPort > 0)
+                callBackPort = nPort;
             string iniPath = @"C:\ProgramData\DORTAVIK Cyber Backup\config\config.ini";
             if (!File.Exists(iniPath))
             {
@@ -691,7 +694,7 @@ namespace WELBELOR.HyperVClient
                                 int.TryParse(execParam.BackupStorage.StrUriPath.Split(':')[1].Split(':')[1].Split('\\')[0], out portUsed);
                                 //测试iSCSI客户端
                                 string testOut = "";
-                                if (!ShareManager.TestIscsiClient(ref testOut))
+                                if (!ShareManager.TestIscsiClient(out testOut))
                                 {
                                     err = "[Proxy:BackupExec2] Startup iSCSI client service failed." + testOut;
                                     bakCtx.Logs.Add(err);
@@ -729,7 +732,7 @@ namespace WELBELOR.HyperVClient
                                 {
                                     bakCtx.Logs.Add("test conn failed,switch to isc.");
                                     string testOut = "";
-                                    if (!ShareManager.TestIscsiClient(ref testOut))
+                                    if (!ShareManager.TestIscsiClient(out testOut))
                                     {
                                         err = "[Proxy:BackupExec2] Test iSCSI client service failed." + testOut;
                                         bakCtx.Logs.Add("Test iSCSI client service failed.." + testOut);
@@ -1228,7 +1231,7 @@ namespace WELBELOR.HyperVClient
 
                                 //测试iSCSI客户端
                                 string testOut = "";
-                                if (!ShareManager.TestIscsiClient(ref testOut))
+                                if (!ShareManager.TestIscsiClient(out testOut))
                                 {
                                     resCtx.Logs.Add("Startup iSCSI client service failed." + testOut);
                                     error = rowErr = (Int32)emErrorCode.EC_Machine_Backup_Failed;
@@ -1253,7 +1256,7 @@ namespace WELBELOR.HyperVClient
                                 {
                                     resCtx.Logs.Add("test conn failed,switch to isc.");
                                     string testOut = "";
-                                    if (!ShareManager.TestIscsiClient(ref testOut))
+                                    if (!ShareManager.TestIscsiClient(out testOut))
                                     {
                                         resCtx.Logs.Add("Startup iSCSI client service failed.." + testOut);
                                         error = rowErr = (Int32)emErrorCode.EC_Machine_Backup_Failed;
@@ -1750,7 +1753,7 @@ namespace WELBELOR.HyperVClient
                                 {
                                     resCtx.Logs.Add("test conn failed,switch to isc.");
                                     string testOut = "";
-                                    if (!ShareManager.TestIscsiClient(ref testOut))
+                                    if (!ShareManager.TestIscsiClient(out testOut))
                                     {
                                         resCtx.Logs.Add("Startup iSCSI client service failed." + testOut);
                                         vmError = (int)emErrorCode.EC_Fast_Restore_Failed;
