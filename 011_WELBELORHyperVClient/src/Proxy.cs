@@ -527,8 +527,9 @@ namespace WELBELOR.HyperVClient
                     bakCtx = null;
                     WinAPI.ClearMemory();
                 }
-                // The id map is emptied once this host's VMs are done.
-                dicVMachineIDMapUuid.Clear();
+                // This host's VMs are taken out of the id map once they are done; other host groups may still run.
+                lock (dicVMachineIDMapUuid)
+                    vmes.ForEach(vm => dicVMachineIDMapUuid.Remove(vm.StrRealUuid));
             });
 
             try
@@ -686,12 +687,12 @@ namespace WELBELOR.HyperVClient
                         if (rowErr == (int)emErrorCode.EC_Success)
                         {
                             //创建iscsi
-                            if (execParam.BackupStorage.StrUriPath.ToLower().StartsWith("scsi:"))
+                            if (execParam.BackupStorage.StrUriPath.ToLower().StartsWith("iscsi:"))
                             {
                                 bakCtx.StoreType = StoreType.iSCSI;
                                 bakCtx.Logs.Add("backupImageType:iSCSI");
                                 //获取输入的target的端口
-                                int.TryParse(execParam.BackupStorage.StrUriPath.Split(':')[1].Split(':')[1].Split('\\')[0], out portUsed);
+                                int.TryParse(execParam.BackupStorage.StrUriPath.Split(':')[2].Split('\\')[0], out portUsed);
                                 //测试iSCSI客户端
                                 string testOut = "";
                                 if (!ShareManager.TestIscsiClient(out testOut))
@@ -1099,8 +1100,9 @@ namespace WELBELOR.HyperVClient
                     //清除内存里该item里context的内存
                     System.GC.Collect();
                 }
-                // The id map is emptied once this host's VMs are done.
-                dicVMachineIDMapUuid.Clear();
+                // This host's VMs are taken out of the id map once they are done; other host groups may still run.
+                lock (dicVMachineIDMapUuid)
+                    vmes.ForEach(vm => dicVMachineIDMapUuid.Remove(vm.StrSrcRealUuid ?? ""));
             });
 
 
@@ -1225,7 +1227,7 @@ namespace WELBELOR.HyperVClient
                             if (resCtx.LocationType == BackupLocationType.iSCSI)
                             {
                                 //解析共享路径中得端口
-                                int.TryParse(item.StrBackupFolder.Split(':')[1].Split(':')[1].Split('\\')[0], out portUsed);
+                                int.TryParse(item.StrBackupFolder.Split(':')[2].Split('\\')[0], out portUsed);
                                 dir = item.StrBackupFolder;
 
 
@@ -1732,7 +1734,7 @@ namespace WELBELOR.HyperVClient
                             if (resCtx.LocationType == BackupLocationType.iSCSI)
                             {
                                 //解析共享路径中得端口
-                                int.TryParse(item.StrBackupFolder.Split(':')[1].Split(':')[1].Split('\\')[0], out portUsed);
+                                int.TryParse(item.StrBackupFolder.Split(':')[2].Split('\\')[0], out portUsed);
                                 dir = item.StrBackupFolder;
                             }
                             else
@@ -1849,10 +1851,9 @@ namespace WELBELOR.HyperVClient
             {
                 try
                 {
-                    ClearTask(iTaskID, task.CallBack);
-
                     LogManager.Instance.WriteInfos("RecoveryInstantExec", logs);
                     task.CallBack.SetTaskActionFinished(vmError);
+                    ClearTask(iTaskID, task.CallBack);
                     WinAPI.ClearMemory();
                 }
                 catch (Exception ex)
@@ -1995,7 +1996,7 @@ namespace WELBELOR.HyperVClient
             List<string> logs = new List<string>();
             logs.Add(Environment.NewLine);
             logs.Add("<----------------------------------------------------->");
-            if(execParam.ListVMs.Count > 0)
+            if(execParam != null && execParam.ListVMs != null && execParam.ListVMs.Count > 0)
                 logs.Add("begin migrate from backupPoint: Path is:" + execParam.ListVMs[0].StrTargetStorage + "; name is:" + execParam.ListVMs[0].StrTargetName);
             try
             {
