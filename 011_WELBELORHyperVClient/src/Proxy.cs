@@ -324,7 +324,7 @@ namespace WELBELOR.HyperVClient
                     IChannel = disk.ControllerNumber,
                     LlSizeAlloc = disk.allocSize,
                     LlSizeReal = disk.RealSize,
-                    StrStoragePath = disk.Path.Substring(0, disk.Path.LastIndexOf("\\")),
+                    StrStoragePath = disk.Path.Substring(0, disk.Path.LastIndexOf(Path.DirectorySeparatorChar)),
                     StrUuid = disk.ID,
                     StrName = disk.Name
                 };
