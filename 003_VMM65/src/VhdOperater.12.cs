@@ -7,8 +7,6 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Linq;
 using System.Text.RegularExpressions;
-using GARVEVAN.BackupCommon;
-using VMM65.Scheduler;
 
 namespace VMM65
 {
@@ -27,7 +25,7 @@ namespace VMM65
             if (!String.IsNullOrEmpty(lastVer))
             {
                 int ret = 0;
-                VMCommon.VHDHelper.Unmount(lastVer, out ret);
+                VMCommon.VHDHelper.Unmount(lastVer, ref ret);
             }
             try
             {
@@ -527,7 +525,7 @@ namespace VMM65
             {
                 CLog.WriteLine("begin test restore dir weath valid:" + insDir + "\\" + newVmName);
                 retDir = newVmName;
-                lock (lockDir)
+                lock (InstantOperater.lockDir)
                 {
                     // lockDir stops two restores from picking the same free folder name. A
                     // non-ASCII VM name is replaced with a fixed ASCII name. A matching existing

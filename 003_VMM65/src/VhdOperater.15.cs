@@ -6,12 +6,9 @@ using System.Threading;
 using RPC.CMN;
 using System.Linq;
 using RPC.TASK;
-using RPC.TASK.TASKITEMINFO;
 using System.Configuration;
 using Vim25Api;
-using RPC.REMOTEFILE;
 using VDDKWrapper;
-using static VMHelper.SysOp;
 namespace VMM65
 {
     public partial class VhdOperater
@@ -609,8 +606,8 @@ namespace VMM65
                             sshClient,
                             delegate (int prepareCode, string prepareMessage)
                             {
-                                return this.RestoreBuildVmWithParamErrorMessage(
-                                    prepareCode, inPara, null, prepareMessage);
+                                return inPara.vExsi.AddVirtualMachine(
+                                    prepareCode.ToString(), prepareMessage);
                             });
                         string freeSshVersionObservation = inPara.vExsi.ConfigInfo == null
                             || inPara.vExsi.ConfigInfo.product == null
@@ -660,12 +657,15 @@ namespace VMM65
                                 VmRestoreExecutionPlan committedPlan,
                                 CancellationToken token)
                             {
-                                return this.RestoreBuildVM(
-                                    inPara,
-                                    vmConfigInfo,
-                                    volList,
+                                return this.RestoreProvisionedVm(
                                     lease,
                                     committedPlan,
+                                    inPara.strThumbprint,
+                                    inPara.strNasPath,
+                                    inPara.strUserName,
+                                    inPara.strPW,
+                                    inPara.strSubUuid,
+                                    inPara.isFreeESXi,
                                     token);
                             },
                             delegate (CancellationToken token)

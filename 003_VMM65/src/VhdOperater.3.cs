@@ -5,13 +5,10 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using UtilsService;
 using Vim25Api;
 using GARVEVAN.SshIns;
 using VMCommon;
-using VMCommon.CompatibleVhdOption;
 using VMHelper.Logging;
-using VMHelper.Logging.V3Backup;
 
 namespace VMM65
 {
@@ -54,7 +51,7 @@ namespace VMM65
             if (!string.IsNullOrEmpty(saveDisk))
             {
                 saveDisk = ConvertToIP(saveDisk);
-                VMCommon.VHDHelper.Unmount(saveDisk, out cod);
+                VMCommon.VHDHelper.Unmount(saveDisk, ref cod);
             }
             try
             {
@@ -134,7 +131,7 @@ namespace VMM65
                 {
                     int detachCode = 0;
                     CLog.WriteLine($"[VhdOper:{strFn}.MountExistingDisk] existing disk is busy, try detach stale mount:{saveDisk}");
-                    VMCommon.VHDHelper.Unmount(saveDisk, out detachCode);
+                    VMCommon.VHDHelper.Unmount(saveDisk, ref detachCode);
                     CLog.WriteLine($"[VhdOper:{strFn}.MountExistingDisk] stale detach result:{detachCode}");
                     Thread.Sleep(1000);
 
@@ -469,7 +466,7 @@ namespace VMM65
                     "failed",
                     productCode,
                     operation: operation,
-                    logFields: new[]
+                    fields: new[]
                     {
                         V3LogField.Value("nativeCode", $"0x{(uint)nativeCode:X8}")
                     },
