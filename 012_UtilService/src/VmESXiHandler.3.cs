@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using CSharpRPC;
+using HYExec;
 
 namespace UtilService
 {
@@ -940,7 +941,7 @@ namespace UtilService
                                 ? "success"
                                 : "failed";
                     var backupFailureIdentity = vmTerminalStatus == "failed"
-                        ? IdentifyBackupFailure(failureSnapshot, iErrCode)
+                        ? IdentifyBackupFailure(failureSnapshot, iErrCode, backupCancelled)
                         : null;
                     // The terminal entry is written at most once for each item identity.
                     if (itemIdentity.TryMarkTerminal())
@@ -1088,7 +1089,7 @@ namespace UtilService
                             ? "failed"
                             : "success";
             var taskFailureIdentity = taskTerminalStatus == "failed"
-                ? IdentifyBackupFailure(primaryFailure, execVmErr != 0 ? execVmErr : iErrCode)
+                ? IdentifyBackupFailure(primaryFailure, execVmErr != 0 ? execVmErr : iErrCode, exitsCancelled)
                 : null;
             if (v3Identity.TryMarkTaskTerminal())
             {

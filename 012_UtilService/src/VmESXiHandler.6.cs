@@ -40,7 +40,7 @@ namespace UtilService
             // These fields tie every later log line to one run. A component with no file version
             // is written as "none", so the joined list keeps one entry per component.
             var startFields = new List<V3LogField> { V3LogField.Value("schemaVersion", 2), V3LogField.Value("runId", runIdentity.Snapshot().RunId), V3LogField.Value("buildId", buildIdentity.BuildId), V3LogField.Value("componentSetId", buildIdentity.ComponentSetId), V3LogField.Value("task", iTaskID), V3LogField.Value("componentCount", buildIdentity.Components.Count), V3LogField.Value("componentVersions", string.Join(";", buildIdentity.Components.Select(component => component.Name + "@" + (string.IsNullOrWhiteSpace(component.FileVersion) ? "none" : component.FileVersion)))) };
-            CLog.WriteLine(V3StructuredLog.Restore.Completed("machine-identity", machineIdentity != null && machineIdentity.Status == MachineIdentityStatus.Resolved ? "success" : "warning", 0, "task-initialize", null, null, MachineIdentityFields(machineIdentity), null).ToString());
+            CLog.WriteLine(V3StructuredLog.Restore.Completed("machine-identity", machineIdentity != null && machineIdentity.Status == MachineIdentityStatus.Complete ? "success" : "warning", 0, "task-initialize", null, null, MachineIdentityFields(machineIdentity), null).ToString());
             CLog.WriteLine(V3StructuredLog.Restore.Started("run-created", "task-initialize", null, startFields, null).ToString());
             // The gate lets each terminal callback, item and task, be sent at most once, even if
             // the finally block is reached more than once.
@@ -111,7 +111,7 @@ namespace UtilService
                     CFunLog.RecordReturn(nameof(ValidateRestoreExecV3), failureError, CFunLog.Args(CFunLog.Mask));
                     throw new InvalidOperationException(failureInfo);
                 }
-                CLog.WriteLine(V3StructuredLog.Restore.Completed(failureStep, "success").ToString());
+                CLog.WriteLine(V3StructuredLog.Restore.Completed(failureStep, "success", 0).ToString());
                 // Cancellation is checked before any connection to the host, so a task cancelled
                 // in its queue never touches the target.
                 if (IsCancel(iTaskID))
@@ -176,7 +176,7 @@ namespace UtilService
                 string thumbprint = string.Empty;
                 // The thumbprint is passed to every restore route below, so the restore cannot
                 // start without one.
-                failureError = GetThumbprint(vCenter, exsi, out thumbprint);
+                failureError = GetThumbprint(vCenter, exsi, ref thumbprint);
                 if (failureError != 0)
                 {
                     failureInfo = "failed to get host thumbprint";

@@ -16,8 +16,7 @@ namespace UtilService
 {
     public partial class VmESXiHandler : RpcVMWareOperator.Iface, RpcVMWareOperator.ISync
     {
-        private Dictionary<int, emTaskStat> m_hashTaskStatus;
-        private static object lockTask;
+        private static object lockTask = new object();
 
         private VMRelocateReturn MigrateFromBackupPoints(int iTaskID, VMRelocateExecParam execParam)
         {

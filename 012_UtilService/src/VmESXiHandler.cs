@@ -110,7 +110,7 @@ namespace UtilService
                         execParam.BackupStorage.StrUriPath,
                         execParam.BackupStorage.StrUserName,
                         execParam.BackupStorage.StrPassword,
-                        ref nasConnMgr);
+                        out nasConnMgr);
                     if (connectRet != (int)emErrCode.Err_OK)
                     {
                         VMM65.CLog.WriteLine("BackupExec tcp precheck NAS connect failed:" + connectRet + ", path:" + execParam.BackupStorage.StrUriPath);
@@ -141,7 +141,7 @@ namespace UtilService
             {
                 if (nasConnMgr != null)
                 {
-                    int disconnectRet = nasConnMgr.Disconnect();
+                    int disconnectRet = (int)nasConnMgr.Disconnect();
                     if (disconnectRet != (int)emErrCode.Err_OK)
                     {
                         VMM65.CLog.WriteLine("BackupExec tcp precheck NAS disconnect failed:" + disconnectRet + ", path:" + execParam.BackupStorage.StrUriPath);
