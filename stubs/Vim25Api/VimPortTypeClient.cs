@@ -78,7 +78,7 @@ namespace Vim25Api
             bool vc = inv.apiType == "VirtualCenter";
             return new AboutInfo
             {
-                name = vc ? "VMware VirtualCenter" : "VMware ESXi",
+                name = vc ? "VMware vCenter Server" : "VMware ESXi",
                 fullName = (vc ? "VMware vCenter Server " : "VMware ESXi ") + inv.version + " build-" + inv.build,
                 vendor = "VMware, Inc.", version = inv.version, build = inv.build, apiType = inv.apiType,
                 apiVersion = inv.version.Substring(0, inv.version.LastIndexOf('.')), osType = vc ? "linux-x64" : "vmnix-x86",
