@@ -32,6 +32,9 @@ namespace UtilService
         protected override void OnStart(string[] args)
         {
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
+            // vCenter and ESXi answer HTTPS with their own self-signed certificates (the datastore file
+            // downloads and uploads of the operators), so the service takes them as they are.
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
 
             string getport = System.Configuration.ConfigurationManager.AppSettings.Get("Listener");
             if (!string.IsNullOrEmpty(getport))
