@@ -23,11 +23,11 @@ def vm(ds, name, vmid, bios, sizes):
         with open(os.path.join(d, disk + "-flat.vmdk"), "wb") as f:
             f.write(bytes((i * (unit + 3) + int(vmid)) % 251 for i in range(size)))
         with open(os.path.join(d, disk + ".vmdk"), "w") as f:
-            f.write("\n".join(["# Disk DescriptorFile", "version=1", 'encoding="UTF-8"', "CID=%s" % uuid.uuid4().hex[:8],
+            f.write("\n".join(["# Disk DescriptorFile", "version=1", 'encoding="UTF-8"', "CID=%s" % uuid.uuid5(uuid.NAMESPACE_URL, disk).hex[:8],
                                "parentCID=ffffffff", 'createType="vmfs"', "", "# Extent description",
                                'RW %d VMFS "%s-flat.vmdk"' % (size // 512, disk), "", "# The Disk Data Base", "#DDB", "",
                                'ddb.adapterType = "lsilogic"',
-                               'ddb.uuid = "%s"' % " ".join("%02x" % b for b in uuid.uuid4().bytes),
+                               'ddb.uuid = "%s"' % " ".join("%02x" % b for b in uuid.uuid5(uuid.NAMESPACE_DNS, disk).bytes),
                                'ddb.thinProvisioned = "1"', 'ddb.virtualHWVersion = "13"']) + "\n")
         vmx += ['scsi0:%d.present = "TRUE"' % unit, 'scsi0:%d.fileName = "%s.vmdk"' % (unit, disk),
                 'scsi0:%d.deviceType = "scsi-hardDisk"' % unit]
