@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Thrift.Server;
+using Xunit;
+
+namespace Tests.UtilService
+{
+    /// <summary>
+    /// UtilService (012) started by mono-service on its port (App.config, 9088), called as the agent calls it, with
+    /// the agent's task callbacks on 127.0.0.1:9078 and the vSphere stand-in: one paid ESXi with the VM web01 of two
+    /// disks (012_UtilService/examples/host.py).
+    /// </summary>
+    public class UtilServiceTests : IDisposable
+    {
+        const string Uuid = "564d0d6b-1a47-2c5b-a821-2b4b2e371e01_1";
+        readonly string m_dir = Path.Combine(Path.GetTempPath(), "utilservice-test-" + Guid.NewGuid().ToString("N"));
+        readonly ConcurrentQueue<string> m_callbacks = new ConcurrentQueue<string>();
+        readonly int m_vcPort = FreePort();
+        readonly Process m_service;
+        readonly TServer m_agent;
+
+        public UtilServiceTests()
+        {
+            string repo = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(repo, "VMBackup.sln"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
+            Directory.CreateDirectory(Path.Combine(m_dir, "bk"));
+            Process.Start("/usr/bin/python3", "\"" + Path.Combine(repo, "012_UtilService/examples/host.py") + "\" \"" + m_dir + "/model\" paid").WaitForExit();
+            m_agent = Agent.Program.StartCallbackServer(9078, m_callbacks.Enqueue);
+            var start = new ProcessStartInfo("mono-service", "--no-daemon -l:\"" + m_dir + "/lock\" \"" + Path.Combine(repo, "012_UtilService/bin/Release/UtilService.exe") + "\"")
+            { UseShellExecute = false, WorkingDirectory = m_dir };
+            start.EnvironmentVariables["VSPHERE_STANDIN_ROOT"] = m_dir + "/model";
+            m_service = Process.Start(start);
+            for (var until = DateTime.Now.AddSeconds(30); !Listening(9088); Thread.Sleep(200))
+                Assert.True(DateTime.Now < until, "UtilService does not listen on 127.0.0.1:9088");
+        }
+
+        public void Dispose()
+        {
+            m_service.Kill();
+            m_service.WaitForExit(10000);
+            m_agent.Stop();
+            Directory.Delete(m_dir, true);
+        }
+
+        static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        static bool Listening(int port)
+        {
+            try { using (new TcpClient("127.0.0.1", port)) return true; } catch (SocketException) { return false; }
+        }
+
+        string Call(string operation, string json)
+        {
+            return Agent.Program.Call("RpcVMWareOperator", "127.0.0.1", 9088, operation, json);
+        }
+
+        string Host()
+        {
+            return "\"StrIP\": \"127.0.0.1\", \"IPort\": " + m_vcPort + ", \"StrUserName\": \"root\", \"StrPassword\": \"vmware\"";
+        }
+
+        string Backup(int task, string realUuid, params string[] folders)
+        {
+            return "{\"iTaskID\": " + task + ", \"execParam\": {\"IStartTime\": 0, \"StrBackuptime\": \"T1\", \"BackupStorage\": {\"StrUriPath\": \"" + m_dir + "/bk\"}, \"BackupVMs\": ["
+                + string.Join(",", folders.Select(f => "{\"StrUuid\": \"web01\", \"StrRealUuid\": \"" + realUuid + "\", \"StrVmName\": \"web01\", \"StrVCenterIP\": \"127.0.0.1\", \"IVCenterPort\": " + m_vcPort
+                    + ", \"StrVCenterUserName\": \"root\", \"StrVCenterPassword\": \"vmware\", \"StrVHostIP\": \"127.0.0.1\", \"BackupMode\": 1, \"StrBackupFolder\": \"" + f + "\", \"DependePoint\": {}}"))
+                + "]}}";
+        }
+
+        string[] Callbacks(int task)
+        {
+            return m_callbacks.Where(l => l.Contains("task=" + task + " ")).ToArray();
+        }
+
+        [Fact]
+        public void InventoryAndDetailOfTheHost()
+        {
+            string inventory = Call("GetVCenter", "{\"addMsg\": {" + Host() + "}}");
+            Assert.Contains("\"StrName\": \"web01\"", inventory);
+            Assert.Contains("\"StrStoragePath\": \"[datastore1] web01/web01_1.vmdk\"", inventory);
+            Assert.Contains("\"StrName\": \"datastore1\"", inventory);
+            string detail = Call("GetVMDetail", "{\"theVM\": {" + Host() + ", \"StrUuidVM\": \"" + Uuid + "\"}}");
+            Assert.Contains("\"IError\": 0", detail);
+            Assert.Contains("\"StrName\": \"web01\"", detail);
+            Assert.Contains("\"IError\": 4005", Call("GetVMDetail", "{\"theVM\": {" + Host() + ", \"StrUuidVM\": \"564d0d6b-0000_9\"}}"));
+        }
+
+        [Fact]
+        public void FullBackupCopiesBothDisks()
+        {
+            Assert.Equal("0", Call("BackupExec", Backup(11, Uuid, "web01")));
+            Assert.Contains("SetTaskResult task=11 result=0 error=0 msg=", Callbacks(11));
+            string disks = m_dir + "/model/vmfs/volumes/datastore1/web01/";
+            Assert.Equal(File.ReadAllBytes(disks + "web01-flat.vmdk"), File.ReadAllBytes(m_dir + "/bk\\web01\\T1 FULL\\web01-flat.vmdk"));
+            Assert.Equal(File.ReadAllBytes(disks + "web01_1-flat.vmdk"), File.ReadAllBytes(m_dir + "/bk\\web01\\T1 FULL\\web01_1-flat.vmdk"));
+        }
+
+        [Fact]
+        public void BackupOfAMissingVmEndsWithNotFound()
+        {
+            Call("BackupExec", Backup(12, "564d0d6b-0000_9", "web01"));
+            Assert.Contains("SetTaskItemResult task=12 item=web01 result=1 error=4228 msg=[Esxi:BakV1] vm not exist.", Callbacks(12));
+        }
+
+        [Fact]
+        public void SetTaskStatFiveCancelsARunningBackup()
+        {
+            var backup = new Thread(() => Call("BackupExec", Backup(13, Uuid, "a", "b")));
+            backup.Start();
+            for (var until = DateTime.Now.AddSeconds(30); !Callbacks(13).Any(l => l.StartsWith("SetTaskItemStat")); Thread.Sleep(50))
+                Assert.True(DateTime.Now < until);
+            Assert.Equal("0", Call("SetTaskStat", "{\"iTaskID\": 13, \"iStat\": 5}"));
+            Assert.True(backup.Join(60000));
+            Assert.Contains("SetTaskResult task=13 result=5 error=0 msg=task has been cannel.", Callbacks(13));
+        }
+    }
+}
