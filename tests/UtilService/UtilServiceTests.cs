@@ -109,6 +109,25 @@ namespace Tests.UtilService
         }
 
         [Fact]
+        public void RestoreBringsTheDisksBackAndMakesANewVm()
+        {
+            Call("BackupExec", Backup(14, Uuid, "web01"));
+            string disks = m_dir + "/model/vmfs/volumes/datastore1/";
+            byte[] first = File.ReadAllBytes(disks + "web01/web01-flat.vmdk"), second = File.ReadAllBytes(disks + "web01/web01_1-flat.vmdk");
+            File.WriteAllBytes(disks + "web01/web01-flat.vmdk", new byte[first.Length]);
+            Func<bool, string, string> restore = (isNew, name) => "{\"iTaskID\": 15, \"execParam\": {\"IStartTime\": 0, \"ListVMs\": [{\"BIsNew\": " + (isNew ? "true" : "false")
+                + ", \"StrSrcUuid\": \"web01\", \"StrSrcRealUuid\": \"" + Uuid + "\", \"StrSrcName\": \"web01\", \"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort
+                + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", \"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"" + name
+                + "\", \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore1/\", \"BackupStorage\": {\"StrUriPath\": \"" + m_dir + "/bk\"}, \"StrBackupFolder\": \"web01\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1}]}}";
+            Call("RestoreExec", restore(false, "web01"));
+            Call("RestoreExec", restore(true, "web02"));
+            Assert.Equal(2, Callbacks(15).Count(l => l == "SetTaskResult task=15 result=0 error=0 msg="));
+            Assert.Equal(first, File.ReadAllBytes(disks + "web01/web01-flat.vmdk"));
+            Assert.Equal(first, File.ReadAllBytes(disks + "web02/web02-flat.vmdk"));
+            Assert.Equal(second, File.ReadAllBytes(disks + "web02/web02_1-flat.vmdk"));
+        }
+
+        [Fact]
         public void BackupOfAMissingVmEndsWithNotFound()
         {
             Call("BackupExec", Backup(12, "564d0d6b-0000_9", "web01"));
