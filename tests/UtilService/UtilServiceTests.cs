@@ -27,11 +27,11 @@ namespace Tests.UtilService
 
         public UtilServiceTests()
         {
+            m_agent = Agent.Program.StartCallbackServer(9078, m_callbacks.Enqueue);
             string repo = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(repo, "VMBackup.sln"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
             Directory.CreateDirectory(Path.Combine(m_dir, "bk"));
             Process.Start("/usr/bin/python3", "\"" + Path.Combine(repo, "012_UtilService/examples/host.py") + "\" \"" + m_dir + "/model\" paid").WaitForExit();
-            m_agent = Agent.Program.StartCallbackServer(9078, m_callbacks.Enqueue);
             var start = new ProcessStartInfo("mono-service", "--no-daemon -l:\"" + m_dir + "/lock\" \"" + Path.Combine(repo, "012_UtilService/bin/Release/UtilService.exe") + "\"")
             { UseShellExecute = false, WorkingDirectory = m_dir };
             start.EnvironmentVariables["VSPHERE_STANDIN_ROOT"] = m_dir + "/model";
@@ -118,7 +118,7 @@ namespace Tests.UtilService
             Func<bool, string, string> restore = (isNew, name) => "{\"iTaskID\": 15, \"execParam\": {\"IStartTime\": 0, \"ListVMs\": [{\"BIsNew\": " + (isNew ? "true" : "false")
                 + ", \"StrSrcUuid\": \"web01\", \"StrSrcRealUuid\": \"" + Uuid + "\", \"StrSrcName\": \"web01\", \"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort
                 + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", \"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"" + name
-                + "\", \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore1/\", \"BackupStorage\": {\"StrUriPath\": \"" + m_dir + "/bk\"}, \"StrBackupFolder\": \"web01\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1}]}}";
+                + "\", \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore1/\", \"BackupStorage\": {\"StrUriPath\": \"" + m_dir + "/bk\"}, \"StrBackupFolder\": \"web01\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1, \"VecTargetDisks\": []}]}}";
             Call("RestoreExec", restore(false, "web01"));
             Call("RestoreExec", restore(true, "web02"));
             Assert.Equal(2, Callbacks(15).Count(l => l == "SetTaskResult task=15 result=0 error=0 msg="));
