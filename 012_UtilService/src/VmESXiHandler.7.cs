@@ -410,9 +410,9 @@ namespace UtilService
                                         Thread progThread = new Thread(delegate()
                                         {
                                             if (vhdOperater != null)
-                                                vhdOperater.InstantRestoreVm(disks, verPaths, request);
+                                                vmError = vhdOperater.InstantRestoreVm(disks, verPaths, request);
                                             else
-                                                insOperater.InstantRestoreVm(disks, verPaths, request);
+                                                vmError = insOperater.InstantRestoreVm(disks, verPaths, request);
                                         });
                                         progThread.Start();
                                         while (!progThread.Join(2000))
