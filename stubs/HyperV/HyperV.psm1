@@ -405,7 +405,7 @@ function Remove-StandInDisk([int]$Number) {
 function Save-StandInVmConfig($Vm) {
     $dir = Join-Path $Vm.ConfigurationLocation 'Virtual Machines'
     New-Item -ItemType Directory -Path $dir -Force | Out-Null
-    $Vm | ConvertTo-Json -Depth 20 | Set-Content -LiteralPath (Join-Path $dir ($Vm.Id + '.vmcx')) -Encoding utf8
+    $Vm | ConvertTo-Json -Depth 20 | Set-Content -LiteralPath (Join-Path $dir ($Vm.Id.ToUpper() + '.vmcx')) -Encoding utf8
 }
 
 function ConvertTo-StandInDrive($Vm, $Drive, $Snapshot) {
@@ -560,7 +560,7 @@ function Remove-VM {
             param($s)
             foreach ($r in (Find-StandInVm $s $VM $Name $null)) {
                 if ($r.State -ne 'Off' -and -not $Force) { Write-Error "The virtual machine '$($r.Name)' must be turned off to be removed."; continue }
-                $cfg = Join-Path (Join-Path $r.ConfigurationLocation 'Virtual Machines') ($r.Id + '.vmcx')
+                $cfg = Join-Path (Join-Path $r.ConfigurationLocation 'Virtual Machines') ($r.Id.ToUpper() + '.vmcx')
                 if (Test-Path -LiteralPath $cfg) { Remove-Item -LiteralPath $cfg -Force }
                 $s.Vms = @($s.Vms | Where-Object { $_.Id -ne $r.Id })
             }
@@ -916,7 +916,7 @@ function Checkpoint-VM {
                 $r.ParentSnapshotId = $sid
                 $dir = Join-Path $r.SnapshotFileLocation 'Snapshots'
                 New-Item -ItemType Directory -Path $dir -Force | Out-Null
-                $sn | ConvertTo-Json -Depth 10 | Set-Content -LiteralPath (Join-Path $dir ($sid + '.vmcx')) -Encoding utf8
+                $sn | ConvertTo-Json -Depth 10 | Set-Content -LiteralPath (Join-Path $dir ($sid.ToUpper() + '.vmcx')) -Encoding utf8
                 Save-StandInVmConfig $r
                 $res += $sid
             }
@@ -964,7 +964,7 @@ function Remove-VMSnapshot {
                     if (-not $sn) { return }
                     Remove-StandInSnapshotRecord $r $sn
                     Save-StandInVmConfig $r
-                    $f = Join-Path (Join-Path $r.SnapshotFileLocation 'Snapshots') ($sn.Id + '.vmcx')
+                    $f = Join-Path (Join-Path $r.SnapshotFileLocation 'Snapshots') ($sn.Id.ToUpper() + '.vmcx')
                     if (Test-Path -LiteralPath $f) { Remove-Item -LiteralPath $f -Force }
                 } | Out-Null
             }
@@ -991,6 +991,12 @@ function Remove-StandInSnapshotRecord($Vm, $Sn) {
         $part = Read-StandInZip (Read-StandInVhdData $kid)
         foreach ($k in $part.Keys) { $map[$k] = $part[$k] }
         Write-StandInVhd $d.Path (Read-StandInVhdHeader $d.Path) (ConvertTo-StandInZip $map)
+        # The disks that were children of the merged one now have the checkpoint's disk as parent.
+        $dh = Read-StandInVhdHeader $d.Path
+        foreach ($g in @($users | Where-Object { $_.Path -and $_.Path -ne $kid -and (Test-Path -LiteralPath $_.Path) } | ForEach-Object { $_.Path } | Select-Object -Unique)) {
+            $gh = Read-StandInVhdHeader $g
+            if ($gh.Type -eq 'Differencing' -and $gh.ParentPath -eq $kid) { $gh.ParentPath = $d.Path; $gh.ParentIdentifier = $dh.DiskIdentifier; Write-StandInVhd $g $gh (Read-StandInVhdData $g) }
+        }
         Remove-Item -LiteralPath $kid -Force
         foreach ($u in $users) { if ($u.Path -eq $kid) { $u.Path = $d.Path } }
     }
@@ -1328,6 +1334,12 @@ function Unregister-IscsiSession {
 Set-Alias -Name ls -Value Get-ChildItem
 Set-Alias -Name rm -Value Remove-Item
 Set-Alias -Name RD -Value Remove-Item
+# MD / mkdir: Windows PowerShell's mkdir function (on Linux the name would reach /usr/bin/mkdir).
+function mkdir {
+    [CmdletBinding()]
+    param([Parameter(Mandatory, Position = 0, ValueFromPipelineByPropertyName)][string[]]$Path, [switch]$Force)
+    process { New-Item -ItemType Directory -Path $Path -Force:$Force }
+}
 
 # icacls: grants are kept next to the file's state entry; the file must exist.
 function icacls {
