@@ -17,6 +17,7 @@ namespace VMM65
     using VMM6._5.Properties;
     using GARVEVAN.SshIns;
     using NetConnClr;
+    using VMCommon;
 
 
     /// <summary>

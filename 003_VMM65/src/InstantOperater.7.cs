@@ -12,6 +12,7 @@ using System.Management;
 using System.Threading;
 using VDDKWrapper;
 using Vim25Api;
+using VMCommon;
 
 namespace VMM65
 {

@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 using VDDKWrapper;
 using System.Management;
 using System.Management.Automation;
+using VMCommon;
 
 namespace VMM65
 {

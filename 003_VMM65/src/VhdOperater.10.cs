@@ -9,6 +9,7 @@ using CSharpRPC;
 using RPC.TASK;
 using RPC.CMN;
 using VDDKWrapper;
+using VMCommon;
 
 namespace VMM65
 {

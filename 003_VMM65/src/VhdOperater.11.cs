@@ -15,6 +15,7 @@ using VDDKWrapper;
 using NetConnClr;
 using RPC.CMN;
 using VMM65;
+using VMCommon;
 
 namespace VMM65
 {

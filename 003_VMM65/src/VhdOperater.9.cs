@@ -8,6 +8,7 @@ using System.Threading;
 using RPC.TASK;
 using System.Diagnostics;
 using System.Reflection;
+using VMCommon;
 
 namespace VMM65
 {

@@ -7,15 +7,15 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 
-namespace VMM65
+namespace VMCommon
 {
     /// <summary>
-    /// Shell helpers of the operators: the local folder of an NFS share of this machine, directory
+    /// Shell helpers of the VMware operators: the local folder of an NFS share of this machine, directory
     /// links, free space of a backup path and this machine's addresses. On Windows the links are
     /// mklink /d links; on Linux symbolic links, and the NFS shares are the exports in /etc/exports
     /// (a share is named by the last segment of its exported folder).
     /// </summary>
-    public static class PShell
+    public static partial class PShell
     {
         [DllImport("libc", SetLastError = true)]
         private static extern int symlink(string target, string linkpath);
@@ -75,9 +75,8 @@ namespace VMM65
                 string err = CreateLink(link, target);
                 return string.IsNullOrEmpty(err) ? link : "";
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                CLog.WriteLine("mklink failed:" + ex.Message);
                 return "";
             }
         }
@@ -132,9 +131,8 @@ namespace VMM65
                     .FirstOrDefault();
                 return drive == null ? -1 : drive.AvailableFreeSpace;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                CLog.WriteLine("check path space failed:" + ex.Message);
                 return -1;
             }
         }
