@@ -59,7 +59,7 @@ namespace UtilService
             // it cannot stop the restore.
             try
             {
-                List<string> lstLocalIp = PShell.GetMainIpAddress();
+                List<string> lstLocalIp = VMM65.PShell.GetMainIpAddress();
                 CLog.WriteLine("localIp:" + string.Join(",", lstLocalIp));
             }
             catch
