@@ -17,7 +17,6 @@ namespace VMM65
     using VMM6._5.Properties;
     using GARVEVAN.SshIns;
     using NetConnClr;
-    using VMCommon;
 
 
     /// <summary>

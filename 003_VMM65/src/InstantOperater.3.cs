@@ -13,7 +13,6 @@ using System.Runtime.InteropServices.ComTypes;
 using GARVEVAN.SshIns;
 using System.Runtime.InteropServices;
 using VMHelper;
-using VMCommon;
 
 namespace VMM65
 {

@@ -12,7 +12,6 @@ using System.Management;
 using System.Threading;
 using VDDKWrapper;
 using Vim25Api;
-using VMCommon;
 
 namespace VMM65
 {

@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using VDDKWrapper;
 using System.Management;
 using System.Management.Automation;
-using VMCommon;
 
 namespace VMM65
 {

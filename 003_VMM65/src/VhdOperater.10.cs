@@ -9,7 +9,6 @@ using CSharpRPC;
 using RPC.TASK;
 using RPC.CMN;
 using VDDKWrapper;
-using VMCommon;
 
 namespace VMM65
 {

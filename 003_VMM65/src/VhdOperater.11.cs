@@ -15,7 +15,6 @@ using VDDKWrapper;
 using NetConnClr;
 using RPC.CMN;
 using VMM65;
-using VMCommon;
 
 namespace VMM65
 {

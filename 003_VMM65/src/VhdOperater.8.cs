@@ -7,7 +7,6 @@ using System.ServiceProcess;
 using VMHelper.Logging;
 using VMHelper.Restore;
 using Vim25Api;
-using VMCommon;
 
 namespace VMM65
 {

@@ -8,7 +8,6 @@ using System.Threading;
 using RPC.TASK;
 using System.Diagnostics;
 using System.Reflection;
-using VMCommon;
 
 namespace VMM65
 {

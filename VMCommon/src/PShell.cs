@@ -10,7 +10,7 @@ namespace VMCommon
     /// Small PowerShell helpers of the exporters: where a log line comes from, and the real target of a path that
     /// may be a link.
     /// </summary>
-    public static partial class PShell
+    public static class PShell
     {
         /// <summary>File name of the calling method's source (empty when the build has no line information).</summary>
         public static string CurrentFile()

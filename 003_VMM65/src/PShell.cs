@@ -7,15 +7,15 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 
-namespace VMCommon
+namespace VMM65
 {
     /// <summary>
-    /// Shell helpers of the VMware operators: the local folder of an NFS share of this machine, directory
+    /// Shell helpers of the operators: the local folder of an NFS share of this machine, directory
     /// links, free space of a backup path and this machine's addresses. On Windows the links are
     /// mklink /d links; on Linux symbolic links, and the NFS shares are the exports in /etc/exports
     /// (a share is named by the last segment of its exported folder).
     /// </summary>
-    public static partial class PShell
+    public static class PShell
     {
         [DllImport("libc", SetLastError = true)]
         private static extern int symlink(string target, string linkpath);
@@ -75,8 +75,9 @@ namespace VMCommon
                 string err = CreateLink(link, target);
                 return string.IsNullOrEmpty(err) ? link : "";
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                CLog.WriteLine("mklink failed:" + ex.Message);
                 return "";
             }
         }
@@ -131,8 +132,9 @@ namespace VMCommon
                     .FirstOrDefault();
                 return drive == null ? -1 : drive.AvailableFreeSpace;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                CLog.WriteLine("check path space failed:" + ex.Message);
                 return -1;
             }
         }
