@@ -525,8 +525,8 @@ namespace UtilService
                     // Unlike the later null-guarded uses, this line reads BackupStorage without a
                     // null check.
                     string completeLastVersionFilePath = execParam.BackupStorage.StrUriPath;//连接目录
-                    completeLastVersionFilePath = completeLastVersionFilePath + "\\" + vmItem.StrBackupFolder;//添加虚机目录
-                    string destPath = completeLastVersionFilePath + "\\" + execParam.StrBackuptime;
+                    completeLastVersionFilePath = Path.Combine(completeLastVersionFilePath, vmItem.StrBackupFolder);//添加虚机目录
+                    string destPath = Path.Combine(completeLastVersionFilePath, execParam.StrBackuptime);
                     string strLastVersionPath = BuildLastVersionPathForV3(vmItem, completeLastVersionFilePath);
                     CLog.WriteLine(VMHelper.Logging.V3StructuredLog.Backup.Completed(
                         "backup-path-resolve",

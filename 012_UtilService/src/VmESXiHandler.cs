@@ -119,11 +119,11 @@ namespace UtilService
                 }
 
                 // With "D:\bk", folder "vm1" and BackupMode 3, this gives "D:\bk\vm1\<time> INCR".
-                backupPointPath =
-                    execParam.BackupStorage.StrUriPath + "\\" +
-                    item.StrBackupFolder + "\\" +
+                backupPointPath = Path.Combine(
+                    execParam.BackupStorage.StrUriPath,
+                    item.StrBackupFolder,
                     execParam.StrBackuptime + " " +
-                    GetBackupModeSuffix(item.BackupMode);
+                    GetBackupModeSuffix(item.BackupMode));
                 exists = File.Exists(backupPointPath);
                 VMM65.CLog.WriteLine("BackupExec tcp precheck target backup point exists:" + exists + ", path:" + backupPointPath);
                 return (int)emErrCode.Err_OK;
@@ -489,7 +489,7 @@ namespace UtilService
             {
                 // The suffix comes from the parent's own mode, not this item's. For example,
                 // "E:\bk\vm1", time "T1" and parent mode 2 give "E:\bk\vm1\T1 DIFF".
-                string derivedPath = strBackupPath + "\\" + point.StrBackupTime + " " + GetBackupModeSuffix(point.IBackupMode);
+                string derivedPath = Path.Combine(strBackupPath, point.StrBackupTime + " " + GetBackupModeSuffix(point.IBackupMode));
                 VMM65.CLog.WriteLine(V3StructuredLog.Backup.Completed(
                     "backup-path-resolve",
                     "success",
