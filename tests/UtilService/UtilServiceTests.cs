@@ -32,8 +32,8 @@ namespace Tests.UtilService
             while (!File.Exists(Path.Combine(repo, "VMBackup.sln"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
             Directory.CreateDirectory(Path.Combine(m_dir, "bk"));
             Process.Start("/usr/bin/python3", "\"" + Path.Combine(repo, "012_UtilService/examples/host.py") + "\" \"" + m_dir + "/model\" paid").WaitForExit();
-            var start = new ProcessStartInfo("mono-service", "--no-daemon -l:\"" + m_dir + "/lock\" \"" + Path.Combine(repo, "012_UtilService/bin/Release/UtilService.exe") + "\"")
-            { UseShellExecute = false, WorkingDirectory = m_dir };
+            string bin = Path.Combine(repo, "012_UtilService/bin/Release");
+            var start = new ProcessStartInfo("mono-service", "--no-daemon -l:" + m_dir + "/lock -d:" + bin + " " + bin + "/UtilService.exe") { UseShellExecute = false };
             start.EnvironmentVariables["VSPHERE_STANDIN_ROOT"] = m_dir + "/model";
             m_service = Process.Start(start);
             for (var until = DateTime.Now.AddSeconds(30); !Listening(9088); Thread.Sleep(200))
@@ -125,6 +125,21 @@ namespace Tests.UtilService
             Assert.Equal(first, File.ReadAllBytes(disks + "web01/web01-flat.vmdk"));
             Assert.Equal(first, File.ReadAllBytes(disks + "web02/web02-flat.vmdk"));
             Assert.Equal(second, File.ReadAllBytes(disks + "web02/web02_1-flat.vmdk"));
+        }
+
+        [Fact]
+        public void V3BackupAndRestoreOfTheVm()
+        {
+            Call("GetVCenter", "{\"addMsg\": {" + Host() + "}}");
+            Assert.Equal("0", Call("BackupExecV3", Backup(16, Uuid, "web01")));
+            string flat = m_dir + "/model/vmfs/volumes/datastore1/web01/web01_1-flat.vmdk";
+            byte[] second = File.ReadAllBytes(flat);
+            File.WriteAllBytes(flat, new byte[second.Length]);
+            Assert.Equal("0", Call("RestoreExecV3", "{\"iTaskID\": 17, \"execParam\": {\"IStartTime\": 0, \"ListVMs\": [{\"BIsNew\": false, \"StrSrcUuid\": \"web01\", \"StrSrcRealUuid\": \"" + Uuid
+                + "\", \"StrSrcName\": \"web01\", \"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", "
+                + "\"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"web01\", \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore1/\", \"BackupStorage\": {\"StrUriPath\": \"" + m_dir
+                + "/bk\"}, \"StrBackupFolder\": \"web01\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1, \"VecTargetDisks\": []}]}}"));
+            Assert.Equal(second, File.ReadAllBytes(flat));
         }
 
         [Fact]
