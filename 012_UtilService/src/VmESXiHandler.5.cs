@@ -189,7 +189,7 @@ namespace UtilService
 
                         // A trailing separator is appended before Path.Combine, so the folder is
                         // joined under the storage root rather than replacing its last segment.
-                        string strBackupPath = item.BackupStorage.StrUriPath + "\\";
+                        string strBackupPath = item.BackupStorage.StrUriPath + System.IO.Path.DirectorySeparatorChar;
                         strBackupPath = System.IO.Path.Combine(strBackupPath, item.StrBackupFolder);
                         CLog.WriteLine("backup path:" + strBackupPath);
                         //恢复到新虚机
@@ -216,7 +216,7 @@ namespace UtilService
                                     strBackupType = "DIFF";
                                 }
                                 CLog.WriteLine("Backnode Time: " + item.PointList[i].StrBackupTime + "; IBackupMode: " + item.PointList[i].IBackupMode);
-                                string strDesPath1 = strBackupPath + "\\" + item.PointList[i].StrBackupTime + " " + strBackupType;
+                                string strDesPath1 = System.IO.Path.Combine(strBackupPath, item.PointList[i].StrBackupTime + " " + strBackupType);
                                 lstVerPaths.Add(strDesPath1);
                             }
                         }
@@ -232,7 +232,7 @@ namespace UtilService
                         CLog.WriteLine("Backnode Time: " + item.StrBackuptime + "; IBackupMode: " + item.IBackupMode);
                         // strDesPath is the selected point's own folder. It is also the last
                         // element of lstVerPaths.
-                        string strDesPath = strBackupPath + "\\" + item.StrBackuptime + " " + strBackupType;
+                        string strDesPath = System.IO.Path.Combine(strBackupPath, item.StrBackuptime + " " + strBackupType);
                         lstVerPaths.Add(strDesPath);
                         List<RESTORE_DISK> lstDisk = new List<RESTORE_DISK>();
 
