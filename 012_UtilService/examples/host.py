@@ -13,7 +13,7 @@ MB = 1 << 20
 def vm(ds, name, vmid, bios, sizes):
     d = os.path.join(root, "vmfs", "volumes", ds, name)
     os.makedirs(d, exist_ok=True)
-    vmx = ['displayName = "%s"' % name, 'guestOS = "centos7-64"', 'virtualHW.version = "13"', 'memSize = "1024"',
+    vmx = ['.encoding = "UTF-8"', 'config.version = "8"', 'displayName = "%s"' % name, 'guestOS = "centos7-64"', 'virtualHW.version = "13"', 'memSize = "1024"',
            'numvcpus = "2"', 'cpuid.coresPerSocket = "1"', 'uuid.bios = "%s"' % bios, 'nvram = "%s.nvram"' % name,
            'scsi0.present = "TRUE"', 'scsi0.virtualDev = "lsilogic"',
            'ethernet0.present = "TRUE"', 'ethernet0.virtualDev = "vmxnet3"', 'ethernet0.networkName = "VM Network"',
