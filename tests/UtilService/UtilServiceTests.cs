@@ -125,6 +125,12 @@ namespace Tests.UtilService
             Assert.Equal(first, File.ReadAllBytes(disks + "web01/web01-flat.vmdk"));
             Assert.Equal(first, File.ReadAllBytes(disks + "web02/web02-flat.vmdk"));
             Assert.Equal(second, File.ReadAllBytes(disks + "web02/web02_1-flat.vmdk"));
+            // FastRestoreDelete takes a VM by its inventory id: unregistered, its folder deleted
+            string inventory = Call("GetVCenter", "{\"addMsg\": {" + Host() + "}}");
+            string id = Newtonsoft.Json.Linq.JObject.Parse(inventory).SelectToken("$..VecMachines[?(@.StrName == 'web02')].StrUuid").ToString();
+            Assert.Equal("0", Call("FastRestoreDelete", "{\"iTaskID\": 18, \"execParam\": {\"IStartTime\": 0, \"StrName\": \"web02\", \"StrUuid\": \"" + id + "\", \"StrVCenterIP\": \"127.0.0.1\", \"IVCenterPort\": "
+                + m_vcPort + ", \"StrVCenterUserName\": \"root\", \"StrVCenterPassword\": \"vmware\", \"StrVHostIP\": \"127.0.0.1\", \"BackupStorage\": {\"StrUriPath\": \"" + m_dir + "/bk\"}}}"));
+            Assert.False(Directory.Exists(disks + "web02"));
         }
 
         [Fact]
