@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -101,6 +102,9 @@ namespace Tests.VMM65
             vm = esxi.GetSpecificVirtualMachine("564d0d6b-1a47-2c5b-a821-2b4b2e371e9b_1", "vm1");
         }
 
+        /// <summary>012's task callback with no task service listening: the reports are dropped.</summary>
+        static readonly CSharpRPC.TaskCallBack NoTaskService = new CSharpRPC.TaskCallBack("127.0.0.1", 9);
+
         string Flat { get { return Path.Combine(m_root, "vmfs/volumes/datastore1/vm1/vm1-flat.vmdk"); } }
         string Point { get { return Path.Combine(m_root, "backup", "vm1", "20261214"); } }
 
@@ -141,8 +145,8 @@ namespace Tests.VMM65
             Assert.Equal(0, Backup(out vc, out vm, out thumbprint));
             File.WriteAllBytes(Flat, new byte[4 << 20]);
             var point = Point + " FULL";
-            Assert.Equal(0, new COperater(vc.GetConnect()).RestoreExistVirtualMachine(vm, thumbprint, point, new System.Collections.Generic.List<string> { point },
-                new System.Collections.Generic.List<RESTORE_DISK>(), 0, 0L, "", "", false));
+            Assert.Equal(0, new COperater(vc.GetConnect()).RestoreExistVirtualMachine(vm, thumbprint, point, new List<string> { point },
+                new List<RESTORE_DISK>(), 0, 0L, "", "", false));
             Assert.Equal(m_data, File.ReadAllBytes(Flat).Take(m_data.Length));
             vc.disconnect();
         }
@@ -155,11 +159,21 @@ namespace Tests.VMM65
             Assert.Equal(0, Backup(out vc, out vm, out thumbprint));
             var point = Point + " FULL";
             Assert.Equal(0, new COperater(vc.GetConnect()).RestoreNewVirtualMachine(vc.GetExsi("127.0.0.1"), thumbprint, "src-uuid", "vm2", "ds:///vmfs/volumes/datastore1/", point,
-                new System.Collections.Generic.List<string> { point }, new System.Collections.Generic.List<RESTORE_DISK>(), 0, 0L, "", ""));
+                new List<string> { point }, new List<RESTORE_DISK>(), 0, 0L, "", ""));
             var vm2 = new HostModel(m_root).Load().vms.Single(v => v.name == "vm2");
             string flat = Directory.GetFiles(Path.Combine(m_root, "vmfs/volumes/datastore1/vm2"), "*-flat.vmdk").Single();
             Assert.Equal(m_data, File.ReadAllBytes(flat).Take(m_data.Length));
             vc.disconnect();
+        }
+
+        /// <summary>012 BackupExecV3 on the paid host into storage/vm1/"20261216 FULL" (a virtual disk image).</summary>
+        string BackupV3(CvCenter vc, CVirtualMachine vm, string thumbprint)
+        {
+            string storage = Path.Combine(m_root, "v3");
+            Assert.Equal(0, new VhdOperater(vc.GetConnect(), vc.GetExsi("127.0.0.1")).BackupVirtualMachineV3(vm, new VmBackupCoordinatorV3Request { TaskId = 1,
+                VmUuid = "u1", VmInstanceUuid = "564d0d6b-1a47-2c5b-a821-2b4b2e371e9b_1", VmName = "vm1", BackupMode = 1, BackupFolder = "vm1", BackupTime = "20261216",
+                StorageType = 1, StoragePath = storage, DestinationPath = Path.Combine(storage, "vm1", "20261216"), LastVersionPath = "", VHostIP = "127.0.0.1", Thumbprint = thumbprint }));
+            return Path.Combine(storage, "vm1", "20261216 FULL");
         }
 
         [Fact]
@@ -168,10 +182,8 @@ namespace Tests.VMM65
             // 012 BackupExecV3 on a paid host: the VM's disk, config and manifest in a new virtual disk image
             CvCenter vc; CVirtualMachine vm; string thumbprint;
             Connect(out vc, out vm, out thumbprint);
-            string storage = Path.Combine(m_root, "v3"), image = Path.Combine(storage, "vm1", "20261216 FULL"), look = Path.Combine(m_root, "look");
-            Assert.Equal(0, new VhdOperater(vc.GetConnect(), vc.GetExsi("127.0.0.1")).BackupVirtualMachineV3(vm, new VmBackupCoordinatorV3Request { TaskId = 1,
-                VmUuid = "u1", VmInstanceUuid = "564d0d6b-1a47-2c5b-a821-2b4b2e371e9b_1", VmName = "vm1", BackupMode = 1, BackupFolder = "vm1", BackupTime = "20261216",
-                StorageType = 1, StoragePath = storage, DestinationPath = Path.Combine(storage, "vm1", "20261216"), LastVersionPath = "", VHostIP = "127.0.0.1", Thumbprint = thumbprint }));
+            string look = Path.Combine(m_root, "look");
+            string image = BackupV3(vc, vm, thumbprint);
             Directory.CreateDirectory(look);
             uint err = 0;
             int code = 0;
@@ -179,6 +191,58 @@ namespace Tests.VMM65
             Assert.Equal(m_data, File.ReadAllBytes(Path.Combine(look, "vm1-flat.vmdk")).Take(m_data.Length));
             Assert.True(File.Exists(Path.Combine(look, "backup_manifest.json")));
             VMCommon.VHDHelper.Unmount(image, ref code);
+            vc.disconnect();
+        }
+
+        [Fact]
+        public void RelocateFromAV3Point()
+        {
+            // 012 RelocateVMachine from a V3 point: a new VM on the target host built from the point's image
+            CvCenter vc; CVirtualMachine vm; string thumbprint;
+            Connect(out vc, out vm, out thumbprint);
+            CvExsi esxi = vc.GetExsi("127.0.0.1");
+            string image = BackupV3(vc, vm, thumbprint);
+            var op = new VhdOperater(vc.GetConnect(), esxi);
+            op.SetCallBack(NoTaskService, 1);
+            int r = op.MigrateVmByBackupPoint(esxi, thumbprint, "u1", "vm1-moved", "ds:///vmfs/volumes/datastore1/", image, new List<string> { image },
+                new List<RESTORE_DISK>(), 2, 0, "", "", vm.m_listDisks);
+            Assert.Equal(0, r);
+            Assert.Single(new HostModel(m_root).Load().vms, v => v.name == "vm1-moved");
+            string flat = Directory.GetFiles(Path.Combine(m_root, "vmfs/volumes/datastore1/vm1-moved"), "*-flat.vmdk").Single();
+            Assert.Equal(m_data, File.ReadAllBytes(flat).Take(m_data.Length));
+            vc.disconnect();
+        }
+
+        [Fact]
+        public void RestoreV3PointIntoTheExistingMachine()
+        {
+            // 012 RestoreExecV2 with a V3 point (an image, not a folder): the paid-SDK flow brings the disk back
+            CvCenter vc; CVirtualMachine vm; string thumbprint;
+            Connect(out vc, out vm, out thumbprint);
+            string image = BackupV3(vc, vm, thumbprint);
+            File.WriteAllBytes(Flat, new byte[4 << 20]);
+            var op = new VhdOperater(vc.GetConnect(), vc.GetExsi("127.0.0.1"), null, null);
+            op.SetCallBack(NoTaskService, 1);
+            int r = op.RestoreExistVirtualMachine(vm, thumbprint, image, new List<string> { image }, new List<RESTORE_DISK>(), 0, 0, "", "", false);
+            Assert.Equal(0, r);
+            Assert.Equal(m_data, File.ReadAllBytes(Flat).Take(m_data.Length));
+            vc.disconnect();
+        }
+
+        [Fact]
+        public void RestoreV3PointToANewMachine()
+        {
+            // 012 RestoreExecV2 to a new VM from a V3 point
+            CvCenter vc; CVirtualMachine vm; string thumbprint;
+            Connect(out vc, out vm, out thumbprint);
+            string image = BackupV3(vc, vm, thumbprint);
+            var op = new VhdOperater(vc.GetConnect(), vc.GetExsi("127.0.0.1"), null, null);
+            op.SetCallBack(NoTaskService, 1);
+            int r = op.RestoreNewVirtualMachine(vc.GetExsi("127.0.0.1"), thumbprint, "u1", "vm3", "ds:///vmfs/volumes/datastore1/", image, new List<string> { image },
+                new List<RESTORE_DISK>(), 0, 0, "", "");
+            Assert.Equal(0, r);
+            string flat = Directory.GetFiles(Path.Combine(m_root, "vmfs/volumes/datastore1/vm3"), "*-flat.vmdk").Single();
+            Assert.Equal(m_data, File.ReadAllBytes(flat).Take(m_data.Length));
             vc.disconnect();
         }
 
