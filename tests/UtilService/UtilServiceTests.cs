@@ -27,7 +27,10 @@ namespace Tests.UtilService
 
         public UtilServiceTests()
         {
-            m_agent = Agent.Program.StartCallbackServer(9078, m_callbacks.Enqueue);
+            // 012 reports to the agent on 9078; another agent on this machine may hold it for a while
+            for (var until = DateTime.Now.AddSeconds(60); m_agent == null; Thread.Sleep(500))
+                try { m_agent = Agent.Program.StartCallbackServer(9078, m_callbacks.Enqueue); }
+                catch (Thrift.Transport.TTransportException) { if (DateTime.Now > until) throw; }
             string repo = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(repo, "VMBackup.sln"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
             Directory.CreateDirectory(Path.Combine(m_dir, "bk"));
