@@ -4,10 +4,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using VMHelper.Relocate;
-using VMwareMod;
 using Newtonsoft.Json.Linq;
 using VMHelper;
-using VMHelper.Relocate.service;
 using System.Runtime.InteropServices;
 using RPC;
 using RPC.TASK;
@@ -15,11 +13,8 @@ using Vim25Api;
 using GARVEVAN.SshIns;
 using VDDKWrapper;
 using NetConnClr;
-using RPC.NFS;
 using RPC.CMN;
-using VMwareDisk;
 using VMM65;
-using VMM65.RecoveryOperator;
 
 namespace VMM65
 {
@@ -94,7 +89,7 @@ namespace VMM65
                                                remotePath,
                                                t => (int)_mgrLocal.Connect(t, req.StorageUser, req.StoragePass),
                                                () => (int)_mgrLocal.Disconnect(),
-                                               ref _smbLease);
+                                               out _smbLease);
                         if (smbRes != 0)
                         {
                             m_ErrorInfo.SetErrorInfo(4229, smbRes, "[Vhd:InstantMountMachine] ConnectRemotePath failed.");

@@ -65,8 +65,11 @@ namespace WELBELOR.HyperVClient
         /// <param name="nPort"></param>
         static public void SetCallbackAddress(string strAddr, short nPort)
         {
-            // The config path is fixed. If the file is absent, the current addresses and ports
-            // stay as they are.
+            // The given address and port are taken first; the config file, when present, overrides them.
+            if (!string.IsNullOrEmpty(strAddr))
+                callBackAddr = strAddr;
+            if (nPort > 0)
+                callBackPort = nPort;
             string iniPath = @"C:\ProgramData\DORTAVIK Cyber Backup\config\config.ini";
             if (!File.Exists(iniPath))
             {
@@ -321,7 +324,7 @@ namespace WELBELOR.HyperVClient
                     IChannel = disk.ControllerNumber,
                     LlSizeAlloc = disk.allocSize,
                     LlSizeReal = disk.RealSize,
-                    StrStoragePath = disk.Path.Substring(0, disk.Path.LastIndexOf("\\")),
+                    StrStoragePath = disk.Path.Substring(0, disk.Path.LastIndexOf(Path.DirectorySeparatorChar)),
                     StrUuid = disk.ID,
                     StrName = disk.Name
                 };
@@ -524,8 +527,9 @@ namespace WELBELOR.HyperVClient
                     bakCtx = null;
                     WinAPI.ClearMemory();
                 }
-                // The id map is emptied once this host's VMs are done.
-                dicVMachineIDMapUuid.Clear();
+                // This host's VMs are taken out of the id map once they are done; other host groups may still run.
+                lock (dicVMachineIDMapUuid)
+                    vmes.ForEach(vm => dicVMachineIDMapUuid.Remove(vm.StrRealUuid));
             });
 
             try
@@ -683,15 +687,15 @@ namespace WELBELOR.HyperVClient
                         if (rowErr == (int)emErrorCode.EC_Success)
                         {
                             //创建iscsi
-                            if (execParam.BackupStorage.StrUriPath.ToLower().StartsWith("scsi:"))
+                            if (execParam.BackupStorage.StrUriPath.ToLower().StartsWith("iscsi:"))
                             {
                                 bakCtx.StoreType = StoreType.iSCSI;
                                 bakCtx.Logs.Add("backupImageType:iSCSI");
                                 //获取输入的target的端口
-                                int.TryParse(execParam.BackupStorage.StrUriPath.Split(':')[1].Split(':')[1].Split('\\')[0], out portUsed);
+                                int.TryParse(execParam.BackupStorage.StrUriPath.Split(':')[2].Split('\\')[0], out portUsed);
                                 //测试iSCSI客户端
                                 string testOut = "";
-                                if (!ShareManager.TestIscsiClient(ref testOut))
+                                if (!ShareManager.TestIscsiClient(out testOut))
                                 {
                                     err = "[Proxy:BackupExec2] Startup iSCSI client service failed." + testOut;
                                     bakCtx.Logs.Add(err);
@@ -729,7 +733,7 @@ namespace WELBELOR.HyperVClient
                                 {
                                     bakCtx.Logs.Add("test conn failed,switch to isc.");
                                     string testOut = "";
-                                    if (!ShareManager.TestIscsiClient(ref testOut))
+                                    if (!ShareManager.TestIscsiClient(out testOut))
                                     {
                                         err = "[Proxy:BackupExec2] Test iSCSI client service failed." + testOut;
                                         bakCtx.Logs.Add("Test iSCSI client service failed.." + testOut);
@@ -1096,8 +1100,9 @@ namespace WELBELOR.HyperVClient
                     //清除内存里该item里context的内存
                     System.GC.Collect();
                 }
-                // The id map is emptied once this host's VMs are done.
-                dicVMachineIDMapUuid.Clear();
+                // This host's VMs are taken out of the id map once they are done; other host groups may still run.
+                lock (dicVMachineIDMapUuid)
+                    vmes.ForEach(vm => dicVMachineIDMapUuid.Remove(vm.StrSrcRealUuid ?? ""));
             });
 
 
@@ -1222,13 +1227,13 @@ namespace WELBELOR.HyperVClient
                             if (resCtx.LocationType == BackupLocationType.iSCSI)
                             {
                                 //解析共享路径中得端口
-                                int.TryParse(item.StrBackupFolder.Split(':')[1].Split(':')[1].Split('\\')[0], out portUsed);
+                                int.TryParse(item.StrBackupFolder.Split(':')[2].Split('\\')[0], out portUsed);
                                 dir = item.StrBackupFolder;
 
 
                                 //测试iSCSI客户端
                                 string testOut = "";
-                                if (!ShareManager.TestIscsiClient(ref testOut))
+                                if (!ShareManager.TestIscsiClient(out testOut))
                                 {
                                     resCtx.Logs.Add("Startup iSCSI client service failed." + testOut);
                                     error = rowErr = (Int32)emErrorCode.EC_Machine_Backup_Failed;
@@ -1253,7 +1258,7 @@ namespace WELBELOR.HyperVClient
                                 {
                                     resCtx.Logs.Add("test conn failed,switch to isc.");
                                     string testOut = "";
-                                    if (!ShareManager.TestIscsiClient(ref testOut))
+                                    if (!ShareManager.TestIscsiClient(out testOut))
                                     {
                                         resCtx.Logs.Add("Startup iSCSI client service failed.." + testOut);
                                         error = rowErr = (Int32)emErrorCode.EC_Machine_Backup_Failed;
@@ -1729,7 +1734,7 @@ namespace WELBELOR.HyperVClient
                             if (resCtx.LocationType == BackupLocationType.iSCSI)
                             {
                                 //解析共享路径中得端口
-                                int.TryParse(item.StrBackupFolder.Split(':')[1].Split(':')[1].Split('\\')[0], out portUsed);
+                                int.TryParse(item.StrBackupFolder.Split(':')[2].Split('\\')[0], out portUsed);
                                 dir = item.StrBackupFolder;
                             }
                             else
@@ -1750,7 +1755,7 @@ namespace WELBELOR.HyperVClient
                                 {
                                     resCtx.Logs.Add("test conn failed,switch to isc.");
                                     string testOut = "";
-                                    if (!ShareManager.TestIscsiClient(ref testOut))
+                                    if (!ShareManager.TestIscsiClient(out testOut))
                                     {
                                         resCtx.Logs.Add("Startup iSCSI client service failed." + testOut);
                                         vmError = (int)emErrorCode.EC_Fast_Restore_Failed;
@@ -1846,10 +1851,9 @@ namespace WELBELOR.HyperVClient
             {
                 try
                 {
-                    ClearTask(iTaskID, task.CallBack);
-
                     LogManager.Instance.WriteInfos("RecoveryInstantExec", logs);
                     task.CallBack.SetTaskActionFinished(vmError);
+                    ClearTask(iTaskID, task.CallBack);
                     WinAPI.ClearMemory();
                 }
                 catch (Exception ex)
@@ -1992,7 +1996,7 @@ namespace WELBELOR.HyperVClient
             List<string> logs = new List<string>();
             logs.Add(Environment.NewLine);
             logs.Add("<----------------------------------------------------->");
-            if(execParam.ListVMs.Count > 0)
+            if(execParam != null && execParam.ListVMs != null && execParam.ListVMs.Count > 0)
                 logs.Add("begin migrate from backupPoint: Path is:" + execParam.ListVMs[0].StrTargetStorage + "; name is:" + execParam.ListVMs[0].StrTargetName);
             try
             {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using CSharpRPC;
+using HYExec;
 
 namespace UtilService
 {
@@ -524,8 +525,8 @@ namespace UtilService
                     // Unlike the later null-guarded uses, this line reads BackupStorage without a
                     // null check.
                     string completeLastVersionFilePath = execParam.BackupStorage.StrUriPath;//连接目录
-                    completeLastVersionFilePath = completeLastVersionFilePath + "\\" + vmItem.StrBackupFolder;//添加虚机目录
-                    string destPath = completeLastVersionFilePath + "\\" + execParam.StrBackuptime;
+                    completeLastVersionFilePath = Path.Combine(completeLastVersionFilePath, vmItem.StrBackupFolder);//添加虚机目录
+                    string destPath = Path.Combine(completeLastVersionFilePath, execParam.StrBackuptime);
                     string strLastVersionPath = BuildLastVersionPathForV3(vmItem, completeLastVersionFilePath);
                     CLog.WriteLine(VMHelper.Logging.V3StructuredLog.Backup.Completed(
                         "backup-path-resolve",
@@ -940,7 +941,7 @@ namespace UtilService
                                 ? "success"
                                 : "failed";
                     var backupFailureIdentity = vmTerminalStatus == "failed"
-                        ? IdentifyBackupFailure(failureSnapshot, iErrCode)
+                        ? IdentifyBackupFailure(failureSnapshot, iErrCode, backupCancelled)
                         : null;
                     // The terminal entry is written at most once for each item identity.
                     if (itemIdentity.TryMarkTerminal())
@@ -1088,7 +1089,7 @@ namespace UtilService
                             ? "failed"
                             : "success";
             var taskFailureIdentity = taskTerminalStatus == "failed"
-                ? IdentifyBackupFailure(primaryFailure, execVmErr != 0 ? execVmErr : iErrCode)
+                ? IdentifyBackupFailure(primaryFailure, execVmErr != 0 ? execVmErr : iErrCode, exitsCancelled)
                 : null;
             if (v3Identity.TryMarkTaskTerminal())
             {

@@ -40,7 +40,7 @@ namespace UtilService
             // These fields tie every later log line to one run. A component with no file version
             // is written as "none", so the joined list keeps one entry per component.
             var startFields = new List<V3LogField> { V3LogField.Value("schemaVersion", 2), V3LogField.Value("runId", runIdentity.Snapshot().RunId), V3LogField.Value("buildId", buildIdentity.BuildId), V3LogField.Value("componentSetId", buildIdentity.ComponentSetId), V3LogField.Value("task", iTaskID), V3LogField.Value("componentCount", buildIdentity.Components.Count), V3LogField.Value("componentVersions", string.Join(";", buildIdentity.Components.Select(component => component.Name + "@" + (string.IsNullOrWhiteSpace(component.FileVersion) ? "none" : component.FileVersion)))) };
-            CLog.WriteLine(V3StructuredLog.Restore.Completed("machine-identity", machineIdentity != null && machineIdentity.Status == MachineIdentityStatus.Resolved ? "success" : "warning", 0, "task-initialize", null, null, MachineIdentityFields(machineIdentity), null).ToString());
+            CLog.WriteLine(V3StructuredLog.Restore.Completed("machine-identity", machineIdentity != null && machineIdentity.Status == MachineIdentityStatus.Complete ? "success" : "warning", 0, "task-initialize", null, null, MachineIdentityFields(machineIdentity), null).ToString());
             CLog.WriteLine(V3StructuredLog.Restore.Started("run-created", "task-initialize", null, startFields, null).ToString());
             // The gate lets each terminal callback, item and task, be sent at most once, even if
             // the finally block is reached more than once.
@@ -111,7 +111,7 @@ namespace UtilService
                     CFunLog.RecordReturn(nameof(ValidateRestoreExecV3), failureError, CFunLog.Args(CFunLog.Mask));
                     throw new InvalidOperationException(failureInfo);
                 }
-                CLog.WriteLine(V3StructuredLog.Restore.Completed(failureStep, "success").ToString());
+                CLog.WriteLine(V3StructuredLog.Restore.Completed(failureStep, "success", 0).ToString());
                 // Cancellation is checked before any connection to the host, so a task cancelled
                 // in its queue never touches the target.
                 if (IsCancel(iTaskID))
@@ -176,7 +176,7 @@ namespace UtilService
                 string thumbprint = string.Empty;
                 // The thumbprint is passed to every restore route below, so the restore cannot
                 // start without one.
-                failureError = GetThumbprint(vCenter, exsi, out thumbprint);
+                failureError = GetThumbprint(vCenter, exsi, ref thumbprint);
                 if (failureError != 0)
                 {
                     failureInfo = "failed to get host thumbprint";
@@ -208,7 +208,7 @@ namespace UtilService
                 bool createNew = currentItem.BIsNew;
                 // This default only matters when a new VM is created. TrySelect overwrites it on
                 // that route.
-                var newVmRoute = VmRestoreNewVmRoute.LegacySnapshot;
+                var newVmRoute = VmRestoreNewVmRoute.PlannedPaidSdk;
                 CVirtualMachine existingVm = null;
                 if (!createNew)
                 {
@@ -216,7 +216,7 @@ namespace UtilService
                     // The lookup's error code lets the policy tell a VM that is truly missing from
                     // a failed lookup. Only a failed lookup aborts the task.
                     var originalDecision = VmRestoreExecV3Policy.DecideOriginalVm(existingVm != null, exsi.GetErrorInfo().GetErrorCode());
-                    if (originalDecision == VmRestoreOriginalVmDecision.Failure)
+                    if (originalDecision == VmRestoreOriginalVmDecision.ConnectionStateFailure)
                     {
                         failureError = 4268;
                         failureInfo = exsi.GetErrorInfo().GetErrorInfo();
@@ -225,7 +225,7 @@ namespace UtilService
                         CFunLog.RecordFailure("CvExsi.GetSpecificVirtualMachine", failureError, failureInfo, null, CFunLog.Args(CFunLog.Mask, CFunLog.Mask));
                         throw new InvalidOperationException(failureInfo);
                     }
-                    if (originalDecision == VmRestoreOriginalVmDecision.MissingFallback)
+                    if (originalDecision == VmRestoreOriginalVmDecision.ExistVmMissingFallbackToNew)
                     {
                         // When the original VM is missing, the task switches to creating a new VM
                         // instead of failing.
@@ -325,7 +325,7 @@ namespace UtilService
                 // The worker name is fixed before the thread starts, because both the logs and the
                 // worker's failure record use it.
                 workerName = createNew
-                    ? (newVmRoute == VmRestoreNewVmRoute.EsxiSsh
+                    ? (newVmRoute == VmRestoreNewVmRoute.PaidSdkLegacy
                         ? nameof(VhdOperater.RestoreNewVmLegacy)
                         : nameof(VhdOperater.RestoreNewVmPlanned))
                     : nameof(VhdOperater.RestoreExistVirtualMachine);
@@ -346,7 +346,7 @@ namespace UtilService
                         {
                             if (createNew)
                             {
-                                if (newVmRoute == VmRestoreNewVmRoute.EsxiSsh)
+                                if (newVmRoute == VmRestoreNewVmRoute.PaidSdkLegacy)
                                 {
                                     workerError = vhdOperater.RestoreNewVmLegacy(
                                         exsi,
@@ -362,7 +362,7 @@ namespace UtilService
                                         currentItem.BackupStorage.StrUserName,
                                         currentItem.BackupStorage.StrPassword);
                                 }
-                                else if (newVmRoute >= VmRestoreNewVmRoute.LegacySnapshot && newVmRoute < VmRestoreNewVmRoute.EsxiSsh)
+                                else if (newVmRoute >= VmRestoreNewVmRoute.PlannedPaidSdk && newVmRoute < VmRestoreNewVmRoute.PaidSdkLegacy)
                                 {
                                     workerError = vhdOperater.RestoreNewVmPlanned(
                                         exsi,

@@ -110,7 +110,7 @@ namespace UtilService
                         execParam.BackupStorage.StrUriPath,
                         execParam.BackupStorage.StrUserName,
                         execParam.BackupStorage.StrPassword,
-                        ref nasConnMgr);
+                        out nasConnMgr);
                     if (connectRet != (int)emErrCode.Err_OK)
                     {
                         VMM65.CLog.WriteLine("BackupExec tcp precheck NAS connect failed:" + connectRet + ", path:" + execParam.BackupStorage.StrUriPath);
@@ -119,11 +119,11 @@ namespace UtilService
                 }
 
                 // With "D:\bk", folder "vm1" and BackupMode 3, this gives "D:\bk\vm1\<time> INCR".
-                backupPointPath =
-                    execParam.BackupStorage.StrUriPath + "\\" +
-                    item.StrBackupFolder + "\\" +
+                backupPointPath = Path.Combine(
+                    execParam.BackupStorage.StrUriPath,
+                    item.StrBackupFolder,
                     execParam.StrBackuptime + " " +
-                    GetBackupModeSuffix(item.BackupMode);
+                    GetBackupModeSuffix(item.BackupMode));
                 exists = File.Exists(backupPointPath);
                 VMM65.CLog.WriteLine("BackupExec tcp precheck target backup point exists:" + exists + ", path:" + backupPointPath);
                 return (int)emErrCode.Err_OK;
@@ -141,7 +141,7 @@ namespace UtilService
             {
                 if (nasConnMgr != null)
                 {
-                    int disconnectRet = nasConnMgr.Disconnect();
+                    int disconnectRet = (int)nasConnMgr.Disconnect();
                     if (disconnectRet != (int)emErrCode.Err_OK)
                     {
                         VMM65.CLog.WriteLine("BackupExec tcp precheck NAS disconnect failed:" + disconnectRet + ", path:" + execParam.BackupStorage.StrUriPath);
@@ -489,7 +489,7 @@ namespace UtilService
             {
                 // The suffix comes from the parent's own mode, not this item's. For example,
                 // "E:\bk\vm1", time "T1" and parent mode 2 give "E:\bk\vm1\T1 DIFF".
-                string derivedPath = strBackupPath + "\\" + point.StrBackupTime + " " + GetBackupModeSuffix(point.IBackupMode);
+                string derivedPath = Path.Combine(strBackupPath, point.StrBackupTime + " " + GetBackupModeSuffix(point.IBackupMode));
                 VMM65.CLog.WriteLine(V3StructuredLog.Backup.Completed(
                     "backup-path-resolve",
                     "success",

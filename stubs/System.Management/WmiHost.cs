@@ -14,21 +14,22 @@ namespace System.Management
     {
         private static readonly object sync = new object();
         private static Runspace runspace;
-        private static string module;
+        private static string startedWith;
 
         private static List<PSObject> Call(string command, IDictionary<string, object> parameters)
         {
             lock (sync)
             {
-                // A runspace started with another stand-in module is replaced.
-                if (runspace != null && module != Environment.GetEnvironmentVariable("HYPERV_STANDIN_MODULE"))
+                // A runspace started with another stand-in module or host state folder is replaced.
+                string settings = Environment.GetEnvironmentVariable("HYPERV_STANDIN_MODULE") + "|" + Environment.GetEnvironmentVariable("HYPERV_STANDIN_STATE");
+                if (runspace != null && startedWith != settings)
                 {
                     runspace.Dispose();
                     runspace = null;
                 }
                 if (runspace == null)
                 {
-                    module = Environment.GetEnvironmentVariable("HYPERV_STANDIN_MODULE");
+                    startedWith = settings;
                     var rs = RunspaceFactory.CreateRunspace();
                     rs.Open();
                     runspace = rs;

@@ -13,6 +13,8 @@ namespace Vim25Api
         // property collector and tasks
         RetrievePropertiesResponse RetrieveProperties(RetrievePropertiesRequest request);
         RetrievePropertiesExResponse RetrievePropertiesEx(RetrievePropertiesExRequest request);
+        ManagedObjectReference CreatePropertyCollector(ManagedObjectReference _this);
+        void DestroyPropertyCollector(ManagedObjectReference _this);
         ManagedObjectReference CreateFilter(ManagedObjectReference _this, PropertyFilterSpec spec, bool partialUpdates);
         void DestroyPropertyFilter(ManagedObjectReference _this);
         UpdateSet WaitForUpdatesEx(ManagedObjectReference _this, string version, WaitOptions options);
@@ -22,6 +24,7 @@ namespace Vim25Api
         ReadNextTasksResponse ReadNextTasks(ReadNextTasksRequest request);
 
         // virtual machines
+        ManagedObjectReference CreateFolder(ManagedObjectReference _this, string name);
         ManagedObjectReference CreateVM_Task(ManagedObjectReference _this, VirtualMachineConfigSpec config, ManagedObjectReference pool, ManagedObjectReference host);
         ManagedObjectReference RegisterVM_Task(ManagedObjectReference _this, string path, string name, bool asTemplate, ManagedObjectReference pool, ManagedObjectReference host);
         void UnregisterVM(ManagedObjectReference _this);

@@ -78,7 +78,7 @@ namespace Vim25Api
             bool vc = inv.apiType == "VirtualCenter";
             return new AboutInfo
             {
-                name = vc ? "VMware VirtualCenter" : "VMware ESXi",
+                name = vc ? "VMware vCenter Server" : "VMware ESXi",
                 fullName = (vc ? "VMware vCenter Server " : "VMware ESXi ") + inv.version + " build-" + inv.build,
                 vendor = "VMware, Inc.", version = inv.version, build = inv.build, apiType = inv.apiType,
                 apiVersion = inv.version.Substring(0, inv.version.LastIndexOf('.')), osType = vc ? "linux-x64" : "vmnix-x86",
@@ -206,6 +206,9 @@ namespace Vim25Api
                 foreach (var os in spec.objectSet ?? new ObjectSpec[0])
                 {
                     if (os.obj == null) continue;
+                    object probe;
+                    if (PropertyNames.ContainsKey(os.obj.type) && !AllProperties(os.obj.type).Any(p => TryGetProperty(inv, os.obj, p, out probe)))
+                        throw Fault(new ManagedObjectNotFound { obj = os.obj }, "The object 'vim." + os.obj.type + ":" + os.obj.Value + "' has already been deleted or has not been completely created");
                     if (!os.skip) Add(objs, os.obj);
                     Traverse(inv, os.obj, os.selectSet, named, objs, new HashSet<string>());
                 }
@@ -304,6 +307,15 @@ namespace Vim25Api
         }
 
         // ---------------- change notifications ----------------
+        /// <summary>A collector of this session; its filters are the session's (one collector's view is the session's).</summary>
+        public MOR CreatePropertyCollector(MOR _this)
+        {
+            Inv();
+            return Mor("PropertyCollector", "session[" + m_session + "]collector" + Interlocked.Increment(ref s_taskSeq));
+        }
+
+        public void DestroyPropertyCollector(MOR _this) { Inv(); }
+
         public MOR CreateFilter(MOR _this, PropertyFilterSpec spec, bool partialUpdates)
         {
             Inv();

@@ -143,22 +143,17 @@ namespace Vim25Api
             if (d.CtkLocal != null && File.Exists(d.CtkLocal)) b.changeId = changeId ?? ChangeTracking.Read(d.CtkLocal).ChangeId;
             if (d.ParentHint != null)
             {
-                int slash = rel.LastIndexOf('/');
-                b.parent = DiskBacking(inv, "[" + ds + "] " + (slash < 0 ? "" : rel.Substring(0, slash + 1)) + d.ParentHint, mode, null);
+                b.parent = DiskBacking(inv, m_model.DsPathOf(d.ParentLocal), mode, null);
                 b.parent.changeId = null;
                 b.deltaDiskFormat = "redoLogFormat";
             }
             return b;
         }
 
-        internal VirtualMachineConfigInfo VmConfig(Inventory inv, ModelVm vm, Vmx vmx, ModelSnapshot snap)
+        /// <summary>The devices of every VM (also the environment browser's default devices).</summary>
+        internal static List<VirtualDevice> FixedDevices()
         {
-            string ds, rel;
-            HostModel.SplitDsPath(vm.vmx, out ds, out rel);
-            string folder = "[" + ds + "] " + (rel.LastIndexOf('/') < 0 ? "" : rel.Substring(0, rel.LastIndexOf('/') + 1));
-            string guestId = GuestId(vmx["guestOS"]);
             var devices = new List<VirtualDevice>();
-            // fixed devices of every VM
             devices.Add(new VirtualIDEController { key = 200, busNumber = 0, deviceInfo = new Description { label = "IDE 0", summary = "IDE 0" } });
             devices.Add(new VirtualIDEController { key = 201, busNumber = 1, deviceInfo = new Description { label = "IDE 1", summary = "IDE 1" } });
             devices.Add(new VirtualPS2Controller { key = 300, busNumber = 0, device = new[] { 600, 700 }, deviceInfo = new Description { label = "PS2 controller 0", summary = "PS2 controller 0" } });
@@ -168,6 +163,16 @@ namespace Vim25Api
             devices.Add(new VirtualPointingDevice { key = 700, controllerKey = 300, controllerKeySpecified = true, unitNumber = 1, unitNumberSpecified = true, backing = new VirtualPointingDeviceDeviceBackingInfo { deviceName = "", hostPointingDevice = "autodetect", useAutoDetect = false, useAutoDetectSpecified = true }, deviceInfo = new Description { label = "Pointing device", summary = "Pointing device; Device" } });
             devices.Add(new VirtualMachineVideoCard { key = 500, controllerKey = 100, controllerKeySpecified = true, unitNumber = 0, unitNumberSpecified = true, videoRamSizeInKB = 4096, videoRamSizeInKBSpecified = true, numDisplays = 1, numDisplaysSpecified = true, graphicsMemorySizeInKB = 262144, graphicsMemorySizeInKBSpecified = true, deviceInfo = new Description { label = "Video card ", summary = "Video card" } });
             devices.Add(new VirtualMachineVMCIDevice { key = 12000, controllerKey = 100, controllerKeySpecified = true, unitNumber = 17, unitNumberSpecified = true, id = 1, idSpecified = true, filterEnable = true, filterEnableSpecified = true, deviceInfo = new Description { label = "VMCI device", summary = "Device on the virtual machine PCI bus that provides support for the virtual machine communication interface" } });
+            return devices;
+        }
+
+        internal VirtualMachineConfigInfo VmConfig(Inventory inv, ModelVm vm, Vmx vmx, ModelSnapshot snap)
+        {
+            string ds, rel;
+            HostModel.SplitDsPath(vm.vmx, out ds, out rel);
+            string folder = "[" + ds + "] " + (rel.LastIndexOf('/') < 0 ? "" : rel.Substring(0, rel.LastIndexOf('/') + 1));
+            string guestId = GuestId(vmx["guestOS"]);
+            var devices = FixedDevices();
             // controllers
             for (int n = 0; n < 4; n++)
             {
@@ -289,8 +294,27 @@ namespace Vim25Api
                 changeTrackingEnabled = vmx.IsTrue("ctkEnabled"), changeTrackingEnabledSpecified = true,
                 extraConfig = vmx.Lines.Where(kv => kv.Key == "nvram" || kv.Key.StartsWith("guestinfo.") || kv.Key.StartsWith("ctkEnabled") || kv.Key.EndsWith(".ctkEnabled")).Select(kv => new OptionValue { key = kv.Key, value = kv.Value }).ToArray(),
                 datastoreUrl = new[] { new VirtualMachineConfigInfoDatastoreUrlPair { name = ds, url = "/vmfs/volumes/" + ds } },
+                cpuFeatureMask = CpuFeatureMask(vmx),
+                latencySensitivity = new LatencySensitivity { level = LatencySensitivitySensitivityLevel.normal },
                 cpuHotAddEnabled = vmx.IsTrue("vcpu.hotadd"), cpuHotAddEnabledSpecified = true, memoryHotAddEnabled = vmx.IsTrue("mem.hotadd"), memoryHotAddEnabledSpecified = true,
             };
+        }
+
+        /// <summary>The VM's CPUID masks: .vmx keys cpuid.&lt;hex level&gt;.&lt;register&gt;[.&lt;vendor&gt;] (none: an empty list).</summary>
+        static HostCpuIdInfo[] CpuFeatureMask(Vmx vmx)
+        {
+            var masks = new Dictionary<string, HostCpuIdInfo>();
+            foreach (var kv in vmx.Lines)
+            {
+                var p = kv.Key.Split('.');
+                int level;
+                if (p.Length < 3 || p[0] != "cpuid" || !int.TryParse(p[1], System.Globalization.NumberStyles.HexNumber, null, out level) || !new[] { "eax", "ebx", "ecx", "edx" }.Contains(p[2])) continue;
+                string vendor = p.Length > 3 ? p[3] : null;
+                HostCpuIdInfo m;
+                if (!masks.TryGetValue(p[1] + "." + vendor, out m)) masks[p[1] + "." + vendor] = m = new HostCpuIdInfo { level = level, vendor = vendor };
+                typeof(HostCpuIdInfo).GetField(p[2]).SetValue(m, kv.Value);
+            }
+            return masks.Values.ToArray();
         }
 
         static void AddController(List<VirtualDevice> devices, VirtualController c, string bus, int n, string label)
@@ -522,7 +546,7 @@ namespace Vim25Api
                 if (File.Exists(d.ExtentLocal)) File.Delete(d.ExtentLocal);
                 if (d.ParentHint == null && d.CtkLocal != null && File.Exists(d.CtkLocal)) File.Delete(d.CtkLocal);
                 File.Delete(local);
-                local = d.ParentHint == null ? null : Path.Combine(Path.GetDirectoryName(local), d.ParentHint);
+                local = d.ParentLocal;
             }
         }
 
@@ -534,7 +558,7 @@ namespace Vim25Api
             {
                 var d = DiskDescriptor.Read(p);
                 list.Add(d);
-                p = d.ParentHint == null ? null : Path.Combine(Path.GetDirectoryName(p), d.ParentHint);
+                p = d.ParentLocal;
             }
             return list;
         }
@@ -577,6 +601,31 @@ namespace Vim25Api
             throw Fault(new InvalidArgument { invalidProperty = "host" }, "A specified parameter was not correct: host");
         }
 
+        static string VmFolder(Inventory inv, MOR folder)
+        {
+            if (folder == null || folder.Value == "ha-folder-vm") return null;
+            if (inv.folders.Any(f => f.id == folder.Value)) return folder.Value;
+            throw Fault(new ManagedObjectNotFound { obj = folder }, "The object 'vim.Folder:" + folder.Value + "' has already been deleted or has not been completely created");
+        }
+
+        public MOR CreateFolder(MOR _this, string name)
+        {
+            lock (HostModel.Sync)
+            {
+                var inv = Inv();
+                string parent = _this == null ? null : _this.Value;
+                if (parent != "ha-folder-vm" && !inv.folders.Any(f => f.id == parent))
+                    throw Fault(new NotSupported(), "The operation is not supported on the object.");
+                if (string.IsNullOrEmpty(name) || name.Length > 80) throw Fault(new InvalidName { name = name }, "The name '" + name + "' is invalid.");
+                if (inv.folders.Any(f => f.parent == parent && f.name == name) || inv.vms.Any(v => (v.folder ?? "ha-folder-vm") == parent && v.name == name))
+                    throw Fault(new DuplicateName { name = name }, "The name '" + name + "' already exists.");
+                var folder = new ModelFolder { id = "group-v" + inv.nextId++, name = name, parent = parent };
+                inv.folders.Add(folder);
+                m_model.Save(inv);
+                return Mor("Folder", folder.id);
+            }
+        }
+
         public MOR CreateVM_Task(MOR _this, VirtualMachineConfigSpec config, MOR pool, MOR host)
         {
             var inv = Inv();
@@ -600,7 +649,7 @@ namespace Vim25Api
                 string local = m_model.LocalPath(ds, vmxRel);
                 if (File.Exists(local)) throw Fault(new FileAlreadyExists { file = "[" + ds + "] " + vmxRel }, "Cannot complete the operation because the file or folder [" + ds + "] " + vmxRel + " already exists");
                 Directory.CreateDirectory(Path.GetDirectoryName(local));
-                var vm = new ModelVm { id = (inv.nextId++).ToString(), name = name, host = h.id, vmx = "[" + ds + "] " + vmxRel };
+                var vm = new ModelVm { id = (inv.nextId++).ToString(), name = name, host = h.id, vmx = "[" + ds + "] " + vmxRel, folder = VmFolder(inv, _this) };
                 var vmx = new Vmx();
                 vmx["config.version"] = "8";
                 vmx["virtualHW.version"] = "13";
@@ -637,7 +686,7 @@ namespace Vim25Api
                 if (vmx["vc.uuid"] == null) vmx["vc.uuid"] = DiskDescriptor.NewUuidBytes().Insert(23, "-").Remove(24, 1);
                 if (!string.IsNullOrEmpty(name)) vmx["displayName"] = name;
                 vmx.Write(local);
-                var vm = new ModelVm { id = (inv.nextId++).ToString(), name = vmx["displayName"] ?? Path.GetFileNameWithoutExtension(local), host = h.id, vmx = norm };
+                var vm = new ModelVm { id = (inv.nextId++).ToString(), name = vmx["displayName"] ?? Path.GetFileNameWithoutExtension(local), host = h.id, vmx = norm, folder = VmFolder(inv, _this) };
                 inv.vms.Add(vm);
                 m_model.Save(inv);
                 return Mor("VirtualMachine", vm.id);
