@@ -891,8 +891,8 @@ namespace WELBELOR.HyperV.Business
         /// <param name="Context"></param>
         public void RemoveBackup(string hostIp, BackupContext Context)
         {
-            // Deletes one backup folder, laid out as <path>\VM\HyperV\<vmId>\<yyyy-MM-dd
-            // HH-mm-ss>_F for a full backup or _I for an incremental one.
+            // Deletes one backup folder, laid out as the exporter writes it: <path>\<backup time>
+            // FULL for a full backup or INCR for an incremental one.
             HyperVManager hvmm = this.GetManager(hostIp);
 
 
@@ -906,10 +906,8 @@ namespace WELBELOR.HyperV.Business
             // does nothing.
             if ((hvmm.IsLocal && Context.StoreType != StoreType.Share) || (!hvmm.IsLocal && Context.StoreType == StoreType.Local))
             {
-                //路径为：bpath +VM  +HyperV+id+日期
-                subBackDir = Path.Combine(new string[] {
-                        bpath, "VM", "HyperV", Context.VMId, date  +"_" + (Context.IsFullbackup?"F":"I")
-                });
+                //路径为：bpath +备份时间 FULL|INCR
+                subBackDir = Path.Combine(bpath, Context.BackupTime + " " + (Context.IsFullbackup ? "FULL" : "INCR"));
 
                 try
                 {
