@@ -1,0 +1,105 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Management.Automation.Runspaces;
+using System.Threading;
+using Xunit;
+
+namespace Tests.HYExec
+{
+    /// <summary>A stand-in Hyper-V host with one VM, and a backup folder; HYExec runs on it as the agent starts it.</summary>
+    public class HYExecHost : IDisposable
+    {
+        public readonly string Name = "hyx-" + Guid.NewGuid().ToString("N").Substring(0, 8), VmId;
+        public readonly string Dir, Backups;
+
+        public HYExecHost()
+        {
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("HYPERV_STANDIN_STATE")))
+                Environment.SetEnvironmentVariable("HYPERV_STANDIN_STATE", Path.Combine(Path.GetTempPath(), "hyperv-standin-tests"));
+            Dir = Path.Combine(Path.GetTempPath(), "hyexec-tests", Name);
+            Backups = Path.Combine(Dir, "backups");
+            VmId = Run($@"New-Item -ItemType Directory '{Backups}' -Force | Out-Null
+New-VHD -Path '{Dir}/{Name}.vhdx' -SizeBytes 1GB | Out-Null
+(New-VM -Name '{Name}' -Generation 2 -MemoryStartupBytes 1GB -VHDPath '{Dir}/{Name}.vhdx').VMId.ToString()");
+        }
+
+        public void Dispose()
+        {
+            Run($"Get-VM | Where-Object Name -like '{Name}*' | Remove-VM -Force; Remove-Item -LiteralPath '{Dir}' -Recurse -Force");
+        }
+
+        public static string Run(string script)
+        {
+            using (Runspace rs = RunspaceFactory.CreateRunspace())
+            using (var ps = System.Management.Automation.PowerShell.Create())
+            {
+                rs.Open();
+                ps.Runspace = rs;
+                var output = ps.AddScript(script).Invoke();
+                Assert.False(ps.HadErrors, string.Join("; ", ps.Streams.Error.Select(e => e.ToString())));
+                return string.Join(" ", output.Select(o => o.ToString()));
+            }
+        }
+
+        /// <summary>
+        /// Runs one task as the README says (Agent.exe hyexec HYExec.exe id command file) on the example task file of the
+        /// command, with the VM id, names and folders of this host; returns the agent's output.
+        /// </summary>
+        public string Task(int taskId, string command, Func<string, string> edit = null, Action<int> whileRunning = null)
+        {
+            string bin = AppDomain.CurrentDomain.BaseDirectory, root = Path.GetFullPath(Path.Combine(bin, "../../.."));
+            string json = File.ReadAllText(Path.Combine(root, "001_HYExec/examples", command + ".json"))
+                .Replace("VMID", VmId).Replace("web01", Name).Replace("/tmp/hyperv-backups", Backups).Replace("/tmp/hyperv-", Dir + "/");
+            string file = Path.Combine(Dir, command + ".json");
+            File.WriteAllText(file, edit == null ? json : edit(json));
+            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(bin, "Agent.exe")}\" hyexec \"{Path.Combine(root, "001_HYExec/bin/Release/HYExec.exe")}\" {taskId} {command} \"{file}\"")
+                { UseShellExecute = false, RedirectStandardOutput = true };
+            using (var p = Process.Start(start))
+            {
+                var output = p.StandardOutput.ReadToEndAsync();
+                whileRunning?.Invoke(taskId);
+                Assert.True(p.WaitForExit(300000), "the task did not end");
+                return output.Result;
+            }
+        }
+    }
+
+    public class HYExecTests : IClassFixture<HYExecHost>
+    {
+        private readonly HYExecHost host;
+        public HYExecTests(HYExecHost host) { this.host = host; }
+
+        [Fact]
+        public void BackupV2WritesThePointImageIntoTheBackupFolder()
+        {
+            string output = host.Task(702, "backupv2");
+            Assert.Contains($"SetTaskItemResult task=702 item={host.VmId} result=0 error=0 msg=success", output);
+            Assert.Contains("SetTaskResult task=702 result=0", output);
+            Assert.Contains("agent: HYExec exit code 0", output);
+            Assert.True(new FileInfo(Path.Combine(host.Backups, host.Name + "-v2", "2025-12-14 08-00-00 FULL")).Length > 0);
+        }
+
+        [Fact]
+        public void ACancelDuringABackupEndsItAsCancelled()
+        {
+            string output = host.Task(703, "backup", null, id =>
+            {
+                for (int i = 0; i < 100 && !File.Exists("/dev/shm/HYExec_" + id); i++) Thread.Sleep(100);
+                Thread.Sleep(3000);
+                Assert.Equal(0, Agent.Program.Main(new[] { "cancel", id.ToString() }));
+            });
+            Assert.Contains("SetTaskResult task=703 result=" + (int)RPC.CMN.emTaskResult.emTaskResultCancelled, output);
+            Assert.DoesNotContain("SetTaskItemResult task=703", output);
+        }
+
+        [Fact]
+        public void ATaskWithoutVmsEndsWithTheParameterError()
+        {
+            string output = host.Task(701, "backup", json => json.Replace("\"BackupVMs\"", "\"NoVMs\""));
+            Assert.Contains("agent: HYExec exit code " + RPC.CMN.emErrorCode.EC_Param_Error % 256, output);
+            Assert.DoesNotContain("SetTaskStat", output);
+        }
+    }
+}
