@@ -290,7 +290,7 @@ namespace WELBELOR.HyperV.Common
             return dbFile;
         }
         /// <summary>
-        /// Throws if the file is missing, but returns null when no VmID matches, ignoring case.
+        /// Returns null when the file is missing (no instant VM yet) or no VmID matches, ignoring case.
         /// </summary>
         public static InstantCache GetCache(string vmID)
         {
@@ -298,7 +298,7 @@ namespace WELBELOR.HyperV.Common
             lock (lockObj)
             {
                 var tasks = new List<InstantCache>();
-                if (!File.Exists(dbFile)) throw new Exception("db file not exist.");
+                if (!File.Exists(dbFile)) return null;
                 var strTasks = File.ReadAllText(dbFile);
                 tasks = JsonConvert.DeserializeObject<List<InstantCache>>(strTasks);
                 try
