@@ -136,7 +136,7 @@ namespace VMM65
 			p_exeParam.snapSpec = strSnatpValue;	//快照信息
 			p_exeParam.thumbPrint = strThumbprint;	//证书指纹
 			//替换反斜杠
-			string newPath = strDesPath.StartsWith("[") || strDesPath.StartsWith("//") ? "/" : "\\";
+			string newPath = strDesPath.StartsWith("[") || strDesPath.StartsWith("/") ? "/" : "\\";
 			string strFullDesPath = strDesPath.EndsWith(newPath) ? strDesPath : strDesPath + newPath;		//备份磁盘在目标磁盘上的地址(绝对路径)
 			CLog.WriteLine("disk path::" + strFullDesPath);
 			p_exeParam.strbackupFile = strFullDesPath;

@@ -495,10 +495,9 @@ namespace UtilService
                         var splitChar = GetSplitChar(execParam.BackupStorage.StrUriPath);
                         var mountedPath = "";
                         // For full backups the destination is built under a fixed mount folder on
-                        // the storage drive, taking the first two characters of StrUriPath as the
-                        // drive, e.g. "D:".
+                        // the storage drive, taking the root of StrUriPath as the drive, e.g. "D:\".
                         if (item.BackupMode == 1)
-                            mountedPath = execParam.BackupStorage.StrUriPath.Substring(0, 2) + @"\AOMEI NFS Mount\" + item.StrMountPath;
+                            mountedPath = System.IO.Path.GetPathRoot(execParam.BackupStorage.StrUriPath) + "AOMEI NFS Mount" + System.IO.Path.DirectorySeparatorChar + item.StrMountPath;
                         var strDesPath = mountedPath + splitChar + execParam.StrBackuptime;
                         //get last version path
                         var strLastVerPaths = "";
