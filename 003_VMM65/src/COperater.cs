@@ -1907,7 +1907,8 @@ namespace VMM65
                         if (strBackupPath.StartsWith(@"\\?\"))
                         {
                             strBackupPath = strBackupPath.Substring(4);
-                            files = Directory.GetFiles(strBackupPath, "*.vmx");
+                            // where "\\" is no separator (Linux) the point's files are the names "<point>\file" beside its folder
+                            files = Directory.GetFiles(Path.GetDirectoryName(strBackupPath + "\\*.vmx"), Path.GetFileName(strBackupPath + "\\*.vmx"));
                         }
                     }
                     if (files.Length > 0) {
