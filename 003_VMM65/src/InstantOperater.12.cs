@@ -238,7 +238,7 @@ namespace VMM65
                 ArrayList arrayDisks = new ArrayList();
                 CLog.WriteLine("VirtualMachine Name " + strNewVmName + ": Get VirtualMachine Configinfo of Bacuppoint!");
                 //读取已备份虚拟机的配置文件
-                var configFile = strBackupPath + @"\config.aci";
+                var configFile = strBackupPath + separator + "config.aci";
                 if (isPrefixPath)
                 {
                     string remoteConfigPath = strLastBackupPath + "/" + "config.aci";

@@ -167,7 +167,7 @@ namespace VMM65
 			p_exeParam.thumbPrint = strThumbprint;	//证书指纹
 			foreach (var strPath in listVerPath)
 			{
-				p_exeParam.listRestoteFiles.Add(strPath);
+				p_exeParam.listRestoteFiles.Add(strPath.StartsWith("/") ? strPath + "/" : strPath);	//"/" 路径的备份点按目录读取(同备份)
 			}
 			p_exeParam.listDisks = disks;
 			return p_exeParam;

@@ -69,12 +69,12 @@ namespace VMM65
             if (backserverPath.Substring(1, 1) == ":")
                 str_temp = backserverPath.Substring(0, 3) + "DORTAVIK NFS Mount";
             else
-                str_temp = AppDomain.CurrentDomain.BaseDirectory.Substring(0, 3) + "DORTAVIK NFS Mount";
+                str_temp = Path.GetPathRoot(AppDomain.CurrentDomain.BaseDirectory) + "DORTAVIK NFS Mount";
 
             if (!Directory.Exists(str_temp))
                 Directory.CreateDirectory(str_temp);
 
-            str_temp = str_temp + "\\" + Guid.NewGuid().ToString().Replace("-", "");
+            str_temp = Path.Combine(str_temp, Guid.NewGuid().ToString().Replace("-", ""));
 
             string ret = PShell.CreateLink(str_temp, backserverPath);
             // If the first link attempt fails, it is retried once with the \\?\ long-path prefix.

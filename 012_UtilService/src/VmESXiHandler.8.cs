@@ -239,7 +239,7 @@ namespace UtilService
                         break;
                     }
                     string strBackPath = item.BackupPoint.BackupStorage.StrUriPath;
-                    strBackPath = strBackPath + "\\" + item.BackupPoint.StrBackupFolder;
+                    strBackPath = strBackPath + Path.DirectorySeparatorChar + item.BackupPoint.StrBackupFolder;
 
                     List<string> lstVerPaths = new List<string>();
                     List<RESTORE_DISK>
@@ -264,7 +264,7 @@ namespace UtilService
                                 strVer = "DIFF";
                             }
                             CLog.WriteLine("Backnode Time: " + item.BackupPoint.PointList[i].StrBackupTime + "; IBackupMode: " + item.BackupPoint.PointList[i].IBackupMode);
-                            string strPath = strBackPath + "\\" + item.BackupPoint.PointList[i].StrBackupTime + " " + strVer;
+                            string strPath = strBackPath + Path.DirectorySeparatorChar + item.BackupPoint.PointList[i].StrBackupTime + " " + strVer;
                             lstVerPaths.Add(strPath);
                         }
                     }
@@ -278,7 +278,7 @@ namespace UtilService
                         strVer = "DIFF";
                     }
                     CLog.WriteLine("last Backnode Time: " + item.BackupPoint.StrBackuptime + "; IBackupMode: " + item.BackupPoint.IBackupMode);
-                    string strDesPath = strBackPath + "\\" + item.BackupPoint.StrBackuptime + " " + strVer;
+                    string strDesPath = strBackPath + Path.DirectorySeparatorChar + item.BackupPoint.StrBackuptime + " " + strVer;
                     lstVerPaths.Add(strDesPath);
                     CLog.WriteLine("check cfg");
                     // The requested memory may not exceed what the destination host reports.
