@@ -834,8 +834,8 @@ namespace VMM65
             }
 
             // The executable path is quoted so a directory name containing spaces stays one
-            // program path.
-            CmdProcess.StartInfo.FileName = "\"" + strCmd + "\"";
+            // program path. Without the bundled openssl.exe (Linux) the openssl on PATH is run.
+            CmdProcess.StartInfo.FileName = System.IO.File.Exists(strCmd) ? "\"" + strCmd + "\"" : "openssl";
             CmdProcess.StartInfo.CreateNoWindow = true;
             CmdProcess.StartInfo.UseShellExecute = false;
             CmdProcess.StartInfo.RedirectStandardOutput = true;
@@ -887,7 +887,7 @@ namespace VMM65
                 return csfThumbprint;
             }
 
-            bytes = System.Text.Encoding.Unicode.GetBytes(strCrt);
+            bytes = Convert.FromBase64String(strCrt);
 
             cert = new X509Certificate2(bytes);
 
