@@ -24,6 +24,7 @@ namespace Tests.UtilService
         readonly int m_vcPort = FreePort();
         readonly Process m_service;
         readonly TServer m_agent;
+        readonly string m_repo;
 
         public UtilServiceTests()
         {
@@ -33,6 +34,7 @@ namespace Tests.UtilService
                 catch (Thrift.Transport.TTransportException) { if (DateTime.Now > until) throw; }
             string repo = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(repo, "VMBackup.sln"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
+            m_repo = repo;
             Directory.CreateDirectory(Path.Combine(m_dir, "bk"));
             Process.Start("/usr/bin/python3", "\"" + Path.Combine(repo, "012_UtilService/examples/host.py") + "\" \"" + m_dir + "/model\" paid").WaitForExit();
             string bin = Path.Combine(repo, "012_UtilService/bin/Release");
@@ -149,6 +151,48 @@ namespace Tests.UtilService
                 + "\"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"web01\", \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore1/\", \"BackupStorage\": {\"StrUriPath\": \"" + m_dir
                 + "/bk\"}, \"StrBackupFolder\": \"web01\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1, \"VecTargetDisks\": []}]}}"));
             Assert.Equal(second, File.ReadAllBytes(flat));
+        }
+
+        [Fact]
+        public void V2BackupWritesThePointUnderTheNfsMountFolder()
+        {
+            // a full V2 backup goes to "<root of the storage>AOMEI NFS Mount/<mount path>/<time> FULL"
+            string mount = Path.GetFileName(m_dir), point = "/AOMEI NFS Mount/" + mount + "/T1 FULL/";
+            try
+            {
+                Assert.Equal("0", Call("BackupExecV2", Backup(19, Uuid, "web01").Replace("\"DependePoint\": {}", "\"DependePoint\": {}, \"StrMountPath\": \"" + mount + "\"")));
+                Assert.Contains("SetTaskResult task=19 result=0 error=0 msg=", Callbacks(19));
+                Assert.True(File.Exists(point + "config.aci"));
+                Assert.Equal(File.ReadAllBytes(m_dir + "/model/vmfs/volumes/datastore1/web01/web01_1-flat.vmdk"), File.ReadAllBytes(point + "web01_1-flat.vmdk"));
+            }
+            finally { Directory.Delete("/AOMEI NFS Mount/" + mount, true); }
+        }
+
+        [Fact]
+        public void RestoreOnAFreeHostBringsTheDiskBack()
+        {
+            Process.Start("/usr/bin/python3", "\"" + Path.Combine(m_repo, "012_UtilService/examples/host.py") + "\" \"" + m_dir + "/model\" free").WaitForExit();
+            Process ssh = null;
+            for (var until = DateTime.Now.AddSeconds(60); ssh == null; Thread.Sleep(500))
+            {
+                // the ESXi shell stand-in on port 22, where 003 connects; another test may hold it for a while
+                ssh = Process.Start(new ProcessStartInfo("/usr/bin/python3", "\"" + Path.Combine(m_repo, "stubs/EsxiSsh/esxi_ssh.py") + "\" --port 22 --model \"" + m_dir + "/model\"")
+                    { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+                if (ssh.StandardOutput.ReadLine() != "listening 127.0.0.1:22") { ssh.WaitForExit(); ssh = null; Assert.True(DateTime.Now < until, "port 22 is held"); }
+            }
+            try
+            {
+                Assert.Equal("0", Call("BackupExec", Backup(20, Uuid, "web01")));
+                string flat = m_dir + "/model/vmfs/volumes/datastore1/web01/web01-flat.vmdk";
+                byte[] first = File.ReadAllBytes(flat);
+                File.WriteAllBytes(flat, new byte[first.Length]);
+                Assert.Equal("0", Call("RestoreExec", "{\"iTaskID\": 21, \"execParam\": {\"IStartTime\": 0, \"ListVMs\": [{\"BIsNew\": false, \"StrSrcUuid\": \"web01\", \"StrSrcRealUuid\": \"" + Uuid
+                    + "\", \"StrSrcName\": \"web01\", \"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", "
+                    + "\"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"web01\", \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore1/\", \"BackupStorage\": {\"StrUriPath\": \"" + m_dir
+                    + "/bk\"}, \"StrBackupFolder\": \"web01\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1, \"VecTargetDisks\": []}]}}"));
+                Assert.Equal(first, File.ReadAllBytes(flat));
+            }
+            finally { ssh.Kill(); ssh.WaitForExit(); }
         }
 
         [Fact]
