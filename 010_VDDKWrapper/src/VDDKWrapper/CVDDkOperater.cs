@@ -171,7 +171,7 @@ namespace VDDKWrapper
             {
                 foreach (string ver in p.listRestoteFiles)
                 {
-                    string file = CFileHelper.LocalPath(ver.EndsWith("\\") ? ver : ver + "\\") + DiskFileName(d.filename);
+                    string file = CFileHelper.LocalPath(ver.EndsWith("\\") || ver.EndsWith("/") ? ver : ver + "\\") + DiskFileName(d.filename);
                     if (!File.Exists(file))
                         continue;
                     string changeFile = file.Substring(0, file.Length - ".vmdk".Length) + "-change.aci";
