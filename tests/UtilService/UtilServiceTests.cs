@@ -169,6 +169,27 @@ namespace Tests.UtilService
         }
 
         [Fact]
+        public void RelocateFromAV2BackupPointMakesTheVmWithItsDisks()
+        {
+            // MigrateMode 2: the VM is built from the V2 point, then synced from the source VM that runs from that point
+            // (an instant VM, which keeps the point's config.aci beside its disks)
+            string mount = Path.GetFileName(m_dir), disks = m_dir + "/model/vmfs/volumes/datastore1/";
+            try
+            {
+                Call("BackupExecV2", Backup(22, Uuid, "web01").Replace("\"DependePoint\": {}", "\"DependePoint\": {}, \"StrMountPath\": \"" + mount + "\""));
+                File.Copy("/AOMEI NFS Mount/" + mount + "/T1 FULL/config.aci", disks + "web01/config.aci");
+                string reply = Call("RelocateVMachine", "{\"iTaskID\": 23, \"execParam\": {\"IStartTime\": 0, \"ListVMs\": [{\"BIsSrcVHost\": 1, \"StrSrcVCenterIP\": \"127.0.0.1\", \"ISrcVCenterPort\": " + m_vcPort
+                    + ", \"StrSrcVCenterUserName\": \"root\", \"StrSrcVCenterPassword\": \"vmware\", \"StrSrcVHostIP\": \"127.0.0.1\", \"StrSrcRealUuid\": \"" + Uuid + "\", \"StrSrcUuid\": \"web01\", \"StrSrcName\": \"web01\", "
+                    + "\"BIsTargetVHost\": true, \"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", "
+                    + "\"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"web03\", \"ITargetMemorySize\": 1024, \"ITargetCpus\": 1, \"ITargetCpuCores\": 1, \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore1/\", \"BackupPoint\": {\"StrBackuptime\": \"T1\", \"IBackupMode\": 1, "
+                    + "\"StrBackupFolder\": \"" + mount + "\", \"BackupStorage\": {\"StrUriPath\": \"/AOMEI NFS Mount\"}}}]}}");
+                Assert.Contains("\"IError\": 0", reply);
+                Assert.Equal(File.ReadAllBytes(disks + "web01/web01_1-flat.vmdk"), File.ReadAllBytes(disks + "web03/web01_1-flat.vmdk"));
+            }
+            finally { Directory.Delete("/AOMEI NFS Mount/" + mount, true); }
+        }
+
+        [Fact]
         public void RestoreOnAFreeHostBringsTheDiskBack()
         {
             Process.Start("/usr/bin/python3", "\"" + Path.Combine(m_repo, "012_UtilService/examples/host.py") + "\" \"" + m_dir + "/model\" free").WaitForExit();
