@@ -1,7 +1,8 @@
 // Stand-in for the datastore file service of an ESXi/vCenter (https://<host>/folder/<path>?dcPath=<dc>&dsName=<ds>):
 // GET (files and folder listings), HEAD and PUT over the datastore folders of the host model (HostModel.md), on
-// 127.0.0.1 over TLS with a self-signed certificate made with openssl at start. Requests authenticate with Basic
-// credentials (the inventory's user and password) or the vmware_soap_session cookie of a SOAP login.
+// 127.0.0.1 over TLS with the host's self-signed certificate (made with openssl once, kept in the model's ssl/).
+// Requests authenticate with Basic credentials (the inventory's user and password) or the vmware_soap_session cookie
+// of a SOAP login.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -22,14 +23,16 @@ namespace Vim25Api
     {
         public static readonly ConcurrentDictionary<string, string> Sessions = new ConcurrentDictionary<string, string>();
         static readonly Dictionary<int, DatastoreFileService> Running = new Dictionary<int, DatastoreFileService>();
-        static X509Certificate2 s_cert;
+        static readonly Dictionary<string, X509Certificate2> Certificates = new Dictionary<string, X509Certificate2>();
 
         readonly TcpListener m_listener;
         readonly HostModel m_model;
+        readonly X509Certificate2 m_cert;
 
         public int Port { get; private set; }
 
-        public static byte[] CertificateDer { get { return s_cert == null ? null : s_cert.RawData; } }
+        /// <summary>The host certificate of the model at root (DER), the one its file service presents.</summary>
+        public static byte[] CertificateDer(string root) { return Certificate(new HostModel(root).Root).RawData; }
 
         /// <summary>Starts the service on 127.0.0.1:port for the host model at root, once per port; null when another process has the port.</summary>
         public static DatastoreFileService EnsureStarted(int port, string root)
@@ -62,7 +65,7 @@ namespace Vim25Api
         DatastoreFileService(int port, string root)
         {
             m_model = new HostModel(root);
-            if (s_cert == null) s_cert = MakeCertificate();
+            m_cert = Certificate(m_model.Root);
             m_listener = new TcpListener(IPAddress.Loopback, port);
             m_listener.Start();
             Port = ((IPEndPoint)m_listener.LocalEndpoint).Port;
@@ -70,16 +73,28 @@ namespace Vim25Api
             t.Start();
         }
 
-        static X509Certificate2 MakeCertificate()
+        /// <summary>The host's certificate, kept in the model folder (ssl/), so every process serving or describing the host shows the same one.</summary>
+        static X509Certificate2 Certificate(string root)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "vsphere-standin-cert-" + Process.GetCurrentProcess().Id);
-            Directory.CreateDirectory(dir);
+            lock (Certificates)
+            {
+                X509Certificate2 c;
+                if (!Certificates.TryGetValue(root, out c)) Certificates[root] = c = MakeCertificate(root);
+                return c;
+            }
+        }
+
+        static X509Certificate2 MakeCertificate(string root)
+        {
+            string dir = Path.Combine(root, "ssl");
             string key = Path.Combine(dir, "rui.key"), crt = Path.Combine(dir, "rui.crt"), pfx = Path.Combine(dir, "rui.pfx");
-            Run("req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 -keyout \"" + key + "\" -out \"" + crt + "\"");
-            Run("pkcs12 -export -inkey \"" + key + "\" -in \"" + crt + "\" -out \"" + pfx + "\" -passout pass:vmware -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
-            var cert = new X509Certificate2(File.ReadAllBytes(pfx), "vmware", X509KeyStorageFlags.Exportable);
-            Directory.Delete(dir, true);
-            return cert;
+            if (!File.Exists(pfx))
+            {
+                Directory.CreateDirectory(dir);
+                Run("req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 -keyout \"" + key + "\" -out \"" + crt + "\"");
+                Run("pkcs12 -export -inkey \"" + key + "\" -in \"" + crt + "\" -out \"" + pfx + "\" -passout pass:vmware -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
+            }
+            return new X509Certificate2(File.ReadAllBytes(pfx), "vmware", X509KeyStorageFlags.Exportable);
         }
 
         static void Run(string args)
@@ -108,7 +123,7 @@ namespace Vim25Api
             {
                 try
                 {
-                    ssl.AuthenticateAsServer(s_cert, false, SslProtocols.Tls12 | SslProtocols.Tls11 | SslProtocols.Tls, false);
+                    ssl.AuthenticateAsServer(m_cert, false, SslProtocols.Tls12 | SslProtocols.Tls11 | SslProtocols.Tls, false);
                     while (Handle(ssl)) { }
                 }
                 catch (Exception) { }
@@ -242,7 +257,7 @@ namespace Vim25Api
             return Encoding.UTF8.GetBytes(sb.ToString());
         }
 
-        static bool Authorized(Inventory inv, Dictionary<string, string> headers)
+        bool Authorized(Inventory inv, Dictionary<string, string> headers)
         {
             string v;
             if (headers.TryGetValue("Authorization", out v) && v.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
@@ -256,7 +271,8 @@ namespace Vim25Api
                 foreach (var part in v.Split(';'))
                 {
                     var kv = part.Trim();
-                    if (kv.StartsWith("vmware_soap_session=") && Sessions.ContainsKey(kv.Substring(20).Trim('"'))) return true;
+                    // a session of a SOAP login in this process, or in another one on this model (its sessions/ folder)
+                    if (kv.StartsWith("vmware_soap_session=") && (Sessions.ContainsKey(kv.Substring(20).Trim('"')) || File.Exists(Path.Combine(m_model.Root, "sessions", kv.Substring(20).Trim('"'))))) return true;
                 }
             return false;
         }

@@ -267,7 +267,7 @@ namespace Vim25Api
                             hostBusAdapter = new[] { new HostHostBusAdapter { key = "key-vim.host.BlockHba-vmhba0", device = "vmhba0", model = "PVSCSI SCSI Controller", driver = "pvscsi", status = "unknown" } },
                             scsiLun = new ScsiLun[] { new HostScsiDisk { key = "key-vim.host.ScsiDisk-0000", canonicalName = "mpx.vmhba0:C0:T0:L0", deviceName = "/vmfs/devices/disks/mpx.vmhba0:C0:T0:L0", lunType = "disk", vendor = "VMware", model = "Virtual disk", displayName = "Local VMware Disk", capacity = new HostDiskDimensionsLba { blockSize = 512, block = 1L << 30 } } },
                         },
-                        certificate = DatastoreFileService.CertificateDer,
+                        certificate = DatastoreFileService.CertificateDer(m_model.Root),
                         nasVolumes = inv.datastores.Where(d => d.type == "NFS" && h.datastores.Contains(d.name)).Select(d => new HostNasVolume { type = "NFS", name = d.name, remoteHost = d.remoteHost, remotePath = d.remotePath, capacity = d.capacityMB << 20 }).ToArray(),
                         option = h.options.Select(kv => new OptionValue { key = kv.Key, value = kv.Value }).ToArray(),
                     };

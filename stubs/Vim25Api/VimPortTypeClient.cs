@@ -6,6 +6,7 @@ using System;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
@@ -95,6 +96,7 @@ namespace Vim25Api
             m_session = Guid.NewGuid().ToString();
             m_userName = userName;
             DatastoreFileService.Sessions[m_session] = userName;
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(m_model.Root, "sessions")).FullName, m_session), userName);
             m_cookies.Add(new Uri(m_url.Scheme + "://" + m_url.Authority + "/"), new Cookie("vmware_soap_session", "\"" + m_session + "\"", "/"));
             return new UserSession { key = m_session, userName = userName, fullName = userName, loginTime = DateTime.UtcNow, lastActiveTime = DateTime.UtcNow };
         }
@@ -103,6 +105,7 @@ namespace Vim25Api
         {
             string v;
             if (m_session != null) DatastoreFileService.Sessions.TryRemove(m_session, out v);
+            try { if (m_session != null) File.Delete(Path.Combine(m_model.Root, "sessions", m_session)); } catch (IOException) { }
             m_session = null;
         }
 

@@ -44,7 +44,7 @@ namespace Tests.UtilService
             var vc = new CvCenter();
             Assert.Equal(0, vc.connect("127.0.0.1", "root", "vmware", m_port));
             Assert.True(vc.m_bvCenter);
-            Assert.Equal(BitConverter.ToString(new X509Certificate2(DatastoreFileService.CertificateDer).GetCertHash()).Replace('-', ':'), vc.GetThumbprint());
+            Assert.Equal(BitConverter.ToString(new X509Certificate2(DatastoreFileService.CertificateDer(m_root)).GetCertHash()).Replace('-', ':'), vc.GetThumbprint());
             vc.disconnect();
         }
     }
