@@ -1652,7 +1652,7 @@ namespace WELBELOR.HyperV.API
             catch (Exception ex)
             {
                 logs.Add("verify s f." + ex.Message);
-                if (cfgPath.StartsWith(@Sep))
+                if (cfgPath.StartsWith(@"\\"))
                 {
                     // When the share path cannot be listed, the part after the host (and after
                     // \\?\UNC) is taken as the share and connected again.
@@ -3166,7 +3166,7 @@ namespace WELBELOR.HyperV.API
             try
             {
                 string cmd = "$vm=Get-VM -ID '" + vmName.Replace("'", "''") + "';" +
-                    "Get-VMSnapshot -VM $vm | Where-Object {$_.Name -in @(\"" + string.Join(",", snapshotNames) + "\") } | Remove-VMSnapshot";
+                    "Get-VMSnapshot -VM $vm | Where-Object {$_.Name -in @('" + string.Join(",", snapshotNames) + "') } | Remove-VMSnapshot";
                 // Turns "a,b" into "a','b" in the PowerShell list; a comma inside a snapshot name
                 // would split it too.
                 cmd = cmd.Replace(",", "','");

@@ -32,6 +32,7 @@ function New-StandInState {
     $c = Join-Path (Join-Path $root 'volumes') 'C'
     New-Item -ItemType Directory -Path $c -Force | Out-Null
     $vmPath = Join-Path $root 'Hyper-V'
+    New-Item -ItemType Directory -Path (Join-Path $vmPath 'Virtual Hard Disks') -Force | Out-Null
     [ordered]@{
         Host      = [ordered]@{
             ComputerName = [Environment]::MachineName; Domain = 'WORKGROUP'; Uuid = [guid]::NewGuid().ToString().ToUpper()
@@ -1069,7 +1070,7 @@ function ConvertTo-StandInPartition($D, $P) {
     [pscustomobject]@{
         PSTypeName = 'Microsoft.Management.Infrastructure.CimInstance#ROOT/Microsoft/Windows/Storage/MSFT_Partition'
         DiskNumber = [int]$D.Number; PartitionNumber = [int]$P.PartitionNumber; DriveLetter = $(if ($P.DriveLetter) { [char]$P.DriveLetter } else { [char]0 })
-        AccessPaths = @($P.AccessPaths | Where-Object { $_ }); Size = (Get-StandInPartitionSize $P); Type = $P.Type; IsOffline = [bool]$D.IsOffline; IsReadOnly = [bool]$D.IsReadOnly
+        AccessPaths = [string[]]@($P.AccessPaths | Where-Object { $_ }); Size = (Get-StandInPartitionSize $P); Type = $P.Type; IsOffline = [bool]$D.IsOffline; IsReadOnly = [bool]$D.IsReadOnly
         DiskPath = '\\?\disk' + $D.Guid; Guid = '{' + [guid]::new(([Security.Cryptography.MD5]::HashData([Text.Encoding]::UTF8.GetBytes($D.Guid + $P.PartitionNumber)))) + '}'
     }
 }
