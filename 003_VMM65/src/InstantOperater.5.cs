@@ -58,8 +58,8 @@ namespace VMM65
             {
                 dsName = "$aomeinfs_" + (string.IsNullOrEmpty(nfsName) ? Guid.NewGuid().ToString() : nfsName);
                 // Only the first three segments after the host form the export path; for
-                // "host/a/b/c/d" this gives "/a/b/c".
-                srcPath = "/" + sp[1] + "/" + sp[2] + "/" + sp[3];
+                // "host/a/b/c/d" this gives "/a/b/c" (Linux: every segment, the local folder itself).
+                srcPath = "/" + string.Join("/", sp.Skip(1).Take(Path.DirectorySeparatorChar == '/' ? sp.Length : 3));
             }
 
             CLog.WriteLine("ds name:" + dsName);

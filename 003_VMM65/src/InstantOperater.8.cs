@@ -106,6 +106,9 @@ namespace VMM65
 
                     localNFSDir = localPath;
                 }
+                // A base that is a local folder of this machine (Linux: "/dir") is its own local path, served by
+                // this machine's NFS as "//<main address>/dir".
+                else if (!localPath.StartsWith("\\") && Path.DirectorySeparatorChar == '/') { localNFSDir = localPath; req.strNFSBasePath = "//" + PShell.GetMainIpAddress()[0] + localPath; }
                 else
                 {
                     // For "\\host\c\dir", the segments are [host, c, dir]. Dropping the host
@@ -202,7 +205,7 @@ namespace VMM65
 
                 // dic.txt records how the ESXi target folder and datastore map to the local NFS
                 // directories.
-                StreamWriter dic = new StreamWriter(destEXsiDir + @"\dic.txt");
+                StreamWriter dic = new StreamWriter(Path.Combine(destEXsiDir, "dic.txt"));
                 dic.WriteLine("esxiDir:" + targerDir);
                 dic.WriteLine("esxiPath:" + targetEsxiPath + @"/" + newVmName + ".vmx");
                 dic.WriteLine("esxiDS:" + targetDsName);

@@ -206,7 +206,7 @@ namespace VMM65
                         }
 
                     }
-                    string sep = @"\";
+                    string sep = Path.DirectorySeparatorChar.ToString();
                     string dirNew = insDir + sep + ret;
                     try
                     {

@@ -377,13 +377,13 @@ namespace GARVEVAN.SshIns
             {
                 cfgFile = cfgs[0];
             }
-            cfgInsFile = destPath + "\\" + cfgInsSuffix;
+            cfgInsFile = destPath + Path.DirectorySeparatorChar + cfgInsSuffix;
             if (File.Exists(cfgInsFile)) File.Delete(cfgInsFile);
             // Names with any non-ASCII character are replaced by the fixed file name "vmcfg.vmx",
             // so the written file name is always ASCII.
             if (Regex.IsMatch(vmName, @"[^\u0000-\u007F]"))
             {
-                cfgInsFile = destPath + "\\vmcfg.vmx";
+                cfgInsFile = Path.Combine(destPath, "vmcfg.vmx");
                 if (File.Exists(cfgInsFile)) 
                     File.Delete(cfgInsFile);
             }          
@@ -414,7 +414,7 @@ namespace GARVEVAN.SshIns
             var nvrams = Directory.GetFiles(fullPath, "*.nvram").ToList();
             var nvram = nvrams.Find(f => f.EndsWith(".nvram"));
             if (!string.IsNullOrEmpty(nvram))
-                File.Copy(nvram, destPath + "\\" + nvram.Substring(nvram.LastIndexOf("\\") + 1));
+                File.Copy(nvram, Path.Combine(destPath, Path.GetFileName(nvram)));
             return cfgInsFile;
         }
         /// <summary>

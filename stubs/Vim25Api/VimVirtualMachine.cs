@@ -108,7 +108,10 @@ namespace Vim25Api
             {
                 string rest = fileName.Substring(14);
                 int i = rest.IndexOf('/');
-                return i < 0 ? "[" + rest + "]" : "[" + rest.Substring(0, i) + "] " + rest.Substring(i + 1);
+                // /vmfs/volumes/<id> (the datastore's url) names the same volume as /vmfs/volumes/<name>
+                var byId = inv.datastores.FirstOrDefault(d => d.id == (i < 0 ? rest : rest.Substring(0, i)));
+                if (byId != null) rest = byId.name + (i < 0 ? "" : rest.Substring(i));
+                return i < 0 ? "[" + rest + "]" : "[" + rest.Substring(0, rest.IndexOf('/')) + "] " + rest.Substring(rest.IndexOf('/') + 1);
             }
             if (fileName.StartsWith("[")) return fileName;
             string ds, rel;
@@ -680,7 +683,9 @@ namespace Vim25Api
                 string ds, rel;
                 HostModel.SplitDsPath(path, out ds, out rel);
                 string norm = "[" + ds + "] " + rel;
-                if (inv.vms.Any(v => v.vmx == norm)) throw Fault(new AlreadyExists { name = norm }, "The specified key, name, or identifier '" + norm + "' already exists.");
+                // the host names the VM that already has this configuration file by its id
+                var registered = inv.vms.FirstOrDefault(v => v.vmx == norm);
+                if (registered != null) throw Fault(new AlreadyExists { name = registered.id }, "The specified key, name, or identifier '" + registered.id + "' already exists.");
                 var vmx = Vmx.Read(local);
                 if (vmx["uuid.bios"] == null) vmx["uuid.bios"] = DiskDescriptor.NewUuidBytes().Insert(23, "-").Remove(24, 1);
                 if (vmx["vc.uuid"] == null) vmx["vc.uuid"] = DiskDescriptor.NewUuidBytes().Insert(23, "-").Remove(24, 1);
