@@ -36,7 +36,7 @@ namespace VMM65
                 CLog.WriteLine("del-folder1:" + folder);
                 if (folder.IndexOf("/") > 0)
                 {
-                    folder = folder.Substring(0, folder.LastIndexOf("/")).Replace("/", "\\");
+                    folder = folder.Substring(0, folder.LastIndexOf("/")).Replace('/', Path.DirectorySeparatorChar);
                     CLog.WriteLine("del-folder2:" + folder);
                 }
                 // Takes the text between the leading '[' and the first ']' as the datastore name.
@@ -72,7 +72,7 @@ namespace VMM65
                 }
                 else
                 {
-                    ns = ns.Insert(1, ":").Replace("/", "\\");
+                    ns = Path.DirectorySeparatorChar == '/' ? "/" + ns : ns.Insert(1, ":").Replace("/", "\\"); // Linux: the export is the local folder
                 }
             }
             else
@@ -92,7 +92,7 @@ namespace VMM65
             if (!ns.StartsWith("Error:"))
             {
                 CLog.WriteLine("del-local:" + ns);
-                string delFolder = ns + "\\" + folder;
+                string delFolder = Path.Combine(ns, folder);
                 string mappedDsName = "";
                 // The disk image must be unmounted before the folder is deleted, because a mounted
                 // image keeps its files in use. The mapping file can also name the datastore when
