@@ -190,6 +190,30 @@ namespace Tests.UtilService
         }
 
         [Fact]
+        public void FastRestoreRunsAVmFromTheV2PointOverNfsAndDeleteRemovesIt()
+        {
+            // the NFS base is a local folder ("/AOMEI NFS Mount/<mount>"), the point is in its web01 folder
+            string mount = Path.GetFileName(m_dir), nfs = "/AOMEI NFS Mount/" + mount;
+            try
+            {
+                Call("BackupExecV2", Backup(24, Uuid, "web01").Replace("\"DependePoint\": {}", "\"DependePoint\": {}, \"StrMountPath\": \"" + mount + "/web01\""));
+                string reply = Call("FastRestoreExec", "{\"iTaskID\": 25, \"execParam\": {\"IStartTime\": 0, \"Header\": {}, \"ListVMs\": [{\"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort
+                    + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", \"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"web01-instant\", \"ITargetCpus\": 1, \"ITargetCpuCores\": 1, "
+                    + "\"ITargetMemorySize\": 1024, \"BIsPowerOn\": true, \"StrTargetVMUuid\": \"\", \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore1/\", \"VecTargetDisks\": [], \"PointList\": [], "
+                    + "\"BackupStorage\": {\"StrUriPath\": \"/AOMEI NFS Mount\"}, \"BackupOptions\": {}, \"StrBackupFolder\": \"web01\", \"StrMountPath\": \"" + nfs + "/web01\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1}]}}");
+                Assert.Contains("\"IError\": 0", reply);
+                Assert.Equal(File.ReadAllBytes(m_dir + "/model/vmfs/volumes/datastore1/web01/web01_1-flat.vmdk"), File.ReadAllBytes(nfs + "/web01-instant/web01_1-flat.vmdk"));
+                var vm = Newtonsoft.Json.Linq.JObject.Parse(Call("GetVCenter", "{\"addMsg\": {" + Host() + "}}")).SelectToken("$..VecMachines[?(@.StrName == 'web01-instant')]");
+                Assert.Contains("[$aomeinfs_", vm.ToString());
+                Assert.Equal("0", Call("FastRestoreDelete", "{\"iTaskID\": 26, \"execParam\": {\"IStartTime\": 0, \"StrName\": \"web01-instant\", \"StrUuid\": \"" + vm["StrUuid"] + "\", \"StrVCenterIP\": \"127.0.0.1\", \"IVCenterPort\": "
+                    + m_vcPort + ", \"StrVCenterUserName\": \"root\", \"StrVCenterPassword\": \"vmware\", \"StrVHostIP\": \"127.0.0.1\", \"StrMountPath\": \"" + nfs + "/web01\", \"BackupStorage\": {\"StrUriPath\": \"/AOMEI NFS Mount\"}}}"));
+                Assert.False(Directory.Exists(nfs + "/web01-instant"));
+                Assert.DoesNotContain("web01-instant", Call("GetVCenter", "{\"addMsg\": {" + Host() + "}}"));
+            }
+            finally { Directory.Delete(nfs, true); }
+        }
+
+        [Fact]
         public void RestoreOnAFreeHostBringsTheDiskBack()
         {
             Process.Start("/usr/bin/python3", "\"" + Path.Combine(m_repo, "012_UtilService/examples/host.py") + "\" \"" + m_dir + "/model\" free").WaitForExit();
