@@ -13,6 +13,8 @@ namespace Tests.HYExec
     {
         public readonly string Name = "hyx-" + Guid.NewGuid().ToString("N").Substring(0, 8), VmId;
         public readonly string Dir, Backups;
+        /// <summary>The agent's output of one backupv2 of the VM, taken when first asked for.</summary>
+        public readonly Lazy<string> BackupV2;
 
         public HYExecHost()
         {
@@ -22,7 +24,8 @@ namespace Tests.HYExec
             Backups = Path.Combine(Dir, "backups");
             VmId = Run($@"New-Item -ItemType Directory '{Backups}' -Force | Out-Null
 New-VHD -Path '{Dir}/{Name}.vhdx' -SizeBytes 1GB | Out-Null
-(New-VM -Name '{Name}' -Generation 2 -MemoryStartupBytes 1GB -VHDPath '{Dir}/{Name}.vhdx').VMId.ToString()");
+(New-VM -Name '{Name}' -Generation 2 -MemoryStartupBytes 1GB -VHDPath '{Dir}/{Name}.vhdx').VMId.ToString()").ToUpper();
+            BackupV2 = new Lazy<string>(() => Task(702, "backupv2"));
         }
 
         public void Dispose()
@@ -47,15 +50,15 @@ New-VHD -Path '{Dir}/{Name}.vhdx' -SizeBytes 1GB | Out-Null
         /// Runs one task as the README says (Agent.exe hyexec HYExec.exe id command file) on the example task file of the
         /// command, with the VM id, names and folders of this host; returns the agent's output.
         /// </summary>
-        public string Task(int taskId, string command, Func<string, string> edit = null, Action<int> whileRunning = null)
+        public string Task(int taskId, string command, Func<string, string> edit = null, Action<int> whileRunning = null, string newVmId = null)
         {
             string bin = AppDomain.CurrentDomain.BaseDirectory, root = Path.GetFullPath(Path.Combine(bin, "../../.."));
             string json = File.ReadAllText(Path.Combine(root, "001_HYExec/examples", command + ".json"))
-                .Replace("VMID", VmId).Replace("web01", Name).Replace("/tmp/hyperv-backups", Backups).Replace("/tmp/hyperv-", Dir + "/");
+                .Replace("NEWVMID", newVmId).Replace("VMID", VmId).Replace("web01", Name).Replace("/tmp/hyperv-backups", Backups).Replace("/tmp/hyperv-", Dir + "/");
             string file = Path.Combine(Dir, command + ".json");
             File.WriteAllText(file, edit == null ? json : edit(json));
             var start = new ProcessStartInfo("mono", $"\"{Path.Combine(bin, "Agent.exe")}\" hyexec \"{Path.Combine(root, "001_HYExec/bin/Release/HYExec.exe")}\" {taskId} {command} \"{file}\"")
-                { UseShellExecute = false, RedirectStandardOutput = true };
+                { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Dir }; // the instant VM cache lands in the working folder
             using (var p = Process.Start(start))
             {
                 var output = p.StandardOutput.ReadToEndAsync();
@@ -72,13 +75,29 @@ New-VHD -Path '{Dir}/{Name}.vhdx' -SizeBytes 1GB | Out-Null
         public HYExecTests(HYExecHost host) { this.host = host; }
 
         [Fact]
-        public void BackupV2WritesThePointImageIntoTheBackupFolder()
+        public void BackupV2WritesThePointImageAndRestoreV2BringsItBackAsANewVm()
         {
-            string output = host.Task(702, "backupv2");
+            string output = host.BackupV2.Value;
             Assert.Contains($"SetTaskItemResult task=702 item={host.VmId} result=0 error=0 msg=success", output);
             Assert.Contains("SetTaskResult task=702 result=0", output);
             Assert.Contains("agent: HYExec exit code 0", output);
             Assert.True(new FileInfo(Path.Combine(host.Backups, host.Name + "-v2", "2025-12-14 08-00-00 FULL")).Length > 0);
+
+            output = host.Task(704, "restorev2");
+            Assert.Contains("SetTaskResult task=704 result=0", output);
+            Assert.Equal("Off", HYExecHost.Run($"(Get-VM -Name '{host.Name}-restored-v2').State"));
+        }
+
+        [Fact]
+        public void FastRestoreRunsAVmFromTheBackupAndFastDeleteRemovesIt()
+        {
+            Assert.Contains("agent: HYExec exit code 0", host.BackupV2.Value);
+            string output = host.Task(705, "fastrestore");
+            string id = output.Split(new[] { "agent: HYExec exit code 0, result: " }, StringSplitOptions.None)[1].Trim();
+            Assert.Equal("Running", HYExecHost.Run($"(Get-VM -Id '{id}').State"));
+
+            Assert.Contains("agent: HYExec exit code 0", host.Task(706, "fastdelete", null, null, id));
+            Assert.Equal("0", HYExecHost.Run($"@(Get-VM | Where-Object Name -eq '{host.Name}-instant').Count"));
         }
 
         [Fact]
