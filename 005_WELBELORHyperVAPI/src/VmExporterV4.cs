@@ -471,9 +471,13 @@ namespace WELBELOR.HyperV.API
                 if (retRC != 0)
                     return WELBELOR.HyperV.Common.WelbelorEnum.GetErrorCode(retRC, "[ExpV4:Backupfull] Record metadata to cfg file failed.");
 
-                var fileInfo = new System.IO.FileInfo(saveDisk);
-                Context.TotalSize = fileInfo.Length;
-                fileInfo = null;
+                // A V1 point (no image) keeps the disks' size counted above.
+                if (ImageStore)
+                {
+                    var fileInfo = new System.IO.FileInfo(saveDisk);
+                    Context.TotalSize = fileInfo.Length;
+                    fileInfo = null;
+                }
                 logs.Add("imageSize:" + Context.TotalSize);
 
                 #endregion
