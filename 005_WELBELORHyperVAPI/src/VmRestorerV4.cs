@@ -298,7 +298,7 @@ namespace WELBELOR.HyperV.API
                 // Checks whether the local folder can be written through the \\?\ prefix by
                 // creating and then deleting a "tt" subfolder. If either step throws, the code
                 // falls back to length checks and mapping.
-                string normalPath = @"\\?\" + Context.BackupFileFullFolder;
+                string normalPath = (Sep == @"\" ? @"\\?\" : "") + Context.BackupFileFullFolder; // the prefix is Windows'
                 try
                 {
                     System.IO.Directory.CreateDirectory(normalPath + Sep + "tt");
