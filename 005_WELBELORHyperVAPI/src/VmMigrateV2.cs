@@ -144,7 +144,7 @@ namespace WELBELOR.HyperV.API
             // is its parent folder, and ConvertPath uses both to remap disk paths.
             MountPoint = GetMountPoint(vm.VmID);
             if (!string.IsNullOrEmpty(MountPoint))
-                VmWorkPath = MountPoint.Substring(0, MountPoint.LastIndexOf("\\"));
+                VmWorkPath = MountPoint.Substring(0, MountPoint.LastIndexOf(Sep));
             // The first snapshot freezes the current disks as parents, so they can be copied while
             // the VM keeps writing to new differencing files.
             Tuple<int, string, WELBELOR.HyperV.Common.PSSnapShot> createFirstSnapShotRet = CreateSnapshotPS(vm, true);
@@ -269,11 +269,11 @@ namespace WELBELOR.HyperV.API
                             logs.Add("create share from copy disk path failed.");
                             return new Tuple<int, string>(mapping.Item1, "[MigV2] " + logs[logs.Count - 1]);
                         }
-                        string sourceDisk = Path.Combine(mapping.Item2.SharePath, cvtPath.Substring(cvtPath.LastIndexOf("\\") + 1));
+                        string sourceDisk = Path.Combine(mapping.Item2.SharePath, cvtPath.Substring(cvtPath.LastIndexOf(Sep) + 1));
 
                         // On the target, every disk keeps its file name and lands flat in
                         // HardDiskDestPath.
-                        string targetDisk = this.Context.RestoreTo.HardDiskDestPath + "\\" + cvtPath.Substring(cvtPath.LastIndexOf("\\") + 1);
+                        string targetDisk = this.Context.RestoreTo.HardDiskDestPath + Sep + cvtPath.Substring(cvtPath.LastIndexOf(Sep) + 1);
                         if (mgr.IsLocal)//目标机是本机，可以直接copy...
                         {
                             #region [1]大文件只创建share,然后让远端进行共享访问.
@@ -283,7 +283,7 @@ namespace WELBELOR.HyperV.API
                                 logs.Add("create share from target path failed .");
                                 return new Tuple<int, string>(retMapping1.Item1, "[MigV2] " + logs[logs.Count - 1]);
                             }
-                            targetDisk = Path.Combine(retMapping1.Item2.SharePath, cvtPath.Substring(cvtPath.LastIndexOf("\\") + 1));
+                            targetDisk = Path.Combine(retMapping1.Item2.SharePath, cvtPath.Substring(cvtPath.LastIndexOf(Sep) + 1));
                             #endregion
                             CopyFile(sourceDisk, targetDisk, vm, copyContext, 0, 0);
                             if (!copyContext.Success)
@@ -469,7 +469,7 @@ namespace WELBELOR.HyperV.API
                         SetVHD(hd.Path);
                         string path = ConvertPath(hd.Path);
                         string targetDisk = path;
-                        string restoreDisk = this.Context.RestoreTo.HardDiskDestPath + "\\" + path.Substring(path.LastIndexOf("\\") + 1);
+                        string restoreDisk = this.Context.RestoreTo.HardDiskDestPath + Sep + path.Substring(path.LastIndexOf(Sep) + 1);
                         string lastParent = "";
                         //2018-07-14===== start=============
                         if (mgr.IsLocal)
@@ -480,7 +480,7 @@ namespace WELBELOR.HyperV.API
                                 logs.Add(string.Format("migrate ss,times:{0},create share from source disk path failed.", times + 1));
                                 return new Tuple<int, string>(srcShareRet.Item1, "[MigV2] " + logs[logs.Count - 1]);
                             }
-                            targetDisk = Path.Combine(srcShareRet.Item2.SharePath, path.Substring(path.LastIndexOf("\\") + 1));
+                            targetDisk = Path.Combine(srcShareRet.Item2.SharePath, path.Substring(path.LastIndexOf(Sep) + 1));
 
                             Tuple<int, PathMapping> tgShareRet = GetSharePath(restoreDisk, false, true, mgr);
                             if (tgShareRet.Item2 == null)
@@ -488,7 +488,7 @@ namespace WELBELOR.HyperV.API
                                 logs.Add(string.Format("migrate times:{0},create share from target path failed .", times + 1));
                                 return new Tuple<int, string>(tgShareRet.Item1, "[MigV2] " + logs[logs.Count - 1]);
                             }
-                            restoreDisk = Path.Combine(tgShareRet.Item2.SharePath, path.Substring(path.LastIndexOf("\\") + 1));
+                            restoreDisk = Path.Combine(tgShareRet.Item2.SharePath, path.Substring(path.LastIndexOf(Sep) + 1));
 
                             CopyFileV2(path, restoreDisk, vm, copyContext, 0, 0);
                             if (!copyContext.Success)
@@ -502,7 +502,7 @@ namespace WELBELOR.HyperV.API
                             // The frozen disk's parent keeps its file name on the target, and it
                             // is placed in HardDiskDestPath like every other copied disk.
                             lastParent = pr.Data.ParentPath;
-                            lastParent = Context.RestoreTo.HardDiskDestPath + "\\" + lastParent.Substring(lastParent.LastIndexOf("\\") + 1);
+                            lastParent = Context.RestoreTo.HardDiskDestPath + Sep + lastParent.Substring(lastParent.LastIndexOf(Sep) + 1);
                             SendFileRequest request = new SendFileRequest()
                             {
                                 TargetServerIP = Context.DesHostIP,
@@ -820,7 +820,7 @@ namespace WELBELOR.HyperV.API
             {
                 if(vmConfig.SnapshotFileLocation.EndsWith("mnt"))
                     return vmConfig.SnapshotFileLocation;
-                return vmConfig.SnapshotFileLocation + "\\mnt";
+                return vmConfig.SnapshotFileLocation + Sep + "mnt";
             }
             return "";
         }
@@ -831,11 +831,11 @@ namespace WELBELOR.HyperV.API
         /// </summary>
         private string ConvertPath(string path)
         {
-            if ((!path.ToLower().StartsWith(VmWorkPath.ToLower() + "\\")) && (!path.ToLower().StartsWith(MountPoint.ToLower() + "\\")))
+            if ((!path.ToLower().StartsWith(VmWorkPath.ToLower() + Sep)) && (!path.ToLower().StartsWith(MountPoint.ToLower() + Sep)))
             {
                 string fileName = GetFileLastName(path, false);
-                string wPath1 = VmWorkPath + "\\Virtual Hard Disks\\" + fileName;
-                string wPath2 = MountPoint + "\\Virtual Hard Disks\\" + fileName;
+                string wPath1 = VmWorkPath + Sep + "Virtual Hard Disks" + Sep + fileName;
+                string wPath2 = MountPoint + Sep + "Virtual Hard Disks" + Sep + fileName;
                 if (File.Exists(wPath1))
                     path = wPath1;
                 else if (File.Exists(wPath2))
@@ -1006,18 +1006,18 @@ namespace WELBELOR.HyperV.API
                     }
                 }
                 //when disk share mapping then get real path with sub folder
-                sPath = minPath.Substring(0, minPath.LastIndexOf("\\") + 1);
+                sPath = minPath.Substring(0, minPath.LastIndexOf(Sep) + 1);
                 // When a disk was copied through a share, the path is mapped back to the local
                 // folder, because New-VM needs a path on the host.
-                var r1 = PathMappings.Find(pm => pm.SharePath == sPath || pm.SharePath + "\\" == sPath);
+                var r1 = PathMappings.Find(pm => pm.SharePath == sPath || pm.SharePath + Sep == sPath);
                 if (r1 != null)
                     minPath = Path.Combine(r1.Path, minPathVHD);
                 // Goes up two or three folder levels to get the New-VM -Path. Example:
                 // D:\VMs\A\Virtual Hard Disks\a.vhdx gives D:\VMs\A, then D:\VMs.
-                string parentPath = minPath.Substring(0, minPath.LastIndexOf("\\"));
-                parentPath = parentPath.Substring(0, parentPath.LastIndexOf("\\"));
-                if (parentPath.IndexOf("\\") > 0)
-                    parentPath = parentPath.Substring(0, parentPath.LastIndexOf("\\"));
+                string parentPath = minPath.Substring(0, minPath.LastIndexOf(Sep));
+                parentPath = parentPath.Substring(0, parentPath.LastIndexOf(Sep));
+                if (parentPath.IndexOf(Sep) > 0)
+                    parentPath = parentPath.Substring(0, parentPath.LastIndexOf(Sep));
                 logs.Add("generation:" + vmConfig.Generation);
                 int generation = vmConfig.Generation == 0 ? 1 : vmConfig.Generation;
                 StringBuilder builder = new StringBuilder("");
@@ -1027,7 +1027,7 @@ namespace WELBELOR.HyperV.API
                     // A bare drive such as "D:" gets a trailing backslash so it is read as the
                     // drive root.
                     if (parentPath.EndsWith(":"))
-                        parentPath += "\\";
+                        parentPath += Sep;
                     builder.Append(" -Path \"" + EscapePs(parentPath) + "\"");
                 }
 
@@ -1076,8 +1076,8 @@ namespace WELBELOR.HyperV.API
                         //when disk share mapping then get real path with sub folder
                         if (string.IsNullOrEmpty(followDisk))
                             continue;
-                        string followParentPath = followDisk.Substring(0, followDisk.LastIndexOf("\\") + 1);
-                        var r = PathMappings.Find(pm => pm.SharePath == followParentPath || pm.SharePath + "\\" == followParentPath);
+                        string followParentPath = followDisk.Substring(0, followDisk.LastIndexOf(Sep) + 1);
+                        var r = PathMappings.Find(pm => pm.SharePath == followParentPath || pm.SharePath + Sep == followParentPath);
                         if (r != null)
                             followDisk = Path.Combine(r.Path, followDiskRealPathName);
                         string ctrType = hardDisks[i].ControllerType;
@@ -1166,7 +1166,7 @@ namespace WELBELOR.HyperV.API
         private void LoadBackupFileList()
         {
             dicList.Clear();
-            string vmCfg = MountPoint + "\\cfg.txt";
+            string vmCfg = MountPoint + Sep + "cfg.txt";
             string cfgInfo = "";
             BackupVmConfig cfg = null;
             List<string> baseDiskNames = new List<string>();
@@ -1178,7 +1178,7 @@ namespace WELBELOR.HyperV.API
                     baseDiskNames.Add(GetAVHDXBaseName(vd.Path).ToLower());
             }
 
-            string diskFile = MountPoint + "\\pc.txt";
+            string diskFile = MountPoint + Sep + "pc.txt";
             if (File.Exists(diskFile))
             {
                 var alllines = File.ReadAllLines(diskFile).ToList();
@@ -1569,7 +1569,7 @@ namespace WELBELOR.HyperV.API
             string fileName = "";
             if (isFile)
             {
-                path = srcPath.Substring(0, srcPath.LastIndexOf("\\"));
+                path = srcPath.Substring(0, srcPath.LastIndexOf(Sep));
                 fileName = GetFileLastName(srcPath, false);
             }
             HyperVManager tmpMgr = (useMgr == null ? mgr : useMgr);
@@ -1625,7 +1625,7 @@ namespace WELBELOR.HyperV.API
                 Path = path,
                 ShareName = shareName,
                 ConnectSucess = iscreatesuccess,
-                SharePath = (tmpMgr.IsLocal ? path : (string.IsNullOrEmpty(sharePathSub) ? tmpMgr.GetFullNetSharePath(shareName) : tmpMgr.GetFullNetSharePath(shareName) + "\\" + sharePathSub))
+                SharePath = (tmpMgr.IsLocal ? path : (string.IsNullOrEmpty(sharePathSub) ? tmpMgr.GetFullNetSharePath(shareName) : tmpMgr.GetFullNetSharePath(shareName) + Sep + sharePathSub))
             };
             if (isFile)
                 p.Disks.Add(fileName);
@@ -1723,7 +1723,7 @@ namespace WELBELOR.HyperV.API
                 RemoteInitDirectory rd = JsonConvert.DeserializeObject<RemoteInitDirectory>(tr.ResponseAttach);
                 if (string.IsNullOrEmpty(Context.TargetFolderPath))
                     Context.TargetFolderPath = rd.ExportPath;
-                vm.ExportPath = FormatPath(Context.TargetFolderPath + "\\" + rd.LastVMName);
+                vm.ExportPath = FormatPath(Context.TargetFolderPath + Sep + rd.LastVMName);
                 Context.ShareFolderPath = vm.ExportPath;
             }
             else
@@ -1746,7 +1746,7 @@ namespace WELBELOR.HyperV.API
                 string rt = GetAndCreateRestoreDirectoryViaPS(Context.TargetFolderPath, Context.NewVMName);
                 if (rt.StartsWith("Error:"))
                     return WelbelorEnum.GetErrorCode(ErrCodes.ErrMigInitPathFailed, "[MigV2:InitRestorePath] initLocalVmDir:" + rt);
-                vm.ExportPath = FormatPath(Context.TargetFolderPath + "\\" + rt);
+                vm.ExportPath = FormatPath(Context.TargetFolderPath + Sep + rt);
                 Context.ShareFolderPath = vm.ExportPath;
             }
             if (Context.RestoreTo == null)
@@ -1755,9 +1755,9 @@ namespace WELBELOR.HyperV.API
             #region given default restore path equal to exportpath
             // Disks, configs and snapshots always go into fixed subfolders of the export path. The
             // copy loops rely on HardDiskDestPath.
-            Context.RestoreTo.HardDiskDestPath = (vm.ExportPath + "\\Virtual Hard Disks");
-            Context.RestoreTo.ConfigDestPath = (vm.ExportPath + "\\Virtual Machines");
-            Context.RestoreTo.SnapshotDestPath = (vm.ExportPath + "\\Snapshots");
+            Context.RestoreTo.HardDiskDestPath = (vm.ExportPath + Sep + "Virtual Hard Disks");
+            Context.RestoreTo.ConfigDestPath = (vm.ExportPath + Sep + "Virtual Machines");
+            Context.RestoreTo.SnapshotDestPath = (vm.ExportPath + Sep + "Snapshots");
             if (mgr.IsLocal)
             {
                 PSHelper.ExecuteCommandWithProcess(this.Context.Connect, "MD -path \"" + EscapePs(Context.RestoreTo.HardDiskDestPath) + "\"");
@@ -1778,7 +1778,7 @@ namespace WELBELOR.HyperV.API
         private string GetAndCreateRestoreDirectoryViaPS(string targetFolderPath,string vmName)
         {
             string newVmName = vmName;
-            string vmExportPath = targetFolderPath + "\\" +newVmName;
+            string vmExportPath = targetFolderPath + Sep +newVmName;
             int i = 0;
             while(true)
             {
@@ -1814,7 +1814,7 @@ namespace WELBELOR.HyperV.API
                     {
                         newVmName += string.Format("({0})", i);
                     }
-                    vmExportPath = targetFolderPath + "\\" + newVmName;
+                    vmExportPath = targetFolderPath + Sep + newVmName;
                 }
             }
         }
