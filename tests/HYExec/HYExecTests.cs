@@ -101,6 +101,33 @@ New-VHD -Path '{Dir}/{Name}.vhdx' -SizeBytes 1GB | Out-Null
         }
 
         [Fact]
+        public void BackupWritesThePointFolderAndRestoreBringsItBackAsANewVm()
+        {
+            Assert.Contains("SetTaskResult task=707 result=0", host.Task(707, "backup"));
+            Assert.True(File.Exists(Path.Combine(host.Backups, host.Name, "2025-12-14 08-00-00 FULL", "Virtual Hard Disks", host.Name + ".vhdx")));
+
+            Assert.Contains("SetTaskResult task=708 result=0", host.Task(708, "restore"));
+            Assert.Equal("Off", HYExecHost.Run($"(Get-VM -Name '{host.Name}-restored').State"));
+        }
+
+        [Fact]
+        public void MigrateMovesTheVmToTheTransferServer()
+        {
+            var server = new AM.TransferServer.AMTcpService();
+            server.Start(null);
+            try
+            {
+                Assert.Contains("SetTaskResult task=709 result=0", host.Task(709, "migrate"));
+                Assert.Equal($"{host.Dir}/migrated/{host.Name}-migrated/Virtual Hard Disks/{host.Name}.vhdx",
+                    HYExecHost.Run($"(Get-VM -Name '{host.Name}-migrated' | Get-VMHardDiskDrive).Path"));
+            }
+            finally
+            {
+                typeof(System.ServiceProcess.ServiceBase).GetMethod("OnStop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(server, null);
+            }
+        }
+
+        [Fact]
         public void ACancelDuringABackupEndsItAsCancelled()
         {
             string output = host.Task(703, "backup", null, id =>
