@@ -77,24 +77,6 @@ namespace Thrift.Server
         }
     }
 
-    /// <summary>One client at a time, on the calling thread.</summary>
-    public class TSimpleServer : TServer
-    {
-        public TSimpleServer(TProcessor processor, TServerTransport serverTransport, TTransportFactory transportFactory = null,
-            TProtocolFactory protocolFactory = null, LogDelegate logDel = null)
-            : base(processor, serverTransport, transportFactory, protocolFactory, logDel) { }
-
-        public override void Serve()
-        {
-            serverTransport.Listen();
-            while (!stop)
-            {
-                TTransport client = AcceptOrNull();
-                if (client != null) ServeClient(client);
-            }
-        }
-    }
-
     /// <summary>Each client on a thread-pool thread.</summary>
     public class TThreadPoolServer : TServer
     {
