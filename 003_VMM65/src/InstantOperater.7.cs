@@ -58,22 +58,23 @@ namespace VMM65
                 }
                 else
                 {
-                    // Puts a colon after the first character, so "d/vmstore" becomes "d:\vmstore".
-                    path = path.Insert(1, ":").Replace("/", @"\");
+                    // Puts a colon after the first character, so "d/vmstore" becomes "d:\vmstore"
+                    // (Linux: the export is the local folder itself).
+                    path = Path.DirectorySeparatorChar == '/' ? "/" + path : path.Insert(1, ":").Replace("/", @"\");
                 }
                 // A path beginning with "Error:" is treated as a failed lookup and falls through
                 // to return "".
                 if (!path.StartsWith("Error:"))
                 {
                     CLog.WriteLine("dn frm lo:" + path, "E:\\ProjectWorktrees\\v4.6.3\\repos\\Vmware\\src\\VMM6.5\\Instant\\InstantOperater.cs", 3645);
-                    string folderPath = path + @"\" + folderName;
+                    string folderPath = Path.Combine(path, folderName);
                     if (!Directory.Exists(folderPath))
                     {
                         result = "";
                     }
                     else
                     {
-                        string cfgFilePath = folderPath + @"\config.aci";
+                        string cfgFilePath = Path.Combine(folderPath, "config.aci");
                         if (!File.Exists(cfgFilePath))
                         {
                             result = "";

@@ -1,8 +1,8 @@
 #!/usr/bin/env python3
 # Makes a vSphere stand-in host model (stubs/Vim25Api/HostModel.md) for the example tasks, each VM with two disks of
 # 4 MiB whose bytes are set. Usage: host.py <model folder> [paid|free|vcenter] (the folder is VSPHERE_STANDIN_ROOT of
-# the service). paid, free: one ESXi 127.0.0.1 of that licence (datastore1, VM "web01"); vcenter: a vCenter with a
-# paid host 127.0.0.1 (datastore1, "web01") and a free host 127.0.0.2 (datastore2, "db01").
+# the service). paid, free: one ESXi 127.0.0.1 of that licence (datastore1, VM "web01"); vcenter: a vCenter with the
+# paid hosts 127.0.0.1 (datastore1, "web01") and 127.0.0.2 (datastore2, "db01").
 import json, os, sys, uuid
 
 root = sys.argv[1]
@@ -48,7 +48,7 @@ vcenter = kind == "vcenter"
 inventory = {
     "apiType": "VirtualCenter" if vcenter else "HostAgent", "version": "6.7.0", "build": "8169922", "user": "root", "password": "vmware",
     "datacenter": "ha-datacenter", "nextId": 3,
-    "hosts": [host(1, "127.0.0.1", "free" if kind == "free" else "paid")] + ([host(2, "127.0.0.2", "free")] if vcenter else []),
+    "hosts": [host(1, "127.0.0.1", "free" if kind == "free" else "paid")] + ([host(2, "127.0.0.2", "paid")] if vcenter else []),
     "datastores": [{"id": "datastore%d" % n, "name": "datastore%d" % n, "type": "VMFS", "capacityMB": 512000,
                     "remoteHost": None, "remotePath": None} for n in ((1, 2) if vcenter else (1,))],
     "folders": [],

@@ -141,6 +141,8 @@ namespace Vim25Api
             var d = DiskDescriptor.Read(local);
             b.thinProvisioned = d.Get("ddb.thinProvisioned") == "1"; b.thinProvisionedSpecified = true;
             b.eagerlyScrub = false; b.eagerlyScrubSpecified = true;
+            // ESXi gives a base disk without ddb.uuid one when it opens it; a delta disk reports its base's
+            if (d.Get("ddb.uuid") == null && d.ParentHint == null) { d.Set("ddb.uuid", DiskDescriptor.NewUuidBytes()); d.Write(); }
             b.uuid = ToUuid(d.Get("ddb.uuid"));
             b.contentId = d.Get("CID");
             if (d.CtkLocal != null && File.Exists(d.CtkLocal)) b.changeId = changeId ?? ChangeTracking.Read(d.CtkLocal).ChangeId;
@@ -148,6 +150,7 @@ namespace Vim25Api
             {
                 b.parent = DiskBacking(inv, m_model.DsPathOf(d.ParentLocal), mode, null);
                 b.parent.changeId = null;
+                b.uuid = b.uuid ?? b.parent.uuid;
                 b.deltaDiskFormat = "redoLogFormat";
             }
             return b;

@@ -169,24 +169,32 @@ namespace Tests.UtilService
         }
 
         [Fact]
-        public void RelocateFromAV2BackupPointMakesTheVmWithItsDisks()
+        public void RelocateMovesTheInstantVmToTheOtherHostOfTheVCenter()
         {
-            // MigrateMode 2: the VM is built from the V2 point, then synced from the source VM that runs from that point
-            // (an instant VM, which keeps the point's config.aci beside its disks)
-            string mount = Path.GetFileName(m_dir), disks = m_dir + "/model/vmfs/volumes/datastore1/";
+            // MigrateMode 2: the VM is built on 127.0.0.2 from the V2 point, then synced from the instant VM that runs
+            // from that point on 127.0.0.1
+            Process.Start("/usr/bin/python3", "\"" + Path.Combine(m_repo, "012_UtilService/examples/host.py") + "\" \"" + m_dir + "/model\" vcenter").WaitForExit();
+            string mount = Path.GetFileName(m_dir), nfs = "/AOMEI NFS Mount/" + mount, volumes = m_dir + "/model/vmfs/volumes/";
             try
             {
-                Call("BackupExecV2", Backup(22, Uuid, "web01").Replace("\"DependePoint\": {}", "\"DependePoint\": {}, \"StrMountPath\": \"" + mount + "\""));
-                File.Copy("/AOMEI NFS Mount/" + mount + "/T1 FULL/config.aci", disks + "web01/config.aci");
-                string reply = Call("RelocateVMachine", "{\"iTaskID\": 23, \"execParam\": {\"IStartTime\": 0, \"ListVMs\": [{\"BIsSrcVHost\": 1, \"StrSrcVCenterIP\": \"127.0.0.1\", \"ISrcVCenterPort\": " + m_vcPort
-                    + ", \"StrSrcVCenterUserName\": \"root\", \"StrSrcVCenterPassword\": \"vmware\", \"StrSrcVHostIP\": \"127.0.0.1\", \"StrSrcRealUuid\": \"" + Uuid + "\", \"StrSrcUuid\": \"web01\", \"StrSrcName\": \"web01\", "
+                Call("BackupExecV2", Backup(22, Uuid, "web01").Replace("\"DependePoint\": {}", "\"DependePoint\": {}, \"StrMountPath\": \"" + mount + "/web01\""));
+                Call("FastRestoreExec", "{\"iTaskID\": 23, \"execParam\": {\"IStartTime\": 0, \"Header\": {}, \"ListVMs\": [{\"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort
+                    + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", \"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"web01-instant\", \"ITargetCpus\": 1, \"ITargetCpuCores\": 1, "
+                    + "\"ITargetMemorySize\": 1024, \"BIsPowerOn\": true, \"StrTargetVMUuid\": \"\", \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore1/\", \"VecTargetDisks\": [], \"PointList\": [], "
+                    + "\"BackupStorage\": {\"StrUriPath\": \"/AOMEI NFS Mount\"}, \"BackupOptions\": {}, \"StrBackupFolder\": \"web01\", \"StrMountPath\": \"" + nfs + "/web01\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1}]}}");
+                string id = Newtonsoft.Json.Linq.JObject.Parse(Call("GetVCenter", "{\"addMsg\": {" + Host() + "}}")).SelectToken("$..VecMachines[?(@.StrName == 'web01-instant')].StrUuid").ToString();
+                string reply = Call("RelocateVMachine", "{\"iTaskID\": 27, \"execParam\": {\"IStartTime\": 0, \"ListVMs\": [{\"BIsSrcVHost\": 1, \"StrSrcVCenterIP\": \"127.0.0.1\", \"ISrcVCenterPort\": " + m_vcPort
+                    + ", \"StrSrcVCenterUserName\": \"root\", \"StrSrcVCenterPassword\": \"vmware\", \"StrSrcVHostIP\": \"127.0.0.1\", \"StrSrcRealUuid\": \"" + id + "\", \"StrSrcUuid\": \"web01\", \"StrSrcName\": \"web01-instant\", "
                     + "\"BIsTargetVHost\": true, \"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", "
-                    + "\"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"web03\", \"ITargetMemorySize\": 1024, \"ITargetCpus\": 1, \"ITargetCpuCores\": 1, \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore1/\", \"BackupPoint\": {\"StrBackuptime\": \"T1\", \"IBackupMode\": 1, "
-                    + "\"StrBackupFolder\": \"" + mount + "\", \"BackupStorage\": {\"StrUriPath\": \"/AOMEI NFS Mount\"}}}]}}");
+                    + "\"StrTargetVHostIP\": \"127.0.0.2\", \"StrTargetName\": \"web01-moved\", \"ITargetMemorySize\": 1024, \"ITargetCpus\": 1, \"ITargetCpuCores\": 1, \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore2/\", \"BackupPoint\": {\"StrBackuptime\": \"T1\", \"IBackupMode\": 1, "
+                    + "\"StrBackupFolder\": \"" + mount + "/web01\", \"BackupStorage\": {\"StrUriPath\": \"/AOMEI NFS Mount\"}}}]}}");
                 Assert.Contains("\"IError\": 0", reply);
-                Assert.Equal(File.ReadAllBytes(disks + "web01/web01_1-flat.vmdk"), File.ReadAllBytes(disks + "web03/web01_1-flat.vmdk"));
+                Assert.Equal(File.ReadAllBytes(volumes + "datastore1/web01/web01-flat.vmdk"), File.ReadAllBytes(volumes + "datastore2/web01-moved/web01-flat.vmdk"));
+                Assert.Equal(File.ReadAllBytes(volumes + "datastore1/web01/web01_1-flat.vmdk"), File.ReadAllBytes(volumes + "datastore2/web01-moved/web01_1-flat.vmdk"));
+                var host2 = Newtonsoft.Json.Linq.JObject.Parse(Call("GetVCenter", "{\"addMsg\": {" + Host() + "}}")).SelectToken("$.VecHosts[?(@.StrIP == '127.0.0.2')]");
+                Assert.Contains("\"web01-moved\"", host2.ToString());
             }
-            finally { Directory.Delete("/AOMEI NFS Mount/" + mount, true); }
+            finally { Directory.Delete(nfs, true); }
         }
 
         [Fact]
