@@ -196,13 +196,11 @@ namespace VMHelper
                     return new Tuple<bool, string>(false, result.Item2);
                 }
                 var snps = result.Item3.Where(s => s.Name.ToLower() == ctx.SnapshotName.ToLower()).ToList();
-                // Goes from last to first. Only a failure of the first removal attempted, the last
-                // match, aborts; failures on the earlier matches are ignored and success is still
-                // reported.
+                // Goes from last to first. The first failed removal aborts.
                 for (int i = snps.Count - 1; i >= 0; i--)
                 {
                     var result1 = sshHelper.RemoveSnapshot(vmId, snps[i].Id);
-                    if (i == snps.Count - 1 && result1.Item2 != 0)
+                    if (result1.Item2 != 0)
                     {
                         return new Tuple<bool, string>(false, result1.Item1);
                        
