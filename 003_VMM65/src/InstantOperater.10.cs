@@ -153,7 +153,7 @@ namespace VMM65
                     }
                     // For remote paths, config.aci is fetched into a local file first, because
                     // ReadVmCongfigInfo reads from the local disk.
-                    string configFile = bakfolder + @"\config.aci";
+                    string configFile = bakfolder + bakSep + "config.aci";
                     if(remotePath)
                     {
                         string remote_cfg = bakfolder + "/config.aci";
@@ -214,7 +214,7 @@ namespace VMM65
                         CErrorInfo err = RecoveryCfg(vm, fl);
                         if(err.GetErrorCode() !=0)
                         {
-                            m_ErrorInfo = vm.GetErrorInfo();
+                            m_ErrorInfo = err;
                             iResult = m_ErrorInfo.GetErrorCode();
                             break;
                         }

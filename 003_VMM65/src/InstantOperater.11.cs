@@ -26,7 +26,7 @@ namespace VMM65
 
             try
             {
-                var fileName = cfgFileName.Substring(cfgFileName.LastIndexOf("\\") + 1);
+                var fileName = Path.GetFileName(cfgFileName);
 
                 tmp = AppDomain.CurrentDomain.BaseDirectory + fileName + ".tmp";
                 chgCfg = AppDomain.CurrentDomain.BaseDirectory + fileName;

@@ -157,7 +157,7 @@ namespace VMM65
                     Vim25Api.VirtualMachineConfigInfo vmConfgInfo = null;
                     ArrayList listDiskInfo = new ArrayList();
                     CLog.WriteLine("VirtualMachine Name " + strNewVmName + ": Get VirtualMachine Configinfo of Bacuppoint!");
-                    string cfg = strBackupPath + "\\config.aci";
+                    string cfg = strBackupPath + split + "config.aci";
                     //ssh 从远程还原
                     if (eflag)
                     {
@@ -200,7 +200,9 @@ namespace VMM65
                                 }
                             }
                         }
-                        CvDatastore areaDisk = tuple.Item2.Find(d => d.m_strDevName == strDatestoreName);
+                        // The task names the datastore by its url (as the other restores take it), the
+                        // fallbacks above by its name.
+                        CvDatastore areaDisk = tuple.Item2.Find(d => d.m_strDevName == strDatestoreName || d.m_strStoragePath == strDatestoreName);
                         string _actualPath;
                         if (areaDisk == null)
                         {

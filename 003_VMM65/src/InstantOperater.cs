@@ -312,11 +312,12 @@ namespace VMM65
         public bool SaveRecoreFlag(string strPath)
         {
             bool retVal = true;
-            // The "rec" marker is written beside the given file, in its parent folder; a path with
-            // no backslash makes Substring throw before the try block.
-            string recPath = strPath.Substring(0, strPath.LastIndexOf('\\'));
+            // The "rec" marker is written beside the given file, in its parent folder, with the
+            // path's own separator.
+            char sp = strPath.IndexOf('\\') >= 0 ? '\\' : '/';
+            string recPath = strPath.Substring(0, strPath.LastIndexOf(sp));
             
-            recPath += "\\rec";
+            recPath += sp + "rec";
             try
             {
                 CFileHelper.CreateFileOnly(recPath);

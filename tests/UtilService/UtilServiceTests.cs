@@ -168,6 +168,31 @@ namespace Tests.UtilService
             finally { Directory.Delete("/AOMEI NFS Mount/" + mount, true); }
         }
 
+        string RestoreV2(int task, bool isNew, string name, string mount)
+        {
+            return Call("RestoreExecV2", "{\"iTaskID\": " + task + ", \"execParam\": {\"IStartTime\": 0, \"ListVMs\": [{\"BIsNew\": " + (isNew ? "true" : "false") + ", \"StrSrcUuid\": \"web01\", \"StrSrcRealUuid\": \"" + Uuid
+                + "\", \"StrSrcName\": \"web01\", \"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", "
+                + "\"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"" + name + "\", \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore1/\", \"BackupStorage\": {\"StrUriPath\": \"/AOMEI NFS Mount\"}, "
+                + "\"StrBackupFolder\": \"" + mount + "\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1, \"VecTargetDisks\": []}]}}");
+        }
+
+        [Fact]
+        public void V2PointRestoresIntoTheExistingVmAndToANewOne()
+        {
+            string mount = Path.GetFileName(m_dir), disks = m_dir + "/model/vmfs/volumes/datastore1/";
+            try
+            {
+                Call("BackupExecV2", Backup(28, Uuid, "web01").Replace("\"DependePoint\": {}", "\"DependePoint\": {}, \"StrMountPath\": \"" + mount + "\""));
+                byte[] first = File.ReadAllBytes(disks + "web01/web01-flat.vmdk");
+                File.WriteAllBytes(disks + "web01/web01-flat.vmdk", new byte[first.Length]);
+                Assert.Equal("0", RestoreV2(29, false, "web01", mount));
+                Assert.Equal(first, File.ReadAllBytes(disks + "web01/web01-flat.vmdk"));
+                Assert.Equal("0", RestoreV2(30, true, "web02", mount));
+                Assert.Equal(first, File.ReadAllBytes(disks + "web02/web01-flat.vmdk"));
+            }
+            finally { Directory.Delete("/AOMEI NFS Mount/" + mount, true); }
+        }
+
         [Fact]
         public void RelocateMovesTheInstantVmToTheOtherHostOfTheVCenter()
         {
@@ -244,8 +269,13 @@ namespace Tests.UtilService
                     + "\"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"web01\", \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore1/\", \"BackupStorage\": {\"StrUriPath\": \"" + m_dir
                     + "/bk\"}, \"StrBackupFolder\": \"web01\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1, \"VecTargetDisks\": []}]}}"));
                 Assert.Equal(first, File.ReadAllBytes(flat));
+                // a V2 point: the VM's configuration goes back over the ESXi shell
+                Call("BackupExecV2", Backup(31, Uuid, "web01").Replace("\"DependePoint\": {}", "\"DependePoint\": {}, \"StrMountPath\": \"" + Path.GetFileName(m_dir) + "\""));
+                File.WriteAllBytes(flat, new byte[first.Length]);
+                Assert.Equal("0", RestoreV2(32, false, "web01", Path.GetFileName(m_dir)));
+                Assert.Equal(first, File.ReadAllBytes(flat));
             }
-            finally { ssh.Kill(); ssh.WaitForExit(); }
+            finally { ssh.Kill(); ssh.WaitForExit(); if (Directory.Exists("/AOMEI NFS Mount/" + Path.GetFileName(m_dir))) Directory.Delete("/AOMEI NFS Mount/" + Path.GetFileName(m_dir), true); }
         }
 
         [Fact]
