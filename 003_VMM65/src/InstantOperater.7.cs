@@ -299,9 +299,10 @@ namespace VMM65
                         }
                         else
                         {
-                            // On this path the snapshot is removed before leaving the loop.
-                            // Finally calls ClearSnapshot again with the same reference.
+                            // On this path the snapshot is removed before leaving the loop, so
+                            // finally has none left to remove.
                             this.ClearSnapshot(snapsMor, isFreeEsxi, vm);
+                            snapsMor = null;
                             retVal = 0;
                             CLog.WriteLine("Nothing need to backup!", "E:\\ProjectWorktrees\\v4.6.3\\repos\\Vmware\\src\\VMM6.5\\Instant\\InstantOperater.cs", 3824);
                             break;
@@ -352,6 +353,7 @@ namespace VMM65
                     // The snapshot is removed before power-off so the next pass snapshots the
                     // stopped VM.
                     this.ClearSnapshot(snapsMor, isFreeEsxi, vm);//删除快照
+                    snapsMor = null;
                     System.Threading.Thread.Sleep(2000);
                     blanceCount++;
                     // The source is powered off only after the first successful pass. The second
@@ -393,8 +395,7 @@ namespace VMM65
                 {
                     CLog.WriteLine("finally error: " + ex.Message, "E:\\ProjectWorktrees\\v4.6.3\\repos\\Vmware\\src\\VMM6.5\\Instant\\InstantOperater.cs", 3911);
                 }
-                // Runs on every exit. The last snapshot reference may already be removed; a null
-                // reference does nothing.
+                // Runs on every exit; a snapshot removed above is null here and does nothing.
                 this.ClearSnapshot(snapsMor, isFreeEsxi, vm);//删除快照
                 //清理临时占用：
                 this.ClearBackupCache();
