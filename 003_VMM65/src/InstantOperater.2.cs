@@ -73,7 +73,8 @@ namespace VMM65
                 return taskCode;
             }
 
-            var isboothostFree = false;
+            // A local folder of this machine (Linux: "/dir") is an NFS store served by this host.
+            var isboothostFree = Path.DirectorySeparatorChar == '/' && strDesPath.StartsWith("/");
             if (localCheck.Item2)
             {
                 string host = localCheck.Item3;
@@ -263,8 +264,8 @@ namespace VMM65
                 return res;
             }
 
-            var configDest = strDesPath + "\\config.aci";
-            var cfgDest = strDesPath + "\\change.aci";
+            var configDest = strDesPath + splash + "config.aci";
+            var cfgDest = strDesPath + splash + "change.aci";
 
             List<string> tmpfiles = new List<string>();
 
@@ -316,14 +317,14 @@ namespace VMM65
                             continue;
                         }
 
-                        string bdisk = temp.Substring(temp.LastIndexOf("\\") + 1);
+                        string bdisk = temp.Substring(temp.LastIndexOf(splash) + 1);
                         // The new child descriptor takes the next generation number with six
                         // digits, so "vm-000002.vmdk" gives "vm-000003.vmdk" and "vm.vmdk" is
                         // expected to give "-000001".
                         int iDisk = InstantHelper.GetDiskNumber(bdisk) + 1;
                         string newDisk0 = InstantHelper.GetOriDiskName(bdisk).Replace(".vmdk", "");
                         string newDisk = newDisk0 + "-" + iDisk.ToString("000000") + ".vmdk";
-                        string newDiskPath = strDesPath + "\\" + newDisk;
+                        string newDiskPath = strDesPath + splash + newDisk;
 
                         var esxiVersion = esxi.GetVersion();
                         // ESXi version 8 uses a different descriptor and delta template from
@@ -625,7 +626,7 @@ namespace VMM65
                     var backup_argusment = GetBackupArgusment(1, BackupModel, Version, "moref=" + vm.GetVmMorValue(), snapsMor.Value, strThumbprint, cfgDest, path2LocalUNC(strDesFolder), oBackupDiskInfo);
 
                     CLog.WriteLine("backupLocalFile:" + (string.IsNullOrEmpty(cfgDest) ? "EMPTY" : cfgDest));
-                    backup_argusment.strbackupLocalFile = string.IsNullOrEmpty(cfgDest) ? "" : cfgDest.Substring(0, cfgDest.LastIndexOf("\\") + 1);
+                    backup_argusment.strbackupLocalFile = string.IsNullOrEmpty(cfgDest) ? "" : cfgDest.Substring(0, cfgDest.LastIndexOf(splash) + 1);
                     backup_argusment.strbackupUser = strUserName;
                     backup_argusment.strbackupPW = strPW;
                     backup_argusment.strbackupUrl = strRemote;

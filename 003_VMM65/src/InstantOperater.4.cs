@@ -29,9 +29,10 @@ namespace VMM65
             string baseNewCfgPath, ArrayList lstDisks, Hashtable table, out int TotalCount, out int DontBackupCount, out string strCannotBackupDisk, out string strChgAreFile)
         {
             // A path that starts with "[" is a datastore path such as "[ds1] dir", so it is joined
-            // with "/". Any other path is a local Windows path and is joined with "\\".
+            // with "/", as a Linux path ("/dir") is. Any other path is a local Windows path and is
+            // joined with "\\".
             var isLocalPath = baseNewCfgPath.StartsWith("[");
-            var pc = isLocalPath ? "/" : "\\";
+            var pc = isLocalPath || baseNewCfgPath.StartsWith("/") ? "/" : "\\";
             strChgAreFile = "";
             int iError = 0; //错误值
             TotalCount = 0;

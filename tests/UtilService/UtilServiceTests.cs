@@ -168,12 +168,12 @@ namespace Tests.UtilService
             finally { Directory.Delete("/AOMEI NFS Mount/" + mount, true); }
         }
 
-        string RestoreV2(int task, bool isNew, string name, string mount)
+        string RestoreV2(int task, bool isNew, string name, string mount, string point = "\"StrBackuptime\": \"T1\", \"IBackupMode\": 1")
         {
             return Call("RestoreExecV2", "{\"iTaskID\": " + task + ", \"execParam\": {\"IStartTime\": 0, \"ListVMs\": [{\"BIsNew\": " + (isNew ? "true" : "false") + ", \"StrSrcUuid\": \"web01\", \"StrSrcRealUuid\": \"" + Uuid
                 + "\", \"StrSrcName\": \"web01\", \"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", "
                 + "\"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"" + name + "\", \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore1/\", \"BackupStorage\": {\"StrUriPath\": \"/AOMEI NFS Mount\"}, "
-                + "\"StrBackupFolder\": \"" + mount + "\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1, \"VecTargetDisks\": []}]}}");
+                + "\"StrBackupFolder\": \"" + mount + "\", " + point + ", \"VecTargetDisks\": []}]}}");
         }
 
         [Fact]
@@ -189,6 +189,27 @@ namespace Tests.UtilService
                 Assert.Equal(first, File.ReadAllBytes(disks + "web01/web01-flat.vmdk"));
                 Assert.Equal("0", RestoreV2(30, true, "web02", mount));
                 Assert.Equal(first, File.ReadAllBytes(disks + "web02/web01-flat.vmdk"));
+            }
+            finally { Directory.Delete("/AOMEI NFS Mount/" + mount, true); }
+        }
+
+        [Fact]
+        public void V2IncrementalPointBringsTheChangedBlocksBack()
+        {
+            // the increment (IBackupMode 3) holds the blocks that change tracking reports since the full point
+            string mount = Path.GetFileName(m_dir), disk = m_dir + "/model/vmfs/volumes/datastore1/web01/";
+            try
+            {
+                Call("BackupExecV2", Backup(33, Uuid, "web01").Replace("\"DependePoint\": {}", "\"DependePoint\": {}, \"StrMountPath\": \"" + mount + "\""));
+                using (var f = new FileStream(disk + "web01-flat.vmdk", FileMode.Open)) f.Write(Enumerable.Repeat((byte)7, 1 << 20).ToArray(), 0, 1 << 20);
+                string epoch = File.ReadAllLines(disk + "web01-ctk.vmdk").First(l => l.StartsWith("epoch=")).Substring(6);
+                File.AppendAllText(disk + "web01-ctk.vmdk", epoch + " 0 1048576\n");
+                byte[] changed = File.ReadAllBytes(disk + "web01-flat.vmdk");
+                Assert.Equal("0", Call("BackupExecV2", Backup(34, Uuid, "web01").Replace("\"StrBackuptime\": \"T1\"", "\"StrBackuptime\": \"T2\"").Replace("\"BackupMode\": 1", "\"BackupMode\": 3")
+                    .Replace("\"DependePoint\": {}", "\"DependePoint\": {\"IBackupTime\": 1, \"StrBackupTime\": \"T1\", \"IBackupMode\": 1}, \"StrMountPath\": \"/AOMEI NFS Mount/" + mount + "\"")));
+                File.WriteAllBytes(disk + "web01-flat.vmdk", new byte[changed.Length]);
+                Assert.Equal("0", RestoreV2(35, false, "web01", mount, "\"StrBackuptime\": \"T2\", \"IBackupMode\": 3, \"PointList\": [{\"StrBackupTime\": \"T1\", \"IBackupMode\": 1}]"));
+                Assert.Equal(changed, File.ReadAllBytes(disk + "web01-flat.vmdk"));
             }
             finally { Directory.Delete("/AOMEI NFS Mount/" + mount, true); }
         }

@@ -6,8 +6,8 @@ namespace RPC.BACKUP
 /// </summary>
 public enum emBackupMode
 {
-  Backup_Incr = 2,
-  Backup_Diff = 3,
+  Backup_Incr = 3,
+  Backup_Diff = 2,
 }
 
 }

@@ -221,8 +221,8 @@ public enum e_BackupMode
 /// </summary>
 public enum emBackupMode
 {
-  EN_BACKUPMODE_SYNTHETIC_INCR = 2,
-  EN_BACKUPMODE_SYNTHETIC_DIFF = 3,
+  EN_BACKUPMODE_SYNTHETIC_INCR = 3,
+  EN_BACKUPMODE_SYNTHETIC_DIFF = 2,
   RestoreFromSnap = 10,
 }
 

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using VDDK;
 
 namespace VDDKWrapper
@@ -172,6 +173,10 @@ namespace VDDKWrapper
                 foreach (string ver in p.listRestoteFiles)
                 {
                     string file = CFileHelper.LocalPath(ver.EndsWith("\\") || ver.EndsWith("/") ? ver : ver + "\\") + DiskFileName(d.filename);
+                    // 即时备份点 (InstantRestoreFiles) 中的磁盘是快照子盘 "名-00000N.vmdk"
+                    if (!File.Exists(file) && p.InstantRestoreFiles != null)
+                        file = p.InstantRestoreFiles.Cast<InstantRestoreFile>().Where(f => f.restoreFile.TrimEnd('/', '\\') == ver.TrimEnd('/', '\\')).SelectMany(f => f.listDisks.Cast<string>())
+                            .FirstOrDefault(f => Regex.Replace(DiskFileName(f), @"-\d{6}\.vmdk$", ".vmdk") == DiskFileName(d.filename)) ?? file;
                     if (!File.Exists(file))
                         continue;
                     string changeFile = file.Substring(0, file.Length - ".vmdk".Length) + "-change.aci";
