@@ -306,7 +306,7 @@ namespace Vim25Api
                 case "info":
                     {
                         long free = FreeSpace(inv, ds);
-                        string url = "ds:///vmfs/volumes/" + ds.id + "/";
+                        string url = DsUrl(inv, ds);
                         if (ds.type == "NFS")
                             return new NasDatastoreInfo { name = ds.name, url = url, freeSpace = free, maxFileSize = 62L << 40, maxVirtualDiskCapacity = 62L << 40, maxVirtualDiskCapacitySpecified = true, nas = new HostNasVolume { type = "NFS", name = ds.name, remoteHost = ds.remoteHost, remotePath = ds.remotePath, capacity = ds.capacityMB << 20 } };
                         return new VmfsDatastoreInfo { name = ds.name, url = url, freeSpace = free, maxFileSize = 62L << 40, maxVirtualDiskCapacity = 62L << 40, maxVirtualDiskCapacitySpecified = true, vmfs = new HostVmfsVolume { type = "VMFS", name = ds.name, capacity = ds.capacityMB << 20, blockSizeMb = 1, majorVersion = 6, version = "6.82", uuid = ds.id, local = true, localSpecified = true, extent = new[] { new HostScsiDiskPartition { diskName = "mpx.vmhba0:C0:T0:L0", partition = 3 } } } };
@@ -328,11 +328,17 @@ namespace Vim25Api
             return Math.Max(0, (ds.capacityMB << 20) - usedBytes);
         }
 
+        /// <summary>A datastore's url: a vCenter's "ds:///vmfs/volumes/<id>/", an ESXi host agent's shell path "/vmfs/volumes/<id>".</summary>
+        static string DsUrl(Inventory inv, ModelDatastore ds)
+        {
+            return inv.apiType == "VirtualCenter" ? "ds:///vmfs/volumes/" + ds.id + "/" : "/vmfs/volumes/" + ds.id;
+        }
+
         DatastoreSummary DsSummary(Inventory inv, ModelDatastore ds)
         {
             return new DatastoreSummary
             {
-                datastore = Mor("Datastore", ds.id), name = ds.name, url = "ds:///vmfs/volumes/" + ds.id + "/", type = ds.type,
+                datastore = Mor("Datastore", ds.id), name = ds.name, url = DsUrl(inv, ds), type = ds.type,
                 capacity = ds.capacityMB << 20, freeSpace = FreeSpace(inv, ds), accessible = Directory.Exists(m_model.DatastoreFolder(ds.name)),
                 multipleHostAccess = inv.hosts.Count(h => h.datastores.Contains(ds.name)) > 1, multipleHostAccessSpecified = true, maintenanceMode = "normal",
             };

@@ -85,6 +85,19 @@ namespace Tests.UtilService
                 + "]}}";
         }
 
+        Process StartSsh()
+        {
+            Process ssh = null;
+            for (var until = DateTime.Now.AddSeconds(60); ssh == null; Thread.Sleep(500))
+            {
+                // the ESXi shell stand-in on port 22, where 003 connects; another test may hold it for a while
+                ssh = Process.Start(new ProcessStartInfo("/usr/bin/python3", "\"" + Path.Combine(m_repo, "stubs/EsxiSsh/esxi_ssh.py") + "\" --port 22 --model \"" + m_dir + "/model\"")
+                    { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+                if (ssh.StandardOutput.ReadLine() != "listening 127.0.0.1:22") { ssh.WaitForExit(); ssh = null; Assert.True(DateTime.Now < until, "port 22 is held"); }
+            }
+            return ssh;
+        }
+
         string[] Callbacks(int task)
         {
             return m_callbacks.Where(l => l.Contains("task=" + task + " ")).ToArray();
@@ -123,7 +136,7 @@ namespace Tests.UtilService
             Func<bool, string, string> restore = (isNew, name) => "{\"iTaskID\": 15, \"execParam\": {\"IStartTime\": 0, \"ListVMs\": [{\"BIsNew\": " + (isNew ? "true" : "false")
                 + ", \"StrSrcUuid\": \"web01\", \"StrSrcRealUuid\": \"" + Uuid + "\", \"StrSrcName\": \"web01\", \"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort
                 + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", \"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"" + name
-                + "\", \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore1/\", \"BackupStorage\": {\"StrUriPath\": \"" + m_dir + "/bk\"}, \"StrBackupFolder\": \"web01\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1, \"VecTargetDisks\": []}]}}";
+                + "\", \"StrTargetStorage\": \"/vmfs/volumes/datastore1\", \"BackupStorage\": {\"StrUriPath\": \"" + m_dir + "/bk\"}, \"StrBackupFolder\": \"web01\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1, \"VecTargetDisks\": []}]}}";
             Call("RestoreExec", restore(false, "web01"));
             Call("RestoreExec", restore(true, "web02"));
             Assert.Equal(2, Callbacks(15).Count(l => l == "SetTaskResult task=15 result=0 error=0 msg="));
@@ -148,7 +161,7 @@ namespace Tests.UtilService
             File.WriteAllBytes(flat, new byte[second.Length]);
             Assert.Equal("0", Call("RestoreExecV3", "{\"iTaskID\": 17, \"execParam\": {\"IStartTime\": 0, \"ListVMs\": [{\"BIsNew\": false, \"StrSrcUuid\": \"web01\", \"StrSrcRealUuid\": \"" + Uuid
                 + "\", \"StrSrcName\": \"web01\", \"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", "
-                + "\"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"web01\", \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore1/\", \"BackupStorage\": {\"StrUriPath\": \"" + m_dir
+                + "\"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"web01\", \"StrTargetStorage\": \"/vmfs/volumes/datastore1\", \"BackupStorage\": {\"StrUriPath\": \"" + m_dir
                 + "/bk\"}, \"StrBackupFolder\": \"web01\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1, \"VecTargetDisks\": []}]}}"));
             Assert.Equal(second, File.ReadAllBytes(flat));
         }
@@ -200,6 +213,21 @@ namespace Tests.UtilService
         [Fact]
         public void FastRestoreRunsAVmFromTheV2PointOverNfsAndDeleteRemovesIt()
         {
+            FastRestoreAndDelete();
+        }
+
+        [Fact]
+        public void FastRestoreOnAFreeHostMakesTheVmFolderOverSsh()
+        {
+            // 003 makes the folder with mkdir at the datastore url, which an ESXi reports as /vmfs/volumes/<id>
+            Process.Start("/usr/bin/python3", "\"" + Path.Combine(m_repo, "012_UtilService/examples/host.py") + "\" \"" + m_dir + "/model\" free").WaitForExit();
+            Process ssh = StartSsh();
+            try { FastRestoreAndDelete(); }
+            finally { ssh.Kill(); ssh.WaitForExit(); }
+        }
+
+        void FastRestoreAndDelete()
+        {
             // the NFS base is a local folder ("/AOMEI NFS Mount/<mount>"), the point is in its web01 folder
             string mount = Path.GetFileName(m_dir), nfs = "/AOMEI NFS Mount/" + mount;
             try
@@ -207,15 +235,17 @@ namespace Tests.UtilService
                 Call("BackupExecV2", Backup(24, Uuid, "web01").Replace("\"DependePoint\": {}", "\"DependePoint\": {}, \"StrMountPath\": \"" + mount + "/web01\""));
                 string reply = Call("FastRestoreExec", "{\"iTaskID\": 25, \"execParam\": {\"IStartTime\": 0, \"Header\": {}, \"ListVMs\": [{\"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort
                     + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", \"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"web01-instant\", \"ITargetCpus\": 1, \"ITargetCpuCores\": 1, "
-                    + "\"ITargetMemorySize\": 1024, \"BIsPowerOn\": true, \"StrTargetVMUuid\": \"\", \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore1/\", \"VecTargetDisks\": [], \"PointList\": [], "
+                    + "\"ITargetMemorySize\": 1024, \"BIsPowerOn\": true, \"StrTargetVMUuid\": \"\", \"StrTargetStorage\": \"/vmfs/volumes/datastore1\", \"VecTargetDisks\": [], \"PointList\": [], "
                     + "\"BackupStorage\": {\"StrUriPath\": \"/AOMEI NFS Mount\"}, \"BackupOptions\": {}, \"StrBackupFolder\": \"web01\", \"StrMountPath\": \"" + nfs + "/web01\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1}]}}");
                 Assert.Contains("\"IError\": 0", reply);
                 Assert.Equal(File.ReadAllBytes(m_dir + "/model/vmfs/volumes/datastore1/web01/web01_1-flat.vmdk"), File.ReadAllBytes(nfs + "/web01-instant/web01_1-flat.vmdk"));
+                Assert.True(File.Exists(m_dir + "/model/vmfs/volumes/datastore1/web01-instant/web01-instant.vmx"));
                 var vm = Newtonsoft.Json.Linq.JObject.Parse(Call("GetVCenter", "{\"addMsg\": {" + Host() + "}}")).SelectToken("$..VecMachines[?(@.StrName == 'web01-instant')]");
                 Assert.Contains("[$aomeinfs_", vm.ToString());
                 Assert.Equal("0", Call("FastRestoreDelete", "{\"iTaskID\": 26, \"execParam\": {\"IStartTime\": 0, \"StrName\": \"web01-instant\", \"StrUuid\": \"" + vm["StrUuid"] + "\", \"StrVCenterIP\": \"127.0.0.1\", \"IVCenterPort\": "
                     + m_vcPort + ", \"StrVCenterUserName\": \"root\", \"StrVCenterPassword\": \"vmware\", \"StrVHostIP\": \"127.0.0.1\", \"StrMountPath\": \"" + nfs + "/web01\", \"BackupStorage\": {\"StrUriPath\": \"/AOMEI NFS Mount\"}}}"));
                 Assert.False(Directory.Exists(nfs + "/web01-instant"));
+                Assert.False(Directory.Exists(m_dir + "/model/vmfs/volumes/datastore1/web01-instant"));
                 Assert.DoesNotContain("web01-instant", Call("GetVCenter", "{\"addMsg\": {" + Host() + "}}"));
             }
             finally { Directory.Delete(nfs, true); }
@@ -225,14 +255,7 @@ namespace Tests.UtilService
         public void RestoreOnAFreeHostBringsTheDiskBack()
         {
             Process.Start("/usr/bin/python3", "\"" + Path.Combine(m_repo, "012_UtilService/examples/host.py") + "\" \"" + m_dir + "/model\" free").WaitForExit();
-            Process ssh = null;
-            for (var until = DateTime.Now.AddSeconds(60); ssh == null; Thread.Sleep(500))
-            {
-                // the ESXi shell stand-in on port 22, where 003 connects; another test may hold it for a while
-                ssh = Process.Start(new ProcessStartInfo("/usr/bin/python3", "\"" + Path.Combine(m_repo, "stubs/EsxiSsh/esxi_ssh.py") + "\" --port 22 --model \"" + m_dir + "/model\"")
-                    { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-                if (ssh.StandardOutput.ReadLine() != "listening 127.0.0.1:22") { ssh.WaitForExit(); ssh = null; Assert.True(DateTime.Now < until, "port 22 is held"); }
-            }
+            Process ssh = StartSsh();
             try
             {
                 Assert.Equal("0", Call("BackupExec", Backup(20, Uuid, "web01")));
@@ -241,7 +264,7 @@ namespace Tests.UtilService
                 File.WriteAllBytes(flat, new byte[first.Length]);
                 Assert.Equal("0", Call("RestoreExec", "{\"iTaskID\": 21, \"execParam\": {\"IStartTime\": 0, \"ListVMs\": [{\"BIsNew\": false, \"StrSrcUuid\": \"web01\", \"StrSrcRealUuid\": \"" + Uuid
                     + "\", \"StrSrcName\": \"web01\", \"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", "
-                    + "\"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"web01\", \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore1/\", \"BackupStorage\": {\"StrUriPath\": \"" + m_dir
+                    + "\"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"web01\", \"StrTargetStorage\": \"/vmfs/volumes/datastore1\", \"BackupStorage\": {\"StrUriPath\": \"" + m_dir
                     + "/bk\"}, \"StrBackupFolder\": \"web01\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1, \"VecTargetDisks\": []}]}}"));
                 Assert.Equal(first, File.ReadAllBytes(flat));
             }

@@ -158,7 +158,7 @@ namespace Tests.VMM65
             CvCenter vc; CVirtualMachine vm; string thumbprint;
             Assert.Equal(0, Backup(out vc, out vm, out thumbprint));
             var point = Point + " FULL";
-            Assert.Equal(0, new COperater(vc.GetConnect()).RestoreNewVirtualMachine(vc.GetExsi("127.0.0.1"), thumbprint, "src-uuid", "vm2", "ds:///vmfs/volumes/datastore1/", point,
+            Assert.Equal(0, new COperater(vc.GetConnect()).RestoreNewVirtualMachine(vc.GetExsi("127.0.0.1"), thumbprint, "src-uuid", "vm2", "/vmfs/volumes/datastore1", point,
                 new List<string> { point }, new List<RESTORE_DISK>(), 0, 0L, "", ""));
             var vm2 = new HostModel(m_root).Load().vms.Single(v => v.name == "vm2");
             string flat = Directory.GetFiles(Path.Combine(m_root, "vmfs/volumes/datastore1/vm2"), "*-flat.vmdk").Single();
@@ -204,7 +204,7 @@ namespace Tests.VMM65
             string image = BackupV3(vc, vm, thumbprint);
             var op = new VhdOperater(vc.GetConnect(), esxi);
             op.SetCallBack(NoTaskService, 1);
-            int r = op.MigrateVmByBackupPoint(esxi, thumbprint, "u1", "vm1-moved", "ds:///vmfs/volumes/datastore1/", image, new List<string> { image },
+            int r = op.MigrateVmByBackupPoint(esxi, thumbprint, "u1", "vm1-moved", "/vmfs/volumes/datastore1", image, new List<string> { image },
                 new List<RESTORE_DISK>(), 2, 0, "", "", vm.m_listDisks);
             Assert.Equal(0, r);
             Assert.Single(new HostModel(m_root).Load().vms, v => v.name == "vm1-moved");
@@ -238,7 +238,7 @@ namespace Tests.VMM65
             string image = BackupV3(vc, vm, thumbprint);
             var op = new VhdOperater(vc.GetConnect(), vc.GetExsi("127.0.0.1"), null, null);
             op.SetCallBack(NoTaskService, 1);
-            int r = op.RestoreNewVirtualMachine(vc.GetExsi("127.0.0.1"), thumbprint, "u1", "vm3", "ds:///vmfs/volumes/datastore1/", image, new List<string> { image },
+            int r = op.RestoreNewVirtualMachine(vc.GetExsi("127.0.0.1"), thumbprint, "u1", "vm3", "/vmfs/volumes/datastore1", image, new List<string> { image },
                 new List<RESTORE_DISK>(), 0, 0, "", "");
             Assert.Equal(0, r);
             string flat = Directory.GetFiles(Path.Combine(m_root, "vmfs/volumes/datastore1/vm3"), "*-flat.vmdk").Single();
