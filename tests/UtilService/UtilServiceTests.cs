@@ -185,7 +185,7 @@ namespace Tests.UtilService
         {
             return Call("RestoreExecV2", "{\"iTaskID\": " + task + ", \"execParam\": {\"IStartTime\": 0, \"ListVMs\": [{\"BIsNew\": " + (isNew ? "true" : "false") + ", \"StrSrcUuid\": \"web01\", \"StrSrcRealUuid\": \"" + Uuid
                 + "\", \"StrSrcName\": \"web01\", \"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", "
-                + "\"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"" + name + "\", \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore1/\", \"BackupStorage\": {\"StrUriPath\": \"/AOMEI NFS Mount\"}, "
+                + "\"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"" + name + "\", \"StrTargetStorage\": \"/vmfs/volumes/datastore1\", \"BackupStorage\": {\"StrUriPath\": \"/AOMEI NFS Mount\"}, "
                 + "\"StrBackupFolder\": \"" + mount + "\", " + point + ", \"VecTargetDisks\": []}]}}");
         }
 
