@@ -142,6 +142,9 @@ namespace VMM65
                     lastVer = strNfsVmPath + splitstr + lastVer.Substring(req.strNFSBasePath.Length + 1);
                     nfsRootPath = strNfsVmPath;
                 }
+                // A base that is a local folder of this machine (Linux: "/dir") is its own local path, served by
+                // this machine's NFS as "//<main address>/dir".
+                else if (!strNfsVmPath.StartsWith("\\") && Path.DirectorySeparatorChar == '/') { nfsRootPath = strNfsVmPath; req.strNFSBasePath = "//" + PShell.GetMainIpAddress()[0] + strNfsVmPath; }
                 else
                 {
                     // Drops the leading "\\" and the host name. A one-letter first part is treated
@@ -203,10 +206,10 @@ namespace VMM65
                     //vm dir is not exist, make diff disk.
                     if (!Directory.Exists(lastVer))
                     {
-                        assitDir = string.Format("{0}\\{1}_ins", nfsRootPath, req.IdVMTask);
+                        assitDir = string.Format("{0}" + Path.DirectorySeparatorChar + "{1}_ins", nfsRootPath, req.IdVMTask);
                         if (!Directory.Exists(assitDir))
                             Directory.CreateDirectory(assitDir);
-                        diskpath = assitDir + "\\ins.vhdx";
+                        diskpath = assitDir + Path.DirectorySeparatorChar + "ins.vhdx";
                         uint nErrorCode1 = 0;
                         CLog.WriteLine("create diff:" + diskpath + ",p:" + lastVer);
                         bool bRet = VMCommon.VHDHelper.Create(diskpath, lastVer, 3, 0, ref nErrorCode1);
@@ -282,7 +285,7 @@ namespace VMM65
                 CLog.WriteLine("mount nfs OK, datatore name:" + strLocalDS);
 
                 //create indic file
-                StreamWriter sw = new StreamWriter(target_nfsDS_path + "\\dic.txt");
+                StreamWriter sw = new StreamWriter(target_nfsDS_path + Path.DirectorySeparatorChar + "dic.txt");
                 sw.WriteLine("esxiDir:" + esxivmPath);
                 sw.WriteLine("esxiPath:" + esxiRootpath + "/" + newvmx_path2 + ".vmx");
                 sw.WriteLine("esxiDS:" + esxiDatastore);

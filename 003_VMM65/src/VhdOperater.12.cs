@@ -185,7 +185,7 @@ namespace VMM65
             string destNvramName = "";
             CLog.WriteLine("nv:" + nvramName);
             if (!String.IsNullOrEmpty(nvramName))
-                destNvramName = nvramName.Substring(nvramName.LastIndexOf("\\") + 1);
+                destNvramName = nvramName.Substring(nvramName.LastIndexOf(Path.DirectorySeparatorChar) + 1);
             // Config files are copied by datastore path, so an nvram name with non-ASCII
             // characters is renamed locally to "<cfgName>.nvram". The vmx file's nvram line is
             // rewritten to match before anything is uploaded. For example, "C:\x\é.nvram" with
@@ -556,7 +556,7 @@ namespace VMM65
                         }
                     }
 
-                    string sp = "\\";
+                    string sp = Path.DirectorySeparatorChar.ToString();
                     string newSaveDir = insDir + sp + retDir;
                     try
                     {

@@ -227,7 +227,7 @@ namespace VMM65
         private int RemoveUmount(string dir, out string dsName)
         {
             dsName = "";
-            string dkDicFile = dir + "\\dic.txt";
+            string dkDicFile = dir + Path.DirectorySeparatorChar + "dic.txt";
             if (File.Exists(dkDicFile))
             {
                 List<string> dicMap = File.ReadAllLines(dkDicFile).ToList();
@@ -260,9 +260,9 @@ namespace VMM65
                         }
                     }
                     // The image's containing directory is removed, so the path must contain a
-                    // backslash. A Directory.Delete exception here is not caught and reaches the
+                    // path separator. A Directory.Delete exception here is not caught and reaches the
                     // caller.
-                    dkDic = dkDic.Substring(0, dkDic.LastIndexOf("\\"));
+                    dkDic = dkDic.Substring(0, dkDic.LastIndexOf(Path.DirectorySeparatorChar));
                     if (Directory.Exists(dkDic))
                     {
                         Directory.Delete(dkDic, true);
