@@ -305,7 +305,7 @@ namespace Tests.UtilService
             Assert.Equal("0", Call("BackupExecV3", Backup(36, Uuid, "web01")));
             string reply = Call("FastRestoreExec", "{\"iTaskID\": 37, \"execParam\": {\"IStartTime\": 0, \"Header\": {}, \"ListVMs\": [{\"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort
                 + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", \"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"web01-instant\", \"ITargetCpus\": 1, \"ITargetCpuCores\": 1, "
-                + "\"ITargetMemorySize\": 1073741824, \"BIsPowerOn\": true, \"StrTargetVMUuid\": \"\", \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore1/\", \"VecTargetDisks\": [], \"PointList\": [], "
+                + "\"ITargetMemorySize\": 1073741824, \"BIsPowerOn\": true, \"StrTargetVMUuid\": \"\", \"StrTargetStorage\": \"/vmfs/volumes/datastore1\", \"VecTargetDisks\": [], \"PointList\": [], "
                 + "\"BackupStorage\": {\"StrUriPath\": \"" + m_dir + "/bk\"}, \"BackupOptions\": {}, \"StrBackupFolder\": \"web01\", \"StrMountPath\": \"" + m_dir + "/bk/web01\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1}]}}");
             Assert.Contains("\"IError\": 0", reply);
             var vm = Newtonsoft.Json.Linq.JObject.Parse(Call("GetVCenter", "{\"addMsg\": {" + Host() + "}}")).SelectToken("$..VecMachines[?(@.StrName == 'web01-instant')]");
