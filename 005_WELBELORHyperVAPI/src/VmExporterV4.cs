@@ -866,8 +866,8 @@ namespace WELBELOR.HyperV.API
         private bool CheckContains(string[] rmDisks, string dkName, List<WELBELOR.HyperV.Common.PSHardDiskDrive> currentDisks)
         {
             // A base disk is always copied again when a current disk shares its base name but the
-            // file is not yet in the mounted image.
-            if (dkName.ToLower().EndsWith(".vhdx") || dkName.ToLower().EndsWith(".vhd"))
+            // file is not yet in the mounted image. A V1 point has no image; its earlier points hold the base disk.
+            if (ImageStore && (dkName.ToLower().EndsWith(".vhdx") || dkName.ToLower().EndsWith(".vhd")))
             {
                 var baseDiskName = GetAVHDXBaseName(dkName).ToLower();
                 foreach (var fi in currentDisks)
@@ -2653,9 +2653,13 @@ namespace WELBELOR.HyperV.API
                 if (bakConfig.MergeVHD)
                     CMMUtils.MergeToBase(mountPoint, version, Context.Connect, logs);
                 logs.Add("backup complete.");
-                var fileInfo = new System.IO.FileInfo(saveDisk);
-                Context.TotalSize = fileInfo.Length;
-                fileInfo = null;
+                // A V1 point (no image) keeps the disks' size counted above.
+                if (ImageStore)
+                {
+                    var fileInfo = new System.IO.FileInfo(saveDisk);
+                    Context.TotalSize = fileInfo.Length;
+                    fileInfo = null;
+                }
                 success = true;
                 OnOperationNotice("Backup", "backupFinish", "Backup complee, the file stor path is:" + Context.BackupPath, 100);
                 return new Tuple<int, string>(0, "increament backup sucess.");

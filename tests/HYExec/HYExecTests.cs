@@ -111,6 +111,24 @@ New-VHD -Path '{Dir}/{Name}.vhdx' -SizeBytes 1GB | Out-Null
         }
 
         [Fact]
+        public void AnIncrementalBackupHoldsTheDiskChangesAndARestoreFromItBringsThemBack()
+        {
+            string full = "{ \"IBackupTime\": 1765699200, \"StrBackupTime\": \"2025-12-14 08-00-00\", \"IBackupMode\": 1 }", stamp = Guid.NewGuid().ToString();
+            Func<string, string> own = json => json.Replace("\"StrBackupFolder\": \"" + host.Name, "\"StrBackupFolder\": \"incr-" + host.Name).Replace("-restored", "-restored-incr"),
+                later = json => own(json).Replace("08-00-00", "09-00-00").Replace("1765699200", "1765702800");
+            Assert.Contains("SetTaskResult task=710 result=0", host.Task(710, "backup", own));
+            // What the VM writes after the backup's checkpoint goes into its current differencing disk.
+            HYExecHost.Run($@"$p = (Get-VM -Name '{host.Name}' | Get-VMHardDiskDrive).Path
+Write-StandInVhd $p (Read-StandInVhdHeader $p) (ConvertTo-StandInZip @{{ 'p1/data.txt' = [Text.Encoding]::UTF8.GetBytes('{stamp}') }})");
+
+            string output = host.Task(711, "backup", json => later(json).Replace("\"BackupMode\": 1", "\"BackupMode\": 2"));
+            Assert.Contains("SetTaskResult task=711 result=0", output);
+            Assert.DoesNotContain("SetTaskItemBackupMode", output); // not turned into a full backup
+            Assert.Contains("SetTaskResult task=712 result=0", host.Task(712, "restore", json => later(json).Replace("\"IBackupMode\": 1,", $"\"IBackupMode\": 2, \"PointList\": [{full}],")));
+            Assert.Equal(stamp, HYExecHost.Run($"[Text.Encoding]::UTF8.GetString((Read-StandInVhdContent (Get-VM -Name '{host.Name}-restored-incr' | Get-VMHardDiskDrive).Path)['p1/data.txt'])"));
+        }
+
+        [Fact]
         public void MigrateMovesTheVmToTheTransferServer()
         {
             var server = new AM.TransferServer.AMTcpService();
