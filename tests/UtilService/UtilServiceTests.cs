@@ -98,6 +98,14 @@ namespace Tests.UtilService
             return ssh;
         }
 
+        string Restore(string operation, int task, bool isNew, string name, string uri, string folder, string point = "\"StrBackuptime\": \"T1\", \"IBackupMode\": 1")
+        {
+            return Call(operation, "{\"iTaskID\": " + task + ", \"execParam\": {\"IStartTime\": 0, \"ListVMs\": [{\"BIsNew\": " + (isNew ? "true" : "false") + ", \"StrSrcUuid\": \"web01\", \"StrSrcRealUuid\": \"" + Uuid
+                + "\", \"StrSrcName\": \"web01\", \"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", "
+                + "\"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"" + name + "\", \"StrTargetStorage\": \"/vmfs/volumes/datastore1\", \"BackupStorage\": {\"StrUriPath\": \"" + uri + "\"}, "
+                + "\"StrBackupFolder\": \"" + folder + "\", " + point + ", \"VecTargetDisks\": []}]}}");
+        }
+
         string[] Callbacks(int task)
         {
             return m_callbacks.Where(l => l.Contains("task=" + task + " ")).ToArray();
@@ -133,12 +141,8 @@ namespace Tests.UtilService
             string disks = m_dir + "/model/vmfs/volumes/datastore1/";
             byte[] first = File.ReadAllBytes(disks + "web01/web01-flat.vmdk"), second = File.ReadAllBytes(disks + "web01/web01_1-flat.vmdk");
             File.WriteAllBytes(disks + "web01/web01-flat.vmdk", new byte[first.Length]);
-            Func<bool, string, string> restore = (isNew, name) => "{\"iTaskID\": 15, \"execParam\": {\"IStartTime\": 0, \"ListVMs\": [{\"BIsNew\": " + (isNew ? "true" : "false")
-                + ", \"StrSrcUuid\": \"web01\", \"StrSrcRealUuid\": \"" + Uuid + "\", \"StrSrcName\": \"web01\", \"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort
-                + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", \"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"" + name
-                + "\", \"StrTargetStorage\": \"/vmfs/volumes/datastore1\", \"BackupStorage\": {\"StrUriPath\": \"" + m_dir + "/bk\"}, \"StrBackupFolder\": \"web01\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1, \"VecTargetDisks\": []}]}}";
-            Call("RestoreExec", restore(false, "web01"));
-            Call("RestoreExec", restore(true, "web02"));
+            Restore("RestoreExec", 15, false, "web01", m_dir + "/bk", "web01");
+            Restore("RestoreExec", 15, true, "web02", m_dir + "/bk", "web01");
             Assert.Equal(2, Callbacks(15).Count(l => l == "SetTaskResult task=15 result=0 error=0 msg="));
             Assert.Equal(first, File.ReadAllBytes(disks + "web01/web01-flat.vmdk"));
             Assert.Equal(first, File.ReadAllBytes(disks + "web02/web02-flat.vmdk"));
@@ -159,10 +163,7 @@ namespace Tests.UtilService
             string flat = m_dir + "/model/vmfs/volumes/datastore1/web01/web01_1-flat.vmdk";
             byte[] second = File.ReadAllBytes(flat);
             File.WriteAllBytes(flat, new byte[second.Length]);
-            Assert.Equal("0", Call("RestoreExecV3", "{\"iTaskID\": 17, \"execParam\": {\"IStartTime\": 0, \"ListVMs\": [{\"BIsNew\": false, \"StrSrcUuid\": \"web01\", \"StrSrcRealUuid\": \"" + Uuid
-                + "\", \"StrSrcName\": \"web01\", \"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", "
-                + "\"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"web01\", \"StrTargetStorage\": \"/vmfs/volumes/datastore1\", \"BackupStorage\": {\"StrUriPath\": \"" + m_dir
-                + "/bk\"}, \"StrBackupFolder\": \"web01\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1, \"VecTargetDisks\": []}]}}"));
+            Assert.Equal("0", Restore("RestoreExecV3", 17, false, "web01", m_dir + "/bk", "web01"));
             Assert.Equal(second, File.ReadAllBytes(flat));
         }
 
@@ -181,14 +182,6 @@ namespace Tests.UtilService
             finally { Directory.Delete("/AOMEI NFS Mount/" + mount, true); }
         }
 
-        string RestoreV2(int task, bool isNew, string name, string mount, string point = "\"StrBackuptime\": \"T1\", \"IBackupMode\": 1")
-        {
-            return Call("RestoreExecV2", "{\"iTaskID\": " + task + ", \"execParam\": {\"IStartTime\": 0, \"ListVMs\": [{\"BIsNew\": " + (isNew ? "true" : "false") + ", \"StrSrcUuid\": \"web01\", \"StrSrcRealUuid\": \"" + Uuid
-                + "\", \"StrSrcName\": \"web01\", \"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", "
-                + "\"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"" + name + "\", \"StrTargetStorage\": \"/vmfs/volumes/datastore1\", \"BackupStorage\": {\"StrUriPath\": \"/AOMEI NFS Mount\"}, "
-                + "\"StrBackupFolder\": \"" + mount + "\", " + point + ", \"VecTargetDisks\": []}]}}");
-        }
-
         [Fact]
         public void V2PointRestoresIntoTheExistingVmAndToANewOne()
         {
@@ -198,9 +191,9 @@ namespace Tests.UtilService
                 Call("BackupExecV2", Backup(28, Uuid, "web01").Replace("\"DependePoint\": {}", "\"DependePoint\": {}, \"StrMountPath\": \"" + mount + "\""));
                 byte[] first = File.ReadAllBytes(disks + "web01/web01-flat.vmdk");
                 File.WriteAllBytes(disks + "web01/web01-flat.vmdk", new byte[first.Length]);
-                Assert.Equal("0", RestoreV2(29, false, "web01", mount));
+                Assert.Equal("0", Restore("RestoreExecV2", 29, false, "web01", "/AOMEI NFS Mount", mount));
                 Assert.Equal(first, File.ReadAllBytes(disks + "web01/web01-flat.vmdk"));
-                Assert.Equal("0", RestoreV2(30, true, "web02", mount));
+                Assert.Equal("0", Restore("RestoreExecV2", 30, true, "web02", "/AOMEI NFS Mount", mount));
                 Assert.Equal(first, File.ReadAllBytes(disks + "web02/web01-flat.vmdk"));
             }
             finally { Directory.Delete("/AOMEI NFS Mount/" + mount, true); }
@@ -221,7 +214,7 @@ namespace Tests.UtilService
                 Assert.Equal("0", Call("BackupExecV2", Backup(34, Uuid, "web01").Replace("\"StrBackuptime\": \"T1\"", "\"StrBackuptime\": \"T2\"").Replace("\"BackupMode\": 1", "\"BackupMode\": 3")
                     .Replace("\"DependePoint\": {}", "\"DependePoint\": {\"IBackupTime\": 1, \"StrBackupTime\": \"T1\", \"IBackupMode\": 1}, \"StrMountPath\": \"/AOMEI NFS Mount/" + mount + "\"")));
                 File.WriteAllBytes(disk + "web01-flat.vmdk", new byte[changed.Length]);
-                Assert.Equal("0", RestoreV2(35, false, "web01", mount, "\"StrBackuptime\": \"T2\", \"IBackupMode\": 3, \"PointList\": [{\"StrBackupTime\": \"T1\", \"IBackupMode\": 1}]"));
+                Assert.Equal("0", Restore("RestoreExecV2", 35, false, "web01", "/AOMEI NFS Mount", mount, "\"StrBackuptime\": \"T2\", \"IBackupMode\": 3, \"PointList\": [{\"StrBackupTime\": \"T1\", \"IBackupMode\": 1}]"));
                 Assert.Equal(changed, File.ReadAllBytes(disk + "web01-flat.vmdk"));
             }
             finally { Directory.Delete("/AOMEI NFS Mount/" + mount, true); }
@@ -331,15 +324,12 @@ namespace Tests.UtilService
                 string flat = m_dir + "/model/vmfs/volumes/datastore1/web01/web01-flat.vmdk";
                 byte[] first = File.ReadAllBytes(flat);
                 File.WriteAllBytes(flat, new byte[first.Length]);
-                Assert.Equal("0", Call("RestoreExec", "{\"iTaskID\": 21, \"execParam\": {\"IStartTime\": 0, \"ListVMs\": [{\"BIsNew\": false, \"StrSrcUuid\": \"web01\", \"StrSrcRealUuid\": \"" + Uuid
-                    + "\", \"StrSrcName\": \"web01\", \"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", "
-                    + "\"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"web01\", \"StrTargetStorage\": \"/vmfs/volumes/datastore1\", \"BackupStorage\": {\"StrUriPath\": \"" + m_dir
-                    + "/bk\"}, \"StrBackupFolder\": \"web01\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1, \"VecTargetDisks\": []}]}}"));
+                Assert.Equal("0", Restore("RestoreExec", 21, false, "web01", m_dir + "/bk", "web01"));
                 Assert.Equal(first, File.ReadAllBytes(flat));
                 // a V2 point: the VM's configuration goes back over the ESXi shell
                 Call("BackupExecV2", Backup(31, Uuid, "web01").Replace("\"DependePoint\": {}", "\"DependePoint\": {}, \"StrMountPath\": \"" + Path.GetFileName(m_dir) + "\""));
                 File.WriteAllBytes(flat, new byte[first.Length]);
-                Assert.Equal("0", RestoreV2(32, false, "web01", Path.GetFileName(m_dir)));
+                Assert.Equal("0", Restore("RestoreExecV2", 32, false, "web01", "/AOMEI NFS Mount", Path.GetFileName(m_dir)));
                 Assert.Equal(first, File.ReadAllBytes(flat));
             }
             finally { ssh.Kill(); ssh.WaitForExit(); if (Directory.Exists("/AOMEI NFS Mount/" + Path.GetFileName(m_dir))) Directory.Delete("/AOMEI NFS Mount/" + Path.GetFileName(m_dir), true); }
