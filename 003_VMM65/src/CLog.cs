@@ -15,17 +15,18 @@ namespace VMM65
     }
 
     /// <summary>
-    /// The per-thread task log. dicMethods names the log of each thread that runs a task (Init adds
-    /// the calling thread with Add, so a leftover entry for the same thread throws); AddMapping sends
-    /// the lines of a worker thread to the log of a task id or of a thread in dicMethods; ClearUp
-    /// removes a thread's entries. Lines of other threads go to the service log. The logs are
-    /// &lt;LogDirectory&gt;/&lt;name&gt;.log, and a log's name is also its trace id.
+    /// The per-thread task log. Init opens the task's log for the calling thread, which stays that
+    /// thread's log until ClearUp; dicMethods names the method a thread runs, which is the log of a
+    /// thread that has no task log. AddMapping sends the lines of a worker thread to the log of a
+    /// task id or of such a thread; ClearUp removes a thread's entries. Lines of other threads go to
+    /// the service log. The logs are &lt;LogDirectory&gt;/&lt;name&gt;.log, and a log's name is also its trace id.
     /// </summary>
     public static class CLog
     {
         public static readonly Dictionary<int, string> dicMethods = new Dictionary<int, string>();
         private static readonly Dictionary<int, int> dicMapping = new Dictionary<int, int>();
         private static readonly Dictionary<int, string> dicTasks = new Dictionary<int, string>();
+        private static readonly Dictionary<int, string> dicLogs = new Dictionary<int, string>();
         private static readonly object s_fileLock = new object();
 
         public static string LogDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log", "VMM");
@@ -35,7 +36,7 @@ namespace VMM65
             string name = kind + "_" + taskId + "_" + startTime;
             lock (dicMethods)
             {
-                dicMethods.Add(Environment.CurrentManagedThreadId, name);
+                dicLogs[Environment.CurrentManagedThreadId] = name;
                 dicTasks[taskId] = name;
             }
         }
@@ -52,6 +53,7 @@ namespace VMM65
         {
             lock (dicMethods)
             {
+                dicLogs.Remove(threadId);
                 dicMethods.Remove(threadId);
                 dicMapping.Remove(threadId);
             }
@@ -102,7 +104,7 @@ namespace VMM65
             lock (dicMethods)
             {
                 string name;
-                if (dicMethods.TryGetValue(threadId, out name))
+                if (dicLogs.TryGetValue(threadId, out name) || dicMethods.TryGetValue(threadId, out name))
                 {
                     return name;
                 }
@@ -113,7 +115,7 @@ namespace VMM65
                     return null;
                 }
 
-                if (dicTasks.TryGetValue(target, out name) || dicMethods.TryGetValue(target, out name))
+                if (dicLogs.TryGetValue(target, out name) || dicTasks.TryGetValue(target, out name) || dicMethods.TryGetValue(target, out name))
                 {
                     return name;
                 }

@@ -158,6 +158,8 @@ namespace Tests.UtilService
         [Fact]
         public void V3BackupAndRestoreOfTheVm()
         {
+            File.Delete(RunLog("Backup_16_0"));
+            File.Delete(RunLog("Restore_17_0"));
             Call("GetVCenter", "{\"addMsg\": {" + Host() + "}}");
             Assert.Equal("0", Call("BackupExecV3", Backup(16, Uuid, "web01")));
             string flat = m_dir + "/model/vmfs/volumes/datastore1/web01/web01_1-flat.vmdk";
@@ -165,6 +167,21 @@ namespace Tests.UtilService
             File.WriteAllBytes(flat, new byte[second.Length]);
             Assert.Equal("0", Restore("RestoreExecV3", 17, false, "web01", m_dir + "/bk", "web01"));
             Assert.Equal(second, File.ReadAllBytes(flat));
+            // each run's log, as UtilService wrote it, reads back through 007's log review calls as one task
+            var backup = Assert.Single(global::VMHelper.Logging.BackupRunReader.Read(File.ReadAllLines(RunLog("Backup_16_0"))
+                .Select((l, i) => global::VMHelper.Logging.BackupLogParser.Parse(l, "backup", i + 1))).Tasks);
+            Assert.Equal("success", backup.Result);
+            Assert.Equal("web01 Passed", string.Join(",", backup.Vms.Select(vm => vm.VmUuid + " " + vm.Status)));
+            var restore = Assert.Single(global::VMHelper.Logging.RestoreRunReader.Read(File.ReadAllLines(RunLog("Restore_17_0"))
+                .Select((l, i) => global::VMHelper.Logging.RestoreLogParser.Parse(l, "restore", i + 1))).Runs);
+            Assert.Equal(global::VMHelper.Logging.RestoreRunStatus.Passed, restore.Status);
+            Assert.NotEmpty(restore.CaseId);
+        }
+
+        /// <summary>A task's log that UtilService writes in its folder's log/VMM.</summary>
+        string RunLog(string name)
+        {
+            return Path.Combine(m_repo, "012_UtilService/bin/Release/log/VMM", name + ".log");
         }
 
         [Fact]
