@@ -30,6 +30,8 @@ namespace Vim25Api
                 string local = m_model.VmxLocal(inv, vm);
                 var vmx = Vmx.Read(local);
                 if (memory && vm.power == "poweredOn") throw Fault(new NotSupported(), "The operation is not supported on the object.");
+                // as on a host, a .vmx written with ctkEnabled tracks changes from its next snapshot on
+                if (vmx.IsTrue("ctkEnabled")) SetChangeTracking(inv, vm, vmx, true);
                 int id = inv.nextId++;
                 var snap = new ModelSnapshot
                 {

@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Thrift.Server;
+using Vim25Api;
 using Xunit;
 
 namespace Tests.UtilService
@@ -234,6 +235,12 @@ namespace Tests.UtilService
                     + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", \"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"web01-instant\", \"ITargetCpus\": 1, \"ITargetCpuCores\": 1, "
                     + "\"ITargetMemorySize\": 1024, \"BIsPowerOn\": true, \"StrTargetVMUuid\": \"\", \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore1/\", \"VecTargetDisks\": [], \"PointList\": [], "
                     + "\"BackupStorage\": {\"StrUriPath\": \"/AOMEI NFS Mount\"}, \"BackupOptions\": {}, \"StrBackupFolder\": \"web01\", \"StrMountPath\": \"" + nfs + "/web01\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1}]}}");
+                // a guest write (HostModel.md) into the instant VM's first disk, which the relocate must carry over
+                var top = DiskDescriptor.Read(m_dir + "/model" + Vmx.Read(volumes + "datastore1/web01-instant/web01-instant.vmx")["scsi0:0.fileName"]);
+                byte[] written = Enumerable.Repeat((byte)0x5a, 65536).ToArray(), disk0 = File.ReadAllBytes(volumes + "datastore1/web01/web01-flat.vmdk");
+                using (var f = new FileStream(top.ExtentLocal, FileMode.Open)) { f.Position = 1 << 20; f.Write(written, 0, written.Length); }
+                ChangeTracking.RecordWrite(top, 1 << 20, written.Length);
+                Buffer.BlockCopy(written, 0, disk0, 1 << 20, written.Length);
                 string id = Newtonsoft.Json.Linq.JObject.Parse(Call("GetVCenter", "{\"addMsg\": {" + Host() + "}}")).SelectToken("$..VecMachines[?(@.StrName == 'web01-instant')].StrUuid").ToString();
                 string reply = Call("RelocateVMachine", "{\"iTaskID\": 27, \"execParam\": {\"IStartTime\": 0, \"ListVMs\": [{\"BIsSrcVHost\": 1, \"StrSrcVCenterIP\": \"127.0.0.1\", \"ISrcVCenterPort\": " + m_vcPort
                     + ", \"StrSrcVCenterUserName\": \"root\", \"StrSrcVCenterPassword\": \"vmware\", \"StrSrcVHostIP\": \"127.0.0.1\", \"StrSrcRealUuid\": \"" + id + "\", \"StrSrcUuid\": \"web01\", \"StrSrcName\": \"web01-instant\", "
@@ -241,7 +248,7 @@ namespace Tests.UtilService
                     + "\"StrTargetVHostIP\": \"127.0.0.2\", \"StrTargetName\": \"web01-moved\", \"ITargetMemorySize\": 1024, \"ITargetCpus\": 1, \"ITargetCpuCores\": 1, \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore2/\", \"BackupPoint\": {\"StrBackuptime\": \"T1\", \"IBackupMode\": 1, "
                     + "\"StrBackupFolder\": \"" + mount + "/web01\", \"BackupStorage\": {\"StrUriPath\": \"/AOMEI NFS Mount\"}}}]}}");
                 Assert.Contains("\"IError\": 0", reply);
-                Assert.Equal(File.ReadAllBytes(volumes + "datastore1/web01/web01-flat.vmdk"), File.ReadAllBytes(volumes + "datastore2/web01-moved/web01-flat.vmdk"));
+                Assert.Equal(disk0, File.ReadAllBytes(volumes + "datastore2/web01-moved/web01-flat.vmdk"));
                 Assert.Equal(File.ReadAllBytes(volumes + "datastore1/web01/web01_1-flat.vmdk"), File.ReadAllBytes(volumes + "datastore2/web01-moved/web01_1-flat.vmdk"));
                 var host2 = Newtonsoft.Json.Linq.JObject.Parse(Call("GetVCenter", "{\"addMsg\": {" + Host() + "}}")).SelectToken("$.VecHosts[?(@.StrIP == '127.0.0.2')]");
                 Assert.Contains("\"web01-moved\"", host2.ToString());
