@@ -374,13 +374,7 @@ namespace HYExec
                 case "setstatus":
                     int iStatus = 0;
                     int.TryParse(data, out iStatus);
-                    // A task run by another HYExec is not in this process: the status goes into the
-                    // shared block, which that task's main loop polls.
-                    if (Proxy.SetTaskStatus(iTaskID, iStatus) == RPC.CMN.emErrorCode.EC_Task_Not_Exist)
-                    {
-                        accessor.Write(Marshal.SizeOf(typeof(int)), iStatus);
-                        EXIT_RRROR = RPC.CMN.emErrorCode.EC_Success;
-                    }
+                    Proxy.SetTaskStatus(iTaskID, iStatus);
                     break;
                 default:
                     WriteStringToSharedMemory("Unknown command: " + call);
@@ -391,9 +385,9 @@ namespace HYExec
         static void DoBackup(string backupParam, int iTaskID, string ip = "")
         {
             VMBackupExecParam execParam = JsonConvert.DeserializeObject<VMBackupExecParam>(backupParam);
-            // A zero port in the first VM entry is replaced with the local callback port. A task
-            // without VMs goes on to the proxy, which answers it with the parameter error.
-            if (execParam != null && execParam.BackupVMs != null && execParam.BackupVMs.Count > 0 && execParam.BackupVMs[0].IVCenterPort == 0)
+            // A zero port in the first VM entry is replaced with the local callback port. An empty
+            // BackupVMs list makes this line throw.
+            if (execParam.BackupVMs[0].IVCenterPort == 0)
                 execParam.BackupVMs[0].IVCenterPort = ProcessCallBackPort;
 
             Proxy.SetCallbackAddress("", (short)0);

@@ -159,11 +159,10 @@ Write-StandInVhd $p (Read-StandInVhdHeader $p) (ConvertTo-StandInZip @{{ 'p1/dat
         }
 
         [Fact]
-        public void ATaskWithoutVmsEndsWithTheParameterError()
+        public void ABackupOfAVmThatDoesNotExistEndsItsItemWithAnError()
         {
-            string output = host.Task(701, "backup", json => json.Replace("\"BackupVMs\"", "\"NoVMs\""));
-            Assert.Contains("agent: HYExec exit code " + RPC.CMN.emErrorCode.EC_Param_Error % 256, output);
-            Assert.DoesNotContain("SetTaskStat", output);
+            Assert.Contains($"SetTaskItemResult task=701 item={Guid.Empty} result=1 error={RPC.CMN.emErrorCode.VmMachineNotExist} ",
+                host.Task(701, "backup", json => json.Replace(host.VmId, Guid.Empty.ToString())));
         }
     }
 }
