@@ -701,40 +701,10 @@ function New-VMSwitch {
     ConvertTo-StandInSwitch $sw
 }
 
-function Remove-VMSwitch {
-    [CmdletBinding(SupportsShouldProcess)] param([Parameter(Mandatory, Position = 0)][string[]]$Name, [switch]$Force)
-    Use-StandInState -Write { param($s) $s.Switches = @($s.Switches | Where-Object { $Name -notcontains $_.Name }) } | Out-Null
-}
-
 function Get-VMNetworkAdapter {
     [CmdletBinding()]
     param([Parameter(Position = 0, ValueFromPipeline)][object[]]$VM, [Alias('VMName')][string[]]$Name, [switch]$All, [switch]$ManagementOS)
     process { (Find-StandInVm (Get-StandInState) $VM $Name $null) | ForEach-Object { $v = $_; $v.NetworkAdapters | ForEach-Object { ConvertTo-StandInNic $v $_ } } }
-}
-
-function Add-VMNetworkAdapter {
-    [CmdletBinding()]
-    param([Parameter(Position = 0, ValueFromPipeline)][object[]]$VM, [Alias('Name')][string[]]$VMName, [string]$SwitchName, [string]$NetworkAdapterName = 'Network Adapter', [string]$StaticMacAddress)
-    process {
-        Update-StandInVm $VM $VMName $null {
-            param($r, $s)
-            if ($SwitchName -and -not ($s.Switches | Where-Object { $_.Name -eq $SwitchName })) { throw "Hyper-V was unable to find a virtual switch with name '$SwitchName'." }
-            $r.NetworkAdapters += , [ordered]@{ Name = $NetworkAdapterName; Id = [guid]::NewGuid().ToString().ToUpper(); SwitchName = $SwitchName; MacAddress = $(if ($StaticMacAddress) { $StaticMacAddress } else { New-StandInMac }); IPAddresses = @(); VlanId = 0 }
-        }
-    }
-}
-
-function Connect-VMNetworkAdapter {
-    [CmdletBinding()]
-    param([Parameter(Position = 0, ValueFromPipeline)][object[]]$VMNetworkAdapter, [string[]]$VMName, [string]$Name, [Parameter(Mandatory)][string]$SwitchName)
-    process {
-        $vms = if ($VMNetworkAdapter) { @($VMNetworkAdapter | ForEach-Object { [string]$_.VMId }) } else { $null }
-        Update-StandInVm $vms $VMName $null {
-            param($r, $s)
-            if (-not ($s.Switches | Where-Object { $_.Name -eq $SwitchName })) { throw "Hyper-V was unable to find a virtual switch with name '$SwitchName'." }
-            foreach ($n in $r.NetworkAdapters) { if (-not $Name -or $n.Name -eq $Name) { $n.SwitchName = $SwitchName } }
-        }
-    }
 }
 
 function Set-VMNetworkAdapterVlan {
@@ -1231,11 +1201,6 @@ function Update-IscsiTargetPortal {
             }
         } | Out-Null
     }
-}
-
-function Remove-IscsiTargetPortal {
-    [CmdletBinding(SupportsShouldProcess)] param([Parameter(Mandatory)][string[]]$TargetPortalAddress, [uint16]$TargetPortalPortNumber)
-    Use-StandInState -Write { param($s) $s.Iscsi.Portals = @($s.Iscsi.Portals | Where-Object { $TargetPortalAddress -notcontains $_.TargetPortalAddress }) } | Out-Null
 }
 
 function Get-IscsiTarget {

@@ -35,7 +35,7 @@ $w.VMId.ToString() + ' ' + $d.VMId.ToString()").ToUpper();
 
         public void Dispose()
         {
-            Run($"Remove-VM -Name '{Switch}-web','{Switch}-db' -Force; Remove-VMSwitch -Name '{Switch}' -Force; Remove-Item -LiteralPath '{dir}' -Recurse -Force");
+            Run($"Remove-VM -Name '{Switch}-web','{Switch}-db' -Force; Remove-Item -LiteralPath '{dir}' -Recurse -Force");
         }
 
         private static string Run(string script)
