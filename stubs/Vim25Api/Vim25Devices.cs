@@ -17,7 +17,6 @@ namespace Vim25Api
         public bool migrateConnect;
     }
     [Serializable] public class VirtualDeviceBusSlotInfo : DynamicData { }
-    [Serializable] public class VirtualDevicePciBusSlotInfo : VirtualDeviceBusSlotInfo { public int pciSlotNumber; }
     [Serializable] public class VirtualDevice : DynamicData
     {
         public int key;
@@ -101,20 +100,15 @@ namespace Vim25Api
     // cd-rom, floppy, serial, usb, misc
     [Serializable] public class VirtualCdrom : VirtualDevice { }
     [Serializable] public class VirtualCdromIsoBackingInfo : VirtualDeviceFileBackingInfo { }
-    [Serializable] public class VirtualCdromAtapiBackingInfo : VirtualDeviceDeviceBackingInfo { }
-    [Serializable] public class VirtualCdromPassthroughBackingInfo : VirtualDeviceDeviceBackingInfo { public bool exclusive; }
     [Serializable] public class VirtualCdromRemoteAtapiBackingInfo : VirtualDeviceRemoteDeviceBackingInfo { }
     [Serializable] public class VirtualCdromRemotePassthroughBackingInfo : VirtualDeviceRemoteDeviceBackingInfo { public bool exclusive; }
     [Serializable] public class VirtualFloppy : VirtualDevice { }
-    [Serializable] public class VirtualFloppyImageBackingInfo : VirtualDeviceFileBackingInfo { }
     [Serializable] public class VirtualFloppyDeviceBackingInfo : VirtualDeviceDeviceBackingInfo { }
-    [Serializable] public class VirtualFloppyRemoteDeviceBackingInfo : VirtualDeviceRemoteDeviceBackingInfo { }
     [Serializable] public class VirtualSerialPort : VirtualDevice { public bool yieldOnPoll; }
     [Serializable] public class VirtualSerialPortDeviceBackingInfo : VirtualDeviceDeviceBackingInfo { }
     [Serializable] public class VirtualSerialPortFileBackingInfo : VirtualDeviceFileBackingInfo { }
     [Serializable] public class VirtualSerialPortPipeBackingInfo : VirtualDevicePipeBackingInfo { public string endpoint; public bool noRxLoss; public bool noRxLossSpecified; }
     [Serializable] public class VirtualSerialPortURIBackingInfo : VirtualDeviceURIBackingInfo { }
-    [Serializable] public class VirtualParallelPort : VirtualDevice { }
     [Serializable] public class VirtualUSB : VirtualDevice
     {
         public bool connected;
@@ -143,17 +137,10 @@ namespace Vim25Api
         public bool allowUnrestrictedCommunication; public bool allowUnrestrictedCommunicationSpecified;
         public bool filterEnable; public bool filterEnableSpecified;
     }
-    [Serializable] public class VirtualMachineVMIROM : VirtualDevice { }
-    [Serializable] public class VirtualSoundCard : VirtualDevice { }
-    [Serializable] public class VirtualEnsoniq1371 : VirtualSoundCard { }
-    [Serializable] public class VirtualHdAudioCard : VirtualSoundCard { }
-    [Serializable] public class VirtualTPM : VirtualDevice { public byte[][] endorsementKeyCertificateSigningRequest, endorsementKeyCertificate; }
     [Serializable] public class VirtualPCIPassthrough : VirtualDevice { }
-    [Serializable] public class VirtualPCIPassthroughDeviceBackingInfo : VirtualDeviceDeviceBackingInfo { public string id, deviceId, systemId, vendorId; }
     [Serializable] public class VirtualPCIPassthroughVmiopBackingInfo : VirtualPCIPassthroughPluginBackingInfo { public string vgpu; }
     [Serializable] public class VirtualPCIPassthroughPluginBackingInfo : VirtualDeviceBackingInfo { }
     [Serializable] public class VirtualSCSIPassthrough : VirtualDevice { }
-    [Serializable] public class VirtualSCSIPassthroughDeviceBackingInfo : VirtualDeviceDeviceBackingInfo { }
 
     // network cards
     [Serializable] public class VirtualEthernetCard : VirtualDevice
@@ -171,11 +158,8 @@ namespace Vim25Api
     [Serializable] public class VirtualVmxnet : VirtualEthernetCard { }
     [Serializable] public class VirtualVmxnet2 : VirtualVmxnet { }
     [Serializable] public class VirtualVmxnet3 : VirtualVmxnet { }
-    [Serializable] public class VirtualVmxnet3Vrdma : VirtualVmxnet3 { }
     [Serializable] public class VirtualSriovEthernetCard : VirtualEthernetCard { public bool allowGuestOSMtuChange; public bool allowGuestOSMtuChangeSpecified; }
     [Serializable] public class VirtualEthernetCardNetworkBackingInfo : VirtualDeviceDeviceBackingInfo { public ManagedObjectReference network; public bool inPassthroughMode; public bool inPassthroughModeSpecified; }
-    [Serializable] public class VirtualEthernetCardLegacyNetworkBackingInfo : VirtualDeviceDeviceBackingInfo { }
-    [Serializable] public class VirtualEthernetCardOpaqueNetworkBackingInfo : VirtualDeviceBackingInfo { public string opaqueNetworkId, opaqueNetworkType; }
     [Serializable] public class DistributedVirtualSwitchPortConnection : DynamicData { public string switchUuid, portgroupKey, portKey; public int connectionCookie; public bool connectionCookieSpecified; }
     [Serializable] public class VirtualEthernetCardDistributedVirtualPortBackingInfo : VirtualDeviceBackingInfo { public DistributedVirtualSwitchPortConnection port; }
 

@@ -69,7 +69,6 @@ namespace Vim25Api
         public LocalizableMessage description;
     }
     [Serializable] public enum TaskFilterSpecRecursionOption { self, children, all }
-    [Serializable] public enum TaskFilterSpecTimeOption { queuedTime, startedTime, completedTime }
     [Serializable] public class TaskFilterSpecByEntity : DynamicData { public ManagedObjectReference entity; public TaskFilterSpecRecursionOption recursion; }
     [Serializable] public class TaskFilterSpecByUsername : DynamicData { public bool systemUser; public string[] userList; }
     [Serializable] public class TaskFilterSpec : DynamicData
@@ -91,7 +90,6 @@ namespace Vim25Api
     [Serializable] public class RuntimeFault : MethodFault { }
     [Serializable] public class VimFault : MethodFault { }
     [Serializable] public class InvalidArgument : RuntimeFault { public string invalidProperty; }
-    [Serializable] public class InvalidRequest : RuntimeFault { }
     [Serializable] public class NotSupported : RuntimeFault { }
     [Serializable] public class NotImplemented : RuntimeFault { }
     [Serializable] public class NotAuthenticated : NoPermission { }
@@ -111,7 +109,6 @@ namespace Vim25Api
     [Serializable] public class FileFault : VimFault { public string file; }
     [Serializable] public class FileNotFound : FileFault { }
     [Serializable] public class FileAlreadyExists : FileFault { }
-    [Serializable] public class CannotDeleteFile : FileFault { }
     [Serializable] public class InvalidDatastore : VimFault { public ManagedObjectReference datastore; public string name; }
     [Serializable] public class InvalidDatastorePath : InvalidDatastore { public string datastorePath; }
     [Serializable] public class VmConfigFault : VimFault { }
@@ -120,9 +117,6 @@ namespace Vim25Api
     [Serializable] public class SnapshotFault : VimFault { }
     [Serializable] public class ApplicationQuiesceFault : SnapshotFault { }
     [Serializable] public class FilesystemQuiesceFault : SnapshotFault { }
-    [Serializable] public class InvalidSnapshotFormat : InvalidFormat { }
-    [Serializable] public class InvalidFormat : VmConfigFault { }
-    [Serializable] public class HostConfigFault : VimFault { }
 
     // ---- inventory, host ----
     [Serializable] public enum HostSystemConnectionState { connected, notResponding, disconnected }
@@ -268,7 +262,6 @@ namespace Vim25Api
     }
     [Serializable] public class NasDatastoreInfo : DatastoreInfo { public HostNasVolume nas; }
     [Serializable] public class VmfsDatastoreInfo : DatastoreInfo { public HostVmfsVolume vmfs; }
-    [Serializable] public class LocalDatastoreInfo : DatastoreInfo { public string path; }
     [Serializable] public class DatastoreHostMount : DynamicData { public ManagedObjectReference key; }
     [Serializable] public class FileQueryFlags : DynamicData { public bool fileType, fileSize, modification; public bool fileOwner; public bool fileOwnerSpecified; }
     [Serializable] public class FileQuery : DynamicData { }
@@ -320,7 +313,6 @@ namespace Vim25Api
     [Serializable] public class ArrayUpdateSpec : DynamicData { public ArrayUpdateOperation operation; public object removeKey; }
     [Serializable] public class VirtualMachineBootOptionsBootableDevice : DynamicData { }
     [Serializable] public class VirtualMachineBootOptionsBootableCdromDevice : VirtualMachineBootOptionsBootableDevice { }
-    [Serializable] public class VirtualMachineBootOptionsBootableFloppyDevice : VirtualMachineBootOptionsBootableDevice { }
     [Serializable] public class VirtualMachineBootOptionsBootableDiskDevice : VirtualMachineBootOptionsBootableDevice { public int deviceKey; }
     [Serializable] public class VirtualMachineBootOptionsBootableEthernetDevice : VirtualMachineBootOptionsBootableDevice { public int deviceKey; }
     [Serializable] public class VirtualMachineBootOptions : DynamicData
