@@ -1,5 +1,5 @@
-// Stand-in for the old synchronous Apache Thrift C# runtime: servers (TSimpleServer, TThreadPoolServer,
-// TThreadedServer), written from the runtime's documented shape; each client connection is served until it closes.
+// Stand-in for the old synchronous Apache Thrift C# runtime: the server (TThreadPoolServer), written from the
+// runtime's documented shape; each client connection is served until it closes.
 using System;
 using System.Threading;
 using Thrift.Protocol;
@@ -91,24 +91,6 @@ namespace Thrift.Server
             {
                 TTransport client = AcceptOrNull();
                 if (client != null) ThreadPool.QueueUserWorkItem(_ => ServeClient(client));
-            }
-        }
-    }
-
-    /// <summary>Each client on its own background thread.</summary>
-    public class TThreadedServer : TServer
-    {
-        public TThreadedServer(TProcessor processor, TServerTransport serverTransport, TTransportFactory transportFactory = null,
-            TProtocolFactory protocolFactory = null, LogDelegate logDel = null)
-            : base(processor, serverTransport, transportFactory, protocolFactory, logDel) { }
-
-        public override void Serve()
-        {
-            serverTransport.Listen();
-            while (!stop)
-            {
-                TTransport client = AcceptOrNull();
-                if (client != null) new Thread(() => ServeClient(client)) { IsBackground = true }.Start();
             }
         }
     }

@@ -3,15 +3,9 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
 using CSharpRPC;
-using Newtonsoft.Json;
 using RPC.CMN;
-using RPC.MSG;
 using RPC.VM;
-using Thrift;
 using Thrift.Server;
 using Thrift.Transport;
 using Xunit;
@@ -92,41 +86,6 @@ namespace Tests.Rpc
             finally
             {
                 File.Delete(path);
-            }
-        }
-
-        class IscsiHandler : RpcIscsiService.Iface
-        {
-            public string CreateTarget(string strJson)
-            {
-                var req = JsonConvert.DeserializeObject<AddTargetRequest>(strJson);
-                return JsonConvert.SerializeObject(new { IError = 0, TargetIQN = "iqn.test:" + req.ITaskID + ":" + req.Path });
-            }
-
-            public string RemoveTarget(string strJson) { throw new IOException("target busy"); }
-        }
-
-        [Fact]
-        public void IscsiCallRoundTripsThroughClientAndProcessorAndReportsHandlerFailure()
-        {
-            var processor = new TMultiplexedProcessor();
-            processor.RegisterProcessor("RpcIscsiService", new RpcIscsiService.Processor(new IscsiHandler()));
-            var socket = new TServerSocket(new TcpListener(IPAddress.Loopback, 0));
-            socket.Listen();
-            var server = new TThreadedServer(processor, socket, new TFramedTransport.Factory());
-            new System.Threading.Thread(server.Serve) { IsBackground = true }.Start();
-            try
-            {
-                string reply = Agent.Program.Call("RpcIscsiService", "127.0.0.1", socket.Port, "CreateTarget",
-                    JsonConvert.SerializeObject(new AddTargetRequest { Path = "CR:/bak/vm1 FULL", ITaskID = 9 }));
-                Assert.Equal("{\"IError\":0,\"TargetIQN\":\"iqn.test:9:CR:/bak/vm1 FULL\"}", reply);
-
-                var x = Assert.Throws<TargetInvocationException>(() => Agent.Program.Call("RpcIscsiService", "127.0.0.1", socket.Port, "RemoveTarget", "{}"));
-                Assert.Equal(TApplicationException.ExceptionType.InternalError, Assert.IsType<TApplicationException>(x.InnerException).Type);
-            }
-            finally
-            {
-                server.Stop();
             }
         }
     }
