@@ -10,12 +10,8 @@ namespace VMCommon
 {
     public static partial class VHDHelper
     {
-        static string s_traceId;
-
-        /// <summary>The trace id the vendor library writes in its own log lines.</summary>
         public static void VHDSetTraceID(string traceId)
         {
-            s_traceId = traceId;
         }
 
         public static Tuple<int, string, List<string>> CreateFull(string path, string templatePath)
