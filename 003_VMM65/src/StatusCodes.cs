@@ -8,7 +8,6 @@ namespace VMM65
 
     public static class emOperaterStatus
     {
-        public const int EN_TaskStatus_Running = 3;
         public const int EN_TaskStatus_Canceling = 5;
     }
 
