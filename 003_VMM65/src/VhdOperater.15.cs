@@ -604,10 +604,10 @@ namespace VMM65
                                 new CLogRestoreTraceSink());
                         planProvisioner = new FreeSshVmRestoreProvisioner(
                             sshClient,
-                            delegate (int prepareCode, string prepareMessage)
+                            delegate (int vmId, string vmName)
                             {
                                 return inPara.vExsi.AddVirtualMachine(
-                                    prepareCode.ToString(), prepareMessage);
+                                    vmId.ToString(), vmName);
                             });
                         string freeSshVersionObservation = inPara.vExsi.ConfigInfo == null
                             || inPara.vExsi.ConfigInfo.product == null

@@ -1,4 +1,4 @@
-﻿using WELBELOR.HyperV.Common;
+using WELBELOR.HyperV.Common;
 using NetConnClr;
 using System;
 using System.Collections.Generic;

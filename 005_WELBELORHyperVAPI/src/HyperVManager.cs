@@ -1,4 +1,4 @@
-﻿namespace WELBELOR.HyperV.API
+namespace WELBELOR.HyperV.API
 {
     using WELBELOR.HyperV.Common;
     using Newtonsoft.Json;

@@ -1027,7 +1027,7 @@ namespace CSharpRPC
         public CVMDiskShareMemroy(string strGuid)
         {
             // The "Global\\" prefix stays part of the name; the mapping is the file /dev/shm/<name>,
-            // which the external tool opens by the same name.
+            // which the project's VMDiskCore.exe (VMDiskCore/) opens by the same name.
             _shareName = "Global\\Share_" + strGuid;
             _size = 0;
         }
