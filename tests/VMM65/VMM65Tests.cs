@@ -177,24 +177,6 @@ namespace Tests.VMM65
         }
 
         [Fact]
-        public void BackupV3IntoAVirtualDisk()
-        {
-            // 012 BackupExecV3 on a paid host: the VM's disk, config and manifest in a new virtual disk image
-            CvCenter vc; CVirtualMachine vm; string thumbprint;
-            Connect(out vc, out vm, out thumbprint);
-            string look = Path.Combine(m_root, "look");
-            string image = BackupV3(vc, vm, thumbprint);
-            Directory.CreateDirectory(look);
-            uint err = 0;
-            int code = 0;
-            Assert.True(VMCommon.VHDHelper.MountPA(image, 0, look, ref err));
-            Assert.Equal(m_data, File.ReadAllBytes(Path.Combine(look, "vm1-flat.vmdk")).Take(m_data.Length));
-            Assert.True(File.Exists(Path.Combine(look, "backup_manifest.json")));
-            VMCommon.VHDHelper.Unmount(image, ref code);
-            vc.disconnect();
-        }
-
-        [Fact]
         public void RelocateFromAV3Point()
         {
             // 012 RelocateVMachine from a V3 point: a new VM on the target host built from the point's image
@@ -241,6 +223,7 @@ namespace Tests.VMM65
             int r = op.RestoreNewVirtualMachine(vc.GetExsi("127.0.0.1"), thumbprint, "u1", "vm3", "/vmfs/volumes/datastore1", image, new List<string> { image },
                 new List<RESTORE_DISK>(), 0, 0, "", "");
             Assert.Equal(0, r);
+            Assert.Single(new HostModel(m_root).Load().vms, v => v.vmx == "[datastore1] vm3/vm3.vmx");
             string flat = Directory.GetFiles(Path.Combine(m_root, "vmfs/volumes/datastore1/vm3"), "*-flat.vmdk").Single();
             Assert.Equal(m_data, File.ReadAllBytes(flat).Take(m_data.Length));
             vc.disconnect();

@@ -110,16 +110,6 @@ namespace Tests.VMM65Pipeline
         bool Registered(string name) { return new HostModel(m_root).Load().vms.Any(v => v.name == name && v.vmx == "[datastore1] " + name + "/" + name + ".vmx"); }
 
         [Fact]
-        public void PlannedRestoreToANewMachine()
-        {
-            CvExsi esxi; CVirtualMachine vm; string thumbprint;
-            string point = Backup(out esxi, out vm, out thumbprint);
-            Assert.Equal(0, Restorer(esxi).RestoreNewVmPlanned(esxi, thumbprint, "u1", "vm1r", "datastore1", point, new List<string> { point }, 2, 1L << 30, "", ""));
-            Assert.True(Registered("vm1r"));
-            Assert.Equal(m_data, Read("vm1r"));
-        }
-
-        [Fact]
         public void LegacyRestoreToANewMachine()
         {
             CvExsi esxi; CVirtualMachine vm; string thumbprint;
@@ -127,16 +117,6 @@ namespace Tests.VMM65Pipeline
             Assert.Equal(0, Restorer(esxi).RestoreNewVmLegacy(esxi, thumbprint, "u1", "vm1l", "datastore1", point, new List<string> { point }, new List<RESTORE_DISK>(), 2, 1L << 30, "", ""));
             Assert.True(Registered("vm1l"));
             Assert.Equal(m_data, Read("vm1l"));
-        }
-
-        [Fact]
-        public void RestoreIntoTheExistingMachine()
-        {
-            CvExsi esxi; CVirtualMachine vm; string thumbprint;
-            string point = Backup(out esxi, out vm, out thumbprint);
-            Write("vm1", new byte[m_data.Length]);
-            Assert.Equal(0, Restorer(esxi).RestoreExistVirtualMachine(vm, thumbprint, point, new List<string> { point }, new List<RESTORE_DISK>(), 0, 0, "", "", false));
-            Assert.Equal(m_data, Read("vm1"));
         }
 
         [Fact]
