@@ -1,7 +1,4 @@
 using System;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using Vim25Api;
 using VMM65;
@@ -12,30 +9,9 @@ namespace Tests.UtilService
     /// <summary>
     /// 003's jobs on a vCenter (the stand-in model answers as VirtualCenter), as 012's handler starts them.
     /// </summary>
-    public class VCenterTests : IDisposable
+    public class VCenterTests : VsphereModel
     {
-        readonly string m_root = Path.Combine(Path.GetTempPath(), "vcenter-test-" + Guid.NewGuid().ToString("N"));
-        readonly int m_port;
-
-        public VCenterTests()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            m_port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            var model = new HostModel(m_root);
-            var inv = model.Load();
-            inv.apiType = "VirtualCenter";
-            model.Save(inv);
-            Environment.SetEnvironmentVariable("VSPHERE_STANDIN_ROOT", m_root);
-        }
-
-        public void Dispose()
-        {
-            DatastoreFileService.Stop(m_port);
-            Environment.SetEnvironmentVariable("VSPHERE_STANDIN_ROOT", null);
-            Directory.Delete(m_root, true);
-        }
+        public VCenterTests() : base(true) { }
 
         [Fact]
         public void ThumbprintOfTheVCenterIsItsCertificates()

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using Vim25Api;
 using VMM65;
 using Xunit;
@@ -13,41 +11,8 @@ namespace Tests.VMM65
     /// <summary>
     /// 003's jobs as 012's handler starts them, against the vSphere stand-in: one ESXi with one VM.
     /// </summary>
-    public class VMM65Tests : IDisposable
+    public class VMM65Tests : VsphereModel
     {
-        readonly string m_root = Path.Combine(Path.GetTempPath(), "vmm65-test-" + Guid.NewGuid().ToString("N"));
-        readonly int m_port;
-
-        public VMM65Tests()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            m_port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            var model = new HostModel(m_root);
-            var inv = model.Load();
-            inv.hosts[0].licence = "paid";
-            inv.vms.Add(new ModelVm { id = "1", name = "vm1", host = "ha-host", vmx = "[datastore1] vm1/vm1.vmx" });
-            inv.nextId = 2;
-            model.Save(inv);
-            string dir = model.LocalPath("datastore1", "vm1");
-            Directory.CreateDirectory(dir);
-            DiskDescriptor.Create(Path.Combine(dir, "vm1.vmdk"), 4 << 20, "lsilogic", true);
-            File.WriteAllText(Path.Combine(dir, "vm1.vmx"), "displayName = \"vm1\"\nguestOS = \"centos7-64\"\nvirtualHW.version = \"13\"\nmemSize = \"1024\"\nnumvcpus = \"2\"\n"
-                + "uuid.bios = \"56 4d 0d 6b 1a 47 2c 5b-a8 21 2b 4b 2e 37 1e 9b\"\nscsi0.present = \"TRUE\"\nscsi0.virtualDev = \"pvscsi\"\n"
-                + "scsi0:0.present = \"TRUE\"\nscsi0:0.fileName = \"vm1.vmdk\"\n");
-            Environment.SetEnvironmentVariable("VSPHERE_STANDIN_ROOT", m_root);
-            // the host's self-signed certificate is trusted, as a deployment trusts its hosts
-            ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => true;
-        }
-
-        public void Dispose()
-        {
-            DatastoreFileService.Stop(m_port);
-            Environment.SetEnvironmentVariable("VSPHERE_STANDIN_ROOT", null);
-            Directory.Delete(m_root, true);
-        }
-
         [Fact]
         public void InventoryOfAnEsxi()
         {

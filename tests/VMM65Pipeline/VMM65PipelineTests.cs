@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using Vim25Api;
 using VMHelper.Restore;
 using VMM65;
@@ -17,43 +15,20 @@ namespace Tests.VMM65Pipeline
     /// stand-in holding vm1 (one disk with data); a free host's routes go over the ESXi shell stand-in on port 22,
     /// where 003 connects.
     /// </summary>
-    public class VMM65PipelineTests : IDisposable
+    public class VMM65PipelineTests : VsphereModel
     {
-        readonly string m_root = Path.Combine(Path.GetTempPath(), "vmm65v3-test-" + Guid.NewGuid().ToString("N"));
         readonly byte[] m_data = Enumerable.Range(0, 4096).Select(i => (byte)(i * 7 + 1)).ToArray();
-        readonly int m_port;
         Process m_ssh;
 
         public VMM65PipelineTests()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            m_port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            var model = new HostModel(m_root);
-            var inv = model.Load();
-            inv.hosts[0].licence = "paid";
-            inv.vms.Add(new ModelVm { id = "1", name = "vm1", host = "ha-host", vmx = "[datastore1] vm1/vm1.vmx" });
-            inv.nextId = 2;
-            model.Save(inv);
-            string dir = model.LocalPath("datastore1", "vm1");
-            Directory.CreateDirectory(dir);
-            DiskDescriptor.Create(Path.Combine(dir, "vm1.vmdk"), 4 << 20, "lsilogic", true);
-            File.WriteAllText(Path.Combine(dir, "vm1.vmx"), ".encoding = \"UTF-8\"\nconfig.version = \"8\"\ndisplayName = \"vm1\"\nguestOS = \"centos7-64\"\n"
-                + "virtualHW.version = \"13\"\nmemSize = \"1024\"\nnumvcpus = \"2\"\nuuid.bios = \"56 4d 0d 6b 1a 47 2c 5b-a8 21 2b 4b 2e 37 1e 9b\"\n"
-                + "scsi0.present = \"TRUE\"\nscsi0.virtualDev = \"pvscsi\"\nscsi0:0.present = \"TRUE\"\nscsi0:0.fileName = \"vm1.vmdk\"\n");
             Write("vm1", m_data);
-            Environment.SetEnvironmentVariable("VSPHERE_STANDIN_ROOT", m_root);
-            // the host's self-signed certificate is trusted, as a deployment trusts its hosts
-            ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => true;
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             if (m_ssh != null) { m_ssh.Kill(); m_ssh.WaitForExit(5000); }
-            DatastoreFileService.Stop(m_port);
-            Environment.SetEnvironmentVariable("VSPHERE_STANDIN_ROOT", null);
-            Directory.Delete(m_root, true);
+            base.Dispose();
         }
 
         string Flat(string vm) { return Path.Combine(m_root, "vmfs/volumes/datastore1", vm, "vm1-flat.vmdk"); }
