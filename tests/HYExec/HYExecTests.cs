@@ -2,14 +2,13 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Management.Automation.Runspaces;
 using System.Threading;
 using Xunit;
 
 namespace Tests.HYExec
 {
     /// <summary>A stand-in Hyper-V host with one VM, and a backup folder; HYExec runs on it as the agent starts it.</summary>
-    public class HYExecHost : IDisposable
+    public class HYExecHost : HyperVStandIn, IDisposable
     {
         public readonly string Name = "hyx-" + Guid.NewGuid().ToString("N").Substring(0, 8), VmId;
         public readonly string Dir, Backups;
@@ -18,8 +17,6 @@ namespace Tests.HYExec
 
         public HYExecHost()
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("HYPERV_STANDIN_STATE")))
-                Environment.SetEnvironmentVariable("HYPERV_STANDIN_STATE", Path.Combine(Path.GetTempPath(), "hyperv-standin-tests"));
             Dir = Path.Combine(Path.GetTempPath(), "hyexec-tests", Name);
             Backups = Path.Combine(Dir, "backups");
             VmId = Run($@"New-Item -ItemType Directory '{Backups}' -Force | Out-Null
@@ -31,19 +28,6 @@ New-VHD -Path '{Dir}/{Name}.vhdx' -SizeBytes 1GB | Out-Null
         public void Dispose()
         {
             Run($"Get-VM | Where-Object Name -like '{Name}*' | Remove-VM -Force; Remove-Item -LiteralPath '{Dir}' -Recurse -Force");
-        }
-
-        public static string Run(string script)
-        {
-            using (Runspace rs = RunspaceFactory.CreateRunspace())
-            using (var ps = System.Management.Automation.PowerShell.Create())
-            {
-                rs.Open();
-                ps.Runspace = rs;
-                var output = ps.AddScript(script).Invoke();
-                Assert.False(ps.HadErrors, string.Join("; ", ps.Streams.Error.Select(e => e.ToString())));
-                return string.Join(" ", output.Select(o => o.ToString()));
-            }
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Management.Automation.Runspaces;
 using System.Runtime.InteropServices;
 using CInvokeHY;
 using Newtonsoft.Json.Linq;
@@ -10,7 +9,7 @@ using Xunit;
 namespace Tests.HyperV
 {
     /// <summary>A stand-in Hyper-V host with one switch and two VMs (one running, with its guest OS reported).</summary>
-    public class StandInHost : IDisposable
+    public class StandInHost : HyperVStandIn, IDisposable
     {
         public readonly string Web, Db, Switch = "sw-" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
@@ -18,8 +17,6 @@ namespace Tests.HyperV
 
         public StandInHost()
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("HYPERV_STANDIN_STATE")))
-                Environment.SetEnvironmentVariable("HYPERV_STANDIN_STATE", Path.Combine(Path.GetTempPath(), "hyperv-standin-tests"));
             dir = Path.Combine(Path.GetTempPath(), "hyperv-standin-tests", Switch);
             Web = Run($@"New-Item -ItemType Directory '{dir}' -Force | Out-Null
 New-VMSwitch -Name '{Switch}' -SwitchType Internal | Out-Null
@@ -36,19 +33,6 @@ $w.VMId.ToString() + ' ' + $d.VMId.ToString()").ToUpper();
         public void Dispose()
         {
             Run($"Remove-VM -Name '{Switch}-web','{Switch}-db' -Force; Remove-VMSwitch -Name '{Switch}' -Force; Remove-Item -LiteralPath '{dir}' -Recurse -Force");
-        }
-
-        private static string Run(string script)
-        {
-            using (Runspace rs = RunspaceFactory.CreateRunspace())
-            using (var ps = System.Management.Automation.PowerShell.Create())
-            {
-                rs.Open();
-                ps.Runspace = rs;
-                var output = ps.AddScript(script).Invoke();
-                Assert.False(ps.HadErrors, string.Join("; ", ps.Streams.Error.Select(e => e.ToString())));
-                return string.Join(" ", output.Select(o => o.ToString()));
-            }
         }
     }
 

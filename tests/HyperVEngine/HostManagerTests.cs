@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Management.Automation.Runspaces;
 using WELBELOR.HyperV.API;
 using WELBELOR.HyperV.Business;
 using WELBELOR.HyperV.Common;
@@ -11,7 +10,7 @@ using Xunit;
 namespace Tests.HyperVEngine
 {
     /// <summary>A VM with two disks on the Hyper-V stand-in, backed up through HostManager full and then incremental.</summary>
-    public class BackedUpVm : IDisposable
+    public class BackedUpVm : HyperVStandIn, IDisposable
     {
         public readonly string Dir, Name, VmId, Bak;
         public readonly Tuple<int, string> Full, Inc;
@@ -19,8 +18,6 @@ namespace Tests.HyperVEngine
 
         public BackedUpVm()
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("HYPERV_STANDIN_STATE")))
-                Environment.SetEnvironmentVariable("HYPERV_STANDIN_STATE", Path.Combine(Path.GetTempPath(), "hyperv-standin-tests"));
             Name = "hv-" + Guid.NewGuid().ToString("N").Substring(0, 8);
             Dir = Path.Combine(Path.GetTempPath(), "hvengine-tests", Name);
             Bak = Path.Combine(Dir, "bk");
@@ -53,19 +50,6 @@ $v.VMId.ToString()").ToUpper();
             for (int i = 0; i < points.Length; i++)
                 ctx.BackupFileList.Add(new RestoreFileInfo { Name = points[i], Mode = "d----", LastWriteTime = new DateTime(2026, 1, 1, 10 + i, 0, 0), StartPath = Bak });
             return ctx;
-        }
-
-        public static string Run(string script)
-        {
-            using (Runspace rs = RunspaceFactory.CreateRunspace())
-            using (var ps = System.Management.Automation.PowerShell.Create())
-            {
-                rs.Open();
-                ps.Runspace = rs;
-                var output = ps.AddScript(script).Invoke();
-                Assert.False(ps.HadErrors, string.Join("; ", ps.Streams.Error.Select(e => e.ToString())));
-                return string.Join(" ", output.Select(o => o.ToString()));
-            }
         }
 
         public void Dispose()
