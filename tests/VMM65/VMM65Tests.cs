@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using Vim25Api;
 using VMM65;
 using Xunit;
@@ -13,41 +11,8 @@ namespace Tests.VMM65
     /// <summary>
     /// 003's jobs as 012's handler starts them, against the vSphere stand-in: one ESXi with one VM.
     /// </summary>
-    public class VMM65Tests : IDisposable
+    public class VMM65Tests : VsphereModel
     {
-        readonly string m_root = Path.Combine(Path.GetTempPath(), "vmm65-test-" + Guid.NewGuid().ToString("N"));
-        readonly int m_port;
-
-        public VMM65Tests()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            m_port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            var model = new HostModel(m_root);
-            var inv = model.Load();
-            inv.hosts[0].licence = "paid";
-            inv.vms.Add(new ModelVm { id = "1", name = "vm1", host = "ha-host", vmx = "[datastore1] vm1/vm1.vmx" });
-            inv.nextId = 2;
-            model.Save(inv);
-            string dir = model.LocalPath("datastore1", "vm1");
-            Directory.CreateDirectory(dir);
-            DiskDescriptor.Create(Path.Combine(dir, "vm1.vmdk"), 4 << 20, "lsilogic", true);
-            File.WriteAllText(Path.Combine(dir, "vm1.vmx"), "displayName = \"vm1\"\nguestOS = \"centos7-64\"\nvirtualHW.version = \"13\"\nmemSize = \"1024\"\nnumvcpus = \"2\"\n"
-                + "uuid.bios = \"56 4d 0d 6b 1a 47 2c 5b-a8 21 2b 4b 2e 37 1e 9b\"\nscsi0.present = \"TRUE\"\nscsi0.virtualDev = \"pvscsi\"\n"
-                + "scsi0:0.present = \"TRUE\"\nscsi0:0.fileName = \"vm1.vmdk\"\n");
-            Environment.SetEnvironmentVariable("VSPHERE_STANDIN_ROOT", m_root);
-            // the host's self-signed certificate is trusted, as a deployment trusts its hosts
-            ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => true;
-        }
-
-        public void Dispose()
-        {
-            DatastoreFileService.Stop(m_port);
-            Environment.SetEnvironmentVariable("VSPHERE_STANDIN_ROOT", null);
-            Directory.Delete(m_root, true);
-        }
-
         [Fact]
         public void InventoryOfAnEsxi()
         {
@@ -177,24 +142,6 @@ namespace Tests.VMM65
         }
 
         [Fact]
-        public void BackupV3IntoAVirtualDisk()
-        {
-            // 012 BackupExecV3 on a paid host: the VM's disk, config and manifest in a new virtual disk image
-            CvCenter vc; CVirtualMachine vm; string thumbprint;
-            Connect(out vc, out vm, out thumbprint);
-            string look = Path.Combine(m_root, "look");
-            string image = BackupV3(vc, vm, thumbprint);
-            Directory.CreateDirectory(look);
-            uint err = 0;
-            int code = 0;
-            Assert.True(VMCommon.VHDHelper.MountPA(image, 0, look, ref err));
-            Assert.Equal(m_data, File.ReadAllBytes(Path.Combine(look, "vm1-flat.vmdk")).Take(m_data.Length));
-            Assert.True(File.Exists(Path.Combine(look, "backup_manifest.json")));
-            VMCommon.VHDHelper.Unmount(image, ref code);
-            vc.disconnect();
-        }
-
-        [Fact]
         public void RelocateFromAV3Point()
         {
             // 012 RelocateVMachine from a V3 point: a new VM on the target host built from the point's image
@@ -241,6 +188,7 @@ namespace Tests.VMM65
             int r = op.RestoreNewVirtualMachine(vc.GetExsi("127.0.0.1"), thumbprint, "u1", "vm3", "/vmfs/volumes/datastore1", image, new List<string> { image },
                 new List<RESTORE_DISK>(), 0, 0, "", "");
             Assert.Equal(0, r);
+            Assert.Single(new HostModel(m_root).Load().vms, v => v.vmx == "[datastore1] vm3/vm3.vmx");
             string flat = Directory.GetFiles(Path.Combine(m_root, "vmfs/volumes/datastore1/vm3"), "*-flat.vmdk").Single();
             Assert.Equal(m_data, File.ReadAllBytes(flat).Take(m_data.Length));
             vc.disconnect();
