@@ -292,8 +292,8 @@ namespace VMM65
         public bool SaveRecoreFlag(string strPath)
         {
             bool bRet = true;
-            string strPrefixPath = strPath.Substring(0, strPath.LastIndexOf('\\'));
-            strPrefixPath += "\\rec";
+            string strPrefixPath = strPath.Substring(0, strPath.LastIndexOf(Path.DirectorySeparatorChar));
+            strPrefixPath += Path.DirectorySeparatorChar + "rec";
             try
             {
                 CFileHelper.CreateFileOnly(strPrefixPath);
@@ -311,8 +311,8 @@ namespace VMM65
         {
             bool bRet = false;
 
-            string strPrefixPath = strPath.Substring(0, strPath.LastIndexOf('\\'));
-            strPrefixPath += "\\rec";
+            string strPrefixPath = strPath.Substring(0, strPath.LastIndexOf(Path.DirectorySeparatorChar));
+            strPrefixPath += Path.DirectorySeparatorChar + "rec";
 
             try
             {
@@ -593,7 +593,7 @@ namespace VMM65
                 CLog.WriteLine("LastVer " + strLastVerPath);
                 strLastVerPath = NormalPathToPrefixPath(strLastVerPath);
                 //Backup point config 
-                string strLastConfigPath = strLastVerPath + "\\config.aci";
+                string strLastConfigPath = strLastVerPath + Path.DirectorySeparatorChar + "config.aci";
                 table = new Hashtable();
                 GetLastChangeIdTable(strLastConfigPath, ref table);
 
@@ -674,10 +674,10 @@ namespace VMM65
             }
 
             //////////////备份点路径/////////
-            string strPortpath = strDesPath + "\\config.aci";
-            string strChangeAreaPath = strDesPath + "\\change.aci";
-            string strBackupIDPath = strDesPath + "\\backup.aci";
-            string strNvram = strDesPath + "\\nvram.aci";
+            string strPortpath = strDesPath + Path.DirectorySeparatorChar + "config.aci";
+            string strChangeAreaPath = strDesPath + Path.DirectorySeparatorChar + "change.aci";
+            string strBackupIDPath = strDesPath + Path.DirectorySeparatorChar + "backup.aci";
+            string strNvram = strDesPath + Path.DirectorySeparatorChar + "nvram.aci";
 
             string strBackupCfg = "";
             ////////////Set Change Tracking for each VMDK disk/////
@@ -1226,7 +1226,7 @@ namespace VMM65
                         CLog.WriteLine("permit conn to storage failed:" + ex1.Message);
                     }
 
-                    var dstPathFile = strDesPath + "\\" + fileNameOnly;
+                    var dstPathFile = strDesPath + Path.DirectorySeparatorChar + fileNameOnly;
                     CLog.WriteLine("cfgfile:backfullpath->" + dstPathFile);
                     strBackupCfg = dstPathFile;
                     try
@@ -1460,7 +1460,7 @@ namespace VMM65
                 if (System.IO.Directory.Exists(strLastVerPath))
                 {
                     //Backup point config 
-                    string strLastConfigPath = strLastVerPath + "\\config.aci";
+                    string strLastConfigPath = strLastVerPath + Path.DirectorySeparatorChar + "config.aci";
                     table = new Hashtable();
                     GetLastChangeIdTable(strLastConfigPath, ref table);
                 }
@@ -1562,9 +1562,9 @@ namespace VMM65
             }
 
             //////////////备份点路径/////////
-            string strPortpath = strDesPath + "\\config.aci";
-            string strChangeAreaPath = strDesPath + "\\change.aci";
-            string strBackupIDPath = strDesPath + "\\backup.aci";
+            string strPortpath = strDesPath + Path.DirectorySeparatorChar + "config.aci";
+            string strChangeAreaPath = strDesPath + Path.DirectorySeparatorChar + "change.aci";
+            string strBackupIDPath = strDesPath + Path.DirectorySeparatorChar + "backup.aci";
 
             if (!vm.ReconfigChangeTrackingEnabled(true))
             {
@@ -1879,7 +1879,7 @@ namespace VMM65
             {
 
                 // configure file path
-                string strConfigpath = strBackupPath + "\\config.aci";
+                string strConfigpath = strBackupPath + Path.DirectorySeparatorChar + "config.aci";
                 if (!ReadVmCongfigInfo(strConfigpath, ref virtualMachineConfInfo))
                 {
                     CLog.WriteLine("Get VirtualMachine config is failed!");
@@ -1907,8 +1907,7 @@ namespace VMM65
                         if (strBackupPath.StartsWith(@"\\?\"))
                         {
                             strBackupPath = strBackupPath.Substring(4);
-                            // where "\\" is no separator (Linux) the point's files are the names "<point>\file" beside its folder
-                            files = Directory.GetFiles(Path.GetDirectoryName(strBackupPath + "\\*.vmx"), Path.GetFileName(strBackupPath + "\\*.vmx"));
+                            files = Directory.GetFiles(strBackupPath, "*.vmx");
                         }
                     }
                     if (files.Length > 0) {
@@ -1924,7 +1923,7 @@ namespace VMM65
                         var rcRet = RecoveryCfg(vm, files[0]);
                         if (rcRet.GetErrorCode() != emErrorCode.ERROR_GENERAL_SUCCESS)
                         {
-                            m_ErrorInfo = vm.GetErrorInfo();
+                            m_ErrorInfo = rcRet;
                             error = m_ErrorInfo.GetErrorCode();
                             goto end_restore;
                         }
@@ -2226,7 +2225,7 @@ namespace VMM65
             CErrorInfo erro = new CErrorInfo();
             try
             {
-                string fname = cfgFileName.Substring(cfgFileName.LastIndexOf("\\") + 1);
+                string fname = Path.GetFileName(cfgFileName);
                 temp = AppDomain.CurrentDomain.BaseDirectory + fname + ".tmp";
                 temp2 = AppDomain.CurrentDomain.BaseDirectory + fname;
 
@@ -2477,8 +2476,8 @@ namespace VMM65
 
             ////////////Get VirtualMachine CongfigInfo of Backup/////
             CLog.WriteLine("VirtualMachine Name " + strNewVmName + ": Get VirtualMachine Configinfo of Bacuppoint!");
-            string strConfigpath = strBackupPath + "\\config.aci";
-            string strNvram = strBackupPath + "\\nvram.aci";
+            string strConfigpath = strBackupPath + Path.DirectorySeparatorChar + "config.aci";
+            string strNvram = strBackupPath + Path.DirectorySeparatorChar + "nvram.aci";
             if (!ReadVmCongfigInfo(strConfigpath, ref virtualMachineConfInfo))
             {
                 CLog.WriteLine("Get VirtualMachine config is failed!");
@@ -2878,7 +2877,7 @@ namespace VMM65
             param.vmxSpec = strVmValue;
             param.snapSpec = strSnatpValue;
             param.thumbPrint = strThumbprint;
-            param.strbackupFile = strDesPath.EndsWith("\\") ? strDesPath : strDesPath + "\\";
+            param.strbackupFile = strDesPath.EndsWith("\\") ? strDesPath : strDesPath + Path.DirectorySeparatorChar;
             param.listDisks = disks;
             return param;
         }
@@ -2909,7 +2908,7 @@ namespace VMM65
 
             foreach (string path in listVerPath)
             {
-                param.listRestoteFiles.Add(path);
+                param.listRestoteFiles.Add(path + Path.DirectorySeparatorChar);
             }
             param.listDisks = disks;
             return param;

@@ -402,7 +402,7 @@ namespace VMM65
                     CLog.WriteLine("nvram not found.");
                     return 0;
                 }
-                strLocalNvram = strLocalNvram + "\\" + NvramFile.FullPath.Substring(NvramFile.FullPath.LastIndexOf("/") + 1);
+                strLocalNvram = Path.Combine(strLocalNvram, NvramFile.FullPath.Substring(NvramFile.FullPath.LastIndexOf("/") + 1));
                 strServerVmPath = strServerVmPath.Substring(0, strServerVmPath.LastIndexOf("/") + 1) + NvramFile.FullPath;
                 
                 string download = esxi.DownloadFile(strLocalNvram,strServerVmPath);

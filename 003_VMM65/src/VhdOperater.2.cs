@@ -892,7 +892,7 @@ namespace VMM65
 
                         //===========can not backup disk===========
                         //check total disk and can backup disk,if diskInfoList.Count = 0,must CANNOT_BACKUP_INDEPENDENT
-                        string map = diskDirectoryPath + "\\map.txt";
+                        string map = Path.Combine(diskDirectoryPath, "map.txt");
                         // One line per disk, "new;old", in plan order.
                         StreamWriter sw = new StreamWriter(map, false);
                         for (int i = 0; i < clearEntity.NewDisks.Count; i++)

@@ -372,7 +372,7 @@ namespace VMM65
                 }
 
                 //下载nvram配置文件到本地
-                strLocalNvram = strLocalNvram + "\\" + nvramcfgfile.FullPath.Substring(nvramcfgfile.FullPath.LastIndexOf("/") + 1);
+                strLocalNvram = Path.Combine(strLocalNvram, nvramcfgfile.FullPath.Substring(nvramcfgfile.FullPath.LastIndexOf("/") + 1));
 
                 // Swaps the .vmx file name for the NVRAM file name and keeps the "[ds] folder/"
                 // prefix.
@@ -385,12 +385,12 @@ namespace VMM65
 
                 if (File.Exists(strLocalNvram))
                 {
-                    string targetPath = mountPoint + "\\" + nvramcfgfile.FullPath.Substring(nvramcfgfile.FullPath.LastIndexOf("/") + 1);
+                    string targetPath = Path.Combine(mountPoint, nvramcfgfile.FullPath.Substring(nvramcfgfile.FullPath.LastIndexOf("/") + 1));
                     // Moves the file to the mount point unless it was already downloaded there. An
                     // existing target is overwritten.
                     if (strLocalNvram != targetPath)
                     {
-                        File.Copy(strLocalNvram, mountPoint + "\\" + nvramcfgfile.FullPath.Substring(nvramcfgfile.FullPath.LastIndexOf("/") + 1), true);
+                        File.Copy(strLocalNvram, Path.Combine(mountPoint, nvramcfgfile.FullPath.Substring(nvramcfgfile.FullPath.LastIndexOf("/") + 1)), true);
                         File.Delete(strLocalNvram);
                     }
                 }

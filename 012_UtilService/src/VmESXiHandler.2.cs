@@ -173,8 +173,8 @@ namespace UtilService
                     ivOperater.SetTID(jobId);
                     //generate destination path
                     var strDesPath = execParam.BackupStorage.StrUriPath;
-                    strDesPath = strDesPath + "\\" + item.StrBackupFolder;
-                    strDesPath = strDesPath + "\\" + execParam.StrBackuptime;
+                    strDesPath = strDesPath + System.IO.Path.DirectorySeparatorChar + item.StrBackupFolder;
+                    strDesPath = strDesPath + System.IO.Path.DirectorySeparatorChar + execParam.StrBackuptime;
 
                     //get last version path
                     var strLastVerPaths = "";
@@ -194,7 +194,7 @@ namespace UtilService
                             backupMode = "DIFF";
                         }
                         strLastVerPaths = execParam.BackupStorage.StrUriPath +
-                                          "\\" + item.StrBackupFolder + "\\" +
+                                          System.IO.Path.DirectorySeparatorChar + item.StrBackupFolder + System.IO.Path.DirectorySeparatorChar +
                                           item.DependePoint.StrBackupTime + " " + backupMode;
                         CLog.WriteLine(strLastVerPaths);
                     }

@@ -236,7 +236,7 @@ namespace UtilService
                     string strDesPath = item.BackupStorage.StrUriPath;
                     // Backup versions live under <storage path>\<backup folder>\<backup time>
                     // <MODE>.
-                    strDesPath += ("\\" + item.StrBackupFolder);
+                    strDesPath += (Path.DirectorySeparatorChar + item.StrBackupFolder);
                     List<string> lstVerPaths = new List<string>();
                     List<RESTORE_DISK> lstDisk = new List<RESTORE_DISK>();
                     string strModel = "FULL";
@@ -258,7 +258,7 @@ namespace UtilService
                                 strModel = "DIFF";
                             }
                             CLog.WriteLine("Backnode Time: " + item.PointList[icount].StrBackupTime + "; IBackupMode: " + item.PointList[icount].IBackupMode);
-                            string strVerTemp = strDesPath + "\\" + item.PointList[icount].StrBackupTime + " " + strModel;
+                            string strVerTemp = strDesPath + Path.DirectorySeparatorChar + item.PointList[icount].StrBackupTime + " " + strModel;
                             lstVerPaths.Add(strVerTemp);
                         }
                     }
@@ -272,7 +272,7 @@ namespace UtilService
                         strModel = "DIFF";
                     }
                     CLog.WriteLine("Backnode Time: " + item.StrBackuptime + "; IBackupMode: " + item.IBackupMode);
-                    string strDesPath1 = strDesPath + "\\" + item.StrBackuptime + " " + strModel;
+                    string strDesPath1 = strDesPath + Path.DirectorySeparatorChar + item.StrBackuptime + " " + strModel;
                     lstVerPaths.Add(strDesPath1);
                     //是否已有虚拟机,主机路径存在才做。
                     if (!item.BIsNew)

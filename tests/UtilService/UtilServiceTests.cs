@@ -130,8 +130,8 @@ namespace Tests.UtilService
             Assert.Equal("0", Call("BackupExec", Backup(11, Uuid, "web01")));
             Assert.Contains("SetTaskResult task=11 result=0 error=0 msg=", Callbacks(11));
             string disks = m_dir + "/model/vmfs/volumes/datastore1/web01/";
-            Assert.Equal(File.ReadAllBytes(disks + "web01-flat.vmdk"), File.ReadAllBytes(m_dir + "/bk\\web01\\T1 FULL\\web01-flat.vmdk"));
-            Assert.Equal(File.ReadAllBytes(disks + "web01_1-flat.vmdk"), File.ReadAllBytes(m_dir + "/bk\\web01\\T1 FULL\\web01_1-flat.vmdk"));
+            Assert.Equal(File.ReadAllBytes(disks + "web01-flat.vmdk"), File.ReadAllBytes(m_dir + "/bk/web01/T1 FULL/web01-flat.vmdk"));
+            Assert.Equal(File.ReadAllBytes(disks + "web01_1-flat.vmdk"), File.ReadAllBytes(m_dir + "/bk/web01/T1 FULL/web01_1-flat.vmdk"));
         }
 
         [Fact]
