@@ -526,13 +526,13 @@ namespace VMM65
             string newNvramName = "";
             CLog.WriteLine("nv:" + oldVmNvramPath);
             if (!string.IsNullOrEmpty(oldVmNvramPath))
-                newNvramName = oldVmNvramPath.Substring(oldVmNvramPath.LastIndexOf(@"\") + 1);
+                newNvramName = oldVmNvramPath.Substring(oldVmNvramPath.LastIndexOf(Path.DirectorySeparatorChar) + 1);
             // An nvram name with non-ASCII characters is renamed to "<vm>.nvram". The vmx "nvram"
             // line is rewritten to match, both with and without spaces around "=".
             if (!string.IsNullOrEmpty(oldVmNvramPath) && ContainNonAscII(oldVmNvramPath))
             {
                 newNvramName = newVmName + ".nvram";
-                string dir = oldVmNvramPath.Substring(0, oldVmNvramPath.LastIndexOf(@"\") + 1);
+                string dir = oldVmNvramPath.Substring(0, oldVmNvramPath.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                 CLog.WriteLine("newramName:" + newNvramName);
                 try
                 {
