@@ -131,7 +131,7 @@ namespace Tests.VMM65
             ChangeTracking.RecordWrite(top, 1 << 20, 512);
             string point2 = Path.Combine(m_root, "backup", "vm1", "20261215");
             Assert.Equal(0, new COperater(vc.GetConnect()).BackupVirtualMachine(vm, 3, 0, thumbprint, Point + " FULL", point2, "", "", false));
-            string change = Directory.GetFiles(Path.Combine(m_root, "backup"), "*20261215 INCR*change.aci", SearchOption.AllDirectories).Single();
+            string change = Directory.GetFiles(point2 + " INCR", "*change.aci").Single();
             byte[] areas = File.ReadAllBytes(change);   // (first sector, sectors) of each changed area
             Assert.Equal(new long[] { 2048, 1 }, new[] { BitConverter.ToInt64(areas, 0), BitConverter.ToInt64(areas, 8) });
             vc.disconnect();
