@@ -403,6 +403,7 @@ namespace AM.TransferCore
                         byte prepareResult = reader.ReadByte();
                         if (prepareResult == 6)
                         {
+                            fileStream.Seek(startPosition, SeekOrigin.Begin);
                             await SendFileDataThroughRelay(fileStream, writer, request.Length, startPosition, request);
                         }
                         else if (prepareResult == 102)

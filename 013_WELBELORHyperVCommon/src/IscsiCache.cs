@@ -295,9 +295,9 @@ namespace WELBELOR.HyperV.Common
         /// </summary>
         public static string GetDbFile()
         {
-            var path = "C:\\ProgramData\\DORTAVIK Cyber Backup\\Data";
+            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DORTAVIK Cyber Backup", "Data");
             if (!Directory.Exists(path)) Directory.CreateDirectory(path);
-            var dbFile = path + "\\IscsiPortal.txt";
+            var dbFile = Path.Combine(path, "IscsiPortal.txt");
             return dbFile;
         }
     }

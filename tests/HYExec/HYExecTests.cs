@@ -58,7 +58,7 @@ New-VHD -Path '{Dir}/{Name}.vhdx' -SizeBytes 1GB | Out-Null
             string file = Path.Combine(Dir, command + ".json");
             File.WriteAllText(file, edit == null ? json : edit(json));
             var start = new ProcessStartInfo("mono", $"\"{Path.Combine(bin, "Agent.exe")}\" hyexec \"{Path.Combine(root, "001_HYExec/bin/Release/HYExec.exe")}\" {taskId} {command} \"{file}\"")
-                { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Dir }; // the instant VM cache lands in the working folder
+                { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Directory.CreateDirectory(Path.Combine(Dir, command)).FullName }; // each command in its own folder
             using (var p = Process.Start(start))
             {
                 var output = p.StandardOutput.ReadToEndAsync();
@@ -136,7 +136,7 @@ Write-StandInVhd $p (Read-StandInVhdHeader $p) (ConvertTo-StandInZip @{{ 'p1/dat
             try
             {
                 Assert.Contains("SetTaskResult task=709 result=0", host.Task(709, "migrate"));
-                Assert.Equal($"{host.Dir}/migrated/{host.Name}-migrated/Virtual Hard Disks/{host.Name}.vhdx",
+                Assert.StartsWith($"{host.Dir}/migrated/{host.Name}-migrated/Virtual Hard Disks/{host.Name}", // through 014 a chain on the disk: its merge command only sets the parent
                     HYExecHost.Run($"(Get-VM -Name '{host.Name}-migrated' | Get-VMHardDiskDrive).Path"));
             }
             finally

@@ -42,6 +42,7 @@ namespace Tests.Transfer
         {
             foreach (ServiceBase s in new ServiceBase[] { server, relay })
                 typeof(ServiceBase).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(s, null);
+            InstantCache.RemoveCaches(InstantCache.ListInstantVMs().FindAll(c => c.MountPoint.StartsWith(Dir)));
             Environment.CurrentDirectory = cwd;
             Environment.SetEnvironmentVariable("HYPERV_STANDIN_STATE", state);
             Directory.Delete(Dir, true);
@@ -143,10 +144,10 @@ namespace Tests.Transfer
             finally { File.Delete(dest); File.Delete(src); }
         }
 
-        // A connection that drops half-way leaves the server's progress; the next send with the same
-        // id goes on from there (the first half is not sent again: its source bytes changed since).
-        [Fact]
-        public void InterruptedTransferResumes()
+        // A connection that drops half-way leaves the server's progress; the next send with the same id, direct
+        // or through the relay, goes on from there (the first half is not sent again: its source bytes changed since).
+        [Theory, InlineData(false), InlineData(true)]
+        public void InterruptedTransferResumes(bool relay)
         {
             string src = RandomFile("resume.bin", 1024 * 1024), dest = Path.Combine(dir, "resume.out"), id = Guid.NewGuid().ToString();
             byte[] original = File.ReadAllBytes(src);
@@ -165,7 +166,7 @@ namespace Tests.Transfer
             byte[] changed = (byte[])original.Clone();
             Array.Clear(changed, 0, changed.Length / 2);
             File.WriteAllBytes(src, changed);
-            Assert.Equal("", Send(src, dest, id: id));
+            Assert.Equal("", Send(src, dest, relay, id));
             Received(dest).Dispose();
             Assert.Equal(original, File.ReadAllBytes(dest));
         }
@@ -193,7 +194,7 @@ namespace Tests.Transfer
             }
             Assert.Equal("True", attached);
             Assert.False(Directory.Exists(Path.Combine(dir, "gone")));
-            Assert.Equal(new[] { "live" }, InstantCache.ListInstantVMs().ConvertAll(c => Path.GetFileName(Path.GetDirectoryName(c.MountPoint))));
+            Assert.Equal(new[] { "live" }, InstantCache.ListInstantVMs().FindAll(c => c.MountPoint.StartsWith(dir)).ConvertAll(c => Path.GetFileName(Path.GetDirectoryName(c.MountPoint))));
         }
 
         static TransferResponse Command(TransCmd cmd, object body)
