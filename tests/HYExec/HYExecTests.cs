@@ -119,9 +119,14 @@ Write-StandInVhd $p (Read-StandInVhdHeader $p) (ConvertTo-StandInZip @{{ 'p1/dat
             server.Start(null);
             try
             {
+                string stamp = Guid.NewGuid().ToString();
+                HYExecHost.Run($@"$p = (Get-VM -Name '{host.Name}' | Get-VMHardDiskDrive).Path
+Write-StandInVhd $p (Read-StandInVhdHeader $p) (ConvertTo-StandInZip @{{ 'p1/data.txt' = [Text.Encoding]::UTF8.GetBytes('{stamp}') }})");
                 Assert.Contains("SetTaskResult task=709 result=0", host.Task(709, "migrate"));
-                Assert.StartsWith($"{host.Dir}/migrated/{host.Name}-migrated/Virtual Hard Disks/{host.Name}", // through 014 a chain on the disk: its merge command only sets the parent
-                    HYExecHost.Run($"(Get-VM -Name '{host.Name}-migrated' | Get-VMHardDiskDrive).Path"));
+                // A remote target keeps the copied chain (set parent only) and registers its top disk (RegSnapshotDisk).
+                string disk = HYExecHost.Run($"(Get-VM -Name '{host.Name}-migrated' | Get-VMHardDiskDrive).Path");
+                Assert.StartsWith($"{host.Dir}/migrated/{host.Name}-migrated/Virtual Hard Disks/{host.Name}", disk);
+                Assert.Equal(stamp, HYExecHost.Run($"[Text.Encoding]::UTF8.GetString((Read-StandInVhdContent '{disk}')['p1/data.txt'])"));
             }
             finally
             {
