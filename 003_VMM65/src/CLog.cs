@@ -115,7 +115,7 @@ namespace VMM65
                     return null;
                 }
 
-                if (dicLogs.TryGetValue(target, out name) || dicTasks.TryGetValue(target, out name) || dicMethods.TryGetValue(target, out name))
+                if (dicTasks.TryGetValue(target, out name) || dicLogs.TryGetValue(target, out name) || dicMethods.TryGetValue(target, out name))
                 {
                     return name;
                 }
