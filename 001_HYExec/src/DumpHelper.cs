@@ -48,8 +48,7 @@ namespace HYExec
                         if (dmpFileName != null && dmpFileName != "")
                         dmpFilename = dmpFileName;
 
-                        // The requested type is passed in, but CreateDump always writes with its
-                        // own fixed flags.
+                        // The requested type is passed in and CreateDump writes with it.
                         CreateDump(storageDirectory, dmpFilename, MiniDumpType.MiniDumpNormal);
 
                     }
@@ -111,7 +110,7 @@ namespace HYExec
                     p.Handle,
                     (uint)p.Id,
                     fs.SafeFileHandle,
-                    MiniDumpType.MiniDumpWithIndirectlyReferencedMemory | MiniDumpType.MiniDumpWithThreadInfo,
+                    type,
                     IntPtr.Zero,
                     IntPtr.Zero,
                     IntPtr.Zero);
