@@ -221,7 +221,7 @@ namespace VMM65
 
                 return new FailureChainSnapshot(
                     failureStep,
-                    context.LegacyFailureStage ?? fallbackStage,
+                    context.FailureStep != null ? context.LegacyFailureStage : fallbackStage,
                     context.Frames.ToArray());
             }
         }
