@@ -30,6 +30,7 @@ namespace VMM65
         public String m_strVmFile;
         public ArrayList m_listDisks;
         private CErrorInfo m_ErrorInfo;
+        private bool m_bRemoveSnapChild;
         #endregion
 
         public CVirtualMachine(Vim25Api.ManagedObjectReference vmMor
@@ -60,7 +61,7 @@ namespace VMM65
         }
         public bool IsValid()
         {
-            return (m_strName == null);
+            return (m_strName != null);
         }
 
         /// <summary>
@@ -1184,7 +1185,8 @@ namespace VMM65
             if (snapInfo != null)
             {
                 Vim25Api.VirtualMachineSnapshotTree[] snapTree = snapInfo.rootSnapshotList;
-                DeleteSnapshotInTree(snapTree, snapshotName,remChild);
+                m_bRemoveSnapChild = remChild;
+                DeleteSnapshotInTree(snapTree, snapshotName, false);
             }
             else
             {
@@ -1425,8 +1427,8 @@ namespace VMM65
         }
 
         /// <summary>
-        /// Children are visited before their parent. A node whose name differs from findName ends
-        /// the walk with false.
+        /// Children are visited before their parent. A node whose name differs from findName is
+        /// skipped and the walk goes on.
         /// </summary>
         private bool DeleteSnapshotInTree(Vim25Api.VirtualMachineSnapshotTree[] snapTree, string findName, bool print)
         {
@@ -1458,11 +1460,11 @@ namespace VMM65
                 if (findName != null && node.name.Equals(findName))
                 {
                     snapmor = node.snapshot;
-                    removeSnapshot(snapmor, false);
+                    removeSnapshot(snapmor, m_bRemoveSnapChild);
                 }
                 else
                 {
-                    return false;
+                    // Not the requested snapshot; go on with its siblings.
                 }
 
 
@@ -1961,7 +1963,7 @@ namespace VMM65
             }
 
             // 如果配置失败，那么把之前新创建的磁盘删除
-            if (m_ErrorInfo.GetErrorCode() != 0
+            if (!bRet
                 && addDisks.Count > 0
                 && esxi != null)
             {
