@@ -256,9 +256,13 @@ namespace VMM65
                     continue;
                 }
 
-                ++eligibleHostCount;
-
                 string hostip = CvExsi.GetHostIp(hostConfig);
+
+                // Without clearing, a requested address limits the scan to that host.
+                if (!clearHost && !string.IsNullOrEmpty(hostIp) && hostip != hostIp)
+                    continue;
+
+                ++eligibleHostCount;
 
                 HostHardwareInfo hardwareInfo = (HostHardwareInfo)propertyMap["hardware"];
                 string Uuid = CvExsi.GetHostUuid(hardwareInfo);
