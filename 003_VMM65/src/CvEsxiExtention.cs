@@ -441,7 +441,7 @@ namespace VMM65
 
             var propertyCollectorRef = m_host;
             PropertyFilterSpec propertyFilterSpec = new PropertyFilterSpec();
-            propertyFilterSpec.objectSet = new ObjectSpec[] { new ObjectSpec() { obj = m_host, skip = false } };
+            propertyFilterSpec.objectSet = new ObjectSpec[] { new ObjectSpec() { obj = m_host, skip = true, selectSet = new SelectionSpec[] { new TraversalSpec() { type = m_host.type, path = "vm", skip = false } } } };
             propertyFilterSpec.propSet = new PropertySpec[] { new PropertySpec() { type = "VirtualMachine", pathSet = new string[] { "name" } } };
 
             var retrieveOptions = new RetrieveOptions();
@@ -461,15 +461,14 @@ namespace VMM65
             {
                 foreach (var prop in vmObjectContent.propSet)
                 {
-                    var mor = prop.val as ManagedObjectReference;
-                    if (mor == null)
+                    var name = prop.val as string;
+                    if (name == null)
                     {
                         continue;
                     }
-                    // The match applies only when the name property holds a managed object
-                    // reference whose value equals the name. A plain string name is skipped, so
-                    // the method returns null or an empty string instead of an id.
-                    if (prop.name == "name" && mor.Value == vmName)
+                    // The match applies when the name property equals the given name; the id of
+                    // the first such machine is returned.
+                    if (prop.name == "name" && name == vmName)
                     {
                         return vmObjectContent.obj.Value;
                     }
@@ -1185,6 +1184,17 @@ namespace VMM65
             catch (Exception e)
             {
                 taskResult = "copy disk occured unknown error:" + e.Message;
+            }
+            finally
+            {
+                try
+                {
+                    service.DestroyPropertyFilter(filterSpecRef);
+                }
+                catch (Exception ex)
+                {
+                    CLog.WriteLine("destroy property filter failed:" + ex.Message);
+                }
             }
 
             return taskResult;
