@@ -733,7 +733,7 @@ namespace VMM65
 
             var request = new Vim25Api.ApplyHostConfig_TaskRequest()
             {
-                _this = m_host,
+                _this = m_svrUtil.GetSrvConnection().ServiceContent.hostProfileManager,
                 configSpec = hostConfigSpec,
                 host = m_host,
                 userInput = propDefs.ToArray()
@@ -2378,7 +2378,9 @@ namespace VMM65
                     else if (dev.GetType() == typeof(Vim25Api.VirtualDisk))
                     {
                         strStep = "57";
-                        String diskMode = ((Vim25Api.VirtualDiskFlatVer2BackingInfo)dev.backing).diskMode;
+                        var flatBacking = dev.backing as Vim25Api.VirtualDiskFlatVer2BackingInfo;
+                        var rawBacking = dev.backing as Vim25Api.VirtualDiskRawDiskMappingVer1BackingInfo;
+                        String diskMode = rawBacking != null ? rawBacking.diskMode : ((Vim25Api.VirtualDiskFlatVer2BackingInfo)dev.backing).diskMode;
                         strStep = "571";
                         // Independent disks are not restored and do not count towards
                         // hardDiskCount.
@@ -2416,7 +2418,7 @@ namespace VMM65
                             strStep = "574";
                             if (!string.IsNullOrEmpty(vmDir))
                             {
-                                var f = ((Vim25Api.VirtualDiskFlatVer2BackingInfo)dev.backing).fileName;
+                                var f = ((Vim25Api.VirtualDeviceFileBackingInfo)dev.backing).fileName;
                                 fileName = getVolumeName(strDatastoreName) + " " + vmDir + "/" + f.Substring(f.LastIndexOf("/") + 1);
                                 fileName = InstantHelper.GetOriDiskName(fileName);
                             }
@@ -2479,12 +2481,15 @@ namespace VMM65
                         diskSpec = createVirtualDisk(fileName, controllerKey, unitnum, datastoreRef, null, sizeInKB, false);//toVmdk no this option
 
                         strStep = "5710";
-                        bool eager = ((Vim25Api.VirtualDiskFlatVer2BackingInfo)dev.backing).eagerlyScrub;
-                        bool thin = ((Vim25Api.VirtualDiskFlatVer2BackingInfo)dev.backing).thinProvisioned;
-                        ((Vim25Api.VirtualDiskFlatVer2BackingInfo)diskSpec.device.backing).eagerlyScrub = ((Vim25Api.VirtualDiskFlatVer2BackingInfo)dev.backing).eagerlyScrub;
-                        ((Vim25Api.VirtualDiskFlatVer2BackingInfo)diskSpec.device.backing).eagerlyScrubSpecified = ((Vim25Api.VirtualDiskFlatVer2BackingInfo)dev.backing).eagerlyScrubSpecified;
-                        ((Vim25Api.VirtualDiskFlatVer2BackingInfo)diskSpec.device.backing).thinProvisioned = ((Vim25Api.VirtualDiskFlatVer2BackingInfo)dev.backing).thinProvisioned;
-                        ((Vim25Api.VirtualDiskFlatVer2BackingInfo)diskSpec.device.backing).thinProvisionedSpecified = ((Vim25Api.VirtualDiskFlatVer2BackingInfo)dev.backing).thinProvisionedSpecified;
+                        bool eager = flatBacking != null && flatBacking.eagerlyScrub;
+                        bool thin = flatBacking != null && flatBacking.thinProvisioned;
+                        if (flatBacking != null)
+                        {
+                            ((Vim25Api.VirtualDiskFlatVer2BackingInfo)diskSpec.device.backing).eagerlyScrub = flatBacking.eagerlyScrub;
+                            ((Vim25Api.VirtualDiskFlatVer2BackingInfo)diskSpec.device.backing).eagerlyScrubSpecified = flatBacking.eagerlyScrubSpecified;
+                            ((Vim25Api.VirtualDiskFlatVer2BackingInfo)diskSpec.device.backing).thinProvisioned = flatBacking.thinProvisioned;
+                            ((Vim25Api.VirtualDiskFlatVer2BackingInfo)diskSpec.device.backing).thinProvisionedSpecified = flatBacking.thinProvisionedSpecified;
+                        }
 
                         strStep = "5712";
                         var c = new CvDevice();
@@ -3268,14 +3273,15 @@ namespace VMM65
         private bool isRestoreDisk(Vim25Api.VirtualDisk disk, List<RESTORE_DISK> lstDisks)
         {
             bool result = false;
-            Vim25Api.VirtualDiskFlatVer2BackingInfo diskBack = (Vim25Api.VirtualDiskFlatVer2BackingInfo)disk.backing;
+            var rawBack = disk.backing as Vim25Api.VirtualDiskRawDiskMappingVer1BackingInfo;
             if (lstDisks == null || lstDisks.Count == 0)
             {
                 return true;
             }
+            string diskUuid = rawBack != null ? rawBack.uuid : ((Vim25Api.VirtualDiskFlatVer2BackingInfo)disk.backing).uuid;
             for (int i = 0; i < lstDisks.Count; i++)
             {
-                if (diskBack.uuid == lstDisks[i].strUUid)
+                if (diskUuid == lstDisks[i].strUUid)
                 {
                     result = true;
                     break;

@@ -70,6 +70,7 @@ namespace Vim25Api
                 virtualDiskManager = Mor("VirtualDiskManager", "ha-vdiskmanager"),
                 licenseManager = Mor("LicenseManager", "ha-license-manager"),
                 searchIndex = Mor("SearchIndex", "ha-searchindex"),
+                hostProfileManager = inv.apiType == "VirtualCenter" ? Mor("HostProfileManager", "HostProfileManager") : null,
                 about = About(inv),
             };
         }
