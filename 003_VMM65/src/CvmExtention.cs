@@ -438,17 +438,19 @@ namespace VMM65
                             diskMode = backingInfo.diskMode;
                         }
                         //copy the disk type.
-                        bool iseagerlyScrub = ((VirtualDiskFlatVer2BackingInfo)currDevice.backing).eagerlyScrub;
-                        bool isthinProvisioned = ((VirtualDiskFlatVer2BackingInfo)currDevice.backing).thinProvisioned;
+                        VirtualDiskFlatVer2BackingInfo flatBacking = currDevice.backing as VirtualDiskFlatVer2BackingInfo;
+                        bool iseagerlyScrub = flatBacking != null && flatBacking.eagerlyScrub;
+                        bool isthinProvisioned = flatBacking != null && flatBacking.thinProvisioned;
                         // The type is "thin" when the disk is thin and not eagerly scrubbed, and
                         // "eagerzeroedthick" for the reverse. Every other combination is
                         // "zeroedthick".
                         string diskType = (!iseagerlyScrub && isthinProvisioned) ? "thin" : (iseagerlyScrub && !isthinProvisioned) ? "eagerzeroedthick" : "zeroedthick";
+                        int adapterId = adpMap.ContainsKey(currVirtualDisk.controllerKey) ? (int)adpMap[currVirtualDisk.controllerKey] : 0;
                         CvDiskInfo diskInfo = new CvDiskInfo()
                         {
                             //adapter type determine by controller.
-                            AdapterType = GetAdapterType((int)adpMap[currVirtualDisk.controllerKey]),
-                            AdapterTypeID = (int)adpMap[currVirtualDisk.controllerKey],
+                            AdapterType = GetAdapterType(adapterId),
+                            AdapterTypeID = adapterId,
                             //file path.
                             DiskName = fileName,
                             //uuid.
@@ -682,8 +684,8 @@ namespace VMM65
                 curDiskMap.Add(currentDevices[i].key, currentDevices[i]);
                 if (currentDevices[i].GetType() == typeof(VirtualDisk))
                 {
-                    VirtualDiskFlatVer2BackingInfo curBackingInfo = (VirtualDiskFlatVer2BackingInfo)currentDevices[i].backing;
-                    fileDescMap.Add(currentDevices[i].key, curBackingInfo.fileName);
+                    VirtualDeviceFileBackingInfo curBackingInfo = currentDevices[i].backing as VirtualDeviceFileBackingInfo;
+                    fileDescMap.Add(currentDevices[i].key, curBackingInfo != null ? curBackingInfo.fileName : null);
                     if (unitNumber == currentDevices[i].unitNumber)
                     {
                         unitNumber++;
@@ -697,7 +699,7 @@ namespace VMM65
                 {
                     VirtualDeviceConfigSpec vdspec = new VirtualDeviceConfigSpec();
                     VirtualDisk virtualDisk = (VirtualDisk)newConfig.hardware.device[k];
-                    VirtualDiskFlatVer2BackingInfo backingInfo = (VirtualDiskFlatVer2BackingInfo)newConfig.hardware.device[k].backing;
+                    VirtualDiskFlatVer2BackingInfo backingInfo = newConfig.hardware.device[k].backing as VirtualDiskFlatVer2BackingInfo;
                     // Disks whose key already exists are left untouched, so the spec holds no edit
                     // or remove operations.
                     if (!curDiskMap.ContainsKey(newConfig.hardware.device[k].key))
@@ -725,6 +727,7 @@ namespace VMM65
                             if(string.IsNullOrEmpty(addDisk))
                                 continue;
                             diskfileBacking.fileName = addDisk;
+                            vdspec.fileOperationSpecified = false;
                             vd.key = virtualDisk.key;
                         }
                         diskfileBacking.diskMode = "persistent";
