@@ -384,6 +384,8 @@ namespace VMM65
                 !key.StartsWith("bios.boot", StringComparison.OrdinalIgnoreCase) &&
                 !string.Equals(key, "bios.hddOrder", StringComparison.OrdinalIgnoreCase) &&
                 !string.Equals(key, "bios.forceSetupOnce", StringComparison.OrdinalIgnoreCase) &&
+                !string.Equals(key, "uuid.bios", StringComparison.OrdinalIgnoreCase) &&
+                !string.Equals(key, "vc.uuid", StringComparison.OrdinalIgnoreCase) &&
                 !string.Equals(key, "uuid.location", StringComparison.OrdinalIgnoreCase)) || key.StartsWith("pciBridge", StringComparison.OrdinalIgnoreCase);
         }
 
