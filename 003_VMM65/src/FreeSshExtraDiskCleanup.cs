@@ -149,7 +149,7 @@ namespace VMM65
         {
             // Any controller not recognized as SATA, IDE or NVMe is treated as SCSI.
             string family = (disk.ControllerFamily ?? string.Empty).ToLowerInvariant();
-            if (family.Contains("sata")) return "sata" + disk.BusNumber;
+            if (family.Contains("sata") || family.Contains("ahci")) return "sata" + disk.BusNumber;
             if (family.Contains("ide")) return "ide" + disk.BusNumber;
             if (family.Contains("nvme")) return "nvme" + disk.BusNumber;
             return "scsi" + disk.BusNumber;
