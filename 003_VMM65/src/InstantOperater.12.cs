@@ -212,7 +212,8 @@ namespace VMM65
                         local_path = MakeTempDirectory(strLastBackupPath, separator);
                         if (local_path.StartsWith("Error:"))
                         {
-                            m_ErrorInfo.SetErrorInfo(4233, 0, local_path);
+                            nError = 4233;
+                            m_ErrorInfo.SetErrorInfo(nError, 0, local_path);
                             CLog.WriteLine(string.Format("code:{0},msg:{1}", m_ErrorInfo.m_nErrorCode, m_ErrorInfo.GetErrorInfo()));
                             goto END;
                         }
@@ -229,7 +230,8 @@ namespace VMM65
                 }
                 catch (Exception esshex)
                 {
-                    m_ErrorInfo.SetErrorInfo(4269, esshex.HResult, "changepath:" + esshex.Message);
+                    nError = 4269;
+                    m_ErrorInfo.SetErrorInfo(nError, esshex.HResult, "changepath:" + esshex.Message);
                     CLog.WriteLine(m_ErrorInfo.m_strErrorInfo);
                     goto END;
                 }
@@ -370,7 +372,7 @@ namespace VMM65
 
                 #region 恢复nvram
                 //恢复nvram  vsphere将nvram文件作为虚拟机信息存放
-                var nvramFiles = Directory.GetFiles(strLastBackupPath, "*.nvram");
+                var nvramFiles = strLastBackupPath.StartsWith("[") ? new string[0] : Directory.GetFiles(strLastBackupPath, "*.nvram");
                 if (nvramFiles.Length > 0)
                 {
                     var csr = m_svrUtil.GetObjectProperties(null, newvm.GetSelf(), new string[] { "config" });
