@@ -399,7 +399,10 @@ namespace VMM65
                             }
                             else
                             {
-                                m_callBack.SetTaskActionProgress(emVMTaskAction.VMTA_Progress, 0);
+                                if (m_callBack != null)
+                                {
+                                    m_callBack.SetTaskActionProgress(emVMTaskAction.VMTA_Progress, 0);
+                                }
 
                                 //Restore virtualmachine
                                 CLog.WriteLine("VirtualMachine Name " + strNewVmName + ": Build Restore Disks Argusment");
