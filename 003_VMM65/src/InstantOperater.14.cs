@@ -203,8 +203,8 @@ namespace VMM65
 				}
 				else
 				{
-					VirtualDiskFlatVer2BackingInfo diskInfo = (VirtualDiskFlatVer2BackingInfo)disk.backing;
-					if (!String.IsNullOrEmpty(diskInfo.changeId))
+					VirtualDiskFlatVer2BackingInfo diskInfo = disk.backing as VirtualDiskFlatVer2BackingInfo;
+					if (diskInfo != null && !String.IsNullOrEmpty(diskInfo.changeId))
 					{
 						hasChangeId++;
 					}
@@ -221,7 +221,15 @@ namespace VMM65
 					mymem = Marshal.AllocHGlobal((int)buf.Length);
 					Marshal.Copy(buf, 0, mymem, (int)buf.Length);
 					iErr = VDDKWrapper.CFileHelper.WriteFile(filename, mymem, (uint)(stream.ToArray().Length), true);
-					bRet = true;
+					if (iErr != 0)
+					{
+						m_ErrorInfo.SetErrorInfo(4242, iErr, "");
+						CLog.WriteLine("SaveVmCongfigInfo Faild; WriteFile error: " + iErr);
+					}
+					else
+					{
+						bRet = true;
+					}
 				}
 				catch (Exception ex)
 				{
@@ -330,9 +338,9 @@ namespace VMM65
 					}
 					else
 					{
-						VirtualDiskFlatVer2BackingInfo diskInfo = (VirtualDiskFlatVer2BackingInfo)device.backing;
-						uuid = diskInfo.uuid;
-						changeId = diskInfo.changeId;
+						VirtualDiskFlatVer2BackingInfo diskInfo = device.backing as VirtualDiskFlatVer2BackingInfo;
+						uuid = diskInfo != null ? diskInfo.uuid : "";
+						changeId = diskInfo != null ? diskInfo.changeId : null;
 					}
 
 					if (changeId != null)
