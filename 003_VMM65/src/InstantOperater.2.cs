@@ -70,6 +70,13 @@ namespace VMM65
             {
                 taskCode = 4200;
                 m_ErrorInfo.SetErrorInfo(taskCode, 0, "[Ins:BackupVirtualMachine] check localhost:" + localCheck.Item1);
+                if (m_callBack != null)
+                {
+                    m_callBack.SetTaskItemCompletedSize(m_iTaskId, vm.GetUUid(), m_iProgress);
+                    m_callBack.SetTaskItemRealBackupMode(m_iTaskId, vm.GetUUid(), BackupModel);
+                    m_callBack.SetTaskItemStat(m_iTaskId, vm.GetUUid(), RPC.CMN.emTaskStat.STAT_FINISH);
+                    m_callBack.SetTaskItemResult(m_iTaskId, vm.GetUUid(), RPC.CMN.emTaskResult.E_FAILED, taskCode, m_ErrorInfo.GetErrorInfo());
+                }
                 return taskCode;
             }
 
@@ -92,6 +99,13 @@ namespace VMM65
                     {
                         taskCode = 4200;
                         m_ErrorInfo.SetErrorInfo(taskCode, 0, "[Ins:BackupVirtualMachine] check nfs local path:" + nfsLocalPath);
+                        if (m_callBack != null)
+                        {
+                            m_callBack.SetTaskItemCompletedSize(m_iTaskId, vm.GetUUid(), m_iProgress);
+                            m_callBack.SetTaskItemRealBackupMode(m_iTaskId, vm.GetUUid(), BackupModel);
+                            m_callBack.SetTaskItemStat(m_iTaskId, vm.GetUUid(), RPC.CMN.emTaskStat.STAT_FINISH);
+                            m_callBack.SetTaskItemResult(m_iTaskId, vm.GetUUid(), RPC.CMN.emTaskResult.E_FAILED, taskCode, m_ErrorInfo.GetErrorInfo());
+                        }
                         return taskCode;
                     }
 
@@ -170,10 +184,9 @@ namespace VMM65
                         m_callBack.SetTaskItemCompletedSize(m_iTaskId, vm.GetUUid(), m_iProgress);
                         m_callBack.SetTaskItemRealBackupMode(m_iTaskId, vm.GetUUid(), BackupModel);
                         m_callBack.SetTaskItemStat(m_iTaskId, vm.GetUUid(), RPC.CMN.emTaskStat.STAT_FINISH);
-                        // taskCode is still 0 at this point, so the task result is reported as
-                        // success even though the connection failed; the real error code comes
-                        // from m_ErrorInfo.
-                        m_callBack.SetTaskItemResult(m_iTaskId, vm.GetUUid(), taskCode != EC.SUCCEEDED ? RPC.CMN.emTaskResult.E_FAILED : RPC.CMN.emTaskResult.E_SUCCESS, m_ErrorInfo.GetErrorCode(), m_ErrorInfo.GetErrorInfo());
+                        // The connection failed, so the task result is reported as failed; the
+                        // real error code comes from m_ErrorInfo.
+                        m_callBack.SetTaskItemResult(m_iTaskId, vm.GetUUid(), RPC.CMN.emTaskResult.E_FAILED, m_ErrorInfo.GetErrorCode(), m_ErrorInfo.GetErrorInfo());
                     }
 
                     return m_ErrorInfo.GetErrorCode();
@@ -239,8 +252,8 @@ namespace VMM65
                 strLastVerPath = clearEntity.strLastVerPath = "";
                 clearEntity.isFullBackup = true;
 
-                // m_callBack is used here without a null check, unlike the other calls to it.
-                m_callBack.SetTaskItemRealBackupMode(m_iTaskId, vm.GetUUid(), BackupModel);
+                if (m_callBack != null)
+                    m_callBack.SetTaskItemRealBackupMode(m_iTaskId, vm.GetUUid(), BackupModel);
             }
 
             string strRealDesPath = strDesPath;
@@ -638,9 +651,8 @@ namespace VMM65
                     else
                         backup_argusment.iBackupMode = 5;
 
-                    // dk and h are never assigned in this method, so reaching this branch
-                    // dereferences null.
-                    if (!clearEntity.IsFreeNFS && clearEntity.BackupIncFromNFS && BackupModel != 1)
+                    // dk and h are used only when a registered helper VM and its snapshot exist.
+                    if (!clearEntity.IsFreeNFS && clearEntity.BackupIncFromNFS && BackupModel != 1 && dk != null && h != null)
                     {
                         backup_argusment.desSpapSpec = h.Value;
                         backup_argusment.desVmxSpec = "moref=" + dk.GetMor().Value;
