@@ -181,6 +181,13 @@ namespace VMM65
                     Vim25Api.ManagedObjectReference taskVm = esxi.CopyDiskBetweenDatastore(disk.m_strStoragePath, desDatastorePath + "/" + name, cf);
 
                     string error = esxi.ShowProcessByTask(taskVm, operCancel, Convert.ToInt32(percent * len * 100), vm);
+                    if (!string.IsNullOrEmpty(error))
+                    {
+                        ret = operCancel.TaskStatus == RPC.TASK.TaskStatus.Cancelling ? 4300 : 4259;
+                        m_ErrorInfo.SetErrorInfo(ret, 1, error);
+                        CLog.WriteLine(string.Format("BackupIndependentDisk copy failed,code:{0},msg:", ret) + error);
+                        break;
+                    }
 
                 }
             }
@@ -529,10 +536,9 @@ namespace VMM65
                         m_iProgress = startProgress + (prog * percent / 100);
                 }
 
-                // && binds tighter than ||, so when prog changes (prog > 0 && pr != prog) the
-                // report is sent even with a null m_callBack or while cancelling; the callback and
-                // status checks guard only the second alternative.
-                if (prog > 0 && pr != prog || (m_iProgress > 0 && m_iProgress != pr) && m_callBack != null && m_status != RPC.TASK.TaskStatus.Cancelling)//report progress need threh report
+                // A report is sent when prog or m_iProgress has changed, and only when a
+                // callback is set and the task is not being cancelled.
+                if ((prog > 0 && pr != prog || (m_iProgress > 0 && m_iProgress != pr)) && m_callBack != null && m_status != RPC.TASK.TaskStatus.Cancelling)//report progress need threh report
                 {
                     if (isRelocate)
                     {
