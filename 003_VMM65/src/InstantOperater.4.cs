@@ -240,11 +240,13 @@ namespace VMM65
                                     strChgAreFile = baseNewCfgPath + pc + "change.aci";
                                 }
                                 // first is passed in so the first disk starts the file and later
-                                // disks add to it. If writing fails, the loop stops and the disks
-                                // gathered so far are still returned with code 0.
+                                // disks add to it. If writing fails, the call ends with 4243.
                                 if (!SaveChangeAreas(strChgAreFile, changeAreas, first))
                                 {
-                                    break;
+                                    iError = 4243;
+                                    m_ErrorInfo.SetErrorInfo(iError, 1, "Save change areas failed: " + strChgAreFile);
+                                    CLog.WriteLine("Save change areas failed: " + strChgAreFile);
+                                    return iError;
                                 }
                                 first = false;
                                 length = changeAreas.Count;
