@@ -264,6 +264,7 @@ namespace VMM65
                 else if (sc.Status.Equals(ServiceControllerStatus.Running))
                 {
                     sc.Stop();
+                    sc.WaitForStatus(ServiceControllerStatus.Stopped);
                     sc.Start();
                 }
             }
@@ -314,9 +315,14 @@ namespace VMM65
 
                 SaveVmCongfigInfo(tmpCfgPath, snapsMor, out iRet);
 
-                // The upload result is not checked, and the temp file is deleted either way.
-                esxi.UploadFile(tmpCfgPath, cfgPath);
+                // The temp file is deleted either way; a failed upload is reported as an error.
+                string upload = esxi.UploadFile(tmpCfgPath, cfgPath);
                 File.Delete(tmpCfgPath);
+                if (!string.IsNullOrEmpty(upload))
+                {
+                    m_ErrorInfo.SetErrorInfo(CErrorCode.VMM_BACKUP_VM_FAILED, CErrorInfo.OWN, upload);
+                    CLog.WriteLine("upload vm cfg failed:" + upload);
+                }
 
             }
             else
