@@ -120,6 +120,7 @@ namespace VMM65
                 catch (Exception ex)
                 {
                     CLog.WriteLine("    ->open cbt failed:" + ex.Message);
+                    ret = false;
                     m_ErrorInfo.SetErrorInfo((int)ERR_CODE.ERR_ACB_VDDK_OPENCBT, 0, ex.Message);
                 }
             }
@@ -141,6 +142,7 @@ namespace VMM65
                         string errInfo = "Type :" + ex.GetType().ToString() + "; Message: " + ex.Message.ToString();
                         m_ErrorInfo.SetErrorInfo(iret, ex.HResult, errInfo);
                         CLog.WriteLine("Open CBT Faild; " + errInfo);
+                        ret = false;
 
                     }
                 }
@@ -341,7 +343,7 @@ namespace VMM65
                 {
                     string adapterType = vm.GetAdapterType(one.adapterType);
                     srcAdapter.Add(adapterType);
-                    // After the first failed disk creation the loop breaks. isFailed is never set
+                    // After the first failed disk creation the migration jumps to cleanup. isFailed is never set
                     // in this method, so this guard always passes.
                     if (!isFailed)
                     {
@@ -359,7 +361,7 @@ namespace VMM65
                             iret = (int)ERR_CODE.ERR_ACB_ADD_DISK;
                             m_ErrorInfo.SetErrorInfo(iret, 0, response);
                             CLog.WriteLine("esxi1 to esxi2,create disk failed:" + response);
-                            break;
+                            goto FC;
                         }
                     }
                 }
@@ -378,6 +380,14 @@ namespace VMM65
                 InstantHelper.AddConfig(tmpConfig, strTargetStorage, true);
                 InstantHelper.ChangeConfigUUID(tmpConfig, "/", targetName);
                 string err = InstantHelper.ModifyConfiguration(cpu, cpuCores, memSize, tmpConfig);
+                if (!string.IsNullOrEmpty(err))
+                {
+                    iret = (int)ERR_CODE.ERR_ACB;
+                    m_ErrorInfo.SetErrorInfo(iret, 0, err);
+                    CLog.WriteLine("modify configuration failed:" + err);
+                    File.Delete(tmpConfig);
+                    goto FC;
+                }
                 desEsxi.UploadFile(tmpConfig, dest_cfg);
                 File.Delete(tmpConfig);
 
@@ -687,12 +697,14 @@ namespace VMM65
                     // An unauthenticated session restarts the whole loop, which reconnects both
                     // hosts and repeats every step. This has no retry limit, so it repeats for as
                     // long as that message comes back. Any other exception removes the target and
-                    // ends the loop with the current iret.
+                    // ends the loop with an error code.
                     if (ex.Message.IndexOf("The session is not authenticated") >= 0)
                     {
                         continue;
                     }
 
+                    iret = (int)ERR_CODE.ERR_ACB;
+                    m_ErrorInfo.SetErrorInfo(iret, 0, ex.Message);
                     RemoveMigrateVM(dstEsxi.m_bFree);
                 }
                 // A normal pass, including a failed MigrateSnapshot, leaves the loop after a
