@@ -261,9 +261,9 @@ namespace VMM65
                 }
 
                 DirectoryInfo path = new DirectoryInfo(strPath);
-                // A folder is matched by its CRC suffix alone, so one whose name has changed is
+                // A folder is matched by its "-CRC" suffix alone, so one whose name has changed is
                 // still found; if several match, the first returned is used.
-                DirectoryInfo[] dirs = path.GetDirectories("*" + uiCrc32);
+                DirectoryInfo[] dirs = path.GetDirectories("*-" + uiCrc32);
                 if (dirs.Length > 0)
                 {
                     strBackupDir = dirs[0].FullName;
@@ -292,7 +292,7 @@ namespace VMM65
                 if (System.IO.Directory.Exists(strPath))
                 {
                     DirectoryInfo path = new DirectoryInfo(strPath);
-                    DirectoryInfo[] dirs = path.GetDirectories("*" + uiCrc32);
+                    DirectoryInfo[] dirs = path.GetDirectories("*-" + uiCrc32);
                     if(dirs.Length > 0)
                     {
                         strBackupDir = dirs[0].FullName;
