@@ -75,6 +75,7 @@ namespace VMM65
             var controllers = new Dictionary<string, int>(StringComparer.Ordinal);
             var deviceKeys = new Dictionary<string, int>(StringComparer.Ordinal);
             var warnings = new List<VmRestoreHardwarePlanDiagnostic>();
+            var usedDiskNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             // Controllers come first so disks and CD drives can look up their keys. The sort puts
             // SCSI first, then SATA and NVMe, then IDE, then bus number, then ID, so the same plan
@@ -100,10 +101,13 @@ namespace VMM65
                     return PaidSdkVmConfigCompileResult.Failed("restore-target-controller-missing", "Disk target controller was not compiled: " + disk.TargetControllerLogicalId);
                 // Only the file name of the source path is kept, and forward slashes are treated
                 // as separators. The disk is placed in the target VM folder, e.g. "a/b/disk1.vmdk"
-                // becomes "[ds1] vm1/disk1.vmdk".
+                // becomes "[ds1] vm1/disk1.vmdk". A name already used by an earlier disk gets a
+                // numeric suffix, e.g. "disk1_1.vmdk".
                 string fileName = Path.GetFileName((disk.SourcePath ?? string.Empty).Replace('/', Path.DirectorySeparatorChar));
                 if (string.IsNullOrWhiteSpace(fileName))
                     return PaidSdkVmConfigCompileResult.Failed("disk-name-missing", "Disk source path has no file name: " + disk.LogicalId);
+                string baseName = Path.GetFileNameWithoutExtension(fileName), extension = Path.GetExtension(fileName);
+                for (int suffix = 1; !usedDiskNames.Add(fileName); suffix++) fileName = baseName + "_" + suffix + extension;
                 // An empty disk mode defaults to "persistent".
                 var backing = new VirtualDiskFlatVer2BackingInfo { fileName = "[" + datastoreName + "] " + vmDirectoryName + "/" + fileName, diskMode = string.IsNullOrWhiteSpace(disk.DiskMode) ? "persistent" : disk.DiskMode };
                 ApplyProvisioningFormat(backing, disk.ProvisioningFormat);

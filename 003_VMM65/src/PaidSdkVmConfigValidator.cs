@@ -119,12 +119,23 @@ namespace VMM65
 					errors.Add(new VmRestoreHardwarePlanDiagnostic("target-controller-layout-mismatch",
 						"Compiled controller does not match target topology: " + expected.LogicalId));
 
+			// The compiler names disks in ordinal logical ID order and gives a repeated name a
+			// numeric suffix, e.g. "disk1_1.vmdk"; the expected names are built the same way.
+			var usedDiskNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+			var expectedFileNames = new Dictionary<VmRestoreDiskPlan, string>();
+			foreach (var planned in plan.Disks.OrderBy(x => x.LogicalId, StringComparer.Ordinal))
+			{
+				var name = Path.GetFileName((planned.SourcePath ?? string.Empty).Replace('/', Path.DirectorySeparatorChar));
+				string baseName = Path.GetFileNameWithoutExtension(name), extension = Path.GetExtension(name);
+				for (int suffix = 1; !usedDiskNames.Add(name); suffix++) name = baseName + "_" + suffix + extension;
+				expectedFileNames[planned] = name;
+			}
 			foreach (var expected in plan.Disks)
 			{
 				// Plan disks are matched to compiled disks by file name only, ignoring case.
 				// Forward slashes are turned into the local separator first so GetFileName strips
 				// any datastore folder.
-				var fileName = Path.GetFileName((expected.SourcePath ?? string.Empty).Replace('/', Path.DirectorySeparatorChar));
+				var fileName = expectedFileNames[expected];
 				var matchingDisks = exactDevices.OfType<Vim25Api.VirtualDisk>()
 					.Where(disk => string.Equals(DiskFileName(disk), fileName, StringComparison.OrdinalIgnoreCase))
 					.ToArray();
