@@ -110,9 +110,9 @@ namespace VMM65
 		{
 			var exactDevices = devices.ToArray();
 			var controllers = exactDevices.OfType<Vim25Api.VirtualController>().ToArray();
-			// ToDictionary throws on repeated controller keys. The duplicate-key check in Validate
-			// reports that case, but the exception still escapes from here.
-			var controllerByKey = controllers.ToDictionary(x => x.key);
+			// Repeated controller keys keep the first controller. The duplicate-key check in Validate
+			// reports that case.
+			var controllerByKey = controllers.GroupBy(x => x.key).ToDictionary(x => x.Key, x => x.First());
 			foreach (var expected in plan.Controllers)
 				if (!controllers.Any(actual => StorageControllerMatches(actual,
 					expected.TargetFamily, expected.TargetBusNumber)))
