@@ -173,10 +173,27 @@ namespace VMM65
                     lease));
             }
 
-            VmRestoreDatastoreCapacityResult datastoreCapacity = _operations.EvaluateDatastoreCapacity(
-                execution,
-                plannedCapacity.RequiredBytes,
-                cancellationToken);
+            VmRestoreDatastoreCapacityResult datastoreCapacity;
+            try
+            {
+                datastoreCapacity = _operations.EvaluateDatastoreCapacity(
+                    execution,
+                    plannedCapacity.RequiredBytes,
+                    cancellationToken);
+            }
+            catch (OperationCanceledException)
+            {
+                preflight.Dispose();
+                return FinishProvisioning(provisioningEvent, VmRestoreProvisioningResult.Cancelled(lease));
+            }
+            catch (Exception ex)
+            {
+                preflight.Dispose();
+                return FinishProvisioning(provisioningEvent, VmRestoreProvisioningResult.Failed(
+                    4257,
+                    "[PaidSdkProvisioner] datastore capacity check failed: " + Sanitize(ex.Message),
+                    lease));
+            }
             bool capacityAccepted = datastoreCapacity != null && datastoreCapacity.Success;
             CLog.WriteLine(V3StructuredLog.Restore.Completed(
                 "datastore-capacity-check",
