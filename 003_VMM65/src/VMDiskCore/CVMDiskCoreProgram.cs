@@ -67,6 +67,24 @@ namespace VMDiskCore
         {
         }
 
+        private static void KillIfRunning(Process p)
+        {
+            try
+            {
+                if (!p.HasExited)
+                {
+                    p.Kill();
+                    p.WaitForExit();
+                }
+            }
+            catch (InvalidOperationException)
+            {
+            }
+            catch (System.ComponentModel.Win32Exception)
+            {
+            }
+        }
+
         private static void LogProcessStage(string step, string result, int code, string message = null)
         {
             CLog.WriteLine(V3StructuredLog.Backup.Completed(step, result, code, null, "VMDiskCore.Startup", null, null, message).ToString());
@@ -137,30 +155,37 @@ namespace VMDiskCore
                         Thread.Sleep(50);
                     }
 
-                    // The pipe may be unconnected if the connect task faulted; the log relay is
-                    // skipped and the exit code alone decides.
-                    if (pipeServer.IsConnected)
+                    try
                     {
-                        using (var reader = new StreamReader(pipeServer, Encoding.UTF8))
+                        // The pipe may be unconnected if the connect task faulted; the log relay is
+                        // skipped and the exit code alone decides.
+                        if (pipeServer.IsConnected)
                         {
-                            string lineRawData;
-                            // Reads until the worker closes its end, so this blocks for the whole
-                            // run and relays each log line as it arrives.
-                            while ((lineRawData = reader.ReadLine()) != null)
+                            using (var reader = new StreamReader(pipeServer, Encoding.UTF8))
                             {
-                                CLog.WriteRawData(lineRawData);
+                                string lineRawData;
+                                // Reads until the worker closes its end, so this blocks for the whole
+                                // run and relays each log line as it arrives.
+                                while ((lineRawData = reader.ReadLine()) != null)
+                                {
+                                    CLog.WriteRawData(lineRawData);
+                                }
                             }
                         }
+
+                        // Gives the worker up to 2 seconds to exit after closing the pipe; a worker
+                        // still running is treated as interrupted and retried.
+                        if (!p.HasExited)
+                            p.WaitForExit(2000);
+
+                        return p.HasExited
+                            ? ResolveVMDiskCoreBusinessResult(p.ExitCode, null)
+                            : VMDiskCoreRunResult.ProcessInterrupted("process did not exit after pipe closed");
                     }
-
-                    // Gives the worker up to 2 seconds to exit after closing the pipe; a worker
-                    // still running is treated as interrupted and retried.
-                    if (!p.HasExited)
-                        p.WaitForExit(2000);
-
-                    return p.HasExited
-                        ? ResolveVMDiskCoreBusinessResult(p.ExitCode, null)
-                        : VMDiskCoreRunResult.ProcessInterrupted("process did not exit after pipe closed");
+                    finally
+                    {
+                        KillIfRunning(p);
+                    }
                 }
             });
         }
@@ -228,24 +253,31 @@ namespace VMDiskCore
                             "detail=" + connectTask.Exception.GetBaseException().Message);
                     }
 
-                    if (pipeServer.IsConnected)
+                    try
                     {
-                        using (var reader = new StreamReader(pipeServer, Encoding.UTF8))
+                        if (pipeServer.IsConnected)
                         {
-                            string lineRawData;
-                            while ((lineRawData = reader.ReadLine()) != null)
+                            using (var reader = new StreamReader(pipeServer, Encoding.UTF8))
                             {
-                                CLog.WriteRawData(lineRawData);
+                                string lineRawData;
+                                while ((lineRawData = reader.ReadLine()) != null)
+                                {
+                                    CLog.WriteRawData(lineRawData);
+                                }
                             }
                         }
+
+                        if (!p.HasExited)
+                            p.WaitForExit(2000);
+
+                        return p.HasExited
+                            ? ResolveVMDiskCoreBusinessResult(p.ExitCode, manifestWorkDir)
+                            : VMDiskCoreRunResult.ProcessInterrupted("process did not exit after pipe closed");
                     }
-
-                    if (!p.HasExited)
-                        p.WaitForExit(2000);
-
-                    return p.HasExited
-                        ? ResolveVMDiskCoreBusinessResult(p.ExitCode, manifestWorkDir)
-                        : VMDiskCoreRunResult.ProcessInterrupted("process did not exit after pipe closed");
+                    finally
+                    {
+                        KillIfRunning(p);
+                    }
                 }
             });
         }
