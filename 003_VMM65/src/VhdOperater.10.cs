@@ -58,7 +58,7 @@ namespace VMM65
                     // When the datastore download returns nothing, the copy falls back to reading
                     // the file straight from the local storage behind the first disk. The task
                     // fails only if that fallback also finds nothing.
-                    if (!string.IsNullOrEmpty(localCfgPath))
+                    if (string.IsNullOrEmpty(localCfgPath))
                         if (srcVm.m_listDisks.Count > 0)
                         {
                             string dnFromLocalResponse = DownloadFromLocal((srcVm.m_listDisks[0] as CvDisk).m_strStoragePath, strLocalCfg);
@@ -171,6 +171,9 @@ namespace VMM65
                     if (exp.Message.IndexOf("The session is not authenticated") >= 0) {
                         continue;
                     }
+                    nRet = 4200;
+                    m_ErrorInfo.SetErrorInfo(nRet, 0, "[Vhd:mig.Ex]" + exp.Message);
+                    CLog.WriteLine(m_ErrorInfo.m_strErrorInfo);
                     //-----------------remove migrate vm and disks--------------------
                     RemoveMigrateVM(dstEsxi.m_bFree);
                 }
@@ -415,14 +418,15 @@ namespace VMM65
                     }
 
                     // When no blocks changed, the first pass still powers the source off and moves
-                    // on to the final pass without copying. This snapshot is not removed here and
-                    // is left for the finally block. On the second pass, an empty change set means
+                    // on to the final pass without copying. This snapshot is removed here before the
+                    // power-off. On the second pass, an empty change set means
                     // the copy is finished.
                     if (checksumHashMaps.Count == 0 || string.IsNullOrEmpty(changeAreaFile))
                     {
                         nTimes++;
                         if (nTimes == 1)
                         {
+                            ClearSnapshot(snapsMor, relocateRoute.SourceUsesLegacyFreeManagement, vm);
                             CLog.WriteLine("send power off cmd.");
                             Thread.Sleep(1000);
 
@@ -438,7 +442,7 @@ namespace VMM65
                         else
                         {
 
-                            ClearSnapshot(snapsMor, isFreeESXi, vm);
+                            ClearSnapshot(snapsMor, relocateRoute.SourceUsesLegacyFreeManagement, vm);
                         }
 
                         nRet = 0;
@@ -493,7 +497,7 @@ namespace VMM65
                     }
                     CLog.WriteLine(string.Format("Migrate ss Times:{0},result:{1}", nTimes + 1, nRet));
 
-                    ClearSnapshot(snapsMor, isFreeESXi, vm);
+                    ClearSnapshot(snapsMor, relocateRoute.SourceUsesLegacyFreeManagement, vm);
 
                     // This short wait after removing the snapshot comes before powering off or
                     // taking the next snapshot.
@@ -538,7 +542,7 @@ namespace VMM65
                 // ClearSnapshot checks snapsMor for null itself, and it does not throw, so this
                 // final cleanup is always safe to run. A snapshot that was already removed may be
                 // targeted again.
-                ClearSnapshot(snapsMor, isFreeESXi, vm);
+                ClearSnapshot(snapsMor, relocateRoute.SourceUsesLegacyFreeManagement, vm);
                 ClearBackupCache();
 
             }
