@@ -131,6 +131,7 @@ namespace VMM65
                 // From here on listVerPaths holds only the mount point, not the version paths
                 // passed in. The caller's list is changed, and restorePointCount has already kept
                 // the original count for logging.
+                if (listVerPaths == null) listVerPaths = new List<string>();
                 listVerPaths.Clear();
                 listVerPaths.Add(strMountPoint);
 
