@@ -792,7 +792,7 @@ namespace VMM65
                     if (!string.IsNullOrEmpty(configDevice.changeId))
                         hasChangeId++;
                 }
-                else
+                else if (dev.backing is VirtualDiskFlatVer2BackingInfo)
                 {
                     VirtualDiskFlatVer2BackingInfo primary = (VirtualDiskFlatVer2BackingInfo)dev.backing;
                     if (!string.IsNullOrEmpty(primary.changeId))
