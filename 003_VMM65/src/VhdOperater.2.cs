@@ -218,12 +218,15 @@ namespace VMM65
                         {
                             // With a control session, the previous CBT baseline comes from the
                             // mounted candidate. A read failure ends the run before any snapshot
-                            // exists, so only the disk and the remote connection need releasing.
+                            // exists, so only the disk, a candidate this run created and the
+                            // remote connection need releasing.
                             preparedSnapshotConfig = new VmBackupCbtBaselineStore().Read(strMountPoint);
                         }
                         catch (Exception exception)
                         {
                             if (bCandidateMounted) RemoveDisk(vh, lastVerFile, strMountPoint, vm.VmId);
+                            if (bCandidateMounted && bNewTargetCreated && File.Exists(this.ConvertToIP(lastVerFile)))
+                                File.Delete(this.ConvertToIP(lastVerFile));
                             InlineDisconnectRemotePath();
                             m_ErrorInfo.SetErrorInfo(4242, exception.HResult, EsxiBackupControlSanitizer.Sanitize(
                                 exception.GetType().FullName + ": " + exception.Message));
@@ -366,6 +369,8 @@ namespace VMM65
                                 exception.GetType().FullName + ": " + exception.Message);
                             m_backupControlSession.RemoveBackupSnapshot(vm, snapsMor);
                             if (bCandidateMounted) RemoveDisk(vh, lastVerFile, strMountPoint, vm.VmId);
+                            if (bCandidateMounted && bNewTargetCreated && File.Exists(this.ConvertToIP(lastVerFile)))
+                                File.Delete(this.ConvertToIP(lastVerFile));
                             InlineDisconnectRemotePath();
                             m_ErrorInfo.SetErrorInfo(errorCode, exception.HResult, detail);
                             return RecordBackupVmReturn(errorCode, BackupModel, Version, isFreeESXi);
