@@ -14,7 +14,8 @@ namespace VMM65
     public partial class VhdOperater
     {
         /// <summary>
-        /// Marks every disk and segment that is neither completed nor disk_data_committed as
+        /// Marks every disk and segment that is neither completed (for disks, also completed_no_ranges,
+        /// in any letter case) nor disk_data_committed as
         /// paused_retry_scheduled. Unfinished segments also get an interrupted-process lastError,
         /// so that the resume policy can treat the interruption as resumable. Segments that already
         /// have a lastError keep their other fields.
@@ -29,7 +30,9 @@ namespace VMM65
             foreach (JObject disk in disks.OfType<JObject>())
             {
                 string diskStatus = (string)disk["status"] ?? "";
-                if (diskStatus != "completed" && diskStatus != "disk_data_committed")
+                if (!string.Equals(diskStatus, "completed", StringComparison.OrdinalIgnoreCase) &&
+                    !string.Equals(diskStatus, "completed_no_ranges", StringComparison.OrdinalIgnoreCase) &&
+                    diskStatus != "disk_data_committed")
                 {
                     disk["status"] = "paused_retry_scheduled";
                 }
