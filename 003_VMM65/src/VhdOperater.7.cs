@@ -256,6 +256,8 @@ namespace VMM65
                         // sectors.
                         diskParam.total_sectors = vd.capacityInBytes / 512;
                         diskParam.uuid = uuid;
+                        if (!tableKeyType.Contains(dv.controllerKey))
+                            continue;
                         diskParam.adapterType = (int)tableKeyType[dv.controllerKey];
                         diskParam.filename = fn;
                         diskParam.desname = baseNewCfgPath + sp + newDiskName;
@@ -304,11 +306,13 @@ namespace VMM65
                                 strChgAreFile = baseNewCfgPath + sp + "change.aci";
                             }
 
-                            // If saving fails, the loop stops and the method returns 0 with the
-                            // disks gathered so far.
+                            // If saving fails, the method returns 4243.
                             if (!SaveChangeAreas(strChgAreFile, changeExtlst, bIsFirstDatabase))
                             {
-                                break;
+                                iRet = 4243;
+                                this.m_ErrorInfo.SetErrorInfo(iRet, 1, "[Vhd:GetSrcVmDisk]SaveChangeAreas failed:" + fn);
+                                CLog.WriteLine("save change areas failed:" + fn);
+                                return iRet;
                             }
 
                             bIsFirstDatabase = false;
