@@ -81,10 +81,10 @@ namespace VMM65
 
                 string[] strs = ds.m_strDevUuid.Split(':');
 
-                // A datastore counts as a match if its remote path equals or prefixes ours, or if
+                // A datastore counts as a match if its remote path equals ours or is a parent folder of it, or if
                 // one of its name, path or NAS device fields pairs the share path with any local
                 // server address.
-                if (nfsFullPath == ds.m_strDevUuid || nfsFullPath.StartsWith(ds.m_strDevUuid)
+                if (nfsFullPath == ds.m_strDevUuid || nfsFullPath.StartsWith(ds.m_strDevUuid + "/") || nfsFullPath.StartsWith(ds.m_strDevUuid + "\\")
                     || (nfspath == ds.m_strDevName && localIps.Contains(strs[0])) 
                     || (strs.Length > 1 && nfspath == strs[1] && localIps.Contains(strs[0]))
                     || (ds.m_isNas && localIps.Contains(ds.m_deviceNames[0]) && nfspath == ds.m_deviceNames[1])) {
@@ -98,10 +98,8 @@ namespace VMM65
                     // A datastore with the wanted name already points elsewhere, so a numbered
                     // fallback name is chosen. The counter keeps successive collisions from
                     // reusing the same name.
-                    if (ds.m_strDevUuid.Length > nfsFullPath.Length && ds.m_strDevUuid.IndexOf(nfsFullPath) < 0) {
-                        tryNum++;
-                        dsName = "dortavikNfs" + tryNum;
-                    }
+                    tryNum++;
+                    dsName = "dortavikNfs" + tryNum;
                 }
             }//end for
 
@@ -164,13 +162,17 @@ namespace VMM65
                         else
                             retctrl = esxi.MountNfsToDatastore(server, nfspath, dsName, null, null);
                         // On the first failure, the local NFS service is started and that address
-                        // is not retried. On a free host, any non-empty result triggers this. Once
-                        // retryOk is set, later results go through the normal checks.
+                        // is retried once. On a free host, any non-empty result triggers this. The
+                        // retried result and later results go through the normal checks.
                         if (!string.IsNullOrEmpty(retctrl) && (retctrl.StartsWith("Error:") || clearEntity.isFreeEsxi) && !retryOk) {
                             StartNFSService();
                             retryOk = true;
+                            if (clearEntity.isFreeEsxi)
+                                retctrl = freeEsxi.MountNfsToDatastore(server, nfspath, dsName);
+                            else
+                                retctrl = esxi.MountNfsToDatastore(server, nfspath, dsName, null, null);
                         }
-                        else {
+                        {
                             CLog.WriteLine("moutn-nfs,ip:" + server + ",result:" + retctrl);
                             // "already exists" counts as success. Any other non-empty result
                             // counts as success only if the datastore now exists.
@@ -195,8 +197,7 @@ namespace VMM65
                             else { break; }
                         }
                     }//end foreach
-                    // This is also reached when the loop ends without a break, for example after
-                    // the service-start branch on the last address.
+                    // This is reached after the loop breaks on a successful mount.
                     CLog.WriteLine("create nfs datastore:OK");
                     int mret = esxi.UpdateDatastore(true);
                     CLog.WriteLine(string.Format("update ds:{0}, errCode:{1}", mret, m_ErrorInfo.m_nErrorCode));
