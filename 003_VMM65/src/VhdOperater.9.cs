@@ -584,6 +584,7 @@ namespace VMM65
                 }
                 catch (Exception ex)
                 {
+                    ret = false;
                     m_ErrorInfo.SetErrorInfo(4217, 0, "[vhd:" + FunctionName + ".CheckCBT] " + ex.Message);
                     CLog.WriteLine("    ->open cbt failed:" + m_ErrorInfo.m_strErrorInfo);
                 }
@@ -605,6 +606,7 @@ namespace VMM65
                         string exMsg = "[vhd:" + FunctionName + ".CheckCBT] Type :" + ex.GetType().ToString() + "; Message: " + ex.Message.ToString();
                         m_ErrorInfo.SetErrorInfo(errCode, ex.HResult, exMsg);
                         CLog.WriteLine("Open CBT Faild; " + exMsg);
+                        ret = false;
                     }
                 }
             }
