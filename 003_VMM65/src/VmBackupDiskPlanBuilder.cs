@@ -223,11 +223,10 @@ namespace VMM65
                 if (extent.start < 0 || extent.length < 0) { error = "Changed extent cannot contain negative values."; return false; }
                 // Zero-length extents are skipped quietly. Negative values fail the whole plan.
                 if (extent.length == 0) continue;
-                // Integer division rounds the start down and the length down on their own. Start
-                // 1000 and length 1000 give sector 1 with count 1, so bytes 1536 to 1999 are
-                // dropped.
+                // The start is rounded down and the end is rounded up to whole sectors. Start
+                // 1000 and length 1000 give sector 1 with count 3, covering bytes 512 to 2047.
                 long start = extent.start / 512L;
-                long count = extent.length / 512L;
+                long count = (extent.start + extent.length + 511L) / 512L - start;
                 if (count <= 0 || start >= sectors) continue;
                 long maxCount = sectors - start;
                 // Clamp to the disk end. With 100 sectors, start 90 and count 20 become count 10.
