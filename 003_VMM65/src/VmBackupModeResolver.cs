@@ -120,8 +120,8 @@ namespace VMM65
             // unsafe.
             VmBackupDiskBaselineCheck unsafeCheck = (diskChecks ?? new VmBackupDiskBaselineCheck[0])
                 .FirstOrDefault(IsUnsafe);
-            if (unsafeCheck != null)
-                return VmBackupModeDecision.Create(true, requestedMode, FullMode, false, UnsafeReason(unsafeCheck), unsafeCheck.DiskId);
+            if (unsafeCheck != null || (diskChecks != null && diskChecks.Any(IsUnsafe)))
+                return VmBackupModeDecision.Create(true, requestedMode, FullMode, false, UnsafeReason(unsafeCheck), unsafeCheck != null ? unsafeCheck.DiskId : string.Empty);
             // Incremental needs at least one disk check; none means full with MissingChangeId.
             if (diskChecks == null || diskChecks.Count == 0)
                 return VmBackupModeDecision.Create(true, requestedMode, FullMode, false, VmBackupModeReason.MissingChangeId, string.Empty);
