@@ -176,6 +176,8 @@ namespace VMM65
                 items.Add(new VmRestoreDiskDataPlanItem
                 {
                     Index = index++,
+                    LogicalId = binding.LogicalId,
+                    SourceUuid = binding.SourceUuid,
                     TotalSectors = sectors,
                     Uuid = backing.uuid,
                     AdapterType = adapterType,
