@@ -168,10 +168,11 @@ namespace VMM65
             // Only disks on required SCSI controllers are repacked. Disks on non-SCSI controllers
             // keep their placement.
             var disks = plan.Disks.Where(x => scsi.Any(c => c.LogicalId == x.TargetControllerLogicalId)).ToList();
-            // This is the controller count needed: existing SCSI controllers or ceil(disks / 15),
-            // whichever is larger. For example, 31 SCSI disks on one controller need max(1, (31 +
-            // 14) / 15) = 3 controllers.
-            int needed = Math.Max(scsi.Count, (disks.Count + DisksPerScsiController - 1) / DisksPerScsiController);
+            // This is the controller count needed: existing SCSI controllers plus enough new ones,
+            // at 15 disks each, for the disks that do not fit in units left free by CD-ROMs. For
+            // example, 31 SCSI disks on one controller with no CD-ROMs need 1 + (16 + 14) / 15 = 3 controllers.
+            int freeOnExisting = scsi.Sum(c => DisksPerScsiController - plan.Cdroms.Where(d => d.TargetControllerLogicalId == c.LogicalId && d.TargetUnitNumber >= 0 && d.TargetUnitNumber <= 15 && d.TargetUnitNumber != 7).Select(d => d.TargetUnitNumber).Distinct().Count());
+            int needed = scsi.Count + (Math.Max(0, disks.Count - freeOnExisting) + DisksPerScsiController - 1) / DisksPerScsiController;
             if (needed > MaximumScsiControllers) { errors.Add(new VmRestoreHardwarePlanDiagnostic("required-disk-unplaceable", "Required disks cannot be placed on at most four SCSI controllers.")); return false; }
             // New controllers copy the family of the first existing SCSI controller. They use
             // ScsiLsiLogic only when there is none.
@@ -181,20 +182,24 @@ namespace VMM65
                 var added = new VmRestoreControllerPlan { LogicalId = VmRestoreLogicalId.GeneratedTargetController(scsi.Count), TargetFamily = family, TargetBusNumber = scsi.Count };
                 plan.Controllers.Add(added); scsi.Add(added); changed = true;
             }
-            // Bus numbers are renumbered 0..n-1 in list order, and any renumbering counts as a
-            // change. Disks are later placed by this same index.
-            for (int i = 0; i < scsi.Count; i++) { if (scsi[i].TargetBusNumber != i) changed = true; scsi[i].TargetBusNumber = i; }
-            // Disks fill each controller in order, 15 at a time. A disk keeps its place only when
+            // Bus numbers are renumbered upward from 0 in list order, skipping buses held by other
+            // SCSI controllers, and any renumbering counts as a change. Disks are later placed by this same list order.
+            var reservedBuses = new HashSet<int>(plan.Controllers.Where(x => IsScsi(x.TargetFamily) && !scsi.Contains(x)).Select(x => x.TargetBusNumber));
+            int bus = 0;
+            for (int i = 0; i < scsi.Count; i++) { while (reservedBuses.Contains(bus)) bus++; if (scsi[i].TargetBusNumber != bus) changed = true; scsi[i].TargetBusNumber = bus; bus++; }
+            // Disks fill each controller in order, using its free units. A disk keeps its place only when
             // it already matches that order. Otherwise it is moved and the move is recorded with
             // its new placement.
+            int controllerIndex = 0, unit = 0;
             for (int i = 0; i < disks.Count; i++)
             {
-                int controllerIndex = i / DisksPerScsiController;
-                int rawUnit = i % DisksPerScsiController;
-                // Unit 7 is skipped on every SCSI controller, so 15 disks use units 0-6 and 8-15.
-                // For example, list index 22 goes to controller 1 with raw unit 7, which becomes
-                // unit 8.
-                int unit = rawUnit >= 7 ? rawUnit + 1 : rawUnit;
+                // Unit 7 is skipped on every SCSI controller, as are units held by CD-ROMs, so 15
+                // disks use units 0-6 and 8-15 when no CD-ROM is present. For example, list index 22
+                // then goes to controller 1 with raw unit 7, which becomes unit 8.
+                while (unit > 15 || unit == 7 || plan.Cdroms.Any(c => c.TargetControllerLogicalId == scsi[controllerIndex].LogicalId && c.TargetUnitNumber == unit))
+                {
+                    if (unit > 15) { controllerIndex++; unit = 0; } else unit++;
+                }
                 if (disks[i].TargetControllerLogicalId != scsi[controllerIndex].LogicalId || disks[i].TargetUnitNumber != unit)
                 {
                     changed = true;
@@ -202,6 +207,7 @@ namespace VMM65
                     disks[i].TargetUnitNumber = unit;
                     adjustments.Add(new VmRestoreHardwareAdjustment("disk-placement-changed", "disk-placement-changed", disks[i].LogicalId, "source placement", "target SCSI capacity", "target placement", "disk identity is preserved").WithDiskPlacement(disks[i]));
                 }
+                unit++;
             }
             return true;
         }
