@@ -115,7 +115,16 @@ namespace VMM65
 
             // CommitRemote requires the lease to be Provisioned, so the provision delegate must
             // have called MarkProvisioned or this throws.
-            lease.CommitRemote();
+            try
+            {
+                lease.CommitRemote();
+            }
+            catch (Exception ex)
+            {
+                TraceReturn(logContext, "provisioning-commit", 4223, "failed");
+                VmRestoreTransactionResult failure = Failed(4223, (providerName ?? "restore") + " commit failed: " + Sanitize(ex.Message), lease, Rollback(lease, logContext));
+                return AppendLocalCleanup(failure, localCleanup, lease, logContext);
+            }
             TraceReturn(logContext, "provisioning-commit", 0, "success");
             // With no local cleanup delegate the lease goes straight to Committed.
             if (localCleanup == null)
