@@ -122,7 +122,7 @@ namespace CSharpRPC
                             // The difference uses TickCount in milliseconds. For example, a last
                             // try at 10000 and a current count of 17999 gives 7999, so no
                             // reconnect happens yet.
-                            if ((Environment.TickCount - m_nLastTryTime) >= m_nWaitTryTime)
+                            if (unchecked((uint)(Environment.TickCount - (int)m_nLastTryTime)) >= m_nWaitTryTime)
                             {
                                 m_nLastTryTime = Environment.TickCount;
                                 isReBegin = true;
@@ -184,7 +184,7 @@ namespace CSharpRPC
                         }
                         else
                         {
-                            if ((Environment.TickCount - m_nLastTryTime) >= m_nWaitTryTime)
+                            if (unchecked((uint)(Environment.TickCount - (int)m_nLastTryTime)) >= m_nWaitTryTime)
                             {
                                 m_nLastTryTime = Environment.TickCount;
                                 isReBegin = true;
@@ -239,7 +239,7 @@ namespace CSharpRPC
                             break;
                         }
 
-                        if ((Environment.TickCount - m_nLastTryTime) >= m_nWaitTryTime)
+                        if (unchecked((uint)(Environment.TickCount - (int)m_nLastTryTime)) >= m_nWaitTryTime)
                         {
                             m_nLastTryTime = Environment.TickCount;
                             isReBegin = true;
@@ -293,7 +293,7 @@ namespace CSharpRPC
                             break;
                         }
 
-                        if ((Environment.TickCount - m_nLastTryTime) >= m_nWaitTryTime)
+                        if (unchecked((uint)(Environment.TickCount - (int)m_nLastTryTime)) >= m_nWaitTryTime)
                         {
                             m_nLastTryTime = Environment.TickCount;
                             isReBegin = true;
@@ -347,7 +347,7 @@ namespace CSharpRPC
                             break;
                         }
 
-                        if ((Environment.TickCount - m_nLastTryTime) >= m_nWaitTryTime)
+                        if (unchecked((uint)(Environment.TickCount - (int)m_nLastTryTime)) >= m_nWaitTryTime)
                         {
                             m_nLastTryTime = Environment.TickCount;
                             isReBegin = true;
@@ -407,7 +407,7 @@ namespace CSharpRPC
                             break;
                         }
 
-                        if ((Environment.TickCount - m_nLastTryTime) >= m_nWaitTryTime)
+                        if (unchecked((uint)(Environment.TickCount - (int)m_nLastTryTime)) >= m_nWaitTryTime)
                         {
                             m_nLastTryTime = Environment.TickCount;
                             isReBegin = true;
@@ -460,7 +460,7 @@ namespace CSharpRPC
                             m_pTaskCallBack.SetTaskResult(iTaskID, iResult, iError, stringErrorMsg);
                             break;
                         }
-                        if ((Environment.TickCount - m_nLastTryTime) >= m_nWaitTryTime)
+                        if (unchecked((uint)(Environment.TickCount - (int)m_nLastTryTime)) >= m_nWaitTryTime)
                         {
                             m_nLastTryTime = Environment.TickCount;
                             isReBegin = true;
@@ -521,7 +521,7 @@ namespace CSharpRPC
                             m_pTaskCallBack.SetTaskItemResult(iTaskID, strUuid, iResult, iError, stringErrorMsg);
                             break;
                         }
-                        if ((Environment.TickCount - m_nLastTryTime) >= m_nWaitTryTime)
+                        if (unchecked((uint)(Environment.TickCount - (int)m_nLastTryTime)) >= m_nWaitTryTime)
                         {
                             m_nLastTryTime = Environment.TickCount;
                             isReBegin = true;
@@ -572,7 +572,7 @@ namespace CSharpRPC
                             m_pTaskCallBack.SetTaskAction(iTaskID, iActionId);
                             break;
                         }
-                        if ((Environment.TickCount - m_nLastTryTime) >= m_nWaitTryTime)
+                        if (unchecked((uint)(Environment.TickCount - (int)m_nLastTryTime)) >= m_nWaitTryTime)
                         {
                             m_nLastTryTime = Environment.TickCount;
                             isReBegin = true;
@@ -625,7 +625,7 @@ namespace CSharpRPC
                             m_pTaskCallBack.SetTaskItemAction(iTaskID, iTaskDevID, iActionID, iStatus, iProgress, iError);
                             break;
                         }
-                        if ((Environment.TickCount - m_nLastTryTime) >= m_nWaitTryTime)
+                        if (unchecked((uint)(Environment.TickCount - (int)m_nLastTryTime)) >= m_nWaitTryTime)
                         {
                             m_nLastTryTime = Environment.TickCount;
                             isReBegin = true;
@@ -689,7 +689,7 @@ namespace CSharpRPC
                             m_pTaskCallBack.SetTaskItemBackupDetail(iTaskID, vmBackupDetail);
                             break;
                         }
-                        if ((Environment.TickCount - m_nLastTryTime) >= m_nWaitTryTime)
+                        if (unchecked((uint)(Environment.TickCount - (int)m_nLastTryTime)) >= m_nWaitTryTime)
                         {
                             m_nLastTryTime = Environment.TickCount;
                             isReBegin = true;
@@ -744,7 +744,7 @@ namespace CSharpRPC
                             m_pTaskCallBack.SetTaskItemBackupMode(iTaskID, strUuid, iNewBackupMode);
                             break;
                         }
-                        if ((Environment.TickCount - m_nLastTryTime) >= m_nWaitTryTime)
+                        if (unchecked((uint)(Environment.TickCount - (int)m_nLastTryTime)) >= m_nWaitTryTime)
                         {
                             m_nLastTryTime = Environment.TickCount;
                             isReBegin = true;
