@@ -712,7 +712,7 @@ namespace WELBELOR.HyperV.API
 			var threadStreamR = new ThreadLocal<FileStream>(() =>
 			{
 				return CreateFileStream(sourceFile, FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
-			});
+			}, true);
 			string progress = "0%";
 			var runBuffs = new Dictionary<int, byte[]>();
 			var mtxProgress = new Mutex();
@@ -768,14 +768,15 @@ namespace WELBELOR.HyperV.API
 						{
 							runBuffs.Add(tid, new byte[maxBlockSize]);
 						}
+						byte[] buff = runBuffs[tid];
 						mtxRunBuffs.ReleaseMutex();
 						holdsRunBuffs = false;
 
 						int readLength = 0;
 						if (mgr.IsLocal)
-							readLength = ReadChunk(threadStreamR.Value, blockIndex * maxBlockSize, readSize, runBuffs[tid]);
+							readLength = ReadChunk(threadStreamR.Value, blockIndex * maxBlockSize, readSize, buff);
 						else
-							readLength = ReadChunk(fsSource, blockIndex * maxBlockSize, readSize, runBuffs[tid]);
+							readLength = ReadChunk(fsSource, blockIndex * maxBlockSize, readSize, buff);
 						// A zero-length read of a block that should hold data marks the whole task
 						// as failed. Tasks that have not started yet then return early on their
 						// status check.
@@ -790,7 +791,7 @@ namespace WELBELOR.HyperV.API
 						// position in between.
 						mtxWrite.WaitOne();
 						holdsWrite = true;
-						WriteChunk(fsWrite, blockIndex * maxBlockSize, runBuffs[tid], readLength);
+						WriteChunk(fsWrite, blockIndex * maxBlockSize, buff, readLength);
 						mtxWrite.ReleaseMutex();
 						holdsWrite = false;
 
@@ -866,6 +867,14 @@ namespace WELBELOR.HyperV.API
 					ret = copyContext.ErrorMessage;
 				}
 				copyContext.CurrentTask.CopyFiles.Add(destFile);
+				foreach (var threadStream in threadStreamR.Values)
+				{
+					try
+					{
+						threadStream.Close();
+					}
+					catch { }
+				}
 				threadStreamR.Dispose();
 				stream.Close();
 				fsWrite.Close();
