@@ -177,7 +177,7 @@ namespace WELBELOR.HyperV.API
                 }
                 // The placeholder template follows the disk format, vhdx-style or vhd-style, and
                 // whether it is a base or snapshot disk.
-                var avhdx = cloneDisk.EndsWith(".vhdx") || cloneDisk.EndsWith(".avhdx");
+                var avhdx = cloneDisk.ToLower().EndsWith(".vhdx") || cloneDisk.ToLower().EndsWith(".avhdx");
                 var initPath = AppDomain.CurrentDomain.BaseDirectory + Sep + "Init" + Sep + (IsPrimaryDisk(cloneDisk) ?
                     (avhdx ? "tmp.vhdx" : "test.vhd") :
                     (avhdx ? "tmp_snapshot.avhdx" : "test_snapshot.avhd"));
@@ -196,7 +196,7 @@ namespace WELBELOR.HyperV.API
                     // For merging, the real parent is moved to .bak and a placeholder takes its
                     // name. dicReplace maps the placeholder back to the .bak file. The parent must
                     // exist here, or File.Move throws.
-                    if (vmConfig.MergeVHD)
+                    if (vmConfig.MergeVHD && !dicReplace.ContainsKey(parentPath))
                     {
                         var newBasePath = parentPath + ".bak";
                         System.IO.File.Move(parentPath, newBasePath);
