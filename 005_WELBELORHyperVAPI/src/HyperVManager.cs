@@ -409,7 +409,7 @@ namespace WELBELOR.HyperV.API
         {
             if (cnet == null)
                 cnet = new CNetConnectMgr();
-            uint retResult = cnet.Disconnect(@"\\" + _ipAddress + @"\" + shareName);
+            uint retResult = cnet.Disconnect(isFullPath ? shareName : @"\\" + _ipAddress + @"\" + shareName);
             return retResult == 0;
         }
         public bool DisconnectNetShare(Process process, string shareName, bool isFullPath = false)
@@ -458,10 +458,10 @@ namespace WELBELOR.HyperV.API
             try
             {
                 process = new Process();
-                process.StartInfo.FileName = "net.exe";
-                // Runs net.exe with these arguments; its outcome is not checked. True means only
+                process.StartInfo.FileName = "cmd.exe";
+                // Runs winrm quickconfig through cmd.exe; its outcome is not checked. True means only
                 // that the process started and exited.
-                process.StartInfo.Arguments = "cmd WinRM quickconfig";
+                process.StartInfo.Arguments = "/c winrm quickconfig -quiet";
                 process.StartInfo.CreateNoWindow = true;
                 process.StartInfo.UseShellExecute = false;
                 process.Start();
@@ -1816,15 +1816,15 @@ namespace WELBELOR.HyperV.API
             try
             {
                 var uncmd_disconnect_iscsitarget = "Disconnect-IscsiTarget -NodeAddress @(\"" + EscapeDoubleQuoted(targetIqn) + "\") -Confirm:$false";
-                // The target disconnect runs locally, since the connection is null. If it fails,
+                // The target disconnect runs on the target host. If it fails,
                 // the session id is used instead, but that id exists only when the session query
                 // above found one; otherwise the index throws and the catch logs it.
-                ret = PSHelper.ExecuteCommandWithProcess(null, uncmd_disconnect_iscsitarget);
+                ret = PSHelper.ExecuteCommandWithProcess(GetConnect(), uncmd_disconnect_iscsitarget);
                 logs.Add("dis tar :" + new TimeSpan(DateTime.Now.Ticks - dt1.Ticks).ToString() + "," + ret);
                 if (!string.IsNullOrEmpty(ret))
                 {
                     uncmd_disconnect_iscsitarget = "Disconnect-IscsiTarget -SessionIdentifier \"" + EscapeDoubleQuoted(sessionEntitys.Datas[0].SessionIdentifier) + "\" -Confirm:$false";
-                    ret = PSHelper.ExecuteCommandWithProcess(null, uncmd_disconnect_iscsitarget);
+                    ret = PSHelper.ExecuteCommandWithProcess(GetConnect(), uncmd_disconnect_iscsitarget);
                     if (!string.IsNullOrEmpty(ret))
                         logs.Add("dis tar1 :" + ret);
                 }
