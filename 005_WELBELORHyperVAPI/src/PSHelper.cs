@@ -261,8 +261,8 @@ namespace WELBELOR.HyperV.API
 
 
         /// <summary>
-        /// Returns "" on success, whether or not a disk matched. The caller must check diskNumber,
-        /// which stays 0 when nothing matched and so cannot be told apart from disk 0.
+        /// Returns "" when a disk matched, and an "Error:" string otherwise. diskNumber stays 0
+        /// when nothing matched, so it is only meaningful when "" is returned.
         /// </summary>
         public static string GetDiskNumber(string diskPath, out int diskNumber, WSManConnectionInfo connection = null)
         {
@@ -302,11 +302,11 @@ namespace WELBELOR.HyperV.API
                         if (loc.ToLower() == diskPath.ToLower())
                         {
                             diskNumber = Convert.ToInt32(item.Properties["Number"].Value);
-                            break;
+                            return "";
                         }
                     }
 
-                    return "";
+                    return "Error:disk not found";
                 }
             }
             catch (Exception ex)
@@ -600,14 +600,16 @@ namespace WELBELOR.HyperV.API
                 powershell.Streams.Error.DataAdded -= Error_DataAdded;
 
                 // Errors are keyed by InstanceId and removed once read, so that entries do not
-                // pile up in the static dictionary. That dictionary is not thread-safe, so
-                // concurrent calls can corrupt it.
-                if (dicErrors.ContainsKey(powershell.InstanceId.ToString()))
+                // pile up in the static dictionary. Every access to that dictionary is done
+                // under a lock on it.
+                List<ErrorRecord> errors;
+                lock (dicErrors)
                 {
-                    var errors = dicErrors[powershell.InstanceId.ToString()];
-
-                    dicErrors.Remove(powershell.InstanceId.ToString());
-
+                    if (dicErrors.TryGetValue(powershell.InstanceId.ToString(), out errors))
+                        dicErrors.Remove(powershell.InstanceId.ToString());
+                }
+                if (errors != null)
+                {
                     return string.Join(",", errors.Select(e => e.Exception.Message).ToArray());
                 }
                 else if (powershell.InvocationStateInfo.State != PSInvocationState.Completed)
@@ -728,12 +730,14 @@ namespace WELBELOR.HyperV.API
                 powershell.EndInvoke(result);
                 powershell.Streams.Error.DataAdded -= Error_DataAdded;
 
-                if (dicErrors.ContainsKey(powershell.InstanceId.ToString()))
+                List<ErrorRecord> errors;
+                lock (dicErrors)
                 {
-                    var errors = dicErrors[powershell.InstanceId.ToString()];
-
-                    dicErrors.Remove(powershell.InstanceId.ToString());
-
+                    if (dicErrors.TryGetValue(powershell.InstanceId.ToString(), out errors))
+                        dicErrors.Remove(powershell.InstanceId.ToString());
+                }
+                if (errors != null)
+                {
                     return string.Join(",", errors.Select(e => e.Exception.Message).ToArray());
                 }
                 else if (powershell.InvocationStateInfo.State != PSInvocationState.Completed)
@@ -784,9 +788,12 @@ namespace WELBELOR.HyperV.API
             //获取错误内容
             ErrorRecord err = ((PSDataCollection<ErrorRecord>)sender)[e.Index];
             //添加该命令执行过程中的错误信息内容
-            if (!dicErrors.ContainsKey(e.PowerShellInstanceId.ToString()))
-                dicErrors.Add(e.PowerShellInstanceId.ToString(), new List<ErrorRecord>());
-            dicErrors[e.PowerShellInstanceId.ToString()].Add(err);
+            lock (dicErrors)
+            {
+                if (!dicErrors.ContainsKey(e.PowerShellInstanceId.ToString()))
+                    dicErrors.Add(e.PowerShellInstanceId.ToString(), new List<ErrorRecord>());
+                dicErrors[e.PowerShellInstanceId.ToString()].Add(err);
+            }
         }
         /// <summary>
         /// Empty handler; output is read from the collection after the run completes.
@@ -929,14 +936,17 @@ namespace WELBELOR.HyperV.API
         }
 
         /// <summary>
-        /// Escapes for PowerShell double-quoted strings: ' → '', ` → ``, $ → `$. It throws on null
-        /// input.
+        /// Escapes for PowerShell double-quoted strings: ` → ``, $ → `$, and each double quote
+        /// (including the typographic ones) gets a ` before it. It throws on null input.
         /// </summary>
         public static string EscapePowerShellString(string input)
         {
-            return input.Replace(@"'", "''")
-                       .Replace(@"`", "``")
-                       .Replace(@"$", "`$");
+            return input.Replace(@"`", "``")
+                       .Replace(@"$", "`$")
+                       .Replace("\"", "`\"")
+                       .Replace("\u201C", "`\u201C")
+                       .Replace("\u201D", "`\u201D")
+                       .Replace("\u201E", "`\u201E");
         }
         public string ConnectWithBase64(WSManConnectionInfo connection, string sharePath, string username, string password, string driveLetter = null)
         {
@@ -957,13 +967,14 @@ namespace WELBELOR.HyperV.API
                 {
                     computerName = connection.ComputerName;
                 }
-                using (Runspace runspace = RunspaceFactory.CreateRunspace(connection))
+                using (Runspace runspace = connection == null ? RunspaceFactory.CreateRunspace() : RunspaceFactory.CreateRunspace(connection))
                 {
 
                     runspace.Open();
 
                     using (PowerShell ps = PowerShell.Create())
                     {
+                        ps.Runspace = runspace;
 
                         // Invoke-Command targets computerName from inside a runspace that may
                         // already be remote, which adds a second hop when connection is not null.
