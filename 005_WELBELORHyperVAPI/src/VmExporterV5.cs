@@ -1894,7 +1894,7 @@ namespace WELBELOR.HyperV.API
                     if (isInit && vhd==null)
                     {
                         if (!hadReget) {
-                            diskInfos.Clear();
+                            diskInfos = null;
                             hadReget = true;
                             result.Clear();
                             logs.Add("get vhd failed=>reget.");
@@ -2136,7 +2136,7 @@ namespace WELBELOR.HyperV.API
                 {
                     // If no exact match is found, the parent is matched case-insensitively,
                     // because the path case in the disk header can differ from the tree.
-                    pdt = diskTrees.Find(tr => tr.Path.ToLower() == diskRet.Data.ParentPath.ToLower());
+                    pdt = diskTrees.Find(tr => tr.Path.ToLower() == (diskRet.Data.ParentPath ?? "").ToLower());
                     if (pdt != null)
                         logs.Add("trees uppercase and lowercase not equils");
                 }
