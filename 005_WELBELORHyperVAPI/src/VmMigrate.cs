@@ -134,7 +134,11 @@ namespace WELBELOR.HyperV.API
 
             //0->3
             Tuple<int, string, PSSnapShot> snapRet = CreateSnapshotPS(vm, true);
-            if (snapRet.Item1 != 0) return WelbelorEnum.GetErrorCode(ErrCodes.VM_MIG_CREATE_FAILEDSNAP, "[Mig] Create first snapshot failed:" + snapRet.Item2);
+            if (snapRet.Item1 != 0)
+            {
+                try { if (this.threadMerge != null) threadMerge.Abort(); } catch { }
+                return WelbelorEnum.GetErrorCode(ErrCodes.VM_MIG_CREATE_FAILEDSNAP, "[Mig] Create first snapshot failed:" + snapRet.Item2);
+            }
 
             vm.TotalPercent = 3;
             OnOperationNotice("Migrate", "Import", "init path", vm.TotalPercent);
@@ -149,6 +153,8 @@ namespace WELBELOR.HyperV.API
             if (Context.CurrentTask.TaskStatus == (int)TaskStatus.ST_CANCEL)
             {
                 logs.Add("Task has been cancelled.");
+                try { if (this.threadMerge != null) threadMerge.Abort(); } catch { }
+                if (snapRet.Item3 != null && !string.IsNullOrEmpty(snapRet.Item3.Name)) RemoveSnapshots(vm.VmID, new string[] { snapRet.Item3.Name }, logs);
                 return WelbelorEnum.GetErrorCode(ErrCodes.VM_BACKUP_ENV_CFG_CANCEL, "Task has been cancelled.");
             }
 
@@ -163,6 +169,7 @@ namespace WELBELOR.HyperV.API
                 DateTime t1 = DateTime.Now;
 
                 List<Task> tasks = new List<Task>();
+                Tuple<int, string> searchErr = null;
                 List<MigrateFileInfo> migrateFiles = new List<MigrateFileInfo>();
                 this.LoadBackupFileList();
 
@@ -174,13 +181,18 @@ namespace WELBELOR.HyperV.API
                         var rsic = SearchDiskChain(hd.Path, migrateFiles);
                         if (rsic.Item1 != 0)
                         {
-                            logs.Add("search disk ch err:" + rsic.Item2);
+                            lock (logs)
+                            {
+                                logs.Add("search disk ch err:" + rsic.Item2);
+                                searchErr = rsic;
+                            }
                         }
                     });
                     tasks.Add(t);
                 }
 
                 Task.WaitAll(tasks.ToArray());
+                if (searchErr != null) return searchErr;
 
                 TimeSpan tSp3 = new TimeSpan(DateTime.Now.Ticks - t1.Ticks);
 
@@ -721,7 +733,7 @@ namespace WELBELOR.HyperV.API
                 DateTime d1 = DateTime.Now;
 
                 RemoteDiskOperEntiy mergeinfo = null;
-                bool rs = queueMerges.TryDequeue(out mergeinfo);
+                bool rs = queueMerges.TryPeek(out mergeinfo);
                 if (mergeinfo == null)
                 {
                     Thread.Sleep(5000); continue;
@@ -774,6 +786,9 @@ namespace WELBELOR.HyperV.API
 
                 // The accumulated merge time is logged once the first transfer finishes.
                 MergeTimes += num1;
+
+                RemoteDiskOperEntiy merged = null;
+                queueMerges.TryDequeue(out merged);
 
                 logs.AddRange(a1.Logs);
 
@@ -1257,8 +1272,8 @@ namespace WELBELOR.HyperV.API
         /// Walks a chain from the leaf towards the root. Each file is added to first.DiskChains,
         /// which is created with the leaf as LastChild. A disk listed in dicList takes its parent
         /// from the preceding entry; the first entry asks the source host. Other disks use the host
-        /// only for .avhd/.avhdx files, and a non-differencing disk ends the chain. Exceptions are
-        /// logged nowhere and end the walk with success.
+        /// only for .avhd/.avhdx files, and a non-differencing disk ends the chain. Exceptions end
+        /// the walk with an error.
         /// </summary>
         private Tuple<int, string> SearchDiskChain(string path, List<MigrateFileInfo> restoreFiles, MigrateFileInfo first = null, string baseDiskName = "")
         {
@@ -1305,7 +1320,7 @@ namespace WELBELOR.HyperV.API
                         if (first == null)
                         {
                             first = new MigrateFileInfo() { LastChild = psvh };
-                            restoreFiles.Add(first);
+                            lock (restoreFiles) restoreFiles.Add(first);
                         }
                         // Chain order is leaf first, then each parent.
                         first.DiskChains.Add(psvh);
@@ -1317,6 +1332,7 @@ namespace WELBELOR.HyperV.API
             catch (Exception ex)
             {
                 var msgeeee = ex.Message;
+                return WelbelorEnum.GetErrorCode(ErrCodes.VM_MIG_GET_DISK_INFO_FAILED, "[Mig:SearchDiskChain] " + msgeeee);
             }
             try
             {
@@ -1341,7 +1357,7 @@ namespace WELBELOR.HyperV.API
                     if (first == null)
                     {
                         first = new MigrateFileInfo() { LastChild = psvh };
-                        restoreFiles.Add(first);
+                        lock (restoreFiles) restoreFiles.Add(first);
                     }
                     first.DiskChains.Add(psvh);
 
@@ -1352,6 +1368,7 @@ namespace WELBELOR.HyperV.API
             catch (Exception exx)
             {
                 var msgeeee = exx.Message;
+                return WelbelorEnum.GetErrorCode(ErrCodes.VM_MIG_GET_DISK_INFO_FAILED, "[Mig:SearchDiskChain] " + msgeeee);
             }
             return new Tuple<int, string>(0, "success");
         }
