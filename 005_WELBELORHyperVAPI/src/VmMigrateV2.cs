@@ -175,6 +175,7 @@ namespace WELBELOR.HyperV.API
                 DateTime tmpSt = DateTime.Now;
                 List<MigrateFileInfo> migrateFiles = new List<MigrateFileInfo>();
                 List<Task> tasks = new List<Task>();
+                Tuple<int, string> searchFailed = null;
                 // Must run before SearchDiskChain, which prefers the pc.txt chain data loaded into
                 // dicList over asking the host for each parent.
                 LoadBackupFileList();
@@ -185,15 +186,21 @@ namespace WELBELOR.HyperV.API
                     // to migrateFiles.
                     Task svTask = Task.Run(() =>
                     {
-                        Tuple<int, string> serachRet = SearchDiskChain(hd.Path, migrateFiles);
-                        if (serachRet.Item1 != 0)
+                        lock (migrateFiles)
                         {
-                            logs.Add("search disk ch err:" + serachRet.Item2);
+                            Tuple<int, string> serachRet = SearchDiskChain(hd.Path, migrateFiles);
+                            if (serachRet.Item1 != 0)
+                            {
+                                logs.Add("search disk ch err:" + serachRet.Item2);
+                                searchFailed = serachRet;
+                            }
                         }
                     });
                     tasks.Add(svTask);
                 }
                 Task.WaitAll(tasks.ToArray());
+                if (searchFailed != null)
+                    return searchFailed;
                 TimeSpan ts = new TimeSpan(DateTime.Now.Ticks - tmpSt.Ticks);
                 logs.Add("search disk finish. " + ts.ToString());
                 this.OnOperationNotice("SetProcess", emVMTaskAction.CreateVM.ToString(), "createVm.", 70);
@@ -527,7 +534,7 @@ namespace WELBELOR.HyperV.API
                         string follwDisk = "";
                         foreach (string disk in realDisks)
                         {
-                            if (!disk.ToLower().EndsWith(diskBaseName.ToLower()))
+                            if (!disk.ToLower().EndsWith(Sep + diskBaseName.ToLower()))
                                 continue;
                             follwDisk = disk;
                             break;
@@ -1058,6 +1065,8 @@ namespace WELBELOR.HyperV.API
                 {
                     Context.NewVMID = retPower;
                     logs.Add("New Vm success: New VMID:" + retPower);
+                    if (this.Context.NewVMName == null)
+                        this.Context.NewVMName = ((BaseInfo)vm).Name;
                     PSHelper.ExecuteCommand(this.Context.Connect, string.Format("Set-VMProcessor -VMName \"{0}\" -Count {1}", EscapePs(Context.NewVMName), cpuCores));
                     for (int i = 0; i < hardDisks.Count; i++)
                     {
@@ -1217,8 +1226,8 @@ namespace WELBELOR.HyperV.API
         /// <summary>
         /// Walks from a disk up to its root and appends each file to one MigrateFileInfo, child
         /// first. The pc.txt chain is tried first; otherwise the host is asked for the parent of
-        /// .avhd/.avhdx files only. Recursion stops at a file with no parent. Exceptions inside
-        /// either lookup are swallowed and return success.
+        /// .avhd/.avhdx files only. Recursion stops at a file with no parent. An exception in the
+        /// pc.txt lookup before a disk is matched falls back to the host; any other returns an error.
         /// </summary>
         private Tuple<int, string> SearchDiskChain(string path, List<MigrateFileInfo> restoreFiles, MigrateFileInfo first = null,string baseDiskName="")
         {
@@ -1269,8 +1278,10 @@ namespace WELBELOR.HyperV.API
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception exp)
             {
+                if (isFound)
+                    return WelbelorEnum.GetErrorCode(ErrCodes.MigErrorGetDiskInfo, "[MigV2:SearchDiskChain] get disk info failed:" + exp.Message);
             }
             try
             {
@@ -1299,8 +1310,9 @@ namespace WELBELOR.HyperV.API
                         return SearchDiskChain(pv.ParentPath, restoreFiles, first, baseDiskName);
                 }
             }
-            catch (Exception)
+            catch (Exception exp)
             {
+                return WelbelorEnum.GetErrorCode(ErrCodes.MigErrorGetDiskInfo, "[MigV2:SearchDiskChain] get disk info failed:" + exp.Message);
             }
             return new Tuple<int, string>(0, "success");
         }
