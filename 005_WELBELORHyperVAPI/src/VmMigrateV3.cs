@@ -157,6 +157,7 @@ namespace WELBELOR.HyperV.API
                 DateTime dt = DateTime.Now;
                 List<MigrateFileInfo> migrateFiles = new List<MigrateFileInfo>();
                 List<System.Threading.Tasks.Task> taskSearchChains = new List<System.Threading.Tasks.Task>();
+                Tuple<int, string> searchErr = null;
                 //预加载
                 LoadBackupFileList();
 
@@ -171,16 +172,23 @@ namespace WELBELOR.HyperV.API
                     //取得所有磁盘
                     System.Threading.Tasks.Task t = System.Threading.Tasks.Task.Run(() =>
                     {
-                        var tuple = SearchDiskChain(hd.Path, migrateFiles);
-                        if (tuple.Item1 != 0)
+                        List<MigrateFileInfo> chainFiles = new List<MigrateFileInfo>();
+                        var tuple = SearchDiskChain(hd.Path, chainFiles);
+                        lock (migrateFiles)
                         {
-                            logs.Add("search disk ch err:" + tuple.Item2);
+                            migrateFiles.AddRange(chainFiles);
+                            if (tuple.Item1 != 0)
+                            {
+                                logs.Add("search disk ch err:" + tuple.Item2);
+                                if (searchErr == null) searchErr = tuple;
+                            }
                         }
                     });
                     taskSearchChains.Add(t);
                 }
                 //等待 所有磁盘读取完毕
                 System.Threading.Tasks.Task.WaitAll(taskSearchChains.ToArray());
+                if (searchErr != null) return searchErr;
                 var timeSpan = new TimeSpan(DateTime.Now.Ticks - dt.Ticks);
                 logs.Add("search disk finish. " + timeSpan.ToString());
                 
@@ -618,8 +626,8 @@ namespace WELBELOR.HyperV.API
         {
             InstantCache instCache = InstantCache.GetCache(vmID);
             string pathBackupFolderFull = "";
-            if (!string.IsNullOrEmpty(instCache.TargetIQN)) pathBackupFolderFull = "iscsi://" + instCache.ServerIP + ":3261/" + instCache.TargetIQN; 
-            else
+            if (instCache != null && !string.IsNullOrEmpty(instCache.TargetIQN)) pathBackupFolderFull = "iscsi://" + instCache.ServerIP + ":3261/" + instCache.TargetIQN; 
+            else if (instCache != null)
             {
                 var vhdInfo = srcMgr.GetVhdInfo(instCache.MountFile);
                 pathBackupFolderFull = vhdInfo.Data.ParentPath;
@@ -629,7 +637,7 @@ namespace WELBELOR.HyperV.API
                 BackupFileFullFolder = pathBackupFolderFull,
                 BackupFileList = new List<RestoreFileInfo>()
             };
-            context.LocationType = !string.IsNullOrEmpty(instCache.TargetIQN) ? BackupLocationType.Iscsi : BackupLocationType.LocalFolder;
+            context.LocationType = (instCache != null && !string.IsNullOrEmpty(instCache.TargetIQN)) ? BackupLocationType.Iscsi : BackupLocationType.LocalFolder;
             context.VmName = Context.VmName;
             context.iTaskID = Context.iTaskID;
             context.VMId = Context.VMId;            
@@ -966,7 +974,7 @@ namespace WELBELOR.HyperV.API
                 {
                     Context.NewVMID = resultString;
                     logs.Add("New Vm success: New VMID:" + resultString);
-                    PSHelper.ExecuteCommand(Context.Connect, string.Format(@"Set-VMProcessor -VMName ""{0}"" -Count {1}", EscapePS(Context.NewVMName), cpuCount));
+                    PSHelper.ExecuteCommand(Context.Connect, string.Format(@"Set-VMProcessor -VMName ""{0}"" -Count {1}", EscapePS(Context.NewVMName ?? vm.Name), cpuCount));
                     for (int i = 0; i < hardDisks.Count; i++)
                     {
                         // The boot disk was attached by New-VM, so it is skipped here.
@@ -992,7 +1000,7 @@ namespace WELBELOR.HyperV.API
                             rpath1 = Path.Combine(match1.Path, baseDiskName1);
                         }
                         StringBuilder sb1 = new StringBuilder("Add-VMHardDiskDrive");
-                        sb1.Append(" -VmName \"" + EscapePS(Context.NewVMName) + "\"");
+                        sb1.Append(" -VmName \"" + EscapePS(Context.NewVMName ?? vm.Name) + "\"");
                         sb1.Append(" -ControllerType '" + hardDisks[i].ControllerType + "'");
                         sb1.Append(string.Format(" -ControllerNumber '{0}'", hardDisks[i].ControllerNumber));
                         sb1.Append(string.Format(" -ControllerLocation '{0}'", hardDisks[i].ControllerLocation));
@@ -1001,14 +1009,14 @@ namespace WELBELOR.HyperV.API
                         if (!string.IsNullOrEmpty(rs)) logs.Add(string.Format(" attach disk failed, diskName:\'{0}\', type:{1},number:{2},loc:{3}, error:{4}", rpath1, hardDisks[i].ControllerType, hardDisks[i].ControllerNumber, hardDisks[i].ControllerLocation, rs));
                     }
                     //--------------- 更新快照快照路径
-                    string errString = PSHelper.ExecuteCommand(Context.Connect, @"Set-VM -VMName """ + EscapePS(Context.NewVMName) + @""" -SnapshotFileLocation """ + EscapePS(Context.RestoreTo.GetSnapshotPath()) + @"""");
+                    string errString = PSHelper.ExecuteCommand(Context.Connect, @"Set-VM -VMName """ + EscapePS(Context.NewVMName ?? vm.Name) + @""" -SnapshotFileLocation """ + EscapePS(Context.RestoreTo.GetSnapshotPath()) + @"""");
                     if (!string.IsNullOrEmpty(errString)) logs.Add("set snapshot path failed:" + errString);
 
                     //-------------------- 设置VLAN
                     logs.Add("set vlan:");
                     if (Context.Network != null && Context.Network.IsEnableVLan && Context.Network.VlanID > 0)
                     {
-                        string ret = TransferPSHelper.ExecuteCommandWithProcess(@"Set-VMNetworkAdapterVlan -VMName """ + EscapePS(Context.NewVMName) + @""" -Access -VlanId " + Context.Network.VlanID);
+                        string ret = TransferPSHelper.ExecuteCommandWithProcess(@"Set-VMNetworkAdapterVlan -VMName """ + EscapePS(Context.NewVMName ?? vm.Name) + @""" -Access -VlanId " + Context.Network.VlanID);
                         if (!string.IsNullOrEmpty(ret)) logs.Add("set vm vlanid failed:" + ret);
                     }
                     return new Tuple<int, string>(0, "success");
@@ -1131,6 +1139,7 @@ namespace WELBELOR.HyperV.API
             catch (Exception ex)
             {
                 string s = ex.Message;
+                if (isMatch) return WelbelorEnum.GetErrorCode((ErrCodes)4021, "get disk info failed:" + s);
             }
             try
             {
@@ -1158,6 +1167,7 @@ namespace WELBELOR.HyperV.API
             catch (Exception ex)
             {
                 string s = ex.Message;
+                return WelbelorEnum.GetErrorCode((ErrCodes)4021, "get disk info failed:" + s);
             }
             return new Tuple<int, string>(0, "success");
         }
@@ -1279,7 +1289,8 @@ namespace WELBELOR.HyperV.API
                 var ret = this.CreateSnapshotPS(vm);
                 if (ret.Item1 != 0) return new Tuple<int, string>(ret.Item1, ret.Item2); ;
                 this.OnOperationNotice("Migrate", "MigrateSnapshot", "begin move and merge snapshot.", vm.TotalPercent);
-                this.MigrateDiskData(vm, hardDisks, restorePath, copyContext);
+                var migRet = this.MigrateDiskData(vm, hardDisks, restorePath, copyContext);
+                if (migRet.Item1 != 0) return migRet;
 
                 //强制关闭虚拟机之 拷贝数据
                 this.OnOperationNotice("Migrate", "StopVM", "Closing instant recovery VM", vm.TotalPercent);
@@ -1289,7 +1300,8 @@ namespace WELBELOR.HyperV.API
                 hardDisks = mgr.GetVMHardDrive(Context.VmName, Context.VMId, logs);
                 if (hardDisks.Count == 0) return new Tuple<int, string>(0, "success");
                 this.OnOperationNotice("Migrate", "MigrateLastSnapshot", "moving and merge last snapshot disk.", vm.TotalPercent);
-                this.MigrateDiskData(vm, hardDisks, restorePath, copyContext);
+                migRet = this.MigrateDiskData(vm, hardDisks, restorePath, copyContext);
+                if (migRet.Item1 != 0) return migRet;
                 this.OnOperationNotice("Migrate", "Finish", "migrate snapshot complete.", vm.TotalPercent);
                 if (File.Exists(snapShotCache)) File.Delete(snapShotCache);
             }
@@ -1323,6 +1335,7 @@ namespace WELBELOR.HyperV.API
                 string target1 = restorePath + "\\" + pathDest;
                 string target2 = restorePath + "\\" + nameNoIdentity;
                 this.CopyFile(hardDisk.Path, target1, vm, copyContext, 0, 0);
+                if (!copyContext.Success) return WelbelorEnum.GetErrorCode((ErrCodes)4102, copyContext.ErrorMessage);
                 //将备份数据父指向目标副
                 string cmdValueRe = "Set-VHD -path \"" + EscapePS(target1) + "\" -ParentPath \"" + EscapePS(target2) + "\"";
                 string result = PSHelper.ExecuteCommand(null, cmdValueRe);
