@@ -551,7 +551,9 @@ namespace WELBELOR.HyperV.API
                     else
                     {
                         mgr.RemoveAllSnapshots(vm.Name, vm.VmID, null);
-                        AttachOtherVHD(vm, attachDisks);
+                        var attachErr = AttachOtherVHD(vm, attachDisks);
+                        if (!string.IsNullOrEmpty(attachErr))
+                            return WelbelorEnum.GetErrorCode(ErrCodes.ERR_RESTORE_FAILED, "[RestoreCvt:ExecuteImp] attach disk failed:" + attachErr);
                     }
                     PSHelper.ExecuteCommand(Context.Connect, "Set-VM -VMName \"" + EscapePs(vm.Name) + "\" -SnapshotFileLocation \"" + EscapePs(vmConfig.SnapshotFileLocation) + "\"");
                 }
@@ -1842,6 +1844,8 @@ namespace WELBELOR.HyperV.API
             }
             foreach(var dfd in sortMergeSorts)
             {
+                if (string.IsNullOrEmpty(dfd.FromDest) || string.IsNullOrEmpty(dfd.ToDest))
+                    continue;
                 var res = MergeVHD(dfd, sourcePath, vm.Name);
                 if (res != 0)
                     return res;
