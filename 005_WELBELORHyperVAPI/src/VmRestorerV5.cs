@@ -227,7 +227,9 @@ namespace WELBELOR.HyperV.API
                
                 OnOperationNotice($"RestoreVM", $"MergeVHD", $"Stat file size", vm.TotalPercent);
 
-                ResetVHDChain();
+                var chainRtn = ResetVHDChain();
+                if (chainRtn != 0)
+                    return WelbelorEnum.GetErrorCode((ErrCodes)chainRtn, "[Restore5:ResetVHDChain] reset disk chain failed.");
                 var mergeResult = MergeSnapshot(vm, Context.GenerateNewId);
 
                 if (mergeResult.Item1 != (int)ErrCodes.WELBELOR_COM_SUCCESS)
@@ -465,6 +467,8 @@ namespace WELBELOR.HyperV.API
                     {
                         return -1;
                     }
+                    if (!Directory.Exists(testPath))
+                        continue;
                     var files = Directory.GetFiles(testPath);
                     if (files.Length == 0)
                         continue;
