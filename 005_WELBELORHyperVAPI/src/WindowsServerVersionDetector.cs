@@ -139,15 +139,13 @@ namespace WELBELOR.HyperV.API
                     // 根据构建号和产品名确定具体版本
                     if (build >= 22000) // Windows 11
                     {
-                        // A build of 22000 or above whose name lacks "11" is only NewerThan11 when
-                        // the build is above 22000. Exactly 22000 without "11" falls through to
-                        // Unknown.
+                        // A build of 22000 or above is Windows 11 even when ProductName still
+                        // reports "Windows 10", so the build decides.
                         if (productName.Contains("11"))
                             return ClientVersion.Windows11;
                         
-                        // 如果构建号大于已知的Windows 11版本
-                        if (build > 22000)
-                            return ClientVersion.NewerThan11;
+                        // ProductName may still say "Windows 10" on Windows 11 builds
+                        return ClientVersion.Windows11;
                     }
                     else if (build >= 10240 && build <= 19045) // Windows 10
                     {
