@@ -92,10 +92,20 @@ namespace WELBELOR.HyperV.API
 
                         // 获取控制器类型
                         string resourceSubType = parentSetting["ResourceSubType"]?.ToString();
+                        // A disk's parent is its drive; the drive's parent is the controller.
+                        if (resourceSubType == "Microsoft:Hyper-V:Synthetic Disk Drive" && parentSetting["Parent"] != null)
+                        {
+                            using (var controllerSetting = new System.Management.ManagementObject(parentSetting["Parent"].ToString()))
+                            {
+                                controllerSetting.Get();
+                                resourceSubType = controllerSetting["ResourceSubType"]?.ToString();
+                            }
+                        }
                         // Any sub-type not listed, including null, is reported as SCSI.
                         switch (resourceSubType)
                         {
                             case "Microsoft:Hyper-V:Synthetic IDE Controller":
+                            case "Microsoft:Hyper-V:Emulated IDE Controller":
                             case "Microsoft:Hyper-V:Virtual IDE Controller":
                             case "Microsoft:Hyper-V:Synthetic Disk Drive":  // 添加对IDE磁盘的直接识别
                                 diskInfo.ControllerType = "IDE";
@@ -557,10 +567,9 @@ namespace WELBELOR.HyperV.API
                         if (IsDiskInSnapshot(disk, snapshotId, scope))
                         {
                             var snapDisk = new PSnapshotDisk();
-                            // HostResource is an array, so ToString here gives the array's type
-                            // name rather than a path. A null value throws, and the catch ends the
-                            // whole scan, keeping only the disks found so far.
-                            snapDisk.Path = disk["HostResource"].ToString();
+                            // HostResource is an array, so its first entry is taken as the path;
+                            // a missing or empty value gives an empty path.
+                            snapDisk.Path = GetDiskPath(disk);
                             snapshotDisks.Add(snapDisk);
                         }
                     }
@@ -621,7 +630,8 @@ namespace WELBELOR.HyperV.API
                 if (string.IsNullOrEmpty(parentPath)) return false;
 
                 // 方法2: 获取父设置对象并检查快照ID
-                var parentSetting = new ManagementObject(parentPath);
+                var parentSetting = disk.GetRelated("Msvm_VirtualSystemSettingData").Cast<ManagementObject>().FirstOrDefault();
+                if (parentSetting == null) return false;
                 parentSetting.Get();
 
                 string snapshotIdentifier = parentSetting["VirtualSystemIdentifier"]?.ToString();
@@ -681,7 +691,7 @@ namespace WELBELOR.HyperV.API
                 ManagementClass wmi = new ManagementClass(connectionScope,
                 new ManagementPath("DEFAULT:StdRegProv"), op);
                 ManagementBaseObject inParams = wmi.GetMethodParameters("CreateKey");
-                inParams["hDefKey"] = BaseKey;
+                inParams["hDefKey"] = GetHiveValue(BaseKey);
                 inParams["sSubKeyName"] = key;
 
                 ManagementBaseObject outParams = wmi.InvokeMethod("CreateKey", inParams, null);
@@ -706,7 +716,7 @@ namespace WELBELOR.HyperV.API
                 wmi = new ManagementClass(connectionScope,
                 new ManagementPath("DEFAULT:StdRegProv"), op);
                 ManagementBaseObject inParams = wmi.GetMethodParameters("SetStringValue");
-                inParams["hDefKey"] = BaseKey;
+                inParams["hDefKey"] = GetHiveValue(BaseKey);
                 inParams["sSubKeyName"] = key;
                 inParams["sValue"] = value;
                 inParams["sValueName"] = valueName;
@@ -1452,7 +1462,7 @@ namespace WELBELOR.HyperV.API
                 inParams = mc.GetMethodParameters("Create");
                 // Only the start of the command is checked with a 5-second timeout; its real
                 // result is not seen.
-                inParams["CommandLine"] = "cmd.exe WinRM quickconfig";
+                inParams["CommandLine"] = "cmd.exe /c WinRM quickconfig -q";
                 InvokeMethodOptions invokeMethodOptions = new InvokeMethodOptions();
                 invokeMethodOptions.Timeout = new TimeSpan(0, 0, 0, 5);
                 outParams = mc.InvokeMethod("Create", inParams, invokeMethodOptions);
@@ -1503,12 +1513,12 @@ namespace WELBELOR.HyperV.API
             if (state == "Running") return true;
             ObjectGetOptions theOptions = new ObjectGetOptions(null, TimeSpan.MaxValue, true);
             ManagementPath thePath = new ManagementPath("win32_service.Name=\"" + EscapeWql(serviceName) + "\"");
-            ManagementClass mc = null;
+            ManagementObject mc = null;
 
             try
             {
-                if (scope.Path.Server == "localhost") mc = new ManagementClass(thePath, theOptions);
-                else mc = new ManagementClass(scope, thePath, theOptions);
+                if (scope.Path.Server == "localhost") mc = new ManagementObject(thePath, theOptions);
+                else mc = new ManagementObject(scope, thePath, theOptions);
                 InvokeMethodOptions invokeMethodOptions = new InvokeMethodOptions();
                 invokeMethodOptions.Timeout = new TimeSpan(0, 0, 0, 5);
                 ManagementBaseObject outParams = mc.InvokeMethod("StartService", null, invokeMethodOptions);
@@ -1689,6 +1699,19 @@ namespace WELBELOR.HyperV.API
             // Backslashes are escaped first, so the escapes added for quotes are not doubled
             // again.
             return value.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\"", "\\\"");
+        }
+
+        // 将注册表根键转换为StdRegProv使用的数值
+        private static uint GetHiveValue(Microsoft.Win32.RegistryKey key)
+        {
+            switch (key.Name)
+            {
+                case "HKEY_CLASSES_ROOT": return 0x80000000;
+                case "HKEY_CURRENT_USER": return 0x80000001;
+                case "HKEY_USERS": return 0x80000003;
+                case "HKEY_CURRENT_CONFIG": return 0x80000005;
+                default: return 0x80000002;
+            }
         }
 
         // 命令行参数中不允许出现双引号
