@@ -334,10 +334,14 @@ namespace WELBELOR.HyperV.Business
             string strError = "";
             // If another task on this host is already running, the PowerShell connectivity test is
             // skipped because the connection is taken to be working.
-            bool bOnline = onlineTasks.Exists((t) =>
+            bool bOnline;
+            lock (lockTask)
             {
-                return t.Item1 == hostIp;
-            });
+                bOnline = onlineTasks.Exists((t) =>
+                {
+                    return t.Item1 == hostIp;
+                });
+            }
 
             if (!bOnline)
             {
@@ -363,7 +367,10 @@ namespace WELBELOR.HyperV.Business
 
             // Registered after the test, whether it passed or threw; RemoveTask in the finally
             // block takes it out again.
-            onlineTasks.Add(new Tuple<string, int>(hostIp, context.iTaskID));
+            lock (lockTask)
+            {
+                onlineTasks.Add(new Tuple<string, int>(hostIp, context.iTaskID));
+            }
             vInfo.TotalPercent = 3;
             OnBackupNotice(hostIp, vInfo.VmID, vInfo.Name, "Init", "check back log", 3, context.iTaskID);
 
@@ -651,10 +658,14 @@ namespace WELBELOR.HyperV.Business
 
             // Same rule as in backup: the connectivity test runs only when no other task is active
             // on this host, and only a false result aborts.
-            bool bOnline = onlineTasks.Exists((t) =>
+            bool bOnline;
+            lock (lockTask)
             {
-                return t.Item1 == hostIp;
-            });
+                bOnline = onlineTasks.Exists((t) =>
+                {
+                    return t.Item1 == hostIp;
+                });
+            }
 
             if (!bOnline)
             {
@@ -675,7 +686,10 @@ namespace WELBELOR.HyperV.Business
                 }
             }
 
-            onlineTasks.Add(new Tuple<string, int>(hostIp, context.iTaskID));
+            lock (lockTask)
+            {
+                onlineTasks.Add(new Tuple<string, int>(hostIp, context.iTaskID));
+            }
 
             // A negative percent is sent here instead of a progress value.
             OnBackupNotice(hostIp, context.VMId, context.VmName, "RestoreVM", "正在获取虚拟机的信息", -2, context.iTaskID);
@@ -759,10 +773,14 @@ namespace WELBELOR.HyperV.Business
             OnBackupNotice(hostIp, context.VMId, context.VmName, "RestoreVM", "check host", 1, context.iTaskID);
             string strError = "";
 
-            bool bOnline = onlineTasks.Exists((t) =>
+            bool bOnline;
+            lock (lockTask)
             {
-                return t.Item1 == hostIp;
-            });
+                bOnline = onlineTasks.Exists((t) =>
+                {
+                    return t.Item1 == hostIp;
+                });
+            }
 
             if (!bOnline)
             {
@@ -782,7 +800,10 @@ namespace WELBELOR.HyperV.Business
                     context.Logs.Add("test wsman failed:" + e.Message);
                 }
             }
-            onlineTasks.Add(new Tuple<string, int>(hostIp, context.iTaskID));
+            lock (lockTask)
+            {
+                onlineTasks.Add(new Tuple<string, int>(hostIp, context.iTaskID));
+            }
 
 
             var mRes = hVmm.GetVmMachine(context.VmName, context.VMId);
@@ -936,7 +957,10 @@ namespace WELBELOR.HyperV.Business
             HyperVManager hyVmm = this.GetManager(hostIp);
 
             OnBackupNotice(hostIp, context.VMId, context.VmName, "InstantRec", "check host", 1, context.iTaskID);
-            onlineTasks.Add(new Tuple<string, int>(hostIp, context.iTaskID));
+            lock (lockTask)
+            {
+                onlineTasks.Add(new Tuple<string, int>(hostIp, context.iTaskID));
+            }
 
             var vm = new VmMachineInfo() { Name = context.VmName, VmID = context.VMId };
             vm.TotalPercent = 2;
@@ -1462,7 +1486,10 @@ namespace WELBELOR.HyperV.Business
             #region 检查和添加备份任务
             // There is no connectivity test here; the task is registered only so RemoveTask in the
             // finally block can clear it. The early returns below leave it registered.
-            onlineTasks.Add(new Tuple<string, int>(hostIp, context.iTaskID));
+            lock (lockTask)
+            {
+                onlineTasks.Add(new Tuple<string, int>(hostIp, context.iTaskID));
+            }
             #endregion
 
             //获取虚拟机信息
