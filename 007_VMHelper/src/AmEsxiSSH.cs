@@ -337,7 +337,7 @@ namespace VMHelper
             List<string> lines = File.ReadAllLines(result1.Item2).ToList();
             for (int i = 0; i < lines.Count; i++)
             {
-                if (lines[i].StartsWith("guestOS"))
+                if (firstLine != null && lines[i].StartsWith("guestOS"))
                 {
                     lines[i] = firstLine;
                     ctx.DiskKeys.Remove(firstLine);
@@ -483,7 +483,7 @@ namespace VMHelper
                 }
                 var addResult1 = sshHelper.ExecuteSSH(string.Format("vim-cmd vmsvc/device.diskaddexisting {0} {1} {2} {3}", vmId, QuoteShellArg("/vmfs/volumes/" + d.DataStore + "/" + ctx.VmDir + "/" + d.DiskName.Substring(d.DiskName.LastIndexOf("/") + 1)), QuoteShellArg(d.BusNumber.ToString()), QuoteShellArg(d.UnitNumber.ToString())));
                 ctx.Logs.Add("mount disk:" + addResult1);
-                if (IsSshCommandFailure(addResult1))
+                if (!string.IsNullOrEmpty(addResult1) && addResult1.StartsWith("Error:", StringComparison.OrdinalIgnoreCase))
                 {
                     return new Tuple<int, string>(-5, "mount disk failed:" + addResult1);
                 }
