@@ -201,7 +201,8 @@ namespace VMHelper.Logging
             IList<string> diagnostics, string conflictMessage)
         {
             var value = Field(record, field);
-            if (string.IsNullOrWhiteSpace(value) || string.Equals(value, expected, StringComparison.Ordinal)) return true;
+            if (string.IsNullOrWhiteSpace(value) || string.IsNullOrWhiteSpace(expected) ||
+                string.Equals(value, expected, StringComparison.Ordinal)) return true;
             diagnostics.Add(Location(record) + " " + conflictMessage);
             return false;
         }
