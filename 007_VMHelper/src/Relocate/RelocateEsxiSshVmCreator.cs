@@ -159,10 +159,9 @@ namespace VMHelper.Relocate
             var guestOs = context.DiskKeys.Find(item => item.StartsWith("guestOS"));
             for (var i = 0; i < lines.Count; i++)
             {
-                if (lines[i].StartsWith("guestOS"))
+                if (guestOs != null && lines[i].StartsWith("guestOS"))
                 {
-                    // If DiskKeys has no guestOS entry, guestOs is null here and the line is
-                    // replaced with null.
+                    // If DiskKeys has no guestOS entry, the original guestOS line is kept.
                     lines[i] = guestOs;
                     context.DiskKeys.Remove(guestOs);
                     break;
