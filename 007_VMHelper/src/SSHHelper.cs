@@ -366,7 +366,7 @@ namespace VMHelper
                     var result = ExecuteSSH($"vim-cmd vmsvc/reload {vm.Id}");
                     if (result.StartsWith("Error:"))
                     {
-                        if (File.Exists(tempFile))
+                        if (!isLocal && File.Exists(tempFile))
                         {
                             File.Delete(tempFile);
                         }
@@ -374,7 +374,7 @@ namespace VMHelper
                     }
                     System.Threading.Thread.Sleep(2000);
                 }
-                if (File.Exists(tempFile))
+                if (!isLocal && File.Exists(tempFile))
                 {
                     File.Delete(tempFile);
                 }
@@ -390,9 +390,9 @@ namespace VMHelper
                 {
                     sFtp.Disconnect();
                 }
-                // The temp file is removed on every path. With isLocal this deletes the vmfs path
-                // itself if it exists locally.
-                if (!string.IsNullOrEmpty(tempFile))
+                // The temp file is removed on every path. With isLocal the vmfs path is left in
+                // place.
+                if (!isLocal && !string.IsNullOrEmpty(tempFile))
                 {
                     try
                     {
