@@ -348,7 +348,10 @@ namespace ISCSIService
                     Program.OnLogEntry("addtarget", "mnt disk error:" + mnt);
                     response.IError = ErrorType.ET_MOUNTDISKFAILED;
                     response.ErrText = "add target:mount disk error:" + mnt;
-                    ClearCache(path, false);
+                    if (!needCreateBackupFile)
+                    {
+                        ClearCache(path, false);
+                    }
                     return response;
                 }
                 var pd = args[1] as DiskAccessLibrary.Win32.PhysicalDisk;
@@ -362,7 +365,22 @@ namespace ISCSIService
                     Program.OnLogEntry("addtarget", "reload err:" + err);
                     response.IError = ErrorType.ET_LOADTARGETFAILED;
                     response.ErrText = err;
-                    ClearCache(path, true);
+                    if (!needCreateBackupFile)
+                    {
+                        ClearCache(path, true);
+                    }
+                    else
+                    {
+                        try
+                        {
+                            int errCode = 0;
+                            VMCommon.VHDHelper.Unmount(path, ref errCode);
+                        }
+                        catch (Exception exp)
+                        {
+                            Program.OnLogEntry("addtarget", "umount " + path + " failed," + exp.Message);
+                        }
+                    }
                     return response;
                 }
                 target = new TargetDB() { Path = mountedPath, DiskNumber = pd.PhysicalDiskIndex, TargetIQN = targetIQN,
