@@ -406,9 +406,9 @@ namespace VDDKWrapper
             }
             else
             {
-                // On snapshot failure the allocation still runs, and its return value replaces the
-                // snapshot error code reported by SetResult.
-                nRet = CCommonUtility.CorpAllocationLogic(ref pTask_Backup_Param.AssignWay, pTask_Backup_Param.InputDir, m_Ts_Exec_Env.Task_Backup_Exec_Ret.m_stuBackupDiskInfo, in pTask_Backup_Param);
+                // On snapshot failure the allocation still runs, and the snapshot error code is
+                // what SetResult reports.
+                CCommonUtility.CorpAllocationLogic(ref pTask_Backup_Param.AssignWay, pTask_Backup_Param.InputDir, m_Ts_Exec_Env.Task_Backup_Exec_Ret.m_stuBackupDiskInfo, in pTask_Backup_Param);
             }
 
             SetResult(m_CurrentTaskNum, nRet);
@@ -479,13 +479,16 @@ namespace VDDKWrapper
                                 //从约定的介质中读取数据
                                 nRet = VixOperaterObj.CopyFilesVixOffLine(pTask_Backup_Param.AssignWay);
 
-                                // For local backups the snapshot is deleted after the copy, and
-                                // its result overwrites the copy result, so a failed copy is
-                                // masked if deletion succeeds.
+                                // For local backups the snapshot is deleted after the copy; its
+                                // result is kept only when the copy succeeded.
                                 if (1 == pTask_Backup_Param.LocalBackup)
                                 {
                                     //先删除快照
-                                    nRet = VixOperaterObj.VixDiskDelSnapFileOffLine(pTask_Backup_Param);
+                                    int nDelRet = VixOperaterObj.VixDiskDelSnapFileOffLine(pTask_Backup_Param);
+                                    if ((int)EN_OPERATE_RET.N_Success == nRet)
+                                    {
+                                        nRet = nDelRet;
+                                    }
                                 }
                                 if ((int)EN_OPERATE_RET.N_Success == nRet)
                                 {
@@ -506,7 +509,7 @@ namespace VDDKWrapper
             }
             else
             {
-                nRet = CCommonUtility.CorpAllocationLogic(ref pTask_Backup_Param.AssignWay, pTask_Backup_Param.InputDir, m_Ts_Exec_Env.Task_Backup_Exec_Ret.m_stuBackupDiskInfo, in pTask_Backup_Param);
+                CCommonUtility.CorpAllocationLogic(ref pTask_Backup_Param.AssignWay, pTask_Backup_Param.InputDir, m_Ts_Exec_Env.Task_Backup_Exec_Ret.m_stuBackupDiskInfo, in pTask_Backup_Param);
             }
 
             SetResult(m_CurrentTaskNum, nRet);
