@@ -185,6 +185,7 @@ namespace UtilService
                         callback.SetTaskItemResult(iTaskID, item.StrSrcUuid, emTaskResult.R_FAILED, iVmError, vcenter.GetErrorInfo().GetErrorInfo());
                         break;
                     }
+                    hashConection[vcenter] = vcenter;
                     // A return value of 0 means the host listing failed. The error code and text
                     // are then taken from the vCenter error info.
                     int iRet = vcenter.ListEsxiHost(item.StrTargetVHostIP, false, true);
@@ -352,14 +353,15 @@ namespace UtilService
                                     break;
                                 }
                             }
+                            run.Join();
                             // Adding the full weight afterwards keeps the total moving forward
                             // however far the operation itself reported.
                             iProgress += iWeight;
                             callback.SetTaskCompletedSize(iTaskID, iProgress);
                             op.DisConnectRemotePath(item.BackupStorage.StrUriPath);
-                            // This break leaves the foreach after the existing-machine restore, so
-                            // no later items are processed.
-                            break;
+                            // This continue moves on to the next item after the existing-machine
+                            // restore.
+                            continue;
                         }
                         else
                         {
@@ -472,6 +474,7 @@ namespace UtilService
                         if (vcenter != null)
                         {
                             vcenter.disconnect();
+                            hashConection.Remove(vcenter);
                         }
                     }
                 }
