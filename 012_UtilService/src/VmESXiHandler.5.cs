@@ -132,6 +132,8 @@ namespace UtilService
                             taskCallBack.SetTaskItemResult(iTaskID, item.StrSrcUuid, emTaskResult.TK_RESULT_FAILED, vmError, vc.GetErrorInfo().GetErrorInfo());
                             break;
                         }
+                        string strVcKey = Guid.NewGuid().ToString();
+                        hsTables[strVcKey] = vc;
 
                         //1、根据vm的targethostip获取对应esxi服务器 
                         int iRet = vc.ListEsxiHost(item.StrTargetVHostIP, false, true);
@@ -341,7 +343,7 @@ namespace UtilService
                                 // Polls the worker every 2 seconds. It reports the finished
                                 // machines' share plus the operator's own progress for this
                                 // machine. On cancel it asks the operator to stop and leaves the
-                                // poll loop without waiting for the worker to end.
+                                // poll loop; the Join below then waits for the worker to end.
                                 while (!thRestore.Join(2000))
                                 {
                                     int iiProgress = insOperater != null ? insOperater.GetProgress() : vhdOperater.GetProgress();
@@ -358,6 +360,7 @@ namespace UtilService
                                         break;
                                     }
                                 }
+                                thRestore.Join();
                                 iProgress += iWeight;
                                 taskCallBack.SetTaskCompletedSize(iTaskID, (long)iProgress);
                                 //断开连接文件夹
@@ -365,10 +368,9 @@ namespace UtilService
                                     insOperater.DisConnectRemotePath(item.BackupStorage.StrUriPath);
                                 else
                                     vhdOperater.DisConnectRemotePath(item.BackupStorage.StrUriPath);
-                                // After a restore into the existing machine, this leaves the
-                                // foreach, so items later in ListVMs are not processed in this
-                                // call.
-                                break;
+                                // After a restore into the existing machine, this goes on to the
+                                // next item in ListVMs.
+                                continue;
                             }
                             else if ((int)emErrCode.VMErr_VM_UUID_NOT_FOUND == exsi.GetErrorInfo().GetErrorCode())
                             {
@@ -476,6 +478,7 @@ namespace UtilService
                         if (vc != null)
                         {
                             vc.disconnect();
+                            hsTables.Remove(strVcKey);
                         }
                     }//foreach end
                 }
