@@ -540,6 +540,7 @@ namespace UtilService
                     if (errorCode.GetErrorCode() != (int)VmwareError.VM_ERROR_SUCCESS)
                     {
                         iProgress += iWeight;
+                        vmError = errorCode.m_nErrorCode;
                         strErrorInfo = "[MigIns]initSrcHost:" + errorCode.m_strErrorInfo;
                         break;
                     }
@@ -594,6 +595,7 @@ namespace UtilService
                     if (errorCode.GetErrorCode() != (int)VmwareError.VM_ERROR_SUCCESS)
                     {
                         iProgress += iWeight;
+                        vmError = errorCode.m_nErrorCode;
                         strErrorInfo = "[MigIns]initDestHost:" + errorCode.m_strErrorInfo;
                         break;
                     }
@@ -686,6 +688,7 @@ namespace UtilService
                             break;
                         }
                     }
+                    t.Join();
                     iProgress += iWeight;
                     // The loop always ends after the first item, so only one machine is moved per
                     // call.
