@@ -340,9 +340,10 @@ namespace UtilService
             string sUuidVM = theVM.StrUuidVM;
             System.Diagnostics.Stopwatch sw = new System.Diagnostics.Stopwatch();
             sw.Start();
+            VMM65.CvCenter cVCenter = null;
             try
             {
-                VMM65.CvCenter cVCenter = new VMM65.CvCenter();
+                cVCenter = new VMM65.CvCenter();
                 // A connect failure code is returned as is, with an empty VmDetail.
                 res.Header.IError = cVCenter.connect(vHostIp.ToString(), userName.ToString(), passwd.ToString(), port);
                 if (0 == res.Header.IError)
@@ -375,6 +376,13 @@ namespace UtilService
                 // already found.
                 res.Header.IError = (int)emErrCode.Err_VM_GetVmDetailFail;
                 res.Header.StrDescribe = "[esxiHandler:GetVMDetail] GetVMDetail Ex:" + e.Message;
+            }
+            finally
+            {
+                if (null != cVCenter)
+                {
+                    cVCenter.disconnect();
+                }
             }
             sw.Stop();
             VMM65.CLog.WriteLine(string.Format("get virtual machine completed used time:{0} s.", sw.Elapsed.TotalSeconds));
