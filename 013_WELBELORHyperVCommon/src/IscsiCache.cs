@@ -135,9 +135,13 @@ namespace WELBELOR.HyperV.Common
             }
             finally
             {
-                // This release is not wrapped in a try, so after a 30-second timeout the exception
-                // thrown here reaches the caller.
-                mutex.ReleaseMutex();
+                // ReleaseMutex throws when this thread does not own the mutex, such as after a
+                // timeout, so that exception is swallowed.
+                try
+                {
+                    mutex.ReleaseMutex();
+                }
+                catch { }
             }
             return "";
         }
