@@ -455,10 +455,10 @@ namespace CInvokeHY
         internal static VMState ConvertStrToVMState(string statusCode)
         {
             VMState state = VMState.Undefined;
-            // Code "6" is handled before the switch and mapped to Starting. Any code not listed
+            // Code "6" is handled before the switch and mapped to Suspended. Any code not listed
             // gives Undefined.
             if (statusCode=="6")
-                return VMState.Starting;
+                return VMState.Suspended;
             switch (statusCode)
             {
                 case "0":
@@ -470,12 +470,14 @@ namespace CInvokeHY
                 case "3":
                     state = VMState.Disabled;
                     break;
+                case "9":
                 case "32768":
                     state = VMState.Paused;
                     break;
                 case "32769":
                     state = VMState.Suspended;
                     break;
+                case "10":
                 case "32770":
                     state = VMState.Starting;
                     break;
@@ -624,7 +626,7 @@ namespace CInvokeHY
 
                 pramIn = processClass.GetMethodParameters("Create");
 
-                pramIn["CommandLine"] = "cmd.exe WinRM quickconfig";
+                pramIn["CommandLine"] = "cmd.exe /c WinRM quickconfig";
 
                 InvokeMethodOptions invokeOptions = new System.Management.InvokeMethodOptions();
                 invokeOptions.Timeout = new TimeSpan(0, 0, 0, 5);
@@ -700,13 +702,13 @@ namespace CInvokeHY
 
                 var path = new ManagementPath("win32_service.Name=\"" + serviceName + "\"");
 
-                ManagementClass serviceClass = null;
+                ManagementObject serviceClass = null;
                 try
                 {
                     if (scope.Path.Server == "localhost")
-                        serviceClass = new ManagementClass(path, options);
+                        serviceClass = new ManagementObject(path, options);
                     else
-                        serviceClass = new ManagementClass(scope, path, options);
+                        serviceClass = new ManagementObject(scope, path, options);
 
                     InvokeMethodOptions invokeOptions = new System.Management.InvokeMethodOptions();
                     invokeOptions.Timeout = new TimeSpan(0, 0, 0, 5);
@@ -718,7 +720,7 @@ namespace CInvokeHY
                     objOut.Dispose();
                     // StartService returns a numeric code with 0 meaning success. That code is
                     // then converted to a string.
-                    return String.IsNullOrEmpty(ret);
+                    return ret == "0";
                 }
                 finally
                 {
@@ -789,11 +791,14 @@ namespace CInvokeHY
                 string commad = "net localgroup \"" + _GroupName + "\" " + QuoteArgument(_UserName) + " /add ";
 
                 //隐藏窗口
-                ManagementObject ProcessStartup = new ManagementClass("Win32_ProcessStartup");
+                ManagementObject ProcessStartup = new ManagementClass("Win32_ProcessStartup").CreateInstance();
                 ProcessStartup.Properties["ShowWindow"].Value = 0;
                 object[] MyArr ={ commad, null, ProcessStartup, null };
 
-                ManagementBaseObject result = processClass.InvokeMethod("Create", ProcessStartup, null);
+                ManagementBaseObject methodParam = processClass.GetMethodParameters("Create");
+                methodParam["CommandLine"] = commad;
+                methodParam["ProcessStartupInformation"] = ProcessStartup;
+                ManagementBaseObject result = processClass.InvokeMethod("Create", methodParam, null);
 
                 if (result != null)
                     result.Dispose();

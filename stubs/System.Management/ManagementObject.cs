@@ -183,6 +183,13 @@ namespace System.Management
         {
             return new ManagementObjectCollection(WmiHost.GetInstances(Scope, Namespace, Path.ClassName));
         }
+
+        public ManagementObject CreateInstance()
+        {
+            var instance = new ManagementObject(Scope, new ManagementPath(), null) { open = true };
+            instance.values["__CLASS"] = Path.ClassName;
+            return instance;
+        }
     }
 
     public class ManagementObjectCollection : ICollection, IEnumerable, IDisposable
