@@ -59,7 +59,7 @@ namespace GARVEVAN.SshIns
             }
             // Parsing happens outside the lock on the text already read, which keeps the lock held
             // only for file access.
-            historys = JsonConvert.DeserializeObject<List<InstantVM>>(text);
+            historys = JsonConvert.DeserializeObject<List<InstantVM>>(text) ?? new List<InstantVM>();
             return historys.OrderBy(t => t.CreateTime).ToList();
         }
 
@@ -84,7 +84,7 @@ namespace GARVEVAN.SshIns
                 if (File.Exists(bakFile))
                 {
                     var oldText = File.ReadAllText(bakFile);
-                    historys = JsonConvert.DeserializeObject<List<InstantVM>>(oldText);
+                    historys = JsonConvert.DeserializeObject<List<InstantVM>>(oldText) ?? new List<InstantVM>();
                 }
                 historys.Add(insVm);
                 var text = JsonConvert.SerializeObject(historys);
