@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 
@@ -18,7 +19,7 @@ namespace VMM65
     /// The per-thread task log. Init opens the task's log for the calling thread, which stays that
     /// thread's log until ClearUp; dicMethods names the method a thread runs, which is the log of a
     /// thread that has no task log. AddMapping sends the lines of a worker thread to the log of a
-    /// task id or of such a thread; ClearUp removes a thread's entries. Lines of other threads go to
+    /// task id or of such a thread; ClearUp removes a thread's entries and its task's. Lines of other threads go to
     /// the service log. The logs are &lt;LogDirectory&gt;/&lt;name&gt;.log, and a log's name is also its trace id.
     /// </summary>
     public static class CLog
@@ -53,6 +54,14 @@ namespace VMM65
         {
             lock (dicMethods)
             {
+                string name;
+                if (dicLogs.TryGetValue(threadId, out name))
+                {
+                    foreach (int taskId in dicTasks.Where(t => t.Value == name).Select(t => t.Key).ToList())
+                    {
+                        dicTasks.Remove(taskId);
+                    }
+                }
                 dicLogs.Remove(threadId);
                 dicMethods.Remove(threadId);
                 dicMapping.Remove(threadId);
