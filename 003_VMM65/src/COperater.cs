@@ -251,7 +251,7 @@ namespace VMM65
                 }
 
                 DirectoryInfo direInfo = new DirectoryInfo(strPath);
-                DirectoryInfo[] subDirInfos = direInfo.GetDirectories("*" + uiCrc32);
+                DirectoryInfo[] subDirInfos = direInfo.GetDirectories("*-" + uiCrc32);
                 if (subDirInfos.Length != 0)
                 {
                     strDesPath = subDirInfos[0].FullName;
@@ -275,7 +275,7 @@ namespace VMM65
                 if (Directory.Exists(strPath))
                 {
                     DirectoryInfo direInfo = new DirectoryInfo(strPath);
-                    DirectoryInfo[] subDirInfos = direInfo.GetDirectories("*" + uiCrc32);
+                    DirectoryInfo[] subDirInfos = direInfo.GetDirectories("*-" + uiCrc32);
                     if (subDirInfos.Length != 0)
                     {
                         strDesPath = subDirInfos[0].FullName;
