@@ -607,10 +607,10 @@ namespace VMM65
                 }
                 DirectoryInfo d = new DirectoryInfo(strPath);
 
-                // An existing folder ending in the CRC is reused whatever VM name it carries, so a
+                // An existing folder ending in "-CRC" is reused whatever VM name it carries, so a
                 // renamed VM keeps its backup directory. If several folders match, the first in
                 // enumeration order is taken.
-                DirectoryInfo[] directorys = d.GetDirectories("*" + uiCrc32);
+                DirectoryInfo[] directorys = d.GetDirectories("*-" + uiCrc32);
                 if (directorys.Length != 0)
                 {
                     retPath = directorys[0].FullName;
@@ -637,7 +637,7 @@ namespace VMM65
                 {
                     DirectoryInfo d = new DirectoryInfo(strPath);
 
-                    DirectoryInfo[] directorys = d.GetDirectories("*" + uiCrc32);
+                    DirectoryInfo[] directorys = d.GetDirectories("*-" + uiCrc32);
                     if (directorys.Length != 0)
                     {
                         retPath = directorys[0].FullName;
