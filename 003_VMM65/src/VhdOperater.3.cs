@@ -768,7 +768,14 @@ namespace VMM65
                     // 复制磁盘
                     var task = esxi.CopyDiskBetweenDatastore(disk.m_strStoragePath, remoteDirectory + "/" + storageFileName, adapterStr);
                     //进度条显示
-                    esxi.ShowProcessByTask(task, operCancel, Convert.ToInt32(per * perD * 100), vm);
+                    string copyError = esxi.ShowProcessByTask(task, operCancel, Convert.ToInt32(per * perD * 100), vm);
+                    if (!string.IsNullOrEmpty(copyError))
+                    {
+                        errcode = 4259;
+                        m_ErrorInfo.SetErrorInfo(errcode, 1, copyError);
+                        CLog.WriteLine($"BackupIndependentDisk copy failed,code:{errcode},msg:" + copyError);
+                        break;
+                    }
                 }
             }
             catch (Exception ex)
