@@ -86,6 +86,19 @@ namespace Tests.VMM65
         }
 
         [Fact]
+        public void BackupRemovesAnAcbSnapshotLeftBelowTheUsersSnapshot()
+        {
+            // a snapshot "acb_backup" left by an earlier run with the user's own snapshot taken after it: the stale one goes, the user's stays
+            CvCenter vc; CVirtualMachine vm; string thumbprint;
+            Connect(out vc, out vm, out thumbprint);
+            Assert.NotNull(vm.create_snapshot("acb_backup", "", false));
+            Assert.NotNull(vm.create_snapshot("before-update", "", false));
+            Assert.Equal(0, new COperater(vc.GetConnect()).BackupVirtualMachine(vm, 1, 0, thumbprint, "", Point, "", "", false));
+            Assert.Equal(new[] { "before-update" }, new HostModel(m_root).Load().vms[0].snapshots.Select(s => s.name));
+            vc.disconnect();
+        }
+
+        [Fact]
         public void IncrementalBackupTakesTheChangedBlocks()
         {
             // 012 BackupExec in mode 3 after a full point: CBT's changes since the full point's change ids
