@@ -519,6 +519,7 @@ namespace VMM65
             // like "scsi0:1" (controller type, bus number, unit number); NICs use "ethernet0".
             var targetDevices = new Dictionary<string, string>(StringComparer.Ordinal);
             var targetClasses = new Dictionary<string, string>(StringComparer.Ordinal);
+            var usedDiskNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var disk in plan.Disks.OrderBy(x => x.LogicalId, StringComparer.Ordinal))
             {
                 VmRestoreControllerPlan controller;
@@ -528,10 +529,12 @@ namespace VMM65
                 }
                 // Forward slashes become the local separator first, so GetFileName can strip the
                 // directory from either path style. For example, "a/b/disk.vmdk" becomes
-                // "disk.vmdk". Two disks with the same file name would map to the same remote
-                // path.
+                // "disk.vmdk". A name already used by an earlier disk gets a numeric suffix, e.g.
+                // "disk_1.vmdk".
                 var fileName = System.IO.Path.GetFileName((disk.SourcePath ?? string.Empty).Replace('/', System.IO.Path.DirectorySeparatorChar));
                 if (string.IsNullOrWhiteSpace(fileName)) throw new InvalidOperationException("Resolved disk file name is missing: " + disk.LogicalId);
+                string baseName = System.IO.Path.GetFileNameWithoutExtension(fileName), extension = System.IO.Path.GetExtension(fileName);
+                for (int suffix = 1; !usedDiskNames.Add(fileName); suffix++) fileName = baseName + "_" + suffix + extension;
                 spec.Disks.Add(new RestoreSshDiskSpec
                 {
                     LogicalId = disk.LogicalId,
