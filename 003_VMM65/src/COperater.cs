@@ -3099,7 +3099,7 @@ namespace VMM65
                     for (int i = 0; i < lstChangeExtent.Count; i++)
                     {
                         long start = ((Vim25Api.DiskChangeExtent)lstChangeExtent[i]).start / 512;
-                        long length = ((Vim25Api.DiskChangeExtent)lstChangeExtent[i]).length / 512;
+                        long length = (((Vim25Api.DiskChangeExtent)lstChangeExtent[i]).start + ((Vim25Api.DiskChangeExtent)lstChangeExtent[i]).length + 511) / 512 - start;
                         ms_writer.Write(start);
                         ms_writer.Write(length);
                     }
