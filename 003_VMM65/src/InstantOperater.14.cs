@@ -389,7 +389,7 @@ namespace VMM65
 					for (int i = 0; i < lstChangeExtent.Count; i++)
 					{
 						long start = ((DiskChangeExtent)(lstChangeExtent[i])).start / 512;
-						long leng = ((DiskChangeExtent)(lstChangeExtent[i])).length / 512;
+						long leng = (((DiskChangeExtent)(lstChangeExtent[i])).start + ((DiskChangeExtent)(lstChangeExtent[i])).length + 511) / 512 - start;
 						datawriter.Write(start);
 						datawriter.Write(leng);
 					}
