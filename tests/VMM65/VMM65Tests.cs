@@ -107,11 +107,13 @@ namespace Tests.VMM65
             var top = DiskDescriptor.Read(Path.Combine(Path.GetDirectoryName(Flat), "vm1.vmdk"));
             using (var f = new FileStream(top.ExtentLocal, FileMode.Open)) { f.Position = 1 << 20; f.Write(new byte[512], 0, 512); }
             ChangeTracking.RecordWrite(top, 1 << 20, 512);
+            using (var f = new FileStream(top.ExtentLocal, FileMode.Open)) { f.Position = (2 << 20) + 1000; f.Write(new byte[100], 0, 100); }
+            ChangeTracking.RecordWrite(top, (2 << 20) + 1000, 100);
             string point2 = Path.Combine(m_root, "backup", "vm1", "20261215");
             Assert.Equal(0, new COperater(vc.GetConnect()).BackupVirtualMachine(vm, 3, 0, thumbprint, Point + " FULL", point2, "", "", false));
             string change = Directory.GetFiles(point2 + " INCR", "*change.aci").Single();
             byte[] areas = File.ReadAllBytes(change);   // (first sector, sectors) of each changed area
-            Assert.Equal(new long[] { 2048, 1 }, new[] { BitConverter.ToInt64(areas, 0), BitConverter.ToInt64(areas, 8) });
+            Assert.Equal(new long[] { 2048, 1, 4097, 2 }, Enumerable.Range(0, areas.Length / 8).Select(i => BitConverter.ToInt64(areas, i * 8)));
             vc.disconnect();
         }
 
