@@ -1006,7 +1006,7 @@ namespace WELBELOR.HyperV.API
                 string minPathVHD = minPath = GetAVHDXBaseName(minPath);//real disk
                 foreach (string realDisk in realDisks)
                 {
-                    if (realDisk.ToLower().EndsWith(minPath.ToLower()))
+                    if (realDisk.ToLower().EndsWith((Sep + minPath).ToLower()))
                     {
                         minPath = realDisk;
                         break;
@@ -1076,7 +1076,7 @@ namespace WELBELOR.HyperV.API
                         string followDisk = "";
                         foreach (string realDisk in realDisks)
                         {
-                            if (realDisk.EndsWith(followDiskRealPathName))
+                            if (realDisk.EndsWith(Sep + followDiskRealPathName))
                             {
                                 followDisk = realDisk;
                                 break;
