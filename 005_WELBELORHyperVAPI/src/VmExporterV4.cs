@@ -1854,7 +1854,7 @@ namespace WELBELOR.HyperV.API
                     {
                         if (!retry2)
                         {
-                            diskInfos.Clear();
+                            diskInfos = null;
                             retry2 = true;
                             disks.Clear();
                             logs.Add("get vhd failed=>reget.");
