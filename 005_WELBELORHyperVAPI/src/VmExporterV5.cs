@@ -172,10 +172,10 @@ namespace WELBELOR.HyperV.API
             }
             finally
             {
-                // Releases only when this path still owns the mutex; when WaitOne timed out this
-                // release throws from the finally block.
+                // Releases only when this path still owns the mutex; when WaitOne timed out the
+                // release throws, and that is ignored.
                 if(!isExistsMut)
-                    iomutex.ReleaseMutex();
+                    try { iomutex.ReleaseMutex(); } catch { }
             }
 
             virtualMachine.TotalPercent = 3;
