@@ -3076,7 +3076,7 @@ namespace WELBELOR.HyperV.API
             finally
             {
                 if (!exitsMutex)
-                    serverIscsiMutex.ReleaseMutex();
+                    try { serverIscsiMutex.ReleaseMutex(); } catch { }
             }
 
             var tRst = mgr.GetIscsiTarget(tName, true);
