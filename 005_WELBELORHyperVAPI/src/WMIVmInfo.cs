@@ -32,7 +32,7 @@ namespace WELBELOR.HyperV.API
 
 		/// <summary>
 		/// Maps a numeric state code string to VMState. Codes not listed, including null, give
-		/// Undefined. "6" and "32770" both give Starting.
+		/// Undefined. "6" and "32769" both give Suspended; "10" and "32770" give Starting.
 		/// </summary>
 		public static VMState ConvertStrToVMState(string statusCode)
 		{
@@ -40,7 +40,7 @@ namespace WELBELOR.HyperV.API
 			// Returns early, so "6" never reaches the switch.
 			if (statusCode == "6")
 			{
-				return VMState.Starting;
+				return VMState.Suspended;
 			}
 
 			switch (statusCode)
@@ -54,12 +54,14 @@ namespace WELBELOR.HyperV.API
 				case "3":
 					state = VMState.Disabled;
 					break;
+				case "9":
 				case "32768":
 					state = VMState.Paused;
 					break;
 				case "32769":
 					state = VMState.Suspended;
 					break;
+				case "10":
 				case "32770":
 					state = VMState.Starting;
 					break;
@@ -91,13 +93,6 @@ namespace WELBELOR.HyperV.API
 		public static string ConvertVMStateToStr(VMState vmState)
 		{
 			string code = string.Empty;
-			// Starting always converts to "6" here, so a round trip through ConvertStrToVMState
-			// gives Starting again.
-			if (vmState == VMState.Starting)
-			{
-				return "6";
-			}
-
 			switch (vmState)
 			{
 				case VMState.Unknown:
