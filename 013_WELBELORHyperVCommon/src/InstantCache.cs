@@ -48,7 +48,7 @@ namespace WELBELOR.HyperV.Common
                 var dbFile = GetDbFile();
                 if (!File.Exists(dbFile)) return new List<InstantCache>();
                 var strTasks = File.ReadAllText(dbFile);
-                var tasks = JsonConvert.DeserializeObject<List<InstantCache>>(strTasks);
+                var tasks = JsonConvert.DeserializeObject<List<InstantCache>>(strTasks) ?? new List<InstantCache>();
                 return tasks;
             }
 
@@ -71,7 +71,7 @@ namespace WELBELOR.HyperV.Common
                     if (File.Exists(dbFile))
                     {
                         var strTasks = File.ReadAllText(dbFile);
-                        tasks = JsonConvert.DeserializeObject<List<InstantCache>>(strTasks);
+                        tasks = JsonConvert.DeserializeObject<List<InstantCache>>(strTasks) ?? new List<InstantCache>();
                     }
                     try
                     {
@@ -129,7 +129,7 @@ namespace WELBELOR.HyperV.Common
                         return "";
                     }
                     var strTasks = File.ReadAllText(dbFile);
-                    tasks = JsonConvert.DeserializeObject<List<InstantCache>>(strTasks);
+                    tasks = JsonConvert.DeserializeObject<List<InstantCache>>(strTasks) ?? new List<InstantCache>();
                     try
                     {
                         var removeTask = tasks.Find(d => d.TargetIQN == targetIqn);
@@ -179,7 +179,7 @@ namespace WELBELOR.HyperV.Common
                         return "";
                     }
                     var strTasks = File.ReadAllText(dbFile);
-                    tasks = JsonConvert.DeserializeObject<List<InstantCache>>(strTasks);
+                    tasks = JsonConvert.DeserializeObject<List<InstantCache>>(strTasks) ?? new List<InstantCache>();
                     try
                     {
                         foreach (var rm in rmVmIDs)
@@ -225,7 +225,7 @@ namespace WELBELOR.HyperV.Common
                     return "";
                 }
                 var strTasks = File.ReadAllText(dbFile);
-                tasks = JsonConvert.DeserializeObject<List<InstantCache>>(strTasks);
+                tasks = JsonConvert.DeserializeObject<List<InstantCache>>(strTasks) ?? new List<InstantCache>();
                 try
                 {
                     var removeTask = tasks.Find(d => d.VmID.ToLower() == vmId.ToLower());
@@ -258,7 +258,7 @@ namespace WELBELOR.HyperV.Common
                     return "";
                 }
                 var strTasks = File.ReadAllText(dbFile);
-                tasks = JsonConvert.DeserializeObject<List<InstantCache>>(strTasks);
+                tasks = JsonConvert.DeserializeObject<List<InstantCache>>(strTasks) ?? new List<InstantCache>();
                 try
                 {
                     var removeTask = tasks.Find(d => d.TaskID == taskID);
@@ -300,7 +300,7 @@ namespace WELBELOR.HyperV.Common
                 var tasks = new List<InstantCache>();
                 if (!File.Exists(dbFile)) return null;
                 var strTasks = File.ReadAllText(dbFile);
-                tasks = JsonConvert.DeserializeObject<List<InstantCache>>(strTasks);
+                tasks = JsonConvert.DeserializeObject<List<InstantCache>>(strTasks) ?? new List<InstantCache>();
                 try
                 {
                     var retTask = tasks.Find(d => d.VmID.ToLower() == vmID.ToLower());
