@@ -49,7 +49,7 @@ namespace WELBELOR.HyperV.Common
                         var dbFile = GetDbFile();
                         if (!File.Exists(dbFile)) return new List<IscsiCache>();
                         var strTasks = File.ReadAllText(dbFile);
-                        var tasks = JsonConvert.DeserializeObject<List<IscsiCache>>(strTasks);
+                        var tasks = JsonConvert.DeserializeObject<List<IscsiCache>>(strTasks) ?? new List<IscsiCache>();
                         return tasks;
                     }
                 }
@@ -94,7 +94,7 @@ namespace WELBELOR.HyperV.Common
                         if (File.Exists(dbFile))
                         {
                             var strTasks = File.ReadAllText(dbFile);
-                            tasks = JsonConvert.DeserializeObject<List<IscsiCache>>(strTasks);
+                            tasks = JsonConvert.DeserializeObject<List<IscsiCache>>(strTasks) ?? new List<IscsiCache>();
                         }
                         try
                         {
@@ -165,7 +165,7 @@ namespace WELBELOR.HyperV.Common
                         if (File.Exists(dbFile))
                         {
                             var strTasks = File.ReadAllText(dbFile);
-                            tasks = JsonConvert.DeserializeObject<List<IscsiCache>>(strTasks);
+                            tasks = JsonConvert.DeserializeObject<List<IscsiCache>>(strTasks) ?? new List<IscsiCache>();
                         }
                         try
                         {
@@ -250,7 +250,7 @@ namespace WELBELOR.HyperV.Common
                             return "";
                         }
                         var strTasks = File.ReadAllText(dbFile);
-                        tasks = JsonConvert.DeserializeObject<List<IscsiCache>>(strTasks);
+                        tasks = JsonConvert.DeserializeObject<List<IscsiCache>>(strTasks) ?? new List<IscsiCache>();
                         try
                         {
                             var queryCache = tasks.Find(ip => ip.iSCSiIP == iscsiSrvIP && ip.iSCSiPort == iscsiSrvPortal);
