@@ -42,7 +42,7 @@ namespace GARVEVAN.SshIns
             if (!File.Exists(bakFile))
                 return historys;
             var text = File.ReadAllText(bakFile);
-            historys = JsonConvert.DeserializeObject<List<BackupTree>>(text);
+            historys = JsonConvert.DeserializeObject<List<BackupTree>>(text) ?? new List<BackupTree>();
             // Entries come back sorted by Index regardless of their order in the file.
             return historys.OrderBy(t => t.Index).ToList();
         }
