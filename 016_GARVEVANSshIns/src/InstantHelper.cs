@@ -1717,8 +1717,11 @@ namespace GARVEVAN.SshIns
 
             PSDataCollection<ErrorRecord> p = (PSDataCollection<ErrorRecord>)sender;
             ErrorRecord r = p[e.Index];
-            if (!dicErrors.ContainsKey(e.PowerShellInstanceId.ToString())) dicErrors.Add(e.PowerShellInstanceId.ToString(), new List<ErrorRecord>());
-            dicErrors[e.PowerShellInstanceId.ToString()].Add(r);
+            lock (dicErrors)
+            {
+                if (!dicErrors.ContainsKey(e.PowerShellInstanceId.ToString())) dicErrors.Add(e.PowerShellInstanceId.ToString(), new List<ErrorRecord>());
+                dicErrors[e.PowerShellInstanceId.ToString()].Add(r);
+            }
         }
         private static void Output_DataAdded(object sender, DataAddedEventArgs e)
         {
@@ -1770,10 +1773,14 @@ namespace GARVEVAN.SshIns
                 // The handler is removed before the map is read, so no further errors are added
                 // for this instance.
                 ps.Streams.Error.DataAdded -= Error_DataAdded;
-                if (dicErrors.ContainsKey(ps.InstanceId.ToString()))
+                List<ErrorRecord> errors;
+                lock (dicErrors)
                 {
-                    var errors = dicErrors[ps.InstanceId.ToString()];
-                    dicErrors.Remove(ps.InstanceId.ToString());
+                    if (dicErrors.TryGetValue(ps.InstanceId.ToString(), out errors))
+                        dicErrors.Remove(ps.InstanceId.ToString());
+                }
+                if (errors != null)
+                {
                     error = string.Join(",", errors.Select(e => e.Exception.Message).ToArray());
                 }
                 else if (ps.InvocationStateInfo.State != PSInvocationState.Completed)
