@@ -15,7 +15,7 @@ namespace AM.TransferCore
     {
         /// <summary>
         /// Errors are collected per PowerShell instance ID from the error stream event; this
-        /// dictionary is static and unsynchronized and is shared by all calls.
+        /// dictionary is static, shared by all calls, and accessed only under a lock on it.
         /// </summary>
         private static Dictionary<string, List<ErrorRecord>> dicErrors = new Dictionary<string, List<ErrorRecord>>();
         public static string ExecuteCommandWithProcess(string commandText)
@@ -75,10 +75,14 @@ namespace AM.TransferCore
                 // Unsubscribed before reading the errors so nothing more is added after they are
                 // collected.
                 powershell.Streams.Error.DataAdded -= Error_DataAdded;
-                if (dicErrors.ContainsKey(powershell.InstanceId.ToString()))
+                List<ErrorRecord> errList;
+                lock (dicErrors)
                 {
-                    List<ErrorRecord> errList = dicErrors[powershell.InstanceId.ToString()];
-                    dicErrors.Remove(powershell.InstanceId.ToString());
+                    if (dicErrors.TryGetValue(powershell.InstanceId.ToString(), out errList))
+                        dicErrors.Remove(powershell.InstanceId.ToString());
+                }
+                if (errList != null)
+                {
                     // Error-stream records take priority over the invocation state, so
                     // non-terminating errors still report as failure, joined with commas.
                     return string.Join(",", (from e in errList select e.Exception.Message).ToArray());
@@ -120,9 +124,12 @@ namespace AM.TransferCore
         private static void Error_DataAdded(object sender, DataAddedEventArgs e)
         {
             ErrorRecord errObj = ((PSDataCollection<ErrorRecord>)sender)[e.Index];
-            if (dicErrors.ContainsKey(e.PowerShellInstanceId.ToString()) == false)
-                dicErrors.Add(e.PowerShellInstanceId.ToString(), new List<ErrorRecord>());
-            dicErrors[e.PowerShellInstanceId.ToString()].Add(errObj);
+            lock (dicErrors)
+            {
+                if (dicErrors.ContainsKey(e.PowerShellInstanceId.ToString()) == false)
+                    dicErrors.Add(e.PowerShellInstanceId.ToString(), new List<ErrorRecord>());
+                dicErrors[e.PowerShellInstanceId.ToString()].Add(errObj);
+            }
         }
         private static void Output_DataAdded(object sender, DataAddedEventArgs e)
         {
