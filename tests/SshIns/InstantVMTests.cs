@@ -33,5 +33,27 @@ namespace Tests.SshIns
                 if (!existed) Directory.Delete(folder, true);
             }
         }
+
+        [Fact]
+        public void AnEmptyInstantRecoveryHistoryFileReadsAsNoEntries()
+        {
+            string folder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\DORTAVIK Cyber Backup\\Instant";
+            string file = folder + "\\ins.bak";
+            bool existed = Directory.Exists(folder);
+            string before = File.Exists(file) ? File.ReadAllText(file) : null;
+            try
+            {
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(file, "");
+                Assert.Empty(InstantVM.GetInstantRecoveryHistory());
+                InstantVM.SaveInstantRecoveryHistory(new InstantVM { VmName = "first", CreateTime = 10 });
+                Assert.Equal("first", InstantVM.GetInstantRecoveryHistory().Single().VmName);
+            }
+            finally
+            {
+                if (before != null) File.WriteAllText(file, before); else File.Delete(file);
+                if (!existed) Directory.Delete(folder, true);
+            }
+        }
     }
 }
