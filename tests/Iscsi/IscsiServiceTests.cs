@@ -148,6 +148,16 @@ namespace Tests.Iscsi
         }
 
         [Fact]
+        public void ImageThatFailsToMountIsKept()
+        {
+            string full = Path.Combine(svc.Bak, "T5 FULL");
+            Assert.Equal(0, (int)Create("CB:" + full + ";", 31)["IError"]);
+            Assert.NotEqual(0, (int)Create(full, 32)["IError"]);
+            Assert.True(File.Exists(full));
+            Assert.Equal(0, (int)svc.Call("RemoveTarget", new { ITaskID = 31, OperType = "0" })["IError"]);
+        }
+
+        [Fact]
         public void InvalidRequestGetsInputDataInvalid()
         {
             Assert.Equal(4002, (int)svc.Call("CreateTarget", "not json")["IError"]);
