@@ -101,10 +101,15 @@ namespace Tests.UtilService
 
         string Restore(string operation, int task, bool isNew, string name, string uri, string folder, string point = "\"StrBackuptime\": \"T1\", \"IBackupMode\": 1")
         {
-            return Call(operation, "{\"iTaskID\": " + task + ", \"execParam\": {\"IStartTime\": 0, \"ListVMs\": [{\"BIsNew\": " + (isNew ? "true" : "false") + ", \"StrSrcUuid\": \"web01\", \"StrSrcRealUuid\": \"" + Uuid
+            return Call(operation, "{\"iTaskID\": " + task + ", \"execParam\": {\"IStartTime\": 0, \"ListVMs\": [" + RestoreItem(isNew, name, uri, folder, point) + "]}}");
+        }
+
+        string RestoreItem(bool isNew, string name, string uri, string folder, string point = "\"StrBackuptime\": \"T1\", \"IBackupMode\": 1")
+        {
+            return "{\"BIsNew\": " + (isNew ? "true" : "false") + ", \"StrSrcUuid\": \"web01\", \"StrSrcRealUuid\": \"" + Uuid
                 + "\", \"StrSrcName\": \"web01\", \"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", "
                 + "\"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"" + name + "\", \"StrTargetStorage\": \"/vmfs/volumes/datastore1\", \"BackupStorage\": {\"StrUriPath\": \"" + uri + "\"}, "
-                + "\"StrBackupFolder\": \"" + folder + "\", " + point + ", \"VecTargetDisks\": []}]}}");
+                + "\"StrBackupFolder\": \"" + folder + "\", " + point + ", \"VecTargetDisks\": []}";
         }
 
         string[] Callbacks(int task)
@@ -154,6 +159,16 @@ namespace Tests.UtilService
             Assert.Equal("0", Call("FastRestoreDelete", "{\"iTaskID\": 18, \"execParam\": {\"IStartTime\": 0, \"StrName\": \"web02\", \"StrUuid\": \"" + id + "\", \"StrVCenterIP\": \"127.0.0.1\", \"IVCenterPort\": "
                 + m_vcPort + ", \"StrVCenterUserName\": \"root\", \"StrVCenterPassword\": \"vmware\", \"StrVHostIP\": \"127.0.0.1\", \"BackupStorage\": {\"StrUriPath\": \"" + m_dir + "/bk\"}}}"));
             Assert.False(Directory.Exists(disks + "web02"));
+        }
+
+        [Fact]
+        public void RestoreIntoTheExistingVmGoesOnToTheNextMachine()
+        {
+            Call("BackupExec", Backup(40, Uuid, "web01"));
+            Call("RestoreExec", "{\"iTaskID\": 41, \"execParam\": {\"IStartTime\": 0, \"ListVMs\": ["
+                + RestoreItem(false, "web01", m_dir + "/bk", "web01") + ", " + RestoreItem(true, "web02", m_dir + "/bk", "web01") + "]}}");
+            Assert.Contains("SetTaskResult task=41 result=0 error=0 msg=", Callbacks(41));
+            Assert.True(File.Exists(m_dir + "/model/vmfs/volumes/datastore1/web02/web02-flat.vmdk"));
         }
 
         [Fact]
