@@ -2,6 +2,7 @@ namespace VMM65
 {
     using RPC;
     using RPC.VM;
+    using RPC.CMN;
     using System.Linq;
     using System;
     using System.IO;
@@ -609,9 +610,9 @@ namespace VMM65
                 else
                 {
                     // Status 5 stops the pass before any data is copied.
-                    if (m_status == 5)
+                    if (m_status == (int)emTaskStat.emTS_Cancelling)
                     {
-                        taskCode = 4300;
+                        taskCode = VMException.VMM_CANCELLED;
                         goto finish;
                     }
 

@@ -190,7 +190,7 @@ namespace VMM65
                 // the next check and not in the middle of a step.
                 if (m_status == (int)emVMTaskStatus.TS_TO_BE_CANCEL)
                 {
-                    nError = 4300;
+                    nError = VMException.VMM_CANCELLED;
                     m_ErrorInfo.SetErrorInfo(nError, 0, "task has been cancel");
                     goto END;
                 }
@@ -255,7 +255,7 @@ namespace VMM65
                 }
                 if (m_status == (int)emVMTaskStatus.TS_TO_BE_CANCEL)
                 {
-                    nError = 4300;
+                    nError = VMException.VMM_CANCELLED;
                     m_ErrorInfo.SetErrorInfo(nError, 0, "task has been cancel");
                     goto END;
                 }
@@ -294,7 +294,7 @@ namespace VMM65
 
                 if (m_status == (int)emVMTaskStatus.TS_TO_BE_CANCEL)
                 {
-                    nError = 4300;
+                    nError = VMException.VMM_CANCELLED;
                     m_ErrorInfo.SetErrorInfo(nError, 0, "task has been cancel");
                     goto END;
                 }
@@ -316,7 +316,7 @@ namespace VMM65
                 Hashtable htDiskKeyAndUUID = new Hashtable();
                 if (m_status == (int)emVMTaskStatus.TS_TO_BE_CANCEL)
                 {
-                    nError = 4300;
+                    nError = VMException.VMM_CANCELLED;
                     m_ErrorInfo.SetErrorInfo(nError, 0, "task has been cancel");
                     goto END;
                 }
@@ -384,7 +384,7 @@ namespace VMM65
                 #endregion
                 if (m_status == (int)emVMTaskStatus.TS_TO_BE_CANCEL)
                 {
-                    nError = 4300;
+                    nError = VMException.VMM_CANCELLED;
                     m_ErrorInfo.SetErrorInfo(nError, 0, "task has been cancel");
                     goto END;
                 }
@@ -447,7 +447,7 @@ namespace VMM65
 
                 if (m_status == (int)emVMTaskStatus.TS_TO_BE_CANCEL)
                 {
-                    nError = 4300;
+                    nError = VMException.VMM_CANCELLED;
                     m_ErrorInfo.SetErrorInfo(nError, 0, "task has been cancel");
                     goto END;
                 }

@@ -222,9 +222,9 @@ namespace VMM65
                     }
                     // Cancellation (status 5) is checked between every long step. Each check sets
                     // error 4300 and leaves the loop, and finally still removes the snapshot.
-                    if (this.m_status == 5)
+                    if (this.m_status == (int)emTaskStat.emTS_Cancelling)
                     {
-                        m_ErrorInfo.SetErrorInfo(4300, 0, "task has been cancel");
+                        m_ErrorInfo.SetErrorInfo(VMException.VMM_CANCELLED, 0, "task has been cancel");
                         retVal = this.m_ErrorInfo.GetErrorCode();
                         CLog.WriteLine(m_ErrorInfo.m_strErrorInfo, "E:\\ProjectWorktrees\\v4.6.3\\repos\\Vmware\\src\\VMM6.5\\Instant\\InstantOperater.cs", 3754);
                         break;
@@ -244,9 +244,9 @@ namespace VMM65
                         CLog.WriteLine($"Migrate ss Times:{blanceCount + 1},create ss error:{retVal}=>{this.m_ErrorInfo.m_strErrorInfo}", "E:\\ProjectWorktrees\\v4.6.3\\repos\\Vmware\\src\\VMM6.5\\Instant\\InstantOperater.cs", 3769);
                         break;
                     }
-                    if (this.m_status == 5)
+                    if (this.m_status == (int)emTaskStat.emTS_Cancelling)
                     {
-                        m_ErrorInfo.SetErrorInfo(4300, 0, "task has been cancel");
+                        m_ErrorInfo.SetErrorInfo(VMException.VMM_CANCELLED, 0, "task has been cancel");
                         retVal = this.m_ErrorInfo.GetErrorCode();
                         CLog.WriteLine(m_ErrorInfo.m_strErrorInfo, "E:\\ProjectWorktrees\\v4.6.3\\repos\\Vmware\\src\\VMM6.5\\Instant\\InstantOperater.cs", 3777);
                         break;
@@ -271,9 +271,9 @@ namespace VMM65
                         CLog.WriteLine($"Migrate ss Times:{blanceCount + 1},collection disk error:{retVal}", "E:\\ProjectWorktrees\\v4.6.3\\repos\\Vmware\\src\\VMM6.5\\Instant\\InstantOperater.cs", 3794);
                         break;
                     }
-                    if (this.m_status == 5)
+                    if (this.m_status == (int)emTaskStat.emTS_Cancelling)
                     {
-                        m_ErrorInfo.SetErrorInfo(4300, 0, "task has been cancel");
+                        m_ErrorInfo.SetErrorInfo(VMException.VMM_CANCELLED, 0, "task has been cancel");
                         retVal = this.m_ErrorInfo.GetErrorCode();
                         CLog.WriteLine(m_ErrorInfo.m_strErrorInfo, "E:\\ProjectWorktrees\\v4.6.3\\repos\\Vmware\\src\\VMM6.5\\Instant\\InstantOperater.cs", 3802);
                         break;
@@ -308,10 +308,10 @@ namespace VMM65
                             break;
                         }
                     }
-                    if (this.m_status == 5)
+                    if (this.m_status == (int)emTaskStat.emTS_Cancelling)
                     {
-                        retVal = 4300;
-                        m_ErrorInfo.SetErrorInfo(4300, 0, "task has been cancel");
+                        retVal = VMException.VMM_CANCELLED;
+                        m_ErrorInfo.SetErrorInfo(VMException.VMM_CANCELLED, 0, "task has been cancel");
                         CLog.WriteLine($"Migrate ss Times:{blanceCount + 1},result:cancel", "E:\\ProjectWorktrees\\v4.6.3\\repos\\Vmware\\src\\VMM6.5\\Instant\\InstantOperater.cs", 3832);
                         break;
                     }
@@ -342,9 +342,9 @@ namespace VMM65
                     {
                         break;
                     }
-                    if (this.m_status == 5)
+                    if (this.m_status == (int)emTaskStat.emTS_Cancelling)
                     {
-                        m_ErrorInfo.SetErrorInfo(4300, 0, "task has been cancel");
+                        m_ErrorInfo.SetErrorInfo(VMException.VMM_CANCELLED, 0, "task has been cancel");
                         retVal = this.m_ErrorInfo.GetErrorCode();
                         CLog.WriteLine(m_ErrorInfo.m_strErrorInfo, "E:\\ProjectWorktrees\\v4.6.3\\repos\\Vmware\\src\\VMM6.5\\Instant\\InstantOperater.cs", 3868);
                         break;

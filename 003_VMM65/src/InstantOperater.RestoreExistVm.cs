@@ -389,8 +389,8 @@ namespace VMM65
                     // the restore thread is running it is not checked again.
                     if (m_status == (int)emTaskStat.emTaskCancel)
                     {
-                        iResult = 4300;
-                        m_ErrorInfo.SetErrorInfo(4300, 0, "task has been cancel");
+                        iResult = VMException.VMM_CANCELLED;
+                        m_ErrorInfo.SetErrorInfo(VMException.VMM_CANCELLED, 0, "task has been cancel");
                         break;
                     }
                     m_iProgress += 5;

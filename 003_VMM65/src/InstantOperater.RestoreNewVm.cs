@@ -271,7 +271,7 @@ namespace VMM65
                         // the VDDK restore thread starts it runs to the end.
                         if (m_status == (int)emVMTaskStat.VMTS_DISABLE)
                         {
-                            nError = 4300;
+                            nError = VMException.VMM_CANCELLED;
                             m_ErrorInfo.SetErrorInfo(nError, 0, "task has been cancel");
                         }
                         else
@@ -394,7 +394,7 @@ namespace VMM65
                             }
                             if (m_status == (int)emVMTaskStat.VMTS_DISABLE)
                             {
-                                nError = 4300;
+                                nError = VMException.VMM_CANCELLED;
                                 m_ErrorInfo.SetErrorInfo(nError, 0, "task has been cancel");
                             }
                             else

@@ -163,7 +163,7 @@ namespace VMM65
                 {
                     if (m_status == RPC.TASK.TaskStatus.Cancelling)
                     {
-                        ret = 4300;
+                        ret = VMException.VMM_CANCELLED;
                         break;
                     }
 
@@ -183,7 +183,7 @@ namespace VMM65
                     string error = esxi.ShowProcessByTask(taskVm, operCancel, Convert.ToInt32(percent * len * 100), vm);
                     if (!string.IsNullOrEmpty(error))
                     {
-                        ret = operCancel.TaskStatus == RPC.TASK.TaskStatus.Cancelling ? 4300 : 4259;
+                        ret = operCancel.TaskStatus == RPC.TASK.TaskStatus.Cancelling ? VMException.VMM_CANCELLED : 4259;
                         m_ErrorInfo.SetErrorInfo(ret, 1, error);
                         CLog.WriteLine(string.Format("BackupIndependentDisk copy failed,code:{0},msg:", ret) + error);
                         break;
@@ -394,7 +394,7 @@ namespace VMM65
                 {
                     if (m_status == RPC.TASK.TaskStatus.Cancelling)
                     {
-                        error = 4300;
+                        error = VMException.VMM_CANCELLED;
                         CLog.WriteLine("task has been cancelled.");
                         break;
                     }
@@ -416,7 +416,7 @@ namespace VMM65
                         // A failed copy counts as cancelled (4300) if a cancel is under way,
                         // otherwise as a copy failure (4259); the loop stops at the first failed
                         // disk.
-                        error = operCancel.TaskStatus == RPC.TASK.TaskStatus.Cancelling ? 4300 : 4259;
+                        error = operCancel.TaskStatus == RPC.TASK.TaskStatus.Cancelling ? VMException.VMM_CANCELLED : 4259;
                         m_ErrorInfo.SetErrorInfo(error, 1, t_er);
                         CLog.WriteLine(string.Format("copy error, taskID:{0},error:{1},message:{2}", task.Value, error, t_er));
                         break;

@@ -128,7 +128,7 @@ namespace VMM65
         {
             // Code 4300 with no message gets a default cancel message so callers always see text
             // for a cancelled task.
-            if (m_ErrorInfo.m_nErrorCode == 4300
+            if (m_ErrorInfo.m_nErrorCode == VMException.VMM_CANCELLED
                 &&string.IsNullOrEmpty(m_ErrorInfo.m_strErrorInfo))
                 m_ErrorInfo.m_strErrorInfo = "task has been cancelled.";
             return m_ErrorInfo;

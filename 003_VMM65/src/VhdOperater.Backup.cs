@@ -939,9 +939,9 @@ namespace VMM65
                         }
 
                         // Status 5 is checked once more before the transfer starts.
-                        if (m_status == 5) //already cancel
+                        if (m_status == (int)emTaskStat.emTS_Cancelling) //already cancel
                         {
-                            nRet = 4300;
+                            nRet = VMException.VMM_CANCELLED;
                             goto ONVMBACKUP_END;
                         }
 

@@ -750,7 +750,7 @@ namespace VMM65
                     // running is not interrupted here.
                     if (m_status == (int)VmBackupStatus.VmBackupCancelled)
                     {
-                        errcode = 4300;
+                        errcode = VMException.VMM_CANCELLED;
                         break;
                     }
                     index++;

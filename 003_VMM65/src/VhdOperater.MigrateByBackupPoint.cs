@@ -246,10 +246,10 @@ using VDDKWrapper;
 
                 // Status 5 means the task was cancelled. This check is repeated between stages so
                 // cancellation is noticed before the next expensive step.
-                if (m_status == 5)
+                if (m_status == (int)emTaskStat.emTS_Cancelling)
                 {
-                    error = 4300;
-                    m_ErrorInfo.SetErrorInfo(4300, 0, "task has been cancel");
+                    error = VMException.VMM_CANCELLED;
+                    m_ErrorInfo.SetErrorInfo(VMException.VMM_CANCELLED, 0, "task has been cancel");
                     return error;
                 }
                     
@@ -267,10 +267,10 @@ using VDDKWrapper;
                     return error;
                 }
 
-                if (m_status == 5)
+                if (m_status == (int)emTaskStat.emTS_Cancelling)
                 {
-                    error = 4300;
-                    m_ErrorInfo.SetErrorInfo(4300, 0, "task has been cancel");
+                    error = VMException.VMM_CANCELLED;
+                    m_ErrorInfo.SetErrorInfo(VMException.VMM_CANCELLED, 0, "task has been cancel");
                     return error;
                 }
 
@@ -313,9 +313,9 @@ using VDDKWrapper;
                     }
                 }
 
-                if (m_status == 5){
-                        error = 4300;
-                        m_ErrorInfo.SetErrorInfo(4300, 0, "task has been cancel");
+                if (m_status == (int)emTaskStat.emTS_Cancelling){
+                        error = VMException.VMM_CANCELLED;
+                        m_ErrorInfo.SetErrorInfo(VMException.VMM_CANCELLED, 0, "task has been cancel");
                         return error;
                 }
                 m_callBack.SetTaskActionProgress(30);
@@ -331,10 +331,10 @@ using VDDKWrapper;
                       + strNewVmName
                       + ": Create new vitrualmachine");
                 Hashtable source2TarDskList = new Hashtable();
-                if (m_status == 5)
+                if (m_status == (int)emTaskStat.emTS_Cancelling)
                 {
-                    error = 4300;
-                    m_ErrorInfo.SetErrorInfo(4300, 0, "task has been cancel");
+                    error = VMException.VMM_CANCELLED;
+                    m_ErrorInfo.SetErrorInfo(VMException.VMM_CANCELLED, 0, "task has been cancel");
                     return error;
                 }
                 m_callBack.SetTaskActionProgress(40);
@@ -400,10 +400,10 @@ using VDDKWrapper;
                     RestoreExistVmNvram(nvramFile[0], config1.files.vmPathName, null, null,null);
                 }
 
-                if (m_status == 5)
+                if (m_status == (int)emTaskStat.emTS_Cancelling)
                 {
-                    error = 4300;
-                    m_ErrorInfo.SetErrorInfo(4300, 0, "task has been cancel");
+                    error = VMException.VMM_CANCELLED;
+                    m_ErrorInfo.SetErrorInfo(VMException.VMM_CANCELLED, 0, "task has been cancel");
                     return error;
                 }
                 m_callBack.SetTaskActionProgress(60);
@@ -519,10 +519,10 @@ using VDDKWrapper;
                     
                 }
 
-                if (m_status == 5)
+                if (m_status == (int)emTaskStat.emTS_Cancelling)
                 {
-                    error = 4300;
-                    m_ErrorInfo.SetErrorInfo(4300, 0, "task has been cancel");
+                    error = VMException.VMM_CANCELLED;
+                    m_ErrorInfo.SetErrorInfo(VMException.VMM_CANCELLED, 0, "task has been cancel");
                     return error;
                 }
                 m_callBack.SetTaskActionProgress(80);

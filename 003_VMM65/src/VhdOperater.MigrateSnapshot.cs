@@ -94,9 +94,9 @@ namespace VMM65
 
                     clearEntity = new ClearEntity();
                     clearEntity.ifAddDisk = CheckAndAttachDisk(srcVm, dstVm, "");
-                    if (m_status == 5)
+                    if (m_status == (int)emTaskStat.emTS_Cancelling)
                     {
-                        m_ErrorInfo.SetErrorInfo(4300, 0, "task has been cancel.");
+                        m_ErrorInfo.SetErrorInfo(VMException.VMM_CANCELLED, 0, "task has been cancel.");
                         CLog.WriteLine(m_ErrorInfo.m_strErrorInfo);
                         RemoveMigrateVM(dstEsxi.m_bFree);
                         return m_ErrorInfo.m_nErrorCode;
@@ -358,9 +358,9 @@ namespace VMM65
                         desSvrUtil.Reconnect();
                     }
 
-                    if (m_status == 5)
+                    if (m_status == (int)emTaskStat.emTS_Cancelling)
                     {
-                        m_ErrorInfo.SetErrorInfo(4300, 0, "task has been cancel");
+                        m_ErrorInfo.SetErrorInfo(VMException.VMM_CANCELLED, 0, "task has been cancel");
                         nRet = m_ErrorInfo.GetErrorCode();
                         CLog.WriteLine(m_ErrorInfo.m_strErrorInfo);
                         break;
@@ -379,9 +379,9 @@ namespace VMM65
                         CLog.WriteLine(string.Format("Migrate ss Times:{0}:{1}=>{2}", nTimes + 1, nRet, m_ErrorInfo.m_strErrorInfo));
                         break;
                     }
-                    if (m_status == 5)
+                    if (m_status == (int)emTaskStat.emTS_Cancelling)
                     {
-                        m_ErrorInfo.SetErrorInfo(4300, 0, "task has been cancel");
+                        m_ErrorInfo.SetErrorInfo(VMException.VMM_CANCELLED, 0, "task has been cancel");
                         nRet = m_ErrorInfo.GetErrorCode();
                         CLog.WriteLine(m_ErrorInfo.m_strErrorInfo);
                         break;
@@ -409,9 +409,9 @@ namespace VMM65
                         break;
                     }
 
-                    if (m_status == 5)
+                    if (m_status == (int)emTaskStat.emTS_Cancelling)
                     {
-                        m_ErrorInfo.SetErrorInfo(4300, 0, "task has been cancel");
+                        m_ErrorInfo.SetErrorInfo(VMException.VMM_CANCELLED, 0, "task has been cancel");
                         nRet = m_ErrorInfo.GetErrorCode();
                         CLog.WriteLine(m_ErrorInfo.m_strErrorInfo);
                         break;
@@ -450,10 +450,10 @@ namespace VMM65
                         break;
                     }
 
-                    if (m_status == 5)
+                    if (m_status == (int)emTaskStat.emTS_Cancelling)
                     {
-                        nRet = 4300;
-                        m_ErrorInfo.SetErrorInfo(4300, 0, "task has been cancel");
+                        nRet = VMException.VMM_CANCELLED;
+                        m_ErrorInfo.SetErrorInfo(VMException.VMM_CANCELLED, 0, "task has been cancel");
                         CLog.WriteLine(string.Format("Migrate ss Times:{0},result:cancel", nTimes + 1));
                         break;
                     }
@@ -488,9 +488,9 @@ namespace VMM65
                         break;
                     }
 
-                    if (m_status == 5)
+                    if (m_status == (int)emTaskStat.emTS_Cancelling)
                     {
-                        m_ErrorInfo.SetErrorInfo(4300, 0, "task has been cancel");
+                        m_ErrorInfo.SetErrorInfo(VMException.VMM_CANCELLED, 0, "task has been cancel");
                         nRet = m_ErrorInfo.GetErrorCode();
                         CLog.WriteLine(m_ErrorInfo.m_strErrorInfo);
                         break;

@@ -139,7 +139,7 @@ namespace VMM65
                 // started, cancellation is no longer checked until after disk preparation.
                 if (m_status == (int)emTaskStat.Stopping)
                 {
-                    iRetCode = 4300;
+                    iRetCode = VMException.VMM_CANCELLED;
                     m_ErrorInfo.SetErrorInfo(iRetCode, 0, "task has been cancel");
                     goto END;
                 }
@@ -327,7 +327,7 @@ namespace VMM65
 
                 if (m_status == (int)emTaskStat.Stopping)
                 {
-                    iRetCode = 4300;
+                    iRetCode = VMException.VMM_CANCELLED;
                     m_ErrorInfo.SetErrorInfo(iRetCode, 0, "task has been cancel");
                     goto END;
                 }

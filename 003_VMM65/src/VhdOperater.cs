@@ -324,7 +324,7 @@ namespace VMM65
         {
             // Code 4300 with no text is given a cancellation message so that the controller always
             // has something to display.
-            if (this.m_ErrorInfo.m_nErrorCode == 4300 && string.IsNullOrEmpty(this.m_ErrorInfo.m_strErrorInfo))
+            if (this.m_ErrorInfo.m_nErrorCode == VMException.VMM_CANCELLED && string.IsNullOrEmpty(this.m_ErrorInfo.m_strErrorInfo))
                 this.m_ErrorInfo.m_strErrorInfo = "task has been cancelled.";
             return this.m_ErrorInfo;
         }
