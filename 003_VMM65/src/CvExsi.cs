@@ -380,21 +380,15 @@ namespace VMM65
         }
         public int Initiliaze()
         {
-            EnumError er = EnumError.ErrorSuccess;
-            er = (EnumError)GetHostConfigInfo();
-            return (int)er;
+            return GetHostConfigInfo();
         }
         public int InitiliazeNoInit()
         {
-            EnumError er = EnumError.ErrorSuccess;
-            er = (EnumError)GetHostConfigNoInit();
-            return (int)er;
+            return GetHostConfigNoInit();
         }
         public int InitlliazePartialInit()
         {
-            EnumError er = EnumError.ErrorSuccess;
-            er = (EnumError)GetHostConfigPartialInfo();
-            return (int)er;
+            return GetHostConfigPartialInfo();
         }
 
         /// <summary>

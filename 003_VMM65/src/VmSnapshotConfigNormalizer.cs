@@ -262,8 +262,7 @@ namespace VMM65
                 else if (distributed != null && distributed.port != null) { value.BackingKind = "distributed"; value.SwitchUuid = distributed.port.switchUuid ?? string.Empty; value.PortgroupKey = distributed.port.portgroupKey ?? string.Empty; }
                 collected.Add(value);
             }
-            IList<VmSnapshotNetwork> d = collected;
-            return d;
+            return collected;
         }
 
         private static IList<VmSnapshotCdrom> BuildCdroms(IEnumerable<Vim25Api.VirtualDevice> devices, IDictionary<int, VmSnapshotController> controllers)

@@ -1850,9 +1850,7 @@ namespace WELBELOR.HyperV.API
         internal string MountDiskToDirectory(int diskNumber, int partitionNumber, string mntDir)
         {
             var cmd = string.Format("Get-Partition -DiskNumber {0} -PartitionNumber {1} | Add-PartitionAccessPath -AccessPath '{2}'", diskNumber, partitionNumber, EscapeSingleQuoted(mntDir));
-            var ret6 = PSHelper.ExecuteCommandWithProcess(GetConnect(), cmd);
-   
-            return ret6;
+            return PSHelper.ExecuteCommandWithProcess(GetConnect(), cmd);
         }
         public string UMountDiskFromDirectory(int diskNumber, int partitionNumber, string mntDir, List<string> logs=null)
         {

@@ -2238,8 +2238,7 @@ namespace WELBELOR.HyperV.API
                 }
                 Context.VhdFiles.Add(new RestoreVhdInfo { VhdFile = GetMappingDiskName(disk.Name), BackupDate = dt, IsBaseVhdFile = IsPrimaryDisk(disk.Name) });
             }
-            var errMessage = "";
-            return errMessage;
+            return "";
         }
 
         Tuple<int, string> RemoveAutoSnapshot(VmMachineInfo vm)

@@ -2232,8 +2232,7 @@ namespace WELBELOR.HyperV.API
                 // for the .vhd and .vhdx extensions.
                 this.Context.VhdFiles.Add(new RestoreVhdInfo() { VhdFile = GetMappingDiskName(disk.Name), BackupDate = infoDate, IsBaseVhdFile = IsPrimaryDisk(disk.Name) });
             }
-            string msg = "";
-            return msg;
+            return "";
 
         }
     }

@@ -3018,8 +3018,7 @@ namespace WELBELOR.HyperV.API
                 });
             }
 
-            string result = "";
-            return result;
+            return "";
         }
 
         private Tuple<int, string> LoadIscsiTarget(VmMachineInfo virtualMachine, string exportPath)
