@@ -7,7 +7,7 @@ using Vim25Api;
 namespace Tests
 {
     /// <summary>
-    /// A vSphere stand-in model of the test's own (VSPHERE_STANDIN_ROOT) and a free port that 003 connects to: a vCenter,
+    /// A vSphere stand-in model of the test's own (VSPHERE_STANDIN_ROOT) and a free port that VMM65 connects to: a vCenter,
     /// or one paid ESXi with vm1 (2 CPUs, 1 GiB, one 4 MiB disk on datastore1).
     /// </summary>
     public abstract class VsphereModel : IDisposable

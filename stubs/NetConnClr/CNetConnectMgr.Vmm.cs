@@ -1,4 +1,4 @@
-// Stand-in for NetConnClr (see CNetConnectMgr.cs): the members 003_VMM65 calls. The token of a manager stands for
+// Stand-in for NetConnClr (see CNetConnectMgr.cs): the members VMM65 calls. The token of a manager stands for
 // the logon of its connections: a handle that CScopedImpersonation accepts while the manager holds a connection.
 using System;
 using System.Collections.Concurrent;

@@ -309,7 +309,7 @@ namespace Thrift.Transport
 namespace Thrift.Transport.Client
 {
     /// <summary>
-    /// The newer runtime's name for TSocket; 003 imports this namespace.
+    /// The newer runtime's name for TSocket; VMM65 imports this namespace.
     /// </summary>
     public class TSocketTransport : TSocket
     {

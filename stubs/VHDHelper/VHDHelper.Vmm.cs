@@ -1,4 +1,4 @@
-// Stand-in for VMCommon.VHDHelper (see VHDHelper.cs): the overloads 003_VMM65 calls, over the same Hyper-V
+// Stand-in for VMCommon.VHDHelper (see VHDHelper.cs): the overloads VMM65 calls, over the same Hyper-V
 // stand-in calls. Mount2 attaches the image at a folder of its own under the temp folder and returns that folder,
 // with a trailing separator as a volume path has, as the mount point.
 using System;

@@ -1,5 +1,5 @@
 // Stand-in for the virtual device data objects of VMware's vSphere Web Services API (vim25, 6.5+/6.7 schema), with
-// the schema's class hierarchy (the code tests `is VirtualDisk`, `as VirtualE1000` ...). Only what 003_VMM65 uses.
+// the schema's class hierarchy (the code tests `is VirtualDisk`, `as VirtualE1000` ...). Only what VMM65 uses.
 using System;
 
 namespace Vim25Api

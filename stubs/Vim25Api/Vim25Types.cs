@@ -1,6 +1,6 @@
 // Stand-in for the data objects of VMware's vSphere Web Services API (vim25, 6.5+/6.7 schema) in the shape the
 // svcutil-generated client gives them: one class per data object with the same base class, "xxxSpecified" flags for
-// optional value members, enums for enumerated types. Only the types and members 003_VMM65 uses. Every type is
+// optional value members, enums for enumerated types. Only the types and members VMM65 uses. Every type is
 // [Serializable] because the code keeps VirtualMachineConfigInfo as a BinaryFormatter image (config.aci).
 using System;
 

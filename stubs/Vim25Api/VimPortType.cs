@@ -1,5 +1,5 @@
 // Stand-in for the service contract of VMware's vSphere Web Services API (vim25) as svcutil generates it: the
-// VimPortType interface with the operations 003_VMM65 calls (and those a connection helper needs to log in), the
+// VimPortType interface with the operations VMM65 calls (and those a connection helper needs to log in), the
 // request/response message classes where the code uses them, optional value parameters as bool?.
 namespace Vim25Api
 {

@@ -87,7 +87,7 @@ namespace Tests.Disk
             Assert.Equal(File.ReadAllBytes(Flat("vm1", 1)), File.ReadAllBytes(Flat("vm2", 1)));
         }
 
-        /// <summary>Starts VMDiskCore.exe as 003's CVMDiskCoreProgram does (block, pipe named by the trace id, arguments).</summary>
+        /// <summary>Starts VMDiskCore.exe as VMM65's CVMDiskCoreProgram does (block, pipe named by the trace id, arguments).</summary>
         int RunVMDiskCore(EXECUTE_PARAM p, bool stop, out CVMDiskShareMemroy shm)
         {
             string ipc = Guid.NewGuid().ToString(), trace = "trace-" + ipc;

@@ -10,7 +10,7 @@ using Xunit;
 namespace Tests.EsxiSsh
 {
     /// <summary>
-    /// A VM that 007 registers over SSH (free ESXi restores and relocations), then found by 003 over the SDK.
+    /// A VM that VMHelper registers over SSH (free ESXi restores and relocations), then found by VMM65 over the SDK.
     /// </summary>
     public class EsxiSshRegisterTests
     {

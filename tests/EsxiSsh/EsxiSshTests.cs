@@ -8,7 +8,7 @@ using Xunit;
 namespace Tests.EsxiSsh
 {
     /// <summary>
-    /// 007's free-ESXi clients, called as 003 calls them, against the ESXi shell stand-in.
+    /// VMHelper's free-ESXi clients, called as VMM65 calls them, against the ESXi shell stand-in.
     /// </summary>
     public class EsxiSshTests
     {

@@ -37,11 +37,11 @@ New-VHD -Path '{Dir}/{Name}.vhdx' -SizeBytes 1GB | Out-Null
         public string Task(int taskId, string command, Func<string, string> edit = null, Action<int> whileRunning = null, string newVmId = null)
         {
             string bin = AppDomain.CurrentDomain.BaseDirectory, root = Path.GetFullPath(Path.Combine(bin, "../../.."));
-            string json = File.ReadAllText(Path.Combine(root, "001_HYExec/examples", command + ".json"))
+            string json = File.ReadAllText(Path.Combine(root, "HYExec/examples", command + ".json"))
                 .Replace("NEWVMID", newVmId).Replace("VMID", VmId).Replace("web01", Name).Replace("/tmp/hyperv-backups", Backups).Replace("/tmp/hyperv-", Dir + "/");
             string file = Path.Combine(Dir, command + ".json");
             File.WriteAllText(file, edit == null ? json : edit(json));
-            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(bin, "Agent.exe")}\" hyexec \"{Path.Combine(root, "001_HYExec/bin/Release/HYExec.exe")}\" {taskId} {command} \"{file}\"")
+            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(bin, "Agent.exe")}\" hyexec \"{Path.Combine(root, "HYExec/bin/Release/HYExec.exe")}\" {taskId} {command} \"{file}\"")
                 { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Directory.CreateDirectory(Path.Combine(Dir, command)).FullName }; // each command in its own folder
             using (var p = Process.Start(start))
             {

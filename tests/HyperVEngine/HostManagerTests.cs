@@ -41,7 +41,7 @@ $v.VMId.ToString()").ToUpper();
             return HostManager.Instance.BackupVmStartV2("localhost", ctx);
         }
 
-        /// <summary>A restore context as 011's Proxy builds it for restorev2/fastrestore, for the given points.</summary>
+        /// <summary>A restore context as WELBELOR.HyperVClient's Proxy builds it for restorev2/fastrestore, for the given points.</summary>
         public T Context<T>(bool isNew, params string[] points) where T : RestoreContext, new()
         {
             var ctx = new T { BackupFileFullFolder = Bak, LocationType = BackupLocationType.Local, VmName = Name, VMId = VmId, iTaskID = 2,

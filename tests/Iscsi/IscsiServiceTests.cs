@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Tests.Iscsi
 {
-    /// <summary>A copy of 009's build run by mono-service on free ports, over its own Hyper-V stand-in state.</summary>
+    /// <summary>A copy of ISCSIService's build run by mono-service on free ports, over its own Hyper-V stand-in state.</summary>
     public class IscsiService : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "iscsi-tests-" + Guid.NewGuid().ToString("N").Substring(0, 8));
@@ -30,7 +30,7 @@ namespace Tests.Iscsi
             Bak = Path.Combine(Dir, "bak");
             Directory.CreateDirectory(svc);
             Directory.CreateDirectory(Bak);
-            foreach (string f in Directory.GetFiles(Path.Combine(root, "009_ISCSIService/bin/Release")))
+            foreach (string f in Directory.GetFiles(Path.Combine(root, "ISCSIService/bin/Release")))
                 File.Copy(f, Path.Combine(svc, Path.GetFileName(f)));
             string cfg = Path.Combine(svc, "ISCSIService.exe.config");
             File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("\"3261\"", $"\"{IscsiPort}\"").Replace("\"9085\"", $"\"{RpcPort}\"")

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests.SshIns
 {
-    /// <summary>016's jobs on .vmx/.vmdk files in a temporary folder, with Linux paths.</summary>
+    /// <summary>GARVEVAN.SshIns's jobs on .vmx/.vmdk files in a temporary folder, with Linux paths.</summary>
     public class InstantHelperTests : IDisposable
     {
         readonly string dir = Path.Combine(Path.GetTempPath(), "sshins-" + Guid.NewGuid().ToString("N"));

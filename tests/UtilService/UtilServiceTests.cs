@@ -13,9 +13,9 @@ using Xunit;
 namespace Tests.UtilService
 {
     /// <summary>
-    /// UtilService (012) started by mono-service on its port (App.config, 9088), called as the agent calls it, with
+    /// UtilService started by mono-service on its port (App.config, 9088), called as the agent calls it, with
     /// the agent's task callbacks on 127.0.0.1:9078 and the vSphere stand-in: one paid ESXi with the VM web01 of two
-    /// disks (012_UtilService/examples/host.py).
+    /// disks (UtilService/examples/host.py).
     /// </summary>
     public class UtilServiceTests : IDisposable
     {
@@ -29,7 +29,7 @@ namespace Tests.UtilService
 
         public UtilServiceTests()
         {
-            // 012 reports to the agent on 9078; another agent on this machine may hold it for a while
+            // UtilService reports to the agent on 9078; another agent on this machine may hold it for a while
             for (var until = DateTime.Now.AddSeconds(60); m_agent == null; Thread.Sleep(500))
                 try { m_agent = Agent.Program.StartCallbackServer(9078, m_callbacks.Enqueue); }
                 catch (Thrift.Transport.TTransportException) { if (DateTime.Now > until) throw; }
@@ -37,8 +37,8 @@ namespace Tests.UtilService
             while (!File.Exists(Path.Combine(repo, "VMBackup.sln"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
             m_repo = repo;
             Directory.CreateDirectory(Path.Combine(m_dir, "bk"));
-            Process.Start("/usr/bin/python3", "\"" + Path.Combine(repo, "012_UtilService/examples/host.py") + "\" \"" + m_dir + "/model\" paid").WaitForExit();
-            string bin = Path.Combine(repo, "012_UtilService/bin/Release");
+            Process.Start("/usr/bin/python3", "\"" + Path.Combine(repo, "UtilService/examples/host.py") + "\" \"" + m_dir + "/model\" paid").WaitForExit();
+            string bin = Path.Combine(repo, "UtilService/bin/Release");
             var start = new ProcessStartInfo("mono-service", "--no-daemon -l:" + m_dir + "/lock -d:" + bin + " " + bin + "/UtilService.exe") { UseShellExecute = false };
             start.EnvironmentVariables["VSPHERE_STANDIN_ROOT"] = m_dir + "/model";
             m_service = Process.Start(start);
@@ -91,7 +91,7 @@ namespace Tests.UtilService
             Process ssh = null;
             for (var until = DateTime.Now.AddSeconds(60); ssh == null; Thread.Sleep(500))
             {
-                // the ESXi shell stand-in on port 22, where 003 connects; another test may hold it for a while
+                // the ESXi shell stand-in on port 22, where VMM65 connects; another test may hold it for a while
                 ssh = Process.Start(new ProcessStartInfo("/usr/bin/python3", "\"" + Path.Combine(m_repo, "stubs/EsxiSsh/esxi_ssh.py") + "\" --port 22 --model \"" + m_dir + "/model\"")
                     { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
                 if (ssh.StandardOutput.ReadLine() != "listening 127.0.0.1:22") { ssh.WaitForExit(); ssh = null; Assert.True(DateTime.Now < until, "port 22 is held"); }
@@ -183,7 +183,7 @@ namespace Tests.UtilService
             File.WriteAllBytes(flat, new byte[second.Length]);
             Assert.Equal("0", Restore("RestoreExecV3", 17, false, "web01", m_dir + "/bk", "web01"));
             Assert.Equal(second, File.ReadAllBytes(flat));
-            // each run's log, as UtilService wrote it, reads back through 007's log review calls as one task
+            // each run's log, as UtilService wrote it, reads back through VMHelper's log review calls as one task
             var backup = Assert.Single(global::VMHelper.Logging.BackupRunReader.Read(File.ReadAllLines(RunLog("Backup_16_0"))
                 .Select((l, i) => global::VMHelper.Logging.BackupLogParser.Parse(l, "backup", i + 1))).Tasks);
             Assert.Equal("success", backup.Result);
@@ -197,7 +197,7 @@ namespace Tests.UtilService
         /// <summary>A task's log that UtilService writes in its folder's log/VMM.</summary>
         string RunLog(string name)
         {
-            return Path.Combine(m_repo, "012_UtilService/bin/Release/log/VMM", name + ".log");
+            return Path.Combine(m_repo, "UtilService/bin/Release/log/VMM", name + ".log");
         }
 
         [Fact]
@@ -258,7 +258,7 @@ namespace Tests.UtilService
         {
             // MigrateMode 2: the VM is built on 127.0.0.2 from the V2 point, then synced from the instant VM that runs
             // from that point on 127.0.0.1
-            Process.Start("/usr/bin/python3", "\"" + Path.Combine(m_repo, "012_UtilService/examples/host.py") + "\" \"" + m_dir + "/model\" vcenter").WaitForExit();
+            Process.Start("/usr/bin/python3", "\"" + Path.Combine(m_repo, "UtilService/examples/host.py") + "\" \"" + m_dir + "/model\" vcenter").WaitForExit();
             string mount = Path.GetFileName(m_dir), nfs = "/AOMEI NFS Mount/" + mount, volumes = m_dir + "/model/vmfs/volumes/";
             try
             {
@@ -297,8 +297,8 @@ namespace Tests.UtilService
         [Fact]
         public void FastRestoreOnAFreeHostMakesTheVmFolderOverSsh()
         {
-            // 003 makes the folder with mkdir at the datastore url, which an ESXi reports as /vmfs/volumes/<id>
-            Process.Start("/usr/bin/python3", "\"" + Path.Combine(m_repo, "012_UtilService/examples/host.py") + "\" \"" + m_dir + "/model\" free").WaitForExit();
+            // VMM65 makes the folder with mkdir at the datastore url, which an ESXi reports as /vmfs/volumes/<id>
+            Process.Start("/usr/bin/python3", "\"" + Path.Combine(m_repo, "UtilService/examples/host.py") + "\" \"" + m_dir + "/model\" free").WaitForExit();
             Process ssh = StartSsh();
             try { FastRestoreAndDelete(); }
             finally { ssh.Kill(); ssh.WaitForExit(); }
@@ -355,7 +355,7 @@ namespace Tests.UtilService
         [Fact]
         public void RestoreOnAFreeHostBringsTheDiskBack()
         {
-            Process.Start("/usr/bin/python3", "\"" + Path.Combine(m_repo, "012_UtilService/examples/host.py") + "\" \"" + m_dir + "/model\" free").WaitForExit();
+            Process.Start("/usr/bin/python3", "\"" + Path.Combine(m_repo, "UtilService/examples/host.py") + "\" \"" + m_dir + "/model\" free").WaitForExit();
             Process ssh = StartSsh();
             try
             {

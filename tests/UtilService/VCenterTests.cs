@@ -7,7 +7,7 @@ using Xunit;
 namespace Tests.UtilService
 {
     /// <summary>
-    /// 003's jobs on a vCenter (the stand-in model answers as VirtualCenter), as 012's handler starts them.
+    /// VMM65's jobs on a vCenter (the stand-in model answers as VirtualCenter), as UtilService's handler starts them.
     /// </summary>
     public class VCenterTests : VsphereModel
     {
@@ -16,7 +16,7 @@ namespace Tests.UtilService
         [Fact]
         public void ThumbprintOfTheVCenterIsItsCertificates()
         {
-            // every vCenter task of 012 asks for it first (5022 when it comes back empty)
+            // every vCenter task of UtilService asks for it first (5022 when it comes back empty)
             var vc = new CvCenter();
             Assert.Equal(0, vc.connect("127.0.0.1", "root", "vmware", m_port));
             Assert.True(vc.m_bvCenter);

@@ -8,7 +8,7 @@ using B = VMHelper.Logging.V3StructuredLog.Backup;
 
 namespace Tests.VMHelper
 {
-    /// <summary>Backup V3 run logs written through V3StructuredLog, read back by 007's log review calls.</summary>
+    /// <summary>Backup V3 run logs written through V3StructuredLog, read back by VMHelper's log review calls.</summary>
     public class BackupLogReviewTests
     {
         static V3LogField F(string name, object value) => V3LogField.Value(name, value);

@@ -7,7 +7,7 @@ using R = VMHelper.Logging.V3StructuredLog.Restore;
 
 namespace Tests.VMHelper
 {
-    /// <summary>Restore V3 run logs written through V3StructuredLog, read back by 007's log review calls.</summary>
+    /// <summary>Restore V3 run logs written through V3StructuredLog, read back by VMHelper's log review calls.</summary>
     public class RestoreLogReviewTests
     {
         static V3LogField F(string name, object value) => V3LogField.Value(name, value);

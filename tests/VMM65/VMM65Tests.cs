@@ -9,14 +9,14 @@ using Xunit;
 namespace Tests.VMM65
 {
     /// <summary>
-    /// 003's jobs as 012's handler starts them, against the vSphere stand-in: one ESXi with one VM.
+    /// VMM65's jobs as UtilService's handler starts them, against the vSphere stand-in: one ESXi with one VM.
     /// </summary>
     public class VMM65Tests : VsphereModel
     {
         [Fact]
         public void InventoryOfAnEsxi()
         {
-            // 012 GetVCenter: connect, version check, hosts with their VMs, the host's device uuid
+            // UtilService GetVCenter: connect, version check, hosts with their VMs, the host's device uuid
             var vc = new CvCenter();
             Assert.Equal(0, vc.connect("127.0.0.1", "root", "vmware", m_port));
             Assert.False(vc.m_bvCenter);
@@ -35,7 +35,7 @@ namespace Tests.VMM65
         [Fact]
         public void DetailOfAMachine()
         {
-            // 012 GetVMDetail: every host with its VMs, the machine found by its real uuid
+            // UtilService GetVMDetail: every host with its VMs, the machine found by its real uuid
             var vc = new CvCenter();
             Assert.Equal(0, vc.connect("127.0.0.1", "root", "vmware", m_port));
             vc.FastEnumAllExsiAndVirtualMachine();
@@ -48,7 +48,7 @@ namespace Tests.VMM65
 
         readonly byte[] m_data = Enumerable.Range(0, 4096).Select(i => (byte)i).ToArray();
 
-        /// <summary>012 BackupExec on a paid host: the host, its thumbprint, the VM, COperater's full backup.</summary>
+        /// <summary>UtilService BackupExec on a paid host: the host, its thumbprint, the VM, COperater's full backup.</summary>
         int Backup(out CvCenter vc, out CVirtualMachine vm, out string thumbprint)
         {
             Connect(out vc, out vm, out thumbprint);
@@ -67,7 +67,7 @@ namespace Tests.VMM65
             vm = esxi.GetSpecificVirtualMachine("564d0d6b-1a47-2c5b-a821-2b4b2e371e9b_1", "vm1");
         }
 
-        /// <summary>012's task callback with no task service listening: the reports are dropped.</summary>
+        /// <summary>UtilService's task callback with no task service listening: the reports are dropped.</summary>
         static readonly CSharpRPC.TaskCallBack NoTaskService = new CSharpRPC.TaskCallBack("127.0.0.1", 9);
 
         string Flat { get { return Path.Combine(m_root, "vmfs/volumes/datastore1/vm1/vm1-flat.vmdk"); } }
@@ -101,7 +101,7 @@ namespace Tests.VMM65
         [Fact]
         public void IncrementalBackupTakesTheChangedBlocks()
         {
-            // 012 BackupExec in mode 3 after a full point: CBT's changes since the full point's change ids
+            // UtilService BackupExec in mode 3 after a full point: CBT's changes since the full point's change ids
             CvCenter vc; CVirtualMachine vm; string thumbprint;
             Assert.Equal(0, Backup(out vc, out vm, out thumbprint));
             var top = DiskDescriptor.Read(Path.Combine(Path.GetDirectoryName(Flat), "vm1.vmdk"));
@@ -120,7 +120,7 @@ namespace Tests.VMM65
         [Fact]
         public void RestoreOfTheExistingMachine()
         {
-            // 012 RestoreExec on the same VM: its disk data come back from the backup point
+            // UtilService RestoreExec on the same VM: its disk data come back from the backup point
             CvCenter vc; CVirtualMachine vm; string thumbprint;
             Assert.Equal(0, Backup(out vc, out vm, out thumbprint));
             File.WriteAllBytes(Flat, new byte[4 << 20]);
@@ -134,7 +134,7 @@ namespace Tests.VMM65
         [Fact]
         public void RestoreToANewMachine()
         {
-            // 012 RestoreExec with a new target: a VM made from the point's configuration, its disk filled from the point
+            // UtilService RestoreExec with a new target: a VM made from the point's configuration, its disk filled from the point
             CvCenter vc; CVirtualMachine vm; string thumbprint;
             Assert.Equal(0, Backup(out vc, out vm, out thumbprint));
             var point = Point + " FULL";
@@ -146,7 +146,7 @@ namespace Tests.VMM65
             vc.disconnect();
         }
 
-        /// <summary>012 BackupExecV3 on the paid host into storage/vm1/"20261216 FULL" (a virtual disk image).</summary>
+        /// <summary>UtilService BackupExecV3 on the paid host into storage/vm1/"20261216 FULL" (a virtual disk image).</summary>
         string BackupV3(CvCenter vc, CVirtualMachine vm, string thumbprint)
         {
             string storage = Path.Combine(m_root, "v3");
@@ -159,7 +159,7 @@ namespace Tests.VMM65
         [Fact]
         public void RelocateFromAV3Point()
         {
-            // 012 RelocateVMachine from a V3 point: a new VM on the target host built from the point's image
+            // UtilService RelocateVMachine from a V3 point: a new VM on the target host built from the point's image
             CvCenter vc; CVirtualMachine vm; string thumbprint;
             Connect(out vc, out vm, out thumbprint);
             CvExsi esxi = vc.GetExsi("127.0.0.1");
@@ -178,7 +178,7 @@ namespace Tests.VMM65
         [Fact]
         public void RestoreV3PointIntoTheExistingMachine()
         {
-            // 012 RestoreExecV2 with a V3 point (an image, not a folder): the paid-SDK flow brings the disk back
+            // UtilService RestoreExecV2 with a V3 point (an image, not a folder): the paid-SDK flow brings the disk back
             CvCenter vc; CVirtualMachine vm; string thumbprint;
             Connect(out vc, out vm, out thumbprint);
             string image = BackupV3(vc, vm, thumbprint);
@@ -194,7 +194,7 @@ namespace Tests.VMM65
         [Fact]
         public void RestoreV3PointToANewMachine()
         {
-            // 012 RestoreExecV2 to a new VM from a V3 point
+            // UtilService RestoreExecV2 to a new VM from a V3 point
             CvCenter vc; CVirtualMachine vm; string thumbprint;
             Connect(out vc, out vm, out thumbprint);
             string image = BackupV3(vc, vm, thumbprint);
@@ -212,7 +212,7 @@ namespace Tests.VMM65
         [Fact]
         public void DeleteOfARecoveredMachine()
         {
-            // 012 FastRestoreDelete: the VM unregistered, then its folder deleted from the datastore
+            // UtilService FastRestoreDelete: the VM unregistered, then its folder deleted from the datastore
             var vc = new CvCenter();
             Assert.Equal(0, vc.connect("127.0.0.1", "root", "vmware", m_port));
             vc.ListEsxiHost(null, true, true);

@@ -11,9 +11,9 @@ using Xunit;
 namespace Tests.VMM65Pipeline
 {
     /// <summary>
-    /// 003's V3 backup and restore routes as 012 BackupExecV3/RestoreExecV3 run them, on one ESXi of the vSphere
+    /// VMM65's V3 backup and restore routes as UtilService BackupExecV3/RestoreExecV3 run them, on one ESXi of the vSphere
     /// stand-in holding vm1 (one disk with data); a free host's routes go over the ESXi shell stand-in on port 22,
-    /// where 003 connects.
+    /// where VMM65 connects.
     /// </summary>
     public class VMM65PipelineTests : VsphereModel
     {
@@ -55,7 +55,7 @@ namespace Tests.VMM65Pipeline
             Assert.True(line.Wait(TimeSpan.FromSeconds(30)) && line.Result == "listening 127.0.0.1:22", "the ESXi shell stand-in did not start on port 22");
         }
 
-        /// <summary>012 BackupExecV3's worker: the full V3 backup of vm1; returns the host and the backup point.</summary>
+        /// <summary>UtilService BackupExecV3's worker: the full V3 backup of vm1; returns the host and the backup point.</summary>
         string Backup(out CvExsi esxi, out CVirtualMachine vm, out string thumbprint)
         {
             var vc = new CvCenter();
@@ -73,7 +73,7 @@ namespace Tests.VMM65Pipeline
             return op.GetActualBackupRoot();
         }
 
-        /// <summary>012 RestoreExecV3's operator: the task's restore log context is set before a route runs.</summary>
+        /// <summary>UtilService RestoreExecV3's operator: the task's restore log context is set before a route runs.</summary>
         static VhdOperater Restorer(CvExsi esxi)
         {
             var op = new VhdOperater(esxi.GetService(), esxi);
@@ -114,7 +114,7 @@ namespace Tests.VMM65Pipeline
         [Fact]
         public void RouteAndOriginalMachineDecisions()
         {
-            // 012 RestoreExecV3 sends PaidSdkLegacy to RestoreNewVmLegacy and the planned routes to RestoreNewVmPlanned
+            // UtilService RestoreExecV3 sends PaidSdkLegacy to RestoreNewVmLegacy and the planned routes to RestoreNewVmPlanned
             VmRestoreNewVmRoute route;
             string error;
             Assert.True(VmRestoreNewVmRouteSelector.TrySelect(true, "Legacy", out route, out error));
