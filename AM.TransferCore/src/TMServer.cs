@@ -305,7 +305,8 @@ namespace AM.TransferCore
                 {
                     Directory.CreateDirectory(savePathroot);
                 }
-                savePath = System.IO.Path.Combine(savePathroot, fileName);
+                // Only the name's last part, so a name with folders in it stays in this folder.
+                savePath = System.IO.Path.Combine(savePathroot, System.IO.Path.GetFileName(fileName));
             }
             using (var fileStream = new FileStream(savePath, FileMode.OpenOrCreate, FileAccess.Write))
             {
@@ -586,7 +587,8 @@ namespace AM.TransferCore
                 Directory.CreateDirectory(savePathroot);
             }
 
-            return System.IO.Path.Combine(savePathroot, fileName);
+            // Only the name's last part, so a name with folders in it stays in this folder.
+            return System.IO.Path.Combine(savePathroot, System.IO.Path.GetFileName(fileName));
         }
 
         private void CleanupTransfer(string transferId)

@@ -171,6 +171,46 @@ namespace Tests.Transfer
             Assert.Equal(original, File.ReadAllBytes(dest));
         }
 
+        // With no destination path a file is kept by its name in the server's ReceivedFiles folder; the name
+        // the client sends is its source path here (FileName splits on backslashes only).
+        [Fact]
+        public void FileWithoutDestPathLandsInReceivedFiles()
+        {
+            string src = RandomFile("named.bin", 1024 * 1024 + 3), got = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ReceivedFiles", "named.bin");
+            try
+            {
+                Assert.Equal("", Send(src, ""));
+                AssertSame(src, got);
+            }
+            finally { File.Delete(got); }
+        }
+
+        // The multi-stream position query names the file the same way; the part goes to that file.
+        [Fact]
+        public void PartsWithoutDestPathLandInReceivedFiles()
+        {
+            string src = RandomFile("parts.bin", 1000), id = Guid.NewGuid().ToString(), got = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ReceivedFiles", "parts.bin");
+            byte[] data = File.ReadAllBytes(src);
+            try
+            {
+                using (var c = new TcpClient("127.0.0.1", 9086))
+                {
+                    var w = new BinaryWriter(c.GetStream());
+                    w.Write((byte)3); w.Write(id); w.Write(1); w.Write((long)data.Length); w.Write(src); w.Write("");
+                    Assert.Equal(0L, new BinaryReader(c.GetStream()).ReadInt64());
+                }
+                using (var c = new TcpClient("127.0.0.1", 9086))
+                {
+                    var w = new BinaryWriter(c.GetStream());
+                    w.Write((byte)17); w.Write(id); w.Write(0); w.Write(0L); w.Write((long)data.Length); w.Write(0L);
+                    Assert.Equal(6, new BinaryReader(c.GetStream()).ReadByte());
+                    w.Write(data);
+                }
+                AssertSame(src, got);
+            }
+            finally { File.Delete(got); }
+        }
+
         static long Offset(string id)
         {
             using (var c = new TcpClient("127.0.0.1", 9086))
