@@ -452,8 +452,9 @@ namespace AM.TransferCore
 
                     totalReceived += data.Length;
 
-                    // Update thread progress across transfers
-                    _multiThreadProgress[progressKey] = existingProgress + totalReceived;
+                    // Update thread progress across transfers: what this part holds up to where this
+                    // stream writes, which may start before the progress already recorded.
+                    _multiThreadProgress[progressKey] = actualStart - blockStart + totalReceived;
                 }
                 await Task.Delay(100);
             }

@@ -211,6 +211,42 @@ namespace Tests.Transfer
             finally { File.Delete(got); }
         }
 
+        // A part's stream that drops is sent again from an earlier offset (the relay client resumes from a
+        // position behind what arrived) and drops again; the next resume must not skip bytes the file lacks.
+        [Fact]
+        public void PartResentFromEarlierOffsetResumesWhole()
+        {
+            string src = RandomFile("lag.bin", 1024 * 1024), dest = Path.Combine(dir, "lag.out"), id = Guid.NewGuid().ToString();
+            byte[] data = File.ReadAllBytes(src);
+            Func<long> query = () =>
+            {
+                using (var c = new TcpClient("127.0.0.1", 9086))
+                {
+                    var w = new BinaryWriter(c.GetStream());
+                    w.Write((byte)3); w.Write(id); w.Write(1); w.Write((long)data.Length); w.Write("lag.bin"); w.Write(dest);
+                    return new BinaryReader(c.GetStream()).ReadInt64();
+                }
+            };
+            Action<long, long> send = (from, to) =>
+            {
+                long before = query();
+                using (var c = new TcpClient("127.0.0.1", 9086))
+                {
+                    var w = new BinaryWriter(c.GetStream());
+                    w.Write((byte)17); w.Write(id); w.Write(0); w.Write(0L); w.Write((long)data.Length); w.Write(from);
+                    Assert.Equal(6, new BinaryReader(c.GetStream()).ReadByte());
+                    w.Write(data, (int)from, (int)(to - from));
+                }
+                for (int i = 0; i < 50 && query() == before; i++) Thread.Sleep(100);
+            };
+            Assert.Equal(0L, query());
+            send(0, data.Length / 2);
+            send(0, data.Length / 4);
+            send(query(), data.Length);
+            Received(dest).Dispose();
+            Assert.Equal(data, File.ReadAllBytes(dest));
+        }
+
         static long Offset(string id)
         {
             using (var c = new TcpClient("127.0.0.1", 9086))
