@@ -13,11 +13,11 @@ namespace ISCSIService
     {
         /// <summary>
         /// Created lazily by Instance; the public constructor still lets callers make extra
-        /// instances, which all share the static pool.
+        /// instances, which all share the static pool and connection manager.
         /// </summary>
         private static ShareManager instance = null;
         private static object lockObj = new object();
-        private NetConnClr.CNetConnectMgr cNet;
+        private static NetConnClr.CNetConnectMgr cNet;
 
         /// <summary>
         /// Guards connPools and the lazy creation of cNet, so a count change and the matching

@@ -158,6 +158,14 @@ namespace Tests.Iscsi
         }
 
         [Fact]
+        public void ShareOpenedByInstanceIsDisconnectedByAnotherManager()
+        {
+            string share = Directory.CreateDirectory(Path.Combine(svc.Dir, "share")).FullName;
+            Assert.Equal("0", ISCSIService.ShareManager.Instance.ConnectTo(share, "u", "p"));
+            Assert.Equal("0", new ISCSIService.ShareManager().Disconnect(share));
+        }
+
+        [Fact]
         public void InvalidRequestGetsInputDataInvalid()
         {
             Assert.Equal(4002, (int)svc.Call("CreateTarget", "not json")["IError"]);
