@@ -2967,7 +2967,7 @@ namespace VMM65
         public bool ReadVmCongfigInfo(string filename, ref Vim25Api.VirtualMachineConfigInfo info)
         {
             bool bRet = true;
-            BinaryFormatter formatter = new BinaryFormatter();
+            BinaryFormatter formatter = new BinaryFormatter { Binder = new VmBackupCbtBaselineStore.LegacyConfigBinder() };
             IntPtr ptr = IntPtr.Zero;
 
             using (MemoryStream rms = new MemoryStream())//从配置文件读取并反序列化对象  

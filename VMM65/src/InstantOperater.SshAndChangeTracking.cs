@@ -253,7 +253,7 @@ namespace VMM65
 		public bool ReadVmCongfigInfo(string filename, ref VirtualMachineConfigInfo	info)
 		{
 			bool bRet = true;
-			BinaryFormatter binFormat = new BinaryFormatter();
+			BinaryFormatter binFormat = new BinaryFormatter { Binder = new VmBackupCbtBaselineStore.LegacyConfigBinder() };
 			IntPtr mymem = IntPtr.Zero;
 			using (MemoryStream stream = new MemoryStream())
 			{
