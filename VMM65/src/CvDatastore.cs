@@ -50,15 +50,15 @@ namespace VMM65
         }
 
         /// <summary>
-        /// Returns true when m_strDevName is null, which is the state before Update succeeds and
+        /// Returns false when m_strDevName is null, which is the state before Update succeeds and
         /// after Update fails.
         /// </summary>
         public bool IsValid()
         {
             if (m_strDevName == null)
-                return true;
+                return false;
 
-            return false;
+            return true;
         }
 
         public CErrorInfo GetErrorInfo()

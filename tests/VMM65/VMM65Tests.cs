@@ -33,6 +33,16 @@ namespace Tests.VMM65
         }
 
         [Fact]
+        public void ALoadedDatastoreIsValid()
+        {
+            var vc = new CvCenter();
+            Assert.Equal(0, vc.connect("127.0.0.1", "root", "vmware", m_port));
+            vc.ListEsxiHost(null, true, true);
+            Assert.True(vc.GetExsi(0).m_lstDatastores.Cast<CvDatastore>().Single().IsValid());
+            vc.disconnect();
+        }
+
+        [Fact]
         public void DetailOfAMachine()
         {
             // UtilService GetVMDetail: every host with its VMs, the machine found by its real uuid
