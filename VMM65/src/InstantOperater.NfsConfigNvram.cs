@@ -41,9 +41,7 @@ namespace VMM65
                 fullPath = fullPath.Substring(0, fullPath.Length - 1);
 
             CLog.WriteLine("nfs base:" + fullPath);
-            // The split needs at least two parts, and four when the share name does not start with
-            // "$", because sp[2] and sp[3] are read below; shorter input throws
-            // IndexOutOfRangeException.
+            // The split needs at least two parts (host and share).
             string[] sp = fullPath.Split(splitChar.ToCharArray());
             string serverhost = sp[0];
             string srcPath = sp[1];
@@ -57,9 +55,9 @@ namespace VMM65
             if (!srcPath.StartsWith("$"))
             {
                 dsName = "$aomeinfs_" + (string.IsNullOrEmpty(nfsName) ? Guid.NewGuid().ToString() : nfsName);
-                // Only the first three segments after the host form the export path; for
-                // "host/a/b/c/d" this gives "/a/b/c" (Linux: every segment, the local folder itself).
-                srcPath = "/" + string.Join("/", sp.Skip(1).Take(Path.DirectorySeparatorChar == '/' ? sp.Length : 3));
+                // Every segment after the host forms the export path, the base folder itself; for
+                // "host/a/b/c/d" this gives "/a/b/c/d".
+                srcPath = "/" + string.Join("/", sp.Skip(1));
             }
 
             CLog.WriteLine("ds name:" + dsName);

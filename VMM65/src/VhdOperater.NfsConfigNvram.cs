@@ -29,18 +29,17 @@ namespace VMM65
                 fullPath = fullPath.Substring(0, fullPath.Length - 1);
 
             CLog.WriteLine("nfs base:" + fullPath);
-            // A path without a "$" share needs at least four segments, because basePath[3] is read
-            // below. Fewer segments throw IndexOutOfRange.
+            // The split needs at least two segments (server and share).
             string[] basePath = fullPath.Split(splitChar.ToCharArray());
             string nfsServer = basePath[0];          //esxi的nfs数据存储域,NAS服务器地址
             string nfspath = basePath[1];            //nas共享目录，如aomeinfs_xxxx
             string dsName = nfspath;                        //数据存储域名称,首次使用为$aomeinfs_xxxx
             // A share already named with "$" is used as both the datastore name and the mount
             // path. Any other share gets a generated "$aomeinfs_" name and a path built from the
-            // next three segments. For example, "srv\a\b\c" gives the mount path "/a/b/c".
+            // segments after the server. For example, "srv\a\b\c" gives the mount path "/a/b/c".
             if (!nfspath.StartsWith("$")){
                 dsName = "$aomeinfs_" + (string.IsNullOrEmpty(nfsName) ? Guid.NewGuid().ToString() : nfsName);
-                nfspath = "/" + basePath[1] + "/" + basePath[2] + "/" + basePath[3];
+                nfspath = "/" + string.Join("/", basePath.Skip(1));
             }
             CLog.WriteLine("ds name:" + dsName);
 

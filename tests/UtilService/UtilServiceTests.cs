@@ -333,12 +333,26 @@ namespace Tests.UtilService
         public void FastRestoreRunsAVmFromTheV3PointAndDeleteRemovesIt()
         {
             // the V3 point is one image file; its folder's parent is the NFS base, the VM's folder is the image mounted there
+            FastRestoreV3AndDelete(m_dir + "/bk");
+        }
+
+        [Fact]
+        public void FastRestoreRunsAVmFromAV3PointUnderATwoLevelNfsBase()
+        {
+            // the NFS base "/AOMEI NFS Mount/<mount>" is exported whole, though it has only two levels
+            string storage = "/AOMEI NFS Mount/" + Path.GetFileName(m_dir);
+            try { FastRestoreV3AndDelete(storage); }
+            finally { if (Directory.Exists(storage)) Directory.Delete(storage, true); }
+        }
+
+        void FastRestoreV3AndDelete(string storage)
+        {
             Call("GetVCenter", "{\"addMsg\": {" + Host() + "}}");
-            Assert.Equal("0", Call("BackupExecV3", Backup(36, Uuid, "web01")));
+            Assert.Equal("0", Call("BackupExecV3", Backup(36, Uuid, "web01").Replace(m_dir + "/bk", storage)));
             string reply = Call("FastRestoreExec", "{\"iTaskID\": 37, \"execParam\": {\"IStartTime\": 0, \"Header\": {}, \"ListVMs\": [{\"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort
                 + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", \"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"web01-instant\", \"ITargetCpus\": 1, \"ITargetCpuCores\": 1, "
                 + "\"ITargetMemorySize\": 1073741824, \"BIsPowerOn\": true, \"StrTargetVMUuid\": \"\", \"StrTargetStorage\": \"/vmfs/volumes/datastore1\", \"VecTargetDisks\": [], \"PointList\": [], "
-                + "\"BackupStorage\": {\"StrUriPath\": \"" + m_dir + "/bk\"}, \"BackupOptions\": {}, \"StrBackupFolder\": \"web01\", \"StrMountPath\": \"" + m_dir + "/bk/web01\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1}]}}");
+                + "\"BackupStorage\": {\"StrUriPath\": \"" + storage + "\"}, \"BackupOptions\": {}, \"StrBackupFolder\": \"web01\", \"StrMountPath\": \"" + storage + "/web01\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1}]}}");
             Assert.Contains("\"IError\": 0", reply);
             var vm = Newtonsoft.Json.Linq.JObject.Parse(Call("GetVCenter", "{\"addMsg\": {" + Host() + "}}")).SelectToken("$..VecMachines[?(@.StrName == 'web01-instant')]");
             string disk = vm.SelectToken("VecDisks[1].StrStoragePath").ToString();
@@ -347,8 +361,8 @@ namespace Tests.UtilService
             Assert.Equal(File.ReadAllBytes(m_dir + "/model/vmfs/volumes/datastore1/web01/web01_1-flat.vmdk"),
                 File.ReadAllBytes(m_dir + "/model/vmfs/volumes/" + disk.Substring(1, disk.IndexOf(']') - 1) + "/web01-instant/web01_1-flat.vmdk"));
             Assert.Equal("0", Call("FastRestoreDelete", "{\"iTaskID\": 38, \"execParam\": {\"IStartTime\": 0, \"StrName\": \"web01-instant\", \"StrUuid\": \"" + vm["StrUuid"] + "\", \"StrVCenterIP\": \"127.0.0.1\", \"IVCenterPort\": "
-                + m_vcPort + ", \"StrVCenterUserName\": \"root\", \"StrVCenterPassword\": \"vmware\", \"StrVHostIP\": \"127.0.0.1\", \"StrMountPath\": \"" + m_dir + "/bk/web01\", \"BackupStorage\": {\"StrUriPath\": \"" + m_dir + "/bk\"}}}"));
-            Assert.Equal(new[] { m_dir + "/bk/web01" }, Directory.GetDirectories(m_dir + "/bk"));
+                + m_vcPort + ", \"StrVCenterUserName\": \"root\", \"StrVCenterPassword\": \"vmware\", \"StrVHostIP\": \"127.0.0.1\", \"StrMountPath\": \"" + storage + "/web01\", \"BackupStorage\": {\"StrUriPath\": \"" + storage + "\"}}}"));
+            Assert.Equal(new[] { storage + "/web01" }, Directory.GetDirectories(storage));
             Assert.DoesNotContain("web01-instant", Call("GetVCenter", "{\"addMsg\": {" + Host() + "}}"));
         }
 
