@@ -28,9 +28,8 @@ namespace VMM65 {
         internal string Message { get; private set; }
 
         internal static PaidSdkRestorePreflightResult Succeeded(IDisposable targetLock) {
-            // A successful preflight still reports the InvalidResidual state; callers should go by
-            // Success, not HealthState.
-            return new PaidSdkRestorePreflightResult(true, PaidSdkRestoreHealthState.InvalidResidual,
+            // A successful preflight has proved the target absent.
+            return new PaidSdkRestorePreflightResult(true, PaidSdkRestoreHealthState.Absent,
                 string.Empty, string.Empty, targetLock);
         }
 

@@ -34,13 +34,14 @@ namespace VMM65
 
     /// <summary>
     /// Sorts a VM found at the target: ValidConflict blocks restore, InvalidResidual is leftover
-    /// that cleanup may remove.
+    /// that cleanup may remove; Absent is a target with nothing there (a successful preflight).
     /// </summary>
     internal enum PaidSdkRestoreHealthState
     {
         ValidConflict = 0,
         InvalidResidual = 1,
         Unknown = 2,
+        Absent = 3,
     }
 
     /// <summary>
