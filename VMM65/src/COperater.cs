@@ -2940,7 +2940,15 @@ namespace VMM65
                     ptr = Marshal.AllocHGlobal(iByte.Length);
                     Marshal.Copy(iByte, 0, ptr, iByte.Length);
                     iRet = CFileHelper.WriteFile(filename, ptr, (uint)rms.ToArray().Length, true);
-                    bRet = true;
+                    if (iRet != 0)
+                    {
+                        m_ErrorInfo.SetErrorInfo(4242, iRet, "");
+                        CLog.WriteLine("SaveVmCongfigInfo Faild; WriteFile error: " + iRet);
+                    }
+                    else
+                    {
+                        bRet = true;
+                    }
                 }
                 catch (Exception e)
                 {

@@ -812,7 +812,15 @@ namespace VMM65
                     unmanagedPointer = Marshal.AllocHGlobal(bytes.Length);
                     Marshal.Copy(bytes, 0, unmanagedPointer, bytes.Length);
                     iret = VDDKWrapper.CFileHelper.WriteFile(filename, unmanagedPointer, (uint)ms.ToArray().Length, true);
-                    ret = true;
+                    if (iret != 0)
+                    {
+                        m_ErrorInfo.SetErrorInfo(VdpErrorCode.BACKUP_ERR_SAVE_VMCONFIG_FAILED, iret, "[SaveVmCongfigInfo] WriteFile error: " + iret);
+                        CLog.WriteLine("SaveVmCongfigInfo Faild; WriteFile error: " + iret);
+                    }
+                    else
+                    {
+                        ret = true;
+                    }
                 }
                 catch (Exception ex)
                 {

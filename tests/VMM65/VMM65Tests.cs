@@ -156,6 +156,19 @@ namespace Tests.VMM65
             vc.disconnect();
         }
 
+        [Fact]
+        public void SavingTheConfigurationIntoAMissingFolderFails()
+        {
+            // the writer cannot create the file: the save says so
+            CvCenter vc; CVirtualMachine vm; string thumbprint;
+            Connect(out vc, out vm, out thumbprint);
+            string cfg = Path.Combine(m_root, "missing", "config.aci");
+            int changeIds;
+            Assert.False(new VhdOperater(vc.GetConnect(), vc.GetExsi("127.0.0.1")).SaveVmCongfigInfo(cfg, vm.GetMor(), out changeIds));
+            Assert.False(new COperater(vc.GetConnect()).SaveVmCongfigInfo(cfg, vm.GetMor()));
+            vc.disconnect();
+        }
+
         /// <summary>UtilService BackupExecV3 on the paid host into storage/vm1/"20261216 FULL" (a virtual disk image).</summary>
         string BackupV3(CvCenter vc, CVirtualMachine vm, string thumbprint)
         {
