@@ -1929,7 +1929,8 @@ namespace VMM65
                         }
                     }else
                     {
-                        m_ErrorInfo = vm.GetErrorInfo();
+                        m_ErrorInfo = new CErrorInfo();
+                        m_ErrorInfo.SetErrorInfo(4218, 0, "restore config failed: can not find the vm config file in backup dir.");
                         error = m_ErrorInfo.GetErrorCode();
                         goto end_restore;
                     }

@@ -157,6 +157,22 @@ namespace Tests.VMM65
         }
 
         [Fact]
+        public void FreeHostRestoreFromAPointWithoutItsVmxFails()
+        {
+            // RestoreExec on a free host: the point holds config.aci but no .vmx, so the machine's configuration cannot come back
+            CvCenter vc; CVirtualMachine vm; string thumbprint;
+            Assert.Equal(0, Backup(out vc, out vm, out thumbprint));
+            var point = Point + " FULL";
+            Assert.Empty(Directory.GetFiles(point, "*.vmx"));
+            vc.disconnect();
+            Connect(out vc, out vm, out thumbprint);
+            vm.PowerOnVm();
+            Assert.NotEqual(0, new COperater(vc.GetConnect()).RestoreExistVirtualMachine(vm, thumbprint, point, new List<string> { point },
+                new List<RESTORE_DISK>(), 0, 0L, "", "", true));
+            vc.disconnect();
+        }
+
+        [Fact]
         public void SavingTheConfigurationIntoAMissingFolderFails()
         {
             // the writer cannot create the file: the save says so
