@@ -1414,9 +1414,9 @@ namespace GARVEVAN.SshIns
 
                     if (j > 0)
                     {
-                        // j indexes the list for this disk, not backTrees. The two only match
-                        // while every backup contributes one entry for this disk.
-                        string pathTo1 = basePath + backTrees[j - 1].SaveDirectory + split + dict[key][j-1].srcDisk;
+                        // The parent CID is read from the previous entry's source descriptor,
+                        // which srcDisk holds as a full path.
+                        string pathTo1 = dict[key][j-1].srcDisk;
                         string pathTo2 = "ffffffff";
                         if (File.Exists(pathTo1))
                             pathTo2 = GetCID(pathTo1);

@@ -87,5 +87,21 @@ namespace Tests.SshIns
             Assert.Equal("data+", File.ReadAllText(Path.Combine(dest, "web-flat.vmdk")));
             Assert.Contains("ddb.deletable = \"false\"", File.ReadAllLines(Path.Combine(dest, "web.vmdk")));
         }
+
+        [Fact]
+        public void InstantChainCopyKeepsTheParentsCid()
+        {
+            // a full and an incremental point of one disk: the copied child names its parent's CID
+            Directory.CreateDirectory(Path.Combine(dir, "1"));
+            Directory.CreateDirectory(Path.Combine(dir, "2"));
+            Directory.CreateDirectory(Path.Combine(dir, "ins"));
+            Write("1/web.vmdk", "CID=1a2b3c4d", "parentCID=ffffffff");
+            Write("2/web-000001.vmdk", "CID=5e6f7a8b", "parentCID=1a2b3c4d", "parentFileNameHint=\"web.vmdk\"");
+            BackupTree.SaveBackupHistory(Path.Combine(dir, "2"), new List<BackupTree> {
+                new BackupTree { Index = 0, DiskNames = { "web.vmdk" }, SaveDirectory = "1" },
+                new BackupTree { Index = 1, DiskNames = { "web-000001.vmdk" }, SaveDirectory = "2" } });
+            InstantHelper.CopyFilesIns(Path.Combine(dir, "2"), Path.Combine(dir, "ins"), new List<string>());
+            Assert.Contains("parentCID=1a2b3c4d", File.ReadAllLines(Path.Combine(dir, "ins", "web-000001.vmdk")));
+        }
     }
 }
