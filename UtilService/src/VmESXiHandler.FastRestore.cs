@@ -635,28 +635,28 @@ namespace UtilService
                                     string strPath = "";
                                     string rootDir = "";
 
-                                    // A VM found by UUID or name is unregistered first. When none
-                                    // is found the files are still deleted from the folder path
-                                    // given in the request.
-                                    CVirtualMachine cv = GetVmEntity(execParam.StrUuid, exsi, execParam.StrName);
-                                    if (cv != null)
-                                    {
-                                        var result = operater.UnresgisterVM(exsi.m_bFree, execParam.StrName, cv.VmId);
-                                        vmError = result.Item1;
-                                        if (vmError == 0)
-                                        {
-                                            strPath = result.Item2;
-                                            rootDir = result.Item3;
-                                        }
-
-                                        CLog.WriteLine("unreg result,code:" + vmError);
-                                        delVmName = cv.m_strName;
-                                    }
-                                    if (vmError != 0)
-                                        return;
-
                                     try
                                     {
+                                        // A VM found by UUID or name is unregistered first. When none
+                                        // is found the files are still deleted from the folder path
+                                        // given in the request.
+                                        CVirtualMachine cv = GetVmEntity(execParam.StrUuid, exsi, execParam.StrName);
+                                        if (cv != null)
+                                        {
+                                            var result = operater.UnresgisterVM(exsi.m_bFree, execParam.StrName, cv.VmId);
+                                            vmError = result.Item1;
+                                            if (vmError == 0)
+                                            {
+                                                strPath = result.Item2;
+                                                rootDir = result.Item3;
+                                            }
+
+                                            CLog.WriteLine("unreg result,code:" + vmError);
+                                            delVmName = cv.m_strName;
+                                        }
+                                        if (vmError != 0)
+                                            return;
+
                                         //如果虚拟机信息中没有路径，则通过虚拟机名称组合
                                         if (strPath.Length == 0 && !string.IsNullOrEmpty(execParam.StrVMFolder) && execParam.StrVMFolder.IndexOf("/") > 0)
                                         {

@@ -367,6 +367,14 @@ namespace Tests.UtilService
         }
 
         [Fact]
+        public void FastRestoreDeleteWithoutAUuidFailsAndTheServiceStaysUp()
+        {
+            Assert.NotEqual("0", Call("FastRestoreDelete", "{\"iTaskID\": 39, \"execParam\": {\"IStartTime\": 0, \"StrName\": \"web01\", \"StrVCenterIP\": \"127.0.0.1\", \"IVCenterPort\": "
+                + m_vcPort + ", \"StrVCenterUserName\": \"root\", \"StrVCenterPassword\": \"vmware\", \"StrVHostIP\": \"127.0.0.1\", \"BackupStorage\": {\"StrUriPath\": \"" + m_dir + "/bk\"}}}"));
+            Assert.Contains("\"StrName\": \"web01\"", Call("GetVCenter", "{\"addMsg\": {" + Host() + "}}"));
+        }
+
+        [Fact]
         public void RestoreOnAFreeHostBringsTheDiskBack()
         {
             Process.Start("/usr/bin/python3", "\"" + Path.Combine(m_repo, "UtilService/examples/host.py") + "\" \"" + m_dir + "/model\" free").WaitForExit();
