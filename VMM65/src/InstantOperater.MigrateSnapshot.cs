@@ -286,6 +286,8 @@ namespace VMM65
                         blanceCount++;
                         if (blanceCount == 1)
                         {
+                            this.ClearSnapshot(snapsMor, isFreeEsxi, vm);
+                            snapsMor = null;
                             CLog.WriteLine("send power off cmd.", "E:\\ProjectWorktrees\\v4.6.3\\repos\\Vmware\\src\\VMM6.5\\Instant\\InstantOperater.cs", 3812);
                             System.Threading.Thread.Sleep(1000);
                             m_callBack.SetTaskActionProgress(emVMTaskAction.eVMCloseDown, 0);//关机收尾

@@ -253,6 +253,16 @@ namespace Tests.UtilService
             finally { Directory.Delete("/AOMEI NFS Mount/" + mount, true); }
         }
 
+        // a V2 point of web01 in the NFS mount folder (task), and the instant VM web01-instant run from it on 127.0.0.1 (task + 1)
+        void InstantVmFromV2Point(int task, string mount, string nfs)
+        {
+            Call("BackupExecV2", Backup(task, Uuid, "web01").Replace("\"DependePoint\": {}", "\"DependePoint\": {}, \"StrMountPath\": \"" + mount + "/web01\""));
+            Call("FastRestoreExec", "{\"iTaskID\": " + (task + 1) + ", \"execParam\": {\"IStartTime\": 0, \"Header\": {}, \"ListVMs\": [{\"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort
+                + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", \"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"web01-instant\", \"ITargetCpus\": 1, \"ITargetCpuCores\": 1, "
+                + "\"ITargetMemorySize\": 1024, \"BIsPowerOn\": true, \"StrTargetVMUuid\": \"\", \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore1/\", \"VecTargetDisks\": [], \"PointList\": [], "
+                + "\"BackupStorage\": {\"StrUriPath\": \"/AOMEI NFS Mount\"}, \"BackupOptions\": {}, \"StrBackupFolder\": \"web01\", \"StrMountPath\": \"" + nfs + "/web01\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1}]}}");
+        }
+
         [Fact]
         public void RelocateMovesTheInstantVmToTheOtherHostOfTheVCenter()
         {
@@ -262,11 +272,7 @@ namespace Tests.UtilService
             string mount = Path.GetFileName(m_dir), nfs = "/AOMEI NFS Mount/" + mount, volumes = m_dir + "/model/vmfs/volumes/";
             try
             {
-                Call("BackupExecV2", Backup(22, Uuid, "web01").Replace("\"DependePoint\": {}", "\"DependePoint\": {}, \"StrMountPath\": \"" + mount + "/web01\""));
-                Call("FastRestoreExec", "{\"iTaskID\": 23, \"execParam\": {\"IStartTime\": 0, \"Header\": {}, \"ListVMs\": [{\"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort
-                    + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", \"StrTargetVHostIP\": \"127.0.0.1\", \"StrTargetName\": \"web01-instant\", \"ITargetCpus\": 1, \"ITargetCpuCores\": 1, "
-                    + "\"ITargetMemorySize\": 1024, \"BIsPowerOn\": true, \"StrTargetVMUuid\": \"\", \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore1/\", \"VecTargetDisks\": [], \"PointList\": [], "
-                    + "\"BackupStorage\": {\"StrUriPath\": \"/AOMEI NFS Mount\"}, \"BackupOptions\": {}, \"StrBackupFolder\": \"web01\", \"StrMountPath\": \"" + nfs + "/web01\", \"StrBackuptime\": \"T1\", \"IBackupMode\": 1}]}}");
+                InstantVmFromV2Point(22, mount, nfs);
                 // a guest write (HostModel.md) into the instant VM's first disk, which the relocate must carry over
                 var top = DiskDescriptor.Read(m_dir + "/model" + Vmx.Read(volumes + "datastore1/web01-instant/web01-instant.vmx")["scsi0:0.fileName"]);
                 byte[] written = Enumerable.Repeat((byte)0x5a, 65536).ToArray(), disk0 = File.ReadAllBytes(volumes + "datastore1/web01/web01-flat.vmdk");
@@ -284,6 +290,29 @@ namespace Tests.UtilService
                 Assert.Equal(File.ReadAllBytes(volumes + "datastore1/web01/web01_1-flat.vmdk"), File.ReadAllBytes(volumes + "datastore2/web01-moved/web01_1-flat.vmdk"));
                 var host2 = Newtonsoft.Json.Linq.JObject.Parse(Call("GetVCenter", "{\"addMsg\": {" + Host() + "}}")).SelectToken("$.VecHosts[?(@.StrIP == '127.0.0.2')]");
                 Assert.Contains("\"web01-moved\"", host2.ToString());
+            }
+            finally { Directory.Delete(nfs, true); }
+        }
+
+        [Fact]
+        public void RelocateWithNoGuestWritesLeavesNoMigrationSnapshotOnTheInstantVm()
+        {
+            // the first pass finds nothing changed since the point: its snapshot goes before the final pass takes another,
+            // and the instant VM keeps only the snapshots it had
+            Process.Start("/usr/bin/python3", "\"" + Path.Combine(m_repo, "UtilService/examples/host.py") + "\" \"" + m_dir + "/model\" vcenter").WaitForExit();
+            string mount = Path.GetFileName(m_dir), nfs = "/AOMEI NFS Mount/" + mount;
+            try
+            {
+                InstantVmFromV2Point(42, mount, nfs);
+                string id = Newtonsoft.Json.Linq.JObject.Parse(Call("GetVCenter", "{\"addMsg\": {" + Host() + "}}")).SelectToken("$..VecMachines[?(@.StrName == 'web01-instant')].StrUuid").ToString();
+                Func<int[]> snapshots = () => new HostModel(m_dir + "/model").Load().vms.Single(v => v.name == "web01-instant").snapshots.Select(s => s.id).ToArray();
+                int[] before = snapshots();
+                Assert.Contains("\"IError\": 0", Call("RelocateVMachine", "{\"iTaskID\": 44, \"execParam\": {\"IStartTime\": 0, \"ListVMs\": [{\"BIsSrcVHost\": 1, \"StrSrcVCenterIP\": \"127.0.0.1\", \"ISrcVCenterPort\": " + m_vcPort
+                    + ", \"StrSrcVCenterUserName\": \"root\", \"StrSrcVCenterPassword\": \"vmware\", \"StrSrcVHostIP\": \"127.0.0.1\", \"StrSrcRealUuid\": \"" + id + "\", \"StrSrcUuid\": \"web01\", \"StrSrcName\": \"web01-instant\", "
+                    + "\"BIsTargetVHost\": true, \"StrTargetVCenterIP\": \"127.0.0.1\", \"ITargetVCenterPort\": " + m_vcPort + ", \"StrTargetVCenterUserName\": \"root\", \"StrTargetVCenterPassword\": \"vmware\", "
+                    + "\"StrTargetVHostIP\": \"127.0.0.2\", \"StrTargetName\": \"web01-moved\", \"ITargetMemorySize\": 1024, \"ITargetCpus\": 1, \"ITargetCpuCores\": 1, \"StrTargetStorage\": \"ds:///vmfs/volumes/datastore2/\", \"BackupPoint\": {\"StrBackuptime\": \"T1\", \"IBackupMode\": 1, "
+                    + "\"StrBackupFolder\": \"" + mount + "/web01\", \"BackupStorage\": {\"StrUriPath\": \"/AOMEI NFS Mount\"}}}]}}"));
+                Assert.Equal(before, snapshots());
             }
             finally { Directory.Delete(nfs, true); }
         }
