@@ -299,10 +299,11 @@ namespace VMM65
             IList<ExistVmDeviceAction> completedActions,
             ExistVmDeviceBindingSet bindings = null,
             IList<VmRestoreHardwarePlanDiagnostic> warnings = null,
-            ExistVmRestoreState originalState = null)
+            ExistVmRestoreState originalState = null,
+            IList<VirtualDeviceConfigSpec> rollbackChanges = null)
         {
-            // A failure never carries rollback changes or detached disk backings; both come back
-            // as empty lists.
+            // A failure never carries detached disk backings, and carries rollback changes only
+            // when they are given; missing ones come back as empty lists.
             return new ExistVmReconcileExecutionResult(
                 false,
                 errorCode,
@@ -310,7 +311,7 @@ namespace VMM65
                 faultType,
                 bindings,
                 completedActions,
-                null,
+                rollbackChanges,
                 null,
                 warnings,
                 originalState);

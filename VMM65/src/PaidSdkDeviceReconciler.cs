@@ -26,6 +26,7 @@ namespace VMM65
             List<VmRestoreHardwarePlanDiagnostic> warnings = new List<VmRestoreHardwarePlanDiagnostic>();
             ExistVmDeviceBindingSet partialBindings = new ExistVmDeviceBindingSet();
             ExistVmRestoreState original = null;
+            List<Vim25Api.VirtualDeviceConfigSpec> preparedDeviceRollback = new List<Vim25Api.VirtualDeviceConfigSpec>();
             if (plan == null || plan.Desired == null)
                 return CompleteReconcile("PrepareRequiredDevices", vm, 0, Failed("reconcile-plan-missing", null, completed, null, null, null));
             try
@@ -83,6 +84,13 @@ namespace VMM65
                         new Vim25Api.VirtualMachineConfigSpec { deviceChange = changes.ToArray() },
                         "prepare-required-devices");
                     if (!task.Success) return FailPreparationAndRollback(vm, original, partialBindings, completed, warnings, Failed(task, completed));
+                    // What the task added is recorded for removal, and what it edited for putting
+                    // back, so that a failure from here on leaves no prepared device behind.
+                    ISet<int> keysBefore = new HashSet<int>(config.hardware.device.Select(x => x.key));
+                    preparedDeviceRollback.AddRange(_operations.ReadConfig(vm).hardware.device.Where(x => !keysBefore.Contains(x.key))
+                        .OrderBy(x => x is Vim25Api.VirtualController ? 1 : 0).Select(x => Remove(x, destroyBacking: false)));
+                    preparedDeviceRollback.AddRange(plan.Actions.Where(x => x.DeviceKind == ExistVmDeviceKind.Network && x.Kind == ExistVmDeviceActionKind.Update &&
+                        IsBootRequired(plan, x) && x.CurrentDeviceKey.HasValue).Select(x => Edit(x.CurrentDevice)));
                 }
                 Vim25Api.VirtualMachineConfigInfo current = null;
                 // When a controller was added, its placeholder keys are out of date once the task
@@ -94,7 +102,7 @@ namespace VMM65
                     if (!HasDevices(current))
                     {
                         return FailPreparationAndRollback(vm, original, partialBindings, completed, warnings,
-                            Failed("required-controller-inventory-missing", null, completed));
+                            Failed("required-controller-inventory-missing", null, completed), preparedDeviceRollback);
                     }
                     // From here on, every planned controller must bind to exactly one live
                     // controller. If one does not, an exception is thrown, and the catch block
@@ -104,13 +112,13 @@ namespace VMM65
                 ExistVmReconcileExecutionResult sequentialFailure;
                 if (!AddRestoreDisksSequentially(vm, plan, controllerKeys, keys, newTaskBackings, partialBindings, completed, ref current, out sequentialFailure))
                 {
-                    return FailPreparationAndRollback(vm, original, partialBindings, completed, warnings, sequentialFailure);
+                    return FailPreparationAndRollback(vm, original, partialBindings, completed, warnings, sequentialFailure, preparedDeviceRollback);
                 }
                 if (current == null) current = _operations.ReadConfig(vm);
                 if (!HasDevices(current))
                 {
                     return FailPreparationAndRollback(vm, original, partialBindings, completed, warnings,
-                        Failed("required-device-inventory-missing", null, completed));
+                        Failed("required-device-inventory-missing", null, completed), preparedDeviceRollback);
                 }
                 // Network cards and CD-ROMs that are not boot-required are handled as best effort.
                 // Their failures become warnings and never stop preparation.
@@ -121,7 +129,7 @@ namespace VMM65
                 // Bindings compare against the config from before the prepare tasks, so that newly
                 // created network cards can be told apart from existing ones.
                 if (!TryBuildBindings(plan, config, refreshed, newTaskBackings, warnings, out bindings, out outboundError))
-                    return FailPreparationAndRollback(vm, original, partialBindings, completed, warnings, Failed(outboundError, null, completed));
+                    return FailPreparationAndRollback(vm, original, partialBindings, completed, warnings, Failed(outboundError, null, completed), preparedDeviceRollback);
                 // The rollback specs are built while the prepared devices are still bound.
                 // Rollback can then remove or revert them later without matching again.
                 IList<Vim25Api.VirtualDeviceConfigSpec> preparedRollback = BuildPreparedRollbackChanges(plan, refreshed, bindings);
@@ -136,7 +144,7 @@ namespace VMM65
                     return CompleteReconcile("PrepareRequiredDevices", vm, plan == null || plan.Desired == null ? 0 : plan.Desired.Disks.Count,
                         Failed(ex.GetType().Name + ": " + ex.Message, ex.GetType().Name, completed, null, null, null));
                 return FailPreparationAndRollback(vm, original, partialBindings, completed, warnings,
-                    Failed(ex.GetType().Name + ": " + ex.Message, ex.GetType().Name, completed, null, null, null));
+                    Failed(ex.GetType().Name + ": " + ex.Message, ex.GetType().Name, completed, null, null, null), preparedDeviceRollback);
             }
         }
 
@@ -689,10 +697,11 @@ namespace VMM65
             ExistVmDeviceBindingSet partialBindings,
             IList<ExistVmDeviceAction> completed,
             IList<VmRestoreHardwarePlanDiagnostic> warnings,
-            ExistVmReconcileExecutionResult primary)
+            ExistVmReconcileExecutionResult primary,
+            IList<Vim25Api.VirtualDeviceConfigSpec> preparedRollback = null)
         {
-            // The primary failure is rebuilt with the partial bindings and the original state,
-            // because rollback reads both from it.
+            // The primary failure is rebuilt with the partial bindings, the original state and the
+            // prepared devices' rollback changes, because rollback reads them from it.
             ExistVmReconcileExecutionResult primaryFailure = ExistVmReconcileExecutionResult.Failed(
                 primary.ErrorCode,
                 primary.ErrorMessage,
@@ -700,7 +709,8 @@ namespace VMM65
                 completed,
                 partialBindings,
                 warnings,
-                original);
+                original,
+                preparedRollback);
             ExistVmReconcileExecutionResult rollback = RollbackPreparedDevices(vm, primaryFailure);
             // The primary error stays the reported cause. A rollback failure is only added to the
             // message.

@@ -231,6 +231,29 @@ namespace Tests.VMM65
         }
 
         [Fact]
+        public void FailedRestoreIntoTheExistingMachineRemovesTheControllerItAdded()
+        {
+            // the machine's disk now sits on a SATA controller, and the point's disk file cannot be attached (a folder has
+            // its name): the SCSI controller added for it goes again, the machine's own disk comes back
+            CvCenter vc; CVirtualMachine vm; string thumbprint;
+            Connect(out vc, out vm, out thumbprint);
+            string image = BackupV3(vc, vm, thumbprint), folder = Path.GetDirectoryName(Flat);
+            File.Move(Path.Combine(folder, "vm1.vmdk"), Path.Combine(folder, "vm1-cur.vmdk"));
+            Directory.CreateDirectory(Path.Combine(folder, "vm1.vmdk"));
+            var vmx = Vmx.Read(Path.Combine(folder, "vm1.vmx"));
+            vmx.RemovePrefix("scsi0");
+            vmx["sata0.present"] = "TRUE"; vmx["sata0:0.present"] = "TRUE"; vmx["sata0:0.fileName"] = "vm1-cur.vmdk";
+            vmx.Write(Path.Combine(folder, "vm1.vmx"));
+            var op = new VhdOperater(vc.GetConnect(), vc.GetExsi("127.0.0.1"), null, null);
+            op.SetCallBack(NoTaskService, 1);
+            Assert.NotEqual(0, op.RestoreExistVirtualMachine(vm, thumbprint, image, new List<string> { image }, new List<RESTORE_DISK>(), 0, 0, "", "", false));
+            vmx = Vmx.Read(Path.Combine(folder, "vm1.vmx"));
+            Assert.Null(vmx["scsi0.present"]);
+            Assert.Equal("vm1-cur.vmdk", vmx["sata0:0.fileName"]);
+            vc.disconnect();
+        }
+
+        [Fact]
         public void RestoreV3PointToANewMachine()
         {
             // UtilService RestoreExecV2 to a new VM from a V3 point
