@@ -1049,8 +1049,8 @@ namespace WELBELOR.HyperV.API
                 return true;
             }
             // A PowerShell connection is tested only for remote hosts. If the local WSMan test
-            // fails, WinRM is started and remoting is enabled. In both branches TrustedHosts is
-            // set to *, so the client can reach hosts outside its domain.
+            // fails, WinRM is started and remoting is enabled. In both branches the tested host is
+            // added to TrustedHosts, so the client can reach it outside its domain.
             string ret = PSHelper.TestWSMan("test-wsman localhost");
             string[] svrs = new string[] { "WinRM" };
             if (string.IsNullOrEmpty(ret))
@@ -1074,7 +1074,7 @@ namespace WELBELOR.HyperV.API
                 ret1 = PSHelper.ExecuteCommand(null, "winrm quickconfig");
                 if (!string.IsNullOrEmpty(ret1))
                     logs.Add("Winrm:" + ret1);
-                ret1 = PSHelper.ExecuteCommand(null, "Set-Item -Path WSMan:\\localhost\\client\\trustedhosts -Value * -Force");
+                ret1 = PSHelper.ExecuteCommand(null, "Set-Item -Path WSMan:\\localhost\\client\\trustedhosts -Value \"" + EscapeDoubleQuoted(_trustAddress) + "\" -Concatenate -Force");
                 if (!string.IsNullOrEmpty(ret1))
                     logs.Add("setitem:" + ret1);
 
@@ -1085,7 +1085,7 @@ namespace WELBELOR.HyperV.API
             {
                 //  run force
                 logs.Add("test wsman locak return:." + ret);
-                var ret2 = PSHelper.ExecuteCommand(null, "Set-Item -Path WSMan:\\localhost\\client\\trustedhosts -Value * -Force");
+                var ret2 = PSHelper.ExecuteCommand(null, "Set-Item -Path WSMan:\\localhost\\client\\trustedhosts -Value \"" + EscapeDoubleQuoted(_trustAddress) + "\" -Concatenate -Force");
                 if (!string.IsNullOrEmpty(ret2))
                     logs.Add("setitem:" + ret2);
                 logs.Add("test local result:pass");
