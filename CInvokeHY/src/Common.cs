@@ -27,10 +27,9 @@ namespace CInvokeHY
         Pausing = 10,
         Resuming = 11,
         /// <summary>
-        /// Saved shares the value 6 with Starting, so the two compare equal and ToString may print
-        /// either name.
+        /// Saved has a value of its own, after Resuming, so it never compares equal to Starting.
         /// </summary>
-        Saved=6
+        Saved=12
     }
 
 }

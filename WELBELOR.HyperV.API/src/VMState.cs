@@ -9,10 +9,9 @@ public enum VMState
 	Starting = 6,
 	Snapshotting = 7,
 	/// <summary>
-	/// Shares the value 6 with Starting, so the two compare equal and switch on either matches the
-	/// same case.
+	/// Has a value of its own, after Resuming, so it never compares equal to Starting.
 	/// </summary>
-	Saved = 6,
+	Saved = 12,
 	Saving = 8,
 	Stopping = 9,
 	Pausing = 10,

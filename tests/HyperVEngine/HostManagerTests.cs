@@ -156,5 +156,11 @@ $v.VMId.ToString()").ToUpper();
             Assert.Equal("Task is cancelled.", WelbelorEnum.GetErrorCode(ErrCodes.TaskCancelled).Item2);
             Assert.Equal("未知错误", WelbelorEnum.GetErrorCode(1).Item2);
         }
+
+        [Fact]
+        public void ASavedStateIsNotTakenForStarting()
+        {
+            Assert.NotEqual(WMIVmInfo.ConvertVMStateToStr(VMState.Starting), WMIVmInfo.ConvertVMStateToStr(VMState.Saved));
+        }
     }
 }
