@@ -125,6 +125,8 @@ namespace WELBELOR.HyperV.API
             // vmConfig.SnapshotFileLocation.
             this.InitVmConfig(vm);
             this.vmConfig.Generation = srcvm.Generation;
+            this.vmConfig.ProcessorCount = srcvm.ProcessorCount;
+            this.vmConfig.MemoryStartup = srcvm.MemoryStartup;
             this.vmConfig.SnapshotFileLocation = srcvm.SnapshotFileLocation;
 
             this.MountPoint = GetMountPoint(vm.VmID);
@@ -972,7 +974,7 @@ namespace WELBELOR.HyperV.API
                 if (this.Context.Network != null && !string.IsNullOrEmpty(this.Context.Network.SwitchUuid)) switchName1 = this.Context.Network.SwitchUuid;
                 RemoteRegVmEntity regVm = new RemoteRegVmEntity()
                 {
-                    MemorySize = Context.MemorySize > 0 ? Context.MemorySize : vmConfig.MemoryAssigned,
+                    MemorySize = Context.MemorySize > 0 ? Context.MemorySize : vmConfig.MemoryStartup,
                     hardDisks = hardDisks,
                     Generation = vmConfig.Generation == 0 ? 1 : vmConfig.Generation,
                     CpuCores = cpuCount,
@@ -1076,7 +1078,7 @@ namespace WELBELOR.HyperV.API
                 }
 
                 sCommand.Append(string.Format(" -Generation {0}", vmGen));
-                sCommand.Append(string.Format(" -MemoryStartupBytes {0}", Context.MemorySize > 0 ? Context.MemorySize : vmConfig.MemoryAssigned));
+                sCommand.Append(string.Format(" -MemoryStartupBytes {0}", Context.MemorySize > 0 ? Context.MemorySize : vmConfig.MemoryStartup));
                 sCommand.Append(" -Name " + PsQuote(Context.NewVMName ?? vm.Name));
                 if (!string.IsNullOrEmpty(vmConfig.SwitchName))
                     sCommand.Append(" -SwitchName " + PsQuote(vmConfig.SwitchName));

@@ -139,6 +139,8 @@ namespace WELBELOR.HyperV.API
 
             InitVmConfig(vm);
             vmConfig.Generation = vmInfos.Generation;
+            vmConfig.ProcessorCount = vmInfos.ProcessorCount;
+            vmConfig.MemoryStartup = vmInfos.MemoryStartup;
             vmConfig.SnapshotFileLocation = vmInfos.SnapshotFileLocation;
             // MountPoint can come from the instant cache or from the snapshot location. VmWorkPath
             // is its parent folder, and ConvertPath uses both to remap disk paths.
@@ -939,7 +941,7 @@ namespace WELBELOR.HyperV.API
                     switchName = Context.Network.SwitchUuid;
                 RemoteRegVmEntity rg = new RemoteRegVmEntity()
                 {
-                    MemorySize = this.Context.MemorySize > 0 ? Context.MemorySize : vmConfig.MemoryAssigned,
+                    MemorySize = this.Context.MemorySize > 0 ? Context.MemorySize : vmConfig.MemoryStartup,
                     hardDisks = hardDisks,
                     Generation = vmConfig.Generation == 0 ? 1 : vmConfig.Generation,
                     CpuCores = cpuCores,
@@ -1039,7 +1041,7 @@ namespace WELBELOR.HyperV.API
                 }
 
                 builder.Append(string.Format(" -Generation {0}", vmConfig.Generation == 0 ? 1 : vmConfig.Generation));
-                builder.Append(string.Format(" -MemoryStartupBytes {0}", this.Context.MemorySize > 0 ? Context.MemorySize : vmConfig.MemoryAssigned));
+                builder.Append(string.Format(" -MemoryStartupBytes {0}", this.Context.MemorySize > 0 ? Context.MemorySize : vmConfig.MemoryStartup));
                 builder.Append(" -Name \"" + EscapePs(this.Context.NewVMName ?? ((BaseInfo)vm).Name) + "\"");
                 if (!String.IsNullOrEmpty(vmConfig.SwitchName))
                     builder.Append(" -SwitchName '" + vmConfig.SwitchName.Replace("'", "''") + "'");

@@ -115,6 +115,8 @@ namespace WELBELOR.HyperV.API
             //初始化VmConfig
             InitVmConfig(vm);
             vmConfig.Generation = vmInfo.Generation;
+            vmConfig.ProcessorCount = vmInfo.ProcessorCount;
+            vmConfig.MemoryStartup = vmInfo.MemoryStartup;
             vmConfig.SnapshotFileLocation = vmInfo.SnapshotFileLocation;
 
             //--- 创建ss
@@ -859,7 +861,7 @@ namespace WELBELOR.HyperV.API
                 if (Context.Network!=null && !string.IsNullOrEmpty(Context.Network.SwitchUuid)) sn = Context.Network.SwitchUuid;
                 RemoteRegVmEntity regVmEntity = new RemoteRegVmEntity
                 {
-                    MemorySize = Context.MemorySize > 0 ? Context.MemorySize : vmConfig.MemoryAssigned,
+                    MemorySize = Context.MemorySize > 0 ? Context.MemorySize : vmConfig.MemoryStartup,
                     hardDisks = hardDisks,
                     Generation = vmConfig.Generation == 0 ? 1 : vmConfig.Generation,
                     CpuCores = cpuCount,
@@ -945,7 +947,7 @@ namespace WELBELOR.HyperV.API
                     sb.Append(@" -Path """ + EscapePS(targetFolderPath) + @"""");
                 }
                 sb.Append(string.Format(@" -Generation {0}", vmConfig.Generation == 0 ? 1 : vmConfig.Generation));
-                sb.Append(string.Format(@" -MemoryStartupBytes {0}", Context.MemorySize > 0 ? Context.MemorySize : vmConfig.MemoryAssigned));
+                sb.Append(string.Format(@" -MemoryStartupBytes {0}", Context.MemorySize > 0 ? Context.MemorySize : vmConfig.MemoryStartup));
                 //新名称
                 sb.Append(@" -Name """ + EscapePS(Context.NewVMName ?? vm.Name) + @"""");
 

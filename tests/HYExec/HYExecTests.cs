@@ -135,6 +135,24 @@ Write-StandInVhd $p (Read-StandInVhdHeader $p) (ConvertTo-StandInZip @{{ 'p1/dat
         }
 
         [Fact]
+        public void AMigrateThatNamesNoCpuOrMemoryGivesTheNewVmTheSourceVmsOwn()
+        {
+            var server = new AM.TransferServer.AMTcpService();
+            server.Start(null);
+            try
+            {
+                Assert.Contains("SetTaskResult task=713 result=0", host.Task(713, "migrate", json => json.Replace("-migrated\",", "-migrated-own\",")
+                    .Replace("\"ITargetCpus\": 1, \"ITargetCpuCores\": 2, \"ITargetMemorySize\": 2147483648", "\"ITargetCpus\": 0, \"ITargetCpuCores\": 0, \"ITargetMemorySize\": 0")));
+                string cpuAndMemory = "(Get-VM -Name '{0}' | ForEach-Object {{ \"$($_.ProcessorCount) $($_.MemoryStartup)\" }})";
+                Assert.Equal(HYExecHost.Run(string.Format(cpuAndMemory, host.Name)), HYExecHost.Run(string.Format(cpuAndMemory, host.Name + "-migrated-own")));
+            }
+            finally
+            {
+                typeof(System.ServiceProcess.ServiceBase).GetMethod("OnStop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(server, null);
+            }
+        }
+
+        [Fact]
         public void ACancelDuringABackupEndsItAsCancelled()
         {
             string output = host.Task(703, "backup", null, id =>
