@@ -2224,7 +2224,7 @@ namespace WELBELOR.HyperV.API
                             {
                                 var fileNext = restoreFiles.Find(fs => fs.Name.ToLower() == GetFileLastName(diskInChains[newIdx].Path, false).ToLower());
                                 if (fileNext != null)
-                                    fileNext.LastWriteTime.AddSeconds(1);
+                                    fileNext.LastWriteTime = fileNext.LastWriteTime.AddSeconds(1);
                             }
                             dt = disk.LastWriteTime;
                         }

@@ -2216,7 +2216,7 @@ namespace WELBELOR.HyperV.API
                             {
                                 var dInf = restoreFiles.Find(fs => fs.Name.ToLower() == GetFileLastName(matchDisks[addTme].Path).ToLower());
                                 if (dInf != null)
-                                    dInf.LastWriteTime.AddSeconds(1);
+                                    dInf.LastWriteTime = dInf.LastWriteTime.AddSeconds(1);
                             }
                             infoDate = disk.LastWriteTime;
                         }
