@@ -952,7 +952,7 @@ namespace WELBELOR.HyperV.API
                 sb.Append(@" -Name """ + EscapePS(Context.NewVMName ?? vm.Name) + @"""");
 
                 if (!string.IsNullOrEmpty(vmConfig.SwitchName))
-                    sb.Append(" -SwitchName '" + vmConfig.SwitchName + "'");
+                    sb.Append(" -SwitchName '" + vmConfig.SwitchName.Replace("'", "''") + "'");
 
                 createNewVMCommandText = sb.ToString();
                 vm.TotalPercent++;
