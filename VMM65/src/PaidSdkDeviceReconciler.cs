@@ -50,6 +50,7 @@ namespace VMM65
                 IDictionary<string, int> controllerKeys = ResolveControllerKeys(plan, config, keys);
                 List<Vim25Api.VirtualDeviceConfigSpec> changes = new List<Vim25Api.VirtualDeviceConfigSpec>();
                 HashSet<string> newTaskBackings = new HashSet<string>(StringComparer.Ordinal);
+                List<Vim25Api.VirtualDeviceConfigSpec> networkReverts = new List<Vim25Api.VirtualDeviceConfigSpec>();
                 // The order of steps is fixed. New controllers, boot-required network cards and
                 // CD-ROMs, and boot-required network updates go out in one task. Disks follow, one
                 // task per disk, so that each disk can find its controller and a free slot.
@@ -75,8 +76,10 @@ namespace VMM65
                 {
                     VmRestoreNetworkPlan desired = plan.Desired.Networks.Single(x => x.LogicalId == action.LogicalId);
                     changes.Add(Edit(BuildNetwork(desired, action.CurrentDeviceKey.Value, action.DisconnectNetwork)));
+                    networkReverts.Add(Edit(action.CurrentDevice));
                     completed.Add(action);
                 }
+                Vim25Api.VirtualMachineConfigInfo current = null;
                 if (changes.Count != 0)
                 {
                     PaidSdkTaskResult task = _operations.ReconfigureAndWait(
@@ -84,21 +87,20 @@ namespace VMM65
                         new Vim25Api.VirtualMachineConfigSpec { deviceChange = changes.ToArray() },
                         "prepare-required-devices");
                     if (!task.Success) return FailPreparationAndRollback(vm, original, partialBindings, completed, warnings, Failed(task, completed));
+                    current = _operations.ReadConfig(vm);
                     // What the task added is recorded for removal, and what it edited for putting
                     // back, so that a failure from here on leaves no prepared device behind.
                     ISet<int> keysBefore = new HashSet<int>(config.hardware.device.Select(x => x.key));
-                    preparedDeviceRollback.AddRange(_operations.ReadConfig(vm).hardware.device.Where(x => !keysBefore.Contains(x.key))
-                        .OrderBy(x => x is Vim25Api.VirtualController ? 1 : 0).Select(x => Remove(x, destroyBacking: false)));
-                    preparedDeviceRollback.AddRange(plan.Actions.Where(x => x.DeviceKind == ExistVmDeviceKind.Network && x.Kind == ExistVmDeviceActionKind.Update &&
-                        IsBootRequired(plan, x) && x.CurrentDeviceKey.HasValue).Select(x => Edit(x.CurrentDevice)));
+                    if (HasDevices(current))
+                        preparedDeviceRollback.AddRange(current.hardware.device.Where(x => !keysBefore.Contains(x.key))
+                            .OrderBy(x => x is Vim25Api.VirtualController ? 1 : 0).Select(x => Remove(x, destroyBacking: false)));
+                    preparedDeviceRollback.AddRange(networkReverts);
                 }
-                Vim25Api.VirtualMachineConfigInfo current = null;
                 // When a controller was added, its placeholder keys are out of date once the task
-                // has finished. The disks must use the keys the server gave, read from a fresh
-                // config.
+                // has finished. The disks must use the keys the server gave, read from the config
+                // read after that task.
                 if (plan.Actions.Any(x => x.DeviceKind == ExistVmDeviceKind.Controller && x.Kind == ExistVmDeviceActionKind.Add))
                 {
-                    current = _operations.ReadConfig(vm);
                     if (!HasDevices(current))
                     {
                         return FailPreparationAndRollback(vm, original, partialBindings, completed, warnings,
