@@ -292,7 +292,7 @@ namespace AM.TransferServer
                 foreach (var ta in targets)
                 {
                     if (cancelSource.IsCancellationRequested) return;
-                    if (!insVMs.Exists(ins => !string.IsNullOrEmpty(ins.TargetIQN) && ins.TargetIQN == ta.NodeAddress) && !IscsiCache.ListCaches().Exists(c => c.Details.Exists(cd => cd.CreateTime >= dtBegin.AddHours(4) && cd.TargetIQN == ta.NodeAddress)))
+                    if (!insVMs.Exists(ins => !string.IsNullOrEmpty(ins.TargetIQN) && ins.TargetIQN == ta.NodeAddress) && !IscsiCache.ListCaches().Exists(c => c.Details.Exists(cd => cd.CreateTime >= dtBegin.AddHours(-4) && cd.TargetIQN == ta.NodeAddress)))
                     {
                         if (!CheckWorkTask())
                         {
