@@ -273,18 +273,22 @@ namespace Tests.Transfer
             Assert.Equal(new[] { "live" }, InstantCache.ListInstantVMs().FindAll(c => c.MountPoint.StartsWith(dir)).ConvertAll(c => Path.GetFileName(Path.GetDirectoryName(c.MountPoint))));
         }
 
-        // A monitor pass keeps an iSCSI target that a backup listed within the last 4 hours, though no instant VM uses it.
+        // A monitor pass keeps an iSCSI target and its portal that a backup listed within the last 4 hours, though no
+        // instant VM uses them (a portal to remove is logged, then handed to iscsicli).
         [Fact]
-        public void MonitorKeepsIscsiTargetOfRecentBackup()
+        public void MonitorKeepsIscsiPortalAndTargetOfRecentBackup()
         {
             const string iqn = "iqn.2020-01.test:recent";
-            TransferPSHelper.ExecuteCommand(null, "Use-StandInState -Write { param($s) $s.Iscsi.Portals += , [ordered]@{ TargetPortalAddress = '127.0.0.9'; TargetPortalPortNumber = 3261 }; $s.Iscsi.Targets += , [ordered]@{ NodeAddress = '" + iqn + "'; Portal = '127.0.0.9:3261' }; $s.Iscsi.Sessions += , [ordered]@{ SessionIdentifier = '1-2'; TargetNodeAddress = '" + iqn + "'; Portal = '127.0.0.9:3261' } } | Out-Null");
+            string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log", "transfer.log");
+            int logged = File.Exists(log) ? File.ReadAllText(log).Length : 0;
             IscsiCache.AddCache("127.0.0.9", 3261, iqn, 1);
+            TransferPSHelper.ExecuteCommand(null, "Use-StandInState -Write { param($s) $s.Iscsi.Portals += , [ordered]@{ TargetPortalAddress = '127.0.0.9'; TargetPortalPortNumber = 3261 }; $s.Iscsi.Targets += , [ordered]@{ NodeAddress = '" + iqn + "'; Portal = '127.0.0.9:3261' }; $s.Iscsi.Sessions += , [ordered]@{ SessionIdentifier = '1-2'; TargetNodeAddress = '" + iqn + "'; Portal = '127.0.0.9:3261' } } | Out-Null");
             try
             {
                 var check = typeof(AMTcpService).Assembly.GetType("AM.TransferServer.UtilMonitor").GetMethod("CheckISCSI", BindingFlags.NonPublic | BindingFlags.Static);
                 check.Invoke(null, new object[] { new List<object> { InstantCache.ListInstantVMs(), DateTime.Now } });
                 Assert.Equal("True", TransferPSHelper.ExecuteCommand(null, "(Get-IscsiTarget -NodeAddress '" + iqn + "').IsConnected"));
+                Assert.DoesNotContain("Remove portal:127.0.0.9", File.ReadAllText(log).Substring(logged));
             }
             finally { IscsiCache.RemoveCache("127.0.0.9", 3261, iqn); }
         }

@@ -244,7 +244,7 @@ namespace AM.TransferServer
                         {
                             if (mutex.WaitOne(TimeSpan.FromSeconds(60)))
                             {
-                                if (!IscsiCache.ListCaches().Exists(c => c.iSCSiIP == po.TargetPortalAddress && c.iSCSiPort == 3261 && c.Details.Exists(cd => cd.CreateTime >= dtBegin.AddHours(4))))
+                                if (!IscsiCache.ListCaches().Exists(c => c.iSCSiIP == po.TargetPortalAddress && c.iSCSiPort == 3261 && c.Details.Exists(cd => cd.CreateTime >= dtBegin.AddHours(-4))))
                                 {
                                     Logger.Instance.WriteInfo("[monitor]", "Remove portal:" + po.TargetPortalAddress);
                                     if (!CheckWorkTask())
