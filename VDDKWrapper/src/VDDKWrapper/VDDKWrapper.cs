@@ -114,6 +114,10 @@ namespace VDDKWrapper
             // structure.
             Marshal.StructureToPtr(NC, ConnIntPtr, false);
 
+            // The connection in the block outlives this object, so its finalizer must not call
+            // Exit beneath it.
+            GC.SuppressFinalize(this);
+
             return ConnIntPtr;
         }
 
@@ -130,9 +134,9 @@ namespace VDDKWrapper
         /// </summary>
         ~CNetConnect()
         {
-            // Every instance calls Init in its constructor and Exit in its finalizer, so the
-            // library's lifetime follows garbage collection of these objects, not Connect or
-            // disposal.
+            // Every instance calls Init in its constructor; only one that has not connected calls
+            // Exit here, as a connected one suppresses this finalizer to keep the library up for
+            // the block it returned.
             VixDiskLibApi.Exit();
         }
 
