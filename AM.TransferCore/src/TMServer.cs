@@ -424,6 +424,12 @@ namespace AM.TransferCore
         {
             using (var fileStream = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write))
             {
+                // Drops the tail of an older, longer file of the same name; parts only write below
+                // the size, so received bytes stay and a shorter file is never cut.
+                if (fileStream.Length > _fileBlocks[transferId].FileSize)
+                {
+                    fileStream.SetLength(_fileBlocks[transferId].FileSize);
+                }
                 fileStream.Seek(actualStart, SeekOrigin.Begin);
                 // Use a larger buffer and improve reading efficiency
                 int minbuffer = 64 * 1024;

@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using AM.RelayServer;
 using AM.TransferCore;
@@ -209,6 +210,41 @@ namespace Tests.Transfer
                 AssertSame(src, got);
             }
             finally { File.Delete(got); }
+        }
+
+        // A file sent onto an older, longer one of the same name replaces it whole, over one stream or as a part.
+        [Theory, InlineData(false), InlineData(true)]
+        public void OlderLongerFileIsReplaced(bool parts)
+        {
+            string src = RandomFile("short.bin", 1000), dest = Path.Combine(dir, parts ? "short-parts.out" : "short.out"), id = Guid.NewGuid().ToString();
+            byte[] data = File.ReadAllBytes(src);
+            File.WriteAllBytes(dest, new byte[3000]);
+            if (!parts)
+                Assert.Equal("", Send(src, dest));
+            else
+            {
+                using (var c = new TcpClient("127.0.0.1", 9086))
+                {
+                    var w = new BinaryWriter(c.GetStream());
+                    w.Write((byte)3); w.Write(id); w.Write(1); w.Write((long)data.Length); w.Write("short.bin"); w.Write(dest);
+                    Assert.Equal(0L, new BinaryReader(c.GetStream()).ReadInt64());
+                }
+                using (var c = new TcpClient("127.0.0.1", 9086))
+                {
+                    var w = new BinaryWriter(c.GetStream());
+                    w.Write((byte)17); w.Write(id); w.Write(0); w.Write(0L); w.Write((long)data.Length); w.Write(0L);
+                    Assert.Equal(6, new BinaryReader(c.GetStream()).ReadByte());
+                    w.Write(data);
+                }
+            }
+            // The old file is there from the start: wait for the server to have written the new one.
+            for (int i = 0; i < 50; i++, Thread.Sleep(100))
+            {
+                try { if (File.ReadAllBytes(dest).SequenceEqual(data)) break; }
+                catch (IOException) { }
+            }
+            Received(dest).Dispose();
+            Assert.Equal(data, File.ReadAllBytes(dest));
         }
 
         // A part's stream that drops is sent again from an earlier offset (the relay client resumes from a
