@@ -887,7 +887,8 @@ namespace AM.TransferCore
 
                     writer.Flush();
                     // 标记完成
-                    progressDict[threadIndex].Status = 2;
+                    // A part cut short (cancelled, or the file got shorter) is left failed.
+                    progressDict[threadIndex].Status = totalSent == bytesToSend ? 2 : 1;
                     return;
                 }
                 else
@@ -1347,7 +1348,8 @@ namespace AM.TransferCore
                     }
                 }
                 writer.Flush();
-                progressDict[threadIndex].Status = 2;
+                // A part cut short (cancelled, or the file got shorter) is left failed.
+                progressDict[threadIndex].Status = totalSent == bytesToSend ? 2 : 1;
             }
             catch (Exception ex)
             {

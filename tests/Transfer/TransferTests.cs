@@ -1,11 +1,13 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using AM.RelayServer;
 using AM.TransferCore;
 using AM.TransferServer;
@@ -281,6 +283,96 @@ namespace Tests.Transfer
             send(query(), data.Length);
             Received(dest).Dispose();
             Assert.Equal(data, File.ReadAllBytes(dest));
+        }
+
+        // Stands in for the transfer server on the client's side of a multi-stream send: position queries (3)
+        // get Positions, a part's stream (17) gets the ready byte after Delay(part, nth stream of it) ms, or is
+        // closed for -1; what is sent is read and dropped.
+        sealed class PartServer : IDisposable
+        {
+            readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            readonly long[] positions;
+            public Func<int, int, int> Delay = (part, n) => 0;
+            public int Queries;
+            public readonly int[] Streams = new int[2];
+            public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
+
+            public PartServer(params long[] positions)
+            {
+                this.positions = positions;
+                listener.Start();
+                Task.Run(async () =>
+                {
+                    while (true)
+                    {
+                        TcpClient c;
+                        try { c = await listener.AcceptTcpClientAsync(); }
+                        catch (Exception) { return; }
+                        var _ = Task.Run(() => Serve(c));
+                    }
+                });
+            }
+
+            void Serve(TcpClient c)
+            {
+                try
+                {
+                    using (c)
+                    {
+                        var r = new BinaryReader(c.GetStream());
+                        var w = new BinaryWriter(c.GetStream());
+                        if (r.ReadByte() == 3)
+                        {
+                            r.ReadString(); r.ReadInt32(); r.ReadInt64(); r.ReadString(); r.ReadString();
+                            foreach (long p in positions) w.Write(p);
+                            Interlocked.Increment(ref Queries);
+                        }
+                        else
+                        {
+                            r.ReadString(); int part = r.ReadInt32(); r.ReadInt64(); r.ReadInt64(); r.ReadInt64();
+                            int delay = Delay(part, Interlocked.Increment(ref Streams[part]));
+                            if (delay < 0) return;
+                            Thread.Sleep(delay);
+                            w.Write((byte)6);
+                        }
+                        w.Flush();
+                        while (c.GetStream().Read(new byte[65536], 0, 65536) > 0) { }
+                    }
+                }
+                catch (Exception) { }
+            }
+
+            public void Dispose() { listener.Stop(); }
+        }
+
+        // Over 1 GiB in two parts; the first is already there, the second has 1000 bytes left to send.
+        const long Big = (1L << 30) + 3;
+
+        string BigFile(string name)
+        {
+            string path = Path.Combine(dir, name);
+            using (var f = new FileStream(path, FileMode.Create)) f.SetLength(Big);
+            return path;
+        }
+
+        static SendFileRequest BigRequest(string src) { return new SendFileRequest { TargetServerIP = "127.0.0.1", FilePath = src, DestPath = "/x/big.out", TransferID = Guid.NewGuid().ToString(), ThreadCount = 2 }; }
+
+        // The source gets shorter after the send began: the second part ends early and must not count as sent.
+        [Fact]
+        public void PartCutShortIsNotSent()
+        {
+            string src = BigFile("cut.bin");
+            using (var server = new PartServer(Big / 2, Big - 1000))
+            {
+                try
+                {
+                    var send = Task.Run(() => new TMClient(null, null, server.Port).SendFileAsync(BigRequest(src)));
+                    for (int i = 0; i < 100 && server.Queries == 0; i++) Thread.Sleep(100);
+                    using (var f = new FileStream(src, FileMode.Open, FileAccess.Write, FileShare.ReadWrite)) f.SetLength(Big - 500);
+                    Assert.StartsWith("Error:", send.Result);
+                }
+                finally { File.Delete(src); }
+            }
         }
 
         static long Offset(string id)
