@@ -410,6 +410,10 @@ namespace AM.TransferCore
                         {
                             return $"Error:Transfer id not found";
                         }
+                        else
+                        {
+                            return String.Format("Error:Relay response error: 0x{0:X2}", prepareResult);
+                        }
 
                         // A short pause before closing gives the relay time to forward the last
                         // bytes.

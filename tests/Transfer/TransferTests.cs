@@ -285,6 +285,31 @@ namespace Tests.Transfer
             Assert.Equal(data, File.ReadAllBytes(dest));
         }
 
+        // The relay answers the prepare step with a byte that is neither ready (6) nor not-found (102): nothing
+        // is sent, and the send must not come back as done.
+        [Fact]
+        public void RelayOtherAnswerIsAnError()
+        {
+            var relay = new TcpListener(IPAddress.Loopback, 0);
+            relay.Start();
+            Action<byte[]> answer = reply =>
+            {
+                using (var c = relay.AcceptTcpClient())
+                {
+                    c.GetStream().Write(reply, 0, reply.Length);
+                    while (c.GetStream().Read(new byte[4096], 0, 4096) > 0) { }
+                }
+            };
+            var fake = Task.Run(() => { answer(new byte[8]); answer(new byte[] { 0x15 }); });
+            try
+            {
+                var req = new SendFileRequest { TargetServerIP = "127.0.0.1", FilePath = RandomFile("refused.bin", 1000), DestPath = Path.Combine(dir, "refused.out") };
+                Assert.Contains("Error:", Task.Run(() => new TMClient(null, "127.0.0.1", 9086, ((IPEndPoint)relay.LocalEndpoint).Port).SendFileAsync(req, true)).Result);
+                Assert.True(fake.Wait(5000));
+            }
+            finally { relay.Stop(); }
+        }
+
         // Stands in for the transfer server on the client's side of a multi-stream send: position queries (3)
         // get Positions, a part's stream (17) gets the ready byte after Delay(part, nth stream of it) ms, or is
         // closed for -1; what is sent is read and dropped.
