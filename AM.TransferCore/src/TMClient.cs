@@ -645,11 +645,11 @@ namespace AM.TransferCore
                         {
                             break;
                         }
-                        // A thread with a failed status or no progress yet is started again. One
-                        // that is still connecting also has Progress 0 and can get a second task
-                        // for the same part.
-                        if (progressDict[idx].Status == 1 ||
-                            progressDict[idx].Progress == 0)
+                        // A thread with a failed status or no progress yet is started again once
+                        // its task has ended; one still connecting or sending its first chunk also
+                        // has Progress 0 and is left running.
+                        if ((progressDict[idx].Status == 1 ||
+                            progressDict[idx].Progress == 0) && tasks[idx].IsCompleted)
                         {
                             // After 50 restarts of any one thread the whole transfer is cancelled
                             // instead of retrying forever.
@@ -1135,8 +1135,8 @@ namespace AM.TransferCore
                         {
                             break;
                         }
-                        if (progressDict[idx].Status == 1 ||
-                            progressDict[idx].Progress == 0)
+                        if ((progressDict[idx].Status == 1 ||
+                            progressDict[idx].Progress == 0) && tasks[idx].IsCompleted)
                         {
                             // The relay monitor skips a thread with 50 restarts instead of
                             // cancelling, and the outer loop in SendViaRelayMultiAsync ends when

@@ -400,6 +400,23 @@ namespace Tests.Transfer
             }
         }
 
+        // The second part's stream waits 12 s for the server's ready byte, past the monitor's first look: the
+        // part is still being sent and must not be started a second time.
+        [Fact]
+        public void WaitingPartIsNotStartedAgain()
+        {
+            string src = BigFile("slow.bin");
+            using (var server = new PartServer(Big / 2, Big - 1000) { Delay = (part, n) => n == 1 ? 12000 : 0 })
+            {
+                try
+                {
+                    Assert.Equal("", Task.Run(() => new TMClient(null, null, server.Port).SendFileAsync(BigRequest(src))).Result);
+                    Assert.Equal(1, server.Streams[1]);
+                }
+                finally { File.Delete(src); }
+            }
+        }
+
         static long Offset(string id)
         {
             using (var c = new TcpClient("127.0.0.1", 9086))
