@@ -526,10 +526,15 @@ namespace AM.TransferCore
                     do
                     {
                         reload = false;
-                        // 启动进度监控
-                        var progressTask = MonitorProgressAsync(request, progressDict, cancellationTokenSource.Token, cancellationTokenSource);
+                        // The monitors of an earlier pass go on through a reload; a second pair
+                        // would restart the same parts again.
+                        if (monitorTask == null || monitorTask.IsCompleted)
+                        {
+                            // 启动进度监控
+                            var progressTask = MonitorProgressAsync(request, progressDict, cancellationTokenSource.Token, cancellationTokenSource);
+                            monitorTask = MonitorThreadsAsync(request, progressDict, cancellationTokenSource, tasks, fileStreams);
+                        }
                         // 等待线程完成
-                        monitorTask = MonitorThreadsAsync(request, progressDict, cancellationTokenSource, tasks, fileStreams);
                         await Task.WhenAll(tasks);
                         // 检查是否成功
                         if (request.IsCancel != 1)
@@ -977,15 +982,20 @@ namespace AM.TransferCore
                     bool reload = false;
                     do
                     {
-                        readWriteTask = Task.Run(async () =>
+                        // The monitor of an earlier pass goes on; a second one would restart the
+                        // same parts again.
+                        if (readWriteTask == null || readWriteTask.IsCompleted)
                         {
-                            await MonitorRelayThreadsAsync(request, progressDict, cancellationTokenSource, tasks, fileStreams, reload, false);
-                        }, cancellationTokenSource.Token);
+                            readWriteTask = Task.Run(async () =>
+                            {
+                                await MonitorRelayThreadsAsync(request, progressDict, cancellationTokenSource, tasks, fileStreams, reload, false);
+                            }, cancellationTokenSource.Token);
+                        }
                         // 等待线程完成
                         await Task.WhenAll(tasks);
                         // The relay loop ends when all parts are done, any thread hit 50 retries,
-                        // or the transfer was cancelled; otherwise it waits 30 seconds and starts
-                        // a new monitor with reload set.
+                        // or the transfer was cancelled; otherwise it waits 30 seconds and goes
+                        // round again, with a new monitor (reload set) only if the last one ended.
                         if (progressDict.Count(t => t.Value.Status != 2) == 0 ||//all completed
                             progressDict.Count(t => t.Value.RetryTimes >= 50) > 0 ||//over retry times
                             cancellationTokenSource.Token.IsCancellationRequested || request.IsCancel == 1)//user cancel

@@ -417,6 +417,35 @@ namespace Tests.Transfer
             }
         }
 
+        // The second part's stream fails and the source goes away: the send waits for it to come back, and its
+        // monitors go on through each wait instead of a new pair being added (each reports the unchanged progress once).
+        [Fact]
+        public void OfflineSourceKeepsOneMonitor()
+        {
+            string src = BigFile("away.bin");
+            using (var server = new PartServer(Big / 2, Big - 1000) { Delay = (part, n) => -1 })
+            {
+                try
+                {
+                    var client = new TMClient(null, null, server.Port);
+                    int reports = 0;
+                    client.ProcessNotify += (s, e) => Interlocked.Increment(ref reports);
+                    var req = BigRequest(src);
+                    req.ProgressLength = Big;
+                    var send = Task.Run(() => client.SendFileAsync(req));
+                    for (int i = 0; i < 100 && server.Streams[1] == 0; i++) Thread.Sleep(100);
+                    File.Move(src, src + ".away");
+                    // The monitor's second restart of the part, some 3 s after the first wait ended.
+                    for (int i = 0; i < 300 && server.Queries < 3; i++) Thread.Sleep(100);
+                    Thread.Sleep(1000);
+                    Assert.Equal(1, reports);
+                    req.IsCancel = 1;
+                    Assert.True(send.Wait(30000));
+                }
+                finally { File.Delete(src + ".away"); }
+            }
+        }
+
         static long Offset(string id)
         {
             using (var c = new TcpClient("127.0.0.1", 9086))
