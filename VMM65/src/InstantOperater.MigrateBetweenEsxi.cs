@@ -561,6 +561,7 @@ namespace VMM65
         {
             MappingID();
             int iret = 0;
+            int retrySession = 0;
             while (true)
             {
                 try
@@ -695,11 +696,12 @@ namespace VMM65
                 catch (Exception ex)
                 {
                     // An unauthenticated session restarts the whole loop, which reconnects both
-                    // hosts and repeats every step. This has no retry limit, so it repeats for as
-                    // long as that message comes back. Any other exception removes the target and
-                    // ends the loop with an error code.
-                    if (ex.Message.IndexOf("The session is not authenticated") >= 0)
+                    // hosts and repeats every step. After the fifth such failure, one second
+                    // apart, it ends like any other exception: the target is removed and the loop
+                    // ends with an error code.
+                    if (ex.Message.IndexOf("The session is not authenticated") >= 0 && ++retrySession < 5)
                     {
+                        Thread.Sleep(1000);
                         continue;
                     }
 

@@ -23,6 +23,7 @@ namespace VMM65
         {
             MappingID();
             int nRet = 0;
+            int iTryNum = 0;
             // The loop exists only so that an exception whose message says the session is not
             // authenticated can rerun the whole sequence from the start, reconnecting both hosts.
             // Every other path leaves after one pass.
@@ -166,9 +167,10 @@ namespace VMM65
                 }
                 catch (Exception exp)
                 {
-                    // Matching is done on the exception message text, and there is no retry limit.
-                    // A session that keeps failing authentication will loop here without end.
-                    if (exp.Message.IndexOf("The session is not authenticated") >= 0) {
+                    // Matching is done on the exception message text. Up to five attempts, one
+                    // second apart; after the fifth the failure ends the task like any other.
+                    if (exp.Message.IndexOf("The session is not authenticated") >= 0 && ++iTryNum < 5) {
+                        Thread.Sleep(1000);
                         continue;
                     }
                     nRet = 4200;
