@@ -2148,8 +2148,7 @@ namespace VMM65
                         if (isFreeESXi) {
                             if (!string.IsNullOrEmpty(bakCfgFile) && File.Exists(bakCfgFile))
                             {
-                                RestoreConfigFile(vm, bakCfgFile);
-                                if (File.Exists(bakCfgFile)) File.Delete(bakCfgFile);
+                                if (RestoreConfigFile(vm, bakCfgFile).GetErrorCode() == emErrorCode.ERROR_GENERAL_SUCCESS && File.Exists(bakCfgFile)) File.Delete(bakCfgFile);
                             }
                         }
                         CLog.WriteLine("Restore VirtualMachine is failed!");
@@ -2190,7 +2189,7 @@ namespace VMM65
             return error;
         }
 
-        private void RestoreConfigFile(CVirtualMachine vm,string bakCfgFile) {
+        private CErrorInfo RestoreConfigFile(CVirtualMachine vm,string bakCfgFile) {
             CErrorInfo errorInfo = new CErrorInfo();
             string _serverIp = m_svrUtil.GetIpAddr();
             string _serverUser = m_svrUtil.GetUserName();
@@ -2217,6 +2216,7 @@ namespace VMM65
                     CLog.WriteLine("restore vm cfg failed :" + sret.Item2);
                 }
             }
+            return errorInfo;
         }
 
         private CErrorInfo RecoveryCfg(CVirtualMachine vm ,string cfgFileName)

@@ -503,14 +503,14 @@ namespace VMM65
                     {
                         CLog.WriteLine("restore error:restore cfg for free.");
                         // After a failure on a free host, the saved configuration file is uploaded
-                        // back through the web login, and then the local copy is deleted.
+                        // back through the web login. The local copy is deleted only once that
+                        // upload succeeded.
                         if (isFreeESXi)
                         {
                             //恢复vm
                             if (!string.IsNullOrEmpty(bakCfgFile) && File.Exists(bakCfgFile))
                             {
-                                RestoreConfigFile(vm, bakCfgFile);
-                                if (File.Exists(bakCfgFile)) File.Delete(bakCfgFile);
+                                if (RestoreConfigFile(vm, bakCfgFile).GetErrorCode() == 0 && File.Exists(bakCfgFile)) File.Delete(bakCfgFile);
                             }
                         }
                         CLog.WriteLine("Restore VirtualMachine is failed!");
@@ -582,7 +582,7 @@ namespace VMM65
             return iResult;
         }
 
-        private void RestoreConfigFile(CVirtualMachine vm,string bakCfgFile)
+        private CErrorInfo RestoreConfigFile(CVirtualMachine vm,string bakCfgFile)
         {
             CErrorInfo err = new CErrorInfo();
             string rIp = m_svrUtil.GetIpAddr();
@@ -595,8 +595,7 @@ namespace VMM65
             if(!aiw.Item1)
             {
                 CLog.WriteLine("login esxi failed:"+aiw.Item2);
-                // The error code tells a reachable host (4270) from an unreachable one (4272). err
-                // is not returned, so the caller only sees the log.
+                // The error code tells a reachable host (4270) from an unreachable one (4272).
                 if (AmPing.Ping(rIp))
                     err.SetErrorInfo(4270, 1, "login web failed:" +aiw.Item2);
                 else
@@ -616,6 +615,7 @@ namespace VMM65
                     CLog.WriteLine("restore vm cfg failed :" + resp.Item2);
                 }
             }    
+            return err;
         }
 
     }
