@@ -307,9 +307,12 @@ namespace VMM65
                     }
                     catch (IOException e1)
                     {
-                        // An IO error while copying is only logged and the pass carries on; any
-                        // other exception ends the pass.
-                        CLog.WriteLine("ChangePath IO error:" + e1.Message);
+                        // An IO error while copying ends the pass like any other exception, as
+                        // the new version would lack the disks that were not copied.
+                        m_ErrorInfo.SetErrorInfo(4242, 1, "ChangePath IO error:" + e1.Message);
+                        CLog.WriteLine(m_ErrorInfo.m_strErrorInfo);
+                        taskCode = m_ErrorInfo.GetErrorCode();
+                        goto finish;
                     }
                     catch (System.Exception ex)
                     {

@@ -253,6 +253,22 @@ namespace Tests.UtilService
             finally { Directory.Delete("/AOMEI NFS Mount/" + mount, true); }
         }
 
+        [Fact]
+        public void V2IncrementalFailsWhenADiskOfThePointBeforeCannotBeCopied()
+        {
+            // the full point has lost the descriptor of web01's second disk: the increment cannot take it over, so it fails
+            string mount = Path.GetFileName(m_dir);
+            try
+            {
+                Call("BackupExecV2", Backup(46, Uuid, "web01").Replace("\"DependePoint\": {}", "\"DependePoint\": {}, \"StrMountPath\": \"" + mount + "\""));
+                File.Delete("/AOMEI NFS Mount/" + mount + "/T1 FULL/web01_1.vmdk");
+                Call("BackupExecV2", Backup(47, Uuid, "web01").Replace("\"StrBackuptime\": \"T1\"", "\"StrBackuptime\": \"T2\"").Replace("\"BackupMode\": 1", "\"BackupMode\": 3")
+                    .Replace("\"DependePoint\": {}", "\"DependePoint\": {\"IBackupTime\": 1, \"StrBackupTime\": \"T1\", \"IBackupMode\": 1}, \"StrMountPath\": \"/AOMEI NFS Mount/" + mount + "\""));
+                Assert.Contains(Callbacks(47), l => l.StartsWith("SetTaskItemResult task=47 item=web01 result=1 error=4242 "));
+            }
+            finally { Directory.Delete("/AOMEI NFS Mount/" + mount, true); }
+        }
+
         // a V2 point of web01 in the NFS mount folder (task), and the instant VM web01-instant run from it on 127.0.0.1 (task + 1)
         void InstantVmFromV2Point(int task, string mount, string nfs)
         {
