@@ -2346,7 +2346,13 @@ namespace VMM65
                                 sd.virtualDev = vcv.Substring(vcv.IndexOf("=") + 1).Replace("\"", "").Trim();
                             }
                         }
-                        webR.Item3.AddDisk(addOp);
+                        var addRet = webR.Item3.AddDisk(addOp);
+                        if (addRet.Item1 != 0)
+                        {
+                            erro.SetErrorInfo(4269, 1, "recCfg:add disk failed :" + addRet.Item2);
+                            CLog.WriteLine("recCfg:add disk failed :" + addRet.Item2);
+                            return erro;
+                        }
                     }
 
                     string bakFile = AppDomain.CurrentDomain.BaseDirectory + fname + ".bak";

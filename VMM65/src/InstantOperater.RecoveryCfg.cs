@@ -15,8 +15,8 @@ namespace VMM65
         /// <summary>
         /// Rewrites the VM's configuration from vm.restoreDevices, attaches any new disks through
         /// the host web interface, saves the host's current configuration as a .bak and uploads the
-        /// rewritten one. Returns error 0 on success, 4269 on upload or any exception, and 4270 or
-        /// 4272 on login failure.
+        /// rewritten one. Returns error 0 on success, 4269 on a failed disk attach, upload or any
+        /// exception, and 4270 or 4272 on login failure.
         /// </summary>
         private CErrorInfo RecoveryCfg(CVirtualMachine vm, string cfgFileName)
         {
@@ -177,9 +177,15 @@ namespace VMM65
                         }
                     }
 
-                    // The AddDisk result is not checked, so the upload below still runs if
-                    // attaching fails.
+                    // A failed attach ends here, so no configuration referencing unattached disks
+                    // is uploaded.
                     var ret3 = ret2.Item3.AddDisk(pp);
+                    if (ret3.Item1 != 0)
+                    {
+                        ret.SetErrorInfo(4269, 1, "recCfg:add disk failed :" + ret3.Item2);
+                        CLog.WriteLine("recCfg:add disk failed :" + ret3.Item2);
+                        return ret;
+                    }
                 }
 
                 var bak = AppDomain.CurrentDomain.BaseDirectory + fileName + ".bak";
