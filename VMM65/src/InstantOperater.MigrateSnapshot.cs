@@ -159,9 +159,9 @@ namespace VMM65
         public int MigrateSnapshot(CVirtualMachine vm, string destVmId, CvExsi destEsxi, CvDatastore targetDs, string strLastConfigFile, string strUserName,
             string strPassword, string targetName, string desThumbprint, string srcThumbprint)
         {
-            // The target host's free flag picks the path for CBT checks, backup and snapshot
-            // cleanup. Snapshot creation and power-off instead use the source host's flag,
-            // esxi.m_bFree.
+            // The target host's free flag picks the path for the backup. CBT checks, snapshot
+            // creation and cleanup and power-off act on the source VM and use the source host's
+            // flag, esxi.m_bFree.
             bool isFreeEsxi = destEsxi.m_bFree;
             // The datastore path looks like "[ds1] targetName". It is used both as the disk target
             // and as the config directory.
@@ -230,7 +230,7 @@ namespace VMM65
                         break;
                     }
                     //检查cbt
-                    bool isEnableCbt = this.CheckCBT(isFreeEsxi, vm, false);
+                    bool isEnableCbt = this.CheckCBT(this.esxi.m_bFree, vm, false);
                     if (!isEnableCbt)
                     {
                         retVal = this.m_ErrorInfo.GetErrorCode();
@@ -286,7 +286,7 @@ namespace VMM65
                         blanceCount++;
                         if (blanceCount == 1)
                         {
-                            this.ClearSnapshot(snapsMor, isFreeEsxi, vm);
+                            this.ClearSnapshot(snapsMor, this.esxi.m_bFree, vm);
                             snapsMor = null;
                             CLog.WriteLine("send power off cmd.", "E:\\ProjectWorktrees\\v4.6.3\\repos\\Vmware\\src\\VMM6.5\\Instant\\InstantOperater.cs", 3812);
                             System.Threading.Thread.Sleep(1000);
@@ -303,7 +303,7 @@ namespace VMM65
                         {
                             // On this path the snapshot is removed before leaving the loop, so
                             // finally has none left to remove.
-                            this.ClearSnapshot(snapsMor, isFreeEsxi, vm);
+                            this.ClearSnapshot(snapsMor, this.esxi.m_bFree, vm);
                             snapsMor = null;
                             retVal = 0;
                             CLog.WriteLine("Nothing need to backup!", "E:\\ProjectWorktrees\\v4.6.3\\repos\\Vmware\\src\\VMM6.5\\Instant\\InstantOperater.cs", 3824);
@@ -354,7 +354,7 @@ namespace VMM65
                     CLog.WriteLine($"Migrate ss Times:{blanceCount + 1},result:{retVal}", "E:\\ProjectWorktrees\\v4.6.3\\repos\\Vmware\\src\\VMM6.5\\Instant\\InstantOperater.cs", 3872);
                     // The snapshot is removed before power-off so the next pass snapshots the
                     // stopped VM.
-                    this.ClearSnapshot(snapsMor, isFreeEsxi, vm);//删除快照
+                    this.ClearSnapshot(snapsMor, this.esxi.m_bFree, vm);//删除快照
                     snapsMor = null;
                     System.Threading.Thread.Sleep(2000);
                     blanceCount++;
@@ -398,7 +398,7 @@ namespace VMM65
                     CLog.WriteLine("finally error: " + ex.Message, "E:\\ProjectWorktrees\\v4.6.3\\repos\\Vmware\\src\\VMM6.5\\Instant\\InstantOperater.cs", 3911);
                 }
                 // Runs on every exit; a snapshot removed above is null here and does nothing.
-                this.ClearSnapshot(snapsMor, isFreeEsxi, vm);//删除快照
+                this.ClearSnapshot(snapsMor, this.esxi.m_bFree, vm);//删除快照
                 //清理临时占用：
                 this.ClearBackupCache();
             }

@@ -289,6 +289,27 @@ namespace Tests.VMM65
         }
 
         [Fact]
+        public void MigrationFromAPaidToAFreeHostRemovesTheSnapshotItTookOnTheSource()
+        {
+            // the instant VM's changes go from the paid host to a free one, and nothing changed since the point: the
+            // source's CBT and the snapshots taken on it go through the SDK, and the snapshots are removed again
+            CvCenter vc; CVirtualMachine vm; string thumbprint;
+            Connect(out vc, out vm, out thumbprint);
+            var vcDest = new CvCenter();
+            Assert.Equal(0, vcDest.connect("127.0.0.1", "root", "vmware", m_port));
+            vcDest.ListEsxiHost(null, true, true);
+            CvExsi dest = vcDest.GetExsi("127.0.0.1");
+            dest.m_bFree = true;
+            var op = new InstantOperater(vc.GetConnect(), vc.GetExsi("127.0.0.1"), vcDest.GetConnect(), dest);
+            op.SetCallBack(NoTaskService, 1);
+            Assert.Equal(0, op.MigrateSnapshot(vm, "99", dest, dest.m_lstDatastores.Cast<CvDatastore>().Single(), Path.Combine(m_root, "none.aci"),
+                "", "", "vm1-moved", thumbprint, thumbprint));
+            Assert.Empty(new HostModel(m_root).Load().vms[0].snapshots);
+            vcDest.disconnect();
+            vc.disconnect();
+        }
+
+        [Fact]
         public void WrongPasswordIsAConnectError()
         {
             Assert.Equal(RPC.CMN.emErrorCode.ERROR_NET_CONNECT, new CvCenter().connect("127.0.0.1", "root", "wrong", m_port));
