@@ -2037,10 +2037,7 @@ namespace GARVEVAN.SshIns
                 bool hasMem = false;
                 bool hasCpu = false;
                 bool hasCores = false;
-                // A size of 0 becomes 1048576 bytes, written as memSize = "1". Example: 4294967296
-                // bytes gives "4096".
-                if (newMemorySize == 0)
-                    newMemorySize = 1048576;
+                // Bytes are written in MB. Example: 4294967296 bytes gives "4096".
                 string cfgMem = string.Format("memSize = \"{0}\"", (newMemorySize / 1024 / 1024));
                 string cfgCpu = string.Format("numvcpus = \"{0}\"", newCpus);
                 string cfgCore = string.Format("cpuid.coresPerSocket = \"{0}\"", coreNumOfCpu);

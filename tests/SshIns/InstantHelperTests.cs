@@ -39,6 +39,16 @@ namespace Tests.SshIns
         }
 
         [Fact]
+        public void ZeroMemoryKeepsTheConfiguredSize()
+        {
+            string vmx = Write("web.vmx", "memSize = \"4096\"", "numvcpus = \"2\"");
+            Assert.Equal("", InstantHelper.ModifyConfiguration(0, 0, 0, vmx));
+            Assert.Equal(new[] { "memSize = \"4096\"", "numvcpus = \"2\"" }, File.ReadAllLines(vmx));
+            Assert.Equal("", InstantHelper.ModifyConfiguration(4, 0, 8589934592, vmx));
+            Assert.Equal(new[] { "memSize = \"8192\"", "numvcpus = \"4\"" }, File.ReadAllLines(vmx));
+        }
+
+        [Fact]
         public void DiskRenameFollowsItsExtents()
         {
             Write("web.vmdk", "CID=1a2b3c4d", "RW 2097152 VMFS \"web-flat.vmdk\"", "changeTrackPath=\"web-ctk.vmdk\"");
