@@ -2826,7 +2826,7 @@ namespace VMM65
                             Key = d.Key,
                             UnitNumber = d.UnitNumber,
                             virtualDev = d.virtualDev,
-                            DiskType = d.DeviceType,
+                            DiskType = d.DiskType,
                         };
                         webOp.Devices.Add(sd);
 

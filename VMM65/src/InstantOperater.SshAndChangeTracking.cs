@@ -75,7 +75,7 @@ namespace VMM65
 					Key = device.Key,
 					UnitNumber = device.UnitNumber,
 					virtualDev = device.virtualDev,
-					DiskType = device.DeviceType
+					DiskType = device.DiskType
 				};
 
 				model.Devices.Add(d);
