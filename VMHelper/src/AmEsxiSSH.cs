@@ -531,15 +531,23 @@ namespace VMHelper
                         }
                     }
                     // The disk is created only if listing the directory failed or the file is not
-                    // there (the name check is case-insensitive). Attach results are logged but
-                    // never fail the call, and the method always returns 0.
+                    // there (the name check is case-insensitive). The first failed create or attach
+                    // stops the loop and is returned, as in CreateVM.
                     if (!dirList.Item1 || (dirList.Item1 && !isExist))
                     {
                         var addResult = sshHelper.ExecuteSSH(string.Format("vmkfstools --createvirtualdisk {0}K -d {1} {2}", QuoteShellArg(d.DiskSize.ToString()), diskType, QuoteShellArg(diskFile)));
                         ctx.Logs.Add("add disk:" + addResult);
+                        if (IsSshCommandFailure(addResult))
+                        {
+                            return new Tuple<int, string>(-4, "create disk failed:" + addResult);
+                        }
                     }
                     var result = sshHelper.ExecuteSSH(string.Format("vim-cmd vmsvc/device.diskaddexisting {0} {1} {2} {3}", vmid, QuoteShellArg(diskFile), QuoteShellArg(d.BusNumber.ToString()), QuoteShellArg(d.UnitNumber.ToString())));
                     ctx.Logs.Add("mount disk:" + result);
+                    if (!string.IsNullOrEmpty(result) && result.StartsWith("Error:", StringComparison.OrdinalIgnoreCase))
+                    {
+                        return new Tuple<int, string>(-5, "mount disk failed:" + result);
+                    }
                     
                 }
             }

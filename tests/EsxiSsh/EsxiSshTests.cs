@@ -37,6 +37,26 @@ namespace Tests.EsxiSsh
         }
 
         [Fact]
+        public void AddDiskReportsAFailedAttach()
+        {
+            using (var host = new EsxiShellHost())
+            {
+                var login = AmEsxiWeb.Login("https://127.0.0.1:" + host.Port, EsxiShellHost.User, EsxiShellHost.Password);
+                Assert.True(login.Item1, login.Item2);
+                OpContext Disk(string name, int unit)
+                {
+                    var ctx = new OpContext { VmId = "1", VmName = "vm1" };
+                    ctx.Devices.Add(new SShDevice { IsNew = true, DataStore = "datastore1", DiskName = name, DiskSize = 1024, DiskType = "thin", ControllerType = "scsi", BusNumber = 0, UnitNumber = unit });
+                    return ctx;
+                }
+                // scsi0:0 already holds vm1.vmdk, so the attach fails
+                Assert.Equal(-5, login.Item3.AddDisk(Disk("vm1_1.vmdk", 0)).Item1);
+                Assert.Equal(0, login.Item3.AddDisk(Disk("vm1_2.vmdk", 1)).Item1);
+                Assert.Contains("scsi0:1.fileName = \"vm1_2.vmdk\"", File.ReadAllText(Path.Combine(host.VmDir, "vm1.vmx")));
+            }
+        }
+
+        [Fact]
         public void V3BackupControlEnablesCbtAndSnapshots()
         {
             using (var host = new EsxiShellHost())
