@@ -510,7 +510,11 @@ namespace VMM65
 
                 CLog.WriteLine("VirtualMachine Name " + vm.m_strName + ": Save VirtualMachine CongfigInfo!");
                 localcfg = strDesPath + splash + "config.aci";
-                SaveVmConfig(vm, localcfg, snapsMor);
+                if (SaveVmConfig(vm, localcfg, snapsMor) < 0)
+                {
+                    taskCode = m_ErrorInfo.GetErrorCode();
+                    goto finish;
+                }
 
                 ArrayList oBackupDiskInfo = new ArrayList();
 
@@ -543,7 +547,11 @@ namespace VMM65
                             goto finish;
                         }
 
-                        SaveVmConfig(vm, localcfg, snapsMor);
+                        if (SaveVmConfig(vm, localcfg, snapsMor) < 0)
+                        {
+                            taskCode = m_ErrorInfo.GetErrorCode();
+                            goto finish;
+                        }
                         oBackupDiskInfo.Clear();
                         // The error from the first attempt is cleared so that it does not show up
                         // as the result of the retry.

@@ -317,7 +317,7 @@ namespace VMM65
                 if (ThSnapshot == null) { iret = m_ErrorInfo.GetErrorCode(); goto FC; }
 
                 CLog.WriteLine("Migrate src VirtualMachine Name " + vm.m_strName + ": Save VirtualMachine CongfigInfo!");
-                SaveVmConfig(vm, redoLogPath, ThSnapshot);
+                if (SaveVmConfig(vm, redoLogPath, ThSnapshot) < 0) { iret = m_ErrorInfo.GetErrorCode(); goto FC; }
 
                 CLog.WriteLine("Migrate src VirtualMachine Name " + vm.m_strName + ": Get VirtualMachine DiskInfo!");
                 // A result of ERR_USE_LEAST_CHANGED_SPACE is not treated as a failure; only other

@@ -254,7 +254,11 @@ namespace VMM65
                     
                     CLog.WriteLine("src VirtualMachine Name " + vm.m_strName + ": Save VirtualMachine CongfigInfo!", "E:\\ProjectWorktrees\\v4.6.3\\repos\\Vmware\\src\\VMM6.5\\Instant\\InstantOperater.cs", 3781);
                     //保存配置文件
-                    this.SaveVmConfig(vm, localNewCfg, snapsMor);//保存config
+                    if (this.SaveVmConfig(vm, localNewCfg, snapsMor) < 0)//保存config
+                    {
+                        retVal = this.m_ErrorInfo.GetErrorCode();
+                        break;
+                    }
 
                     CLog.WriteLine("src VirtualMachine Name " + vm.m_strName + ": Get VirtualMachine DiskInfo!", "E:\\ProjectWorktrees\\v4.6.3\\repos\\Vmware\\src\\VMM6.5\\Instant\\InstantOperater.cs", 3784);
                     // These lists are filled by the disk query, so they are cleared so earlier

@@ -325,7 +325,8 @@ namespace VMM65
             }
             else
             {
-                SaveVmCongfigInfo(cfgPath, snapsMor, out iRet);
+                if (!SaveVmCongfigInfo(cfgPath, snapsMor, out iRet))
+                    iRet = -1;
             }
             return iRet;
         }

@@ -790,7 +790,11 @@ namespace VMM65
                             }
                             else
                             {
-                                SaveVmConfig(vm, configDirectory, snapsMor);
+                                if (SaveVmConfig(vm, configDirectory, snapsMor) < 0)
+                                {
+                                    nRet = m_ErrorInfo.GetErrorCode();
+                                    goto ONVMBACKUP_END;
+                                }
 
 
                                 CLog.WriteLine("VirtualMachine Name " + vm.m_strName + ": Get VirtualMachine DiskInfo!");
@@ -857,7 +861,11 @@ namespace VMM65
                                     goto ONVMBACKUP_END;
                                 }
 
-                                SaveVmConfig(vm, configDirectory, snapsMor);
+                                if (SaveVmConfig(vm, configDirectory, snapsMor) < 0)
+                                {
+                                    nRet = m_ErrorInfo.GetErrorCode();
+                                    goto ONVMBACKUP_END;
+                                }
                                 diskInfoList.Clear();
                                 // The extents belong to the removed snapshot, so the retry runs
                                 // without them.

@@ -389,7 +389,11 @@ namespace VMM65
                         break;
                     }
                     CLog.WriteLine("src VirtualMachine Name " + vm.m_strName + ": Save VirtualMachine CongfigInfo!");
-                    SaveVmConfig(vm, configFile, snapsMor);
+                    if (SaveVmConfig(vm, configFile, snapsMor) < 0)
+                    {
+                        nRet = m_ErrorInfo.GetErrorCode();
+                        break;
+                    }
 
                     CLog.WriteLine("src VirtualMachine Name " + vm.m_strName + ": Get VirtualMachine DiskInfo!");
 

@@ -257,7 +257,8 @@ namespace VMM65
         /// <summary>
         /// Writes the VM configuration either straight to a local path or, for a "[datastore] path"
         /// target, through a temporary file that is uploaded and then deleted. Upload errors are
-        /// logged only. The returned value comes from SaveVmCongfigInfo.
+        /// logged only. The returned value comes from SaveVmCongfigInfo, or is -1 when a local
+        /// target cannot be written (m_ErrorInfo then says why).
         /// </summary>
         private int SaveVmConfig(CVirtualMachine vm, string cfgPath, Vim25Api.ManagedObjectReference snapsMor) {
             ServiceUtil service = vm.GetService();
@@ -278,7 +279,8 @@ namespace VMM65
                 if (!string.IsNullOrEmpty(retGCHI))
                     CLog.WriteLine("[Vhd:" + methodName + ".SaveVmConfig] upload cfg file error:" + retGCHI);
             } else {
-                SaveVmCongfigInfo(cfgPath, snapsMor, out ret);
+                if (!SaveVmCongfigInfo(cfgPath, snapsMor, out ret))
+                    ret = -1;
             }
 
             if (m_ErrorInfo.GetErrorCode() != 0)

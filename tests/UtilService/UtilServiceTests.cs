@@ -216,6 +216,20 @@ namespace Tests.UtilService
         }
 
         [Fact]
+        public void V2BackupWhoseConfigCannotBeWrittenFails()
+        {
+            // a folder holds the point's config.aci: the task ends with the save's error, not as a point without its configuration
+            string mount = Path.GetFileName(m_dir);
+            try
+            {
+                Directory.CreateDirectory("/AOMEI NFS Mount/" + mount + "/T1 FULL/config.aci");
+                Call("BackupExecV2", Backup(45, Uuid, "web01").Replace("\"DependePoint\": {}", "\"DependePoint\": {}, \"StrMountPath\": \"" + mount + "\""));
+                Assert.Contains(Callbacks(45), l => l.StartsWith("SetTaskResult task=45 result=1 error=4242 "));
+            }
+            finally { Directory.Delete("/AOMEI NFS Mount/" + mount, true); }
+        }
+
+        [Fact]
         public void V2PointRestoresIntoTheExistingVmAndToANewOne()
         {
             string mount = Path.GetFileName(m_dir), disks = m_dir + "/model/vmfs/volumes/datastore1/";
