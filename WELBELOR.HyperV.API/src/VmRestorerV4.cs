@@ -782,8 +782,8 @@ namespace WELBELOR.HyperV.API
             }
             // Merging happens only when remove is set, which the caller sets for a new VM. The
             // chain is then folded into its base, and the disk attached to the new VM needs no
-            // snapshot files. A file that fails to merge is queued in tempCopyFiles, so the
-            // cleanup step deletes it.
+            // snapshot files. A file that fails to merge fails the restore; it is queued in
+            // tempCopyFiles, so the cleanup step deletes it.
             if (remove)
             {
 
@@ -795,6 +795,7 @@ namespace WELBELOR.HyperV.API
                     {
                         logs.Add("Warnning: Merge " + t.Item1 + " to " + t.Item2 + " failed: " + retMerge2);
                         this.tempCopyFiles.Add(t.Item1);
+                        return WelbelorEnum.GetErrorCode(ErrCodes.ErrMergeVhdFailed, "Merge " + t.Item1 + " to " + t.Item2 + " failed: " + retMerge2);
                     }
                 }
             }

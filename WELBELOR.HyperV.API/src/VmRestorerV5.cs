@@ -1206,8 +1206,8 @@ namespace WELBELOR.HyperV.API
                 Successed.Add(new Tuple<string, string>(snPath, newParentPath));
             }
 
-            // Only with a new id are the relinked snapshots merged into their parents. Merges that
-            // fail are queued for deletion.
+            // Only with a new id are the relinked snapshots merged into their parents. A merge that
+            // fails is queued for deletion and fails the restore.
             if (remove)
             {
                 foreach (var vhd in Successed)
@@ -1219,6 +1219,7 @@ namespace WELBELOR.HyperV.API
                     {
                         logs.Add("Warnning: Merge " + vhd.Item1 + " to " + vhd.Item2 + " failed: " + psResult);
                         tempCopyFiles.Add(vhd.Item1);
+                        return WelbelorEnum.GetErrorCode(ErrCodes.ErrMergeVhdFailed, "[Restore5:Mergess] merge " + vhd.Item1 + " to " + vhd.Item2 + " failed: " + psResult);
                     }
                 }
             }

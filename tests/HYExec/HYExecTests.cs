@@ -113,6 +113,21 @@ Write-StandInVhd $p (Read-StandInVhdHeader $p) (ConvertTo-StandInZip @{{ 'p1/dat
         }
 
         [Fact]
+        public void ARestoreAsANewVmFailsWhenTheIncrementalDiskCannotBeMergedIntoItsBase()
+        {
+            string full = "{ \"IBackupTime\": 1765699200, \"StrBackupTime\": \"2025-12-14 08-00-00\", \"IBackupMode\": 1 }";
+            Func<string, string> own = json => json.Replace("\"StrBackupFolder\": \"" + host.Name, "\"StrBackupFolder\": \"merge-" + host.Name).Replace("-restored", "-restored-merge"),
+                later = json => own(json).Replace("08-00-00", "09-00-00").Replace("1765699200", "1765702800");
+            Assert.Contains("SetTaskResult task=714 result=0", host.Task(714, "backup", own));
+            Assert.Contains("SetTaskResult task=715 result=0", host.Task(715, "backup", json => later(json).Replace("\"BackupMode\": 1", "\"BackupMode\": 2")));
+            // The point's differencing disk is damaged: its header reads, its content does not, so Merge-VHD fails.
+            HYExecHost.Run($@"Get-ChildItem -LiteralPath '{host.Backups}/merge-{host.Name}/2025-12-14 09-00-00 INCR/Virtual Hard Disks' | ForEach-Object {{ Write-StandInVhd $_.FullName (Read-StandInVhdHeader $_.FullName) ([byte[]](1, 2, 3)) }}");
+            string output = host.Task(716, "restore", json => later(json).Replace("\"IBackupMode\": 1,", $"\"IBackupMode\": 2, \"PointList\": [{full}],"));
+            Assert.Contains($"SetTaskItemResult task=716 item={host.VmId} result=1 ", output);
+            Assert.DoesNotContain("SetTaskResult task=716 result=0", output);
+        }
+
+        [Fact]
         public void MigrateMovesTheVmToTheTransferServer()
         {
             var server = new AM.TransferServer.AMTcpService();
