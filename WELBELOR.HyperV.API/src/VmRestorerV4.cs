@@ -154,7 +154,11 @@ namespace WELBELOR.HyperV.API
                 OnOperationNotice("RestoreVM", "MergeVHD", "Stat file size", vm.TotalPercent);
                 // Chains are reset before merging, so that every differencing disk points at its
                 // restored parent when Merge-VHD runs.
-                ResetVHDChain();
+                int ret3 = ResetVHDChain();
+                if (ret3 != 0)
+                {
+                    return WelbelorEnum.GetErrorCode(ret3, "Reset disk chain failed.");
+                }
                 Tuple<int, string> ret4 = MergeSnapshot(vm, Context.GenerateNewId);
                 if (ret4.Item1 != 0)
                 {
