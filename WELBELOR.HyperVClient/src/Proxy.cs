@@ -2045,6 +2045,7 @@ namespace WELBELOR.HyperVClient
                             vmError = (int)emErrorCode.HypervTaskCancelled;
                             return;
                         }
+                        vmError = (int)emErrorCode.EC_Success;
 
                         MigrateContext migCtx = GetMigrateContext(item, iTaskID);
                         migCtx.CurrentTask = task;

@@ -168,6 +168,30 @@ Write-StandInVhd $p (Read-StandInVhdHeader $p) (ConvertTo-StandInZip @{{ 'p1/dat
         }
 
         [Fact]
+        public void AMigrateOfSeveralVmsGoesOnAfterOneOfThemFails()
+        {
+            var server = new AM.TransferServer.AMTcpService();
+            server.Start(null);
+            try
+            {
+                string output = host.Task(717, "migrate", json =>
+                {
+                    json = json.Replace("-migrated\",", "-migrated-next\",");
+                    int a = json.IndexOf('[') + 1, b = json.LastIndexOf(']');
+                    string item = json.Substring(a, b - a);
+                    return json.Substring(0, a) + item.Replace(host.VmId, Guid.Empty.ToString()) + "," + item + json.Substring(b); // a VM that does not exist first
+                });
+                Assert.Contains($"SetTaskItemResult task=717 item={Guid.Empty} result=1 ", output);
+                Assert.Contains($"SetTaskItemResult task=717 item={host.VmId} result=0 ", output);
+                Assert.Equal("Off", HYExecHost.Run($"(Get-VM -Name '{host.Name}-migrated-next').State"));
+            }
+            finally
+            {
+                typeof(System.ServiceProcess.ServiceBase).GetMethod("OnStop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(server, null);
+            }
+        }
+
+        [Fact]
         public void ACancelDuringABackupEndsItAsCancelled()
         {
             string output = host.Task(703, "backup", null, id =>
