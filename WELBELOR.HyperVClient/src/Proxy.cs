@@ -2080,31 +2080,34 @@ namespace WELBELOR.HyperVClient
                                 migCtx.Logs.Add("bgein conn target success.");
                                 //连接目标虚拟机
                                 bool success = HostManager.Instance.InitHyperVManager(item.StrTargetVCenterIP, item.StrTargetVCenterUserName, item.StrTargetVCenterPassword, 0, false);
+                                // A connection failure ends this item as failed; its result
+                                // is reported and its map entry removed below.
                                 if (!success)
                                 {
                                     migCtx.Logs.Add("conn to target failed.");
                                     vmError = (int)emErrorCode.EC_Conn_Device_Failed;
-                                    // A connection failure leaves this host group without
-                                    // reporting the item or the task result.
-                                    return;
                                 }
-                                migCtx.Logs.Add("conn target success.");
-                                migCtx.Logs.Add("begin conn to src.");
-                                //连接源虚拟主机
-                                success = HostManager.Instance.InitHyperVManager("localhost", item.StrSrcVCenterUserName, item.StrSrcVCenterPassword, 0, false);
-                                if (!success)
+                                else
                                 {
-                                    migCtx.Logs.Add("conn src hyper-V failed.");
-                                    vmError = (int)emErrorCode.EC_Conn_Device_Failed;
-                                    return;
+                                    migCtx.Logs.Add("conn target success.");
+                                    migCtx.Logs.Add("begin conn to src.");
+                                    //连接源虚拟主机
+                                    success = HostManager.Instance.InitHyperVManager("localhost", item.StrSrcVCenterUserName, item.StrSrcVCenterPassword, 0, false);
+                                    if (!success)
+                                    {
+                                        migCtx.Logs.Add("conn src hyper-V failed.");
+                                        vmError = (int)emErrorCode.EC_Conn_Device_Failed;
+                                    }
+                                    else
+                                    {
+                                        task.CallBack.SetTaskActionProgress(40);
+                                        //迁移........
+                                        var result = HostManager.Instance.MigrateVirtualMachine("localhost", migCtx);
+                                        vmError = result.Item1;
+                                        strTemp = result.Item2 ?? "";
+                                        migCtx.Logs.Add(string.Format(" exec migrate Result: {0} {1}", vmError, strTemp));
+                                    }
                                 }
-
-                                task.CallBack.SetTaskActionProgress(40);
-                                //迁移........
-                                var result = HostManager.Instance.MigrateVirtualMachine("localhost", migCtx);
-                                vmError = result.Item1;
-                                strTemp = result.Item2 ?? "";
-                                migCtx.Logs.Add(string.Format(" exec migrate Result: {0} {1}", vmError, strTemp));
                             }
                             catch (Exception ex)
                             {
