@@ -762,9 +762,9 @@ namespace WELBELOR.HyperV.API
                 ManagementBaseObject managementBaseObject;
                 string domain = "";
                 // Authority has the form "ntlmdomain:X". The part after the colon is the trustee
-                // domain, and "." or "default" means none. On a local scope, Options.Authority may
-                // be null, which throws and makes this return -1.
-                string[] parts = scope.Options.Authority.Split(new char[] { ':' });
+                // domain, and "." or "default" means none. A local scope has no Authority, and so
+                // no domain.
+                string[] parts = (scope.Options.Authority ?? "").Split(new char[] { ':' });
                 if (parts.Length > 1)
                 {
                     domain = parts[1];

@@ -124,6 +124,16 @@ $v.VMId.ToString()").ToUpper();
         }
 
         [Fact]
+        public void ASharedFolderIsCreatedOnTheLocalHost()
+        {
+            var m = new HyperVManager();
+            Assert.True(m.Init("localhost", "", ""));
+            Assert.Equal(0, m.CreateNetShare(vm.Dir, vm.Name + "-share"));
+            Assert.Equal(vm.Dir, BackedUpVm.Run($"(Get-StandInState).Shares | Where-Object Name -eq '{vm.Name}-share' | ForEach-Object Path"));
+            Assert.Equal(0, m.RemoveNetShare(vm.Name + "-share"));
+        }
+
+        [Fact]
         public void RestoreOfAMissingPointFails()
         {
             var ctx = vm.Context<RestoreContext>(true, "2026-01-01 12-00-00 INCR");
