@@ -196,19 +196,7 @@ namespace Tests.Transfer
             byte[] data = File.ReadAllBytes(src);
             try
             {
-                using (var c = new TcpClient("127.0.0.1", 9086))
-                {
-                    var w = new BinaryWriter(c.GetStream());
-                    w.Write((byte)3); w.Write(id); w.Write(1); w.Write((long)data.Length); w.Write(src); w.Write("");
-                    Assert.Equal(0L, new BinaryReader(c.GetStream()).ReadInt64());
-                }
-                using (var c = new TcpClient("127.0.0.1", 9086))
-                {
-                    var w = new BinaryWriter(c.GetStream());
-                    w.Write((byte)17); w.Write(id); w.Write(0); w.Write(0L); w.Write((long)data.Length); w.Write(0L);
-                    Assert.Equal(6, new BinaryReader(c.GetStream()).ReadByte());
-                    w.Write(data);
-                }
+                SendAsOnePart(id, data, src, "");
                 AssertSame(src, got);
             }
             finally { File.Delete(got); }
@@ -224,21 +212,7 @@ namespace Tests.Transfer
             if (!parts)
                 Assert.Equal("", Send(src, dest));
             else
-            {
-                using (var c = new TcpClient("127.0.0.1", 9086))
-                {
-                    var w = new BinaryWriter(c.GetStream());
-                    w.Write((byte)3); w.Write(id); w.Write(1); w.Write((long)data.Length); w.Write("short.bin"); w.Write(dest);
-                    Assert.Equal(0L, new BinaryReader(c.GetStream()).ReadInt64());
-                }
-                using (var c = new TcpClient("127.0.0.1", 9086))
-                {
-                    var w = new BinaryWriter(c.GetStream());
-                    w.Write((byte)17); w.Write(id); w.Write(0); w.Write(0L); w.Write((long)data.Length); w.Write(0L);
-                    Assert.Equal(6, new BinaryReader(c.GetStream()).ReadByte());
-                    w.Write(data);
-                }
-            }
+                SendAsOnePart(id, data, "short.bin", dest);
             // The old file is there from the start: wait for the server to have written the new one.
             for (int i = 0; i < 50; i++, Thread.Sleep(100))
             {
@@ -443,6 +417,24 @@ namespace Tests.Transfer
                     Assert.True(send.Wait(30000));
                 }
                 finally { File.Delete(src + ".away"); }
+            }
+        }
+
+        // Sends data as the one part of a multi-stream transfer: the position query (3), then the part's stream (17).
+        static void SendAsOnePart(string id, byte[] data, string name, string dest)
+        {
+            using (var c = new TcpClient("127.0.0.1", 9086))
+            {
+                var w = new BinaryWriter(c.GetStream());
+                w.Write((byte)3); w.Write(id); w.Write(1); w.Write((long)data.Length); w.Write(name); w.Write(dest);
+                Assert.Equal(0L, new BinaryReader(c.GetStream()).ReadInt64());
+            }
+            using (var c = new TcpClient("127.0.0.1", 9086))
+            {
+                var w = new BinaryWriter(c.GetStream());
+                w.Write((byte)17); w.Write(id); w.Write(0); w.Write(0L); w.Write((long)data.Length); w.Write(0L);
+                Assert.Equal(6, new BinaryReader(c.GetStream()).ReadByte());
+                w.Write(data);
             }
         }
 
