@@ -127,12 +127,22 @@ Write-StandInVhd $p (Read-StandInVhdHeader $p) (ConvertTo-StandInZip @{{ 'p1/dat
             Assert.DoesNotContain("SetTaskResult task=716 result=0", output);
         }
 
-        [Fact]
-        public void MigrateMovesTheVmToTheTransferServer()
+        // Runs a migrate with the transfer server (port 9086) up, and stops it after.
+        static void WithTransferServer(Action run)
         {
             var server = new AM.TransferServer.AMTcpService();
             server.Start(null);
-            try
+            try { run(); }
+            finally
+            {
+                typeof(System.ServiceProcess.ServiceBase).GetMethod("OnStop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(server, null);
+            }
+        }
+
+        [Fact]
+        public void MigrateMovesTheVmToTheTransferServer()
+        {
+            WithTransferServer(() =>
             {
                 string stamp = Guid.NewGuid().ToString();
                 HYExecHost.Run($@"$p = (Get-VM -Name '{host.Name}' | Get-VMHardDiskDrive).Path
@@ -142,37 +152,25 @@ Write-StandInVhd $p (Read-StandInVhdHeader $p) (ConvertTo-StandInZip @{{ 'p1/dat
                 string disk = HYExecHost.Run($"(Get-VM -Name '{host.Name}-migrated' | Get-VMHardDiskDrive).Path");
                 Assert.StartsWith($"{host.Dir}/migrated/{host.Name}-migrated/Virtual Hard Disks/{host.Name}", disk);
                 Assert.Equal(stamp, HYExecHost.Run($"[Text.Encoding]::UTF8.GetString((Read-StandInVhdContent '{disk}')['p1/data.txt'])"));
-            }
-            finally
-            {
-                typeof(System.ServiceProcess.ServiceBase).GetMethod("OnStop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(server, null);
-            }
+            });
         }
 
         [Fact]
         public void AMigrateThatNamesNoCpuOrMemoryGivesTheNewVmTheSourceVmsOwn()
         {
-            var server = new AM.TransferServer.AMTcpService();
-            server.Start(null);
-            try
+            WithTransferServer(() =>
             {
                 Assert.Contains("SetTaskResult task=713 result=0", host.Task(713, "migrate", json => json.Replace("-migrated\",", "-migrated-own\",")
                     .Replace("\"ITargetCpus\": 1, \"ITargetCpuCores\": 2, \"ITargetMemorySize\": 2147483648", "\"ITargetCpus\": 0, \"ITargetCpuCores\": 0, \"ITargetMemorySize\": 0")));
                 string cpuAndMemory = "(Get-VM -Name '{0}' | ForEach-Object {{ \"$($_.ProcessorCount) $($_.MemoryStartup)\" }})";
                 Assert.Equal(HYExecHost.Run(string.Format(cpuAndMemory, host.Name)), HYExecHost.Run(string.Format(cpuAndMemory, host.Name + "-migrated-own")));
-            }
-            finally
-            {
-                typeof(System.ServiceProcess.ServiceBase).GetMethod("OnStop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(server, null);
-            }
+            });
         }
 
         [Fact]
         public void AMigrateOfSeveralVmsGoesOnAfterOneOfThemFails()
         {
-            var server = new AM.TransferServer.AMTcpService();
-            server.Start(null);
-            try
+            WithTransferServer(() =>
             {
                 string output = host.Task(717, "migrate", json =>
                 {
@@ -184,11 +182,7 @@ Write-StandInVhd $p (Read-StandInVhdHeader $p) (ConvertTo-StandInZip @{{ 'p1/dat
                 Assert.Contains($"SetTaskItemResult task=717 item={Guid.Empty} result=1 ", output);
                 Assert.Contains($"SetTaskItemResult task=717 item={host.VmId} result=0 ", output);
                 Assert.Equal("Off", HYExecHost.Run($"(Get-VM -Name '{host.Name}-migrated-next').State"));
-            }
-            finally
-            {
-                typeof(System.ServiceProcess.ServiceBase).GetMethod("OnStop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(server, null);
-            }
+            });
         }
 
         [Fact]
