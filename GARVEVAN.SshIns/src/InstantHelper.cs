@@ -1997,7 +1997,7 @@ namespace GARVEVAN.SshIns
                         StreamWriter stream = new StreamWriter(fullPathNew, false);
                         foreach (var line in lines)
                         {
-                            if ((line.StartsWith("RW ") || line.StartsWith("rw ")) && line.IndexOf(oldNameF) > 0)
+                            if ((line.StartsWith("RW ") || line.StartsWith("rw ") || line.StartsWith("RO ")) && line.IndexOf(oldNameF) > 0)
                             {
                                 stream.WriteLine(line.Replace(oldNameF, newNameF));
                             }

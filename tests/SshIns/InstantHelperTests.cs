@@ -62,6 +62,16 @@ namespace Tests.SshIns
         }
 
         [Fact]
+        public void DiskRenameFromTheListFollowsAReadOnlyExtent()
+        {
+            Write("web-000001.vmdk", "CID=5e6f7a8b", "RO 2097152 VMFSSPARSE \"web-000001-delta.vmdk\"");
+            Write("web-000001-delta.vmdk", "delta");
+            var result = InstantHelper.ChangeDiskName("web-000002.vmdk", new List<string> { "[ds1] vm/web-000001.vmdk" }, dir);
+            Assert.Equal(Tuple.Create(0, ""), result);
+            Assert.Contains("RO 2097152 VMFSSPARSE \"web-000002-delta.vmdk\"", File.ReadAllLines(Path.Combine(dir, "web-000002.vmdk")));
+        }
+
+        [Fact]
         public void UncPathOfThisMachineIsLocal()
         {
             Assert.Equal(Tuple.Create("", true, "127.0.0.1", "backup/vm1"), InstantHelper.CheckLocalHost("//127.0.0.1/backup/vm1"));
