@@ -454,12 +454,11 @@ namespace VDDKWrapper
                         string newFileName = fileName;
                         if (fileName.Contains("000000"))
                         {
-                            // Keeps the part of the name before the last "000000" and appends
-                            // ".vmdk", so "disk-000001.vmdk" becomes "disk-.vmdk"... note the
-                            // digits following "000000" are dropped along with the original
-                            // extension. Two files that differ only after that marker map to the
-                            // same new name.
-                            newFileName = fileName.Substring(0, fileName.LastIndexOf("000000")) + ".vmdk";
+                            // Drops the last "000000" and keeps the number after it, with the
+                            // extension made ".vmdk", so "disk-0000001.vmdk" becomes
+                            // "disk-1.vmdk" and "disk0000002" becomes "disk2.vmdk". Files that
+                            // differ after that marker keep different names.
+                            newFileName = fileName.Substring(0, fileName.LastIndexOf("000000")) + Path.GetFileNameWithoutExtension(fileName.Substring(fileName.LastIndexOf("000000") + 6)) + ".vmdk";
                         }
                         //生成新旧文件完全路径
                         string oldPath = pTask_Backup_Param.OutputDir + "/" + fileName;
