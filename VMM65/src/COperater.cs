@@ -1627,7 +1627,11 @@ namespace VMM65
                                     }
                                     else
                                     {
-                                        SaveChangeAreas(strChangeAreaPath, lstChangeExtent, first);
+                                        if (!SaveChangeAreas(strChangeAreaPath, lstChangeExtent, first))
+                                        {
+                                            error = m_ErrorInfo.GetErrorCode();
+                                            goto success;
+                                        }
                                         first = false;
                                         changeAreaItems = lstChangeExtent.Count;
 

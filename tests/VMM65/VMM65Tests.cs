@@ -96,6 +96,18 @@ namespace Tests.VMM65
         }
 
         [Fact]
+        public void V55BackupFailsWhenTheChangedBlocksCannotBeSaved()
+        {
+            // a folder holds the change file's name in the point: the disk backup does not run without it
+            CvCenter vc; CVirtualMachine vm; string thumbprint;
+            Connect(out vc, out vm, out thumbprint);
+            Directory.CreateDirectory(Path.Combine(Point + " FULL", "change.aci"));
+            Assert.NotEqual(0, new COperater(vc.GetConnect()).BackupVirtualMachine_v55(vm, 1, 0, thumbprint, "", Point, "", ""));
+            Assert.Empty(Directory.GetFiles(Point + " FULL", "*.vmdk", SearchOption.AllDirectories));
+            vc.disconnect();
+        }
+
+        [Fact]
         public void BackupRemovesAnAcbSnapshotLeftBelowTheUsersSnapshot()
         {
             // a snapshot "acb_backup" left by an earlier run with the user's own snapshot taken after it: the stale one goes, the user's stays
