@@ -535,7 +535,13 @@ namespace AM.TransferCore
                             monitorTask = MonitorThreadsAsync(request, progressDict, cancellationTokenSource, tasks, fileStreams);
                         }
                         // 等待线程完成
-                        await Task.WhenAll(tasks);
+                        // The monitor puts a restarted part's task in the array while this waits, so
+                        // the wait goes on until every task there has ended.
+                        do
+                        {
+                            await Task.WhenAll(tasks);
+                        }
+                        while (tasks.Any(t => !t.IsCompleted));
                         // 检查是否成功
                         if (request.IsCancel != 1)
                         {

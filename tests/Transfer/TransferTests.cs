@@ -391,6 +391,23 @@ namespace Tests.Transfer
             }
         }
 
+        // The second part's first stream is refused while the first waits 16 s for its ready byte: the monitor
+        // starts the part again, and the send must wait for that restart instead of failing when the first part ends.
+        [Fact]
+        public void RestartedPartIsWaitedFor()
+        {
+            string src = BigFile("retry.bin");
+            using (var server = new PartServer(Big / 2 - 1000, Big - 1000) { Delay = (part, n) => part == 0 ? 16000 : n == 1 ? -1 : 8000 })
+            {
+                try
+                {
+                    Assert.Equal("", Task.Run(() => new TMClient(null, null, server.Port).SendFileAsync(BigRequest(src))).Result);
+                    Assert.Equal(2, server.Streams[1]);
+                }
+                finally { File.Delete(src); }
+            }
+        }
+
         // The second part's stream fails and the source goes away: the send waits for it to come back, and its
         // monitors go on through each wait instead of a new pair being added (each reports the unchanged progress once).
         [Fact]
