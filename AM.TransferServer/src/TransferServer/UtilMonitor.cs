@@ -438,7 +438,7 @@ namespace AM.TransferServer
                                         }
                                     }
                                     av_vm_result = TransferPSHelper.ExecuteCommand(null, av_vm);
-                                    if (string.IsNullOrEmpty(av_vm_result))
+                                    if (string.IsNullOrEmpty(av_vm_result) || av_vm_result.StartsWith("Error:"))
                                     {
 
 
@@ -487,7 +487,7 @@ namespace AM.TransferServer
                                     {
                                         //挂的是vhd
                                         av_vm_result = TransferPSHelper.ExecuteCommand(null, av_vm);
-                                        if (string.IsNullOrEmpty(av_vm_result))
+                                        if (string.IsNullOrEmpty(av_vm_result) || av_vm_result.StartsWith("Error:"))
                                         {
                                             if (File.Exists(ins.MountFile))
                                             {
