@@ -419,7 +419,8 @@ namespace WELBELOR.HyperVClient
                         // This maps the real VM id to the server-side uuid, so that progress
                         // events keyed by VM id can be reported against the task item. A duplicate
                         // key throws here, and the item is then failed with the callback error.
-                        dicVMachineIDMapUuid.Add(item.StrRealUuid, item.StrUuid);
+                        lock (dicVMachineIDMapUuid)
+                            dicVMachineIDMapUuid.Add(item.StrRealUuid, item.StrUuid);
                     }
                     catch (Exception ex)
                     {
@@ -672,7 +673,8 @@ namespace WELBELOR.HyperVClient
                             task.CallBack.SetTaskItemTotalSize(iTaskID, item.StrUuid, 100);
                             // The real id is mapped to the item uuid for progress events. The
                             // entry is removed under lock at the end of this item.
-                            dicVMachineIDMapUuid.Add(item.StrRealUuid, item.StrUuid);
+                            lock (dicVMachineIDMapUuid)
+                                dicVMachineIDMapUuid.Add(item.StrRealUuid, item.StrUuid);
                         }
                         catch (Exception ex)
                         {
@@ -1031,7 +1033,8 @@ namespace WELBELOR.HyperVClient
                     {
                         task.CallBack.SetTaskItemStat(iTaskID, item.StrSrcUuid, emTaskStat.emTaskStatRunning);
                         task.CallBack.SetTaskItemTotalSize(iTaskID, item.StrSrcUuid, 100);
-                        dicVMachineIDMapUuid.Add(item.StrSrcRealUuid, item.StrSrcUuid);
+                        lock (dicVMachineIDMapUuid)
+                            dicVMachineIDMapUuid.Add(item.StrSrcRealUuid, item.StrSrcUuid);
                     }
                     catch (Exception ex)
                     {
@@ -1208,7 +1211,8 @@ namespace WELBELOR.HyperVClient
                             task.CallBack.SetTaskItemTotalSize(iTaskID, item.StrSrcUuid, 100);
                             // Restore progress events are keyed by the real source id when one is
                             // set, and by the item uuid otherwise.
-                            dicVMachineIDMapUuid.Add(sTargetUuid, item.StrSrcUuid);
+                            lock (dicVMachineIDMapUuid)
+                                dicVMachineIDMapUuid.Add(sTargetUuid, item.StrSrcUuid);
                         }
                         catch (Exception ex)
                         {
@@ -1715,7 +1719,8 @@ namespace WELBELOR.HyperVClient
                             task.CallBack.SetTaskItemStat(iTaskID, sTargetUuid, emTaskStat.emTaskStatRunning);
                             task.CallBack.SetTaskItemTotalSize(iTaskID, sTargetUuid, 100);
                             // Progress events keyed by the target name map back to the same item.
-                            dicVMachineIDMapUuid.Add(sTargetUuid, sTargetUuid);
+                            lock (dicVMachineIDMapUuid)
+                                dicVMachineIDMapUuid.Add(sTargetUuid, sTargetUuid);
                         }
                         catch (Exception ex)
                         {
@@ -2060,7 +2065,8 @@ namespace WELBELOR.HyperVClient
                         {
                             task.CallBack.SetTaskItemStat(iTaskID, item.StrSrcUuid, emTaskStat.emTaskStatRunning);
                             task.CallBack.SetTaskItemTotalSize(iTaskID, item.StrSrcUuid, 100);
-                            dicVMachineIDMapUuid.Add(item.StrSrcRealUuid, item.StrSrcUuid);
+                            lock (dicVMachineIDMapUuid)
+                                dicVMachineIDMapUuid.Add(item.StrSrcRealUuid, item.StrSrcUuid);
                         }
                         catch (Exception ex)
                         {
@@ -2917,8 +2923,9 @@ namespace WELBELOR.HyperVClient
                     // The message is "oldId|newId". The new VM id is aliased to the same item
                     // uuid, so later progress events under the new id still resolve.
                     string[] vmids = e.Message.Split(new char[] { '|' });
-                    if (dicVMachineIDMapUuid.ContainsKey(vmids[0]))
-                        dicVMachineIDMapUuid.Add(vmids[1], dicVMachineIDMapUuid[vmids[0]]);
+                    lock (dicVMachineIDMapUuid)
+                        if (dicVMachineIDMapUuid.ContainsKey(vmids[0]))
+                            dicVMachineIDMapUuid.Add(vmids[1], dicVMachineIDMapUuid[vmids[0]]);
                     return;
                 }
 
