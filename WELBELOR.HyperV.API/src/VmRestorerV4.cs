@@ -1936,12 +1936,13 @@ namespace WELBELOR.HyperV.API
             }
             logs.Add("  ->begin merge vhd 2.");
             resMerge = PSHelper.ExecuteCommandWithProcess(Context.Connect, cmd);
-            // A second merge failure is only logged. The method still returns 0, so one bad merge
-            // does not stop the restore.
+            // A second merge failure stops the restore, so it does not go on with an unmerged
+            // chain.
             if (!string.IsNullOrEmpty(resMerge))
             {
                 logs.Add("  ->merge vhd 2 failed:" + resMerge);
                 logs.Add(resMerge);
+                return (int)ErrCodes.ErrMergeVhdFailed;
             }
             else
             {

@@ -2711,6 +2711,7 @@ namespace WELBELOR.HyperV.API
             {
                 logs.Add("  ->merge vhd 2 failed:" + psResult);
                 logs.Add(psResult);
+                return (int)ErrCodes.ErrMergeVhdFailed;
             }
             else
             {
@@ -2718,7 +2719,6 @@ namespace WELBELOR.HyperV.API
                 logs.Add("  ->merge vhd 2 OK.");
                 RecordVhdFiles(src);
             }
-            // A failed second merge is logged but not treated as an error.
             return 0;
         }
 

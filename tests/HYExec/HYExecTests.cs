@@ -127,6 +127,23 @@ Write-StandInVhd $p (Read-StandInVhdHeader $p) (ConvertTo-StandInZip @{{ 'p1/dat
             Assert.DoesNotContain("SetTaskResult task=716 result=0", output);
         }
 
+        [Fact]
+        public void ARestoreOverTheVmFailsWhenAMergeThatAnEarlierPointListsCannotBeDone()
+        {
+            string full = "{ \"IBackupTime\": 1765699200, \"StrBackupTime\": \"2025-12-14 08-00-00\", \"IBackupMode\": 1 }", vm = host.Name + "-m", dir = host.Dir + "/m";
+            string id = HYExecHost.Run($@"New-Item -ItemType Directory '{dir}' -Force | Out-Null; New-VHD -Path '{dir}/{vm}.vhdx' -SizeBytes 1GB | Out-Null
+(New-VM -Name '{vm}' -Generation 2 -MemoryStartupBytes 1GB -VHDPath '{dir}/{vm}.vhdx' -Path '{dir}').VMId.ToString()").ToUpper();
+            Func<string, string> own = json => json.Replace(host.VmId, id).Replace("\": \"" + host.Name + "\"", "\": \"" + vm + "\""),
+                later = json => own(json).Replace("08-00-00", "09-00-00").Replace("1765699200", "1765702800");
+            Assert.Contains("SetTaskResult task=718 result=0", host.Task(718, "backup", own));
+            Assert.Contains("SetTaskResult task=719 result=0", host.Task(719, "backup", json => later(json).Replace("\"BackupMode\": 1", "\"BackupMode\": 2")));
+            // The full point's merge.txt lists the incremental point's differencing disk into its base; that disk is damaged, so both merges fail.
+            HYExecHost.Run($@"$p = '{host.Backups}/{vm}/2025-12-14 '
+Get-ChildItem -LiteralPath ($p + '09-00-00 INCR/Virtual Hard Disks') | ForEach-Object {{ Write-StandInVhd $_.FullName (Read-StandInVhdHeader $_.FullName) ([byte[]](1, 2, 3)); $_.Name + ',{vm}.vhdx' | Set-Content -LiteralPath ($p + '08-00-00 FULL/merge.txt') }}");
+            string output = host.Task(720, "restore", json => later(json).Replace("\"BIsNew\": true", "\"BIsNew\": false").Replace("\"IBackupMode\": 1,", $"\"IBackupMode\": 2, \"PointList\": [{full}],"));
+            Assert.Contains($"SetTaskItemResult task=720 item={id} result=1 ", output);
+        }
+
         // Runs a migrate with the transfer server (port 9086) up, and stops it after.
         static void WithTransferServer(Action run)
         {
