@@ -628,9 +628,9 @@ namespace WELBELOR.HyperV.API
                 if (attachDisk == null)
                 {
                     logs.Add(" attach disk '" + baseFileName + "' failed, not found origin info in cfg.");
-                    // This stops at the first disk with no controller info, so later disks are not
+                    // A disk with no controller info is skipped, so later disks are still
                     // attached.
-                    break;
+                    continue;
                 }
                 // When two config entries share a controller and location 0, this disk moves to
                 // the first free location from 1 to 99. That keeps Add-VMHardDiskDrive from
@@ -744,7 +744,7 @@ namespace WELBELOR.HyperV.API
                 if (attachDisk == null)
                 {
                     logs.Add("[RestoreCvt] attach disk '" + baseFileName + "' failed, not found origin info in cfg.");
-                    break;
+                    continue;
                 }
                 var sameTypeDisks = disks.Where(d => d.ControllerType == attachDisk.ControllerType && d.ControllerNumber == attachDisk.ControllerNumber).ToList();
                 if (sameTypeDisks.Count > 1)

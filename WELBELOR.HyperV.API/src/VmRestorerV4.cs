@@ -683,9 +683,9 @@ namespace WELBELOR.HyperV.API
                 if (attachDisk == null)
                 {
                     logs.Add(" attach disk '" + baseFileName + "' failed, not found origin info in cfg.");
-                    // Attaching stops at the first disk with no recorded slot, so later disks in
-                    // the list are not attached either.
-                    break;
+                    // A disk with no recorded slot is skipped; later disks in the list are still
+                    // attached.
+                    continue;
                 }
                 //is root disk.
                 var csCtrDisks = disks.Where(d => d.ControllerType == attachDisk.ControllerType && d.ControllerNumber == attachDisk.ControllerNumber).ToList();

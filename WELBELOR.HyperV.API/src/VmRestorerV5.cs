@@ -1039,9 +1039,9 @@ namespace WELBELOR.HyperV.API
                      if(attachDisk == null)
                     {
                         logs.Add(" attach disk '" + baseFileName + "' failed, not found origin info in cfg.");
-                        // Stops attaching at the first disk without configuration details. The
-                        // remaining disks stay detached.
-                        break;
+                        // A disk without configuration details is skipped. The remaining disks
+                        // are still attached.
+                        continue;
                     }
                 }
 

@@ -144,6 +144,24 @@ Get-ChildItem -LiteralPath ($p + '09-00-00 INCR/Virtual Hard Disks') | ForEach-O
             Assert.Contains($"SetTaskItemResult task=720 item={id} result=1 ", output);
         }
 
+        [Fact]
+        public void ARestoreAsANewVmAttachesTheDisksOfTheVmWhenTheEarlierPointHoldsADiskTheVmNoLongerHas()
+        {
+            string full = "{ \"IBackupTime\": 1765699200, \"StrBackupTime\": \"2025-12-14 08-00-00\", \"IBackupMode\": 1 }", vm = host.Name + "-d", dir = host.Dir + "/d";
+            string id = HYExecHost.Run($@"New-Item -ItemType Directory '{dir}' -Force | Out-Null; 'sys', 'kept', 'removed' | ForEach-Object {{ New-VHD -Path ""{dir}/$_.vhdx"" -SizeBytes 1GB | Out-Null }}
+$v = New-VM -Name '{vm}' -Generation 2 -MemoryStartupBytes 1GB -VHDPath '{dir}/sys.vhdx' -Path '{dir}'
+Add-VMHardDiskDrive -VMName '{vm}' -ControllerType SCSI -ControllerNumber 0 -ControllerLocation 1 -Path '{dir}/kept.vhdx'
+Add-VMHardDiskDrive -VMName '{vm}' -ControllerType SCSI -ControllerNumber 0 -ControllerLocation 2 -Path '{dir}/removed.vhdx'
+$v.VMId.ToString()").ToUpper();
+            Func<string, string> own = json => json.Replace(host.VmId, id).Replace("\": \"" + host.Name, "\": \"" + vm),
+                later = json => own(json).Replace("08-00-00", "09-00-00").Replace("1765699200", "1765702800");
+            Assert.Contains("SetTaskResult task=721 result=0", host.Task(721, "backup", own));
+            HYExecHost.Run($"Get-VMHardDiskDrive -VMName '{vm}' -ControllerLocation 2 | Remove-VMHardDiskDrive");
+            Assert.Contains("SetTaskResult task=722 result=0", host.Task(722, "backup", json => later(json).Replace("\"BackupMode\": 1", "\"BackupMode\": 2")));
+            Assert.Contains("SetTaskResult task=723 result=0", host.Task(723, "restore", json => later(json).Replace("\"IBackupMode\": 1,", $"\"IBackupMode\": 2, \"PointList\": [{full}],")));
+            Assert.Equal("2", HYExecHost.Run($"@(Get-VMHardDiskDrive -VMName '{vm}-restored').Count"));
+        }
+
         // Runs a migrate with the transfer server (port 9086) up, and stops it after.
         static void WithTransferServer(Action run)
         {
