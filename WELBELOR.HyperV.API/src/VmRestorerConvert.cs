@@ -720,14 +720,8 @@ namespace WELBELOR.HyperV.API
                 foreach(var vr in vhdFiles)
                 {
                     var baseFileName = GetOriginDiskName(vr.VhdFile.Substring(vr.VhdFile.LastIndexOf("\\")+1)).ToLower();
-                    foreach(var p in pathsNow)
-                    {
-                        if(!p.Disks.Select(d => d.ToLower()).Contains(baseFileName))
-                        {
-                            others.Add(vr);
-                            break;
-                        }
-                    }
+                    if(!pathsNow.Any(p => p.Disks.Select(d => d.ToLower()).Contains(baseFileName)))
+                        others.Add(vr);
                 }
                 foreach (var o in others)
                     vhdFiles.Remove(o);

@@ -654,17 +654,11 @@ namespace WELBELOR.HyperV.API
                 List<RestoreVhdInfo> removeList = new List<RestoreVhdInfo>();
                 foreach (var bfile in baseFiles)
                 {
-                    // A disk that is missing from any of those outside folders is dropped from the
-                    // attach list.
+                    // A disk that none of those outside folders lists is dropped from the attach
+                    // list.
                     string bfileName = GetOriginDiskName(bfile.VhdFile.Substring(bfile.VhdFile.LastIndexOf(Sep) + 1)).ToLower();
-                    foreach (var op in ordpth)
-                    {
-                        if (!op.Disks.Select(d => d.ToLower()).Contains(bfileName))
-                        {
-                            removeList.Add(bfile);
-                            break;
-                        }
-                    }
+                    if (!ordpth.Any(op => op.Disks.Select(d => d.ToLower()).Contains(bfileName)))
+                        removeList.Add(bfile);
                 }
                 foreach (var rl in removeList)
                     baseFiles.Remove(rl);

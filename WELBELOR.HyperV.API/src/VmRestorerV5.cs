@@ -1007,14 +1007,8 @@ namespace WELBELOR.HyperV.API
                 foreach(RestoreVhdInfo rfile in baseRestoreFiles)
                 {
                     var fileName = GetOriginDiskName(rfile.VhdFile.Substring(rfile.VhdFile.LastIndexOf("\\") + 1)).ToLower();
-                    foreach(var ex in exists)
-                    {
-                        if (!ex.Disks.Select(d => d.ToLower()).Contains(fileName))
-                        {
-                            removeFiles.Add(rfile);
-                            break;
-                        }
-                    }
+                    if (!exists.Any(ex => ex.Disks.Select(d => d.ToLower()).Contains(fileName)))
+                        removeFiles.Add(rfile);
                 }
                 foreach (var frm in removeFiles)
                     baseRestoreFiles.Remove(frm);
