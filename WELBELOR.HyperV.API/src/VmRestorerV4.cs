@@ -1304,7 +1304,7 @@ namespace WELBELOR.HyperV.API
                     string hdDir = diskList[0].Path.Substring(0, diskList[0].Path.LastIndexOf(Sep));
 
                     Context.RestoreTo.HardDiskDestPath = hdDir;
-                    if (hdDir.IndexOf(Sep) > 0)
+                    if (hdDir.LastIndexOf(Sep) > 0)
                         Context.ShareFolderPath = hdDir.Substring(0, hdDir.LastIndexOf(Sep));
                     else
                         Context.ShareFolderPath = hdDir;
@@ -1325,7 +1325,7 @@ namespace WELBELOR.HyperV.API
                         var diskList = vmc.DiskInfos.Where(d => d.ControllerNumber == minNumber).ToList().OrderBy(dl => dl.ControllerLocation).ToList();
                         string hdDir = diskList[0].Path.Substring(0, diskList[0].Path.LastIndexOf(Sep));
                         Context.RestoreTo.HardDiskDestPath = hdDir;
-                        if (hdDir.IndexOf(Sep) > 0)
+                        if (hdDir.LastIndexOf(Sep) > 0)
                             Context.ShareFolderPath = hdDir.Substring(0, hdDir.LastIndexOf(Sep));
                         else
                             Context.ShareFolderPath = hdDir;
