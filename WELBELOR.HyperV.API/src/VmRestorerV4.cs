@@ -1514,7 +1514,7 @@ namespace WELBELOR.HyperV.API
                         {
                             string rplDisk = fullDestPath + Sep + renFile;
                             bool isVhdx = renFile.ToLower().EndsWith("vhdx");
-                            string replDiskPath = AppDomain.CurrentDomain.BaseDirectory + "\\Init\\"
+                            string replDiskPath = AppDomain.CurrentDomain.BaseDirectory + Sep + "Init" + Sep
                                 + (IsPrimaryDisk(renFile) ? (isVhdx ? "tmp.vhdx" : "test.vhd")
                                         : (isVhdx ? "tmp_snapshot.avhdx" : "test_snapshot.avhd"));
                             copyContext.Logs.Clear();
