@@ -94,35 +94,40 @@ New-VHD -Path '{Dir}/{Name}.vhdx' -SizeBytes 1GB | Out-Null
             Assert.Equal("Off", HYExecHost.Run($"(Get-VM -Name '{host.Name}-restored').State"));
         }
 
+        // A task's edits for the incremental point an hour after the examples' full point: its backup, and a restore from it.
+        static string IncrementalBackup(string json) => Later(json).Replace("\"BackupMode\": 1", "\"BackupMode\": 2");
+
+        static string RestoreOfIncremental(string json) => Later(json).Replace("\"IBackupMode\": 1,",
+            "\"IBackupMode\": 2, \"PointList\": [{ \"IBackupTime\": 1765699200, \"StrBackupTime\": \"2025-12-14 08-00-00\", \"IBackupMode\": 1 }],");
+
+        static string Later(string json) => json.Replace("08-00-00", "09-00-00").Replace("1765699200", "1765702800");
+
         [Fact]
         public void AnIncrementalBackupHoldsTheDiskChangesAndARestoreFromItBringsThemBack()
         {
-            string full = "{ \"IBackupTime\": 1765699200, \"StrBackupTime\": \"2025-12-14 08-00-00\", \"IBackupMode\": 1 }", stamp = Guid.NewGuid().ToString();
-            Func<string, string> own = json => json.Replace("\"StrBackupFolder\": \"" + host.Name, "\"StrBackupFolder\": \"incr-" + host.Name).Replace("-restored", "-restored-incr"),
-                later = json => own(json).Replace("08-00-00", "09-00-00").Replace("1765699200", "1765702800");
+            string stamp = Guid.NewGuid().ToString();
+            Func<string, string> own = json => json.Replace("\"StrBackupFolder\": \"" + host.Name, "\"StrBackupFolder\": \"incr-" + host.Name).Replace("-restored", "-restored-incr");
             Assert.Contains("SetTaskResult task=710 result=0", host.Task(710, "backup", own));
             // What the VM writes after the backup's checkpoint goes into its current differencing disk.
             HYExecHost.Run($@"$p = (Get-VM -Name '{host.Name}' | Get-VMHardDiskDrive).Path
 Write-StandInVhd $p (Read-StandInVhdHeader $p) (ConvertTo-StandInZip @{{ 'p1/data.txt' = [Text.Encoding]::UTF8.GetBytes('{stamp}') }})");
 
-            string output = host.Task(711, "backup", json => later(json).Replace("\"BackupMode\": 1", "\"BackupMode\": 2"));
+            string output = host.Task(711, "backup", json => IncrementalBackup(own(json)));
             Assert.Contains("SetTaskResult task=711 result=0", output);
             Assert.DoesNotContain("SetTaskItemBackupMode", output); // not turned into a full backup
-            Assert.Contains("SetTaskResult task=712 result=0", host.Task(712, "restore", json => later(json).Replace("\"IBackupMode\": 1,", $"\"IBackupMode\": 2, \"PointList\": [{full}],")));
+            Assert.Contains("SetTaskResult task=712 result=0", host.Task(712, "restore", json => RestoreOfIncremental(own(json))));
             Assert.Equal(stamp, HYExecHost.Run($"[Text.Encoding]::UTF8.GetString((Read-StandInVhdContent (Get-VM -Name '{host.Name}-restored-incr' | Get-VMHardDiskDrive).Path)['p1/data.txt'])"));
         }
 
         [Fact]
         public void ARestoreAsANewVmFailsWhenTheIncrementalDiskCannotBeMergedIntoItsBase()
         {
-            string full = "{ \"IBackupTime\": 1765699200, \"StrBackupTime\": \"2025-12-14 08-00-00\", \"IBackupMode\": 1 }";
-            Func<string, string> own = json => json.Replace("\"StrBackupFolder\": \"" + host.Name, "\"StrBackupFolder\": \"merge-" + host.Name).Replace("-restored", "-restored-merge"),
-                later = json => own(json).Replace("08-00-00", "09-00-00").Replace("1765699200", "1765702800");
+            Func<string, string> own = json => json.Replace("\"StrBackupFolder\": \"" + host.Name, "\"StrBackupFolder\": \"merge-" + host.Name).Replace("-restored", "-restored-merge");
             Assert.Contains("SetTaskResult task=714 result=0", host.Task(714, "backup", own));
-            Assert.Contains("SetTaskResult task=715 result=0", host.Task(715, "backup", json => later(json).Replace("\"BackupMode\": 1", "\"BackupMode\": 2")));
+            Assert.Contains("SetTaskResult task=715 result=0", host.Task(715, "backup", json => IncrementalBackup(own(json))));
             // The point's differencing disk is damaged: its header reads, its content does not, so Merge-VHD fails.
             HYExecHost.Run($@"Get-ChildItem -LiteralPath '{host.Backups}/merge-{host.Name}/2025-12-14 09-00-00 INCR/Virtual Hard Disks' | ForEach-Object {{ Write-StandInVhd $_.FullName (Read-StandInVhdHeader $_.FullName) ([byte[]](1, 2, 3)) }}");
-            string output = host.Task(716, "restore", json => later(json).Replace("\"IBackupMode\": 1,", $"\"IBackupMode\": 2, \"PointList\": [{full}],"));
+            string output = host.Task(716, "restore", json => RestoreOfIncremental(own(json)));
             Assert.Contains($"SetTaskItemResult task=716 item={host.VmId} result=1 ", output);
             Assert.DoesNotContain("SetTaskResult task=716 result=0", output);
         }
@@ -130,35 +135,33 @@ Write-StandInVhd $p (Read-StandInVhdHeader $p) (ConvertTo-StandInZip @{{ 'p1/dat
         [Fact]
         public void ARestoreOverTheVmFailsWhenAMergeThatAnEarlierPointListsCannotBeDone()
         {
-            string full = "{ \"IBackupTime\": 1765699200, \"StrBackupTime\": \"2025-12-14 08-00-00\", \"IBackupMode\": 1 }", vm = host.Name + "-m", dir = host.Dir + "/m";
+            string vm = host.Name + "-m", dir = host.Dir + "/m";
             string id = HYExecHost.Run($@"New-Item -ItemType Directory '{dir}' -Force | Out-Null; New-VHD -Path '{dir}/{vm}.vhdx' -SizeBytes 1GB | Out-Null
 (New-VM -Name '{vm}' -Generation 2 -MemoryStartupBytes 1GB -VHDPath '{dir}/{vm}.vhdx' -Path '{dir}').VMId.ToString()").ToUpper();
-            Func<string, string> own = json => json.Replace(host.VmId, id).Replace("\": \"" + host.Name + "\"", "\": \"" + vm + "\""),
-                later = json => own(json).Replace("08-00-00", "09-00-00").Replace("1765699200", "1765702800");
+            Func<string, string> own = json => json.Replace(host.VmId, id).Replace("\": \"" + host.Name + "\"", "\": \"" + vm + "\"");
             Assert.Contains("SetTaskResult task=718 result=0", host.Task(718, "backup", own));
-            Assert.Contains("SetTaskResult task=719 result=0", host.Task(719, "backup", json => later(json).Replace("\"BackupMode\": 1", "\"BackupMode\": 2")));
+            Assert.Contains("SetTaskResult task=719 result=0", host.Task(719, "backup", json => IncrementalBackup(own(json))));
             // The full point's merge.txt lists the incremental point's differencing disk into its base; that disk is damaged, so both merges fail.
             HYExecHost.Run($@"$p = '{host.Backups}/{vm}/2025-12-14 '
 Get-ChildItem -LiteralPath ($p + '09-00-00 INCR/Virtual Hard Disks') | ForEach-Object {{ Write-StandInVhd $_.FullName (Read-StandInVhdHeader $_.FullName) ([byte[]](1, 2, 3)); $_.Name + ',{vm}.vhdx' | Set-Content -LiteralPath ($p + '08-00-00 FULL/merge.txt') }}");
-            string output = host.Task(720, "restore", json => later(json).Replace("\"BIsNew\": true", "\"BIsNew\": false").Replace("\"IBackupMode\": 1,", $"\"IBackupMode\": 2, \"PointList\": [{full}],"));
+            string output = host.Task(720, "restore", json => RestoreOfIncremental(own(json)).Replace("\"BIsNew\": true", "\"BIsNew\": false"));
             Assert.Contains($"SetTaskItemResult task=720 item={id} result=1 ", output);
         }
 
         [Fact]
         public void ARestoreAsANewVmAttachesTheDisksOfTheVmWhenTheEarlierPointHoldsADiskTheVmNoLongerHas()
         {
-            string full = "{ \"IBackupTime\": 1765699200, \"StrBackupTime\": \"2025-12-14 08-00-00\", \"IBackupMode\": 1 }", vm = host.Name + "-d", dir = host.Dir + "/d";
+            string vm = host.Name + "-d", dir = host.Dir + "/d";
             string id = HYExecHost.Run($@"New-Item -ItemType Directory '{dir}' -Force | Out-Null; 'sys', 'kept', 'removed' | ForEach-Object {{ New-VHD -Path ""{dir}/$_.vhdx"" -SizeBytes 1GB | Out-Null }}
 $v = New-VM -Name '{vm}' -Generation 2 -MemoryStartupBytes 1GB -VHDPath '{dir}/sys.vhdx' -Path '{dir}'
 Add-VMHardDiskDrive -VMName '{vm}' -ControllerType SCSI -ControllerNumber 0 -ControllerLocation 1 -Path '{dir}/kept.vhdx'
 Add-VMHardDiskDrive -VMName '{vm}' -ControllerType SCSI -ControllerNumber 0 -ControllerLocation 2 -Path '{dir}/removed.vhdx'
 $v.VMId.ToString()").ToUpper();
-            Func<string, string> own = json => json.Replace(host.VmId, id).Replace("\": \"" + host.Name, "\": \"" + vm),
-                later = json => own(json).Replace("08-00-00", "09-00-00").Replace("1765699200", "1765702800");
+            Func<string, string> own = json => json.Replace(host.VmId, id).Replace("\": \"" + host.Name, "\": \"" + vm);
             Assert.Contains("SetTaskResult task=721 result=0", host.Task(721, "backup", own));
             HYExecHost.Run($"Get-VMHardDiskDrive -VMName '{vm}' -ControllerLocation 2 | Remove-VMHardDiskDrive");
-            Assert.Contains("SetTaskResult task=722 result=0", host.Task(722, "backup", json => later(json).Replace("\"BackupMode\": 1", "\"BackupMode\": 2")));
-            Assert.Contains("SetTaskResult task=723 result=0", host.Task(723, "restore", json => later(json).Replace("\"IBackupMode\": 1,", $"\"IBackupMode\": 2, \"PointList\": [{full}],")));
+            Assert.Contains("SetTaskResult task=722 result=0", host.Task(722, "backup", json => IncrementalBackup(own(json))));
+            Assert.Contains("SetTaskResult task=723 result=0", host.Task(723, "restore", json => RestoreOfIncremental(own(json))));
             Assert.Equal("2", HYExecHost.Run($"@(Get-VMHardDiskDrive -VMName '{vm}-restored').Count"));
         }
 
